@@ -1,0 +1,11 @@
+namespace GameWork
+{
+    public enum EYesNo
+    {
+        /// <summary>
+        /// No is 0, the default value.
+        /// </summary>
+        No,
+        Yes        
+    }
+}

@@ -1,0 +1,6 @@
+namespace GameWork
+{
+	public class NetworkSessionProperties
+	{
+	}
+}

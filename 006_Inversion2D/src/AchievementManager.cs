@@ -1,0 +1,5 @@
+using GameWork.Delta;
+
+namespace Inversion2D
+{
+}

@@ -1,0 +1,7 @@
+using GameWork.PlatformInterface;
+using GameWork.Serialization.SerializableObjectHelpers;
+using GameWork.Visual;
+
+namespace Inversion2D
+{
+}

@@ -1,0 +1,6 @@
+using GameWork.Core.Commands;
+using GameWork.Serialization;
+
+namespace Inversion2D
+{
+}

@@ -1,0 +1,16 @@
+using GameWork;
+using GameWork.Graphics;
+using GameWork.Physics;
+using GameWork.Visual;
+using Microsoft.Xna.Framework;
+
+namespace Inversion2D
+{
+    /// <summary>
+    /// Line is currently the only trace shape.
+    /// </summary>
+    public enum EInstantFireTraceShape
+    {
+        Line
+    }
+}

@@ -1,0 +1,13 @@
+using GameWork;
+
+namespace Inversion2D
+{
+    /// <summary>
+    /// How conditions are combined.
+    /// </summary>
+    public enum ELogicOperator
+    {
+        And,
+        Or,
+    }
+}

@@ -1,0 +1,6 @@
+using System.Windows.Forms;
+using FormEx = GameWork.GUI.FormEx;
+using ScalarSpin = GameWork.GUI.ScalarSpin;
+namespace Inversion2D.GUI
+{
+}

@@ -1,0 +1,12 @@
+using System.Xml.Serialization;
+using GameWork;
+using GameWork.Serialization;
+using Microsoft.Xna.Framework;
+
+namespace Inversion2D.GUI
+{
+    namespace Resources
+    {
+    }
+    
+}

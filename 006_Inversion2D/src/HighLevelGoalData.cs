@@ -1,0 +1,22 @@
+using Microsoft.Xna.Framework;
+using GameWork;
+
+namespace Inversion2D
+{
+    public struct HighLevelGoalData
+    {
+        public EHighLevelGoal Goal;
+        public ObjectNetIDReference Object;
+
+        /// <summary>
+        /// Determines whether this high-level goal is equal to another.
+        /// </summary>
+        /// <param name="other">The goal to compare this to.</param>
+        /// <returns>True if the high-level goals are equal, false otherwise.</returns>
+        public bool IsEqualTo(ref HighLevelGoalData other)
+        {
+            // Cast each object to object to use reference comparison
+            return other.Goal == Goal && (object)other.Object.Object == (object)Object.Object;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using GameWork;
+using GameWork.Core.Commands;
+using GameWork.ScriptStateMachine;
+using GameWork.Serialization;
+
+namespace Inversion2D
+{
+}

@@ -1,0 +1,9 @@
+using GameWork;
+using GameWork.Serialization;
+using Microsoft.Xna.Framework;
+using GameWork.Collision;
+using GameWork.Physics;
+
+namespace Inversion2D
+{
+}

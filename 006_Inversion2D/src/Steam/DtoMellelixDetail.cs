@@ -1,0 +1,3 @@
+namespace Inversion2D.Steam
+{
+}

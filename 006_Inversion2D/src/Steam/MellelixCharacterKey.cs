@@ -1,0 +1,5 @@
+using GameWork;
+
+namespace Inversion2D.Steam
+{
+}

@@ -1,0 +1,17 @@
+using GameWork.Threading;
+
+namespace Inversion2D.ThreadMessages
+{
+    public class UILaunchGameMessage : ThreadMessage
+    {
+        public GameLaunching.GameLaunchParameters LaunchParams;
+
+        /// <summary>
+        /// Carries the launch parameters from the UI thread to the render thread.
+        /// </summary>
+        public UILaunchGameMessage(GameLaunching.GameLaunchParameters glp) : base(ThreadMessageId.UI_LAUNCH_GAME, ThreadRefIndex.UI, ThreadRefIndex.RENDER)
+        {
+            LaunchParams = glp;
+        }
+    }
+}
