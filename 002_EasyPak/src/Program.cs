@@ -185,10 +185,11 @@ namespace EasyPak
             // normalize to relative paths if they're absolute
             if (Path.IsPathRooted(pakSettings.ContentDir) && Path.IsPathRooted(pakSettings.OutDir))
             {
-                Uri contentDir = new Uri(pakSettings.ContentDir + Path.DirectorySeparatorChar);    // "/v/MakingGames/Software/Pakker/ReferenceContent/"
+                // PakWriter opens OutDir against the working directory, so it is made relative to that.
+                Uri contentDir = new Uri(Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar);
                 Uri outDir = new Uri(pakSettings.OutDir + Path.DirectorySeparatorChar);            // "/v/MakingGames/Software/Pakker/ReferenceContent/Dir2"
-                // MakeRelativeUri yields the out folder relative to the content folder, e.g.
-                // content "C:\Game\Content\" and out "C:\Game\Content\Dir2\" give "Dir2/". Both
+                // MakeRelativeUri yields the out folder relative to the working folder, e.g.
+                // working "C:\Game\Content\" and out "C:\Game\Content\Dir2\" give "Dir2/". Both
                 // bases end in a separator; without it the last folder would be treated as a file
                 // name and dropped from the result.
                 Uri diff = contentDir.MakeRelativeUri(outDir);                  // "Dir2/"

@@ -133,14 +133,14 @@ namespace EasyPak
 			{
 			        excludeFolderList = Settings.ExcludeFolders.Trim(' ', ';').Split(';');
 			        for (int i= 0; i < excludeFolderList.Length; ++i)
-			            excludeFolderList[i] = Path.GetFullPath(excludeFolderList[i]).Replace('/', '\\');
+			            excludeFolderList[i] = Path.GetFullPath(excludeFolderList[i]).Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 			    	Log.LogMessage("EasyPak: Excluding folders: {0}", Settings.ExcludeFolders);
 			}
 			if (!string.IsNullOrEmpty(Settings.IncludeFolders))
 			{
 			        includeFolderList = Settings.IncludeFolders.Trim(' ', ';').Split(';');
 			        for (int i= 0; i < includeFolderList.Length; ++i)
-			            includeFolderList[i] = includeFolderList[i].Replace('/', '\\');
+			            includeFolderList[i] = includeFolderList[i].Replace('\\', '/');
 			    	Log.LogMessage("EasyPak: Including folders: {0}", Settings.IncludeFolders);
 
 			}
@@ -223,7 +223,7 @@ namespace EasyPak
 					// the first loop only sees files that still match.
 					foreach (var pakEntry in pakToCheck)
 					{
-						string pakPathName = pakEntry.FileName;
+						string pakPathName = pakEntry.FileName.Replace('\\', Path.DirectorySeparatorChar);
 						// Stored names are relative to the content folder, so they are rebuilt
 						// into full paths the same way fullMatchingFilePaths was filled, or the
 						// set lookup would miss.
@@ -298,7 +298,7 @@ namespace EasyPak
 			string trimmed = fullFilePath.Substring(fullContentPath.Length);
 
 			// Fix up the beginning of the file path
-			string filePath = trimmed.TrimStart('\\').Replace('\\', '/');
+			string filePath = trimmed.Replace('\\', '/').TrimStart('/');
 
 			// We'll default to include all files
 			bool shouldIncludeFile = true;
@@ -316,8 +316,7 @@ namespace EasyPak
 					shouldIncludeFile = false;
 					foreach (string includeFile in includeFolderList)
 					{
-						// Include folders are normalised to backslashes but compared with a
-						// forward-slash path, so only single-level names such as "tex" can match.
+						// Include folders are normalised to forward slashes, like the path.
 						if (filePath.StartsWith(includeFile))
 						{
 							shouldIncludeFile = true;
@@ -362,7 +361,7 @@ namespace EasyPak
 
 		string GetRelativeContentFilePath(string fullFilePath, string fullContentPath)
 		{
-			return fullFilePath.Remove(0, fullContentPath.Length).TrimStart('\\');
+			return fullFilePath.Remove(0, fullContentPath.Length).TrimStart(Path.DirectorySeparatorChar);
 		}
 
 
