@@ -67,7 +67,7 @@ namespace Input
                 float FloatAnalogValue;
 
                 // Grab the button/analog value
-                if( Requirement.RealButton >= EInputButton.AnalogInputStart && Requirement.RealButton <= EInputButton.AnalogInputEnd )
+                if( Requirement.RealButton >= InputStaticData.FirstAnalogInput && Requirement.RealButton <= InputStaticData.LastAnalogInput )
                 {
                     AnalogInputState thisAnalogState = inputState.GetAnalogInput( Requirement.RealButton );
 
@@ -101,7 +101,7 @@ namespace Input
                 else if( bAllowKeyboardInput && Requirement.RealKey != (Microsoft.Xna.Framework.Input.Keys) 0 )
                 {
                     // Check keyboard
-                    BinaryInputState keyboardState = inputState.GetBinaryInput( (int)EInputButton.KeyStart + (int)Requirement.RealKey, Requirement.AnalogThreshold );
+                    BinaryInputState keyboardState = inputState.GetBinaryInput( (int)InputStaticData.FirstKeyboardInput + (int)Requirement.RealKey, Requirement.AnalogThreshold );
                     buttonState.MergeWith( ref keyboardState );
 
                     if( keyboardState.bDepressed )
@@ -112,7 +112,7 @@ namespace Input
 
                     if( IsButtonRequirementSatisfied( ref buttonState, Requirement, FloatAnalogValue, CurrentTime ) )
                     {
-                        instigator = (int)EInputButton.KeyStart + (int)Requirement.RealKey;
+                        instigator = (int)InputStaticData.FirstKeyboardInput + (int)Requirement.RealKey;
                         bRequirementMet = true;
                     }
                 }
@@ -138,7 +138,7 @@ namespace Input
 
                 // Takes the analog value from a chosen input when that input was not the one that
                 // set off the event.
-                if( EInputButton.None != AnalogValueSource && instigator != (int)AnalogValueSource )
+                if( EInputButton.NullButton != AnalogValueSource && instigator != (int)AnalogValueSource )
                 {
                     vectorAnalogValue = inputState.GetValue( (int)AnalogValueSource );
                 }

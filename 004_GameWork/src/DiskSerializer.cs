@@ -443,7 +443,7 @@ namespace Serialization
         {
             ClassSerializationInfo serInfo  = new ClassSerializationInfo();
             serInfo.ClassName               = objType.Name;
-            FieldInfo[] allFields           = objType.GetFields( DiskSerializer.SerializationBindingFlags );
+            FieldInfo[] allFields           = objType.GetFields( SerializationBindingFlags );
 
             foreach( FieldInfo fieldRef in allFields )
             {
@@ -506,7 +506,7 @@ namespace Serialization
             for( int FieldIndex = 0; FieldIndex < FieldCount; ++FieldIndex )
             {
                 string FieldName = Serialize( "" );
-                FieldInfo fieldRef = objType.GetField( FieldName, DiskSerializer.SerializationBindingFlags );
+                FieldInfo fieldRef = objType.GetField( FieldName, SerializationBindingFlags );
                 if( null != fieldRef )
                 {
                     if( bObjTypeIsValueType || 

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 
-using GameWork.GraphicsLib;
 
 namespace GameWork
 {

@@ -36,7 +36,7 @@ namespace GameWork
             {
                 // Pads with null entries up to the requested slot, so asking for index 3 first
                 // leaves slots 0 to 2 empty until they are requested.
-                LocalGamers.Add(null);
+                LocalGamers.Add((LocalNetworkGamer)null);
             }
 
             //add a new gamer?

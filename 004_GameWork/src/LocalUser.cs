@@ -3,7 +3,6 @@ namespace GameWork
 using System;
 
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.GamerServices;
 
 using EasyPak;
 

@@ -1,7 +1,6 @@
 using System;
 
 using Microsoft.Xna.Framework;
-using GameWork.Core.Serialization;
 
 namespace GameWork
 {

@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using GameWork.Simulation.Monitors;
 using GameWork.Serialization;
 
 namespace GameWork

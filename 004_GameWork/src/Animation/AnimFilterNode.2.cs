@@ -7,6 +7,8 @@ using GameWork.Types;
 
 namespace GameWork.Animation
 {
+    // A second design of AnimFilterNode (TimeSampling, XMLHelpers exist nowhere); AnimFilterNode.cs is the one built.
+#if ANIMFILTERNODE_XML
     /// <summary>
     /// Base for nodes in an animation graph; subclasses implement UpdateAnimation and receive time
     /// already scaled by SpeedMultiplier.
@@ -58,6 +60,8 @@ namespace GameWork.Animation
             Sampling = (TimeSampling)Enum.Parse (typeof (TimeSampling), samplingStr, false);
         }
     }
+
+#endif
 
     public class AnimFilterNodeFlipbook : AnimFilterNode
     {

@@ -237,7 +237,7 @@ namespace GameWork.Animation
 			// exceed 1 when time is clamped into the last frame.
 			float tFrameLerp = (ClampedTime - tFrame) * FramesPerTime;
 
-			if (animEntry.ApplyMode == AnimationApplyMode.RelativeAdditive)
+			if (animEntry.ApplyMode == AnimationEntry.EAnimApplyMode.Relative)
 			{
 				// Apply relative translations onto an early layer - overwrite anything there already,
 				// but let later layers modify them further
@@ -245,7 +245,7 @@ namespace GameWork.Animation
 			}
 			else
 			{
-				// RelativeAdditive is the only mode handled; any other mode throws at runtime.
+				// Relative is the only mode handled; any other mode throws at runtime.
 				throw new NotImplementedException("Unhandled animation apply mode: " + animEntry.ApplyMode);
 			}
 		}

@@ -10,7 +10,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Audio;
 using System.Xml.Serialization;
-using GameWork.Conversation;
 using GameWork.Streaming;
 
 namespace GameWork.Audio

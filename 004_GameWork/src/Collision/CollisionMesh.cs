@@ -34,7 +34,19 @@ namespace GameWork.Collision
             /// This bit sits between Decorative and CollideAgainstDecorative, so the three values
             /// stay distinct single bits.
             /// </summary>
-            Flag = (1 << 1)
+            Flag = (1 << 1),
+            /// <summary>
+            /// A blocking mesh is only hit by decorative queries.
+            /// </summary>
+            Blocking = (1 << 3),
+            /// <summary>
+            /// Explosions push this mesh's owner.
+            /// </summary>
+            AffectedByExplosions = (1 << 4),
+            /// <summary>
+            /// The owner does not wrap around the screen edges.
+            /// </summary>
+            IgnoreScreenWrap = (1 << 5),
         }
 
         /// <summary>
@@ -495,7 +507,7 @@ namespace GameWork.Collision
             // A singular transform yields a non-finite inverse. This is only asserted, not
             // rejected.
             InvTransform = Matrix.Invert(xform);
-            Logger.Assert(InvTransform.IsFinite(), "Inverse Transform not finite!");
+            Logger.Assert(MiscMath.IsFinite(InvTransform), "Inverse Transform not finite!");
 
             // With null volumes, volumes, edge map, spheres and both trees are built from the
             // points. Otherwise every supplied structure is used as given.
@@ -581,7 +593,7 @@ namespace GameWork.Collision
         {
             Transform = xform;
             InvTransform = invXform;
-            Logger.Assert(InvTransform.IsFinite(), "Inverse Transform not finite!");
+            Logger.Assert(MiscMath.IsFinite(InvTransform), "Inverse Transform not finite!");
 
             // Only the center is transformed, so the world sphere radius assumes the transform
             // does not scale.

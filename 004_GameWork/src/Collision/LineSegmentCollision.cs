@@ -133,10 +133,10 @@ namespace GameWork.Collision {
             float otherValue = GetErrorTolerantIntersectValue2D(B, A);
             
             // Each flag is tested on its own bit, so any combination may be passed.
-            bool ignoreStartPoint = (0 != ((int)endPointFlags & (int)LineEndPointCollisionFlags.IgnoreThisStart));
-            bool ignoreEndPoint = (0 != ((int)endPointFlags & (int)LineEndPointCollisionFlags.IgnoreThisEnd));
-            bool ignoreOtherStartPoint = (0 != ((int)endPointFlags & (int)LineEndPointCollisionFlags.IgnoreOtherStart));
-            bool ignoreOtherEndPoint = (0 != ((int)endPointFlags & (int)LineEndPointCollisionFlags.IgnoreOtherEnd));
+            bool ignoreStartPoint = (0 != ((int)endPointFlags & (int)LineEndPointCollisionFlags.Line1_Start));
+            bool ignoreEndPoint = (0 != ((int)endPointFlags & (int)LineEndPointCollisionFlags.Line1_End));
+            bool ignoreOtherStartPoint = (0 != ((int)endPointFlags & (int)LineEndPointCollisionFlags.Line2_Start));
+            bool ignoreOtherEndPoint = (0 != ((int)endPointFlags & (int)LineEndPointCollisionFlags.Line2_End));
             // With a flag set, a hit exactly at that endpoint (0 or 1 after snapping) still
             // counts. Without it, the endpoint is rejected.
             if(ignoreStartPoint && value < 0.0f)

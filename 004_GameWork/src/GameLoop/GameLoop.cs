@@ -461,8 +461,8 @@ namespace GameWork.GameLoop
             Logger.Close();
         }
 
-        [DllImport("Kernel32.dll", EntryPoint = "QueryPerformanceCounter")]
-        private static extern bool QueryPerformanceCounter(out long lpPerformanceCount);
+        // Same counter as PerformanceTimer (Stopwatch), so FrameTime divides by its frequency.
+        private static bool QueryPerformanceCounter(out long lpPerformanceCount) { lpPerformanceCount = Stopwatch.GetTimestamp(); return true; }
 
         public void MainLoop(GameTime currentTime)
         {
@@ -743,7 +743,7 @@ namespace GameWork.GameLoop
         /// </summary>
         protected virtual void ProcessInput(object keyState)
         {
-            ThreadHelpers.SetThreadID(THREAD_ID.ProcessInput);
+            ThreadHelpers.SetThreadID((int)EThreadID.Input);
             ProcessMessagesIfNotMultithreaded();
 
             if (bExiting)
@@ -845,7 +845,7 @@ namespace GameWork.GameLoop
 
         private void ProcessNetTraffic(object state)
         {
-            ThreadHelpers.SetThreadID(THREAD_ID.ProcessNetTraffic); 
+            ThreadHelpers.SetThreadID((int)EThreadID.Network); 
             ProcessMessagesIfNotMultithreaded();
 
             if (bExiting)
@@ -1132,7 +1132,7 @@ namespace GameWork.GameLoop
         /// </summary>
         private void PassDataToRenderThread(object state)
         {            
-            ThreadHelpers.SetThreadID(THREAD_ID.PassDataToRenderThread);
+            ThreadHelpers.SetThreadID((int)EThreadID.PassDataToRenderThread);
 
             EventTimings.MasterTimings.PassDataToRenderThreadTimes.RecordStartTime();
             
@@ -1156,7 +1156,7 @@ namespace GameWork.GameLoop
 
         private void UpdateGameState(object dummy)
         {
-            ThreadHelpers.SetThreadID(THREAD_ID.UpdateGameState);
+            ThreadHelpers.SetThreadID((int)EThreadID.Simulation);
 
             GamerSignInService.Update();
 
@@ -1213,7 +1213,7 @@ namespace GameWork.GameLoop
             {
                 //if the render task is multithreaded, we either set it in its own thread when it's created or we leave it undefined
                 //cause the multithreading mask was initialized on init before creating the thread itself
-                ThreadHelpers.SetThreadID(THREAD_ID.RenderTask);
+                ThreadHelpers.SetThreadID((int)EThreadID.Render);
             }
             Renderer.Render(CurrentGameTime);
             ProcessMessagesIfNotMultithreaded();
@@ -1230,7 +1230,7 @@ namespace GameWork.GameLoop
                 throw new Exception("UIThreadMain is reentrant");
             }
 
-            ThreadHelpers.SetThreadID(THREAD_ID.UIMain);          
+            ThreadHelpers.SetThreadID((int)EThreadID.UI);          
             ProcessMessagesIfNotMultithreaded();
 
             // The exit path sets the event but returns before the decrement below.

@@ -2,8 +2,6 @@ using System;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 
-using GameWork.Maths;
-using GameWork.Graphics.Resources;
 using GameWork.Threading;
 
 namespace GameWork.Graphics
@@ -418,9 +416,9 @@ namespace GameWork.Graphics
         {
             return false;
         }
-        public int GetSenderID() { return (int)ESystemThreadedFunction.STF_Rendering; }
+        public int GetSenderID() { return (int)EThreadID.Render; }
         public string GetSenderName() { return "GameRenderer"; }
-        public int GetReceiverID() { return (int)ESystemThreadedFunction.STF_Rendering; }
+        public int GetReceiverID() { return (int)EThreadID.Render; }
         public string GetReceiverName() { return "GameRenderer"; }
         public void SetReceivingQueue(ThreadMessageQueue Q)
         {

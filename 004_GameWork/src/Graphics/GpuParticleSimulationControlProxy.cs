@@ -1,5 +1,4 @@
 using System;
-using GameWork.Collections;
 using GameWork.Threading;
 
 using Microsoft.Xna.Framework;
@@ -95,7 +94,7 @@ namespace GameWork.Graphics
 
             // Particle effects draw only during the simulation pass and not in the model color
             // pass.
-            RenderFlags.SupportedRenderPasses &= ~RenderCamera.ERenderPass.ModelColor;
+            RenderFlags.SupportedRenderPasses &= ~RenderCamera.ERenderPass.Regular;
             RenderFlags.SupportedRenderPasses |= RenderCamera.ERenderPass.Simulation;
         }
 

@@ -84,6 +84,7 @@ namespace GameWork.Graphics
 				// if we want to create huge points, we can do it with triangles, so we give them all the same vertex count
 				// - and then ignore the point size (preventing the renderer from expanding them to quads or something)
 			case PointListDrawType.TriangleList:
+			case PointListDrawType.Quad:
 				primCount = Verts.Count / 3;
 				drawType = XnaPrimitiveType.TriangleList;
 				break;

@@ -9,6 +9,10 @@ namespace GameWork.Graphics
         LineList,
         LineStrip,
         TriangleList,
-        TriangleStrip
+        TriangleStrip,
+        /// <summary>
+        /// Each point drawn as a square of two triangles (six vertices).
+        /// </summary>
+        Quad
     }
 }

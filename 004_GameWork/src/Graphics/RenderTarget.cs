@@ -127,7 +127,7 @@ namespace GameWork.Graphics
         {
             // Lookup takes the first case-insensitive name match, so duplicate names shadow later
             // targets.
-            Logger.Assert ( ThreadHelpers.GetThreadID () != (int)ThreadID.Render, "Should not be accessing RenderTargetControlProxies from rendering thread" );
+            Logger.Assert ( ThreadHelpers.GetThreadID () != (int)EThreadID.Render, "Should not be accessing RenderTargetControlProxies from rendering thread" );
 
             MasterListMutex.WaitOne ();
 

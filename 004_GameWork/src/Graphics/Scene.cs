@@ -842,7 +842,7 @@ namespace GameWork.Graphics
             Sprite2DAnimating sprite = SpawnAnimatingSprite(location, xAxis, layer, ref template);
 
             // NoPasses in the template falls back to the default passes.
-            if (RenderCamera.ERenderPass.NoPasses != template.RenderPasses)
+            if (RenderCamera.ERenderPass.None != template.RenderPasses)
                 sprite.RenderPasses = template.RenderPasses;
             else
                 sprite.RenderPasses = RenderCamera.ERenderPass.Default;

@@ -185,7 +185,7 @@ namespace GameWork.Graphics
                 Logger.Assert(null == TextBuilder, "Tried to render word bounds with StringBuilder. This is not supported.");
                 // Bounds use the same location, scale and angle as drawing would, so the boxes
                 // match the drawn glyphs.
-                return Font.CreateBoundingBoxes(Drawer, TransformedLoc, OffsetScale, Angle, Text, Color);
+                return Font.CreateBoundingBoxes(Drawer, TransformedLoc, OffsetScale, Angle, Text, Color, true);
             }
             else
             {

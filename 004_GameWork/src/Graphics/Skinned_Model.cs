@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using GameWork.Geometry;
 using GameWork.Animation;
-using GameWork.Constraints;
 using GameWork.Types;
 using GameWork.Threading;
 

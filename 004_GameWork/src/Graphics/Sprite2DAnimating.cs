@@ -110,7 +110,7 @@ namespace GameWork.Graphics
             XAxis = xAxis;
 
             // None is taken as unset and replaced by the color and post-process passes.
-            RenderPasses = renderPasses == RenderCamera.ERenderPass.None ? RenderCamera.ERenderPass.Color | RenderCamera.ERenderPass.PostProcess : renderPasses;
+            RenderPasses = renderPasses == RenderCamera.ERenderPass.None ? RenderCamera.ERenderPass.Regular | RenderCamera.ERenderPass.PostProcess : renderPasses;
             Layer = layer;
             Material = material;
 

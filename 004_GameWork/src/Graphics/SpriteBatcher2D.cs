@@ -1,6 +1,5 @@
 using System;
 
-using GameWork.Collections;
 using GameWork.Types;
 using GameWork.Sort;
 

@@ -409,7 +409,7 @@ namespace GameWork.Input
 
             String filepath = "ExampleInputStateMachineXML.xml";
             FileStream file = File.Open(filepath, FileMode.Create, FileAccess.Write);
-            XmlSerializer serializer = new XmlSerializer(file, true);
+            XmlSerializer serializer = new XmlSerializer(file, false);
             serializer.Serialize(stateMachine, true);
             serializer.Close();
             file.Dispose();

@@ -19,5 +19,13 @@ namespace GameWork.Input
         /// updated whenever the enum order changes.
         /// </summary>
         public const int NumAnalogInputs = 20;
+
+        /// <summary>
+        /// Keyboard keys take the slots after the last button: FirstKeyboardInput + (int)Keys.
+        /// </summary>
+        public const EInputButton FirstKeyboardInput = EInputButton.NumInputButtons;
+
+        public const EInputButton FirstMouseInput = EInputButton.MouseLeft;
+        public const EInputButton LastMouseInput = EInputButton.MouseXButton2;
     }
 }

@@ -15,12 +15,12 @@ namespace GameWork.Input
 		/// Binary slots run from BinaryButtonMin up to the last keyboard key, KeyboardButtonMin
 		/// plus Keys.OemClear, inclusive.
 		/// </summary>
-		BinaryInputState[] BinaryInputs = new BinaryInputState[(int)EInputButton.KeyboardButtonMin + (int)Keys.OemClear - (int)EInputButton.BinaryButtonMin + 1];
+		BinaryInputState[] BinaryInputs = new BinaryInputState[(int)InputStaticData.FirstKeyboardInput + (int)Keys.OemClear - (int)InputStaticData.FirstBinaryInput + 1];
 		/// <summary>
 		/// Analog slots are indexed by button minus one, so the analog enum values are expected to
 		/// start at 1.
 		/// </summary>
-		AnalogInputState[] AnalogInputs = new AnalogInputState[(int)EInputButton.AnalogButtonMax];
+		AnalogInputState[] AnalogInputs = new AnalogInputState[(int)InputStaticData.LastAnalogInput];
 		
 		public double LastUpdateTime;
         private int LastMouseScrollWheelValue;
@@ -70,22 +70,22 @@ namespace GameWork.Input
 			AnalogInputs[(int)EInputButton.RightTrigger-1].DeadzoneThreshold = TriggerDeadzone;
 		}
 
-		public static bool IsKeyboardKey(int button) { return button >= (int)EInputButton.KeyboardButtonMin; }
+		public static bool IsKeyboardKey(int button) { return button >= (int)InputStaticData.FirstKeyboardInput; }
         public static Keys ConvertToKey(int button)
         {
             if( IsKeyboardKey(button) )
             {
                 // Keyboard buttons are stored as KeyboardButtonMin plus the Keys value, so
                 // subtracting recovers the key.
-                return (Keys)(button - (int)EInputButton.KeyboardButtonMin);
+                return (Keys)(button - (int)InputStaticData.FirstKeyboardInput);
             }
 
             return Keys.None;
         }
-		public static bool IsMouseInput(int button) { return button >= (int)EInputButton.MouseButtonMin && button <= (int)EInputButton.MouseButtonMax; }
+		public static bool IsMouseInput(int button) { return button >= (int)InputStaticData.FirstMouseInput && button <= (int)InputStaticData.LastMouseInput; }
 		public static bool IsMouseInput(EInputButton button) { return IsMouseInput((int)button); }
-		public static bool IsControllerInput(int button) { return (button >= (int)EInputButton.AnalogButtonMin && button <= (int)EInputButton.RightAnalogStick)
-                                                || (button >= (int)EInputButton.BinaryButtonMin && button <= (int)EInputButton.DPad_Down); }
+		public static bool IsControllerInput(int button) { return (button >= (int)InputStaticData.FirstAnalogInput && button <= (int)EInputButton.RightAnalogStick)
+                                                || (button >= (int)InputStaticData.FirstBinaryInput && button <= (int)EInputButton.DPad_Down); }
 		public static bool IsControllerInput(EInputButton button) { return IsControllerInput((int)button); }
 
 		public bool IsConnected { get; private set; }
@@ -97,17 +97,17 @@ namespace GameWork.Input
 
 		public Vector2 GetValue(int button)
 		{
-			if (button >= (int)EInputButton.BinaryButtonMin && button <= (int)EInputButton.BinaryButtonMax
-				|| button >= (int)EInputButton.KeyboardButtonMin)
+			if (button >= (int)InputStaticData.FirstBinaryInput && button <= (int)InputStaticData.LastBinaryInput
+				|| button >= (int)InputStaticData.FirstKeyboardInput)
 			{
 				// Binary inputs report 1 on X while held and 0 otherwise, with Y always 0.
-				float val = BinaryInputs[button - (int)EInputButton.BinaryButtonMin].bDepressed ? 1.0f : 0.0f;
+				float val = BinaryInputs[button - (int)InputStaticData.FirstBinaryInput].bDepressed ? 1.0f : 0.0f;
 				return new Vector2(val, 0.0f);
 			}
 
-			else if (button >= (int)EInputButton.AnalogButtonMin && button <= (int)EInputButton.AnalogButtonMax)
+			else if (button >= (int)InputStaticData.FirstAnalogInput && button <= (int)InputStaticData.LastAnalogInput)
 			{
-				return AnalogInputs[button - (int)EInputButton.AnalogButtonMin].Position;
+				return AnalogInputs[button - (int)InputStaticData.FirstAnalogInput].Position;
 			}
 			else
 			{
@@ -116,17 +116,17 @@ namespace GameWork.Input
 		}
         public BinaryInputState GetBinaryInput(int button, float analogThreshold)
         {
-            if( button >= (int)EInputButton.AnalogButtonMin)
+            if( button >= (int)InputStaticData.FirstAnalogInput)
             {
-                if( button <= (int)EInputButton.AnalogButtonMax)
+                if( button <= (int)InputStaticData.LastAnalogInput)
                 {
                     // Analog inputs are turned into an on/off state on demand using the caller's
                     // threshold; tap and time fields stay zero.
-                    return new BinaryInputState(AnalogInputs[button - (int)EInputButton.AnalogButtonMin], analogThreshold);
+                    return new BinaryInputState(AnalogInputs[button - (int)InputStaticData.FirstAnalogInput], analogThreshold);
                 }
-                else if( button < (int)EInputButton.KeyboardButtonMin + (int)Keys.OemClear )
+                else if( button < (int)InputStaticData.FirstKeyboardInput + (int)Keys.OemClear )
                 {
-                    return BinaryInputs[button - (int)EInputButton.BinaryButtonMin];
+                    return BinaryInputs[button - (int)InputStaticData.FirstBinaryInput];
                 }
             }
 
@@ -135,17 +135,17 @@ namespace GameWork.Input
         }
         public AnalogInputState GetAnalogInput(EInputButton button)
         {
-            if( (int)button >= (int)EInputButton.AnalogButtonMin
-                && (int)button <= (int)EInputButton.AnalogButtonMax)
+            if( (int)button >= (int)InputStaticData.FirstAnalogInput
+                && (int)button <= (int)InputStaticData.LastAnalogInput)
             {
-                return AnalogInputs[(int)button - (int)EInputButton.AnalogButtonMin];
+                return AnalogInputs[(int)button - (int)InputStaticData.FirstAnalogInput];
             }
 
             return new AnalogInputState();
         }
 		private void UpdateBinaryInput(bool bDepressed, int button)
 		{
-			int actualArrayIndex = button - (int)EInputButton.BinaryButtonMin;
+			int actualArrayIndex = button - (int)InputStaticData.FirstBinaryInput;
 			// Last frame's state must be saved before the new one is written, or press and release
 			// edges are never seen.
 			BinaryInputs[actualArrayIndex].bDepressedLastFrame = BinaryInputs[actualArrayIndex].bDepressed;
@@ -278,7 +278,7 @@ namespace GameWork.Input
                 // value.
                 for (Keys i = Keys.None + 1; i <= Keys.OemClear; i++ )
                 {
-                    UpdateBinaryInput(KeyState.IsKeyDown(i), (int)EInputButton.KeyboardButtonMin + (int)i);
+                    UpdateBinaryInput(KeyState.IsKeyDown(i), (int)InputStaticData.FirstKeyboardInput + (int)i);
                 }
             }
 
@@ -350,16 +350,16 @@ namespace GameWork.Input
 
 			// Direction inputs take the larger of the dpad press and the matching stick half-axis,
 			// so they run after both are updated.
-			UpdateAnalogInput( Math.Max(BinaryInputs[(int)EInputButton.DPad_Left - (int)EInputButton.BinaryButtonMin].bDepressed ? 1.0f : 0.0f, AnalogInputs[(int)EInputButton.LeftAnalog_Left-1].Position.X), EInputButton.Left );
-			UpdateAnalogInput( Math.Max(BinaryInputs[(int)EInputButton.DPad_Right - (int)EInputButton.BinaryButtonMin].bDepressed ? 1.0f : 0.0f, AnalogInputs[(int)EInputButton.LeftAnalog_Right-1].Position.X), EInputButton.Right );
-			UpdateAnalogInput( Math.Max(BinaryInputs[(int)EInputButton.DPad_Up - (int)EInputButton.BinaryButtonMin].bDepressed ? 1.0f : 0.0f, AnalogInputs[(int)EInputButton.LeftAnalog_Up-1].Position.X), EInputButton.Up );
-			UpdateAnalogInput( Math.Max(BinaryInputs[(int)EInputButton.DPad_Down - (int)EInputButton.BinaryButtonMin].bDepressed ? 1.0f : 0.0f, AnalogInputs[(int)EInputButton.LeftAnalog_Down-1].Position.X), EInputButton.Down );
+			UpdateAnalogInput( Math.Max(BinaryInputs[(int)EInputButton.DPad_Left - (int)InputStaticData.FirstBinaryInput].bDepressed ? 1.0f : 0.0f, AnalogInputs[(int)EInputButton.LeftAnalog_Left-1].Position.X), EInputButton.Left );
+			UpdateAnalogInput( Math.Max(BinaryInputs[(int)EInputButton.DPad_Right - (int)InputStaticData.FirstBinaryInput].bDepressed ? 1.0f : 0.0f, AnalogInputs[(int)EInputButton.LeftAnalog_Right-1].Position.X), EInputButton.Right );
+			UpdateAnalogInput( Math.Max(BinaryInputs[(int)EInputButton.DPad_Up - (int)InputStaticData.FirstBinaryInput].bDepressed ? 1.0f : 0.0f, AnalogInputs[(int)EInputButton.LeftAnalog_Up-1].Position.X), EInputButton.Up );
+			UpdateAnalogInput( Math.Max(BinaryInputs[(int)EInputButton.DPad_Down - (int)InputStaticData.FirstBinaryInput].bDepressed ? 1.0f : 0.0f, AnalogInputs[(int)EInputButton.LeftAnalog_Down-1].Position.X), EInputButton.Down );
 			
 			// Update the direction
-			dpadOnlyX -= (BinaryInputs[(int)EInputButton.DPad_Left - (int)EInputButton.BinaryButtonMin].bDepressed ? 1.0f : 0.0f);
-			dpadOnlyX += (BinaryInputs[(int)EInputButton.DPad_Right - (int)EInputButton.BinaryButtonMin].bDepressed ? 1.0f : 0.0f);
-			dpadOnlyY += (BinaryInputs[(int)EInputButton.DPad_Up - (int)EInputButton.BinaryButtonMin].bDepressed ? 1.0f : 0.0f);
-			dpadOnlyY -= (BinaryInputs[(int)EInputButton.DPad_Down - (int)EInputButton.BinaryButtonMin].bDepressed ? 1.0f : 0.0f);
+			dpadOnlyX -= (BinaryInputs[(int)EInputButton.DPad_Left - (int)InputStaticData.FirstBinaryInput].bDepressed ? 1.0f : 0.0f);
+			dpadOnlyX += (BinaryInputs[(int)EInputButton.DPad_Right - (int)InputStaticData.FirstBinaryInput].bDepressed ? 1.0f : 0.0f);
+			dpadOnlyY += (BinaryInputs[(int)EInputButton.DPad_Up - (int)InputStaticData.FirstBinaryInput].bDepressed ? 1.0f : 0.0f);
+			dpadOnlyY -= (BinaryInputs[(int)EInputButton.DPad_Down - (int)InputStaticData.FirstBinaryInput].bDepressed ? 1.0f : 0.0f);
 
             // Dpad and stick are summed then clamped per axis, so dpad right plus a stick at 0.5
             // right gives X of 1.
@@ -408,7 +408,7 @@ namespace GameWork.Input
 				{
 					// Array index plus BinaryButtonMin recovers the button enum value, reversing
 					// the offset used when storing it.
-					int buttonEnumValue = i + (int)EInputButton.BinaryButtonMin;
+					int buttonEnumValue = i + (int)InputStaticData.FirstBinaryInput;
 					receiver.OnButtonPressed(buttonEnumValue);
 					bBinaryChange = true;
 				}

@@ -5,10 +5,9 @@ namespace GameWork.Performance
 {
 	public struct PerformanceTimer
 	{
-		[DllImport( "Kernel32.dll" )]
-		private static extern bool QueryPerformanceCounter( out long lpPerformanceCount );
-		[DllImport( "Kernel32.dll" )]
-		private static extern bool QueryPerformanceFrequency( out long lpFrequency );
+		// Stopwatch reads the same high-resolution counter and also exists where Kernel32 does not (Mono).
+		private static bool QueryPerformanceCounter( out long lpPerformanceCount ) { lpPerformanceCount = System.Diagnostics.Stopwatch.GetTimestamp(); return true; }
+		private static bool QueryPerformanceFrequency( out long lpFrequency ) { lpFrequency = System.Diagnostics.Stopwatch.Frequency; return true; }
 		/// <summary>
 		/// Starts at 1 so durations divide safely before InitTimers, but they are then raw counter
 		/// ticks, not seconds.

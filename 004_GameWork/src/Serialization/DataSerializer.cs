@@ -4,7 +4,6 @@ using System.Collections;
 using Microsoft.Xna.Framework;
 
 using GameWork;
-using GameWork.Core;
 
 using Microsoft.Build.Framework;
 

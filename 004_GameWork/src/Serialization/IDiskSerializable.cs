@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using GameWork.Core;
 using GameWork.Serialization;
 
 namespace GameWork.Serialization

@@ -1,5 +1,4 @@
 using GameWork.Serialization;
-using GameWork.Core;
 
 namespace GameWork.Serialization
 {

@@ -256,7 +256,7 @@ namespace GameWork.Serialization
 						Type itemType = null;
 
 						// we are about to serialize a field that matches the tag that's there
-						object mmm = serializingMembers[m];
+						MemberInfo mmm = serializingMembers[m];
 						if (mmm is System.Reflection.FieldInfo)
 						{
 							itemType = ((System.Reflection.FieldInfo)mmm).FieldType;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using GameWork.Core;
 
 namespace GameWork.Streaming
 {

@@ -8,11 +8,9 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework;
 
-using GameWork.Memory;
 using GameWork.Graphics;
 using GameWork.Threading;
 using GameWork.Audio;
-using GameWork.Threading.Parallelism;
 using GameWork.Performance;
 using GameWork.Threading.Messages;
 using GameWork.Serialization;
@@ -120,14 +118,14 @@ namespace GameWork.Streaming
         /// </summary>
         private static void InitCommon(bool bAllowMultithreading)
         {
-            ContentItems = new HashTableForStructs<StreamedContentItem>[(int)EContentType.NUM];
-            for (int i = 0; i < (int)EContentType.NUM; ++i)
+            ContentItems = new HashTableForStructs<StreamedContentItem>[(int)EContentType.NumContentTypes];
+            for (int i = 0; i < (int)EContentType.NumContentTypes; ++i)
             {
                 ContentItems[i] = new HashTableForStructs<StreamedContentItem>(16);
             }
 
-            StreamingThreadContentItems = new HashTableForStructs<StreamedContentItem>[(int)EContentType.NUM];
-            for (int i = 0; i < (int)EContentType.NUM; ++i)
+            StreamingThreadContentItems = new HashTableForStructs<StreamedContentItem>[(int)EContentType.NumContentTypes];
+            for (int i = 0; i < (int)EContentType.NumContentTypes; ++i)
             {
                 StreamingThreadContentItems[i] = new HashTableForStructs<StreamedContentItem>(16);
             }
@@ -145,7 +143,7 @@ namespace GameWork.Streaming
             SimulationThreadNotifyQueue = new SingleReaderSingleWriterValueQueue<ContentFulfillment>(1024);
             RenderThreadNotifyQueue = new SingleReaderSingleWriterValueQueue<ContentFulfillment>(1024);
 
-            AbsolutePathMaps = new System.Collections.Generic.Dictionary<string, string>[(int)EContentType.NUM];
+            AbsolutePathMaps = new System.Collections.Generic.Dictionary<string, string>[(int)EContentType.NumContentTypes];
             for (int i = 0; i < AbsolutePathMaps.Length; ++i)
                 AbsolutePathMaps[i] = new System.Collections.Generic.Dictionary<string, string>();
 
@@ -325,7 +323,7 @@ namespace GameWork.Streaming
             // enumerated.
             foreach (var map in StreamingThreadContentItems)
             {
-                foreach (var item in map)
+                foreach (StreamedContentItem item in map)
                 {
                     if (item.LoadingContext == context)
                     {
@@ -346,7 +344,7 @@ namespace GameWork.Streaming
                 // streaming-thread maps are keyed by the path string itself.
                 uint absolutePathHash = (uint)absolutePath.GetHashCode();
 
-                if (type != EContentType.None)
+                if (type != EContentType.Invalid)
                 {
                     ContentItems[(int)type].Remove(absolutePathHash);
                 }
@@ -364,7 +362,7 @@ namespace GameWork.Streaming
                     fulfillment.Identifier.Name = item.Name;
                     fulfillment.Identifier.Type = type;
                     fulfillment.Identifier.ID = absolutePathHash;
-                    fulfillment.Identifier.LoadFlags = (uint)ELoadFlags.None;
+                    fulfillment.Identifier.LoadFlags = 0u;
                     fulfillment.ContentItem = null;
                     RenderThreadNotifyQueue.Enqueue(ref fulfillment);
                 }
@@ -395,7 +393,7 @@ namespace GameWork.Streaming
         /// <summary>
         /// Loads the requested content from the disk or disk cache, assuming it was already predownloaded.
         /// </summary>
-        public static uint LoadContent(String name, EContentType type, uint loadFlags)
+        public static uint LoadContent(String name, EContentType type, uint loadFlags = 0)
         {
             // Avoid loading content during the unit tests.
             if (EngineGlobalSettings.bUnitTesting)
@@ -417,7 +415,7 @@ namespace GameWork.Streaming
                 // A missing key comes back with Type None. The item is registered as Loading
                 // before its request is queued, so repeat requests return the same ID without
                 // queuing a second load. Their loadFlags are ignored.
-                if (EContentType.None == match.Type)
+                if (EContentType.Invalid == match.Type)
                 {
                     // Not requested yet: register the item as loading
                     match.Name = name;
@@ -611,7 +609,7 @@ namespace GameWork.Streaming
             StreamedContentItem match = ContentItems[(int)type].Find(ID);
             // Removed at once, so GetContent returns null and a later LoadContent requests the
             // item again.
-            if (match.Type != EContentType.None)
+            if (match.Type != EContentType.Invalid)
                 ContentItems[(int)type].Remove(ID);
 
             // Completes the search for an unloaded item by
@@ -632,7 +630,7 @@ namespace GameWork.Streaming
                 fulfillment.Identifier.Name = name;
                 fulfillment.Identifier.Type = type;
                 fulfillment.Identifier.ID = ID;
-                fulfillment.Identifier.LoadFlags = (uint)ELoadFlags.None;
+                fulfillment.Identifier.LoadFlags = 0u;
                 fulfillment.ContentItem = null;
                 RenderThreadNotifyQueue.Enqueue(ref fulfillment);
             }
@@ -1351,7 +1349,7 @@ namespace GameWork.Streaming
                     }
 
                     request.Name = path;
-                    request.LoadFlags = (uint)ELoadFlags.None;
+                    request.LoadFlags = 0u;
 
                     //match the actual absolute path (with '/' converted to '\' because windows is sorta ass like that)
                     String absolutePath = GetAbsolutePath(request.Type, request.Name);

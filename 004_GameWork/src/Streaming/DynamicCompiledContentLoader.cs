@@ -9,11 +9,9 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Media;
-using Microsoft.Xna.Framework.GamerServices;
 using XNAContentCompiler;
 
 using GameWork;
-using GameWork.Rendering;
 using GameWork.Graphics;
 
 namespace GameWork.Streaming

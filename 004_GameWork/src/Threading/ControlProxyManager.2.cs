@@ -1,5 +1,4 @@
 using System.Linq;
-using GameWork.Core;
 
 namespace GameWork.Threading
 {

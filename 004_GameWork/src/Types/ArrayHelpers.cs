@@ -35,7 +35,7 @@ namespace GameWork.Types
         /// <param name="valArray"></param>
         /// <param name="val"></param>
         /// <returns></returns>
-        public static int FindUniqueItem<T>(DynamicArray<T> valArray, T val)
+        public static int FindUniqueItem<T>(this DynamicArray<T> valArray, T val)
             where T : IComparable
         {
             for (int i = 0; i < valArray.Count; i++)
@@ -51,7 +51,7 @@ namespace GameWork.Types
         /// Same first-match search, but equality is decided by the comparer returning 0, so the
         /// stored type and the key type may differ.
         /// </summary>
-        public static int FindUniqueItem<T,T2>(DynamicArray<T> valArray, T2 val, TypeComparer<T,T2> comp)
+        public static int FindUniqueItem<T,T2>(this DynamicArray<T> valArray, T2 val, TypeComparer<T,T2> comp)
         {
             for (int i = 0; i < valArray.Count; i++)
             {
@@ -70,7 +70,7 @@ namespace GameWork.Types
         /// <param name="valArray"></param>
         /// <param name="val"></param>
         /// <returns></returns>
-        public static int FindUniqueReference<T>(DynamicArray<T> valArray, T val)
+        public static int FindUniqueReference<T>(this DynamicArray<T> valArray, T val)
             where T : class
         {
             for (int i = 0; i < valArray.Count; i++)
@@ -130,7 +130,7 @@ namespace GameWork.Types
         /// <param name="valArray"></param>
         /// <param name="val"></param>
         /// <returns></returns>
-        public static int AddUniqueReference<T>(DynamicArray<T> valArray, T val)
+        public static int AddUniqueReference<T>(this DynamicArray<T> valArray, T val)
             where T : class
         {
             int index = ArrayHelpers.FindUniqueReference<T>(valArray, val);
@@ -261,7 +261,7 @@ namespace GameWork.Types
         /// <typeparam name="T"></typeparam>
         /// <param name="valArray">array</param>
         /// <param name="val">reference to remove from the arrray</param>
-        public static bool RemoveUniqueReference<T>(DynamicArray<T> valArray, T val)
+        public static bool RemoveUniqueReference<T>(this DynamicArray<T> valArray, T val)
             where T : class
         {
             int index = ArrayHelpers.FindUniqueReference<T>(valArray, val);
@@ -307,7 +307,7 @@ namespace GameWork.Types
         /// <param name="orderedArray"></param>
         /// <param name="val"></param>
         /// <param name="comp"></param>
-        public static void AddUniqueItemInOrder<T>(DynamicArray<T> orderedArray, T val, TypeComparer<T,T> comp)
+        public static void AddUniqueItemInOrder<T>(this DynamicArray<T> orderedArray, T val, TypeComparer<T,T> comp)
         {
             // This differs from InsertInOrder only in using a strict greater-than, so an equal
             // value lands after its equals; duplicates are not rejected. Inserting 5 into [9,5,2]
@@ -333,7 +333,7 @@ namespace GameWork.Types
         /// <typeparam name="T"></typeparam>
         /// <param name="source">source array</param>
         /// <param name="numElements">num from the source array to copy</param>
-        public static void Copy<T>(DynamicArray<T> dest, T[] source, int numElements)
+        public static void Copy<T>(this DynamicArray<T> dest, T[] source, int numElements)
         {
             // Capacity only grows here, never shrinks. Count is then set to numElements, which
             // drops any extra elements dest held before.
@@ -356,7 +356,7 @@ namespace GameWork.Types
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="source">source array</param>
-        public static void Copy<T>(DynamicArray<T> dest, T[] source)
+        public static void Copy<T>(this DynamicArray<T> dest, T[] source)
         {
             ArrayHelpers.Copy<T>(dest, source, source.Length);
         }
@@ -369,7 +369,7 @@ namespace GameWork.Types
         /// <typeparam name="T"></typeparam>
         /// <param name="dest">destination array</param>
         /// <param name="source">source array</param>
-        public static void Copy<T>(DynamicArray<T> dest, DynamicArray<T> source)
+        public static void Copy<T>(this DynamicArray<T> dest, DynamicArray<T> source)
         {
             // Only the first source.Count slots of source.Data are copied, so unused backing
             // storage is ignored.
@@ -429,7 +429,7 @@ namespace GameWork.Types
         /// <typeparam name="T"></typeparam>
         /// <param name="source"></param>
         /// <returns></returns>
-        public static T[] CopyToNativeArray<T>(DynamicArray<T> source)
+        public static T[] CopyToNativeArray<T>(this DynamicArray<T> source)
         {
             int numElements = source.Count;
             T[] result = new T[numElements];

@@ -1,4 +1,3 @@
-using GameWork.Core;
 using System.Xml.Serialization;
 
 namespace GameWork.UI

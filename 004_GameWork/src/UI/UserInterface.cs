@@ -128,7 +128,7 @@ namespace GameWork.UI
 			{
 				// Destruction is scheduled rather than done here, since the scene may still be in
 				// use this frame.
-				Scene.ScheduleDestruction();
+				Scene.ScheduleDestruction(true);
 			}
 
 			bDestroyed = true;
@@ -480,7 +480,7 @@ namespace GameWork.UI
 		public void AddUser(LocalUser user)
 		{
 			// Must be called on the UI thread; adding the same user twice is ignored.
-			Logger.Assert(ThreadHelpers.GetThreadID() == EThreadID.UI, "Cannot add user to UI outside of UI thread");
+			Logger.Assert(ThreadHelpers.GetThreadID() == (int)EThreadID.UI, "Cannot add user to UI outside of UI thread");
 
 			// Don't add them twice
 			for (int i = 0; i < Users.Count; ++i)
@@ -510,7 +510,7 @@ namespace GameWork.UI
 
 		public void RemoveUser(LocalUser user)
 		{
-			Logger.Assert(ThreadHelpers.GetThreadID() == EThreadID.UI, "Cannot remove user from UI outside of UI thread");
+			Logger.Assert(ThreadHelpers.GetThreadID() == (int)EThreadID.UI, "Cannot remove user from UI outside of UI thread");
 
 			PreRemoveUser(user);
 
@@ -716,14 +716,14 @@ namespace GameWork.UI
 		{
 			switch (msg.MessageType)
 			{
-				case EMessageType.UIPopScreen:
+				case (int)EThreadMessageClassID.UIPopScreen:
 					{
 						UIPopScreenMessage popMsg = (UIPopScreenMessage)msg;
 						HandlePopMessage(popMsg);
 						return true;
 					}
 
-				case EMessageType.UIPushScreen:
+				case (int)EThreadMessageClassID.UIPushScreen:
 					{
 						UIPushScreenMessage pushMsg = (UIPushScreenMessage)msg;
 						Logger.Log("Push screen message - " + pushMsg.ScreenName + ", " + pushMsg.bPopAllOtherScreens +
@@ -774,7 +774,7 @@ namespace GameWork.UI
 						return true;
 					}
 
-				case EMessageType.Generic:
+				case (int)EThreadMessageClassID.Generic:
 					if (HandleGenericMessage((GenericMessage)msg))
 					{
 						return true;

@@ -1,10 +1,6 @@
 using System;
 
-using GameWork.IO;
-using GameWork.Core.Commands;
 using GameWork.Serialization;
-using GameWork.Core.Commands.Console;
-using GameWork.Core.Commands.GameState;
 
 namespace GameWork.Threading.Messages
 {

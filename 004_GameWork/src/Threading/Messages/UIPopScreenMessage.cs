@@ -14,7 +14,7 @@ namespace GameWork.Threading.Messages
         /// Pops either the top screen or, with popAll, every screen; ScreenName stays null.
         /// </summary>
         public UIPopScreenMessage(int source, bool popAll, bool immediate)
-            : base(ThreadMessage.EMessageType.UI, source, (int)ThreadMessage.EMessageType.GameState)
+            : base((int)EThreadMessageClassID.UIPopScreen, source, (int)EThreadID.UI)
         {
             bImmediate = immediate;
             bPopAll = popAll;
@@ -25,7 +25,7 @@ namespace GameWork.Threading.Messages
         /// along with those above it.
         /// </summary>
         public UIPopScreenMessage(int source, string name, bool inclusive, bool immediate)
-            : base(ThreadMessage.EMessageType.UI, source, (int)ThreadMessage.EMessageType.GameState)
+            : base((int)EThreadMessageClassID.UIPopScreen, source, (int)EThreadID.UI)
         {
             ScreenName = name;
             bInclusive = inclusive;

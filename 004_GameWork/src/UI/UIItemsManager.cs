@@ -1,0 +1,74 @@
+using System;
+using System.Collections;
+using System.IO;
+using GameWork.Serialization;
+
+namespace GameWork.UI
+{
+	/// <summary>
+	/// Named UI item descriptions that screens and groups list by name. They are loaded from
+	/// Data/UI/ItemsList.menu, a GameWork-XML array of UIRenderableItemDesc whose elements name
+	/// their concrete desc type with class="...".
+	/// </summary>
+	public class UIItemsManager
+	{
+		private Hashtable ItemDescs = new Hashtable();
+		protected static UIItemsManager Singleton;
+
+		/// <summary>
+		/// Lazy creation is not locked, so the first call must come from a single thread.
+		/// </summary>
+		public static UIItemsManager GetManager()
+		{
+			if( Singleton == null )
+			{
+				Singleton = new UIItemsManager();
+			}
+
+			return Singleton;
+		}
+
+		private UIItemsManager()
+		{
+		}
+
+		public void Init()
+		{
+			string itemsPath = Path.Combine( Path.Combine( FileHelpers.GetGameDataPath(), "UI" ), "ItemsList.menu" );
+
+			UIRenderableItemDesc[] descs = null;
+
+			Stream file = FileHelpers.OpenDataFile( itemsPath, false );
+			XmlSerializer s = new XmlSerializer( file, true );
+			descs = (UIRenderableItemDesc[])s.Serialize( descs, true );
+			s.PostLoad();
+			s.Close();
+			file.Dispose();
+
+			foreach( UIRenderableItemDesc desc in descs )
+			{
+				// A later entry with the same name replaces the earlier one.
+				ItemDescs[desc.Name] = desc;
+			}
+		}
+
+		/// <summary>
+		/// Builds the named item for the screen; null when the name is unknown or the item is
+		/// excluded on this platform.
+		/// </summary>
+		public UIRenderableItem CreateItem( string name, UIScreen owner )
+		{
+			UIRenderableItemDesc desc = (UIRenderableItemDesc)ItemDescs[name];
+			if( desc == null )
+			{
+				Logger.Log( "UI item \"" + name + "\" not found" );
+				return null;
+			}
+			if( !desc.ShouldCreate() )
+			{
+				return null;
+			}
+			return desc.CreateItem( owner );
+		}
+	}
+}
