@@ -15,6 +15,7 @@ namespace GameWork.ContentProcessors
     /// BoneTransformWriter is a custom ContentTypeWriter that writes BoneTransform objects to
     /// a binary stream. 
     /// </summary>
+    [ContentTypeWriter]
     public class BoneTransformWriter : ContentTypeWriter<BoneTransform>
     {
         /// <summary>
@@ -27,9 +28,8 @@ namespace GameWork.ContentProcessors
             // writers defined.  So they can be written to the stream using WriteObject, and
             // the appropriate content writer will be used.
             output.WriteObject(value.Rotation);
-            // WriteObject stores a type tag ahead of each value, so the matching writer and reader
-            // are chosen by type rather than by field position.
-            output.WriteObject(value.Translation);
+            // The translation is written raw, as BoneTransformReader reads it with ReadVector3.
+            output.Write(value.Translation);
         }
 
         /// <summary>

@@ -212,7 +212,7 @@ namespace Microsoft.Xna.Framework.Content
         protected internal override Song Read(ContentReader input, Song existing)
         {
             string file = input.ReadString();
-            return new Song(file, TimeSpan.FromMilliseconds(input.ReadInt32()));
+            return new Song(file, TimeSpan.FromMilliseconds(input.ReadObject<int>()));
         }
     }
 }
