@@ -52,12 +52,15 @@ namespace Threading
         }
         /// <summary>
         /// Also raises the calling thread to Highest priority. The list grows to ID+1 entries,
-        /// filling every gap. The list is not locked, so concurrent first calls can race.
+        /// filling every gap; it is locked, since engine threads make their first calls at once.
         /// </summary>
         public static void SetThreadID( int ID )
         {
             Thread.CurrentThread.Priority = ThreadPriority.Highest;     // so all the background threads don't compete with frame rate
 
+            ThreadIDEntry entry;
+            lock( ThreadIDs )
+            {
             if( ID >= ThreadIDs.Count )
             {
                 int firstUninitializedIndex = ThreadIDs.Count;
@@ -68,13 +71,15 @@ namespace Threading
                     ThreadIDs[ i ] = new ThreadIDEntry( i );
                 }
             }
+            entry = ThreadIDs[ ID ];
+            }
 
             LocalDataStoreSlot NamedSlot = Thread.GetNamedDataSlot( "ThreadID" );
             if( NamedSlot == null )
             {
                 NamedSlot = Thread.AllocateNamedDataSlot( "ThreadID" );
             }
-            Thread.SetData( NamedSlot, ThreadIDs[ ID ] );
+            Thread.SetData( NamedSlot, entry );
         }
         /// <summary>
         /// Returns -1 only in unit tests when no id was set. In any other case the thread must have

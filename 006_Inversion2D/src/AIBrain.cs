@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using GameWork;
 using GameWork.Collision;
 using GameWork.Geometry;
-using Inversion2D.Campaign;
 using Inversion2D.Physics;
 
 namespace Inversion2D {
@@ -336,7 +335,7 @@ namespace Inversion2D {
 		}
 
 		private void CorrectGoalsForGametype( GameWorld world ) {
-			if ( EShortTermGoal.Nothing == SubGoal.Goal && null == SubGoal.Object.Object ) {
+			if ( EShortTermGoal.KillTarget == SubGoal.Goal && null == SubGoal.Object.Object ) {
 				QueueSubGoalChoice();
 			}
 
@@ -642,7 +641,7 @@ namespace Inversion2D {
 			}
 			// Without a short-term goal or object there is nothing to steer toward, so navigation
 			// stops here.
-			if ( EShortTermGoal.Nothing == ShortTermGoal.Goal && null == ShortTermGoal.Object.Object ) {
+			if ( EShortTermGoal.KillTarget == ShortTermGoal.Goal && null == ShortTermGoal.Object.Object ) {
 				return;
 			}
 
@@ -1167,7 +1166,7 @@ namespace Inversion2D {
 				} break;
 			}
 
-			Logger.Assert( EShortTermGoal.Nothing != SubGoal.Goal || bChooseShortTermGoal, "KillTarget is not a supported SubGoal", false );
+			Logger.Assert( EShortTermGoal.KillTarget != SubGoal.Goal || bChooseShortTermGoal, "KillTarget is not a supported SubGoal", false );
 		}
 
 		private void PerformSubGoal( GameWorld world ) {
@@ -1809,7 +1808,7 @@ namespace Inversion2D {
 							break;
 						}
 						AmmoPickupTemplate	ammoTemplate	= pickup.Template as AmmoPickupTemplate;
-						if ( null != ammoTemplate && EAmmoType.Scissors == ammoTemplate.AmmoType && MiscMath.DeterministicRandDouble() < Character.ScissorsFavoritism ) {
+						if ( null != ammoTemplate && EAmmoType.Shuriken == ammoTemplate.AmmoType && MiscMath.DeterministicRandDouble() < Character.ScissorsFavoritism ) {
 							TryGoForPickup( world, pickup );
 						}
 					} break;
@@ -1967,7 +1966,7 @@ namespace Inversion2D {
 			// The end point is pulled back slightly, by 0.01 along the segment, so a target lying
 			// on a block surface is not reported as blocked by that same surface.
 			segment.End			= segment.End - segment.Direction * 0.01f;
-			CollisionQueryFlags	flags	= CollisionQueryFlags.AllArenaBlocks;
+			CollisionQueryFlags	flags	= CollisionQueryFlags.Arena | CollisionQueryFlags.AllLayers;
 			CollisionResult	result	= world.CollisionWorld.TraceLine( segment, flags, 0, null );
 			return result;
 		}
@@ -2266,7 +2265,7 @@ namespace Inversion2D {
 				}
 				if ( bDefending ) {
 					if ( IsSmallerThanChaseRange( diff, 0 ) || ( knowledge.bLineOfSight && Character.Aggressiveness >= AlwaysChaseAggressivenessThreshold ) ) {
-						if ( ShortTermGoal.Object.Object != enemy && EShortTermGoal.Nothing != ShortTermGoal.Goal ) {
+						if ( ShortTermGoal.Object.Object != enemy && EShortTermGoal.KillTarget != ShortTermGoal.Goal ) {
 							ShortTermGoal.Goal		= EShortTermGoal.KillTarget;
 							ShortTermGoal.Object	= enemy;
 							ShortTermGoal.Point		= Vector3.Zero;
@@ -2551,7 +2550,7 @@ namespace Inversion2D {
 				return;
 			}
 
-			if ( EShortTermGoal.Nothing != SubGoal.Goal ) {
+			if ( EShortTermGoal.KillTarget != SubGoal.Goal ) {
 				if ( EShortTermGoal.EvadeIndividual == SubGoal.Goal ) {
 					SetLateralDir( world, 0, 0 );
 				}

@@ -417,9 +417,9 @@ namespace Inversion2D
                     // The trace is a line-of-sight query against both the arena and fighters,
                     // excluding this fighter's own collision group and the fighter itself.
                     CollisionResult CollisionResult = world.CollisionWorld.TraceLine(line,
-                                         CollisionQueryFlags.ArenaInteraction |
-                                             CollisionQueryFlags.FighterInteraction |
-                                             CollisionQueryFlags.IsTestingLineOfSight,
+                                         CollisionQueryFlags.Arena |
+                                             CollisionQueryFlags.Fighters |
+                                             CollisionQueryFlags.AllLayers,
                                          Fighter.CollisionMesh.CollisionGroup,
                                          Fighter);
 
@@ -435,7 +435,7 @@ namespace Inversion2D
                     {
                         for (int iCollResult = 0; iCollResult < CollisionResult.PhysObjectResult.Length; iCollResult++)
                         {
-                            PhysObjectMeshResult PhysResult = CollisionResult.PhysObjectResult[iCollResult];
+                            PhysObjectCollisionResult PhysResult = CollisionResult.PhysObjectResult[iCollResult];
                             if (!PhysResult.IsValid)
                             {
                                 // Results are packed at the front, so the first invalid entry ends

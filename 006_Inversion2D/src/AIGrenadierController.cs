@@ -177,7 +177,7 @@ namespace Inversion2D
             Fighter.Inventory.EquippedGrenadeIndex = 0;
 
             // Set the location, in model space, where the grenade will spawn from.
-            Fighter.GrenadeSpawnPosition = new Vector2(0, Fighter.PhysicalSize * 1.0f);
+            Fighter.GrenadeSpawnPosition = new Vector2(0, Fighter.PhysicalSize.Y * 1.0f);
 
             // Settings are computed from the equipped grenade's gravity scale, so InitGrenades and
             // the equip step above must run first.

@@ -142,7 +142,7 @@ namespace Inversion2D
             }
 
             // Slash only from the ground; in the air, fall back to running when idle.
-            if (EGroundState.Grounded == Fighter.GroundState && distToClosestTarget < SlasherSettings.SlashAttemptRange)
+            if (Fighter.EGroundInteractionState.Running == Fighter.GroundState && distToClosestTarget < SlasherSettings.SlashAttemptRange)
             {
                 SlashToward(target);
             }

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using GameWork;
-using GameWork.Manipulators;
 using GameWork.Serialization;
 
 namespace Inversion2D {

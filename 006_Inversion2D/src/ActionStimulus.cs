@@ -1,5 +1,4 @@
 using GameWork;
-using GameWork.Core.Commands;
 using GameWork.Serialization;
 
 namespace Inversion2D

@@ -33,11 +33,11 @@ namespace Inversion2D
                     // Only scissors are capped, at the game option. A negative option leaves the
                     // count unclamped, and other ammo types get an int.MaxValue cap with a 0
                     // floor.
-                    int maxAmmoCount = (int)AmmoType == (int)EAmmoType.Scissors ? (int)GameGlobalSettings.GameOptions.MaxScissorsCount : int.MaxValue;
+                    int maxAmmoCount = (int)AmmoType == (int)EAmmoType.Shuriken ? (int)GameGlobalSettings.GameOptions.MaxScissorsCount : int.MaxValue;
                     if (0 <= maxAmmoCount)
                         otherFighter.Inventory.AmmoCount[(int)AmmoType] = MiscMath.Clamp(otherFighter.Inventory.AmmoCount[(int)AmmoType], 0, maxAmmoCount);
                 }
-                AudioSystem.PlaySound(this.PickupAcquiredSound, 0.5f, false);
+                AudioSystem.PlaySound(PickupAcquiredSound, 0.5f, false);
                 world.TheArena.DeactivatePickup(owner, world);
             }
         }

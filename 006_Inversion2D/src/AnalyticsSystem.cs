@@ -2,14 +2,11 @@ using System;
 using System.Linq;
 using System.Text;
 using GameWork;
-using GameWork.IO;
-using GameWork.Utility;
 using GameWork.Performance;
 using GameWork.Threading;
 using Microsoft.Xna.Framework;
 using System.Threading;
 using System.Diagnostics;
-using BradaNoAnalytics;
 
 namespace Inversion2D
 {
@@ -24,6 +21,26 @@ namespace Inversion2D
 
 		const string OpenRecordFileEventName = "OpenRecordFile";
 		const string CloseRecordFileEventName = "CloseRecordFile";
+
+		// Importance levels passed to RecordFighterEvent: 1 for movement, 5 for actions, 10 for
+		// events kept while live (GameAnalytics_GADotCom keeps only importance 10 and up).
+		public static class EAnalyticEventType
+		{
+			public const int FighterJump = 1;
+			public const int FighterAction = 5;
+		}
+
+		public static class EFighterEventType
+		{
+			public const int TookDamage = 5;
+		}
+
+		public static class EFighterEvent
+		{
+			public const int FE_InputChange = 1;
+			public const int SetTeam = 5;
+		}
+
 
 		private Mutex PendingItemsMutex = new Mutex();
 

@@ -10,7 +10,6 @@ using Inversion2D.Physics;
 using GameWork.Graphics;
 using GameWork.Geometry;
 using GameWork.Audio;
-using GameWork.Layout;
 using GameWork.Performance;
 using GameWork.Streaming;
 using GameWork.NetWork;
@@ -106,7 +105,7 @@ namespace Inversion2D
 
             public PolygonListControlProxy PolygonProxy;
             [DiskSerializable]
-            public GameWork.Graphics.RenderFlags RenderFlags = new GameWork.Graphics.RenderFlags(RenderCamera.ERenderPass.Collision | RenderCamera.ERenderPass.PaperGrain, (uint)RenderLayers.Arena, ArenaSortOrder.BlockStatic);
+            public GameWork.Graphics.RenderFlags RenderFlags = new GameWork.Graphics.RenderFlags(RenderCamera.ERenderPass.Collision | RenderCamera.ERenderPass.Regular, (uint)RenderLayers.Arena, ArenaSortOrder.BlockStatic);
 
             public CollisionBlockDebugDrawer DebugDrawer;
             [DiskSerializable]
@@ -390,7 +389,7 @@ namespace Inversion2D
                     if (EngineGlobalSettings.bEditor)
                     {
                         // Force visible in editor for editing
-                        DebugDrawer.SetRenderPasses(RenderCamera.ERenderPass.Collision | RenderCamera.ERenderPass.PaperGrain);
+                        DebugDrawer.SetRenderPasses(RenderCamera.ERenderPass.Collision | RenderCamera.ERenderPass.Regular);
                     }
                     else
                     {
@@ -572,11 +571,11 @@ namespace Inversion2D
 
                 if ((Flags & EBlockFlags.Collision) != 0)
                 {
-                    CollisionMesh.Flags |= CollisionMesh.EFlags.Bounces;
+                    CollisionMesh.Flags |= CollisionMesh.EFlags.CollideAgainstDecorative;
                 }
                 else
                 {
-                    CollisionMesh.Flags &= ~CollisionMesh.EFlags.Bounces;
+                    CollisionMesh.Flags &= ~CollisionMesh.EFlags.CollideAgainstDecorative;
                 }
 
                 if (DebugDrawer != null)
@@ -2876,7 +2875,7 @@ namespace Inversion2D
         /// </summary>
         public void SetSceneLayers()
         {
-            SpriteBatcher sb = Scene.SpriteBatcher;
+            SpriteBatcher2DControlProxy sb = Scene.SpriteBatcher;
             var layerDists = Scene.GetLayerDistances();
             float maxDist = float.MinValue;
             for (int i = 0; i < Layers.Layers.Count; i++)
@@ -3017,7 +3016,7 @@ namespace Inversion2D
             {
                 foreach (AISpawnPoint spawnPoint in AISpawnPoints)
                 {
-                    spawnPoint.FighterTemplate.Team = (int)PlayerTeam.None;
+                    spawnPoint.FighterTemplate.Team = (int)EFighterTeam.None;
                 }
             }
         }
@@ -3088,7 +3087,7 @@ namespace Inversion2D
 
                     if (bCollides && (int)ArenaVersion < (int)EArenaVersion.BlocksCollideAgainstDecorative)
                     {//before blocks contributed their velocity only if their collision flag was set, so now we need to enable the CollisionWorld's bounces flag if this was a collision block
-                        block.CollisionMesh.Flags |= CollisionMesh.EFlags.Bounces;
+                        block.CollisionMesh.Flags |= CollisionMesh.EFlags.CollideAgainstDecorative;
                     }
 
                     if (block.DebugDrawer == null)
@@ -3438,7 +3437,7 @@ namespace Inversion2D
                 return;
             }
             BoundingSphere bounds = obj.CollisionMesh.WorldSpaceBoundingSphere;
-            if (shape == ArenaProperties.EScreenWrapShape.Rectangle)
+            if (shape == ArenaProperties.EScreenWrapShape.Rectangular)
             {
                 // A zero velocity sign also passes, so an object resting outside the bounds still
                 // wraps.
@@ -3713,7 +3712,7 @@ namespace Inversion2D
             AdditionalPaperGrain.Material.SetTextureParameter("SpriteTexture", "PaperOverlay");
             AdditionalPaperGrain.SetColor(new Vector4(1.0f, 1.0f, 1.0f, 0.15f));
             AdditionalPaperGrain.RenderFlags.Layer = 255;
-            AdditionalPaperGrain.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.PaperGrain;
+            AdditionalPaperGrain.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.PostProcess;
             AdditionalPaperGrain.RenderMode = PolygonList.ERenderMode.WireframeFilled;
         }
 
@@ -3812,7 +3811,7 @@ namespace Inversion2D
             LevelNameText.Size = new Vector2(-1, 0.05f);
             LevelNameText.bUIcoordinates = true;
             LevelNameText.Location = new Vector2(1.0f, 1.0f);
-            LevelNameText.Justification = GameWork.Graphics.EImageAlignment.Bottom_Right;
+            LevelNameText.Justification = GameWork.Graphics.EImageAlignment.BottomRight;
         }
 
         public void DestroyLevelNameText()

@@ -1,4 +1,5 @@
 using GameWork;
+using GameWork.Serialization;
 using GameWork.Threading;
 using Inversion2D.ThreadMessages;
 using Inversion2D.GameLaunching;
@@ -24,7 +25,7 @@ namespace Inversion2D
  
             // Completion is posted to the system thread with the scripted next arena name.
             ThreadMessageManager.GetManager().SendMessage(new ArenaCompletedMessage(world.TheArena.Name, EGameType.OldCampaign, desc, indices, Color.White,
-                NextArenaName, EThreadID.System, EThreadID.System));
+                NextArenaName, EThreadID.Simulation, EThreadID.Simulation));
 
         }
     }

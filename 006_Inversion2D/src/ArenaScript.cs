@@ -63,7 +63,7 @@ namespace Inversion2D
 		public virtual void OnSpawn( Fighter fighter, GameWorld world )
 		{
 			// If a single player fighter spawns, clear all living AI and reset all AI spawn points.
-			if ( GameWorld.EGameMode.SinglePlayer == world.TheGameType.GameMode && !fighter.Controller.bLevelAI )
+			if ( GameLaunching.EGameType.OldCampaign == world.TheGameType.GameMode && !fighter.Controller.bLevelAI )
 			{
 				// kill all exisitng ai fighters.
 				KillAI( world );
@@ -73,7 +73,7 @@ namespace Inversion2D
 				
 				// Inverts are only allowed when there is no game type or the mode is not single player.
 				bool bDisableLevelScriptRestrictions = false;
-				if ( world.TheGameType == null || world.TheGameType.GameMode != GameWorld.EGameMode.SinglePlayer )
+				if ( world.TheGameType == null || world.TheGameType.GameMode != GameLaunching.EGameType.OldCampaign )
 				{
 					bDisableLevelScriptRestrictions = true;
 				}

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using GameWork;
 using GameWork.Graphics;
 using GameWork.Localization;
-using Inversion2D.Content.Definition;
 
 namespace Inversion2D
 {
@@ -38,7 +37,7 @@ namespace Inversion2D
 				RoundRules = ExitPortal.Rules;
 			}
 
-			if (EDeathmatchScoringMode.TeamScore == GameGlobalSettings.GameOptions.ScoringMode)
+			if (EScoringMode.Points == GameGlobalSettings.GameOptions.ScoringMode)
 			{
 				// In team score mode the existing completion conditions are cleared first. This
 				// keeps the team score and time limits as the only ways to end a round.

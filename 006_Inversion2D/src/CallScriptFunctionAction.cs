@@ -4,11 +4,10 @@ using GameWork;
 
 namespace Inversion2D
 {
-    [EditorVisible( false )]
     public class CallScriptFunctionAction : ScriptableAction
     {
         [DiskSerializable]
-        [Editable( "" )] // Name of the function to call.  This should be a virtual function defined in LevelScript or a subclass thereof.  It should take a single param of type ScriptableAction to hold this action object.
+        [Editable] // Name of the function to call.  This should be a virtual function defined in LevelScript or a subclass thereof.  It should take a single param of type ScriptableAction to hold this action object.
         public string Function;
 
         public override void Activate( GameWorld world, EActionStimulusEvent stimulusEvent, ScriptableObject owner, ScriptableObject source )

@@ -11,7 +11,7 @@ namespace Inversion2D
     /// </summary>
     public class CampaignAIFighterController : FighterController
     {
-        public CampaignAIFighterController(short owningClient, GameWork.GameWorld world, FighterControllerSettings settings, AICharacter aiChar, int team)
+        public CampaignAIFighterController(short owningClient, GameWorld world, FighterControllerSettings settings, AICharacter aiChar, int team)
             : base(settings)
         {
 	        bLevelAI = true;

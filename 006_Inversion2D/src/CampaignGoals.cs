@@ -1,6 +1,3 @@
-using GameWork.PlatformInterface;
-using GameWork.Serialization.SerializableObjectHelpers;
-using GameWork.Visual;
 
 namespace Inversion2D
 {

@@ -37,18 +37,18 @@ namespace Inversion2D
             vertices[2] = new Vector3(-hw, topAdj, 0);
             vertices[3] = new Vector3(hw, topAdj, 0);
             CollisionMesh = new CollisionMesh(Transform, vertices, false);
-            CollisionMesh.Flags |= CollisionMesh.EFlags.DynamicPhysObject;
+            CollisionMesh.Flags |= CollisionMesh.EFlags.Flag;
 
             SpriteComponent sprite = new SpriteComponent();
             // The sprite is raised 1 unit so it sits within the collision quad rather than below
             // it.
             sprite.LocalTransform = Matrix.CreateTranslation(0, 1f, 0);
-            sprite.Sprite = world.Scene.SpawnAnimatingSprite();
+            sprite.Sprite = (GameSprite)world.Scene.SpawnAnimatingSprite();
             sprite.Sprite.Init(Vector2.Zero,
                                 new Vector2(hw * 2f),
                                 new Vector2(1f, 0f),
                                 Color.White,
-                                RenderCamera.ERenderPass.Main | RenderCamera.ERenderPass.Shadow,
+                                RenderCamera.ERenderPass.Regular,
                                 254,
                                 null,
                                 FlagTextureNames[(int)team],

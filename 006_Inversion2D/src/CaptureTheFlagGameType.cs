@@ -5,11 +5,8 @@ using GameWork.Audio;
 using GameWork.Collision;
 using GameWork.Graphics;
 using GameWork.Serialization;
-using GameWork.Sim;
 using GameWork.UI;
-using Inversion.Script;
 using Inversion2D.GameLaunching;
-using Inversion.Settings;
 
 namespace Inversion2D
 {
@@ -253,7 +250,7 @@ namespace Inversion2D
 
 		private FlagInfo CreateFlag( GameWorld world, EFighterTeam team )
 		{
-			CapturableFlag newFlag = new CapturableFlag( team, world );
+			CapturableFlag newFlag = new CapturableFlag( team, world, (short)0 );
 
 			FlagInfo info = new FlagInfo();
 			info.Flag = newFlag;
@@ -329,7 +326,7 @@ namespace Inversion2D
 				Logger.LogFailure( "Flag spawnpoint does not have team assigned" );
 				return;
 			}
-			info.HomeSprite = world.TheArena.GetScene().SpawnAnimatingSprite( sp.Location, new Vector2( 2.0f ), DirectionVector, RenderCamera.ERenderPass.Fighters, 255, null, PotContentPath, Color.White, 0.0f );
+			info.HomeSprite = (GameSprite)world.TheArena.GetScene().SpawnAnimatingSprite( sp.Location, new Vector2( 2.0f ), DirectionVector, RenderCamera.ERenderPass.Regular, 255, null, PotContentPath, Color.White, 0.0f, false );
 		}
 
 		private void MoveFlagToSpawnPosition( int team )

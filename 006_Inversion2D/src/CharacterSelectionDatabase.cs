@@ -60,7 +60,7 @@ namespace Inversion2D
 				
 				keyAssetInfo.AssetPath = charDefFilenames[i];
 				keyAssetInfo.AssetType = typeof(CharacterDefinition).Name;
-				GameWork.Serialization.AssetLoader.LoadAssetReference_Recursive<CharacterDefinition>(ref keyAssetInfo);
+				GameWork.Serialization.AssetLoader.LoadAssetReference_Recursive<CharacterDefinition>(ref keyAssetInfo, null);
 				
 				PlayableCharacters[i] = new DynamicArray<AssetReference<CharacterDefinition>>(4);
 				// A file may hold an array of definitions, which become the slot's alternates;

@@ -6,7 +6,6 @@ using GameWork.Graphics;
 
 using Microsoft.Xna.Framework;
 
-using UIWidgets;
 
 namespace Inversion2D
 {

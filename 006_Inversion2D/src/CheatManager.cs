@@ -94,7 +94,7 @@ namespace Inversion2D
 
         public void ShowCollisionBlockIndices(UIScreen screen, PlayerIndex player)
         {
-            foreach(var block in World.TheArena.Blocks)
+            foreach(Arena.CollisionBlock block in World.TheArena.Blocks)
             {
                 if (block.DebugDrawer != null)
                 {
@@ -550,7 +550,7 @@ namespace Inversion2D
                 DebugScene.SortIndex = GraphicsConstants.DEBUG_SCENE_INDEX;
 
                 var camProxy = new CameraControlProxy(GraphicsResourceManager<Texture2D>.Device, "CheatManager DebugScene Camera",
-                GraphicsConstants.DEBUG_SCENE_INDEX - 67, 0, 0, false, RenderCamera.ERenderPass.POST_PROCESS);
+                GraphicsConstants.DEBUG_SCENE_INDEX - 67, 0, 0, false, RenderCamera.ERenderPass.PostProcess);
                 camProxy.Data.UseUICoordinates(Vector2.Zero, Vector2.One);
 
                 DebugScene.AddCamera(camProxy);
@@ -571,14 +571,14 @@ namespace Inversion2D
                 new Vector2(topX, 0.25f), Color.Green);
 
             RecreateNumberRenderer(ref SysMemoryMaxRenderer, new Vector2(0.98f - safeBorder, 0.8f),
-                EImageAlignment.IA_TOP_RIGHT, Color.LightGray); 
+                EImageAlignment.TopRight, Color.LightGray); 
             RecreateNumberRenderer(ref SysMemoryUsedRenderer, new Vector2(0.9f - safeBorder, 0.8f),
-                EImageAlignment.IA_TOP_RIGHT, Color.LightGray);
+                EImageAlignment.TopRight, Color.LightGray);
 
             RecreateNumberRenderer(ref GpuMemoryMaxRenderer, new Vector2(0.98f - safeBorder, 0.875f), 
-                EImageAlignment.IA_TOP_RIGHT, Color.DeepSkyBlue);
+                EImageAlignment.TopRight, Color.DeepSkyBlue);
             RecreateNumberRenderer(ref GpuMemoryUsedRenderer, new Vector2(0.9f - safeBorder, 0.875f), 
-                EImageAlignment.IA_TOP_RIGHT, Color.DeepSkyBlue);
+                EImageAlignment.TopRight, Color.DeepSkyBlue);
         }
 
         private void RecreateFPSRenderer(ref FPSRenderer visual, FPSRenderer.EDisplayMode displayMode, Vector2 location, Color color)

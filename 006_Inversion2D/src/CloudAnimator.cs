@@ -226,7 +226,7 @@ namespace Inversion2D {
 			if (validCloudToSpawn == null) {
 				cloudIndex = this.CloudVelocities.Count; // Store for reference after the loop.
 				GameSprite baseCloud = baseClouds[MiscMath.NonDeterministicRand(baseClouds.Count)];
-				validCloudToSpawn = world.Scene.SpawnAnimatingSprite(
+				validCloudToSpawn = (GameSprite)world.Scene.SpawnAnimatingSprite(
 					new Vector2(),
 					baseCloud.Size,
 					baseCloud.XAxis,

@@ -91,10 +91,10 @@ namespace Inversion2D {
 			this.CollisualVertexIndices = new int[collisionPolys.Count][];
 
 			int idx = 0;
-			foreach (var poly in collisionPolys) {
+			foreach (DynamicArray<MeshLineSegment> poly in collisionPolys) {
 				// Create a sorted array of vertex indices.
 				DynamicArray<int> vecIndices = new DynamicArray<int>(poly.Count);
-				foreach (var line in poly) {
+				foreach (MeshLineSegment line in poly) {
 					// A polygon's line segments share endpoints, so each vertex index is added
 					// only once. For example, segments (0,1), (1,2) and (2,0) give the indices 0,
 					// 1, 2.
@@ -132,7 +132,7 @@ namespace Inversion2D {
 			}
 
 			var textureCoordTransform = material.TextureTransform;
-			foreach (var poly in this.Collisuals.Polygons) {
+			foreach (RenderPolygon poly in this.Collisuals.Polygons) {
 				for (int index = 0; index < poly.Count; ++index) {
 					Vector3 vertexPos = poly.Data[index].Position;
 
@@ -217,7 +217,7 @@ namespace Inversion2D {
 				}
 			}
 
-			foreach (var text in this.VertexIndexVisuals) {
+			foreach (ScreenTextControlProxy text in this.VertexIndexVisuals) {
 				text.bVisible = bVisible;
 			}
 		}

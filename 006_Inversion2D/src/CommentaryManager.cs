@@ -54,7 +54,7 @@ namespace Inversion2D
             CommentaryText.Color        = Color.White;
             CommentaryText.Size         = new Vector2(-1, 0.075f);
             CommentaryText.Location     = new Vector2(0.5f, 0.25f);
-            CommentaryText.Justification = EImageAlignment.Centered;
+            CommentaryText.Justification = EImageAlignment.Center;
             CommentaryText.bUIcoordinates = true;
             CommentaryText.bVisible     = false;
 
@@ -914,7 +914,7 @@ namespace Inversion2D
 
             for (int i = 0; i < SoundClips.Count; i++)
             {
-                ContentStreamer.LoadContent(SoundClips[i].SoundName, EContentType.Audio);
+                ContentStreamer.LoadContent(SoundClips[i].SoundName, EContentType.Sound);
             }
 
             // initialize query methods

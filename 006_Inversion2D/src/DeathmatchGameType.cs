@@ -379,8 +379,8 @@ namespace Inversion2D
                 ThreadMessage saveMpProgressMessage = new GenericMessage(
                     "SaveMpProgress",
                     null,
-                    EThreadID.Main,
-                    EThreadID.Main);
+                    EThreadID.Simulation,
+                    EThreadID.Simulation);
                 ThreadMessageManager.GetManager().SendMessage(saveMpProgressMessage);
             }
         }
@@ -465,7 +465,7 @@ namespace Inversion2D
             float safeZoneBorder = EngineGlobalSettings.GraphicsSettings.GetSafeZoneBorder();
             ProjectileReminderText.Location = new Vector2(0.5f - border,
                 1.0f - safeZoneBorder - ProjectileReminderText.Size.Y * 0.6f);
-            ProjectileReminderText.Justification = EImageAlignment.Left;
+            ProjectileReminderText.Justification = EImageAlignment.TopLeft;
 
             SetProjectileReminderText();
         }
@@ -626,7 +626,7 @@ namespace Inversion2D
 
             string projectileReminderText = LocalizationDatabase.GetLocalizedString("^RightThumbstick");
 
-            HUDScene.SpriteBatcher.DrawSprite(null, projectileReminderText, 16, RenderCamera.ERenderPass.HUD2,
+            HUDScene.SpriteBatcher.DrawSprite(null, projectileReminderText, 16, RenderCamera.ERenderPass.Regular,
                 defaultProjectileReminderText, boxSize, new Vector2(1, 0), defaultColor, new Vector4());
         }
 
@@ -804,7 +804,7 @@ namespace Inversion2D
                 if (leader.Fighter != null)
                 {
                     Vector2 horzVelocity = leader.Fighter.Velocity2D;
-                    if (leader.Fighter.GroundState == Fighter.EGroundState.OnGround)
+                    if (leader.Fighter.GroundState == Fighter.EGroundInteractionState.Running)
                     {
                         // On the ground the velocity along gravity is removed, so only running
                         // speed scales the glow. Running at RunSpeed gives full size, and standing
@@ -898,7 +898,7 @@ namespace Inversion2D
             float duration = 0.3f;
 
             Sprite2DAnimating vfx = fighter.Scene.SpawnAnimatingSprite(vfx_origin, new Vector2(vfx_size * highlightSize), fighter.Right,
-                RenderCamera.ERenderPass.HUD2, fighter.World.TheArena.Properties.FighterLayer - 2,
+                RenderCamera.ERenderPass.Regular, fighter.World.TheArena.Properties.FighterLayer - 2,
                 LeaderGlowMaterial,
                 "FX/SpawnGlow01", highlightColor, duration, false, 1, 1);
             return vfx;
@@ -1540,7 +1540,7 @@ namespace Inversion2D
 
                 Vector2 iconRotationVector = new Vector2((float)Math.Cos(rotationAngle), (float)Math.Sin(rotationAngle));
 
-                HUDScene.SpriteBatcher.DrawSprite(null, iconSprite, ScorePortraitBaseLayer + 3, RenderCamera.ERenderPass.HUD2,
+                HUDScene.SpriteBatcher.DrawSprite(null, iconSprite, ScorePortraitBaseLayer + 3, RenderCamera.ERenderPass.Regular,
                     iconPosition, iconSize, iconRotationVector,
                     iconColor, new Vector4());
             }
@@ -1680,7 +1680,7 @@ namespace Inversion2D
 
                 var respawnLineSegment = new GameWork.Geometry.LineSegment(new Vector3(sp.Location, 0), fighterLastLocation);
                 var respawnLineTrace = fighter.World.CollisionWorld.TraceLine(respawnLineSegment,
-                    CollisionQueryFlags.SolidBit_Block | CollisionQueryFlags.OneWayBit_Block_MovingDown | CollisionQueryFlags.InactiveArenaBlockBit,
+                    CollisionQueryFlags.Arena | CollisionQueryFlags.AllLayers,
                     fighter.CollisionMesh.CollisionGroup, fighter);
                 // When the trace hits no arena block, the two spots are in the same open space, so
                 // this point is avoided. A wall between them makes it acceptable.
@@ -1909,7 +1909,7 @@ namespace Inversion2D
 
             // With an empty spawn list a temporary spawn point at the origin is built, so callers
             // always receive a non-null value.
-            return new SpawnPoint(default(Vector2), 0, ESpawnPointTeam.All, ESpawnPointSupportedType.HotSpot, world.Scene, System.Guid.Empty, true);
+            return new SpawnPoint(default(Vector2), 0, ESpawnPointTeam.All, ESpawnPointSupportedType.All, world.Scene, System.Guid.Empty, true);
         }
 
         /// <summary>
@@ -1943,7 +1943,7 @@ namespace Inversion2D
             {
                 return EImageAlignment.Center;
             }
-            return EImageAlignment.Left;
+            return EImageAlignment.TopLeft;
         }
 
         protected void DrawScorePortrait(Vector2 location, Vector2 size, Color color, int mainImageSpriteIndex,
@@ -1954,11 +1954,11 @@ namespace Inversion2D
             Vector2 defsheetSize = new Vector2(4, 5);
             Vector2 defsheetOffset = new Vector2(1) / defsheetSize;
 
-            HUDScene.SpriteBatcher.DrawSprite(bgMaterial, "Characters/CharacterPucks", baseLayer, RenderCamera.ERenderPass.HUD2,
+            HUDScene.SpriteBatcher.DrawSprite(bgMaterial, "Characters/CharacterPucks", baseLayer, RenderCamera.ERenderPass.Regular,
                 location, size, new Vector2(1, 0), color, new Vector4(defsheetOffset, 1, 0));
-            HUDScene.SpriteBatcher.DrawSprite(mainMaterial, "Characters/CharacterPucks", baseLayer + 1, RenderCamera.ERenderPass.HUD2,
+            HUDScene.SpriteBatcher.DrawSprite(mainMaterial, "Characters/CharacterPucks", baseLayer + 1, RenderCamera.ERenderPass.Regular,
                 location, size, new Vector2(1, 0), color, new Vector4(defsheetOffset, mainImageSpriteIndex, 0));
-            HUDScene.SpriteBatcher.DrawSprite(frameMaterial, "Characters/CharacterPucks", baseLayer + 2, RenderCamera.ERenderPass.HUD2,
+            HUDScene.SpriteBatcher.DrawSprite(frameMaterial, "Characters/CharacterPucks", baseLayer + 2, RenderCamera.ERenderPass.Regular,
                 location, size, new Vector2(1, 0), color, new Vector4(defsheetOffset, 0/*index of the frameMaterial*/, 0));
         }
 

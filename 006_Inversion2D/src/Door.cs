@@ -1,4 +1,3 @@
-using GameWork.Core.Commands;
 using GameWork.Serialization;
 
 namespace Inversion2D

@@ -1,5 +1,4 @@
 using GameWork;
-using GameWork.ScriptStateMachine;
 using GameWork.Serialization;
 using Microsoft.Xna.Framework;
 

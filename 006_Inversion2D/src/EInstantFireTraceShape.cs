@@ -1,7 +1,6 @@
 using GameWork;
 using GameWork.Graphics;
-using GameWork.Physics;
-using GameWork.Visual;
+using static GameWork.Physics;
 using Microsoft.Xna.Framework;
 
 namespace Inversion2D

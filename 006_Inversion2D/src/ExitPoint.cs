@@ -332,7 +332,7 @@ namespace Inversion2D
 		{
 			LightBeamVisual = new PolygonListControlProxy(Scene, "LightBeams");
 			LightBeamVisual.Material = LightBeamsMaterial;
-			LightBeamVisual.RenderMode = PolygonList.ERenderMode.Triangles;
+			LightBeamVisual.RenderMode = PolygonList.ERenderMode.TriangleList;
 			LightBeamVisual.bVisible = false;
 			for (int i = 0; i < NumLightBeams; i++)
 			{
@@ -386,7 +386,7 @@ namespace Inversion2D
 		{
 			OcclusionGlowVisual = new PolygonListControlProxy(Scene, "ExitPointOcclusionGlow");
 			OcclusionGlowVisual.Material = OcclusionGlowMaterial;
-			OcclusionGlowVisual.RenderMode = PolygonList.ERenderMode.Triangles;
+			OcclusionGlowVisual.RenderMode = PolygonList.ERenderMode.TriangleList;
 			OcclusionGlowVisual.bVisible = false;
 			OcclusionGlowVisual.Polygons.Add(new RenderPolygon(NumOcclusionGlowEdges));
 			OcclusionGlowVisual.Polygons[0].bClosed = true;

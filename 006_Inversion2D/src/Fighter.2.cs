@@ -9,7 +9,6 @@ namespace Inversion2D
     using GameWork.Audio;
     using System.Text;
     using Inversion2D.Physics;
-    using Inversion2D.Utils;
 
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
@@ -47,7 +46,7 @@ namespace Inversion2D
                     // Normalized time runs 0 to 1 across the samples. With 5 samples the times are
                     // 0, 0.25, 0.5, 0.75 and 1.
                     float normalizedTime = sample / (CollSampleCount - 1.0f);
-                    var M = ComputeMeleeWeaponTransform_Slash(weap, attackDir, normalizedTime, handedness);
+                    var M = ComputeMeleeWeaponTransform_Slash(weap, attackDir, normalizedTime, handedness, false);
 
                     // Points are moved into the fighter's local space so the mesh can use an
                     // identity transform.
@@ -91,7 +90,7 @@ namespace Inversion2D
                 // points placed first the vertices form one closed outline around the swept area.
                 // With 5 samples the times are 1.0, 0.75, 0.5, 0.25 and 0.0.
                 float normalizedTime = 1.0f - (sample / (CollSampleCount - 1.0f));
-                var M = ComputeMeleeWeaponTransform_Slash(weap, attackDir, normalizedTime, handedness);
+                var M = ComputeMeleeWeaponTransform_Slash(weap, attackDir, normalizedTime, handedness, false);
 
                 CollVerts[SampleCount++] = Vector3.Transform(M.Translation + M.Right*MeleeWeaponLength, Inv);
             }
@@ -110,7 +109,7 @@ namespace Inversion2D
                 }
             }
 
-            var CollisionMesh = new CollisionMesh(Matrix.Identity, CollVerts);
+            var CollisionMesh = new CollisionMesh(Matrix.Identity, CollVerts, false);
             return CollisionMesh;
         }
 
@@ -290,7 +289,7 @@ namespace Inversion2D
             {
                 // The grenade's collision shape is an 8-sided circle approximation.
                 var CollVerts = Physics.CollisionUtils.CreateCircleVerts(grenadeRadius, 8);
-                template.Projectile.CollisionMesh = new CollisionMesh(Matrix.Identity, CollVerts);
+                template.Projectile.CollisionMesh = new CollisionMesh(Matrix.Identity, CollVerts, false);
             }
             template.Projectile.bCollideWihOwner = true;
             template.Projectile.CollisionDamping = 0.85f;
@@ -634,9 +633,9 @@ namespace Inversion2D
 
                 var pos = new Vector2(HeadProjectile.Transform.Translation.X, HeadProjectile.Transform.Translation.Y) + (SpriteSize*new Vector2(0.3f,0.3f));
 
-                Sprite2DAnimating Anim = world.Scene.SpawnAnimatingSprite(pos, SpriteSize, new Vector2(HeadProjectile.Transform.Right.X, HeadProjectile.Transform.Right.Y), RenderCamera.ERenderPass.Projectiles, Math.Min(HeadProjectile.DrawLayer + 1u, 255u), null, "Shuriken_stuck",
+                Sprite2DAnimating Anim = world.Scene.SpawnAnimatingSprite(pos, SpriteSize, new Vector2(HeadProjectile.Transform.Right.X, HeadProjectile.Transform.Right.Y), RenderCamera.ERenderPass.Regular, Math.Min(HeadProjectile.DrawLayer + 1u, 255u), null, "Shuriken_stuck",
                     new Color(100, 100, 100, 255), 0, true, 1);
-                Sprite.Sprite = Anim;
+                Sprite.Sprite = (GameSprite)Anim;
                 Sprite.LocalTransform = Matrix.CreateRotationZ(MathHelper.Pi) * Matrix.CreateTranslation(new Vector3(SpriteSize,0) * new Vector3(0.3f));
                 HeadProjectile.AddComponent(world, Sprite);
             }

@@ -6,15 +6,11 @@ using Microsoft.Xna.Framework;
 using GameWork;
 using GameWork.Graphics;
 using GameWork.Collision;
-using GameWork.Core;
 using GameWork.Input;
-using GameWork.Graphics.Skeletal;
 using Microsoft.Xna.Framework.Graphics;
 using Inversion2D;
 using Inversion2D.Physics;
 using Inversion2D.Camera;
-using Inversion2D.Gameplay.Modifiers;
-using Inversion2D.UI.Toasts;
 
 namespace Inversion2D
 {
@@ -82,7 +78,7 @@ namespace Inversion2D
 			collisionPoints[6] = new Vector3(-collisionScale.X, 0.0f, 0.0f);
 			collisionPoints[7] = new Vector3(-collisionScale.X * 0.707f, -collisionScale.Y * 0.707f, 0.0f);
 
-			gibTemplate.CollisionMesh = new CollisionMesh(CollisionMesh.EFlags.Oriented, Matrix.Identity, collisionPoints);
+			gibTemplate.CollisionMesh = new CollisionMesh(Matrix.Identity, collisionPoints, false);
 
 			// initialize sprite
 			gibTemplate.SpriteSize = new Vector2(gibDef.NormalizedSpriteSize * finalSize);
@@ -304,14 +300,14 @@ namespace Inversion2D
             // clear if not reading damage
             if (typeof(PlayerFighterController) == Controller.GetType())
             {
-                if (0 == (dmgEvent.DamageDesc.Filter & DamageFilter.CanAffectPlayers))
+                if (0 == (dmgEvent.DamageDesc.Filter & EDamageRecipient.PlayerFighter))
                 {
                     return EDamageResult.None;
                 }
             }
             else
             {
-                if (0 == (dmgEvent.DamageDesc.Filter & DamageFilter.CanAffectBots))
+                if (0 == (dmgEvent.DamageDesc.Filter & EDamageRecipient.AIFighter))
                 {
                     return EDamageResult.None;
                 }
@@ -383,12 +379,12 @@ namespace Inversion2D
 			// analytics
 			StringBuilder attr = StringHelpers.BorrowStringBuilder("TakeDamage:" + dmgEvent.DamageDesc.Name);
 			StringBuilder data = StringHelpers.BorrowStringBuilder();
-			data.Append("Amount:"); StringHelpers.AppendFloat(data, DamageAmount);
+			data.Append("Amount:"); StringHelpers.AppendFloat(data, DamageAmount, 2);
 			data.Append(",DamageType:"); StringHelpers.AppendInt(data, (int)dmgEvent.DamageDesc.Type);
-			data.Append(",Knockback:"); StringHelpers.AppendFloat(data, dmgEvent.DamageDesc.Knockback);
-			data.Append(",KnockbackDuration:"); StringHelpers.AppendFloat(data, dmgEvent.DamageDesc.KnockbackDuration);
-			data.Append(",Health:"); StringHelpers.AppendFloat(data, Health);
-			StringHelpers.AppendVector(data, "DamageOrigin", new Vector2(dmgEvent.Origin.X, dmgEvent.Origin.Y));
+			data.Append(",Knockback:"); StringHelpers.AppendFloat(data, dmgEvent.DamageDesc.Knockback, 2);
+			data.Append(",KnockbackDuration:"); StringHelpers.AppendFloat(data, dmgEvent.DamageDesc.KnockbackDuration, 2);
+			data.Append(",Health:"); StringHelpers.AppendFloat(data, Health, 2);
+			StringHelpers.AppendVector(data, "DamageOrigin", new Vector2(dmgEvent.Origin.X, dmgEvent.Origin.Y), 2);
 			data.Append(",Source:"); StringHelpers.AppendInt(data, (dmgSourceOwner != null) ? dmgSourceOwner.NetID : 0);
 			AnalyticsSystem.RecordFighterEvent(AnalyticsSystem.EFighterEventType.TookDamage, this, attr, (float)dmgEvent.DamageDesc.Type, data);
 
@@ -618,8 +614,8 @@ namespace Inversion2D
             if (IsMeleeing())
             {
                 MeleeWeapon weapon = Inventory.EquippedMeleeWeapon;
-                DoMeleeCollision(world, deltaTime, weapon, CollisionQueryFlags.TestFighters
-                    | CollisionQueryFlags.TestProjectiles | CollisionQueryFlags.CanBeReflected);
+                DoMeleeCollision(world, deltaTime, weapon, CollisionQueryFlags.Fighters
+                    | CollisionQueryFlags.PhysObjects);
                 weapon.PreviousCollisionTransform = weapon.CollisionMesh.TransformMatrix;
             } // end of if (IsMeleeing())
         } // end of DoMeleeWeaponDamage
@@ -636,7 +632,7 @@ namespace Inversion2D
 
         private void DrawChargingGrenade(GameWorld world, float deltaTime)
         {
-            SpriteBatcher.SpriteBatcher sb = world.Scene.SpriteBatcher;
+            SpriteBatcher2DControlProxy sb = world.Scene.SpriteBatcher;
 
             Vector3 center = CollisionMesh.WorldSpaceBoundingSphere.Center;
             Vector2 center2D = new Vector2(center.X, center.Y);

@@ -302,8 +302,8 @@ namespace Inversion2D
             Vector3 FootBoxYOffset = new Vector3(0, CollisionHalfExtents.Y * 0.15f, 0);
             Vector3[] FootVertexes = new Vector3[4];
             FootVertexes[0] = -FootBoxXOffset - FootBoxYOffset;
-            FootVertexes[1] = +FootBoxXOffset - FootBoxYOffset;
-            FootVertexes[2] = +FootBoxXOffset + FootBoxYOffset;
+            FootVertexes[1] = FootBoxXOffset - FootBoxYOffset;
+            FootVertexes[2] = FootBoxXOffset + FootBoxYOffset;
             FootVertexes[3] = -FootBoxXOffset + FootBoxYOffset;
 
             FootCollisionMesh = new CollisionMesh(IdentityTransform, FootVertexes, false);
@@ -725,7 +725,7 @@ namespace Inversion2D
                             ProjectileJoint.Translation += CarryOffset.X * PhysicalSize.X * FacingDir * LocalCarryTransform.Right;
 
                             var OffsetBounce = 0f;
-                            if (EGroundInteractionState.Grounded == GroundState)
+                            if (EGroundInteractionState.Running == GroundState)
                             {
                                 var NormalizedLinearSpeed = MiscMath.Clamp(Math.Abs(CurrentLateralSpeed) / Controller.Settings.RunSpeed, 0f, 1f);
                                 var BounceMagnitudeLerp = MiscMath.Lerp(0.1f, 1f, NormalizedLinearSpeed) * BounceMagnitude;
@@ -752,7 +752,7 @@ namespace Inversion2D
                     var spriteRotation = new Vector2(ProjectileJoint.Right.X, ProjectileJoint.Right.Y);
 
                     Color Color = ProjectileTemplate.Color;
-                    Scene.SpriteBatcher.DrawSprite(ProjectileTemplate.Material, ProjectileTemplate.Texture, GetRenderLayer() + 1, RenderCamera.ERenderPass.Preprocessing, SpriteOrigin, SpriteSize, spriteRotation, Color, new Vector4());
+                    Scene.SpriteBatcher.DrawSprite(ProjectileTemplate.Material, ProjectileTemplate.Texture, GetRenderLayer() + 1, RenderCamera.ERenderPass.Simulation, SpriteOrigin, SpriteSize, spriteRotation, Color, new Vector4());
                 }
             }
             #endregion

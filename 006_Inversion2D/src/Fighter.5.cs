@@ -10,7 +10,6 @@ namespace Inversion2D
     using GameWork;
     using GameWork.Collision;
     using GameWork.Performance;
-    using ArenaEditorClasses;
     using Inversion2D.Physics;
     using Math = System.Math;
 
@@ -246,7 +245,7 @@ namespace Inversion2D
                         // Probe 1/64 of a unit against gravity, which is upward for the fighter.
                         // Layer filtering is only dropped to all layers when no block is hit
                         // there.
-                        CollisionQueryFlags layersToCollideAgainst = CollisionQueryFlags.Arena | CollisionQueryFlags.CollisionBlock;
+                        CollisionQueryFlags layersToCollideAgainst = CollisionQueryFlags.Arena | CollisionQueryFlags.AllLayers;
                         const float NudgeFactor = 64;
                         Vector3 distancetoAdd = new Vector3(GravityDirection * -(1.0f / NudgeFactor), 0);
                         var cmbInfo = new MeshCollisionQuery(CollisionMesh, distancetoAdd, 1.0f, layersToCollideAgainst, this);
@@ -735,7 +734,7 @@ namespace Inversion2D
             SlideStickiness = 0.0f;
 
             // Unattach if no longer on a plane
-            SetRunningEdge(null, -1);
+            SetRunningEdge(null, -1, World);
         }
 
         private void OnAirbourne()

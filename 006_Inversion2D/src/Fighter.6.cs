@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Graphics;
 using GameWork;
 using GameWork.Collision;
 using GameWork.Geometry;
-using GameWork.Rendering;
 using GameWork.Performance;
 using Inversion2D.Physics;
 using Steamworks;
@@ -24,7 +23,7 @@ namespace Inversion2D
 			
 			CollisionQueryFlags pickupFlags = CollisionQueryFlags.Pickups;
 			CollisionQueryFlags blockFlags = CollisionQueryFlags.AllBlockers | LayersToCollideAgainst;
-			CollisionQueryFlags physObjectFlags = CollisionQueryFlags.SpecialAutomaticPhysicsObjects;
+			CollisionQueryFlags physObjectFlags = CollisionQueryFlags.PhysObjects;
 			MeshCollisionQuery query = new MeshCollisionQuery(CollisionMesh, new Vector3(translation, 0), 1.0f, pickupFlags, ignoreEntity);
 			CollisionResult collisionResult = world.CollisionWorld.GetCollision(query);
 			if (collisionResult.PickupResult.TouchedPickup != null)
@@ -743,7 +742,7 @@ namespace Inversion2D
 				return false;
 			}
 
-			int stillFrameLimit = World.TheGameType.GameMode == EGameMode.Campaign ? 15 : 5;
+			int stillFrameLimit = World.TheGameType.GameMode == GameLaunching.EGameType.OldCampaign ? 15 : 5;
 			return HasNotMoved(stillFrameLimit);
 		}
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GameWork;
 using Inversion2D.Physics;
-using GameWork.CS;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -175,7 +174,7 @@ namespace Inversion2D
                 // Fighters are excluded, so another character is never chosen as the surface.
                 float collisionVal = world.TheArena.GetIntersectionTime(world,
                                                                                   seg,
-                                                                                  CollisionQueryFlags.Regular
+                                                                                  CollisionQueryFlags.Default
                                                                                   & ~CollisionQueryFlags.Fighters,
                                                                                   CollisionMesh.CollisionGroup,
                                                                                   out surf);
@@ -518,7 +517,7 @@ namespace Inversion2D
                 // The aim is converted into the fighter's local space. All later melee math uses
                 // this local direction.
                 MeleeAttackVector = Vector2.TransformNormal(MeleeAttackVector, CollisionMesh.InvTransformMatrix);
-                if ((CharacterDef.Asset.MeleeAction == CharacterDefinition.EMeleeActionType.Slash)
+                if ((CharacterDef.Asset.MeleeAction == EMeleeAction.Slash)
                     && !weap.bOmniDirectionalSlash)
                 {
                     MeleeAttackVector = GetDiscreteSlashDirection(MeleeAttackVector, GroundState);
@@ -618,7 +617,7 @@ namespace Inversion2D
                     return bones.Value.Attached.Transform;
                 }
             }
-            if (CharacterDef.Asset.MeleeAction == CharacterDefinition.EMeleeActionType.Slash)
+            if (CharacterDef.Asset.MeleeAction == EMeleeAction.Slash)
             {
                 return ComputeMeleeWeaponTransform_Slash();
             }
@@ -785,7 +784,7 @@ namespace Inversion2D
             float meleeAttackTimeScale = 1.0f; // different attacks have different times.
             // A blocked attack is allowed to run up to progress 2 before it ends.
             float maxAttackProgressEnd = bMeleeAttackBlocked ? 2.0f : 1.0f;
-            if (CharacterDef.Asset.MeleeAction == CharacterDefinition.EMeleeActionType.Slash)
+            if (CharacterDef.Asset.MeleeAction == EMeleeAction.Slash)
             {
                 MeleeAttackProgress += deltaTime * meleeAttackTimeScale / weap.SlashDuration;
             } else
@@ -1022,12 +1021,12 @@ namespace Inversion2D
                     world.Scene.SpawnAnimatingSprite(sparkLocation,
                                                      new Vector2(5.0f, 5.0f),
                                                      rotation,
-                                                     GameWork.Graphics.RenderCamera.ERenderPass.Opaque,
+                                                     GameWork.Graphics.RenderCamera.ERenderPass.Regular,
                                                      RenderLayer + 1,
                                                      null,
                                                      "FX/Sparkle01",
                                                      Color.White,
-                                                     SPARK_TIME);
+                                                     SPARK_TIME, false);
                     // play sound
                     Controller.PlaySound("swordclash");
                     // feedback

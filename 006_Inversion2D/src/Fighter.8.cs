@@ -1,13 +1,11 @@
 using System.Linq;
 using System.Xml.Serialization;
 using GameWork;
-using GameWork.Physics.Collision;
 using GameWork.Collision;
 using GameWork.Geometry;
 using GameWork.Graphics;
 using GameWork.Serialization;
-using GameWork.Physics;
-using GameWork.Visual;
+using static GameWork.Physics;
 using Inversion2D.Physics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -61,13 +59,6 @@ namespace Inversion2D
             Runnable,
             TooSteepDown,
             TooSteepUp,
-        }
-
-        public enum EGroundInteractionState
-        {
-            Running,
-            Sliding,
-            Airbourne,
         }
 
         #region Melee Attack
@@ -335,8 +326,8 @@ namespace Inversion2D
                 InversionDustModifier.SetScene(world.Scene);
             }
 
-            InversionDustModifier.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.Distortion;
-            InversionDustModifier.RenderMode = PolygonList.ERenderMode.Alpha;
+            InversionDustModifier.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.PostProcess;
+            InversionDustModifier.RenderMode = PolygonList.ERenderMode.TriangleList;
 
             Material vectorFieldMaterial = new Material();
             vectorFieldMaterial.Effect = "VectorField.fx";
@@ -376,7 +367,7 @@ namespace Inversion2D
                 Plane unused;
                 float intersectTime = world.TheArena.GetIntersectionTime(
                     world.CollisionWorld, gravityDotIntersectionTest, 
-                    CollisionQueryFlags.Visual | CollisionQueryFlags.Fast, CollisionMesh.CollisionGroup,
+                    CollisionQueryFlags.Arena | CollisionQueryFlags.AllLayers, CollisionMesh.CollisionGroup,
                     out unused);
                 // intersectTime is a fraction of the 100-unit segment, so 0.4 gives a height of
                 // 40.

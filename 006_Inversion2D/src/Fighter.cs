@@ -3,14 +3,12 @@ using System.Linq;
 using System.Text;
 using Inversion2D.Physics;
 using GameWork;
-using GameWork.Eventing;
 using Microsoft.Xna;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Inversion2D.Graphics;
 using GameWork.Audio;
 using GameWork.Graphics;
-using GameWork.Replay;
 using GameWork.Animation;
 
 namespace Inversion2D
@@ -788,7 +786,7 @@ namespace Inversion2D
             FlipbookSprite = (GameSprite)Scene.SpawnAnimatingSprite(Location - PhysicalSize.Y * 0.5f * GravityDirection,
                                                                      new Vector2(PhysicalSize.Y, PhysicalSize.Y) * 1.2f,
                                                                      Right,
-                                                                        GameWork.Graphics.RenderCamera.ERenderPass.Fighters,
+                                                                        GameWork.Graphics.RenderCamera.ERenderPass.Regular,
                                                                         RenderLayer,
                                                                         flipbookMaterial,
                                                                         null,
@@ -827,7 +825,7 @@ namespace Inversion2D
                 return;
             }
             Team = team;
-            AnalyticsSystem.RecordFighterEvent(EFighterEvent.SetTeam, this, "SetTeam", team, null);
+            AnalyticsSystem.RecordFighterEvent(AnalyticsSystem.EFighterEvent.SetTeam, this, "SetTeam", team, null);
         }
 
         /// <summary>
@@ -905,7 +903,7 @@ namespace Inversion2D
             shurikenAmmoTemp.AmmoCount = 1;
             shurikenAmmoTemp.AmmoType = EAmmoType.Shuriken;
             shurikenAmmoTemp.SpriteTemplate.Color = Color.White;
-            shurikenAmmoTemp.SpriteTemplate.RenderPasses = GameWork.Graphics.RenderCamera.ERenderPass.AdditivePickups;
+            shurikenAmmoTemp.SpriteTemplate.RenderPasses = GameWork.Graphics.RenderCamera.ERenderPass.Regular;
             shurikenAmmoTemp.SpriteTemplate.Size = shurikenTemp.Projectile.SpriteSize;
             shurikenAmmoTemp.SpriteTemplate.Texture = "Shuriken";
             shurikenTemp.Projectile.Pickup = shurikenAmmoTemp;

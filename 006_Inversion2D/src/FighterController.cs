@@ -737,7 +737,7 @@ namespace Inversion2D
                 deathEvent.DamageDesc.Name = "ForceSpawn";
                 deathEvent.DamageScale = 1.0f;
                 deathEvent.Origin = Fighter.CollisionMesh.WorldSpaceBoundingSphere.Center;
-                Fighter.ForceDie(World, ref deathEvent, Fighter.GetOwningClient());
+                Fighter.ForceDie(World, ref deathEvent, (short)Fighter.GetOwningClient());
             }
 
             Fighter.Spawn(location, angle, null, World);
@@ -794,7 +794,7 @@ namespace Inversion2D
             sb.Append(sp != null ? sp.GetGuidString() : "00000000-0000-0000-0000-000000000000");
             if (sp != null)
             {
-                GameWork.StringHelpers.AppendVector(sb, "SpawnpointLocation", sp.Location);
+                GameWork.StringHelpers.AppendVector(sb, "SpawnpointLocation", sp.Location, 2);
             }
             if(Fighter != null)
             {
@@ -860,7 +860,7 @@ namespace Inversion2D
             Fighter.DesiredLateralMovement = Vector2.Dot(parameters, Fighter.Right);
 
             StringBuilder sb = GameWork.StringHelpers.BorrowStringBuilder("DesiredLateralMovement:");
-            GameWork.StringHelpers.AppendFloat(sb, Fighter.DesiredLateralMovement);
+            GameWork.StringHelpers.AppendFloat(sb, Fighter.DesiredLateralMovement, 2);
 
             float jumpImpulse = Settings.JumpImpulse;
             float jumpAcceleration = Settings.JumpAcceleration;
@@ -874,7 +874,7 @@ namespace Inversion2D
             }
             else
             {
-                if (Fighter.GroundState == Fighter.EGroundInteractionState.Grounded)
+                if (Fighter.GroundState == Fighter.EGroundInteractionState.Running)
                 {
                     AnalyticsSystem.RecordFighterEvent(AnalyticsSystem.EAnalyticEventType.FighterJump, Fighter, GameWork.StringHelpers.BorrowStringBuilder("Jump:Ground"), jumpImpulse);
 
@@ -939,7 +939,7 @@ namespace Inversion2D
                 }
             }
 
-            bool bIsRunning = (Fighter.GroundState == Fighter.EGroundInteractionState.Grounded);
+            bool bIsRunning = (Fighter.GroundState == Fighter.EGroundInteractionState.Running);
             if (bIsRunning && (Settings.FootstepSoundInterval > 0.0f))
             {
                 // At most one footstep plays per frame. LastFootStepDistance advances by the
@@ -1232,7 +1232,7 @@ namespace Inversion2D
             Vector2 tearLocation = location + up * Fighter.PhysicalSize.Y * 0.5f;
             Vector2 tearSize = new Vector2(Fighter.PhysicalSize.Y * 3.0f);
 
-            GameWork.Graphics.Sprite2DAnimating spawnTear = Fighter.Scene.SpawnAnimatingSprite(tearLocation, tearSize, right, GameWork.Graphics.RenderCamera.ERenderPass.RP_TransparentSprites, layerMask, SpawnTearMaterial,
+            GameWork.Graphics.Sprite2DAnimating spawnTear = Fighter.Scene.SpawnAnimatingSprite(tearLocation, tearSize, right, GameWork.Graphics.RenderCamera.ERenderPass.Regular, layerMask, SpawnTearMaterial,
                 "FX/PaperTear01", Color.White, SpawnEffectsFinishedTimer, false, 2, 3);
             GameWork.Logger.Assert(spawnTear != Fighter.FlipbookSprite, "Recycled fighter flipbook sprite!");
             spawnTear.AnimationComputationFunc = DoorOpenCloseAnimDelegate;
@@ -1241,7 +1241,7 @@ namespace Inversion2D
             World.TheArena.AddPageTearSprite(spawnTear);
             spawnTear.OnFinished = FinishSpawnSpriteDelegate;
 
-            GameWork.Graphics.Sprite2DAnimating spawnTearColor = Fighter.Scene.SpawnAnimatingSprite(tearLocation, tearSize, right, GameWork.Graphics.RenderCamera.ERenderPass.RP_TransparentSprites, layerMask, SpawnTearColorMaterial,
+            GameWork.Graphics.Sprite2DAnimating spawnTearColor = Fighter.Scene.SpawnAnimatingSprite(tearLocation, tearSize, right, GameWork.Graphics.RenderCamera.ERenderPass.Regular, layerMask, SpawnTearColorMaterial,
                 "FX/PaperTear01_Outline", Color.White, SpawnEffectsFinishedTimer, false, 2, 3);
             // This material is shared by this controller's color tear sprites, so each call
             // recolors it with the current character color.
@@ -1260,13 +1260,13 @@ namespace Inversion2D
                     SpawnTearPostProcessMaterial.SetTextureParameter("SceneTexture", cameraProxy.Name + ".Postprocess");
                 }
                 GameWork.Graphics.Sprite2DAnimating spawnTearPostProcess = Fighter.Scene.SpawnAnimatingSprite(tearLocation, tearSize, right, 
-                    GameWork.Graphics.RenderCamera.ERenderPass.RP_PostProcess, layerMask, SpawnTearPostProcessMaterial,
+                    GameWork.Graphics.RenderCamera.ERenderPass.PostProcess, layerMask, SpawnTearPostProcessMaterial,
                     null, Color.White, SpawnEffectsFinishedTimer, false, 2, 3);
                 spawnTearPostProcess.AnimationComputationFunc = DoorOpenCloseAnimDelegate;
             }
 
             // The glow is three times the tear size and uses a layer value one below the tear's.
-            GameWork.Graphics.Sprite2DAnimating spawnGlow = Fighter.Scene.SpawnAnimatingSprite(tearLocation, tearSize * 3.0f, right, GameWork.Graphics.RenderCamera.ERenderPass.RP_TransparentSprites, 
+            GameWork.Graphics.Sprite2DAnimating spawnGlow = Fighter.Scene.SpawnAnimatingSprite(tearLocation, tearSize * 3.0f, right, GameWork.Graphics.RenderCamera.ERenderPass.Regular, 
                 layerMask - 1, SpawnGlowMaterial, null, Color.White, SpawnEffectsFinishedTimer, false, 1, 1);
             GameWork.Logger.Assert(spawnGlow != Fighter.FlipbookSprite, "Recycled fighter flipbook sprite!");
             spawnGlow.AnimationComputationFunc = SpawnGlowAnimDelegate;

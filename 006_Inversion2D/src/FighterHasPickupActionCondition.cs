@@ -1,5 +1,6 @@
 using System;
 using GameWork;
+using GameWork.Serialization;
 
 namespace Inversion2D
 {

@@ -1,5 +1,4 @@
 using GameWork;
-using GameWork.GUI;
 using GameWork.Graphics;
 using GameWork.Serialization;
 using Microsoft.Xna.Framework;

@@ -268,13 +268,13 @@ namespace Inversion2D
 			// The sprite size and offset are normalised to the fighter's physical height and size;
 			// with a size of 0.5 and a height of 2 the sprite is 1 unit square.
 			attachment.Size = new Vector2(sprite.NormalizedSpriteSize * fighter.PhysicalSize.Y);
-			attachment.Sprite = fighter.Scene.SpawnAnimatingSprite();
+			attachment.Sprite = (GameSprite)fighter.Scene.SpawnAnimatingSprite();
 			attachment.Sprite.TextureName = sprite.TextureName;
 			attachment.Sprite.bLooping = true;
 			attachment.Sprite.AnimationRate = 0;
 			attachment.Sprite.Color = ApplyColorToCharacter ? Color : Color.White;
 			attachment.bCollide = false;
-			attachment.Sprite.RenderPasses = RenderCamera.ERenderPass.Collision | RenderCamera.ERenderPass.FinalCompositing;
+			attachment.Sprite.RenderPasses = RenderCamera.ERenderPass.Collision | RenderCamera.ERenderPass.PostProcess;
 			// The sprite draws one layer above the fighter so it shows over the model.
 			attachment.Sprite.Layer = fighter.GetRenderLayer() + 1;
 			attachment.Activate(world);
@@ -428,7 +428,7 @@ namespace Inversion2D
 				for (int i = 0; i < TextureSwaps.Length; ++i)
 				{
 					string newTex = TextureSwaps[i].Replacement;
-					ContentStreamer.LoadContent(newTex, EContentType.Image, 0);
+					ContentStreamer.LoadContent(newTex, EContentType.Texture, 0);
 				}
 			}
 
@@ -532,7 +532,7 @@ namespace Inversion2D
 		protected static void ConditionalLoadTexture(string textureName)
 		{
 			if (textureName != null && textureName.Length != 0)
-				ContentStreamer.LoadContent(textureName, EContentType.Image, 0);
+				ContentStreamer.LoadContent(textureName, EContentType.Texture, 0);
 		}
 	}
 

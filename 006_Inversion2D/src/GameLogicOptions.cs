@@ -1,5 +1,4 @@
 using GameWork;
-using GameWork.PlatformInterface;
 
 namespace Inversion2D
 {

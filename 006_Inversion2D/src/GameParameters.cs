@@ -3,12 +3,6 @@ using GameWork.Serialization;
 
 namespace Inversion2D
 {
-	public enum EScoringMode
-	{
-		Points,
-		Wins
-	}
-
 	public struct GameLogicOptions
 	{
 		[GameWork.Editable(Min = 1, Max = 20)]

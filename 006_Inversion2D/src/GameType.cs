@@ -3,10 +3,8 @@ using System.IO;
 using BradaNo;
 using GameWork;
 using GameWork.Graphics;
-using GameWork.IOWrappers;
 using GameWork.Localization;
-using GameWork.PlaybackSystem;
-using GameWork.Steam;
+using static GameWork.PlaybackSystem;
 using GameWork.Threading;
 using GameWork.Threading.Messages;
 using GameWork.UI;
@@ -14,7 +12,6 @@ using Inversion2D.GameLaunching;
 using Inversion2D.ThreadMessages;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using BradaNoV2;
 
 namespace Inversion2D
 {
@@ -101,7 +98,7 @@ namespace Inversion2D
 			HUDScene = new Scene("HUDScene");
 			HUDScene.SortIndex = 50; // Higher than the In-game HUD scene
 
-			CameraControlProxy HUDCam = new CameraControlProxy(null, "HUDCam", 199, 0,0, false, RenderCamera.ERenderPass.OVERLAY, 1);
+			CameraControlProxy HUDCam = new CameraControlProxy(null, "HUDCam", 199, 0,0, false, RenderCamera.ERenderPass.Regular, 1);
 			HUDCam.Data.UseHUDCoordinates(Vector2.Zero,Vector2.One);
 			HUDScene.AddCamera(HUDCam);
 			AllocateText();
@@ -115,7 +112,7 @@ namespace Inversion2D
 			RoundStartText.Color = new Color(255,255,255,0);
 			RoundStartText.Size = new Vector2(-1,0.1f);
 			RoundStartText.Location = new Vector2(.5f, .5f);
-			RoundStartText.Justification = EImageAlignment.BOTTOM_CENTERED;
+			RoundStartText.Justification = EImageAlignment.BottomCenter;
 		}
 
 		public void SetCommentaryManager( CommentaryManager commentaryMan )
@@ -208,7 +205,7 @@ namespace Inversion2D
 			{
 				// The time bubble fires once per round, on the first update at or after
 				// InitialTimeBubbleStartTime, and never in the Simple game type.
-				if (bDoInitialTimeBubble && !bHasDoneInitialTimeBubble && LaunchParams.GameType != EGameType.Simple)
+				if (bDoInitialTimeBubble && !bHasDoneInitialTimeBubble && LaunchParams.GameType != EGameType.OldCampaign)
 				{
 					if (currentTime >= InitialTimeBubbleStartTime)
 					{
@@ -227,7 +224,7 @@ namespace Inversion2D
 					EndRound(GetWinnerDescription(world), Winners, world, UI, currentTime);
 					//Wait to notify of match-end until the full end-of-round HUD gets displayed. ****
 
-					if (ThePlaybackSystem.ThePlaybackSystem.IsActive() || world.TheReplaySystem.InitialMode == EReplayMode.Replay) 
+					if (PlaybackSystem.ThePlaybackSystem.IsActive() || world.TheReplaySystem.InitialMode == EReplayMode.Replay) 
 					{
 						EndMatch(GetWinnerDescription(world), Winners, world, UI, currentTime);
 						//Hack: For replays, we can actually skip displaying the winner independently of round winner, so we have to emit to match-won event here.
@@ -318,13 +315,13 @@ namespace Inversion2D
 			}
 			
 			HUDScene.UpdateAnimatingSprites(deltaTime);
-			HUDScene.SpriteBatcher.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.FOREGROUND | RenderCamera.ERenderPass.OVERLAY;
+			HUDScene.SpriteBatcher.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.Regular;
 
 		}
 		
 		private void AutoRespawnPlayers(GameWorld world, double currentTime)
 		{
-			if (ThePlaybackSystem.ThePlaybackSystem.IsActive() || world.TheReplaySystem.IsPlayingBack())
+			if (PlaybackSystem.ThePlaybackSystem.IsActive() || world.TheReplaySystem.IsPlayingBack())
 			{
 				return;
 			}
@@ -363,12 +360,12 @@ namespace Inversion2D
 							{
 								// This means there are infinite lives.  Spawn based on PlayerIdleTime.
 								if (currentTime - playerController.LastInputTime <= PlayerIdleTime) {
-									fighter.Controller.EnqueueSpawn();
+									fighter.Controller.EnqueueSpawn(null);
 								}
 							}
 							else
 							{
-								fighter.Controller.EnqueueSpawn();
+								fighter.Controller.EnqueueSpawn(null);
 							}
 						}
 					}
@@ -585,7 +582,7 @@ namespace Inversion2D
 			}
 
 			// Simple game type shows no round-start text, so attacks are not blocked in that mode.
-			if (LaunchParams.GameType != EGameType.Simple)
+			if (LaunchParams.GameType != EGameType.OldCampaign)
 			{
 				RoundStartText.bVisible = true;
 				RoundStartText.Color.A = 0;

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using System.Collections.Generic;
 using GameWork;
-using GameWork.PlaybackSprites;
 using GameWork.Graphics;
 using GameWork.Collision;
 using GameWork.Types;
@@ -235,7 +234,7 @@ namespace Inversion2D
                 {
                     // Assumes TheGameType is set whenever an arena exists and the fighter was an
                     // AI fighter.
-                    if (EGameMode.Duel == TheGameType.GameMode)
+                    if (GameLaunching.EGameType.NoneShallPass == TheGameType.GameMode)
                     {
                         ArrayHelpers.AddUniqueReference(TheArena.DeadAIFighters, fighter);
                     }
@@ -303,7 +302,7 @@ namespace Inversion2D
                         // block with N actions gets N calls.
                         for (int aIdx = 0; aIdx < block.Actions.Length; ++aIdx)
                         {
-                            TriggerableAction action = block.Actions[aIdx];
+                            ScriptableAction action = block.Actions[aIdx];
                             EActionStimulusEvent stimEvent = EActionStimulusEvent.BeginTouch;
                             if (-1 != GameWork.Types.ArrayHelpers.FindUniqueReference(obj.TouchingBlocks_LastFrame, block))
                             {
@@ -356,7 +355,7 @@ namespace Inversion2D
                 spriteComp.Sprite = new GameSprite();
             }
             // Resets the sprite to a neutral state: unit size, white, main pass, no texture.
-            spriteComp.Sprite.Init(new Microsoft.Xna.Framework.Vector2(), new Vector2(1.0f), new Microsoft.Xna.Framework.Vector2(1.0f, 0.0f), Color.White, RenderCamera.ERenderPass.Main, 0x10, null, null, 0.0f, false, 1, 1);
+            spriteComp.Sprite.Init(new Microsoft.Xna.Framework.Vector2(), new Vector2(1.0f), new Microsoft.Xna.Framework.Vector2(1.0f, 0.0f), Color.White, RenderCamera.ERenderPass.Regular, 0x10, null, null, 0.0f, false, 1, 1);
         }
         private void DestroySpriteComponentPool()
         {
@@ -442,7 +441,7 @@ namespace Inversion2D
                     verts[3] = new Microsoft.Xna.Framework.Vector3(-1, 1, 0);
                 }
 
-                emptyType.CollisionMesh = new CollisionMesh(Matrix.Identity, verts);
+                emptyType.CollisionMesh = new CollisionMesh(Matrix.Identity, verts, false);
                 // Pre-warms the pool with projectiles spawned from a 2x2 placeholder shape and
                 // then reset, so they are inactive but structured.
                 for (int i = 0; i < InitialProjectileCount; ++i)
@@ -466,7 +465,7 @@ namespace Inversion2D
                     float projDeltaTime = deltaTime;
                     // Projectiles that do not hit fighters, or that ignore screen wrap, follow
                     // local time dilation. Others use the global delta.
-                    if (Inversion2D.Physics.CollisionQueryFlags.Fighters != (projectile.QueryFlags & Inversion2D.Physics.CollisionQueryFlags.Fighters) || 0 != (projectile.CollisionMesh.Flags & BoundingObject.EBoundingObjFlags.IgnoreScreenWrap))
+                    if (Inversion2D.Physics.CollisionQueryFlags.Fighters != (projectile.QueryFlags & Inversion2D.Physics.CollisionQueryFlags.Fighters) || 0 != (projectile.CollisionMesh.Flags & GameWork.Collision.CollisionMesh.EFlags.IgnoreScreenWrap))
                     {
                         projDeltaTime = GameSpeedMgr.GetTimeFactorLocal(projectile.Transform.Translation) * deltaTime;
                     }
@@ -643,7 +642,7 @@ namespace Inversion2D
             DefaultPickupTemplate.SpriteTemplate = new SimpleSpriteAnimationTemplate();
             DefaultPickupTemplate.SpriteTemplate.Size = new Vector2(1.0f);
             DefaultPickupTemplate.SpriteTemplate.Color = Color.White;
-            DefaultPickupTemplate.SpriteTemplate.RenderPasses = RenderCamera.ERenderPass.Lighting;
+            DefaultPickupTemplate.SpriteTemplate.RenderPasses = RenderCamera.ERenderPass.Regular;
         }
 
         public void AddCameraShake(ref Inversion2D.Camera.CameraShakeData shake)
@@ -653,7 +652,7 @@ namespace Inversion2D
                 Player ply = Players[i];
                 if (null != ply)
                 {
-                    ArenaCameraStyle camStyle = ply.CamStyle;
+                    Camera.CameraStyle camStyle = ply.CamStyle;
                     if (null != camStyle)
                     {
                         camStyle.AddShake(ref shake);
@@ -719,7 +718,7 @@ namespace Inversion2D
                 // friendly fire.
                 // Note: for the purpose of knockback update, we might want to 
                 // allow friendly fire events to occur without doing damage
-                if (GameGlobalSettings.GameOptions.FriendlyFire == GameWork.EYesNo.NO)
+                if (GameGlobalSettings.GameOptions.FriendlyFire == GameWork.EYesNo.No)
                 {
                     return false;
                 }

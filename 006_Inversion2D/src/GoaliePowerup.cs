@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 
 using GameWork;
 using GameWork.Serialization;
-using GameWork.Diagnostics;
 
 namespace Inversion2D
 {

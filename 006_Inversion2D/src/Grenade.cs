@@ -88,8 +88,8 @@ namespace Inversion2D
                 {
                     // This sentinel ammo count is left alone; every other count goes up by one
                     // grenade on a catch.
-                    if (-532471 != fighter.Inventory.AmmoCount[(int)EAmmoType.Grenade])
-                        fighter.Inventory.AmmoCount[(int)EAmmoType.Grenade]++;
+                    if (-532471 != fighter.Inventory.AmmoCount[(int)EAmmoType.FragGrenade])
+                        fighter.Inventory.AmmoCount[(int)EAmmoType.FragGrenade]++;
                     self.PlaySound("Caught");
                     return EProjectileCollisionResponse.Die;
                 }
@@ -187,7 +187,7 @@ namespace Inversion2D
             Vector2 location = new Vector2(transform.X, transform.Y);
             Vector3 right = self.Transform.Right;
             Vector2 fwd = new Vector2(right.X, right.Y);
-            Sprite2DAnimating animSprite = world.Scene.SpawnAnimatingSprite(location, new Vector2(explosionRadius), fwd, RenderCamera.ERenderPass.Play, (uint)RenderLayers.Effect, mat, "", Color.White, 0.6f);
+            Sprite2DAnimating animSprite = world.Scene.SpawnAnimatingSprite(location, new Vector2(explosionRadius), fwd, RenderCamera.ERenderPass.Regular, (uint)RenderLayers.Effect, mat, "", Color.White, 0.6f, false);
             animSprite.OnUpdate = ExplosionFieldUpdateDelegate;
             animSprite.OnFinished = ExplosionFieldFinishDelegate;
 
@@ -250,7 +250,7 @@ namespace Inversion2D
             Microsoft.Xna.Framework.Vector2 currentLocation = new Microsoft.Xna.Framework.Vector2(self.Transform.Translation.X, self.Transform.Translation.Y);
             uint material = scene.SpriteBatcher.RegisterMaterial(distortionMat);
             uint texture = scene.SpriteBatcher.RegisterTexture(self.Template.Texture);
-            scene.SpriteBatcher.DrawSprite(material, texture, (uint)RenderLayers.ParticleDistortion, RenderCamera.ERenderPass.Play, currentLocation, currentSize, currentRight, Color.White);
+            scene.SpriteBatcher.DrawSprite(material, texture, (uint)RenderLayers.ParticleDistortion, RenderCamera.ERenderPass.Regular, currentLocation, currentSize, currentRight, Color.White);
         }
 
         public static void Init()

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using GameWork;
 using GameWork.Collision;
-using Inversion.Settings;
 
 namespace Inversion2D
 {
@@ -26,6 +25,8 @@ namespace Inversion2D
 		}
 
 		public override void Reset() { }
+
+		public override void Jump() { }
 
 		
 		/// <summary>

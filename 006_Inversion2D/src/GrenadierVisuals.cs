@@ -40,13 +40,13 @@ namespace Inversion2D
             if (GrenadierSprites.GrenadeTexture != null && GrenadierSprites.GrenadeTexture.Length > 0)
             {
                 proj.Texture = GrenadierSprites.GrenadeTexture;
-                ContentStreamer.LoadContent(GrenadierSprites.GrenadeTexture, EContentType.TEXTURE, 0);
+                ContentStreamer.LoadContent(GrenadierSprites.GrenadeTexture, EContentType.Texture, 0);
             }
 
             if (GrenadierSprites.ExplosionTexture != null && GrenadierSprites.ExplosionTexture.Length > 0)
             {
                 proj.ExplosionSprite.Texture = GrenadierSprites.ExplosionTexture;
-                ContentStreamer.LoadContent(GrenadierSprites.ExplosionTexture, EContentType.TEXTURE, 0);
+                ContentStreamer.LoadContent(GrenadierSprites.ExplosionTexture, EContentType.Texture, 0);
             }
             
             // Zero means unset; any other value multiplies, so 0.5 halves the sprite size.

@@ -9,7 +9,7 @@ namespace Inversion2D
     public class HordeFighterController : CampaignAIFighterController
     {
 	    int EnemyTeam;
-        public HordeFighterController(short owningClient, GameWork.GameWorld world, FighterControllerSettings settings, AICharacter aiChar, int team, int enemyTeam)
+        public HordeFighterController(short owningClient, GameWorld world, FighterControllerSettings settings, AICharacter aiChar, int team, int enemyTeam)
             : base(owningClient, world, settings, aiChar, team)
         {
 		    EnemyTeam = enemyTeam;

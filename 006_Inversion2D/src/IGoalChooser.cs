@@ -1,4 +1,3 @@
-using GameWork.Networking;
 
 namespace Inversion2D
 {

@@ -103,7 +103,7 @@ namespace Inversion2D
 			// The final compositing pass only blends the metaball result, and only while the draw
 			// window is open; the base simulation and particle drawing are skipped for that pass.
 			RenderCamera.ERenderPass pass = settings.Camera.CurrentRenderPass;
-			if ( RenderCamera.ERenderPass.FinalCompositing == pass )
+			if ( RenderCamera.ERenderPass.PostProcess == pass )
 			{
 				// Allow to run this pass extra frames so we can show the last output of the simulation
 				if (RemainingDrawTime > 0.0f )

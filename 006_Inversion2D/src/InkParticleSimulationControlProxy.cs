@@ -54,10 +54,10 @@ namespace Inversion2D
                    noiseTextureName, scene, world)
         {
             // The CPU path drops the NoKill pass and draws only in ForwardInk.
-            this.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.ForwardInk | RenderCamera.ERenderPass.ForwardInkNoKill;
+            this.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.Simulation | RenderCamera.ERenderPass.Regular;
             if(bUseCPUSimulation)
             {
-                this.RenderFlags.SupportedRenderPasses &= ~RenderCamera.ERenderPass.ForwardInkNoKill;
+                this.RenderFlags.SupportedRenderPasses &= ~RenderCamera.ERenderPass.Regular;
             }
             // This sort order places ink after objects that use lower sort values.
             this.RenderFlags.SortOrder = 8388607;
@@ -246,7 +246,7 @@ namespace Inversion2D
                 particle.LifeLeft = MiscMath.Clamp(particle.LifeLeft - deltaTime * 0.1f, 0.0f, 1.0f);
 
                 bool bCollidingWithRegularPhysics = collisionWorld.IsPointInsideAnyMesh(new Vector3(particle.Position, 0),
-                                                                                        CollisionQueryFlags.IgnoreInversionVisibility);
+                                                                                        CollisionQueryFlags.Default, 0, null);
 
                 if (bCollidingWithRegularPhysics)
                 {

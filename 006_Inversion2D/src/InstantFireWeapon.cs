@@ -85,7 +85,7 @@ namespace Inversion2D
             world.Scene.SpawnAnimatingSprite( hit, 
                 template.Size, trace, 
                 template.RenderPasses, 
-                (uint)SimpleSpriteSceneObject.SimpleSpriteFlags.DontDrawInEditor, template.Material, template.Texture, 
+                (uint)RenderLayers.Effect, template.Material, template.Texture, 
                 template.Color, template.AnimationDuration, false, 1, 1 );
         }
 

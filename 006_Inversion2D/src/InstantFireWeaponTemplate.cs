@@ -1,7 +1,6 @@
 using GameWork;
 using Microsoft.Xna.Framework;
 using GameWork.Graphics;
-using GameWork.NetWork.Server;
 using GameWork.Serialization;
 using GameWork.Streaming;
 

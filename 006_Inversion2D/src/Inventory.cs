@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GameWork;
+using GameWork.Types;
+using Inversion2D.GameLaunching;
 using GameWork.Collision;
 using Microsoft.Xna.Framework;
 
@@ -41,7 +43,7 @@ namespace Inversion2D
         public DynamicArray<Pickup> GenericPickups = new DynamicArray<Pickup>();
         public DynamicArray<Powerup> Powerups = new DynamicArray<Powerup>();
 
-        public int[] AmmoCount = new int[ (int)EAmmoType.MAX ];
+        public int[] AmmoCount = new int[ (int)EAmmoType.Count ];
 
         bool bDestroyed;
 
@@ -256,7 +258,7 @@ namespace Inversion2D
                 Vector2 loc = Vector2.Transform( new Vector2( -xOffset, fighter.PhysicalSize.Y + yOffset ), fighter.VisualTransform );
                 DrawAmmoIcon( fighter, "Shuriken", loc, baseRight, scale, Color.White );
             }
-            if( AmmoCount[ (int)EAmmoType.Firecracker ] > 0 )
+            if( AmmoCount[ (int)EAmmoType.FragGrenade ] > 0 )
             {
                 Vector2 loc = Vector2.Transform( new Vector2( xOffset, fighter.PhysicalSize.Y + yOffset ), fighter.VisualTransform );
                 DrawAmmoIcon( fighter, "Props/InkBomb_Red", loc, baseRight, scale, fighter.IsChargingWeapon() ? Color.Red : Color.White );
@@ -280,7 +282,7 @@ namespace Inversion2D
         public void SetInfiniteAmmo()
         {
             // Covers every ammo type from Shuriken up to MAX.
-            for( EAmmoType type = EAmmoType.Shuriken; type < EAmmoType.MAX; ++type )
+            for( EAmmoType type = EAmmoType.Shuriken; type < EAmmoType.Count; ++type )
             {
                 AmmoCount[ (int)type ] = InfiniteAmmo;
             }

@@ -8,7 +8,7 @@ namespace Inversion2D
     public class KillCountCondition : GameLogicCondition
     {
         [DiskSerializable]
-        [Editable( EEditType.Value )]
+        [Editable]
         public int Threshold;
 
         public KillCountCondition(int killCountThreshold, ELogicOperator combiner)

@@ -128,7 +128,7 @@ namespace Inversion2D
                 floater.Text.Size = new Vector2(-1.0f, 3.0f);
                 floater.Text.bUIcoordinates = false;
                 floater.Text.RenderFlags.Layer = (uint)RenderLayers.HUD;
-                floater.Text.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.PlayUI;
+                floater.Text.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.Regular;
                 ScoreFloaterPool.Add(floater);
             }
             for (int i = 0; i < ScoreFloaterPool.Count; i++)
@@ -156,7 +156,7 @@ namespace Inversion2D
 
             // Needs a King, so this may only be called while a king exists.
             Scene scene = King.Scene;
-            float[] layerDistances = scene.GetLayerDistances();
+            DynamicArray<float> layerDistances = scene.GetLayerDistances();
             float fighterLayerDistance = layerDistances[(int)(King.GetRenderLayer())] * scene.GetCameraControlProxy(0).Data.ParallaxStrength;
 
             ScoreFloaterPool.Data[idx].StartTime = currentTime;

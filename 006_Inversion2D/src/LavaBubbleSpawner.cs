@@ -203,7 +203,7 @@ namespace Inversion2D
             BubbleSpriteDef bubbleDef = BubbleSpriteTemplates[i];
 
             // Spawn a random sized lava bubble there for the sprite's duration.
-            Texture2D tex = ContentStreamer.GetContent<Texture2D>(bubbleDef.Texture, EContentType.Bitmap);
+            Texture2D tex = ContentStreamer.GetContent<Texture2D>(bubbleDef.Texture, EContentType.Texture);
             if (null == tex)
             {
                 Logger.LogFailure("Lava sprite texture not loaded: " + bubbleDef.Texture);
@@ -220,7 +220,7 @@ namespace Inversion2D
             // The sprite's X axis is the normal rotated by -90 degrees, so the bubble stands
             // upright on the surface.
             scene.SpawnAnimatingSprite(offsetPos, size, new Vector2(up.Y, -up.X)
-                    , GameWork.Graphics.RenderCamera.ERenderPass.TransparentPass, layer
+                    , GameWork.Graphics.RenderCamera.ERenderPass.Regular, layer
                     , BubbleMaterial, bubbleDef.Texture, Color.White, bubbleDef.Duration
                     , false, bubbleDef.Columns, bubbleDef.Rows);
         }

@@ -225,8 +225,8 @@ namespace Inversion2D
 			Vector2	ProjectileRight		= new Vector2( self.Transform.Right.X, self.Transform.Right.Y );
 
 			uint	MatId	= scene.SpriteBatcher.RegisterMaterial(VectorFieldMat);
-			scene.SpriteBatcher.DrawSprite(MatId, 0, (byte)SpriteBatch.EVertexFlags.VERTEX_FLAG_VECTORFIELD, 
-										RenderCamera.ERenderPass.Additive, ProjectilePosition, DistortionSize, ProjectileRight, Color.White);
+			scene.SpriteBatcher.DrawSprite(MatId, 0, (byte)RenderLayers.ParticleDistortion, 
+										RenderCamera.ERenderPass.Regular, ProjectilePosition, DistortionSize, ProjectileRight, Color.White);
 		}
 	}
 }

@@ -4,7 +4,6 @@ using GameWork;
 using Microsoft.Xna.Framework;
 using Inversion2D;
 
-using Inversion2D.Client;
 using Microsoft.Xna.Framework.Graphics;
 using GameWork.Graphics;
 using GameWork.NetWork;

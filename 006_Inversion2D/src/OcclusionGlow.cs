@@ -3,8 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using GameWork;
 using GameWork.Collision;
-using GameWork.DrivenDataStructures;
-using GameWork.FrameworkTypes;
 using GameWork.Graphics;
 using GameWork.Serialization;
 using GameWork.Streaming;
@@ -114,7 +112,7 @@ namespace Inversion2D
 
         public override void Destroy()
         { Destroy(null); }
-        public override void Destroy(GameWork.GameWorld world)
+        public override void Destroy(GameWorld world)
         {
             base.Destroy(world);
 
@@ -171,12 +169,12 @@ namespace Inversion2D
                   center
                 , size
                 , right
-                , GameWork.Graphics.RenderCamera.ERenderPass.TransparentPass
+                , GameWork.Graphics.RenderCamera.ERenderPass.Regular
                 , layer
                 , GlowMaterial
                 , (string)null
                 , color
-                , duration);
+                , duration, false);
             GlowSprite.AnimationComputationFunc = GlowAnimDelegate;
             GlowSprite.OnFinished = SpriteFinishedDelegate;
         }
@@ -190,7 +188,7 @@ namespace Inversion2D
             {
                 GlowPoly = new PolygonListControlProxy(scene, "GlowPoly");
                 GlowPoly.Material = GlowMaterial;
-                GlowPoly.RenderMode= PolygonList.ERenderMode.Glow;
+                GlowPoly.RenderMode= PolygonList.ERenderMode.TriangleList;
  
                 RenderPolygon quad = new RenderPolygon(4);
                 quad.AddPoint(size * new Vector2(-0.5f, 0.5f), new Vector2(0.0f, 0.0f));
@@ -208,7 +206,7 @@ namespace Inversion2D
             PropagateGlowParameters();
         }
 
-        protected override void OnActivated(GameWork.GameWorld world)
+        protected override void OnActivated(GameWorld world)
         {
             base.OnActivated(world);
 
@@ -224,7 +222,7 @@ namespace Inversion2D
                 , new Vector2(trans.Right.X, trans.Right.Y), GlowColor);
         }
 
-        protected override void OnBeginDeactivation(GameWork.GameWorld world)
+        protected override void OnBeginDeactivation(GameWorld world)
         {
             base.OnBeginDeactivation(world);
 
@@ -237,7 +235,7 @@ namespace Inversion2D
             }
         }
 
-        protected override void OnFinishDeactivation(GameWork.GameWorld world)
+        protected override void OnFinishDeactivation(GameWorld world)
         {
             if (null != GlowSprite)
             {
@@ -277,7 +275,7 @@ namespace Inversion2D
         }
 
 
-        protected override void DoUpdate(GameWork.GameWorld world, float deltaTime)
+        protected override void DoUpdate(GameWorld world, float deltaTime)
         {
             base.DoUpdate(world, deltaTime);
 

@@ -197,7 +197,7 @@ namespace Inversion2D
             result.bAllowLevelAIToPickUp = false;
 
             result.SpriteTemplate.Color = Color.White;
-            result.SpriteTemplate.RenderPasses = RenderCamera.ERenderPass.Main;
+            result.SpriteTemplate.RenderPasses = RenderCamera.ERenderPass.Regular;
 
             return result;
         }
@@ -541,7 +541,7 @@ namespace Inversion2D
                 return false;
 
             Vector3 Location = pkup.GetTransform().Translation;
-            CollisionQueryFlags flags = CollisionQueryFlags.Arena | CollisionQueryFlags.Static;
+            CollisionQueryFlags flags = CollisionQueryFlags.Arena | CollisionQueryFlags.AllLayers;
 
             // Don't deactivate if any fighters can see it.
             DynamicArray<Fighter> fighters = world.CollisionWorld.Fighters;
@@ -551,12 +551,12 @@ namespace Inversion2D
                 if (!fighter.IsAlive())
                     continue;
 
-                Vector2 center = fighter.CollisionMesh.WorldSpaceBoundingSphere.Center;
+                Vector3 center = fighter.CollisionMesh.WorldSpaceBoundingSphere.Center;
                 var testLine = new LineSegment(center, Location);
 
                 // Only arena and static geometry block the line of sight; any living fighter with
                 // a clear line keeps the pickup.
-                CollisionResult result = world.CollisionWorld.TraceLine(testLine, flags);
+                CollisionResult result = world.CollisionWorld.TraceLine(testLine, flags, 0, null);
                 bool bSeesLocation = (null == result.ArenaResult.Block);
                 result.Cleanup();
 

@@ -1,5 +1,6 @@
 using System;
 using GameWork;
+using Inversion2D.GameLaunching;
 using GameWork.Collision;
 using GameWork.Geometry;
 using GameWork.Serialization;

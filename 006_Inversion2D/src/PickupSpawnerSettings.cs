@@ -1,4 +1,5 @@
 using GameWork;
+using GameWork.Serialization;
 
 namespace Inversion2D
 {

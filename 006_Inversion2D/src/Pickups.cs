@@ -3,12 +3,9 @@ using Microsoft.Xna.Framework;
 using GameWork;
 using GameWork.Audio;
 using GameWork.Collision;
-using GameWork.Collision.Colliders;
 using GameWork.Graphics;
 using GameWork.Serialization;
-using GameWork.Sim;
 using GameWork.UI;
-using MP;
 
 namespace Inversion2D
 {

@@ -9,7 +9,6 @@ using Inversion2D.Physics;
 using Inversion2D.Camera;
 using Microsoft.Xna.Framework.Graphics;
 using GameWork.NetWork;
-using DLAnalytics;
 
 namespace Inversion2D
 {

@@ -159,7 +159,7 @@ namespace Inversion2D
 
 		public Portal( Matrix xform ) : base( xform )
 		{
-			SupportedGameTypes	= GameLaunching.EGameTypeMask.Everything & ~GameLaunching.EGameTypeMask.Storyboard;
+			SupportedGameTypes	= GameLaunching.EGameTypeMask.All & ~GameLaunching.EGameTypeMask.Campaign;
 			
 			// Set to auto enable, since our parent game state won't know about us!
 			bAutoEnable			= true;
@@ -185,8 +185,8 @@ namespace Inversion2D
 			
 			// TargetPositioning is copied into the action when it is created. A later change only
 			// takes effect once the volumes are rebuilt, which Serialize does.
-			InnerVolume.Actions[0] = new PortalAction( EActionStimulusEvent.BeginTouch, EActionStimulusSource.Fighter | EActionStimulusSource.Entity, TargetPositioning );
-			InnerVolume.Actions[1] = new AllowPortalAction( EActionStimulusEvent.EndTouch, EActionStimulusSource.Fighter | EActionStimulusSource.Entity );
+			InnerVolume.Actions[0] = new PortalAction( EActionStimulusEvent.BeginTouch, EActionStimulusSource.Fighter | EActionStimulusSource.Projectile | EActionStimulusSource.SoccerBall, TargetPositioning );
+			InnerVolume.Actions[1] = new AllowPortalAction( EActionStimulusEvent.EndTouch, EActionStimulusSource.Fighter | EActionStimulusSource.Projectile | EActionStimulusSource.SoccerBall );
 		}
 		
 		protected override void SetOuterVolumeActions()

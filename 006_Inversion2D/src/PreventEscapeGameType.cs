@@ -472,7 +472,7 @@ namespace Inversion2D
 				this.SummaryPhaseTime += deltaTime;
 			}
 
-			if( ESummaryPhase.ShowingWinningTeam == this.SummaryPhase )
+			if( ESummaryPhase.CenteringWinnnerScorePortraits == this.SummaryPhase )
 			{
 				// Skip the centering too, since we don't have any winners by the time the round ends.
 				base.UpdateRoundSummary( scene, world, deltaTime, bVisible );
@@ -506,7 +506,7 @@ namespace Inversion2D
 			}
 
 			this.RoundEndEscapedText.SetPosition( new Vector2( 0.5f, 0.2f ) );
-			this.RoundEndEscapedText.Justification = EImageAlignment.Left;
+			this.RoundEndEscapedText.Justification = EImageAlignment.TopLeft;
 			this.RoundEndEscapedText.Text = "Escapees";
 			this.RoundEndEscapedText.Size = new Vector2(-1, 0.1f);
 			this.RoundEndEscapedText.bVisible = true;
@@ -797,7 +797,7 @@ namespace Inversion2D
             EscapeRemainingSprite newSprite = new EscapeRemainingSprite();
             newSprite.Sprite = this.HUDScene.SpawnAnimatingSprite(
                 location, new Vector2(),new Vector2( 1.0f, 0.0f ),
-                RenderCamera.ERenderPass.TransparentPass, 16, 
+                RenderCamera.ERenderPass.Regular, 16, 
                 material, "FX/DefaultDeathIcon", new Color( 255, 255, 255, 200 ), 0.0f, true, 1, 1 );
             this.EscapesRemainingSprites.Add( newSprite );
 

@@ -7,12 +7,8 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 
 using GameWork;
-using GameWork.Scripting;
 using GameWork.Graphics;
-using GameWork.Graphics.ResourceCollections;
 using GameWork.Audio;
-using GameWork.Collections;
-using GameWork.Replication;
 using GameWork.Input;
 
 using Inversion2D.Camera;
@@ -583,7 +579,7 @@ namespace Inversion2D
             CollisionMesh.SetTransform(ref testCollisionTransform);
 
             // Only test for projectile collisions
-            CollisionQueryFlags queryFlags = CollisionQueryFlags.Default & ~CollisionQueryFlags.Fighters & ~CollisionQueryFlags.Projectiles;
+            CollisionQueryFlags queryFlags = CollisionQueryFlags.Default & ~CollisionQueryFlags.Fighters & ~CollisionQueryFlags.PhysObjects;
             MeshCollisionQuery query = new MeshCollisionQuery(CollisionMesh, Velocity, 0.0001f, queryFlags, Owner);
             CollisionResult results = world.CollisionWorld.GetCollision(query);
             if (results.ArenaResult.Block == null && results.PhysObjectResult == null)
@@ -1397,7 +1393,7 @@ namespace Inversion2D
 
                     // Compute the radial fall-off of the explosion
                     float explosionDamping = 0.0f;
-                    if ((victimProj.CollisionMesh.Flags & MeshCollisionFlags.AffectedByExplosions) != 0)
+                    if ((victimProj.CollisionMesh.Flags & GameWork.Collision.CollisionMesh.EFlags.AffectedByExplosions) != 0)
                     {
                         // Without the AffectedByExplosions flag the damping stays zero, so full
                         // force is applied at any distance; with it, the force falls off linearly
@@ -1460,7 +1456,7 @@ namespace Inversion2D
         private void AddCameraShake(GameWorld world, float magnitude, float duration)
         {
             // Create the camera shake
-            CameraShakeData cameraShake;
+            CameraShakeData cameraShake = new CameraShakeData();
             cameraShake.Origin = Transform.Translation;
             cameraShake.Radius = 20.0f;
             cameraShake.Duration = duration;
@@ -1592,7 +1588,7 @@ namespace Inversion2D
         {
             double dir = MiscMath.NonDeterministicRandomNumberGenerator.NextDouble() * Math.PI * 2.0;
             Vector2 rotation = new Vector2((float)Math.Sin(dir), (float)Math.Cos(dir));
-            world.Scene.SpawnAnimatingSprite(center, sparkleSize, rotation, RenderCamera.ERenderPass.World, 18, null as Material, "FX/Sparkle01", Color.White, 0.5f, false, 1, 1);
+            world.Scene.SpawnAnimatingSprite(center, sparkleSize, rotation, RenderCamera.ERenderPass.Regular, 18, null as Material, "FX/Sparkle01", Color.White, 0.5f, false, 1, 1);
         }
 
         #endregion

@@ -86,7 +86,7 @@ namespace Inversion2D
 
         public Material Material = null;
         public string Texture;
-        public SimpleSpriteAnimationTemplate ExplosionSprite = null;
+        public SimpleSpriteAnimationTemplate ExplosionSprite;
         public float ExplosionCameraShakeMagnitude = 0.0f;
         public float ExplosionForce = 0.0f;
 

@@ -71,7 +71,7 @@ namespace Inversion2D
 
             Vector3 gravityDirection = new Vector3(owner.GravityDirection, 0.0f);
 
-            Arena.CollisionBlock overlapping = world.TheArena.GetOverlappingCollisionBlock(projectile.CollisionMesh, Inversion2D.Physics.CollisionQueryFlags.AllStatic, true, true);
+            Arena.CollisionBlock overlapping = world.TheArena.GetOverlappingCollisionBlock(projectile.CollisionMesh, Inversion2D.Physics.CollisionQueryFlags.AllLayers, true, true);
 
             if (overlapping != null)
             {

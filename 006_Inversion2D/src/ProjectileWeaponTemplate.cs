@@ -1,5 +1,4 @@
 using GameWork;
-using GameWork.IO;
 using GameWork.Audio;
 using GameWork.Graphics;
 using Microsoft.Xna.Framework;

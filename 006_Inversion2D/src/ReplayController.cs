@@ -3,7 +3,6 @@ using System;
 using GameWork;
 using GameWork.GameLoop;
 using GameWork.Input;
-using GameWork.Scripting;
 
 namespace Inversion2D
 {
@@ -123,7 +122,7 @@ namespace Inversion2D
 				Projectile p = normalProjectiles[i];
 
 				// Only live projectiles with the IsPhysical flag are killed; the rest stay.
-				if(p.IsAlive() && ((p.CollisionMesh.Flags & Arena.ECollisionFlags.IsPhysical) != 0))
+				if(p.IsAlive() && ((p.CollisionMesh.Flags & GameWork.Collision.CollisionMesh.EFlags.Decorative) == 0))
 				{
 					p.ForceDie(myWorld);
 				}

@@ -101,7 +101,7 @@ public class ScriptableObject : GameStateObject
 
         #endregion//Properties
         #region CPinit
-        private ScriptableObject()
+        protected ScriptableObject()
             : base(-1)
         {
             Attachments = new DynamicArray<Attachment>(16);
@@ -947,6 +947,14 @@ public class ScriptableObject : GameStateObject
         }
 
         /// <summary>
+        /// True when this object is of the given type or derives from it.
+        /// </summary>
+        public bool IsA(System.Type type)
+        {
+            return type.IsInstanceOfType(this);
+        }
+
+        /// <summary>
         /// When bIndirectAllowed is true, the whole parent chain is checked. A null other matches
         /// an object that has no parent.
         /// </summary>
@@ -1274,7 +1282,7 @@ public class ScriptableObject : GameStateObject
 
             this.Collisual.RenderMode = default(PolygonList.ERenderMode);
             Collisual.bVisible = true;
-            Collisual.RenderFlags = new RenderFlags(RenderCamera.ERenderPass.Translucent_1Draw, 0x000000FF, 0);
+            Collisual.RenderFlags = new RenderFlags(RenderCamera.ERenderPass.Regular, 0x000000FF, 0);
             Collisual.Transform = CollisionMesh.TransformMatrix;
             Collisual.SetColor(Color.Red);
 

@@ -236,7 +236,7 @@ namespace Inversion2D
             sb.Append(Template.Name);
 
             System.Text.StringBuilder meta2 = StringHelpers.BorrowStringBuilder("AimAngle:");
-            meta2.AppendInt((int)owner.AimAngle);
+            StringHelpers.AppendInt(meta2, (int)owner.AimAngle);
 
             Inversion2D.AnalyticsSystem.RecordFighterEvent(10, owner, sb, (float)owner.Inventory.EquippedShootingWeaponIndex, meta2);
         }

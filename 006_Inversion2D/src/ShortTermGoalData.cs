@@ -2,9 +2,6 @@ using System;
 using GameWork.Serialization;
 using GameWork;
 using Microsoft.Xna.Framework;
-using GameWork.Core.Threading;
-using GameWork.Networking;
-using GameWork.Core.Commands;
 
 namespace Inversion2D
 {

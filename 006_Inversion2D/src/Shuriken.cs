@@ -25,7 +25,7 @@ namespace Inversion2D
             Arena.CollisionBlock block = other as Arena.CollisionBlock;
             // A thrown blade becomes a pickup only when sticking is enabled, ammo is finite, the
             // wall does no damage, and an old recording is not playing.
-            if (GameGlobalSettings.GameOptions.ScissorsStickToWalls.AsBool() && GameGlobalSettings.GameOptions.StartingScissorsCount != EWeaponAmmoCount.Infinite
+            if (EYesNo.Yes == GameGlobalSettings.GameOptions.ScissorsStickToWalls && GameGlobalSettings.GameOptions.StartingScissorsCount != EWeaponAmmoCount.Infinite
                 && block != null && block.DamagePerSecond.DamageAmount == 0.0f && block.InitialDamage.DamageAmount == 0.0f
                 && !GameWork.PlaybackSystem.ThePlaybackSystem.IsPlayingOldRecording(0.107f))
             {
@@ -104,7 +104,7 @@ namespace Inversion2D
 				return EProjectileCollisionResponse.None; // can't shoot yourself....
 			}
 
-			if (null != otherFighter && !GameGlobalSettings.GameOptions.FriendlyFire.AsBool()
+			if (null != otherFighter && EYesNo.Yes != GameGlobalSettings.GameOptions.FriendlyFire
 				&& otherFighter.GetTeam() == self.Owner.GetTeam())
 			{
 				// A teammate catches the blade only once it has been clear of collisions for more
@@ -176,7 +176,7 @@ namespace Inversion2D
 			Vector2 worldPos = new Vector2(self.Transform.Translation.X, self.Transform.Translation.Y);
 			Vector2 dir = new Vector2(self.Transform.Right.X, self.Transform.Right.Y);
 			uint materialIndex = scene.SpriteBatcher.RegisterMaterial(distortMaterial);
-			scene.SpriteBatcher.DrawSprite(materialIndex, 0/*depth*/, 1 << 4/*PARTICLE_ANY*/, RenderCamera.ERenderPass.EOpaque,
+			scene.SpriteBatcher.DrawSprite(materialIndex, 0/*depth*/, 1 << 4/*PARTICLE_ANY*/, RenderCamera.ERenderPass.Regular,
 				worldPos, size, dir, Color.White);
 		}
 	}

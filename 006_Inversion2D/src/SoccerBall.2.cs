@@ -2,7 +2,7 @@ using GameWork;
 using GameWork.Serialization;
 using Microsoft.Xna.Framework;
 using GameWork.Collision;
-using GameWork.Physics;
+using static GameWork.Physics;
 
 namespace Inversion2D
 {

@@ -9,7 +9,6 @@ using GameWork.Types;
 
 using Microsoft.Xna.Framework;
 
-using Inversion2D.PostProcessing;
 
 namespace Inversion2D
 {
@@ -360,7 +359,7 @@ namespace Inversion2D
 
             // Read before Detach, because afterward the ball no longer reports the carrier and the
             // carrier's stronger kick would be lost.
-            bool isCarried = self.IsAttachedTo(weaponOwner);
+            bool isCarried = self.IsAttachedTo(weaponOwner, false);
             if (self.IsAttachedToAny())
                 self.Detach();
 
@@ -387,7 +386,7 @@ namespace Inversion2D
             if (false == bZeroG)
                 self.GravityDir = new Vector3(weaponOwner.GravityDirection, 0.0f);
             // Ends the attack so the same swing cannot hit the ball again on the next frame.
-            weaponOwner.NullifyMeleeAttack();
+            weaponOwner.NullifyMeleeAttack(false);
 
             double attackTime = world.CurrentTime;
             // Two melee hits within 0.25 seconds set off a slow-motion time bubble.
@@ -420,7 +419,7 @@ namespace Inversion2D
                 self.GravityDir = new Vector3(fighter.GravityDirection, 0.0f);
             if (FighterCanCarry(fighter, self))
             {
-                if (false == self.IsAttachedTo(fighter))
+                if (false == self.IsAttachedTo(fighter, false))
                 {
                     // Time how frequently the player picks up the ball, to make sure we don't let 
                     // them walk in place and block the ball
@@ -622,7 +621,7 @@ namespace Inversion2D
             Vector2 right = new Vector2(self.Transform.Right.X, self.Transform.Right.Y);
             uint shaderId = scene.SpriteBatcher.RegisterMaterial(mat);
             uint textureId = scene.SpriteBatcher.RegisterTexture(self.Template.Texture);
-            scene.SpriteBatcher.DrawSprite(shaderId, textureId, 16u, RenderCamera.ERenderPass.Distortion, translation, particleSize, right, Color.White);
+            scene.SpriteBatcher.DrawSprite(shaderId, textureId, 16u, RenderCamera.ERenderPass.PostProcess, translation, particleSize, right, Color.White);
         }
 
         #endregion soccerball projectile callbacks

@@ -17,6 +17,7 @@ namespace Inversion2D
         AIFighter       = 1 << 1,
         Flag            = 1 << 2,	// Capture the Flag game type
         EscaperGroup0   = 1 << 3,	// Escape flag - escaper flags
+        All             = -1,
     }
 
     [BitField]

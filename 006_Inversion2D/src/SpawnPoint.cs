@@ -125,9 +125,9 @@ namespace Inversion2D
             }
 
             const Inversion2D.Physics.CollisionQueryFlags queryflags =
-                Inversion2D.Physics.CollisionQueryFlags.AllEntities |
+                Inversion2D.Physics.CollisionQueryFlags.AllBlockers |
                 Inversion2D.Physics.CollisionQueryFlags.Fighters |
-                Inversion2D.Physics.CollisionQueryFlags.OnlyHullFighters;
+                Inversion2D.Physics.CollisionQueryFlags.AllLayers;
 
             Inversion2D.Physics.MeshCollisionQuery query = new Inversion2D.Physics.MeshCollisionQuery(collMesh, Microsoft.Xna.Framework.Vector3.Zero, 1.0f, queryflags, null);
 

@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Xna.Framework;
 using GameWork;
+using GameWork.Serialization;
 using GameWork.Graphics;
 
 namespace Inversion2D

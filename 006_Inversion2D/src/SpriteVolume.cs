@@ -7,7 +7,6 @@ using GameWork.Graphics;
 using GameWork.Audio;
 using GameWork.Types;
 using Inversion2D.GameLaunching;
-using GameWork.Xna;
 
 
 namespace Inversion2D
@@ -205,13 +204,13 @@ namespace Inversion2D
             // zones wrap them.
             CollisionMesh MeshInst = GetInnerVolumeTemplate().LinkInstance(null);
             MeshInst.SetTransform(ref Transform);
-            InnerVolume = new MeshVolumeZone(MeshInst);
+            InnerVolume = new MeshVolumeZone(MeshInst, (short)GetOwningClient());
             InnerVolume.AttachTo(this);
             SetInnerVolumeActions();
 
             MeshInst = GetOuterVolumeTemplate().LinkInstance(null);
             MeshInst.SetTransform(ref Transform);
-            OuterVolume = new MeshVolumeZone(MeshInst);
+            OuterVolume = new MeshVolumeZone(MeshInst, (short)GetOwningClient());
             OuterVolume.AttachTo(this);
             SetOuterVolumeActions();
         }
@@ -340,7 +339,7 @@ namespace Inversion2D
             MainSprite = Scene.SpawnAnimatingSprite(Location,
                                                     SpriteSize,
                                                     Right,
-                                                    RenderCamera.ERenderPass.Gameplay,
+                                                    RenderCamera.ERenderPass.Regular,
                                                     SpriteLayer,
                                                     SpriteMaterial,
                                                     null,
@@ -368,7 +367,7 @@ namespace Inversion2D
             DistortionSprite = Scene.SpawnAnimatingSprite(Location,
                                                           new Vector2(7.0f),
                                                           Right,
-                                                          RenderCamera.ERenderPass.Distiortion,
+                                                          RenderCamera.ERenderPass.PostProcess,
                                                           SpriteLayer,
                                                           DistortionSpriteMaterial,
                                                           null,

@@ -107,8 +107,8 @@ namespace Inversion2D
         {
             // This must run only once per animator. A second call would replace a stack the render
             // model already holds.
-            Logger.Assert(RenderModel == null || null == RenderModel.AnimStack, "Calling SetupAnimStack when RenderModel already has an AnimStack", bUnconditional: false);
-            Logger.Assert(null == AnimStack, "Calling SetupAnimStack when animator already has an AnimStack", bUnconditional: false);
+            Logger.Assert(RenderModel == null || null == RenderModel.AnimStack, "Calling SetupAnimStack when RenderModel already has an AnimStack");
+            Logger.Assert(null == AnimStack, "Calling SetupAnimStack when animator already has an AnimStack");
 
             bool bIsFlipbookCharacter = Fighter.CharacterDef.Asset.Visuals.Asset.UsesFlipbookAnimations();
             if (bIsFlipbookCharacter)
@@ -698,9 +698,9 @@ namespace Inversion2D
 
         private void ApplyFlipbookAnim(GameWork.Animation.AnimationEntryFlipbook flipbookAnim, float animProgress, float deltaTime)
         {
-            Logger.Assert(null != flipbookAnim, "ApplyFlipbookAnim: null animation", bUnconditional: false);
-            Logger.Assert(Fighter.FlipbookSprite.bActive, "Fighter flipbook sprite is not active when ApplyFlipbookAnim is called", bUnconditional: false);
-            Logger.Assert(Fighter.FlipbookSprite.Material.Technique == "TransparentNoInterpFlipbookTechnique", "Fighter flipbook sprite does not have the correctg shader technique", bUnconditional: false);
+            Logger.Assert(null != flipbookAnim, "ApplyFlipbookAnim: null animation");
+            Logger.Assert(Fighter.FlipbookSprite.bActive, "Fighter flipbook sprite is not active when ApplyFlipbookAnim is called");
+            Logger.Assert(Fighter.FlipbookSprite.Material.Technique == "TransparentNoInterpFlipbookTechnique", "Fighter flipbook sprite does not have the correctg shader technique");
             Fighter.FlipbookSprite.TextureName = flipbookAnim.Filename;
             Fighter.FlipbookSprite.TilesX = flipbookAnim.FramesX;
             Fighter.FlipbookSprite.TilesY = flipbookAnim.FramesY;
@@ -835,7 +835,7 @@ namespace Inversion2D
         {
             int layerSlotIndex = (int)EBodyLayer.Base;
             int animSlotIndex = (int)animSlot;
-            Logger.Assert(name == null || name.EndsWith("Lower"), "Base layer animation name does not contain 'Lower'", bUnconditional: false);
+            Logger.Assert(name == null || name.EndsWith("Lower"), "Base layer animation name does not contain 'Lower'");
             BlendAnimation(layerSlotIndex, animSlotIndex, name, targetWeight, weightBlendDuration);
         }
 
@@ -843,7 +843,7 @@ namespace Inversion2D
         {
             int layerSlotIndex = (int)EBodyLayer.Upper;
             int animSlotIndex = (int)animSlot;
-            Logger.Assert(name == null || name.EndsWith("Upper"), "Upper body animation name does not contain 'Upper'", bUnconditional: false);
+            Logger.Assert(name == null || name.EndsWith("Upper"), "Upper body animation name does not contain 'Upper'");
             BlendAnimation(layerSlotIndex, animSlotIndex, name, targetWeight, weightBlendDuration);
         }
 
@@ -883,10 +883,10 @@ namespace Inversion2D
             }
 
             // Every clip name must end in Lower or Upper, matching the layer it is played on.
-            Logger.Assert(name.EndsWith("Lower") || name.EndsWith("Upper"), "animation name does not specify Upper or Lower", bUnconditional: false);
+            Logger.Assert(name.EndsWith("Lower") || name.EndsWith("Upper"), "animation name does not specify Upper or Lower");
 
             // Animation2Name is cleared so the node plays this one clip and not a two-clip blend.
-            AnimStack.Layers[layerSlotIndex].Nodes.Data[animSlotIndex].NodeType = GameWork.Animation.AnimFilterNode.ENodeType.Animation;
+            AnimStack.Layers[layerSlotIndex].Nodes.Data[animSlotIndex].NodeType = GameWork.Animation.AnimFilterNode.ENodeType.BlendInAnim;
             AnimStack.Layers[layerSlotIndex].Nodes.Data[animSlotIndex].AnimationName = name;
             AnimStack.Layers[layerSlotIndex].Nodes.Data[animSlotIndex].Animation2Name = null;
 

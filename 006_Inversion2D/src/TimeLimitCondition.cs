@@ -5,7 +5,7 @@ namespace Inversion2D
 {
     public class TimeLimitCondition : GameLogicCondition
     {
-        [DiskSerializable, Editable( "" )]
+        [DiskSerializable, Editable]
         public double TimeLimit;
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace Inversion2D
             // nothing.
             for ( int i = 0; i < self.Actions.Length; ++i )
             {
-                ActionWiring action = self.Actions[i];
+                ScriptableAction action = self.Actions[i];
                 self.ProcessStimulus(world, EActionStimulusEvent.BeginTouch, ScriptableObject.ClassifySource(other), other);
             }
         }

@@ -97,7 +97,7 @@ namespace Inversion2D
                 Visual.Material.SetTextureParameter(@"SpriteTexture", Template.Texture);
             }
 
-            Visual.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.UI;
+            Visual.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.Regular;
         }
 
         public override void Destroy()

@@ -3,7 +3,7 @@ using System.Linq;
 using GameWork;
 using GameWork.Serialization;
 using Microsoft.Xna.Framework;
-using GameWork.PlaybackSystem;
+using static GameWork.PlaybackSystem;
 using Inversion2D.Physics;
 
 namespace Inversion2D

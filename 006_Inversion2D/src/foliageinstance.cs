@@ -73,7 +73,7 @@ namespace Inversion2D
         {
             if (null == ModelAsset)
             {
-                ModelAsset = ContentStreamer.GetContent<Model>(ModelName, EContentType.Model_XEngine, false);
+                ModelAsset = ContentStreamer.GetContent<Model>(ModelName, EContentType.Model, false);
                 if (null == ModelAsset)
                 {
                     return false;
@@ -263,18 +263,18 @@ namespace Inversion2D
             return new BoundingBox(new Vector3(min, 0.0f), new Vector3(max, 0.0f));
         }
 
-        public bool IsAllowed(GameWork.GameWorld world)
+        public bool IsAllowed(GameWorld world)
         {
             // Foliage is never run as an entity in the editor.
             return !EngineGlobalSettings.bEditor;
         }
 
-        public void EntityBegin(GameWork.GameWorld world)
+        public void EntityBegin(GameWorld world)
         {
             Init(world.TheArena);
         }
 
-        public void EntityUpdate(GameWork.GameWorld world, float deltaTime)
+        public void EntityUpdate(GameWorld world, float deltaTime)
         {
             if (bRustling)
             {
@@ -287,7 +287,7 @@ namespace Inversion2D
             }
         }
 
-        public void EntityEnd(GameWork.GameWorld world)
+        public void EntityEnd(GameWorld world)
         { }
         #endregion
 
@@ -300,7 +300,7 @@ namespace Inversion2D
 
         private void InitVisual()
         {
-            Visual.RenderFlags.SupportedRenderPasses = GameWork.Graphics.RenderCamera.ERenderPass.TransparentPass;
+            Visual.RenderFlags.SupportedRenderPasses = GameWork.Graphics.RenderCamera.ERenderPass.Regular;
             Visual.RenderFlags.Layer = Layer;
             Visual.bFlattenTo2D = true;
 
@@ -369,12 +369,12 @@ namespace Inversion2D
             if (!EngineGlobalSettings.bEditor)
             {
                 // Our special wind plant effect needs the model
-                ContentStreamer.LoadContent(ModelName, EContentType.Model_XEngine);
+                ContentStreamer.LoadContent(ModelName, EContentType.Model);
             }
             string texname = GetTextureName();
             if (texname != null && texname.Length != 0)
             {
-                ContentStreamer.LoadContent(texname, EContentType.Bitmap);
+                ContentStreamer.LoadContent(texname, EContentType.Texture);
             }
         }
 

@@ -41,6 +41,8 @@ namespace GameWork.Graphics
                 // have set the default in between; the value is rechecked under the write lock.
                 if (outVal == null)
                 {
+                    // Looked up before taking the write lock: GetFont's read lock would wait on it forever.
+                    BitmapFont fallbackFont = GetFont("Amaranth");
                     AccessController.BeginWrite(null);
                     if (FontList.Count > 0)
                     {
@@ -49,7 +51,7 @@ namespace GameWork.Graphics
 
                     if (_DefaultFont == null)
                     {
-                        _DefaultFont = GetFont("Amaranth");
+                        _DefaultFont = fallbackFont;
                     }
                     outVal = _DefaultFont;
                     AccessController.FinishWrite(null);

@@ -12,12 +12,10 @@ namespace GameWork.Graphics
     {
         public enum ERenderMode
         {
-            /// <summary>Each polygon filled as a fan from its first vertex.</summary>
-            Polygons,
+            /// <summary>Each polygon filled, as a fan of triangles from its first vertex.</summary>
+            TriangleList,
             /// <summary>Each polygon's vertices taken as a triangle strip.</summary>
             PolygonStrip,
-            /// <summary>Each polygon's vertices taken three at a time as triangles.</summary>
-            TriangleList,
             /// <summary>Each polygon's edges as lines, closed when bClosed.</summary>
             Wireframe,
             /// <summary>Polygons filled, with their edges drawn over them.</summary>
@@ -143,15 +141,6 @@ namespace GameWork.Graphics
 
                 switch (RenderMode)
                 {
-                    case ERenderMode.TriangleList:
-                        for (int i = 0; i + 2 < n; i += 3)
-                        {
-                            TriangleVerts.Add(poly[i]);
-                            TriangleVerts.Add(poly[i + 1]);
-                            TriangleVerts.Add(poly[i + 2]);
-                        }
-                        break;
-
                     case ERenderMode.PolygonStrip:
                         for (int i = 0; i + 2 < n; ++i)
                         {
@@ -162,7 +151,7 @@ namespace GameWork.Graphics
                         }
                         break;
 
-                    case ERenderMode.Polygons:
+                    case ERenderMode.TriangleList:
                     case ERenderMode.WireframeFilled:
                         for (int i = 1; i + 1 < n; ++i)
                         {

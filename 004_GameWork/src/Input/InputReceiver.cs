@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -8,8 +9,8 @@ namespace GameWork.Input
 {
     /// <summary>
     /// Base of everything that consumes a local user's input. Each frame the user's input state
-    /// runs through this receiver's InputStateMachine (Data/In/&lt;GetShortName()&gt;.ism), which
-    /// queues named events; ProcessInputEventQueue hands them to HandleEvent.
+    /// runs through this receiver's InputStateMachine, which queues named events;
+    /// ProcessInputEventQueue hands them to HandleEvent.
     /// </summary>
     public abstract class InputReceiver
     {
@@ -18,19 +19,34 @@ namespace GameWork.Input
         /// </summary>
         public int ClassInstanceIndex = -1;
         public bool bAllowKeyboardInput = true;
-        public InputStateMachine StateMachine;
+
+        /// <summary>
+        /// Loaded from Data/In/&lt;GetShortName()&gt;.ism on first use, so receivers that never take
+        /// player input (AI controllers) need no file.
+        /// </summary>
+        public InputStateMachine StateMachine
+        {
+            get
+            {
+                if (null == LoadedStateMachine)
+                {
+                    Interlocked.CompareExchange(ref LoadedStateMachine, new InputStateMachine(this), null);
+                }
+                return LoadedStateMachine;
+            }
+        }
+        private InputStateMachine LoadedStateMachine;
 
         private bool bEnabled;
         private Queue<InputReceiverEvent> EventQueue = new Queue<InputReceiverEvent>();
 
         public InputReceiver()
         {
-            StateMachine = new InputStateMachine(this);
         }
 
         public InputReceiver(InputStateMachineArchetype archetype)
         {
-            StateMachine = new InputStateMachine(this, archetype);
+            LoadedStateMachine = new InputStateMachine(this, archetype);
         }
 
         /// <summary>

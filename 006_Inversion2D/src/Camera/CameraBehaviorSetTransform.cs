@@ -2,19 +2,9 @@ namespace Inversion2D.Camera
 {
     using System;
     using GameWork;
-    using GameWork.Core.Commands.Interfaces;
-    using GameWork.Core.Commands.Serialization;
-    using GameWork.Core.Interfaces;
-    using GameWork.FixedPoint;
-    using GameWork.Core.States.Simulation;
-    using GameWork.Core.States;
-    using GameWork.Core.States.Interfaces;
-    using GameWork.Metrics;
     using Microsoft.Xna.Framework;
     using GameWork.Graphics;
-    using GameWork.Graphics.Interfaces;
     using GameWork.Input;
-    using GameWork.Input.Interfaces;
     using Microsoft.Xna.Framework.Graphics;
     /// <summary>
     /// Each update moves the camera a fraction of the way toward ViewMatrix, then snaps to it once

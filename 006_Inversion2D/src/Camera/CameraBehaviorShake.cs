@@ -28,7 +28,7 @@ namespace Inversion2D.Camera
 				float rotOffsetShake = 0f;
 
 				float dist = (camera.Data.GetOrigin() - Shakes[index].Origin).Length() / Shakes[index].Radius;
-				float progress = Shakes[index].ElapsedTime / Shakes[index].Duration;
+				float progress = (float)(Shakes[index].ElapsedTime / Shakes[index].Duration);
 
 				double iT			= Shakes[index].ElapsedTime;
 				// Each axis has its own time offset so the three sine waves are out of phase. For

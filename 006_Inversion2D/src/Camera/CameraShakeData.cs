@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using GameWork.Core.Threading;
 
 // NCrunch pragmas
 #pragma warning disable 1591   // Disable "missing XML comment" warning

@@ -1,15 +1,12 @@
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using GameWork;
-using GameWork.GUI;
 using GameWork.Input;
 using GameWork.Serialization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using MenuItem = System.Windows.Forms.MenuItem;
 using Padding = System.Windows.Forms.Padding;
-using WaitForm = GameWork.GUI.WaitForm;
-using TabPane = GameWork.GUI.Widgets.TabPane;
 
 namespace Inversion2D.GUI
 {

@@ -129,7 +129,7 @@ namespace Inversion2D.GameLaunching
 
         public void SetDefaultCampaignValues()
         {
-            SessionType = ESessionType.Offline;
+            SessionType = ESessionType.Local;
             GameType = EGameType.OldCampaign;
             MaxPlayers = Multiplayer.ENumPlayers.One;
             LevelName = null;
@@ -137,7 +137,7 @@ namespace Inversion2D.GameLaunching
 
         public void SetDefaultDeathmatchValues()
         {
-            SessionType = ESessionType.Offline;
+            SessionType = ESessionType.Local;
             GameType = EGameType.Deathmatch;
             // These option values are overwritten by the new GameLogicOptions assigned below, so
             // the fresh defaults are what remains.
@@ -166,7 +166,7 @@ namespace Inversion2D.GameLaunching
 
         public void SetDefaultTeamDeathmatchValues()
         {
-            SessionType = ESessionType.Offline;
+            SessionType = ESessionType.Local;
             GameType = EGameType.TeamDeathmatch;
             GameOptions.ScoreLimit = 15;
             GameOptions.ScoringMode = EScoringMode.Points;
@@ -191,7 +191,7 @@ namespace Inversion2D.GameLaunching
 
         public void SetDefaultCaptureTheFlagValues()
         {
-            SessionType = ESessionType.Offline;
+            SessionType = ESessionType.Local;
             GameType = EGameType.CaptureTheFlag;
             MaxPlayers = Multiplayer.ENumPlayers.Four;
             LevelName = null;
@@ -205,7 +205,7 @@ namespace Inversion2D.GameLaunching
 
         public void SetDefaultSoccerValues()
         {
-            SessionType = ESessionType.Offline;
+            SessionType = ESessionType.Local;
             GameType = EGameType.Soccer;
             MaxPlayers = Multiplayer.ENumPlayers.Four;
             LevelName = null;

@@ -13,7 +13,11 @@ namespace Inversion2D.GameLaunching
         CaptureTheFlag,
         PreventEscape,
         NoneShallPass,
-        Soccer
+        Soccer,
+        /// <summary>
+        /// No game type chosen; Inventory hides the ammo HUD for it.
+        /// </summary>
+        None
     }
 	
 	/// <summary>

@@ -1,6 +1,4 @@
-using GameWork.Core.Commands;
 using GameWork.Serialization;
-using GameWork.Steam;
 
 namespace GameWork
 {

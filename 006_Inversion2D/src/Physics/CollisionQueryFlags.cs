@@ -45,6 +45,15 @@ namespace Inversion2D.Physics
         Arena                       = StaticGeometry
                                     | DynamicGeometry,
         Flags                       = 1 << 11,
-        Decorative                  = 1 << 12
+        Decorative                  = 1 << 12,
+        None                        = 0,
+        /// <summary>
+        /// Every kind of object and every layer; the query modifier bit is not included.
+        /// </summary>
+        All                         = Fighters | PhysObjects | Pickups | AllLayers | Arena | Flags | Decorative,
+        /// <summary>
+        /// What a plain query hits: fighters, physics objects and the arena, on every layer.
+        /// </summary>
+        Default                     = AllBlockers | AllLayers
     }
 }

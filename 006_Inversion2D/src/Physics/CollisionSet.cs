@@ -1,9 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
-using Inversion2D.AI;
-using Inversion2D.DataDriven;
 using GameWork;
 using GameWork.Collision;
-using GameWork.CustomCollections;
 using GameWork.Geometry;
 using GameWork.Threading;
 using GameWork.Types;
@@ -93,7 +90,7 @@ namespace Inversion2D.Physics
 					{
 						// Level AI fighters are tested only when the query also carries the
 						// LevelAI flag; other fighters need only the Fighters flag.
-						CollisionQueryFlags layerFlags = ( f.Controller.bLevelAI ) ? CollisionQueryFlags.LevelAI : CollisionQueryFlags.Fighters;
+						CollisionQueryFlags layerFlags = ( f.Controller.bLevelAI ) ? CollisionQueryFlags.AiFighters : CollisionQueryFlags.Fighters;
 
 						if( ( query.Flags & layerFlags ) != 0 )
 						{
@@ -167,7 +164,7 @@ namespace Inversion2D.Physics
 
 			if( ( query.Flags & CollisionQueryFlags.Arena ) != 0 )
 			{
-				TheArena.BlockOverlapCheck( query.Mesh, query.Flags, ( ( int )query.Flags & ( int )CollisionQueryFlags.Top ) != 0, ( ( int )query.Flags & ( int )CollisionQueryFlags.Side ) != 0, ( bOneResultPerObject ) ? null : outPlanes );
+				TheArena.BlockOverlapCheck( query.Mesh, query.Flags, ( ( int )query.Flags & ( int )CollisionQueryFlags.StaticGeometry ) != 0, ( ( int )query.Flags & ( int )CollisionQueryFlags.DynamicGeometry ) != 0, ( bOneResultPerObject ) ? null : outPlanes );
 			}
 
 			if( ( query.Flags & CollisionQueryFlags.Fighters ) != 0 )
@@ -541,7 +538,7 @@ namespace Inversion2D.Physics
 							bFoundResult = true;
 							// Pushing the victim out of an object it is not attached to also
 							// detaches it from its current parent.
-							if( !victim.IsAttachedTo( p.Object ) )
+							if( !victim.IsAttachedTo( p.Object, false ) )
 							{
 								victim.Detach();
 							}
@@ -574,7 +571,7 @@ namespace Inversion2D.Physics
 					{
 						// Generally we only get into this state if the victim is already embedded into a wall. 
 						// All of that being the case, let's use a radical backout, we check all directions until we find one that solves our problem:)
-						victim.Move( world, CollisionQueryFlags.Top | CollisionQueryFlags.Side | checkLayers, Matrix.CreateTranslation( originalMat.Translation - victim.GetTransform().Translation ),
+						victim.Move( world, CollisionQueryFlags.StaticGeometry | CollisionQueryFlags.DynamicGeometry | checkLayers, Matrix.CreateTranslation( originalMat.Translation - victim.GetTransform().Translation ),
 							false );
 					}
 				}

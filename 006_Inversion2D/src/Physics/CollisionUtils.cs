@@ -1,8 +1,9 @@
 using System;
 using System.Linq;
+using GameWork;
 using GameWork.Graphics;
-using GameWork.Console;
 using GameWork.Collision;
+using GameWork.Geometry;
 
 using Microsoft.Xna.Framework;
 
@@ -244,7 +245,7 @@ namespace Inversion2D.Physics
 
                     // Level-AI fighters need the AI flag in the query and others need the Player
                     // flag.
-                    CollisionQueryFlags playerOrAi = fighter.Controller.bLevelAI ? CollisionQueryFlags.AI : CollisionQueryFlags.Player;
+                    CollisionQueryFlags playerOrAi = fighter.Controller.bLevelAI ? CollisionQueryFlags.AiFighters : CollisionQueryFlags.PlayerFighters;
                     if (0 == (flags & playerOrAi))
                     {
                         return false;

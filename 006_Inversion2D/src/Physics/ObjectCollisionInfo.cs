@@ -1,6 +1,5 @@
 using System;
 using GameWork.Graphics;
-using GameWork.Console;
 using GameWork.Collision;
 
 using Microsoft.Xna.Framework;

@@ -10,7 +10,7 @@ namespace Inversion2D.ThreadMessages
 	public class BeginGameMessage : ThreadMessage
 	{
 		public BeginGameMessage(EThreadID sourceThread)
-			: base((int)EThreadMessageType.BeginGame, (int)sourceThread, (int)EThreadID.Game)
+			: base((int)EThreadMessageTypes.GameBegin, (int)sourceThread, (int)EThreadID.Simulation)
 		{
 		}
 	}

@@ -1,4 +1,3 @@
-using GameWork.Core.Threading;
 using GameWork;
 
 namespace Inversion2D.ThreadMessages

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using GameWork.Threading;
-using GameWork.Loading;
 using Inversion2D.GameLaunching;
 using GameWork;
 using GameWork.Types;

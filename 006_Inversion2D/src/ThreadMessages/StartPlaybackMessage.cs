@@ -16,7 +16,7 @@ namespace Inversion2D.ThreadMessages {
         /// its own.
         /// </summary>
         public StartPlaybackMessage(string filename, int matchIndex, int sourceThreadID, bool exitOnInput)
-            : base(12, sourceThreadID, GameWork.Threading.ThreadMessage.EMsgPriority.Normal) {
+            : base(12, sourceThreadID, (int)GameWork.Threading.EThreadID.Simulation) {
             PlaybackFilename = filename;
             MatchIndex = matchIndex;
             bExitOnInput = exitOnInput;

@@ -7,7 +7,7 @@ namespace Inversion2D.ThreadMessages
         /// <summary>
         /// Sent from the UI thread to the render thread.
         /// </summary>
-        public UIExitGameMessage() : base(ThreadMessageId.UI_EXIT_GAME, ThreadRefIndex.UI, ThreadRefIndex.RENDER)
+        public UIExitGameMessage() : base((int)EThreadMessageTypes.UIExitGame, (int)EThreadID.UI, (int)EThreadID.Simulation)
         {
         }
     }

@@ -15,7 +15,7 @@ namespace Inversion2D.ThreadMessages {
         /// The base is given 9 and 3, fixed here, so callers cannot choose either value.
         /// </summary>
         public UIKillPlayerMessage(Microsoft.Xna.Framework.PlayerIndex player, bool restartArena)
-            : base(9, 3, GameWork.Threading.ThreadMessage.EMsgPriority.Normal) {
+            : base(9, 3, (int)GameWork.Threading.EThreadID.Simulation) {
             PlayerToKill = player;
             bRestartArena = restartArena;
         }

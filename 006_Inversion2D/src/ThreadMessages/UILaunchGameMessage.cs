@@ -9,7 +9,7 @@ namespace Inversion2D.ThreadMessages
         /// <summary>
         /// Carries the launch parameters from the UI thread to the render thread.
         /// </summary>
-        public UILaunchGameMessage(GameLaunching.GameLaunchParameters glp) : base(ThreadMessageId.UI_LAUNCH_GAME, ThreadRefIndex.UI, ThreadRefIndex.RENDER)
+        public UILaunchGameMessage(GameLaunching.GameLaunchParameters glp) : base((int)EThreadMessageTypes.GameLaunch, (int)EThreadID.UI, (int)EThreadID.Simulation)
         {
             LaunchParams = glp;
         }

@@ -1,12 +1,11 @@
 using GameWork;
-using GameWork.Core;
 using GameWork.Graphics;
-using GameWork.Math3D;
 using GameWork.Serialization;
+using Serialization = GameWork.Serialization;
 
 using Microsoft.Xna.Framework;
 
-namespace ZensaZa
+namespace Inversion2D
 {
 	[ EditorVisible ]
 	public class AddTeamPointsAction : ScriptableAction

@@ -1,13 +1,10 @@
 using GameWork.Collision;
 
 using GameWork;
-using GameWork.Core;
-using GameWork.Math3D;
-using GameWork.Console;
 
 using Microsoft.Xna.Framework;
 
-namespace ZensaZa
+namespace Inversion2D
 {
 
 /// <summary>
@@ -30,4 +27,4 @@ public struct ArenaCollisionResult
         public int EdgeIndex;
 }
 
-}// ns ZensaZa
+}// ns Inversion2D

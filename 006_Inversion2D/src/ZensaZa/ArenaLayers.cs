@@ -2,12 +2,10 @@ using System;
 using System.Linq;
 
 using GameWork;
-using GameWork.Core;
 using GameWork.Streaming;
 using GameWork.Serialization;
-using GameWork.Editor;
 
-namespace ZensaZa
+namespace Inversion2D
 {
 public class ArenaLayers
 {
@@ -29,4 +27,4 @@ public class ArenaLayers
         }
 }// class ArenaLayers
 
-}//namespace ZensaZa
+}//namespace Inversion2D

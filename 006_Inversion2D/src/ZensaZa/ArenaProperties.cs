@@ -1,23 +1,18 @@
 using GameWork;
 using GameWork.Collision;
-using GameWork.Console;
 using GameWork.Graphics;
-using GameWork.Mutable;
 using GameWork.UI;
 
 using Color = Microsoft.Xna.Framework.Color;
-using ZensaZa.Serialization;
 using GameWork.Streaming;
 using GameWork.Audio;
-using GameWork.Math3D;
-using ZensaZa.Environments;
-using ZensaZa.Camera;
+using Inversion2D.Camera;
 
 using Microsoft.Xna.Framework;
 using GameWork.Serialization;
-using GameWork.CameraSystem;
+using Serialization = GameWork.Serialization;
 
-namespace ZensaZa
+namespace Inversion2D
 {
 /// <summary>
 /// Per-arena settings saved to disk with the level and changeable in the editor.
@@ -112,7 +107,7 @@ public class ArenaProperties
         /// A zero vector by default.
         /// </summary>
         [ Editable, Serialization.DiskSerializable ]
-        public Vector2               ScreenWrapBounds = RConstants.C_ZeroVector2;
+        public Vector2               ScreenWrapBounds = Vector2.Zero;
 
         [ Editable, Serialization.DiskSerializable ]
         public EScreenWrapShape        ScreenWrapShape = EScreenWrapShape.Rectangular;
@@ -130,4 +125,4 @@ public class ArenaProperties
         }
 }
 
-}//ns ZensaZa
+}//ns Inversion2D

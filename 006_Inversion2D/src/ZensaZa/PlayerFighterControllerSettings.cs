@@ -1,7 +1,6 @@
 using GameWork.Serialization;
-using GameWork.Console;
 
-namespace ZensaZa
+namespace Inversion2D
 {
 	public class PlayerFighterControllerSettings : FighterControllerSettings
 	{
@@ -23,5 +22,11 @@ namespace ZensaZa
 
 		[ DiskSerializable ]
 		public float JumpQueueDuration = 0.15f;
+
+		// Players get their owner and world from Player.cs, which builds the controller itself.
+		public override FighterController CreateController()
+		{
+			return new PlayerFighterController( null, null, this );
+		}
 	}
 }

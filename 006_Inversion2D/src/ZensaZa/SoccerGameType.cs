@@ -2,24 +2,19 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 using GameWork;
-using GameWork.Core;
-using GameWork.Math3D;
 
 using GameWork.Collision;
 using GameWork.Graphics;
-using GameWork.Console;
 using GameWork.Streaming;
 using GameWork.UI;
 using GameWork.Serialization;
 using GameWork.Audio;
-using GameWork.CameraSystem;
 
-using ZensaZa.Effects;
-using ZensaZa.GameLaunching;
-using ZensaZa.Physics;
-using ZensaZa.Camera;
+using Inversion2D.GameLaunching;
+using Inversion2D.Physics;
+using Inversion2D.Camera;
 
-namespace ZensaZa
+namespace Inversion2D
 {
     /// <summary>
     /// Soccer mode on top of team deathmatch: one ball, two goals, and a point for the team
@@ -50,7 +45,7 @@ namespace ZensaZa
             // Clears the inherited completion conditions so only the score and time limits below
             // can end the round.
             rules.RoundCompletionConditions.Count = 0;
-            rules.AddCondition( new TeamScoreCondition( GameGlobalSettings.GameOptions.ScoreLimit, ELogicOperator.Or, bPerTeam: false ) );
+            rules.AddCondition( new TeamScoreCondition( GameGlobalSettings.GameOptions.ScoreLimit, ELogicOperator.Or, countKills: false ) );
             rules.AddCondition( new TimeLimitCondition( GameGlobalSettings.GameOptions.TimeLimit, ELogicOperator.Or ) );
             return rules;
         }
@@ -137,7 +132,7 @@ namespace ZensaZa
 
         private void SpawnBall( GameWorld world )
         {
-            TheBall.Spawn( ref SoccerBallTemplate, Matrix.Identity, Vector3.Zero, Vector3.Zero, world );
+            TheBall.Spawn( ref SoccerBallTemplate, Matrix.Identity, Vector3.Zero, Vector3.Zero, world, null );
             PickupSpawnSys.SpawnPickupEffects( world, TheBall.Transform );
 
             BallInactiveTime = 0.0f;
@@ -242,7 +237,7 @@ namespace ZensaZa
 
             // Stops the ball from querying pickups and structures while keeping every other
             // collision query.
-            TheBall.QueryFlags = CollisionQueryFlags.All & ~( CollisionQueryFlags.Pickup | CollisionQueryFlags.Structure );
+            TheBall.QueryFlags = CollisionQueryFlags.All & ~( CollisionQueryFlags.Pickups | CollisionQueryFlags.Decorative );
         }
 
         private ProjectileTemplate CreateBallTemplate( Vector2 normalizedSize, string texName, string name )
@@ -299,7 +294,7 @@ namespace ZensaZa
             points[6] = new Vector3( -size.X, 0.0f, 0.0f );
             points[7] = new Vector3( -size.X * 0.707f, -size.Y * 0.707f, 0.0f );
 
-            CollisionMesh mesh = new CollisionMesh( CollisionMesh.EFlags.Normals, Matrix.Identity, points );
+            CollisionMesh mesh = new CollisionMesh( Matrix.Identity, points, false );
             template.CollisionMesh = mesh;
 
             template.SpriteSize = size * 2.0f;

@@ -2,19 +2,15 @@ using System;
 using System.Linq;
 
 using GameWork;
-using GameWork.Core;
 using GameWork.Collision;
 using GameWork.Graphics;
-using GameWork.Math3D;
-using GameWork.GUI;
-using GameWork.Console;
 using GameWork.Streaming;
 using GameWork.Serialization;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-namespace ZensaZa.Graphics
+namespace Inversion2D.Graphics
 {
 	/// <summary>
 	/// A six-bone 2D stick skeleton, scaled by SkeletonSize.
@@ -67,7 +63,7 @@ namespace ZensaZa.Graphics
 				// the root.
 				bone.ParentIndex = -1;
 				bone.Length      = 0.3f * SkeletonSize;
-				bone.Angle       = RConstants.C_PiOver2;
+				bone.Angle       = MathHelper.PiOver2;
 			}
 
 			// Left Leg
@@ -76,7 +72,7 @@ namespace ZensaZa.Graphics
 
 				bone.ParentIndex = -1;
 				bone.Length      = 0.5f * SkeletonSize;
-				bone.Angle       = RConstants.C_Pi * -( 0.5f + 0.15f * W );
+				bone.Angle       = MathHelper.Pi * -( 0.5f + 0.15f * W );
 			}
 
 			// Right Leg
@@ -85,7 +81,7 @@ namespace ZensaZa.Graphics
 
 				bone.ParentIndex = -1;
 				bone.Length      = 0.5f * SkeletonSize;
-				bone.Angle       = RConstants.C_Pi * -( 0.5f - 0.15f * W );
+				bone.Angle       = MathHelper.Pi * -( 0.5f - 0.15f * W );
 			}
 
 			// Left Arm
@@ -96,7 +92,7 @@ namespace ZensaZa.Graphics
 				// the torso at pi/2 the left arm is also at pi/2 and the right arm at -pi/2.
 				bone.ParentIndex = 0;
 				bone.Length      = 0.35f * SkeletonSize;
-				bone.Angle       = RConstants.C_Pi - Bones[ (int)EFighterBone.Torso ].Angle;
+				bone.Angle       = MathHelper.Pi - Bones[ (int)EFighterBone.Torso ].Angle;
 			}
 
 			// Right Arm
@@ -115,7 +111,7 @@ namespace ZensaZa.Graphics
 				bone.ParentIndex = 0;
 				bone.Length      = 0.14f * SkeletonSize;
 				// This works out to 0, so the neck lies along its parent's direction.
-				bone.Angle       = RConstants.C_Pi - RConstants.C_Pi;
+				bone.Angle       = MathHelper.Pi - MathHelper.Pi;
 			}
 
 		}
