@@ -1,5 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using GameWork.Geometry;
 
 namespace GameWork.Graphics
 {
@@ -8,6 +9,78 @@ namespace GameWork.Graphics
     /// </summary>
     public static class MeshHelpers
     {
+        /// <summary>
+        /// How curve index ranges run over the control points.
+        /// </summary>
+        public enum EdgeCurveMode
+        {
+            /// <summary>
+            /// The points form a ring: a range may wrap past the last point, and a range whose
+            /// start equals its end covers the whole ring.
+            /// </summary>
+            Circular,
+        }
+
+        /// <summary>
+        /// Bakes curves into points: the run of edges each curve range covers is replaced by the
+        /// corner-cut smoothing of BezierCurve, whose end points stay where they are (so a curve of
+        /// a single edge stays straight). Points outside every curve are kept.
+        /// </summary>
+        public static DynamicArray<Vector3> ExpandCurves(DynamicArray<Vector3> controlPoints, DynamicArray<MeshLineSegment> curves, EdgeCurveMode mode)
+        {
+            int numPoints = controlPoints.Count;
+            int[] curveEndAt = new int[numPoints];
+            for (int i = 0; i < numPoints; ++i)
+            {
+                curveEndAt[i] = -1;
+            }
+            // The walk starts where no curve is in progress: after a range that wraps, if any.
+            int start = 0;
+            for (int c = 0; c < curves.Count; ++c)
+            {
+                curveEndAt[curves[c].StartIndex] = curves[c].EndIndex;
+                if (curves[c].EndIndex <= curves[c].StartIndex)
+                {
+                    start = curves[c].EndIndex;
+                }
+            }
+
+            DynamicArray<Vector3> result = new DynamicArray<Vector3>(numPoints);
+            int walked = 0;
+            int index = start;
+            while (walked < numPoints)
+            {
+                int end = curveEndAt[index];
+                if (end < 0)
+                {
+                    result.Add(controlPoints[index]);
+                    ++walked;
+                    index = (index + 1) % numPoints;
+                    continue;
+                }
+
+                int runLength = (end - index + numPoints) % numPoints;
+                if (0 == runLength)
+                {
+                    runLength = numPoints;
+                }
+                DynamicArray<Vector3> run = new DynamicArray<Vector3>(runLength + 1);
+                for (int k = 0; k <= runLength; ++k)
+                {
+                    run.Add(controlPoints[(index + k) % numPoints]);
+                }
+                // The run's last point is the next run's first, so it is not added here.
+                BezierCurve smoothed = new BezierCurve(run);
+                for (int k = 0; k < smoothed.CurvePoints.Count - 1; ++k)
+                {
+                    result.Add(smoothed.CurvePoints[k]);
+                }
+                walked += runLength;
+                index = end;
+            }
+            return result;
+        }
+
         /// <summary>
         /// Sphere holding every mesh of the model, each mesh's sphere placed by its bone's absolute
         /// transform (the bone's transform times those of its parents).

@@ -1,0 +1,95 @@
+using System.IO;
+using GameWork.Serialization;
+using Xunit;
+
+namespace GameWork.Tests
+{
+    public class SerializationTests
+    {
+        static GraphicsConfig MakeSettings()
+        {
+            GraphicsConfig settings = new GraphicsConfig();
+            settings.ScreenWidth = 1280;
+            settings.ScreenHeight = 720;
+            settings.FullScreen = false;
+            settings.bShowHUD = false;
+            settings.TitleSafeZonePercentage = 3.5f;
+            settings.Gamma = 1.25f;
+            return settings;
+        }
+
+        static void AssertSameSettings(GraphicsConfig expected, GraphicsConfig actual)
+        {
+            Assert.Equal(expected.ScreenWidth, actual.ScreenWidth);
+            Assert.Equal(expected.ScreenHeight, actual.ScreenHeight);
+            Assert.Equal(expected.FullScreen, actual.FullScreen);
+            Assert.Equal(expected.bShowHUD, actual.bShowHUD);
+            Assert.Equal(expected.TitleSafeZonePercentage, actual.TitleSafeZonePercentage);
+            Assert.Equal(expected.Gamma, actual.Gamma);
+        }
+
+        [Fact]
+        public void XmlConfigRoundTrip()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "GameWorkTests_Graphics.xml");
+            GraphicsConfig settings = MakeSettings();
+            ConfigSettings.WriteConfig(settings, path);
+
+            GraphicsConfig loaded = ConfigSettings.LoadConfig<GraphicsConfig>(path);
+
+            Assert.NotNull(loaded);
+            Assert.NotSame(settings, loaded);
+            AssertSameSettings(settings, loaded);
+        }
+
+        [Fact]
+        public void BinaryRoundTrip()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "GameWorkTests_Graphics.bin");
+            GraphicsConfig settings = MakeSettings();
+            using (FileStream file = File.Create(path))
+            {
+                DiskBinarySerializer writer = new DiskBinarySerializer(file, true);
+                writer.RecordAssetReferences(settings);
+                writer.WriteAssetReferences();
+                writer.Serialize(settings, true);
+                writer.Close();
+            }
+
+            GraphicsConfig loaded;
+            using (FileStream file = File.OpenRead(path))
+            {
+                DiskBinarySerializer reader = new DiskBinarySerializer(file, false);
+                loaded = (GraphicsConfig)reader.Serialize(new GraphicsConfig(), true);
+                reader.Close();
+            }
+
+            AssertSameSettings(settings, loaded);
+        }
+
+        [Fact]
+        public void TextRoundTrip()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "GameWorkTests_Graphics.txt");
+            GraphicsConfig settings = MakeSettings();
+            using (FileStream file = File.Create(path))
+            {
+                DiskTextSerializer writer = new DiskTextSerializer(file, true);
+                writer.RecordAssetReferences(settings);
+                writer.WriteAssetReferences();
+                writer.Serialize(settings, true);
+                writer.Close();
+            }
+
+            GraphicsConfig loaded;
+            using (FileStream file = File.OpenRead(path))
+            {
+                DiskTextSerializer reader = new DiskTextSerializer(file, false);
+                loaded = (GraphicsConfig)reader.Serialize(new GraphicsConfig(), true);
+                reader.Close();
+            }
+
+            AssertSameSettings(settings, loaded);
+        }
+    }
+}
