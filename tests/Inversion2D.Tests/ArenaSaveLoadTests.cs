@@ -12,7 +12,11 @@ namespace Inversion2D.Tests
         {
             using (FileStream file = new FileStream(filename, FileMode.Create, FileAccess.Write))
             {
-                DiskSerializer serializer = new DiskBinarySerializer(file, true);
+                DiskSerializer serializer = null;
+                if (filename.EndsWith(".inv"))
+                    serializer = new DiskBinarySerializer(file, true);
+                else if (filename.EndsWith(".txt"))
+                    serializer = new DiskTextSerializer(file, true);
                 serializer.RecordAssetReferences(arena);
                 serializer.WriteAssetReferences();
                 serializer.Serialize(arena, true);
@@ -20,10 +24,11 @@ namespace Inversion2D.Tests
             }
         }
 
-        [Fact]
-        public void AnArenaWrittenByTheEditorLoadsBack()
+        [Theory]
+        [InlineData(".inv")]
+        [InlineData(".txt")]
+        public void AnArenaWrittenByTheEditorLoadsBack(string extension)
         {
-            const string extension = ".inv";
             var tw = new TestWorld();
             tw.Arena.Properties.FighterLayer = 200;
             tw.AddSpawnPoint(new Vector2(3, 4), ESpawnPointTeam.RedTeam, ESpawnPointSupportedType.PlayerFighter);

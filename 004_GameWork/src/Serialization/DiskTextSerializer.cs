@@ -364,11 +364,10 @@ namespace GameWork.Serialization
 			if (bWritable)
 			{
 				WriteIndentation();
-				Writer.Write(val + " ");
+				Writer.Write(val.ToString(CultureInfo.InvariantCulture) + " ");
 				return val;
 			}
-			// Parsing uses the invariant culture; the written text comes from the current
-			// culture's ToString.
+			// Written and parsed in the invariant culture.
 			return float.Parse(ReaderNextToken(), CultureInfo.InvariantCulture);
 		}
 
@@ -377,7 +376,7 @@ namespace GameWork.Serialization
 			if (bWritable)
 			{
 				WriteIndentation();
-				Writer.Write(val + " ");
+				Writer.Write(val.ToString(CultureInfo.InvariantCulture) + " ");
 				return val;
 			}
 			return double.Parse(ReaderNextToken(), CultureInfo.InvariantCulture);
@@ -457,13 +456,14 @@ namespace GameWork.Serialization
 
 			// for strings which might contain spaces, we differentiate the end with a new line
 			string foundString = "";
-			// Blank lines are skipped and the result is trimmed, so leading indentation and empty
-			// lines never become part of a read string.
+			// Empty lines are skipped and the result is trimmed, so leading indentation never
+			// becomes part of a read string; an indented line holding only its indentation is an
+			// empty string.
 			while (foundString.Length == 0) // loop until we find something of length
 			{
 				foundString = Reader.ReadLine();
-				foundString = foundString.Trim();
 			}
+			foundString = foundString.Trim();
 
 			return foundString;
 		}
