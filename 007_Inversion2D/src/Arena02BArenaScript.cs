@@ -25,7 +25,7 @@ namespace Inversion2D
                 Arena.CollisionBlock Block = world.TheArena.Blocks[i];
                 // Only pattern blocks stop drawing; their collision is untouched, since only the
                 // render passes of the debug drawer change.
-                if ((Block.Flags & CollisionBlock.ECollisionBlockFlags.IsPattern) != 0)
+                if ((Block.Flags & Arena.CollisionBlock.EBlockFlags.TriggerZone) != 0)
                 {
                     // stop rendering the grid
                     Block.DebugDrawer.Collisuals.RenderFlags.SupportedRenderPasses = GameWork.Graphics.RenderCamera.ERenderPass.None;

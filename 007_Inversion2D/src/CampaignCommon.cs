@@ -1,7 +1,7 @@
 using System;
 
 using Inversion2D.MainLoop;
-using Inversion2D.Mutators;
+using static Inversion2D.Mutators;
 using GameWork;
 using GameWork.UI;
 using Microsoft.Xna.Framework;
@@ -11,15 +11,6 @@ using Inversion2D.UI;
 
 namespace Inversion2D
 {
-    /// <summary>
-    /// An arena's name and its index in an arena cache.
-    /// </summary>
-    public struct CampaignArenaInfo
-    {
-        public string Name;
-        public Int32 CacheIndex;
-    }
-
     public struct CampaignBookInfo
     {
         public DynamicArray<CampaignArenaInfo> ArenaList;
@@ -32,14 +23,6 @@ namespace Inversion2D
         {
             ArenaList = new DynamicArray<CampaignArenaInfo>();
         }
-    }
-
-    public enum ECampaignChallenge
-    {
-        INVALID,
-        CAMPAIGN_LEVEL,
-        RANDOM_OPTIONS,
-        MULTIARENA_DIRECTORY,
     }
 
     public struct ChallengeCharacterInfo
@@ -65,9 +48,9 @@ namespace Inversion2D
         public ECampaignChallenge ChallengeType;
         public Inversion2D.GameLaunching.GameLaunchParameters LaunchParams;
         public Inversion2D.GameLaunching.GameLaunchParameters UnmutatedLaunchParams;
-        public Inversion2D.UI.CharacterSelectionDatabase CharacterDB;
+        public Inversion2D.CharacterSelectionDatabase CharacterDB;
         public DynamicArray<ChallengeCharacterInfo> Characters;
-        public GameWork.UI.EBotDifficulty AIBotDifficulty;
+        public Inversion2D.EBotDifficulty AIBotDifficulty;
         public Inversion2D.MainLoop.ArenaDesc Arena;
         public DynamicArray<Mutators.MutatorInfo> Mutators;
 

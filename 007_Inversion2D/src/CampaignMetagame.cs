@@ -2,13 +2,9 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using GameWork;
-using GameWork.Rendering;
 using GameWork.Input;
 using GameWork.UI;
 using GameWork.Types;
-using GameWork.Collision2D;
-using GameWork.Platformer2D;
-using GameWork.IO;
 using GameWork.Threading;
 using GameWork.Threading.Messages;
 using GameWork.Callbacks;
@@ -115,7 +111,7 @@ namespace Inversion2D
             Data.ArenaList = new DynamicArray<CampaignArenaInfo>();
 
             AddArenas(GameLaunching.EGameType.Deathmatch, InversionGameCode.DeathmatchArenaList);
-            AddArenas(GameLaunching.EGameType.Deathmatch2P, InversionGameCode.DeathmatchArenaList);
+            AddArenas(GameLaunching.EGameType.Deathmatch, InversionGameCode.DeathmatchArenaList);
             AddArenas(GameLaunching.EGameType.CaptureTheFlag, InversionGameCode.CTFArenaList);
             AddArenas(GameLaunching.EGameType.PreventEscape, InversionGameCode.EscapeArenaList);
             AddArenas(GameLaunching.EGameType.NoneShallPass, InversionGameCode.StalwartArenaList);
@@ -469,7 +465,7 @@ namespace Inversion2D
                         CharacterDefinition playerChar = PlayerCharacterDB.ChosenCharacters[ip].Asset;
 
                         // should be impossible for a player to choose two characters from the same slot
-                        newChallenge.AddCharacter(ip, playerChar, PlayerCharacterDB.FindSlot(playerChar), true);
+                        newChallenge.AddCharacter(ip, playerChar, PlayerCharacterDB.FindSlot(playerChar), true, ip);
                         playerCharCount++;
                     }
                 }
@@ -505,7 +501,7 @@ namespace Inversion2D
                 newChallenge.LaunchParams.bCampaign = true;
 
                 EFighterTeam friendlyTeam = newChallenge.Characters[0].CharDef.Asset.Team;
-                if (EFighterTeam.Neither == friendlyTeam)
+                if (EFighterTeam.None == friendlyTeam)
                 {
                     friendlyTeam = EFighterTeam.Red;
                 }
@@ -1331,7 +1327,7 @@ namespace Inversion2D
 
             // denote which game types we're going to support
             Data.AllowedGameTypeMask = (uint)(
-                (1u << (int)GameLaunching.EGameType.Deathmatch2P) |
+                (1u << (int)GameLaunching.EGameType.Deathmatch) |
                 (1u << (int)GameLaunching.EGameType.Deathmatch) |
                 (1u << (int)GameLaunching.EGameType.CaptureTheFlag) |
                 (1u << (int)GameLaunching.EGameType.PreventEscape) |
@@ -1424,7 +1420,7 @@ namespace Inversion2D
             InversionUserInterface.SetUnlockedCharacters(newUnlocked);
 
             GenericMessage messageResp = new GenericMessage("UnlockedCharactersList", newUnlocked,
-                                                EThreadID.RenderThread, EThreadID.UpdateThread);
+                                                EThreadID.UI, EThreadID.Simulation);
             ThreadMessageManager.GetManager().SendMessage(messageResp);
         }
 
@@ -1517,7 +1513,7 @@ namespace Inversion2D
         {
             private EFighterTeam Team;
 
-            public HordeTeamCharPredicate(int player, EFighterTeam team) : base(player)
+            public HordeTeamCharPredicate(int player, EFighterTeam team) : base(player, false)
             {
                 Team = team;
             }

@@ -1,7 +1,5 @@
 using GameWork;
 using GameWork.Input;
-using GameWork.Prefabs;
-using Cinder;
 namespace Inversion2D
 {
     class CannonJumping01ArenaScript : ArenaScript

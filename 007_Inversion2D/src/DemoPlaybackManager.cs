@@ -7,10 +7,9 @@ using GameWork;
 using GameWork.GameLoop;
 using GameWork.Graphics;
 using GameWork.Input;
-using GameWork.MiscMath;
+using static GameWork.MiscMath;
 using GameWork.Threading;
 using GameWork.Threading.Messages;
-using GameWork.Threading.Worker;
 
 using Inversion2D.GameLaunching;
 using Inversion2D.MainLoop;
@@ -157,7 +156,7 @@ namespace Inversion2D
 
             ThreadMessageManager messageManager = ThreadMessageManager.GetManager();
 
-            GenericMessage message = new GenericMessage("BeginDemoModePlayback", null, EThreadID.Main, EThreadID.Simulation);
+            GenericMessage message = new GenericMessage("BeginDemoModePlayback", null, EThreadID.Simulation, EThreadID.Simulation);
             messageManager.SendMessage(message);
 
             // When the sim thread receives that message it can post back the playback
@@ -273,7 +272,7 @@ namespace Inversion2D
 
             InversionGameCode gameCode = (InversionGameCode)Owner;
             if (gameCode.TheReplaySystem != null &&
-                EReplayMode.PlaybackGame == gameCode.TheReplaySystem.InitialMode &&
+                EReplayMode.Replay == gameCode.TheReplaySystem.InitialMode &&
                 gameCode.TheReplaySystem.IsPlayingBack() &&
                 bPlayingDemoModePlayback)
             {

@@ -1,7 +1,5 @@
 using System;
 using GameWork;
-using Inversion;
-using Inversion.Rendering;
 using Microsoft.Xna.Framework;
 
 namespace Inversion2D
@@ -27,11 +25,11 @@ namespace Inversion2D
 
                 // Only blocks carrying the surface aspect flag are hidden; others keep rendering
                 // as before.
-                if ( (block.Flags & ECollidable.SURFACE_ASPECT) != 0 )
+                if ( (block.Flags & Arena.CollisionBlock.EBlockFlags.Collision) != 0 )
                 {
                     // Rendering is switched off through the debug drawer's render flags, so it is
                     // the one drawable this script touches.
-                    block.DebugDrawer.Collisuals.RenderFlags.SupportedRenderPasses = GameWork.Graphics.RenderCamera.ERenderPass.NO_RENDER_PASS;//should really make this be it's own material class, rather than just dig through the debug drawing code to achieve this
+                    block.DebugDrawer.Collisuals.RenderFlags.SupportedRenderPasses = GameWork.Graphics.RenderCamera.ERenderPass.None;//should really make this be it's own material class, rather than just dig through the debug drawing code to achieve this
                 }
             }
         }

@@ -7,21 +7,17 @@ using System.IO;
 using System.Text;
 
 using GameWork;
-using GameWork.Collections;
 using GameWork.Geometry;
 using GameWork.Graphics;
 using GameWork.Input;
-using GameWork.Networking;
 using GameWork.NetWork;
 using GameWork.Streaming;
 using GameWork.UI;
 using GameWork.Performance;
 
 using GamePadState = Microsoft.Xna.Framework.Input.GamePadState;
-using ButtonState = GameWork.Input.ButtonState;
 using XButtons = Microsoft.Xna.Framework.Input.Buttons;
 
-using Inversion2D.Inversion2DMath;
 using Inversion2D.GameLaunching;
 
 namespace Inversion2D
@@ -85,7 +81,7 @@ namespace Inversion2D
             TheWorld.TheReplaySystem.SetWorld(TheWorld);
 
             GameScene = new Scene(simName + (SimulationCounter++) + ".GameScene");
-            GameScene.SpriteBatcher.RenderFlags.SupportedRenderPasses &= ~(RenderCamera.ERenderPass.EBloomPass);
+            GameScene.SpriteBatcher.RenderFlags.SupportedRenderPasses &= ~(RenderCamera.ERenderPass.PostProcess);
             PlayerTeams = teams;
 
             // Ensure deathmanager is in a reasonable state for a new simulation
@@ -118,7 +114,7 @@ namespace Inversion2D
                 }
             }
 
-            foreach (var fighter in TheWorld.CollisionWorld.Fighters)
+            foreach (Fighter fighter in TheWorld.CollisionWorld.Fighters)
             {
                 fighter.Controller.CancelQueuedSpawn();
             }
@@ -167,11 +163,11 @@ namespace Inversion2D
             // When not PLAYING, only INTERMISSION continues, and it first takes its status from
             // the game type. LOADING falls through unless the load is blocked. Every other status
             // returns here before anything is ticked.
-            if (EGameStatus.PLAYING != GameStatus)
+            if (EGameStatus.Fighting != GameStatus)
             {
-                if (EGameStatus.LOADING != GameStatus || ELoadStatus.SimulationBlocked == LoadStatus) // stop here (let arena load)
+                if (EGameStatus.Loading != GameStatus || ELoadStatus.SimulationBlocked == LoadStatus) // stop here (let arena load)
                 {
-                    if (EGameStatus.INTERMISSION == GameStatus)
+                    if (EGameStatus.Intermission == GameStatus)
                         SetGameStatus(TheWorld.TheGameType.GetGameStatus());
                     else
                         return;
@@ -247,9 +243,9 @@ namespace Inversion2D
                 // The game type's status is copied back unless the simulation is loading with the
                 // load blocked, or is unloading. An UNLOADING status is therefore never
                 // overwritten by the game type.
-                if (EGameStatus.LOADING != GameStatus || ELoadStatus.SimulationBlocked != LoadStatus)
+                if (EGameStatus.Loading != GameStatus || ELoadStatus.SimulationBlocked != LoadStatus)
                 {
-                    if (EGameStatus.UNLOADING != GameStatus)
+                    if (EGameStatus.Unloading != GameStatus)
                         SetGameStatus(TheWorld.TheGameType.GetGameStatus());
                 }
             }
@@ -828,7 +824,7 @@ namespace Inversion2D
         {
             switch (launchParams.GameType)
             {
-                case EGameType.Campaign:
+                case EGameType.OldCampaign:
                     TheWorld.TheGameType = new CampaignGameType(launchParams);
                     break;
                 case EGameType.Deathmatch:
@@ -886,7 +882,7 @@ namespace Inversion2D
             Vector2 localVelocity = new Vector2( Vector2.Dot( velocity, gravDir ), Vector2.Dot( velocity, gravNorm ) );
 
             // If we're grounded, do not count downward velocity
-            if (fighter.GroundState == Fighter.EGroundInteractionState.GROUNDED)
+            if (fighter.GroundState == Fighter.EGroundInteractionState.Running)
                 localVelocity.Y = Math.Max(localVelocity.Y, 0.0f);
 
             float strength = localVelocity.Length();
@@ -933,7 +929,7 @@ namespace Inversion2D
             // A slot may be reused only if it is past the end of the array or currently empty.
             // Adding during intermission is asserted against.
             Logger.Assert(Players.Count <= playerID || null == Players[playerID], "Trying to add Player that already exists!" );
-            Logger.Assert(EGameStatus.INTERMISSION != GameStatus, "Tried to add a player during intermission. Not supported.");
+            Logger.Assert(EGameStatus.Intermission != GameStatus, "Tried to add a player during intermission. Not supported.");
 
             // A "-playerN" command-line argument replaces the character definition with the preset
             // of that name.
@@ -958,7 +954,7 @@ namespace Inversion2D
 
             // A fighter is created immediately only while playing or loading. In other states,
             // CreatePlayerFighters creates it later.
-            if (EGameStatus.PLAYING == GameStatus || EGameStatus.LOADING == GameStatus)
+            if (EGameStatus.Fighting == GameStatus || EGameStatus.Loading == GameStatus)
             {
                 if (null != charDef)
                     CreatePlayerFighter(player, gameParams);
@@ -1059,7 +1055,7 @@ namespace Inversion2D
                 teamNames = defaultTeamNames;
             }
             // some kinda swarm game...
-            else if (gameParams.GameType != EGameType.Campaign)
+            else if (gameParams.GameType != EGameType.OldCampaign)
             {
                 DeathmatchGameType.InitFighterForMultiplayer(playa.Fighter);
                 playerColors = GetPlayerColors();
@@ -1114,7 +1110,7 @@ namespace Inversion2D
 
         public void BeginPlaying()
         {
-            SetGameStatus(EGameStatus.PLAYING);
+            SetGameStatus(EGameStatus.Fighting);
             LoadStatus = ELoadStatus.Inactive;
         }
 
@@ -1153,7 +1149,7 @@ namespace Inversion2D
             RoundSimulationTime = 0.001;
             TheWorld.CurrentTime = 0.001;
 
-            TheWorld.TheArena.SetBlockRenderingMode(Arena.CollisionBlock.ERenderingMode.NORMAL);
+            TheWorld.TheArena.SetBlockRenderingMode(Arena.CollisionBlock.ERenderingMode.Solid);
 
             AnalyticsSystem.SetArenaName(TheWorld.TheArena.Name);
 
@@ -1185,7 +1181,7 @@ namespace Inversion2D
                     de.DamageScale = 1.0f;
                     // If TryDie refuses, for example because the fighter cannot die now, neither
                     // the respawn nor the arena restart happens.
-                    if (!player.Fighter.TryDie(TheWorld, ref de))
+                    if (!player.Fighter.TryDie(TheWorld, ref de, 0))
                     {
                         return;
                     }
@@ -1201,7 +1197,7 @@ namespace Inversion2D
                 player.Fighter.Controller.EnqueueSpawn(null);
             }
 
-            if (null != TheWorld && null != TheWorld.TheGameType && TheWorld.TheGameType.GameMode == EGameType.Campaign)
+            if (null != TheWorld && null != TheWorld.TheGameType && TheWorld.TheGameType.GameMode == EGameType.OldCampaign)
                 TheWorld.TheArena.RestartDustVisual(TheWorld);
         }
 
@@ -1631,7 +1627,7 @@ namespace Inversion2D
             float targetJumpHeight = 0.0f, impulse = 0.0f;
             if (datapoint.EventName.Equals("Fighter:Jump:Ground"))
             {
-                if( fighter.GroundState != Fighter.EGroundInteractionState.GROUNDED )
+                if( fighter.GroundState != Fighter.EGroundInteractionState.Running )
                 {
                     Logger.LogDebug("PlaybackSystem: fighter GroundState mismatch. State != Running.");
                 }
@@ -1639,7 +1635,7 @@ namespace Inversion2D
             }
             else if (datapoint.EventName.Equals("Fighter:Jump:Slide"))
             {
-                if (Fighter.EGroundInteractionState.SLIDING != fighter.GroundState)
+                if (Fighter.EGroundInteractionState.Sliding != fighter.GroundState)
                 {
                     Logger.LogDebug("PlaybackSystem: fighter GroundState mismatch. State != Sliding");
                 }
@@ -1647,10 +1643,10 @@ namespace Inversion2D
             }
             else
             {
-                if (Fighter.EGroundInteractionState.AIRBORNE != fighter.GroundState)
+                if (Fighter.EGroundInteractionState.Airbourne != fighter.GroundState)
                 {
                     Logger.LogDebug("PlaybackSystem: fighter GroundState mismatch. State != Airbourne");
-                    fighter.GroundState = Fighter.EGroundInteractionState.AIRBORNE;
+                    fighter.GroundState = Fighter.EGroundInteractionState.Airbourne;
                 }
                 impulse = datapoint.GetTheFloatVal();
             }
@@ -1804,7 +1800,7 @@ namespace Inversion2D
         public void SetGameStatus( EGameStatus status )
         {
             GameStatus = status;
-            if (EGameStatus.PLAYING == GameStatus)
+            if (EGameStatus.Fighting == GameStatus)
             {
                 SetPlayerInputEnabled(true);
             }

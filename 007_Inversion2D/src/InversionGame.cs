@@ -19,8 +19,6 @@ using GameWork.Streaming;
 using GameWork.Threading;
 using GameWork.Threading.Messages;
 using System.Runtime.CompilerServices;
-using DLAnalytics;
-using BugSplatDotNet;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using Inversion2D.MainLoop;
@@ -121,9 +119,9 @@ namespace Inversion2D
 
 			uint gameThreadsAffinityMask = 0;
 
-			gameThreadsAffinityMask = GameLoop.AddTaskToMask(gameThreadsAffinityMask, GameLoop.EAsyncTask.EMM_MainThreadAffinity);
-			gameThreadsAffinityMask = GameLoop.AddTaskToMask(gameThreadsAffinityMask, GameLoop.EAsyncTask.EMM_BackendThreadAffinity);
-			gameThreadsAffinityMask = GameLoop.AddTaskToMask(gameThreadsAffinityMask, GameLoop.EAsyncTask.EMM_ContentLoadAffinity);
+			gameThreadsAffinityMask = GameLoop.AddTaskToMask(gameThreadsAffinityMask, GameLoop.EAsyncTask.ProcessInputTask);
+			gameThreadsAffinityMask = GameLoop.AddTaskToMask(gameThreadsAffinityMask, GameLoop.EAsyncTask.ProcessNetTrafficTask);
+			gameThreadsAffinityMask = GameLoop.AddTaskToMask(gameThreadsAffinityMask, GameLoop.EAsyncTask.DiskReadTask);
 			
 			
 
@@ -210,7 +208,7 @@ namespace Inversion2D
 			PrintMemoryStatistics("Graphics.ApplyChanges()");
 			InversionGameCode = new InversionGameCode();
 			// Marks the constructing thread as the game thread.
-			ThreadHelpers.SetThreadID((int)EThreadID.EID_Game);
+			ThreadHelpers.SetThreadID((int)EThreadID.Simulation);
 
 			PrintMemoryStatistics("Created InversionGameCode");
 
@@ -700,7 +698,7 @@ namespace Inversion2D
 
 			MemoryStream memstream = new MemoryStream();
 			XmlSerializer serializer = new XmlSerializer(memstream, false);
-			serializer.Serialize(xmlData);
+			serializer.Serialize(xmlData, true);
 			serializer.Close();
 			return memstream;
 		}
@@ -713,7 +711,7 @@ namespace Inversion2D
 				serializer = new XmlSerializer(stream, true);
 				// The second constructor argument selects reading, so Serialize(null) returns the
 				// object it read.
-				T loadedSettings = (T)serializer.Serialize(null);
+				T loadedSettings = (T)serializer.Serialize(null, true);
 				serializer.Close();
 				return loadedSettings;
 			}
@@ -790,7 +788,7 @@ namespace Inversion2D
 			//isn't a big deal - UI won't need to  know the twitch settings immediately after that point and it gets updated
 			//again occassionally anyway.
 			if (messageManager.HasStarted)
-				messageManager.SendMessage(new GenericMessage("TwitchSettings", TwitchSettings, EThreadID.EID_Game, EThreadID.EID_UI));
+				messageManager.SendMessage(new GenericMessage("TwitchSettings", TwitchSettings, EThreadID.Simulation, EThreadID.UI));
 			
 			// Must come after InputSettings is replaced above, because the language is stored in
 			// the input settings.
@@ -823,14 +821,14 @@ namespace Inversion2D
 		public void InformUIOfCustomControls()
 		{
 			// Send the CUSTOM CONTROLS to the UI thread
-			GenericMessage customControlsMessage = new GenericMessage("CustomControls", GameWork.Types.Duplicator.Duplicate(CustomControls), EThreadID.EID_Game, EThreadID.EID_UI);
+			GenericMessage customControlsMessage = new GenericMessage("CustomControls", GameWork.Types.Duplicator.Duplicate(CustomControls, true), EThreadID.Simulation, EThreadID.UI);
 			ThreadMessageManager.GetManager().SendMessage(customControlsMessage);
 		}
 
 		public static InputStateMachineArchetype CreateStateMachineArchetypeForCustomControls(InputStateMachineArchetype defaultControls, UI.ControlBindings customControls)
 		{
 			// Works on a copy so the default archetype stays untouched for later rebuilds.
-			InputStateMachineArchetype patchedControls = (InputStateMachineArchetype)GameWork.Types.Duplicator.Duplicate(defaultControls);
+			InputStateMachineArchetype patchedControls = (InputStateMachineArchetype)GameWork.Types.Duplicator.Duplicate(defaultControls, true);
 			if (customControls == null)
 				return patchedControls;
 
@@ -890,10 +888,10 @@ namespace Inversion2D
 			GameWork.ELanguageID language = GameWork.Localization.LocalizationDatabase.CurrentLanguage;
 			// French and Brazilian Portuguese use the extended font and Japanese its own font;
 			// every other language uses the common default.
-			CurrentDefaultFontName = language == ELanguageID.ID_FRENCH || language == ELanguageID.ID_PORTUGUESE_BRAZIL
+			CurrentDefaultFontName = language == ELanguageID.French || language == ELanguageID.BrazilianPortuguese
 				? ExtendedFontName : CommonLanguageDefaultFontName;
 
-			if (language == ELanguageID.ID_JAPANESE)
+			if (language == ELanguageID.Japanese)
 			{
 				CurrentDefaultFontName = "AmaranthJPN";
 			}
@@ -1101,7 +1099,7 @@ namespace Inversion2D
 
 			SetDefaultFontBasedOnLanguage();
 
-			TwitchChatClient.TheTwitchClient = new TwitchChatClient(EThreadID.EID_UI);
+			TwitchChatClient.TheTwitchClient = new TwitchChatClient(EThreadID.UI);
 
 			GameLoopBase.Init(this, kContentLoaderCreator, CurrentDefaultFontName);
 			InversionGameCode.Init(GameLoopBase);
@@ -1144,7 +1142,7 @@ namespace Inversion2D
 			var inputCfg = ((InversionInputConfig)EngineGlobalSettings.InputSettings);
 			// MouseAiming is read every frame, so a changed setting takes effect without a
 			// restart.
-			GameLoopBase.bUseDeltaMousePosition = (EYesNo)inputCfg.MouseAiming == EYesNo.EYN_Yes;
+			GameLoopBase.bUseDeltaMousePosition = (EYesNo)inputCfg.MouseAiming == EYesNo.Yes;
 
 			UpdateClipboard();
 
@@ -1173,7 +1171,7 @@ namespace Inversion2D
 				ThreadMessageManager messageManager = ThreadMessageManager.GetManager();
 				if (messageManager.HasStarted)
 				{
-					messageManager.SendMessage(new GenericMessage("Clipboard", ClipboardText, EThreadID.EID_Render, EThreadID.EID_UI));
+					messageManager.SendMessage(new GenericMessage("Clipboard", ClipboardText, EThreadID.Render, EThreadID.UI));
 					UIClipboardText = ClipboardText;
 				}
 			}
@@ -1183,7 +1181,7 @@ namespace Inversion2D
 		{
 			// Draw runs on the render thread, which is marked here because the game and render
 			// threads are tracked separately.
-			ThreadHelpers.SetThreadID((int)EThreadID.EID_Render);
+			ThreadHelpers.SetThreadID((int)EThreadID.Render);
 
 			GameWork.Performance.EventTimings.MasterTimings.DrawTimes.RecordStartTime();
 			GameLoopBase.Render();

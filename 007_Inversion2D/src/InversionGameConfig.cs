@@ -1,5 +1,4 @@
 using GameWork;
-using GameWork.Interaction.Commands;
 using GameWork.Serialization;
 using Microsoft.Xna.Framework;
 

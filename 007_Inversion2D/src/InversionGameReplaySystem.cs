@@ -221,7 +221,7 @@ namespace Inversion2D
 
             // Only a replay that was started in full-sim mode quits the game at the end of the
             // stream. Other modes stay on the last frame.
-            if (EReplayMode.FullSim == InitialMode)
+            if (EReplayMode.Replay == InitialMode)
             {
                 ourCode.QueueExitGame();
             }
@@ -310,17 +310,17 @@ namespace Inversion2D
             }
 
             EFighterMotionEvent eventType = (EFighterMotionEvent)ev.EventType;
-            if (EFighterMotionEvent.GravityFlip == eventType)
+            if (EFighterMotionEvent.Invert == eventType)
             {
                 fighter.InvertGravity(fighter.World.CollisionWorld);
             }
-            else if( EFighterMotionEvent.StdJump == eventType || EFighterMotionEvent.WallJump == eventType || EFighterMotionEvent.Airjump == eventType )
+            else if( EFighterMotionEvent.JumpRunning == eventType || EFighterMotionEvent.JumpSliding == eventType || EFighterMotionEvent.JumpAirbourne == eventType )
             {
                 // The single float parameter is the floor angle for an air jump and the wall angle
                 // for the other jumps. The unused angle stays 0.
                 float wallAngle = 0f;
                 float floorAngle = 0f;
-                if (EFighterMotionEvent.Airjump == eventType)
+                if (EFighterMotionEvent.JumpAirbourne == eventType)
                 {
                     floorAngle = ev.FloatParameter;
                 }
@@ -356,7 +356,7 @@ namespace Inversion2D
 
             //Check if this state implies that the fighter has become airborne 
             //e.g. it walked off of a ledge and is now falling
-            if (Fighter.EGroundInteractionState.Airborne != fighter.GroundState)
+            if (Fighter.EGroundInteractionState.Airbourne != fighter.GroundState)
             {
                 ObjectCollisionInfo ground = fighter.GetGroundPlane();
                 // Distance from the recorded position to the plane the fighter stands on. For
@@ -388,7 +388,7 @@ namespace Inversion2D
             // The ground state is read after the work above, since the plane test and the input
             // handling may already have changed it.
             Fighter.EGroundInteractionState currGroundState = fighter.GroundState;
-            if (Fighter.EGroundInteractionState.Airborne == (Fighter.EGroundInteractionState)state.GroundState && currGroundState != Fighter.EGroundInteractionState.Airborne)
+            if (Fighter.EGroundInteractionState.Airbourne == (Fighter.EGroundInteractionState)state.GroundState && currGroundState != Fighter.EGroundInteractionState.Airbourne)
             {
                 fighter.SetAirbourne();
             }
@@ -586,7 +586,7 @@ namespace Inversion2D
                 }
                 proj.ForceExplode(World, other);
             }
-            else if (EProjectileEvent.ProjectileRemoved == evType)
+            else if (EProjectileEvent.Die == evType)
             {
                 RemoveProjectileFromWorld(proj, ev.NetID);
             }
@@ -783,7 +783,7 @@ namespace Inversion2D
             null_event.DamageScale = 0f;
             null_event.Origin = new Microsoft.Xna.Framework.Vector3( ev.DamageOrigin, 0f);
             null_event.DamageDesc.DamageAmount = 0f;
-            null_event.DamageDesc.Filter = EDamageRecipient.ALL;
+            null_event.DamageDesc.Filter = EDamageRecipient.All;
             null_event.DamageDesc.Name = damageNameStr;
 
             fighter.TakeDamage(ref null_event, sim.TheWorld);
@@ -1021,7 +1021,7 @@ namespace Inversion2D
             }
 
             EPickupEventType pickupType = (EPickupEventType)ev.EventType;
-            if (pickupType == EPickupEventType.Spawn)
+            if (pickupType == EPickupEventType.SpawnPickup)
             {
                 // Spawns and effects are skipped in reverse. In reverse, a pickup that should
                 // exist comes back through UpdateTransform instead.
@@ -1030,14 +1030,14 @@ namespace Inversion2D
                     SpawnPickup(ev,dmgt);
                 }
             }
-            else if (pickupType == EPickupEventType.SpawnEffects)
+            else if (pickupType == EPickupEventType.SpawnGlow)
             {
                 if (ReplaySpeed >= 0.0f)
                 {
                     dmgt.PickupSpawnSys.SpawnPickupEffects(World, ev.Transform);
                 }
             }
-            else if (pickupType == EPickupEventType.UpdateTransform)
+            else if (pickupType == EPickupEventType.KeepAlive)
             {
                 bool bNetIDMapExists = HasPlaybackNetID(ev.NetID);
                 Pickup pickup = bNetIDMapExists ? GetPlaybackObject<Pickup>(ev.NetID) : null;

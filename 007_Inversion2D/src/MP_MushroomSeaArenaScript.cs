@@ -1,6 +1,4 @@
 using GameWork;
-using Inversion;
-using Inversion.Rendering;
 using Microsoft.Xna.Framework;
 
 namespace Inversion2D

@@ -1,7 +1,5 @@
 using GameWork.Input;
 using GameWork;
-using GameWork.World;
-using GameWork.GameplayFramework;
 
 using Microsoft.Xna.Framework;
 

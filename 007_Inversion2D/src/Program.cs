@@ -1,7 +1,4 @@
 using System;
-using DLAnalytics;
-using GameWork.Diagnostics;
-using GameWork.IO;
 using GameWork;
 using GameWork.Collision;
 
@@ -30,7 +27,7 @@ namespace Inversion2D
 
             using (InversionGame game = new InversionGame(args))
             {
-	            GameWork.Threading.ThreadHelpers.SetThreadID(GameWork.Threading.ThreadHelpers.EThreadID.Main);
+	            GameWork.Threading.ThreadHelpers.SetThreadID((int)GameWork.Threading.EThreadID.Simulation);
                 game.Run();
             }
 

@@ -1,6 +1,4 @@
 using GameWork;
-using Inversion;
-using Inversion.Rendering;
 using Microsoft.Xna.Framework;
 
 namespace Inversion2D
@@ -24,7 +22,7 @@ namespace Inversion2D
                 fighter.InitShurikens();
                 // The grenade ammo slot is set to a fixed negative count rather than a number of
                 // throws.
-                fighter.Inventory.AmmoCount[(int)EWeaponType.EWeapon_Grenade] = -532471;
+                fighter.Inventory.AmmoCount[(int)EAmmoType.FragGrenade] = -532471;
 
                 ProjectileWeaponTemplate GrenadeTemplate = new ProjectileWeaponTemplate("Grenade");
                 fighter.Inventory.Grenades.Add(new ProjectileWeapon(GrenadeTemplate));

@@ -256,7 +256,7 @@ namespace Inversion2D.MainLoop
 
             LoadFrontEndAssets();
             LoadNonLevelSpecificAssets(null);
-            ThreadMessageManager.GetManager().SendMessage(new GenericMessage("TwitchSettings", InversionGame.TheGame.TwitchSettings, EThreadID.MainLoop, EThreadID.UI, false));
+            ThreadMessageManager.GetManager().SendMessage(new GenericMessage("TwitchSettings", InversionGame.TheGame.TwitchSettings, EThreadID.Simulation, EThreadID.UI, false));
             MiscMath.ChooseRandomSeeds();
 
             PrintMemoryStatistics("InversionGameCode.Init() - end");
@@ -287,7 +287,7 @@ namespace Inversion2D.MainLoop
             if (!File.Exists(filepath))
                 return;
 
-            ContentStreamer.LoadContent(filename, EContentType.PakFile);
+            ContentStreamer.LoadContent(filename, EContentType.Archive);
         }
 
         private static void LoadFrontEndAssets()
@@ -374,16 +374,16 @@ namespace Inversion2D.MainLoop
 
             // Audio
             // Page turn sounds
-            ContentStreamer.LoadContent("PaperMisc/Page Turn", EContentType.XactSoundBank);
+            ContentStreamer.LoadContent("PaperMisc/Page Turn", EContentType.Sound);
         }
 
         private void LoadGameplayAssets()
         {
             // Victory music sound
-            ContentStreamer.LoadContent("Victory", EContentType.XactSoundBank);
+            ContentStreamer.LoadContent("Victory", EContentType.Sound);
 
             // Sound effects
-            ContentStreamer.LoadContent("shotgun_single_click", EContentType.XactSoundBank);
+            ContentStreamer.LoadContent("shotgun_single_click", EContentType.Sound);
 
             ContentStreamer.LoadContent("FX/DefaultDeathIcon", EContentType.Texture);
             ContentStreamer.LoadContent("FX/InkDeathIcon", EContentType.Texture);
@@ -655,7 +655,7 @@ namespace Inversion2D.MainLoop
 
             info.AssetPath = filepath;
             info.AssetType = assetTypeName;
-            info.Format = SerializableAssetInfo.EFileFormat.XML;
+            info.Format = SerializableAssetInfo.EFileFormat.Xml;
 
             AssetLoader.LoadAssetReference_Recursive<T>(ref info, null);
 
@@ -851,13 +851,13 @@ namespace Inversion2D.MainLoop
         /// </summary>
         private void InitGameTypes()
         {
-            CharacterSelectionPredicates.Add(EGameType.SinglePlayer, AnythingGoesPredicateGetter);
+            CharacterSelectionPredicates.Add(EGameType.OldCampaign, AnythingGoesPredicateGetter);
             CharacterSelectionPredicates.Add(EGameType.Deathmatch, UniqueColorsPredicateGetter);
             CharacterSelectionPredicates.Add(EGameType.TeamDeathmatch, TeamPredicateGetter);
             CharacterSelectionPredicates.Add(EGameType.CaptureTheFlag, TeamPredicateGetter);
             CharacterSelectionPredicates.Add(EGameType.Soccer, TeamPredicateGetter);
-            CharacterSelectionPredicates.Add(EGameType.Escape, UniqueColorsPredicateGetter);
-            CharacterSelectionPredicates.Add(EGameType.Stalwart, UniqueColorsPredicateGetter);
+            CharacterSelectionPredicates.Add(EGameType.PreventEscape, UniqueColorsPredicateGetter);
+            CharacterSelectionPredicates.Add(EGameType.NoneShallPass, UniqueColorsPredicateGetter);
         }
 
         // Returns false if it wants the engine to wait for the next simulation tick
@@ -922,7 +922,7 @@ namespace Inversion2D.MainLoop
 
         private bool IsContentStreamerMultithreaded()
         {
-            return TheGameLoop.IsTaskMultithreaded(GameLoop.EAsyncTask.ContentStreamer);
+            return TheGameLoop.IsTaskMultithreaded(GameLoop.EAsyncTask.ContentStreamingTask);
         }
 
         private void RunGameSimulation(GameTime currentGameTime)
@@ -991,7 +991,7 @@ namespace Inversion2D.MainLoop
                                 // Open Book for first time players
                                 if (DeathmatchGameType.GameProgress.MatchesPlayed == 0)
                                 {
-                                    ThreadMessageManager.GetManager().SendMessage(new GenericMessage("FirstTimeUI", null, EThreadID.MainLoop, EThreadID.UI, false));
+                                    ThreadMessageManager.GetManager().SendMessage(new GenericMessage("FirstTimeUI", null, EThreadID.Simulation, EThreadID.UI, false));
                                 }
                             }
                         }
@@ -1144,7 +1144,7 @@ namespace Inversion2D.MainLoop
                 // Wait for analytics to process any previous files
                 if (!AnalyticsSystem.Get().IsProcessingItems() || ArenaLaunchWaitTime > 10.0f)
                 {
-                    GenericMessage msg = new GenericMessage("arenaloaded", null, EThreadID.MainLoop, EThreadID.UI, false);
+                    GenericMessage msg = new GenericMessage("arenaloaded", null, EThreadID.Simulation, EThreadID.UI, false);
                     ThreadMessageManager.GetManager().SendMessage(msg);
                     ArenaLaunchWaitTime = 0.0f;
                     return;
@@ -1309,7 +1309,7 @@ namespace Inversion2D.MainLoop
                 // Here the slot index is passed as the camera index, whereas CreatePlayerCameras
                 // counts only players that have fighters.
                 CreatePlayerCamera(player, playerIndex);
-                if (Simulation.GetGameStatus() == EGameStatus.MATCH_ACTIVE)
+                if (Simulation.GetGameStatus() == EGameStatus.Fighting)
                 {
                     player.BeginRound(Simulation.TheWorld);
                 }
@@ -1376,7 +1376,7 @@ namespace Inversion2D.MainLoop
             user.VerifyIntegrity();
 
             // Update UI
-            GenericMessage msg2 = new GenericMessage("AddUIUser", user, EThreadID.MainLoop, EThreadID.UI, false);
+            GenericMessage msg2 = new GenericMessage("AddUIUser", user, EThreadID.Simulation, EThreadID.UI, false);
             ThreadMessageManager.GetManager().SendMessage(msg2);
 
             InformUIOfActivePlayers();
@@ -1407,7 +1407,7 @@ namespace Inversion2D.MainLoop
             user.VerifyIntegrity();
 
             // Update UI
-            GenericMessage msg2 = new GenericMessage("RemoveUIUser", user, EThreadID.MainLoop, EThreadID.UI, false);
+            GenericMessage msg2 = new GenericMessage("RemoveUIUser", user, EThreadID.Simulation, EThreadID.UI, false);
             ThreadMessageManager.GetManager().SendMessage(msg2);
 
             InformUIOfActivePlayers();
@@ -1419,7 +1419,7 @@ namespace Inversion2D.MainLoop
             // class.
             if (client.IsLocal && client.IsHost)
             {
-                if (LaunchParams.GameType == EGameType.SinglePlayer)
+                if (LaunchParams.GameType == EGameType.OldCampaign)
                 {
                     AddPlayer(client, gamer, NextPlayerIDToAssign, DefaultSinglePlayerCharDef.Asset, null);
                 }
@@ -1608,39 +1608,39 @@ namespace Inversion2D.MainLoop
         {
             switch (msg.MessageType)
             {
-                case (int)ThreadMessage.MsgType.SetKeyValue:
+                case (int)EThreadMessageClassID.SetKeyValue:
                     SetKeyValueMessage svMsg = (SetKeyValueMessage)msg;
                     return SetKeyValuePair(svMsg.Key, svMsg.Value);
-                case (int)ThreadMessage.MsgType.PauseMessage:
+                case (int)EThreadMessageClassID.Pause:
                     // Pause requests are dropped unless a match is active, but they still count as
                     // handled.
                     if (Simulation != null && Simulation.TheWorld.TheGameType != null
-                        && (EGameStatus.MATCH_ACTIVE == Simulation.TheWorld.TheGameType.GetGameStatus()))
+                        && (EGameStatus.Fighting == Simulation.TheWorld.TheGameType.GetGameStatus()))
                     {
                         HandlePauseMessage((PauseMessage)msg);
                     }
                     return true;
-                case (int)ThreadMessage.MsgType.LaunchGameMessage:
+                case (int)EThreadMessageTypes.GameLaunch:
                     LaunchLobby(((UILaunchGameMessage)msg).LaunchParams);
                     return true;
-                case (int)ThreadMessage.MsgType.StartRoundMessage:
+                case (int)EThreadMessageTypes.GameBegin:
                     TryBeginGame();
                     return true;
-                case (int)ThreadMessage.MsgType.ExitProgram:
+                case (int)EThreadMessageClassID.ExitProgram:
                     ExitProgram();
                     return true;
-                case (int)ThreadMessage.MsgType.ExitGameMessage:
+                case (int)EThreadMessageTypes.UIExitGame:
                     QueueExitGame();
                     return true;
-                case (int)ThreadMessage.MsgType.KillPlayerMessage:
+                case (int)EThreadMessageTypes.UIKillPlayer:
                     KillPlayer((UIKillPlayerMessage)msg);
                     return true;
-                case (int)ThreadMessage.MsgType.ArenaCompleted:
+                case (int)EThreadMessageTypes.ArenaCompleted:
                     HandleArenaCompletedMessage((ArenaCompletedMessage)msg);
                     return true;
-                case (int)ThreadMessage.MsgType.Generic:
+                case (int)EThreadMessageClassID.Generic:
                     return HandleGenericMessage((GenericMessage)msg);
-                case (int)ThreadMessage.MsgType.StartPlaybackMessage:
+                case (int)EThreadMessageTypes.StartPlayback:
                     return HandleStartPlaybackMessage((StartPlaybackMessage)msg);
             }
 
@@ -1685,7 +1685,7 @@ namespace Inversion2D.MainLoop
         private void LoadLevel(object levelFilename)
         {
             LoadingArenaFilename = (string)levelFilename;
-            Arena arena = ArenaSaveLoad.LoadArena((string)levelFilename);
+            Arena arena = ArenaSaveLoad.LoadArena((string)levelFilename, true);
             LoadScorePuckAssets(); 
             
             // Ensure threads sync.            
@@ -1712,7 +1712,7 @@ namespace Inversion2D.MainLoop
         private void SetProgramState(EProgramState state)
         {
             ProgramState = state;
-            GenericMessage msg = new GenericMessage("ProgramState", state, EThreadID.MainLoop, EThreadID.UI, false);
+            GenericMessage msg = new GenericMessage("ProgramState", state, EThreadID.Simulation, EThreadID.UI, false);
             ThreadMessageManager.GetManager().SendMessage(msg);
         }
 
@@ -1733,7 +1733,7 @@ namespace Inversion2D.MainLoop
             }
 
             var sessionParams = new SessionCreationParameters();
-            sessionParams.SessionType = launchParams.SessionType;
+            sessionParams.SessionType = (NetworkSessionType)Enum.Parse(typeof(NetworkSessionType), launchParams.SessionType.ToString());
             // MaxPlayers is held one below the player count (playback subtracts 1 from the
             // recorded count), hence the +1. Example: enum value 1 gives 2 local gamers, and the
             // total is clamped up to 4.
@@ -1751,7 +1751,7 @@ namespace Inversion2D.MainLoop
 
             bool bIsSignedIn = null != gamer;
             // Host Online Game - Verify user is signed in.
-            if (!bIsSignedIn && sessionParams.SessionType != ESessionType.Local)
+            if (!bIsSignedIn && sessionParams.SessionType != NetworkSessionType.Local)
             {
                 UIPushScreenMessage pushMsg = new UIPushScreenMessage(1, "MustBeSignedInForNetworkScreen");
                 ThreadMessageManager.GetManager().SendMessage(pushMsg);
@@ -1790,7 +1790,7 @@ namespace Inversion2D.MainLoop
                 // keeps using.
                 GameLaunchParameters copyLaunchParams = new GameLaunchParameters(LaunchParams);
 
-                GenericMessage launchParamMsg = new GenericMessage("GameLaunchParameters", copyLaunchParams, EThreadID.MainLoop, EThreadID.UI, false);
+                GenericMessage launchParamMsg = new GenericMessage("GameLaunchParameters", copyLaunchParams, EThreadID.Simulation, EThreadID.UI, false);
                 ThreadMessageManager.GetManager().SendMessage(launchParamMsg);
             }
 
@@ -1821,7 +1821,7 @@ namespace Inversion2D.MainLoop
                 levelName = GetDefaultMap();
             }
 
-            if (TheGameLoop.IsTaskMultithreaded(GameLoop.EAsyncTask.SimulationTask))
+            if (TheGameLoop.IsTaskMultithreaded(GameLoop.EAsyncTask.UpdateGameStateTask))
             {
                 AsyncLoadLevel(levelName);
             }
@@ -1966,11 +1966,11 @@ namespace Inversion2D.MainLoop
                 {
                     // Players already in the simulation get the default sheet for the game type.
                     // Sandbox players keep whatever they had.
-                    if (LaunchParams.GameType == EGameType.SinglePlayer)
+                    if (LaunchParams.GameType == EGameType.OldCampaign)
                     {
                         Simulation.Players[i].CharacterDef = DefaultSinglePlayerCharDef;
                     }
-                    else if (LaunchParams.GameType != EGameType.Sandbox)
+                    else if (LaunchParams.GameType != EGameType.OldCampaign)
                     {
                         Simulation.Players[i].CharacterDef = StickmanMultiplayerCharDefs.Asset.Assets[0];
                     }
@@ -2031,7 +2031,7 @@ namespace Inversion2D.MainLoop
             InformUIOfActivePlayers();
             StringHelpers.InitializeStringBuilders();
 
-            GenericMessage msg = new GenericMessage("GameStarted", null, EThreadID.MainLoop, EThreadID.UI, false);
+            GenericMessage msg = new GenericMessage("GameStarted", null, EThreadID.Simulation, EThreadID.UI, false);
             ThreadMessageManager.GetManager().SendMessage(msg);
         }
 
@@ -2134,9 +2134,9 @@ namespace Inversion2D.MainLoop
             ThreadMessageManager.GetManager().SendMessage(pushMsg);
 
             // Then push the appropriate final screen to return to the user
-            if (EReplayMode.Playback == TheReplaySystem.InitialMode)
+            if (EReplayMode.Replay == TheReplaySystem.InitialMode)
             {
-                GenericMessage openMsg = new GenericMessage("OpenBook", "paperbound", EThreadID.MainLoop, EThreadID.UI, false);
+                GenericMessage openMsg = new GenericMessage("OpenBook", "paperbound", EThreadID.Simulation, EThreadID.UI, false);
                 ThreadMessageManager.GetManager().SendMessage(openMsg);
             }
             else
@@ -2147,12 +2147,12 @@ namespace Inversion2D.MainLoop
                     pushMsg = new UIPushScreenMessage(1, menuName, false, false, true, true, null);
                     ThreadMessageManager.GetManager().SendMessage(pushMsg);
 
-                    GenericMessage previewMsg = new GenericMessage("PushLevelPreviewScreen", null, EThreadID.MainLoop, EThreadID.UI, false);
+                    GenericMessage previewMsg = new GenericMessage("PushLevelPreviewScreen", null, EThreadID.Simulation, EThreadID.UI, false);
                     ThreadMessageManager.GetManager().SendMessage(previewMsg);
                 }
             }
 
-            GenericMessage msg = new GenericMessage("GameExiting", null, EThreadID.MainLoop, EThreadID.UI, false);
+            GenericMessage msg = new GenericMessage("GameExiting", null, EThreadID.Simulation, EThreadID.UI, false);
             ThreadMessageManager.GetManager().SendMessage(msg);
 
 
@@ -2206,7 +2206,7 @@ namespace Inversion2D.MainLoop
             TheReplaySystem = null;
             AssignedAICharacters = new AICharacter[4];
 
-            GenericMessage msg = new GenericMessage("GameExited", null, EThreadID.MainLoop, EThreadID.UI, false);
+            GenericMessage msg = new GenericMessage("GameExited", null, EThreadID.Simulation, EThreadID.UI, false);
             ThreadMessageManager.GetManager().SendMessage(msg);
 
         }
@@ -2232,7 +2232,7 @@ namespace Inversion2D.MainLoop
 
             // Instead of saving when our analytics flush interval hits, save when the 
             // match ends.
-            GenericMessage msg = new GenericMessage("SaveMpProgress", null, EThreadID.MainLoop, EThreadID.MainLoop, false);
+            GenericMessage msg = new GenericMessage("SaveMpProgress", null, EThreadID.Simulation, EThreadID.Simulation, false);
             // Sent to this same thread, so the save runs on a later message pass.
             ThreadMessageManager.GetManager().SendMessage(msg);
             
@@ -2279,13 +2279,13 @@ namespace Inversion2D.MainLoop
 
             // The bot count is clipped to the slots humans leave free. Example: 3 bots requested
             // with 2 humans still in gives 2, and the UI receives the clipped value.
-            GenericMessage msg = new GenericMessage("AIBotCount", AIBotCount, EThreadID.MainLoop, EThreadID.UI, false);
+            GenericMessage msg = new GenericMessage("AIBotCount", AIBotCount, EThreadID.Simulation, EThreadID.UI, false);
             ThreadMessageManager.GetManager().SendMessage(msg);
         }
 
         public static void UnlockInfernoBook()
         {
-            GenericMessage infMsg = new GenericMessage("UnlockInferno", null, EThreadID.MainLoop, EThreadID.UI, false);
+            GenericMessage infMsg = new GenericMessage("UnlockInferno", null, EThreadID.Simulation, EThreadID.UI, false);
             ThreadMessageManager.GetManager().SendMessage(infMsg);
         }
 
@@ -2306,7 +2306,7 @@ namespace Inversion2D.MainLoop
                     return "HostCTFGameScreen";
                 case EGameType.Soccer:
                     return "HostSoccerGameScreen";
-                case EGameType.SinglePlayer:
+                case EGameType.OldCampaign:
                     return null;
                 // Any other type throws, including Escape and Stalwart outside campaigns.
                 // QueueExitGame reaches this whenever it is not replaying.
@@ -2323,7 +2323,7 @@ namespace Inversion2D.MainLoop
                 return GetPlayerCharacterDefinition_Old(launchParams, (PlayerIndex)playerIndex);
             }
 
-            if (launchParams.GameType == EGameType.SinglePlayer)
+            if (launchParams.GameType == EGameType.OldCampaign)
             {
                 // Single player has a character only in slot 0.
                 return playerIndex == 0 ? DefaultSinglePlayerCharDef.Asset : null;
@@ -2342,7 +2342,7 @@ namespace Inversion2D.MainLoop
 
         public CharacterDefinition GetPlayerCharacterDefinition_Old(GameLaunchParameters launchParams, PlayerIndex playerIndex)
         {
-            if (launchParams.GameType == EGameType.SinglePlayer)
+            if (launchParams.GameType == EGameType.OldCampaign)
             {
                 return DefaultSinglePlayerCharDef.Asset;
             }
@@ -2351,7 +2351,7 @@ namespace Inversion2D.MainLoop
                 CharacterDefinition charDef;
                 int teamIndex = GetPlayerTeam(playerIndex);
 
-                if (teamIndex == (int)EFighterTeam.Player)
+                if (teamIndex == (int)EFighterTeam.Blue)
                 {
                     // Team games hand out sheet entries by pairs of slots: slots 0 and 1 take
                     // entry 0, and slots 2 and 3 take entry 1. Each sheet therefore needs at least
@@ -2532,7 +2532,7 @@ namespace Inversion2D.MainLoop
                 {
                     // A duplicate is returned so the caller can change it without touching the
                     // shared AICharacters list.
-                    AICharacter newAIData = (AICharacter)Duplicator.Duplicate(curAIData);
+                    AICharacter newAIData = (AICharacter)Duplicator.Duplicate(curAIData, true);
 
                     // Temp:  Initialize with random values
                     if (curAIData == null)
@@ -2637,11 +2637,11 @@ namespace Inversion2D.MainLoop
                 if (null != GetPlayerCharacterDefinition(LaunchParams, i))
                 {
                     int playerTeam = this.GetPlayerTeam((PlayerIndex)i);
-                    if (playerTeam == (int)EFighterTeam.Player)
+                    if (playerTeam == (int)EFighterTeam.Blue)
                     {
                         numPlayerTeam++;
                     }
-                    else if (playerTeam == (int)EFighterTeam.Ally)
+                    else if (playerTeam == (int)EFighterTeam.Red)
                     {
                         numAllyTeam++;
                     }
@@ -2677,11 +2677,11 @@ namespace Inversion2D.MainLoop
                 int team;
                 if (numPlayerTeam > numAllyTeam)
                 {
-                    team = (int)EFighterTeam.Ally;
+                    team = (int)EFighterTeam.Red;
                 }
                 else if (numAllyTeam > numPlayerTeam)
                 {
-                    team = (int)EFighterTeam.Player;
+                    team = (int)EFighterTeam.Blue;
                 }
                 else
                 {
@@ -2690,11 +2690,11 @@ namespace Inversion2D.MainLoop
                     team = (lastTeam + 1) % 2;
                 }
 
-                if (team == (int)EFighterTeam.Player)
+                if (team == (int)EFighterTeam.Blue)
                 {
                     numPlayerTeam++;
                 }
-                else if (EFighterTeam.Ally == (EFighterTeam)team)
+                else if (EFighterTeam.Red == (EFighterTeam)team)
                 {
                     numAllyTeam++;
                 }
@@ -2735,7 +2735,7 @@ namespace Inversion2D.MainLoop
         {
             // Pauses on an explicit Pause, or on a toggle while running. Any other action takes
             // the unpause path below.
-            bool bShouldPauseGame = pauseAction == EPauseAction.Pause || (EPauseAction.TogglePause == pauseAction && !Paused);
+            bool bShouldPauseGame = pauseAction == EPauseAction.Pause || (EPauseAction.Toggle == pauseAction && !Paused);
 
             if (bShouldPauseGame)
             {
@@ -2760,7 +2760,7 @@ namespace Inversion2D.MainLoop
 
                 // Network sessions never stop the simulation here; only the HUD controllers are
                 // disabled.
-                if (Session == null || Session.SessionType == ESessionType.Local)
+                if (Session == null || Session.SessionType == NetworkSessionType.Local)
                 {
                     Paused = true;
                 }
@@ -2776,7 +2776,7 @@ namespace Inversion2D.MainLoop
 
             ResetUserInputState(false);
 
-            if (Session == null || Session.SessionType == ESessionType.Local)
+            if (Session == null || Session.SessionType == NetworkSessionType.Local)
             {
                 Paused = false;
             }
@@ -2795,19 +2795,19 @@ namespace Inversion2D.MainLoop
             {
                 PlaybackSystem.ThePlaybackSystem.End(this);
             }
-            else if (EArenaCompletedAction.CreateEnd_ExpectCallbackToQueueExitGame == Simulation.TheWorld.TheGameType.ArenaCompletedAction)
+            else if (EArenaCompletedAction.Intermission == Simulation.TheWorld.TheGameType.ArenaCompletedAction)
             {
                 // Have to change game state so that evaluation will pass
-                Simulation.SetGameStatus(EGameStatus.MATCH_ENDING);
+                Simulation.SetGameStatus(EGameStatus.Intermission);
 
                 // Results of non-single-player games are forwarded to the UI, except during replay
                 // playback.
-                if (LaunchParams.GameType != EGameType.SinglePlayer)
+                if (LaunchParams.GameType != EGameType.OldCampaign)
                 {
                     // Don't cascade the game status when playing back a replay
-                    if (null == TheReplaySystem || EReplayMode.Playback != TheReplaySystem.InitialMode)
+                    if (null == TheReplaySystem || EReplayMode.Replay != TheReplaySystem.InitialMode)
                     {
-                        ThreadMessageManager.GetManager().SendMessage(new ArenaCompletedMessage(msg.CurrentArenaName, msg.GameType, msg.WinnerDescription, msg.Winners, msg.WinningTeamColor, msg.NextArenaName, EThreadID.MainLoop, EThreadID.UI));
+                        ThreadMessageManager.GetManager().SendMessage(new ArenaCompletedMessage(msg.CurrentArenaName, msg.GameType, msg.WinnerDescription, msg.Winners, msg.WinningTeamColor, msg.NextArenaName, EThreadID.Simulation, EThreadID.UI));
                     }
                 }
             }
@@ -2830,7 +2830,7 @@ namespace Inversion2D.MainLoop
                     {
                         // Network sessions relaunch with MaxPlayers set to One.
                         launchParams.MaxPlayers = ENumPlayers.One;
-                        launchParams.SessionType = Session.SessionType;
+                        launchParams.SessionType = (ESessionType)Enum.Parse(typeof(ESessionType), Session.SessionType.ToString());
                     }
                     else
                     {
@@ -2861,7 +2861,7 @@ namespace Inversion2D.MainLoop
                     return true;
                 }
 
-                if (Simulation != null && EGameStatus.MATCH_ENDING == Simulation.GetGameStatus())
+                if (Simulation != null && EGameStatus.Intermission == Simulation.GetGameStatus())
                 {
                     // Too late for this player to join (most likely restarting a networked game).  Ignore addplayer messages.
                     return true;
@@ -2978,7 +2978,7 @@ namespace Inversion2D.MainLoop
                     clients.Add(TheGameLoop.GetLocalClient());
                 }
 
-                GenericMessage resMsg = new GenericMessage("PlayerClients", clients, EThreadID.MainLoop, EThreadID.UI, true);
+                GenericMessage resMsg = new GenericMessage("PlayerClients", clients, EThreadID.Simulation, EThreadID.UI, true);
                 ThreadMessageManager.GetManager().SendMessage(resMsg);
 
                 return true;
@@ -2992,7 +2992,7 @@ namespace Inversion2D.MainLoop
                     gamers.Add(LocalNetworkGamer.FindOrCreateGamer((PlayerIndex)i));
                 }
 
-                GenericMessage resMsg = new GenericMessage("Gamers", gamers, EThreadID.MainLoop, EThreadID.UI, true);
+                GenericMessage resMsg = new GenericMessage("Gamers", gamers, EThreadID.Simulation, EThreadID.UI, true);
                 ThreadMessageManager.GetManager().SendMessage(resMsg);
 
                 return true;
@@ -3013,7 +3013,7 @@ namespace Inversion2D.MainLoop
                     // objects.
                     DynamicArray<AICharacter> AICharacters = new DynamicArray<AICharacter>(this.AICharacters.Count);
                     AICharacters.Add(this.AICharacters);
-                    GenericMessage retMsg = new GenericMessage("AICharacters", AICharacters, EThreadID.MainLoop, EThreadID.UI, true);
+                    GenericMessage retMsg = new GenericMessage("AICharacters", AICharacters, EThreadID.Simulation, EThreadID.UI, true);
                     ThreadMessageManager.GetManager().SendMessage(retMsg);
                 }
                 return true;
@@ -3257,7 +3257,7 @@ namespace Inversion2D.MainLoop
                 }
             }
 
-            GenericMessage msg = new GenericMessage("ActivePlayers", casts, EThreadID.MainLoop, EThreadID.UI, false);
+            GenericMessage msg = new GenericMessage("ActivePlayers", casts, EThreadID.Simulation, EThreadID.UI, false);
             ThreadMessageManager.GetManager().SendMessage(msg);
 
             // Through GetPlayerCharacter, this can also pick and cache AI characters.
@@ -3295,7 +3295,7 @@ namespace Inversion2D.MainLoop
                 casts[(int)playerIndex] = new AssetReference<CharacterDefinition>(charDef);
             }
 
-            GenericMessage msg = new GenericMessage("AllPlayingCharactersIncludingAI", casts, EThreadID.MainLoop, EThreadID.UI, false);
+            GenericMessage msg = new GenericMessage("AllPlayingCharactersIncludingAI", casts, EThreadID.Simulation, EThreadID.UI, false);
             ThreadMessageManager.GetManager().SendMessage(msg);
         }
 
@@ -3310,7 +3310,7 @@ namespace Inversion2D.MainLoop
             {
                 unlocks = DeathmatchGameType.GameProgress.UnlockedCampaignCharacters;
             }
-            tmm.SendMessage(new GenericMessage("UnlockedCharactersList", unlocks, EThreadID.MainLoop, EThreadID.UI, true));
+            tmm.SendMessage(new GenericMessage("UnlockedCharactersList", unlocks, EThreadID.Simulation, EThreadID.UI, true));
 
             DynamicArray<DynamicArray<AssetReference<CharacterDefinition>>> msgChars = new DynamicArray<DynamicArray<AssetReference<CharacterDefinition>>>();
 
@@ -3326,7 +3326,7 @@ namespace Inversion2D.MainLoop
                     msgChars[sheet_idx].Add(new AssetReference<CharacterDefinition>(sheet[j].Asset));
                 }
             }
-            GenericMessage msg = new GenericMessage("PlayableCharacterList", msgChars, EThreadID.MainLoop, EThreadID.UI, true);
+            GenericMessage msg = new GenericMessage("PlayableCharacterList", msgChars, EThreadID.Simulation, EThreadID.UI, true);
             tmm.SendMessage(msg);
         }
 
@@ -3356,7 +3356,7 @@ namespace Inversion2D.MainLoop
                 using (BinaryReader reader = new BinaryReader(File.OpenRead(msg.PlaybackFilename)))
                 {
                     Logger.Log("Loading replay file " + msg.PlaybackFilename);
-                    this.TheReplaySystem = new InversionGameReplaySystem(EReplayMode.Playback);
+                    this.TheReplaySystem = new InversionGameReplaySystem(EReplayMode.Replay);
                     this.TheReplaySystem.LoadReplay(reader);
                     this.TheReplaySystem.BeginReplay();
                 }
@@ -3385,7 +3385,7 @@ namespace Inversion2D.MainLoop
             if (-1 == matchIndex)
             {
                 // Try once more
-                PlaybackSystem.ThePlaybackSystem.LoadGameRecord(msg.PlaybackFilename);
+                PlaybackSystem.ThePlaybackSystem.LoadGameRecord(msg.PlaybackFilename, true);
                 matchIndex = PlaybackSystem.ThePlaybackSystem.GetMatchIndex(msg.PlaybackFilename, msg.MatchIndex);
             }
 
@@ -3424,7 +3424,7 @@ namespace Inversion2D.MainLoop
         {
             // Runs under the main-loop thread ID, so ExitSimulation and the UI teardown see that
             // thread.
-            ThreadHelpers.SetThreadID((int)EThreadID.MainLoop);
+            ThreadHelpers.SetThreadID((int)EThreadID.Simulation);
 
             ExitSimulation();
 
@@ -3468,7 +3468,7 @@ namespace Inversion2D.MainLoop
 
             // In single player and network sessions, only index 0 gets solo behaviours, and no
             // camera is shared.
-            if (LaunchParams.GameType == EGameType.SinglePlayer || LaunchParams.SessionType != ESessionType.Local)
+            if (LaunchParams.GameType == EGameType.OldCampaign || LaunchParams.SessionType != ESessionType.Local)
             {
                 if (playerIndex == 0) // Not running any local co-op
                 {
@@ -3496,7 +3496,7 @@ namespace Inversion2D.MainLoop
             CheatManager cm = CheatManager.GetManager();
 
             // The cheat manager is hooked up only on the main-loop thread.
-            if (ThreadHelpers.GetThreadID() == (int)EThreadID.MainLoop)
+            if (ThreadHelpers.GetThreadID() == (int)EThreadID.Simulation)
             {
                 // The camera behaviors may have hooked up to thread-unsafe cheat manager stuff.
                 cm.SetWorld(Simulation.TheWorld);
@@ -3595,7 +3595,7 @@ namespace Inversion2D.MainLoop
             var launchParams = LaunchParams ?? new GameLaunchParameters();
             // A Disabled replay system stops this playback from being recorded, because
             // CreateSimulation only creates a recorder when none is set.
-            TheReplaySystem = new InversionGameReplaySystem(EReplayMode.Disabled);
+            TheReplaySystem = new InversionGameReplaySystem(EReplayMode.None);
 
             if (datapoint.HasKey("DeterministicRandomSeed"))
             {
@@ -3689,7 +3689,7 @@ namespace Inversion2D.MainLoop
         #region Twitch Functions
         public bool IsTwitchVotingEnabled()
         {
-            return TwitchStatus == ETwitchConnectionStatus.Connected && InversionGame.TheGame.TwitchSettings.EnableMutatorVoting;
+            return TwitchStatus == ETwitchConnectionStatus.JoinedChannel && InversionGame.TheGame.TwitchSettings.EnableMutatorVoting;
         }
         #endregion
 
@@ -3715,7 +3715,7 @@ namespace Inversion2D.MainLoop
 
             // Escape, Stalwart, TeamDeathmatch and any other type not listed use the Deathmatch
             // list.
-            if (gameType == EGameType.SinglePlayer)
+            if (gameType == EGameType.OldCampaign)
             {
                 mapList = InversionGameCode.SPArenaProgressionList;
             }
@@ -3856,7 +3856,7 @@ namespace Inversion2D.MainLoop
                 GameLaunchParameters launchParams = LaunchParams ?? new GameLaunchParameters();
                 if (GameLaunchParameters.IsTeamGameType(launchParams.GameType))
                 {
-                    this.PlayerTeams = new int[] { (int)EFighterTeam.Player, (int)EFighterTeam.Ally, (int)EFighterTeam.Player, (int)EFighterTeam.Ally };
+                    this.PlayerTeams = new int[] { (int)EFighterTeam.Blue, (int)EFighterTeam.Red, (int)EFighterTeam.Blue, (int)EFighterTeam.Red };
                 }
                 else
                 {

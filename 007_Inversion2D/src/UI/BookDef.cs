@@ -9,22 +9,22 @@ namespace Inversion2D.UI
     /// </summary>
     public class BookDef
     {
-        [Serialization.DiskSerializable]
+        [GameWork.Serialization.DiskSerializable]
         public string Name;
-        [Serialization.DiskSerializable]
+        [GameWork.Serialization.DiskSerializable]
         public string ModelName;
-        [Serialization.DiskSerializable]
+        [GameWork.Serialization.DiskSerializable]
         public string TextureName;
-        [Serialization.DiskSerializable]
+        [GameWork.Serialization.DiskSerializable]
         public string FrameTextureName;
-        [Serialization.DiskSerializable]
+        [GameWork.Serialization.DiskSerializable]
         public float TitleLocation;
-        [Serialization.DiskSerializable]
+        [GameWork.Serialization.DiskSerializable]
         public float QuoteLocation;
         /// <summary>
         /// The quote colour is read from saved data with the rest, not computed.
         /// </summary>
-        [Serialization.DiskSerializable]
+        [GameWork.Serialization.DiskSerializable]
         public Color QuoteColor;
     }
 }

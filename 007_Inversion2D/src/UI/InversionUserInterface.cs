@@ -92,7 +92,7 @@ namespace Inversion2D.UI
 			TheMetagame = meta;
 			if( meta == null )
 			{
-				GenericMessage Message = new GenericMessage( "MetagameData", null, EThreadID.Graphics, EThreadID.Update );
+				GenericMessage Message = new GenericMessage( "MetagameData", null, EThreadID.UI, EThreadID.Simulation );
 				ThreadMessageManager.GetManager().SendMessage( Message );
 			}
 		}
@@ -150,7 +150,7 @@ namespace Inversion2D.UI
 				_twitchStatus = value;
 				// Every assignment, even to an unchanged value, sends the status to the update
 				// thread.
-				ThreadMessageManager.GetManager().SendMessage( new GenericMessage( "TwitchStatus", _twitchStatus, EThreadID.Graphics, EThreadID.Update ) );
+				ThreadMessageManager.GetManager().SendMessage( new GenericMessage( "TwitchStatus", _twitchStatus, EThreadID.UI, EThreadID.Simulation ) );
 			}
 		}
 		
@@ -164,9 +164,9 @@ namespace Inversion2D.UI
 			switch( TwitchStatus )
 			{
 			case ETwitchConnectionStatus.NotConnected:					return "Status_NotConnected";
-			case ETwitchConnectionStatus.ConnectingToService:			return "Status_Connecting_To_Service";
-			case ETwitchConnectionStatus.JoiningChannel:				return "Status_Joining_Channel";
-			case ETwitchConnectionStatus.Connected:						return "Status_Connected";
+			case ETwitchConnectionStatus.Connecting:			return "Status_Connecting_To_Service";
+			case ETwitchConnectionStatus.ConnectedToServer:				return "Status_Joining_Channel";
+			case ETwitchConnectionStatus.JoinedChannel:						return "Status_Connected";
 			case ETwitchConnectionStatus.ConnectionFailed:				return "Status_ConnectionFailed";
 			}
 			
@@ -233,7 +233,7 @@ namespace Inversion2D.UI
 
 			OverlayScene.SpriteBatcher.bUIcoordinates = true;
 
-			GameWork.Graphics.CameraControlProxy cameraProxy = new GameWork.Graphics.CameraControlProxy( Scene.CurrentDevice, "UIOverlayCam", 646464, 0, 0, false, RenderCamera.ERenderPass.UI, 1 );
+			GameWork.Graphics.CameraControlProxy cameraProxy = new GameWork.Graphics.CameraControlProxy( Scene.CurrentDevice, "UIOverlayCam", 646464, 0, 0, false, RenderCamera.ERenderPass.Regular, 1 );
 			cameraProxy.Data.UseUICoordinates( viewportOrigin, viewportSize );
 			OverlayScene.AddCamera( cameraProxy );
 			
@@ -547,8 +547,8 @@ namespace Inversion2D.UI
 			// has finished.
 			if( !bMultithreadingMessageSent && LibraryScene.IsInitialized() && !ContentStreamer.IsLoading() )
 			{
-				Logger.Assert( ThreadHelpers.GetThreadID() == (int)EThreadID.Graphics, "InversionUserInputHandler running in incorrect thread" );
-				GenericMessage UITransitionAudioMessage = new GenericMessage( "UIDoneLoading", null, EThreadID.Graphics, EThreadID.Update );
+				Logger.Assert( ThreadHelpers.GetThreadID() == (int)EThreadID.UI, "InversionUserInputHandler running in incorrect thread" );
+				GenericMessage UITransitionAudioMessage = new GenericMessage( "UIDoneLoading", null, EThreadID.UI, EThreadID.Simulation );
 				ThreadMessageManager.GetManager().SendMessage( UITransitionAudioMessage );
 				bMultithreadingMessageSent = true;
 			}
@@ -574,7 +574,7 @@ namespace Inversion2D.UI
 			// attempts stop after MaxTwitchConnectAttempts (5); this class only increments the
 			// counter and never resets it. No attempt is made while the Twitch options screen is
 			// open.
-			if( twitchSettings.AreAnyTwitchFeaturesEnabled() && TwitchStatus < ETwitchConnectionStatus.ConnectingToService && twitchSettings.IsValid() && TwitchConnectAttemptCount < MaxTwitchConnectAttempts && !( ActiveScreen is UITwitchOptionsScreen ) )
+			if( twitchSettings.AreAnyTwitchFeaturesEnabled() && TwitchStatus < ETwitchConnectionStatus.Connecting && twitchSettings.IsValid() && TwitchConnectAttemptCount < MaxTwitchConnectAttempts && !( ActiveScreen is UITwitchOptionsScreen ) )
 			{
 				TwitchConnectAttemptCount++;
 				ConnectTwitchChatBot();
@@ -589,7 +589,7 @@ namespace Inversion2D.UI
 		{
 			// A round of -1 means no betting is active. A new round starts only when connected and
 			// none is running, and a negative return from BeginBetting keeps it inactive.
-			if( TwitchStatus >= ETwitchConnectionStatus.Connected && CurrentBettingRound < 0 )
+			if( TwitchStatus >= ETwitchConnectionStatus.JoinedChannel && CurrentBettingRound < 0 )
 			{
 				TwitchSettings twitchSettings = (TwitchSettings)UIDataStash.GetOrCreateData( "TwitchSettings", typeof( TwitchSettings ) );
 				if( twitchSettings.EnableWinnerBetting )
@@ -661,7 +661,7 @@ namespace Inversion2D.UI
 			if (!string.IsNullOrWhiteSpace(spriteImageName))
 			{
 				GameSprite gameSprite = new GameSprite();
-				gameSprite.Init( new Vector2( 0.0f ), new Vector2( 1.0f ), new Vector2( 1.0f, 0.0f ), Color.White, RenderCamera.ERenderPass.UI, 255, null, spriteImageName, 0, false, 1, 1 );
+				gameSprite.Init( new Vector2( 0.0f ), new Vector2( 1.0f ), new Vector2( 1.0f, 0.0f ), Color.White, RenderCamera.ERenderPass.Regular, 255, null, spriteImageName, 0, false, 1, 1 );
 				OverlayScene.AddAnimatingSprite( gameSprite );
 				hintSprite = gameSprite;
 			}
@@ -1166,10 +1166,10 @@ namespace Inversion2D.UI
 		
 		public override bool ReceiveMessage(ThreadMessage msg)
 		{
-			if ( (int)ThreadMessageDescriptor_ArenaCompleted.MessageType == msg.MessageType )
+			if ( (int)EThreadMessageTypes.ArenaCompleted == msg.MessageType )
 			{
 				EGameType gameType = ((ArenaCompletedMessage)msg).GameType;
-				if ( gameType != EGameType.UNSPECIFIED )
+				if ( gameType != EGameType.OldCampaign )
 				{
 					GameResults matchResults = new GameResults();
 					ArenaCompletedMessage completedMessage = (ArenaCompletedMessage)msg;
@@ -1179,16 +1179,16 @@ namespace Inversion2D.UI
 					matchResults.Winners = completedMessage.Winners;
 					matchResults.WinningTeamColor = completedMessage.WinningTeamColor;
 					UIDataStash.SetData("DeathmatchGameResults", matchResults);
-					string screenName = ( gameType == EGameType.DEATHMATCH ? "DeathmatchMatchCompleteScreen" : "TeamDeathmatchMatchCompleteScreen" );
+					string screenName = ( gameType == EGameType.Deathmatch ? "DeathmatchMatchCompleteScreen" : "TeamDeathmatchMatchCompleteScreen" );
 					PushScreen( screenName, null );
 					OnBettingRoundEnded( matchResults );
 					return true;
 				}
 			}
-			else if ( (int)ThreadMessageDescriptor_RoundCompleted.MessageType == msg.MessageType )
+			else if ( (int)EThreadMessageTypes.RoundCompleted == msg.MessageType )
 			{
 				EGameType gameType = ((RoundCompletedMessage)msg).GameType;
-				if ( gameType != EGameType.UNSPECIFIED )
+				if ( gameType != EGameType.OldCampaign )
 				{
 					GameResults roundResults = new GameResults();
 					RoundCompletedMessage completedMessage = (RoundCompletedMessage)msg;
@@ -1199,7 +1199,7 @@ namespace Inversion2D.UI
 					roundResults.WinningTeamColor = completedMessage.WinningTeamColor;
 					UIDataStash.SetData("DeathmatchGameResults", roundResults);
 
-					string screenName = ( gameType == EGameType.DEATHMATCH ? "DeathmatchRoundCompleteScreen" : "TeamDeathmatchRoundCompleteScreen" );
+					string screenName = ( gameType == EGameType.Deathmatch ? "DeathmatchRoundCompleteScreen" : "TeamDeathmatchRoundCompleteScreen" );
 					if( GetGameLaunchParameters().bCampaign )
 					{
 						screenName = "Campaign" + screenName;
@@ -1217,7 +1217,7 @@ namespace Inversion2D.UI
 				}
 				else
 				{
-					if( (int)EThreadMessageType.GENERIC_MESSAGE == msg.MessageType )
+					if( (int)EThreadMessageClassID.Generic == msg.MessageType )
 					{
 						return HandleGenericMessage((GenericMessage)msg);
 					}
@@ -1497,7 +1497,7 @@ namespace Inversion2D.UI
 				if( connectionStatus.IsConnected )
 				{
 					TwitchErrMsg = "";
-					TwitchStatus = ETwitchConnectionStatus.JoiningChannel;
+					TwitchStatus = ETwitchConnectionStatus.ConnectedToServer;
 					TwitchSettings settings = GetTwitchSettings();
 					TwitchChatClient TheClient = TwitchChatClient.TheTwitchClient;
 					TheClient.JoinChannel( settings.ChannelName );
@@ -1513,10 +1513,10 @@ namespace Inversion2D.UI
 			{
 				// A channel-joined notice only promotes the status when a join is in progress or
 				// already done. A late notice after a failure or disconnect is ignored.
-				if( TwitchStatus >= ETwitchConnectionStatus.JoiningChannel )
+				if( TwitchStatus >= ETwitchConnectionStatus.ConnectedToServer )
 				{
 					TwitchErrMsg = "";
-					TwitchStatus = ETwitchConnectionStatus.Connected;
+					TwitchStatus = ETwitchConnectionStatus.JoinedChannel;
 				}
 				return true;
 			}
@@ -1561,7 +1561,7 @@ namespace Inversion2D.UI
 		{
 			// The remaining queued replay state is cleared so that a later countdown cannot
 			// relaunch the same file.
-			StartPlaybackMessage startMsg = new StartPlaybackMessage( QueuedReplayFilename, QueuedReplayMatchIndex, 3 );
+			StartPlaybackMessage startMsg = new StartPlaybackMessage( QueuedReplayFilename, QueuedReplayMatchIndex, 3, false );
 			ThreadMessageManager.GetManager().SendMessage( startMsg );
 
 			QueuedReplayFilename = null;
@@ -1720,7 +1720,7 @@ namespace Inversion2D.UI
 
 		private void SetControllerImageType( EControllerImageType imageType )
 		{
-			if (imageType == EControllerImageType.NineSquares)
+			if (imageType == EControllerImageType.XB)
 			{
 				DefaultControlsImage = ControlsImage_X360;
 				ThumbstickImage = ThumbstickImage_X360;
@@ -1729,7 +1729,7 @@ namespace Inversion2D.UI
 				XButtonImage = XButtonImage_X360;
 				YButtonImage = YButtonImage_X360;
 			}
-			else if (imageType == EControllerImageType.Japanese)
+			else if (imageType == EControllerImageType.PS)
 			{
 				DefaultControlsImage = ControlsImage_PS4;
 				ThumbstickImage = ThumbstickImage_PS4;
@@ -1759,12 +1759,12 @@ namespace Inversion2D.UI
 			LocalizationDatabase.SetGlobalString("^X_Button", XButtonImage);
 			LocalizationDatabase.SetGlobalString("^Y_Button", YButtonImage);
 			
-			ContentStreamer.LoadContent( DefaultControlsImage, EContentType.TEXTURE );
-			ContentStreamer.LoadContent( ThumbstickImage, EContentType.TEXTURE );
-			ContentStreamer.LoadContent( AButtonImage, EContentType.TEXTURE );
-			ContentStreamer.LoadContent( BButtonImage, EContentType.TEXTURE );
-			ContentStreamer.LoadContent( XButtonImage, EContentType.TEXTURE );
-			ContentStreamer.LoadContent( YButtonImage, EContentType.TEXTURE );
+			ContentStreamer.LoadContent( DefaultControlsImage, EContentType.Texture );
+			ContentStreamer.LoadContent( ThumbstickImage, EContentType.Texture );
+			ContentStreamer.LoadContent( AButtonImage, EContentType.Texture );
+			ContentStreamer.LoadContent( BButtonImage, EContentType.Texture );
+			ContentStreamer.LoadContent( XButtonImage, EContentType.Texture );
+			ContentStreamer.LoadContent( YButtonImage, EContentType.Texture );
 		}
 		
 		public Vector2 GetControllerButtonSizeInUICoordinates( float height )
@@ -1992,7 +1992,7 @@ namespace Inversion2D.UI
 				return;
 			}
 			
-			TwitchStatus = ETwitchConnectionStatus.ConnectingToService;
+			TwitchStatus = ETwitchConnectionStatus.Connecting;
 
 			TwitchChatClient theClient = TwitchChatClient.TheTwitchClient;
 
@@ -2003,19 +2003,19 @@ namespace Inversion2D.UI
 		{
 			// This runs on the chat client thread. It only forwards raw messages to the graphics
 			// thread and must not touch UI state directly.
-			Logger.Assert( ThreadHelpers.GetThreadID() == (int)EThreadID.CHAT_CLIENT, "Twitch chat processor called from wrong thread" );
+			Logger.Assert( ThreadHelpers.GetThreadID() == (int)EThreadID.Twitch, "Twitch chat processor called from wrong thread" );
 			// Votes are checked before bets, so a message holding both ":vote " and ":bet " is
 			// routed only as a vote. Each message goes to at most one handler.
 			if( StringHelpers.IndexOfIgnoreCase( msg, ":vote " ) != -1 )
 			{
 				// handle vote.
-				ThreadMessageManager.GetManager().SendMessage( new GenericMessage( "TwitchVote", msg, EThreadID.CHAT_CLIENT, EThreadID.Graphics ) );
+				ThreadMessageManager.GetManager().SendMessage( new GenericMessage( "TwitchVote", msg, EThreadID.Twitch, EThreadID.UI ) );
 				return;
 			}
 			if( StringHelpers.IndexOfIgnoreCase( msg, ":bet " ) != -1 )
 			{
 				// handle bet.
-				ThreadMessageManager.GetManager().SendMessage( new GenericMessage( "TwitchBet", msg, EThreadID.CHAT_CLIENT, EThreadID.Graphics ) );
+				ThreadMessageManager.GetManager().SendMessage( new GenericMessage( "TwitchBet", msg, EThreadID.Twitch, EThreadID.UI ) );
 				return;
 			}
 			int balanceIdx = StringHelpers.IndexOfIgnoreCase( msg, ":balance" );
@@ -2027,7 +2027,7 @@ namespace Inversion2D.UI
 				// "name:balance 50" is dropped without a reply.
 				if( remainingStrLen == ":balance".Length || ( msg[balanceIdx + ":balance".Length] == ' ' && remainingStrLen == ":balance ".Length ) )
 				{
-					ThreadMessageManager.GetManager().SendMessage( new GenericMessage( "TwitchBetBalance", msg, EThreadID.CHAT_CLIENT, EThreadID.Graphics ) );
+					ThreadMessageManager.GetManager().SendMessage( new GenericMessage( "TwitchBetBalance", msg, EThreadID.Twitch, EThreadID.UI ) );
 				}
 			}
 		}

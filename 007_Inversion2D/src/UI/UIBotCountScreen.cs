@@ -8,7 +8,6 @@ using GameWork.Input;
 using GameWork.UI;
 using GameWork.Threading;
 using GameWork.Threading.Messages;
-using Inversion;
 
 namespace Inversion2D.UI
 {
@@ -74,7 +73,7 @@ namespace Inversion2D.UI
                 AIBotCount = 0;
             }
 
-            GenericMessage botCountMessage = new GenericMessage("AIBotCount", AIBotCount, EThreadID.UIThread, EThreadID.GameThread);
+            GenericMessage botCountMessage = new GenericMessage("AIBotCount", AIBotCount, EThreadID.UI, EThreadID.Simulation);
             ThreadMessageManager.GetManager().SendMessage(botCountMessage);
 
             InversionUserInterface.StoreAIBotCount(AIBotCount);

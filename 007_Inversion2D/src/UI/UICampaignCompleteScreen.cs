@@ -14,7 +14,7 @@ namespace Inversion2D.UI
         public UICampaignCompleteScreen(UICampaignCompleteScreenArchetype arch, UserInterface owner) : base(arch, owner)
         {
             // Anchors the default item group at a point.
-            DefaultGroup.AnchorPoint = EImageAlignment.Point;
+            DefaultGroup.AnchorPoint = EImageAlignment.Center;
 
             string[] UnlockedCharacters = InversionUserInterface.GetUnlockedCharacters();
             DynamicArray<DynamicArray<AssetReference<CharacterDefinition>>> AllPlayableCharacters = InversionUserInterface.GetPlayableCharacters();

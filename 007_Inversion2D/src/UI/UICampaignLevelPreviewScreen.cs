@@ -68,7 +68,7 @@ namespace Inversion2D.UI
 			{
 				this.InitialPrompt.Create(this, this.PromptButtonSize, false);
 			}
-			Vector2 position = this.QuoteLabel.GetPosition() + new Vector2(0f, this.QuoteLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Unselected).Y * 0.5f + 0.06f);
+			Vector2 position = this.QuoteLabel.GetPosition() + new Vector2(0f, this.QuoteLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceUnselected).Y * 0.5f + 0.06f);
 			this.InitialPrompt.SetPosition(position);
 		}
 
@@ -113,7 +113,7 @@ namespace Inversion2D.UI
 				CampaignChallenge currentChallenge = meta.GetCurrentChallenge();
 				CampaignMetadataSimData campaignSimData = new CampaignMetadataSimData();
 				campaignSimData.CurrentChallenge = currentChallenge;
-				GenericMessage message = new GenericMessage("MetagameData", campaignSimData, EThreadID.UI, EThreadID.Sim, false);
+				GenericMessage message = new GenericMessage("MetagameData", campaignSimData, EThreadID.UI, EThreadID.Simulation, false);
 				ThreadMessageManager.GetManager().SendMessage(message);
 				// Player slots not named in the challenge keep int.MaxValue as their team.
 				// PlayerIndex must be 0 to 3.
@@ -194,7 +194,7 @@ namespace Inversion2D.UI
 					// Once the stream status reaches Verify or beyond, the unmutated launch
 					// parameters are used. This matches DisplayMatchDetails, which hides mutators
 					// in that state.
-					GameLaunchParameters challengeParams = (owner.TwitchStatus < ETwitchStatus.Verify) ? currentChallenge.LaunchParams : currentChallenge.UnmutatedLaunchParams;
+					GameLaunchParameters challengeParams = (owner.TwitchStatus < ETwitchConnectionStatus.JoinedChannel) ? currentChallenge.LaunchParams : currentChallenge.UnmutatedLaunchParams;
 					// Reselecting the arena only when the parameters differ keeps the books from
 					// animating again every frame.
 					if (!globalLaunchParams.IsEqual(challengeParams))
@@ -350,7 +350,7 @@ namespace Inversion2D.UI
 			InversionUserInterface owner = (InversionUserInterface) this.Owner;
 			if (this.InitialPrompt.IsCreated())
 			{
-				Vector2 position = this.QuoteLabel.GetPosition() + new Vector2(0f, this.QuoteLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Unselected).Y * 0.5f + 0.06f);
+				Vector2 position = this.QuoteLabel.GetPosition() + new Vector2(0f, this.QuoteLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceUnselected).Y * 0.5f + 0.06f);
 				this.InitialPrompt.SetPosition(position);
 				if (this.CurrentScreenPhase == UICampaignLevelPreviewScreen.EScreenProgressionPhase.Initial)
 				{
@@ -635,9 +635,9 @@ namespace Inversion2D.UI
 			Color white = Color.White;
 			white.A = (byte) MiscMath.Clamp<int>((int) (alpha * 255f), 0, 0xff);
 			Vector2 scale = size * new Vector2(1f, -1f);
-			scene.SpriteBatcher.DrawSprite(this.PortraitFrameMaterial, assetGroupName, baseLayer, RenderCamera.ERenderPass.ScreenSpaceUI, location, scale, new Vector2(1f, 0f), white, new Vector4(vector2, 1f, 0f));
-			scene.SpriteBatcher.DrawSprite(material, assetGroupName, (uint) (baseLayer + 1), RenderCamera.ERenderPass.ScreenSpaceUI, location, scale, new Vector2(1f, 0f), white, new Vector4(vector2, (float) puck.SpriteIndex, 0f));
-			scene.SpriteBatcher.DrawSprite(this.PortraitFrameMaterial, assetGroupName, (uint) (baseLayer + 2), RenderCamera.ERenderPass.ScreenSpaceUI, location, scale, new Vector2(1f, 0f), white, new Vector4(vector2, 0f, 0f));
+			scene.SpriteBatcher.DrawSprite(this.PortraitFrameMaterial, assetGroupName, baseLayer, RenderCamera.ERenderPass.Regular, location, scale, new Vector2(1f, 0f), white, new Vector4(vector2, 1f, 0f));
+			scene.SpriteBatcher.DrawSprite(material, assetGroupName, (uint) (baseLayer + 1), RenderCamera.ERenderPass.Regular, location, scale, new Vector2(1f, 0f), white, new Vector4(vector2, (float) puck.SpriteIndex, 0f));
+			scene.SpriteBatcher.DrawSprite(this.PortraitFrameMaterial, assetGroupName, (uint) (baseLayer + 2), RenderCamera.ERenderPass.Regular, location, scale, new Vector2(1f, 0f), white, new Vector4(vector2, 0f, 0f));
 		}
 
 		private void DisplayMatchDetails(GameTime gameTime, float phaseTime)
@@ -652,7 +652,7 @@ namespace Inversion2D.UI
 			}
 			// delayScaler is the remaining time budget for the details phase.
 			float delayScaler = phaseTime;
-			bool hasMutators = (currentChallenge.Mutators != null) && (owner.TwitchStatus < ETwitchStatus.Verify);
+			bool hasMutators = (currentChallenge.Mutators != null) && (owner.TwitchStatus < ETwitchConnectionStatus.JoinedChannel);
 			float lineSpacing = hasMutators ? 0.5f : 0.55f;
 			this.MatchTypeLabel.SetVisibility(true);
 			this.MatchTypeLabel.bAutoLocation = false;
@@ -702,7 +702,7 @@ namespace Inversion2D.UI
 				location.Y = (this.MatchTypeLabel.GetPosition().Y + 0.0125f) + (this.MutatorIconHeight * 0.5f);
 				if (this.MatchTypeDescriptionLabel.IsVisible)
 				{
-					location.Y += this.MatchTypeDescriptionLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Hover).Y;
+					location.Y += this.MatchTypeDescriptionLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceSelected).Y;
 				}
 				// The first mutator appears 0.5 s into the phase, and each further one after
 				// another 0.5 s. Each fades in over 0.5 s.
@@ -746,7 +746,7 @@ namespace Inversion2D.UI
 			material.Effect = "SpriteBatcher.fx";
 			material.Technique = "TransparentFlipbookTechnique";
 			Vector4 shaderExtraData = new Vector4(vector2, (float) mutator.BaseIconIndex, 0f);
-			scene.SpriteBatcher.DrawSprite(material, "UI/MutatorIcons", 0x10, RenderCamera.ERenderPass.ScreenSpaceUI, location, spriteScale, new Vector2(1f, 0f), iconColor, shaderExtraData);
+			scene.SpriteBatcher.DrawSprite(material, "UI/MutatorIcons", 0x10, RenderCamera.ERenderPass.Regular, location, spriteScale, new Vector2(1f, 0f), iconColor, shaderExtraData);
 			if (!this.bIsCampaign)
 			{
 				return new Vector2(spriteScale.X * (1f + horizontalPadding), 0f);
@@ -774,7 +774,7 @@ namespace Inversion2D.UI
 			uITextLabel.Proxy.Justification = EImageAlignment.TopLeft;
 			Vector2 position = new Vector2(0.25f, location.Y + (0.6f * (baseIconHeight)));
 			uITextLabel.SetPosition(position);
-			Vector2 sizeOnScreen = uITextLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Unselected);
+			Vector2 sizeOnScreen = uITextLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceUnselected);
 			float desiredWidth = 0.45f;
 			// This scales the text down only when it is wider than 0.45, the usable width.
 			// TextShrink multiplies on every frame the label is still too wide.
@@ -784,7 +784,7 @@ namespace Inversion2D.UI
 				uITextLabel.TextShrink *= shrink;
 			}
 			uITextLabel.Animate(gameTime);
-			float height = uITextLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Unselected).Y;
+			float height = uITextLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceUnselected).Y;
 			float bottomY = position.Y + (height * 1.1f);
 			float usedHeight = bottomY - startY;
 			return new Vector2(0f, usedHeight + 0.03f);

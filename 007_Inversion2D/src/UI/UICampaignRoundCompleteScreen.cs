@@ -1,10 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using GameWork.Input;
-using GameWork.Core.Networking;
-using GameWork.Core.States.Metagame;
 using GameWork.UI;
-using Paperbound;
 
 namespace Inversion2D.UI
 {

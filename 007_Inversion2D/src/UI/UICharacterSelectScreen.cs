@@ -2,25 +2,20 @@ using System;
 using System.IO;
 using System.Linq;
 using GameWork;
-using GameWork.AI;
 using GameWork.Audio;
 using GameWork.Collision;
 using GameWork.Graphics;
-using GameWork.Html;
 using GameWork.Input;
 using GameWork.Localization;
 using GameWork.NetWork;
-using GameWork.NetWork.TransportLayer;
 using GameWork.Serialization;
 using GameWork.Streaming;
 using GameWork.Threading;
 using GameWork.Threading.Messages;
 using GameWork.Types;
 using GameWork.UI;
-using GameWork.UI.RenderItems;
 using Inversion2D.GameLaunching;
 using Inversion2D.MainLoop;
-using Inversion2D.Menus;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -127,7 +122,7 @@ namespace Inversion2D.UI
                     pBlackWedge.AddPoint(new Vector2(100, 100));
                     pBlackWedge.bClosed = true;
                     pPoly.Polygons.Add(pBlackWedge);
-                    pPoly.RenderMode = PolygonList.ERenderMode.NativeWorldspace;
+                    pPoly.RenderMode = PolygonList.ERenderMode.TriangleList;
                     pPoly.RenderFlags.Layer = 0;
                     // A strongly negative sort order draws the paper behind everything else on
                     // layer 0.
@@ -331,7 +326,7 @@ namespace Inversion2D.UI
                 }
 
                 CharacterSprite = SelectionSim.GameScene.SpawnAnimatingSprite(CharacterImageOffset,
-                    new Vector2(16, 16), new Vector2(1, 0), RenderCamera.ERenderPass.HUD, 16, this.CharacterMaterial,
+                    new Vector2(16, 16), new Vector2(1, 0), RenderCamera.ERenderPass.Regular, 16, this.CharacterMaterial,
                     charSel.CharDef.Visuals.Asset.CharacterSelectionImage, Color.White, 0f, false, 1, 1);
             }
 
@@ -349,7 +344,7 @@ namespace Inversion2D.UI
                 SelectionBlitterEnqueuedFrameDelay = 0;
 
                 //set up playground to be ready for gameplay
-                PlaygroundSim.SetGameStatus(EGameStatus.Playing);
+                PlaygroundSim.SetGameStatus(EGameStatus.Fighting);
                 PlaygroundSim.GameScene.StopAllAnimatingSprites();
                 PlaygroundSim.AddPlayer(Client, Gamer, (short)PlayerIndex, ChosenCharacterList[ChosenCharacterIndex], null, PlaygroundGameLaunchParameters);
 
@@ -368,7 +363,7 @@ namespace Inversion2D.UI
                 int iCameraZeroOrdering = 8;
                 // The camera renders at half the window size in each dimension, matching the
                 // quadrant the blit covers.
-                pPlayer.CreateCamera(PlaygroundSim.GameScene, (PlayerFighterController)pPlayer.Fighter.Controller, scrWidth, scrHeight, true, RenderCamera.ERenderPass.HighHUD, iCameraZeroOrdering);
+                pPlayer.CreateCamera(PlaygroundSim.GameScene, (PlayerFighterController)pPlayer.Fighter.Controller, scrWidth, scrHeight, true, RenderCamera.ERenderPass.Regular, iCameraZeroOrdering);
                 pPlayer.Fighter.Controller.EnqueueSpawn(null, false);
                 CameraControlProxy cam = PlaygroundSim.GameScene.GetCameraControlProxy(0);
                 cam.Data.bForceClear = true;
@@ -397,7 +392,7 @@ namespace Inversion2D.UI
                 PlaygroundSim.TheWorld.End();
                 PlaygroundSim.TheWorld.Start();
                 PlaygroundSim.TheWorld.End();
-                PlaygroundSim.SetGameStatus(EGameStatus.Invalid);
+                PlaygroundSim.SetGameStatus(EGameStatus.Inactive);
                 Scene pPGScene = PlaygroundSim.GameScene;
                 CameraControlProxy pCam = pPGScene.GetCameraControlProxy(0);
                 // The camera is removed and destroyed so that the next LockSelection can again
@@ -488,7 +483,7 @@ namespace Inversion2D.UI
 
                 public SelectionArrow(Scene scene, string texture, Vector2 location, Vector2 baseSize, Vector2 pressedSize, float pulsePercentage)
                 {
-                    Sprite = scene.SpawnAnimatingSprite(location, baseSize, new Vector2(1, 0), RenderCamera.ERenderPass.LowHUD, 14, null, texture,
+                    Sprite = scene.SpawnAnimatingSprite(location, baseSize, new Vector2(1, 0), RenderCamera.ERenderPass.Regular, 14, null, texture,
                         Color.White, 0, false, 1, 1);
                     // Starting just past 0.5 seconds means the scaled time is already beyond the
                     // press pulse, so the arrow is not drawn pressed on creation.
@@ -894,7 +889,7 @@ namespace Inversion2D.UI
                     AddItem(PressStartIcon[p]);
                 }
 
-                SetPressStartTextColor(i, (bGameTypeUsesTeams && (UIUtilityFunctions.GetPlayerTeams()[i] == (int)EFighterTeam.RED)) ? EFighterTeam.RED : EFighterTeam.BLUE);
+                SetPressStartTextColor(i, (bGameTypeUsesTeams && (UIUtilityFunctions.GetPlayerTeams()[i] == (int)EFighterTeam.Red)) ? EFighterTeam.Red : EFighterTeam.Blue);
                  
                 CharacterSelectorWidget pCharSelector = CharacterSelectors[p];
                 bool bPressStartVisible = ((null == pCharSelector || !pCharSelector.IsActive()) && Owner.IsUserActive(p)) && this.AreMorePlayersAllowed();
@@ -904,7 +899,7 @@ namespace Inversion2D.UI
 
         private void SetPressStartTextColor(int p, EFighterTeam team)
         {
-            if (EFighterTeam.RED == team)
+            if (EFighterTeam.Red == team)
             {
                 PressStartText[p].UnselectedColor = RedTeamTextColor;
             }
@@ -1149,7 +1144,7 @@ namespace Inversion2D.UI
             InversionUserInterface.StoreActivePlayers(bLockedUsers);
             
             //send the character selections to the game thread
-            GenericMessage pCharSel = new GenericMessage("CharacterSelections", mySelections, EThreadID.UI, EThreadID.GAME, false);
+            GenericMessage pCharSel = new GenericMessage("CharacterSelections", mySelections, EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(pCharSel);
 
             InversionUserInterface psUI = (InversionUserInterface)Owner;
@@ -1158,7 +1153,7 @@ namespace Inversion2D.UI
 
             if (null != nextScreenName)
             {
-                UIPushScreenMessage pNextScreenMsg = new UIPushScreenMessage(EThreadID.UI, nextScreenName, null);
+                UIPushScreenMessage pNextScreenMsg = new UIPushScreenMessage((int)EThreadID.UI, nextScreenName, null);
                 ThreadMessageManager.GetManager().SendMessage(pNextScreenMsg);
             }
 
@@ -1400,7 +1395,7 @@ namespace Inversion2D.UI
             int[] playerTeams = new int[4];
             UIUtilityFunctions.SetPlayerTeams(playerTeams);
             GameLaunchParameters gameLaunchParams = InversionUserInterface.GetGameLaunchParameters();
-            gameLaunchParams.GameType = EGameType.DEATHMATCH;
+            gameLaunchParams.GameType = EGameType.Deathmatch;
             
             UpdateSelectionPredicates();
         }
@@ -1518,7 +1513,7 @@ namespace Inversion2D.UI
             SetPressStartVisibility(p, false, !Owner.IsUsingKeyboard(p));
             UpdateTeamText();
 
-            ContentStreamer.LoadContent("UI/MutatorIcons", EContentType.TEXTURE, 0);
+            ContentStreamer.LoadContent("UI/MutatorIcons", EContentType.Texture, 0);
         }
 
         private void DeactivateCharacterSelector(PlayerIndex player)
@@ -1585,8 +1580,8 @@ namespace Inversion2D.UI
             CharacterSelectionPredicate predicate = InversionGameCode.CharacterSelectionPredicates[gameLaunchParams.GameType].Invoke(iPlayer, team);
 
             CharacterSelectors[iPlayer] = new CharacterSelectorWidget(this, iPlayer, PlayerClients[iPlayer], Gamers[iPlayer], predicate,
-                new Inversion2DGameSimulation(SimulationType.UserInterface, null, new InversionGameReplaySystem(EReplayMode.CAPTURING), playerTeams, "CharacterSelectorSim"),
-                new Inversion2DGameSimulation(SimulationType.UserInterface, Path.GetFileNameWithoutExtension(PlaygroundFilename), new InversionGameReplaySystem(EReplayMode.CAPTURING), playerTeams, "PlaygroundSim"),
+                new Inversion2DGameSimulation(3, null, new InversionGameReplaySystem(EReplayMode.Record), playerTeams, "CharacterSelectorSim"),
+                new Inversion2DGameSimulation(3, Path.GetFileNameWithoutExtension(PlaygroundFilename), new InversionGameReplaySystem(EReplayMode.Record), playerTeams, "PlaygroundSim"),
                 PlaygroundGameLaunchParameters);
 
             InputStateMachineArchetype customControls = null;
@@ -1613,7 +1608,7 @@ namespace Inversion2D.UI
             const int SelectionCameraOrderingOffset = 3;
             // Each seat's selection camera gets its own ordering: seat 0 gets 2, seat 1 gets 5,
             // and so on, 3 apart.
-            CameraControlProxy cameraControlProxy = new CameraControlProxy(pGD, pCharacterSelectionScene.Name, iPlayer * SelectionCameraOrderingOffset + 2, iScreenWidth, iScreenHeight, true, RenderCamera.ERenderPass.LowHUD, 1);
+            CameraControlProxy cameraControlProxy = new CameraControlProxy(pGD, pCharacterSelectionScene.Name, iPlayer * SelectionCameraOrderingOffset + 2, iScreenWidth, iScreenHeight, true, RenderCamera.ERenderPass.Regular, 1);
             LibraryScene pLibraryScene = ((InversionUserInterface)this.Owner).LibraryScene;
             if (pLibraryScene.IsVisible())
             {
@@ -1688,7 +1683,7 @@ namespace Inversion2D.UI
             PlaygroundGameLaunchParameters.GameOptions.MaxScissorsCount = EWeaponAmmoCount.One;
             PlaygroundGameLaunchParameters.GameOptions.StartingScissorsCount = EWeaponAmmoCount.One;
             PlaygroundGameLaunchParameters.GameOptions.StartingGrenadeCount = EWeaponAmmoCount.Infinite;
-            PlaygroundGameLaunchParameters.GameOptions.ScissorsStickToWalls = EYesNo.YES;
+            PlaygroundGameLaunchParameters.GameOptions.ScissorsStickToWalls = EYesNo.Yes;
             PlaygroundGameLaunchParameters.GameOptions.ScoreLimit = int.MaxValue;
             PlaygroundGameLaunchParameters.GameOptions.TimeLimit = int.MaxValue;
         }
@@ -1697,7 +1692,7 @@ namespace Inversion2D.UI
         {
             switch (msg.MessageType)
             {
-                case MSG.MessageTypes.GENERIC:
+                case (int)MSG.EThreadMessageClassID.Generic:
                     GenericMessage pCharSelMsg = (GenericMessage)msg;
                     if (pCharSelMsg.MessageName.Equals("PlayerClients"))
                     {
@@ -1965,12 +1960,12 @@ namespace Inversion2D.UI
 
             // hacky, we are just using the buttons to determine width for the LeftTeamText. Ideally, 
             //this should have its own position & size concepts and computations instead of hacking that stuff out of buttons
-            Vector2 dashPos = LeftTeamText.GetPosition() + new Vector2(LeftTeamText.GetSizeOnScreen(UIRenderableItem.ESelectionForce.SELECTED).X * 0.5f, 0)
-                + TeamChangeIcons[0].GetSizeOnScreen(UIRenderableItem.ESelectionForce.UNSELECTED) * new Vector2(0.65f, 0.3f);
+            Vector2 dashPos = LeftTeamText.GetPosition() + new Vector2(LeftTeamText.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceSelected).X * 0.5f, 0)
+                + TeamChangeIcons[0].GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceUnselected) * new Vector2(0.65f, 0.3f);
             TeamChangeIcons[0].SetPosition(dashPos);
 
-            dashPos = RightTeamText.GetPosition() + new Vector2(RightTeamText.GetSizeOnScreen(UIRenderableItem.ESelectionForce.SELECTED).X * 0.5f, 0)
-                + TeamChangeIcons[1].GetSizeOnScreen(UIRenderableItem.ESelectionForce.UNSELECTED) * new Vector2(0.65f, 0.3f);
+            dashPos = RightTeamText.GetPosition() + new Vector2(RightTeamText.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceSelected).X * 0.5f, 0)
+                + TeamChangeIcons[1].GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceUnselected) * new Vector2(0.65f, 0.3f);
             TeamChangeIcons[1].SetPosition(dashPos);
 
             TeamChangeIcons[0].SetVisibility(bGameTypeUsesTeams && !gameLaunchParams.bCampaign && (IsSelectorActiveAndUnlocked(0) || IsSelectorActiveAndUnlocked(2)));
@@ -1985,11 +1980,11 @@ namespace Inversion2D.UI
                 bool bLeftSide = (0 == (i / 2));
                 if (bLeftSide)
                 {
-                    textLabel.Proxy.Justification = EImageAlignment.RIGHT;
+                    textLabel.Proxy.Justification = EImageAlignment.TopRight;
                 }
                 else
                 {
-                    textLabel.Proxy.Justification = EImageAlignment.LEFT;
+                    textLabel.Proxy.Justification = EImageAlignment.TopLeft;
                 }
 
                 textLabel.SetPosition(labelLoc);
@@ -1999,7 +1994,7 @@ namespace Inversion2D.UI
             {
                 for (int i = 0; i < PressStartText.Count; ++i)
                 {
-                    SetPressStartTextColor(i, (bGameTypeUsesTeams && (playerTeams[i] == (int)EFighterTeam.RED)) ? EFighterTeam.RED : EFighterTeam.BLUE);
+                    SetPressStartTextColor(i, (bGameTypeUsesTeams && (playerTeams[i] == (int)EFighterTeam.Red)) ? EFighterTeam.Red : EFighterTeam.Blue);
                 }
             }
         }

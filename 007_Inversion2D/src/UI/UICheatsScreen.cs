@@ -58,7 +58,7 @@ namespace Inversion2D.UI
 
             // With no game camera the slider starts at 1.0. The range is 0 to 2 in steps of 0.05,
             // shown to 2 decimals.
-            CamParallaxStrengthButton = AddFloatButton(null, "Parallax Strength", (GameCamera != null) ? GameCamera.Data.ParallaxStrength : 1.0f, 0.0f, 2.0f, 0.05f, 2);
+            CamParallaxStrengthButton = AddFloatButton(null, "Parallax Strength", (GameCamera != null) ? GameCamera.Data.ParallaxStrength : 1.0f, 0.0f, 2.0f, 0.05f, 2, true);
 
             UIMultiValueSelectDesc<int> TrackDesc = new UIMultiValueSelectDesc<int>
             {
@@ -102,19 +102,19 @@ namespace Inversion2D.UI
             int ZoomPosition = (int)Math.Round(CheatManager.GetCameraZoomLevel());
             CamZoomButton.SetCurrentIndex(MiscMath.Clamp(ZoomPosition, 0, 10));
 
-            GameSpeedButton = AddFloatButton(null, "Game Speed", CheatManager.GetGameSpeed(), 0.1f, 4.0f, 0.1f, 1);
-            MeleeAnimationButton = AddEnumButton("Melee Animation", true, typeof(EYesNo));
+            GameSpeedButton = AddFloatButton(null, "Game Speed", CheatManager.GetGameSpeed(), 0.1f, 4.0f, 0.1f, 1, true);
+            MeleeAnimationButton = AddEnumButton("Melee Animation", true, typeof(EYesNo), null);
             MeleeAnimationButton.SetValue(CheatManager.bAllowMeleeAnimations ? 1 : 0);
-            InstantMeleeCollisionButton = AddEnumButton("Instant Melee Collision", true, typeof(EYesNo));
+            InstantMeleeCollisionButton = AddEnumButton("Instant Melee Collision", true, typeof(EYesNo), null);
             InstantMeleeCollisionButton.SetValue(CheatManager.bInstantMeleeCollision ? 1 : 0);
-            InstantMeleePoseButton = AddEnumButton("Instant Melee Pose", true, typeof(EYesNo));
+            InstantMeleePoseButton = AddEnumButton("Instant Melee Pose", true, typeof(EYesNo), null);
             InstantMeleePoseButton.SetValue(CheatManager.bInstantMeleePose ? 1 : 0);
             // Step 0.0166 is about one frame at 60 Hz. The range is 0.001 to 0.3 seconds, shown to
             // 3 decimals.
-            MeleeSwingDurationButton = AddFloatButton(null, "Melee Swing Duration", CheatManager.MeleeSwingDuration, 0.001f, 0.300f, 0.0166f, 3);
-            MeleeTrailsButton = AddEnumButton("Melee Trails", true, typeof(EYesNo));
+            MeleeSwingDurationButton = AddFloatButton(null, "Melee Swing Duration", CheatManager.MeleeSwingDuration, 0.001f, 0.300f, 0.0166f, 3, true);
+            MeleeTrailsButton = AddEnumButton("Melee Trails", true, typeof(EYesNo), null);
             MeleeTrailsButton.SetValue(CheatManager.bMeleeTrails ? 1 : 0);
-            ShowCollisionButton = AddEnumButton("Show Collision", true, typeof(EYesNo));
+            ShowCollisionButton = AddEnumButton("Show Collision", true, typeof(EYesNo), null);
             ShowCollisionButton.SetValue(CheatManager.bShowCollision ? 1 : 0);
 
             AddTextButton("Toggle Flip Camera", null, "ToggleFlipCamera");
@@ -142,64 +142,64 @@ namespace Inversion2D.UI
             // Re-adds the projection item every frame.
             AddItem(CamProjectionButton);
             GenericMessage ProjectionTypeMessage = new GenericMessage("SetCameraProjectionType", CamProjectionButton.GetValue(),
-                                                             EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                             EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(ProjectionTypeMessage);
 
             GenericMessage ParallaxStrengthMessage = new GenericMessage("SetCameraParallaxStrength", CamParallaxStrengthButton.CurrentValue,
-                                                               EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                               EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(ParallaxStrengthMessage);
 
             // Turns the 0-100 entry back into a fraction, e.g. 40 -> 0.4, the reverse of the index
             // scaling in the constructor.
             float NewTrackPercentage = CamTrackButton.GetValue() / 100.0f;
             GenericMessage TrackingPercentageMessage = new GenericMessage("SetCameraTrackingPercentage", NewTrackPercentage,
-                                                                          EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                                          EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(TrackingPercentageMessage);
             
             float AccelValue = CamAccelButton.GetValue();
             GenericMessage CameraAccelMessage = new GenericMessage("SetCameraAcceleration", AccelValue,
-                                                                   EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                                   EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(CameraAccelMessage);
 
             float ZoomLevel = CamZoomButton.GetValue();
             GenericMessage CameraZoomMessage = new GenericMessage("SetCameraZoomLevel", ZoomLevel,
-                                                                  EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                                  EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(CameraZoomMessage);
 
             float NewGameSpeed = GameSpeedButton.CurrentValue;
             GenericMessage GameSpeedMessage = new GenericMessage("SetGameSpeed", NewGameSpeed,
-                                                                 EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                                 EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(GameSpeedMessage);
 
             // EYesNo values above zero count as yes, matching the 1/0 set in the constructor.
             bool bMeleeAnimationMode = MeleeAnimationButton.GetValue() > 0;
             GenericMessage MeleeAnimationModeMessage = new GenericMessage("SetMeleeAnimationMode", bMeleeAnimationMode,
-                                                                  EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                                  EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(MeleeAnimationModeMessage);
 
             bool bInstantMeleeCollision = InstantMeleeCollisionButton.GetValue() > 0;
             GenericMessage InstantMeleeCollisionMessage = new GenericMessage("SetInstantMeleeCollision", bInstantMeleeCollision,
-                                                                  EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                                  EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(InstantMeleeCollisionMessage);
 
             bool bInstantMeleePose = InstantMeleePoseButton.GetValue() > 0;
             GenericMessage InstantMeleePoseMessage = new GenericMessage("SetInstantMeleePose", bInstantMeleePose,
-                                                                  EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                                  EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(InstantMeleePoseMessage);
 
             float MeleeSwingDuration = MeleeSwingDurationButton.CurrentValue;
             GenericMessage MeleeSwingDurationMessage = new GenericMessage("SetMeleeSwingDuration", MeleeSwingDuration,
-                                                                  EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                                  EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(MeleeSwingDurationMessage);
 
             bool bMeleeTrails = MeleeTrailsButton.GetValue() > 0;
             GenericMessage MeleeTrailsMessage = new GenericMessage("EnableMeleeTrails", bMeleeTrails,
-                                                                   EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                                   EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(MeleeTrailsMessage);
 
             bool bShowCollision = ShowCollisionButton.GetValue() > 0;
             GenericMessage ShowCollisionMessage = new GenericMessage("ShowCollision", bShowCollision,
-                                                                   EThreadID.GameThread, EThreadID.RenderingEngine, false);
+                                                                   EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(ShowCollisionMessage);
         }
 

@@ -177,17 +177,17 @@ namespace Inversion2D.UI
             }
 
             Vector2 pos = itm.GetPosition();
-            Vector2 size = itm.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Unselected);
+            Vector2 size = itm.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceUnselected);
 
             float verticalAlignment;
             EImageAlignment alignment = this.DefaultGroup.ItemAlignment;
             // The prompt goes below the item, so the item's height counts fully for top alignment,
             // not at all for bottom alignment, and half when centered.
-            if ((EImageAlignment.TopLeft == alignment) || (EImageAlignment.Top == alignment) || (EImageAlignment.TopRight == alignment))
+            if ((EImageAlignment.TopLeft == alignment) || (EImageAlignment.TopCenter == alignment) || (EImageAlignment.TopRight == alignment))
             {
                 verticalAlignment = 1.0f;
             }
-            else if ((EImageAlignment.BottomLeft == alignment) || (EImageAlignment.Bottom == alignment) || (EImageAlignment.BottomRight == alignment))
+            else if ((EImageAlignment.BottomLeft == alignment) || (EImageAlignment.BottomCenter == alignment) || (EImageAlignment.BottomRight == alignment))
             {
                 verticalAlignment = 0.0f;
             }
@@ -448,7 +448,7 @@ namespace Inversion2D.UI
                     }
                     this.ContinueLabel.Text = firstPart;
 
-                    Vector2 oldSize = ContinueLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.None);
+                    Vector2 oldSize = ContinueLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.UseActualValue);
 
                     //Let's test how much space would be required if we had 5 spaces where the button should go
                     if (bUseControllerImage)
@@ -461,9 +461,9 @@ namespace Inversion2D.UI
                     {
                         ContinueLabel.Text = this.ContinueLabel.Text + Microsoft.Xna.Framework.Input.Keys.Enter;
                     }
-                    Vector2 newSize = ContinueLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.None);
+                    Vector2 newSize = ContinueLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.UseActualValue);
                     ContinueLabel.Text = ContinueLabel.Text + trailing;
-                    Vector2 totalSize = ContinueLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.None);
+                    Vector2 totalSize = ContinueLabel.GetSizeOnScreen(UIRenderableItem.ESelectionForce.UseActualValue);
 
                     Vector4 borders = owner.GetBorderZone();
                     float limit = 1.0f - borders.X - borders.Z;

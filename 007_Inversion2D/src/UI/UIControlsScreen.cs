@@ -1,6 +1,5 @@
 using GameWork;
 using GameWork.Callbacks;
-using GameWork.Events;
 using GameWork.Graphics;
 using GameWork.Input;
 using GameWork.Localization;
@@ -15,7 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using LibraryScene;
+using static Inversion2D.UI.LibraryScene;
 
 namespace Inversion2D.UI
 {
@@ -307,14 +306,14 @@ namespace Inversion2D.UI
 				KeyboardControlsLabel.bAutoLocation = false;
 				KeyboardControlsLabel.SetPosition( new Vector2( 0.08f + screenBorder.X, 0.9f - screenBorder.Y ) );
 
-				KeyboardControlsLabel.Proxy.Justification = EImageAlignment.CenterRight;
+				KeyboardControlsLabel.Proxy.Justification = EImageAlignment.TopRight;
 
 				ControlsResetLabel = AddTextLabel( GameWork.Localization.LocalizationDatabase.GetLocalizedString( "Reset_Controls" ) + ": " + Keys.F3, null, null );
 				ControlsResetLabel.SelectedTextHeight = ControlsResetLabel.UnselectedTextHeight = 0.03f;
 				ControlsResetLabel.bAutoLocation = false;
-				ControlsResetLabel.SetPosition( KeyboardControlsLabel.GetPosition() - new Vector2( 0.0f, KeyboardControlsLabel.GetSizeOnScreen( UIRenderableItem.ESelectionForce.Default ).Y ) );
+				ControlsResetLabel.SetPosition( KeyboardControlsLabel.GetPosition() - new Vector2( 0.0f, KeyboardControlsLabel.GetSizeOnScreen( UIRenderableItem.ESelectionForce.UseActualValue ).Y ) );
 
-				ControlsResetLabel.Proxy.Justification = EImageAlignment.CenterRight;
+				ControlsResetLabel.Proxy.Justification = EImageAlignment.TopRight;
 
 				ControlsResetLabel.SetVisibility( false );
 			}
@@ -325,7 +324,7 @@ namespace Inversion2D.UI
 		private void PositionTextLabels()
 		{
 			Vector2 ControllerImgLoc = ControllerImage.GetPosition();
-			Vector2 sizeControllerImage = ControllerImage.GetSizeOnScreen( UIRenderableItem.ESelectionForce.NoSelectionForce );
+			Vector2 sizeControllerImage = ControllerImage.GetSizeOnScreen( UIRenderableItem.ESelectionForce.UseActualValue );
 
 			Vector4 screenBorder = GetBorderZone();
 			ArmInkBombLabel.bAutoLocation = false;
@@ -333,7 +332,7 @@ namespace Inversion2D.UI
 			// The label is right-justified. It is shifted left when its computed edge would pass x
 			// = 0.48, which keeps it left of the screen centre.
 			Vector2 newLoc = ControllerImgLoc + new Vector2( -0.275f, -0.46f ) * sizeControllerImage;
-			Vector2 sizeOnScreen = ArmInkBombLabel.GetSizeOnScreen( UIRenderableItem.ESelectionForce.NoSelectionForce );
+			Vector2 sizeOnScreen = ArmInkBombLabel.GetSizeOnScreen( UIRenderableItem.ESelectionForce.UseActualValue );
 			float lBound = newLoc.X + 0.5f * sizeOnScreen.X;
 			float desiredLBound = 0.48f;
 			float diff = lBound - desiredLBound;
@@ -343,7 +342,7 @@ namespace Inversion2D.UI
 			}
 
 			ArmInkBombLabel.SetPosition( newLoc );
-			ArmInkBombLabel.Proxy.Justification = EImageAlignment.Right;
+			ArmInkBombLabel.Proxy.Justification = EImageAlignment.TopRight;
 
 			//melee
 			MeleeLabel.bAutoLocation = false;
@@ -354,9 +353,9 @@ namespace Inversion2D.UI
 			//shrink text to fit in expanded window
 			float newMeleeWidth;
 			{
-				float textMeleeWidth = MeleeLabel.GetSizeOnScreen( UIRenderableItem.ESelectionForce.NoSelectionForce ).X;
+				float textMeleeWidth = MeleeLabel.GetSizeOnScreen( UIRenderableItem.ESelectionForce.UseActualValue ).X;
 				float meleeRightMostOuterPixel = MeleeLabel.GetPosition().X - textMeleeWidth;
-				float xExceeds = ControllerImage.GetPosition().X - ( ControllerImage.GetSizeOnScreen( UIRenderableItem.ESelectionForce.NoSelectionForce ).X * 0.175f ) - meleeRightMostOuterPixel;
+				float xExceeds = ControllerImage.GetPosition().X - ( ControllerImage.GetSizeOnScreen( UIRenderableItem.ESelectionForce.UseActualValue ).X * 0.175f ) - meleeRightMostOuterPixel;
 				if ( xExceeds > 0.0f )
 				{
 					//calc scale
@@ -372,7 +371,7 @@ namespace Inversion2D.UI
 			//invert gravity label
 			InvertGravityLabel.bAutoLocation = false;
 			newLoc = ControllerImgLoc + new Vector2( 0.3f, -0.44f ) * sizeControllerImage;
-			Vector2 sizeInvertGravityLabel = InvertGravityLabel.GetSizeOnScreen( UIRenderableItem.ESelectionForce.NoSelectionForce );
+			Vector2 sizeInvertGravityLabel = InvertGravityLabel.GetSizeOnScreen( UIRenderableItem.ESelectionForce.UseActualValue );
 			{
 				// Mirrors the ink bomb clamp. The label is pushed right so that its edge stays at
 				// or past x = 0.52.
@@ -385,7 +384,7 @@ namespace Inversion2D.UI
 				}
 			}
 			InvertGravityLabel.SetPosition( newLoc );
-			InvertGravityLabel.Proxy.Justification = EImageAlignment.Right;
+			InvertGravityLabel.Proxy.Justification = EImageAlignment.TopRight;
 			//jump label
 			JumpLabel.bAutoLocation = false;
 			JumpLabel.SetPosition( ControllerImgLoc + new Vector2( 0.28f, 0.42f ) * sizeControllerImage );
@@ -401,7 +400,7 @@ namespace Inversion2D.UI
 			if ( IsControllerImageForPS4() )
 			{
 				Vector2 movePos = ControllerImgLoc + new Vector2( -0.11f, 0.35f ) * sizeControllerImage;
-				Vector2 moveSize = MoveLabel.GetSizeOnScreen( UIRenderableItem.ESelectionForce.NoSelectionForce );
+				Vector2 moveSize = MoveLabel.GetSizeOnScreen( UIRenderableItem.ESelectionForce.UseActualValue );
 				// On the PS4 image the Move label is pushed right so it does not start left of 23%
 				// of the image width from the image position.
 				float moveLBoundScreenPixel = ControllerImgLoc.X - sizeControllerImage.X * 0.23f;
@@ -416,7 +415,7 @@ namespace Inversion2D.UI
 			else
 			{
 				MoveLabel.SetPosition( ControllerImgLoc + new Vector2( -0.15f, 0.35f ) * sizeControllerImage );
-				MoveLabel.Proxy.Justification = EImageAlignment.Left;
+				MoveLabel.Proxy.Justification = EImageAlignment.TopLeft;
 			}
 		}
 
@@ -487,14 +486,14 @@ namespace Inversion2D.UI
 			UIItemGroupDesc desc = new UIItemGroupDesc();
 			desc.Name = "KeyboardControlsGroup";
 			desc.Location = new Vector2( 0.5f, textYLoc );//vertical
-			desc.ItemAlignment = EImageAlignment.CenterHorizontal | EImageAlignment.Top;
+			desc.ItemAlignment = EImageAlignment.TopCenter | EImageAlignment.TopCenter;
 			KeyboardControlsGroup = new UIItemGroup( desc, this );
 
 			//left group for actions
 			UIItemGroupDesc actionGroupDesc = new UIItemGroupDesc();
 			actionGroupDesc.Name = "KeyboardActionsGroup";
 			actionGroupDesc.Location = new Vector2( 0.48f, textYLoc );//horizontal
-			actionGroupDesc.ItemAlignment = EImageAlignment.CenterHorizontal | EImageAlignment.Top;
+			actionGroupDesc.ItemAlignment = EImageAlignment.TopCenter | EImageAlignment.TopCenter;
 			actionGroupDesc.UnselectedTextHeight = textHeight;
 			actionGroupDesc.SelectedTextHeight = textSizeMoveSelect;
 			UIItemGroup actionGroup = new UIItemGroup( actionGroupDesc, this );
@@ -519,7 +518,7 @@ namespace Inversion2D.UI
 			UIItemGroupDesc bindingGroupDesc = new UIItemGroupDesc();
 			bindingGroupDesc.Name = "KeyboardBindingsGroup";
 			bindingGroupDesc.Location = new Vector2( 0.52f, textYLoc );//horizontal
-			bindingGroupDesc.ItemAlignment = EImageAlignment.Left | EImageAlignment.Top;
+			bindingGroupDesc.ItemAlignment = EImageAlignment.TopLeft | EImageAlignment.TopCenter;
 			bindingGroupDesc.UnselectedTextHeight = textHeight;
 			bindingGroupDesc.SelectedTextHeight = textSizeMoveSelect;
 			InversionInputConfig iInputConfig = (InversionInputConfig)EngineGlobalSettings.InputSettings;
@@ -684,7 +683,7 @@ namespace Inversion2D.UI
 				InputBinding otherBinding = GetInputBinding( otherEvt );
 
 				if ( ( key == otherBinding.KeyBinding && key != Keys.None ) ||
-					 ( button == otherBinding.ButtonBinding && button != EInputButton.Nothing ) )
+					 ( button == otherBinding.ButtonBinding && button != EInputButton.NullButton ) )
 				{
 					bAbleToEliminateMultimappedBinding = true;
 					break;
@@ -799,7 +798,7 @@ namespace Inversion2D.UI
 				}
 			}
 
-			return EInputButton.Nothing;
+			return EInputButton.NullButton;
 		}
 
 		private void ApplyBindingsToUIButtons()
@@ -826,7 +825,7 @@ namespace Inversion2D.UI
 							button.Text = binding.KeyBinding.ToString();
 							break;
 						}
-						else if ( binding.ButtonBinding != EInputButton.Nothing )
+						else if ( binding.ButtonBinding != EInputButton.NullButton )
 						{
 							button.Text = binding.ButtonBinding.ToString();
 							break;
@@ -845,7 +844,7 @@ namespace Inversion2D.UI
 		{
 			// There is nothing to de-duplicate when the new binding is empty, and nothing to show
 			// when the keyboard view was never built.
-			if (KeyboardBindingsGroup == null || ( newlyAssignedKey == Keys.None && newlyAssignedButton == EInputButton.Nothing ) )
+			if (KeyboardBindingsGroup == null || ( newlyAssignedKey == Keys.None && newlyAssignedButton == EInputButton.NullButton ) )
 			{
 				return;
 			}
@@ -862,7 +861,7 @@ namespace Inversion2D.UI
 				InputBinding binding = GetInputBinding( evt );
 
 				if ( ( binding.KeyBinding == newlyAssignedKey && newlyAssignedKey != Keys.None ) ||
-					 ( binding.ButtonBinding == newlyAssignedButton && newlyAssignedButton != EInputButton.Nothing ) )
+					 ( binding.ButtonBinding == newlyAssignedButton && newlyAssignedButton != EInputButton.NullButton ) )
 				{
 					// Zero for both key and button clears the other event's binding, so each key
 					// or mouse button stays on one action only.
@@ -918,7 +917,7 @@ namespace Inversion2D.UI
 			ControlBindings userBindings = iUI.CustomControls != null ? KeyboardUserBindings : null;
 
 			GenericMessage message = new GenericMessage( "CustomControls", Duplicator.Duplicate( userBindings, true ),
-						EThreadID.Main, EThreadID.SimThread, false );
+						EThreadID.UI, EThreadID.Simulation, false );
 			ThreadMessageManager.GetManager().SendMessage( message );
 		}
 
@@ -938,7 +937,7 @@ namespace Inversion2D.UI
 			Vector2 controllerSticksOffsetScaling = new Vector2( 0.6f, 0.75f );//don't ask me why i chose this number
 
 			Vector2 controllerImgLoc = ControllerImage.GetPosition();
-			Vector2 sizeControllerImg = ControllerImage.GetSizeOnScreen( UIRenderableItem.ESelectionForce.NoSelectionForce );
+			Vector2 sizeControllerImg = ControllerImage.GetSizeOnScreen( UIRenderableItem.ESelectionForce.UseActualValue );
 			// (0.6, 0.75) - 0.5 gives an offset of (0.1, 0.25) times the controller image size
 			// from the image position.
 			RightThumbstickNeutralPos = controllerImgLoc + sizeControllerImg * ( controllerSticksOffsetScaling - new Vector2( 0.5f ) );
@@ -954,7 +953,7 @@ namespace Inversion2D.UI
 
 		private void SetRightThumbstickSize()
 		{
-			Vector2 sizeControllerImg = ControllerImage.GetSizeOnScreen( UIRenderableItem.ESelectionForce.NoSelectionForce );
+			Vector2 sizeControllerImg = ControllerImage.GetSizeOnScreen( UIRenderableItem.ESelectionForce.UseActualValue );
 			Vector2 controllerImgResolution = GraphicsHelpers.GetTextureResolution( ControllerImage.GetTextureName() );
 			Vector2 rightThumbstickResolution = GraphicsHelpers.GetTextureResolution( RightThumbstickImage.GetTextureName() );
 			// The stick keeps the same width ratio to the controller as their textures have. For
@@ -1010,7 +1009,7 @@ namespace Inversion2D.UI
 			{
 				// The rim radius is a quarter of the stick's on-screen width. For example, a width
 				// of 0.04 gives a radius of 0.01.
-				float maxRadius = RightThumbstickImage.GetSizeOnScreen( UIRenderableItem.ESelectionForce.NoSelectionForce ).X * 0.25f;
+				float maxRadius = RightThumbstickImage.GetSizeOnScreen( UIRenderableItem.ESelectionForce.UseActualValue ).X * 0.25f;
 
 				// The direction of the last outward move, which is never zero because of the small
 				// nudge set up in InitRightThumbstick.

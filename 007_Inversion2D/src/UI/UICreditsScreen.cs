@@ -16,8 +16,6 @@ using GameWork.Threading;
 using GameWork.Threading.Messages;
 using System.Xml.Serialization;
 using GD = Inversion2D.MainLoop.InversionGameCode;
-using InversionXboxTag;
-using GameWork.Input.Xbox360;
 using Inversion2D.UI;
 using Microsoft.Xna.Framework.Input;
 
@@ -159,7 +157,7 @@ namespace Inversion2D.UI
         }
         public override bool ReceiveMessage(GameWork.Threading.ThreadMessage msg)
         {
-            if ((int)GameWork.Threading.EMessageTypes.GENERIC == msg.MessageType)
+            if ((int)GameWork.Threading.Messages.EThreadMessageClassID.Generic == msg.MessageType)
             {
                 GameWork.Threading.Messages.GenericMessage genericMessage = msg as GameWork.Threading.Messages.GenericMessage;
                 if (genericMessage.MessageName.Equals("PlayerClients"))
@@ -174,10 +172,10 @@ namespace Inversion2D.UI
                 }
                 else if (genericMessage.MessageName.Equals("PlayableCharacterList"))
                 {
-                    CharacterDB = new UI.CharacterSelectionDatabase();
+                    CharacterDB = new CharacterSelectionDatabase();
                     DynamicArray<DynamicArray<AssetReference<CharacterDefinition>>> charDefList = genericMessage.Payload as DynamicArray<DynamicArray<AssetReference<CharacterDefinition>>>;
 
-                    CharacterDB = new UI.CharacterSelectionDatabase();
+                    CharacterDB = new CharacterSelectionDatabase();
                     CharacterDB.PlayableCharacters = charDefList;
                     // Returning false lets other receivers handle this message as well.
                     return false; // does not eat the input
@@ -258,7 +256,7 @@ namespace Inversion2D.UI
         {
             // The replay system is made in record mode, and the simulation gets its own name so it
             // is kept apart from the main match simulation.
-            GameSim = new UI.Inversion2DGameSimulation(3, null, new UI.InversionGameReplaySystem(GameLaunching.EReplayMode.RECORD), UI.UIUtilityFunctions.GetPlayerTeams(), "CreditsSim");
+            GameSim = new Inversion2DGameSimulation(3, null, new InversionGameReplaySystem(GameLaunching.EReplayMode.Record), UI.UIUtilityFunctions.GetPlayerTeams(), "CreditsSim");
 
             Arena creditsArena = new Arena((Int16)(-1), GameSim.GameScene);
             
@@ -269,8 +267,8 @@ namespace Inversion2D.UI
                 // parallax.
                 layers.Data[i].Distance = 1f;
             }
-            creditsArena.AddSpawnPoint(new SpawnPoint(new Vector2(-6,6), 0.0f, ESpawnPointTeam.NEUTRAL, ESpawnPointSupportedType.FIGHTERS_ONLY, GameSim.GameScene, Guid.NewGuid(), true));
-            creditsArena.AddSpawnPoint(new SpawnPoint(new Vector2(6,6), 0.0f, ESpawnPointTeam.NEUTRAL, ESpawnPointSupportedType.FIGHTERS_ONLY, GameSim.GameScene, Guid.NewGuid(), true));
+            creditsArena.AddSpawnPoint(new SpawnPoint(new Vector2(-6,6), 0.0f, ESpawnPointTeam.All, ESpawnPointSupportedType.PlayerFighter | ESpawnPointSupportedType.AIFighter, GameSim.GameScene, Guid.NewGuid(), true));
+            creditsArena.AddSpawnPoint(new SpawnPoint(new Vector2(6,6), 0.0f, ESpawnPointTeam.All, ESpawnPointSupportedType.PlayerFighter | ESpawnPointSupportedType.AIFighter, GameSim.GameScene, Guid.NewGuid(), true));
 
             creditsArena.AttachScript();
 
@@ -287,7 +285,7 @@ namespace Inversion2D.UI
             GameSim.TheWorld.TheGameType = new CreditsGameType(GameSimLaunchParams);
             GameSim.TheWorld.TheGameType.InitialSpawnDelay = 0.1f;
             GameSim.TheWorld.TheGameType.bDoInitialTimeBubble = false;
-            GameSim.SetGameStatus(EGameStatus.GAMESTATUS_PLAYING);
+            GameSim.SetGameStatus(EGameStatus.Fighting);
 
             // These negative sort indices draw the game scene and its HUD behind the UI scenes,
             // with the HUD just above the game.
@@ -372,7 +370,7 @@ namespace Inversion2D.UI
                         bLastWasSeparation = false;
                         
                         // create our text block
-                        Vector2 sizeOnScreen = textItem.GetSizeOnScreen(UIRenderableItem.ESelectionForce.FORCE_SELECTION);
+                        Vector2 sizeOnScreen = textItem.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceSelected);
 
                         ScreenTextControlProxy newText = new ScreenTextControlProxy(GameSim.GameScene);
                         newText.Text = textItem.Text;
@@ -673,7 +671,7 @@ namespace Inversion2D.UI
                         {
                             Vector2 screenSize = GetPhysicalDimensions();
                             int PIXELS_PER_UNIT = 8;
-                            player.CreateCamera(GameSim.GameScene, player.Controller, (int)screenSize.X, (int)screenSize.Y, true, RenderCamera.ERenderPass.NORMAL, PIXELS_PER_UNIT);
+                            player.CreateCamera(GameSim.GameScene, player.Controller, (int)screenSize.X, (int)screenSize.Y, true, RenderCamera.ERenderPass.Regular, PIXELS_PER_UNIT);
                             bFirstCamera = false;
                         }
                         else
@@ -725,7 +723,7 @@ namespace Inversion2D.UI
 
                 if (freePlayerIndex >= 0)
                 {
-                    UI.CharacterSelectionPredicate pred = CampaignMetagame.UniqueColorsPredicateGetter(freePlayerIndex,UIUtilityFunctions.GetPlayerTeams()[freePlayerIndex]);
+                    CharacterSelectionPredicate pred = CampaignMetagame.UniqueColorsPredicateGetter(freePlayerIndex,UIUtilityFunctions.GetPlayerTeams()[freePlayerIndex]);
 
                     CharacterSelection charDef = CharacterDB.ChooseRandomCharacter(pred);
                     if (null != charDef.CharDef) // make sure we found a character def
@@ -764,7 +762,7 @@ namespace Inversion2D.UI
             for (int i = 0; i < group.NumItems; ++i)
             {
                 UIRenderableItem item = group.GetItem(i);
-                Vector2 size = item.GetSizeOnScreen(UIRenderableItem.ESelectionForce.FORCE_UNSELECTED);
+                Vector2 size = item.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceUnselected);
                 string name = item.Name;
 
                 if (name.EndsWith("Name"))
@@ -772,7 +770,7 @@ namespace Inversion2D.UI
                     Vector2 otherSize = size;
                     if (i < group.NumItems - 1)
                     {
-                        otherSize = group.GetItem(i + 1).GetSizeOnScreen(UIRenderableItem.ESelectionForce.FORCE_UNSELECTED);
+                        otherSize = group.GetItem(i + 1).GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceUnselected);
                     }
 
                     // A name and the item after it are aligned by the wider of the two, so the
@@ -824,7 +822,7 @@ namespace Inversion2D.UI
         GameLaunchParameters GameSimLaunchParams;
         DynamicArray<NetworkClient> PlayerClients;
         DynamicArray<NetworkGamer> Gamers;
-        UI.CharacterSelectionDatabase CharacterDB;
+        CharacterSelectionDatabase CharacterDB;
         DynamicArray<AICharacter> AICharacters;
 
         bool bAIBotAdded = false;

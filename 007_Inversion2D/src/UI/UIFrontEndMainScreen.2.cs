@@ -68,7 +68,7 @@ namespace Inversion2D.UI
             if (!IOwner.bGameActive && !IOwner.bGameLaunching && !IOwner.bSelectingArena)
             {
                 IOwner.DisableCampaign();
-                IOwner.SetRandomFreePlayOptions();
+                IOwner.SetRandomFreePlayOptions(null);
             }
         }
 
@@ -109,7 +109,7 @@ namespace Inversion2D.UI
 
         public static void ExitProgram(UIScreen screen, PlayerIndex player)
         {
-            var Message = new ExitProgramMessage(EThreadID.GameThread);
+            var Message = new ExitProgramMessage(EThreadID.UI);
             ThreadMessageManager.GetManager().SendMessage(Message);
         }
     }

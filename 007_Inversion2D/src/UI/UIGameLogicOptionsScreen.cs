@@ -47,7 +47,7 @@ namespace Inversion2D.UI {
 			// // // // // // //
 			UIItemGroupDesc lblGroupDesc = new UIItemGroupDesc();
 			lblGroupDesc.Location = new Vector2( 0.60f, 0.15f );
-			lblGroupDesc.ItemAlignment = EImageAlignment.Middle_Right;
+			lblGroupDesc.ItemAlignment = EImageAlignment.TopRight;
 			lblGroupDesc.Name = "Labels";
 			lblGroupDesc.UnselectedColor = new Color( 200, 200, 255, 255 );
 			lblGroupDesc.SelectedTextHeight = this.SelectedTextHeight;
@@ -56,7 +56,7 @@ namespace Inversion2D.UI {
 
 			UIItemGroupDesc buttonGroupDesc = new UIItemGroupDesc();
 			buttonGroupDesc.Location = new Vector2( 0.63f, 0.15f );
-			buttonGroupDesc.ItemAlignment = EImageAlignment.Middle_Left;
+			buttonGroupDesc.ItemAlignment = EImageAlignment.TopLeft;
 			buttonGroupDesc.Name = "Buttons";
 			buttonGroupDesc.SelectedColor = SelectedColor;
 			buttonGroupDesc.UnselectedColor = UnselectedColor;
@@ -75,13 +75,13 @@ namespace Inversion2D.UI {
 
 				// Rather than reorder the properties inside the GameLogicOptions object, which would affect both UI and Serialization make sure specific ones are not shown
 				if ( curField.Name.Equals( "ScoringMode" ) ) {
-					if ( launchParams.GameType == EGameType.Horde || launchParams.GameType == EGameType.Lasso ) { continue; }
+					if ( launchParams.GameType == EGameType.PreventEscape || launchParams.GameType == EGameType.NoneShallPass ) { continue; }
 				}
 				if ( curField.Name.Equals( "FriendlyFire" ) ) {
-					if ( launchParams.GameType != EGameType.TwoTeamVersus ) { continue; }
+					if ( launchParams.GameType != EGameType.TeamDeathmatch ) { continue; }
 				}
 				if ( curField.Name.Equals( "KickPhysics" ) ) {
-					if ( launchParams.GameType == EGameType.Lasso ) { continue; }
+					if ( launchParams.GameType == EGameType.NoneShallPass ) { continue; }
 				}
 
 				Type fieldType = curField.FieldType;
@@ -148,7 +148,7 @@ namespace Inversion2D.UI {
 			Logger.Assert( null != this.ScoreLimitLabel, "Game Logic Options Menu does not have Score Limit label" );
 			// These rows are left out for Horde and Lasso, so they are only required to exist in
 			// other modes.
-			if ( launchParams.GameType != EGameType.Horde && launchParams.GameType != EGameType.Lasso ) {
+			if ( launchParams.GameType != EGameType.PreventEscape && launchParams.GameType != EGameType.NoneShallPass ) {
 				Logger.Assert( null != this.ScoringModeButton, "Game Logic Options Menu does not have Scoring Mode button" );
 				Logger.Assert( null != this.ExitThroughTearLabel, "Game Logic Options Menu does not have Exit Through Tear label" );
 				Logger.Assert( null != this.ExitThroughTearButton, "Game Logic Options Menu does not have Exit Through Tear button" );
@@ -207,15 +207,15 @@ namespace Inversion2D.UI {
 
 			bool optionAvailable = true;
 			bool bExitThroughTear = true;
-			if ( launchParams.GameType == EGameType.Horde || launchParams.GameType == EGameType.Lasso ) {
+			if ( launchParams.GameType == EGameType.PreventEscape || launchParams.GameType == EGameType.NoneShallPass ) {
 				// Writes directly to launch parameters, since the scoring-mode row is hidden for
 				// these modes and cannot be set by the player.
-				launchParams.GameOptions.ScoringMode = EScoringMode.ScoreLimit;
+				launchParams.GameOptions.ScoringMode = EScoringMode.Points;
 				ScoreLimitLabel.Text = "ScoreLimit";
 				bExitThroughTear = false;
 				optionAvailable = false;
 			}
-			else if ( null != ScoringModeButton && ScoringModeButton.GetValue() == (int)EScoringMode.Lives ) {
+			else if ( null != ScoringModeButton && ScoringModeButton.GetValue() == (int)EScoringMode.LastManStanding ) {
 				bExitThroughTear = false;
 				ScoreLimitLabel.Text = "Lives";
 			}

@@ -85,7 +85,7 @@ namespace Inversion2D.UI
                     SecretButtonHintText = AddTextLabel("Psst");
                     SecretButtonHintText.SetPosition(new Vector2(0.75f, 0.90f));
                     SecretButtonHintText.bAutoLocation = false;
-                    SecretButtonHintText.Proxy.Justification = EImageAlignment.Bottom;
+                    SecretButtonHintText.Proxy.Justification = EImageAlignment.BottomCenter;
                     SecretButtonHintText.UnselectedColor = hintColor;
 
                     GetBorderZone();

@@ -53,8 +53,8 @@ namespace Inversion2D.UI
 			float labelLeftX = LabelsGroup.GetPosition().X;
 			float buttonRightX = ButtonsGroup.GetPosition().X;
 			float columnGap = (buttonRightX - labelLeftX) * 0.5f;
-			float labelWidth = LabelsGroup.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Selected).X;
-			float buttonsWidth = ButtonsGroup.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Selected).X;
+			float labelWidth = LabelsGroup.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceSelected).X;
+			float buttonsWidth = ButtonsGroup.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceSelected).X;
 			// Stretches both columns to fill the span minus the gaps, capped at 1 so text never
 			// grows. For example, with borders 0.1, a gap of 0.05 and widths 0.3 + 0.4, the factor
 			// is (0.8 - 0.1) / 0.7 = 1.

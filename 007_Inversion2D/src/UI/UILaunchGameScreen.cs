@@ -4,7 +4,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using GameWork.Callbacks;
-using GameWork.Sound;
 using Inversion2D.GameLaunching;
 using Inversion2D.MainLoop;
 
@@ -210,10 +209,10 @@ namespace Inversion2D.UI {
 			}
 
 			// tutorial mode and buff match mode force the scoring mode to score
-			if ( LaunchParams.GameType == EGameType.Tutorial || LaunchParams.GameType == EGameType.RandomBuffMatch ) {
+			if ( LaunchParams.GameType == EGameType.OldCampaign || LaunchParams.GameType == EGameType.OldCampaign ) {
 				// This is forced after the sync on every frame, so these modes always show the
 				// ScoreLimit label.
-				LaunchParams.GameOptions.ScoringMode = EScoringMode.Score;
+				LaunchParams.GameOptions.ScoringMode = EScoringMode.Points;
 			}
 
 			RefreshMenu( LaunchParams );
@@ -222,7 +221,7 @@ namespace Inversion2D.UI {
 		private void RefreshMenu( GameLaunchParameters launchParams ) {
 			// label the limit button according to the scoring mode
 			if ( ScoreLimitLabel != null ) {
-				if ( launchParams.GameOptions.ScoringMode == EScoringMode.Lives ) {
+				if ( launchParams.GameOptions.ScoringMode == EScoringMode.LastManStanding ) {
 					ScoreLimitLabel.Text = "Lives";
 				} else {
 					ScoreLimitLabel.Text = "ScoreLimit";

@@ -72,7 +72,7 @@ namespace Inversion2D.UI
 			InversionUserInterface inversionOwner = (InversionUserInterface)Owner;
 			var libraryType = inversionOwner.LibraryScene.LibrarySceneType;
 			var book = inversionOwner.LibraryScene.GetCurrentBook();
-			Vector4 res = inversionOwner.GetRenderResolution();
+			Vector2 res = inversionOwner.GetRenderResolution();
 			UISpriteLabelDesc frameDesc = new UISpriteLabelDesc();
 			{
 				frameDesc.Name = "Arena Preview Frame";
@@ -120,7 +120,7 @@ namespace Inversion2D.UI
 
 			UIItemGroupDesc Group = new UIItemGroupDesc();
 			Group.Location = new Vector2(0.75f, 0.75f);
-			Group.ItemAlignment = GameWork.Graphics.EImageAlignment.AlignHCenter;
+			Group.ItemAlignment = GameWork.Graphics.EImageAlignment.TopCenter;
 			Group.Name = "Buttons";
 			Group.SelectedColor = SelectedColor;
 			Group.UnselectedColor = UnselectedColor;
@@ -264,10 +264,10 @@ namespace Inversion2D.UI
 				LevelPreviewFrameImage.SetTextureName(book.PreviewFrameTextureName);
 			}
 
-			Vector4 resolution = InversionOwner.GetRenderResolution();
+			Vector2 resolution = InversionOwner.GetRenderResolution();
 			// The frame is sized 14% larger than the preview so it surrounds it. For example, a
 			// preview 0.375 wide gets a frame 0.4275 wide.
-			Vector2 dim = LevelPreviewImage.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Unselected) * 1.14f;
+			Vector2 dim = LevelPreviewImage.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceUnselected) * 1.14f;
 			LevelPreviewFrameImage.SetSize(dim);
 
 			if (InversionOwner.LibraryScene.IsIdle())
@@ -371,7 +371,7 @@ namespace Inversion2D.UI
 							bLevelSpecialActionPressed = true;
 						}
 					}
-					else if (LibraryScene.ELibrarySceneType.FlatBook == libraryType)
+					else if (LibraryScene.ELibrarySceneType.Circular == libraryType)
 					{
 						if (e.Name.Equals("NextValue"))
 						{

@@ -14,11 +14,8 @@ using GameWork;
 using GameWork.UI;
 using GameWork.Input;
 using GameWork.NetWork;
-using GameWork.Rendering;
-using GameWork.Scripting;
 using GameWork.Callbacks;
 using GameWork.Threading;
-using GameWork.Rendering.Portable;
 
 namespace Inversion2D.UI
 {
@@ -221,16 +218,16 @@ namespace Inversion2D.UI
 			SetSelectedArena( Params, screen );
 
 			// Every launch from this screen uses a system link session, whatever the game type.
-			Params.SessionType = ESessionType.SystemLinkGame;
+			Params.SessionType = ESessionType.SystemLink;
 
 			// Single player allows one player only, otherwise two to four.
-			if( Params.GameType == EGameType.GameType_Singleplayer )
+			if( Params.GameType == EGameType.OldCampaign )
 			{
-				Params.MaxPlayers = Inversion2D.Multiplayer.ENumPlayers.Players_OneOnly;
+				Params.MaxPlayers = Inversion2D.Multiplayer.ENumPlayers.One;
 			}
 			else
 			{
-				Params.MaxPlayers = Inversion2D.Multiplayer.ENumPlayers.Players_TwoFour;
+				Params.MaxPlayers = Inversion2D.Multiplayer.ENumPlayers.Four;
 			}
 
 			// The message gets its own copy of the parameters rather than the shared instance.

@@ -6,12 +6,9 @@ using GameWork.Callbacks;
 using GameWork.UI;
 using GameWork.Threading;
 using GameWork.Threading.Messages;
-using GameWork.Audio.Sound;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.GamerServices;
-using GameWork.Sandbox;
 using Inversion2D.ThreadMessages;
 using GameWork.Input;
 
@@ -43,7 +40,7 @@ namespace Inversion2D.UI
             base.PostGainedFocus();
             LibraryScene.BookPage.bRenderingToScreenDimensions = true;
 
-            GenericMessage message = new GenericMessage( "RequestLoadStatus", null, EThreadID.RenderThread, EThreadID.SimulationThread ); 
+            GenericMessage message = new GenericMessage( "RequestLoadStatus", null, EThreadID.UI, EThreadID.Simulation ); 
             ThreadMessageManager.GetManager().SendMessage( message );
         }
 
@@ -145,7 +142,7 @@ namespace Inversion2D.UI
 
         private void NotifyGameThread()
         {
-            GenericMessage message = new GenericMessage( "loadarena", null, EThreadID.RenderThread, EThreadID.SimulationThread ); 
+            GenericMessage message = new GenericMessage( "loadarena", null, EThreadID.UI, EThreadID.Simulation ); 
             ThreadMessageManager.GetManager().SendMessage( message );
             bNotifiedGameThread = true;
         }

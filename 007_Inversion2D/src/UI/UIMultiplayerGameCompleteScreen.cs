@@ -44,11 +44,11 @@ namespace Inversion2D.UI
 
             winnerLabel.Text = results.GetWinnerStatement();
 
-            InversionGameLaunchParameters parms = InversionUserInterface.GetGameLaunchParameters();
+            Inversion2D.GameLaunching.GameLaunchParameters parms = InversionUserInterface.GetGameLaunchParameters();
 
             // Team flag and team crown results move the winner label's group to a fixed spot
             // instead of leaving it at its default layout.
-            if ((parms.GameType == Inversion2D.GameLaunching.EGameType.TeamFlag) || (parms.GameType == Inversion2D.GameLaunching.EGameType.TeamCrown))
+            if ((parms.GameType == Inversion2D.GameLaunching.EGameType.CaptureTheFlag) || (parms.GameType == Inversion2D.GameLaunching.EGameType.Soccer))
             {
                 winnerLabel.Group.SetPosition(new Vector2(0.5f, 0.65f));
             }

@@ -8,17 +8,9 @@ using GameWork;
 using GameWork.UI;
 using GameWork.Input;
 using GameWork.Graphics;
-using GameWork.Graphics.Drawing2D;
 using GameWork.Callbacks;
-using GameWork.Diagnostics;
-using GameWork.Names;
 using GameWork.Types;
 using GameWork.Sort;
-using GameWork.Games;
-using GameWork.Games.Combatitude;
-using GameWork.Games.Platforming;
-using GameWork.Games.Platforming2D;
-using GameWork.Games.Platforming2D.CombatDataLog;
 using GameWork.Localization;
 
 

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System.Reflection;
 
-using Inversion2D.Scenes;
 using Inversion2D.GameLaunching;
 using Inversion2D.ThreadMessages;
 
@@ -102,7 +101,7 @@ namespace Inversion2D.UI
             LibraryScene.BookPage.bRenderingToScreenDimensions = true;
 
             //Send bandwidth heavy status update requests
-            GenericMessage request = new GenericMessage( "RequestLoadStatus", null, EThreadID.Game, EThreadID.Presentation );
+            GenericMessage request = new GenericMessage( "RequestLoadStatus", null, EThreadID.UI, EThreadID.Simulation );
             ThreadMessageManager.GetManager().SendMessage( request );
 
             if ( bDoLevelLoading )
@@ -153,7 +152,7 @@ namespace Inversion2D.UI
 
         private void NotifyGameThread()
         {
-            GenericMessage loadMessage = new GenericMessage( "loadarena", null, EThreadID.Game, EThreadID.Presentation );
+            GenericMessage loadMessage = new GenericMessage( "loadarena", null, EThreadID.UI, EThreadID.Simulation );
             ThreadMessageManager.GetManager().SendMessage( loadMessage );
 
             bNotifiedGameThread = true;
@@ -292,7 +291,7 @@ namespace Inversion2D.UI
         {
             GameLaunchParameters currentParams = InversionUserInterface.GetGameLaunchParameters();
             // Bombs Away and Standoff are offered only in FFA and Team games.
-            bool bIsFFATeam = currentParams.GameType == EGameType.FFA || currentParams.GameType == EGameType.Team;
+            bool bIsFFATeam = currentParams.GameType == EGameType.Deathmatch || currentParams.GameType == EGameType.TeamDeathmatch;
             DynamicArray<Mutators.MutatorInfo> validArray = new DynamicArray<Mutators.MutatorInfo>( 10 );
             if ( bIsFFATeam )
             {
@@ -315,11 +314,11 @@ namespace Inversion2D.UI
         protected virtual void PopulateMutatorButtons()
         {
             GameLaunchParameters currentParams = InversionUserInterface.GetGameLaunchParameters();
-            bool bIsFFATeam = currentParams.GameType == EGameType.FFA || currentParams.GameType == EGameType.Team;
+            bool bIsFFATeam = currentParams.GameType == EGameType.Deathmatch || currentParams.GameType == EGameType.TeamDeathmatch;
 
             // The score limit button is bound by reflection to the ScoreLimit field of the current
             // game options.
-            ScoreLimitButton = AddIntButton( typeof( GameLogicOptions ).GetField( "ScoreLimit" ), currentParams.GameOptions );
+            ScoreLimitButton = AddIntButton( typeof( GameLogicOptions ).GetField( "ScoreLimit" ), currentParams.GameOptions, null, true );
             ScoreLimitButton.bAutoLocation = false;
             ScoreLimitButton.SetPosition( new Vector2( 0.5f, 0.225f ) );
 
@@ -855,17 +854,17 @@ namespace Inversion2D.UI
 
             switch ( currLaunchParams.GameType )
             {
-                case EGameType.FFA:
+                case EGameType.Deathmatch:
                 {
                     switch ( currLaunchParams.GameOptions.ScoringMode )
                     {
-                        case EScoringMode.Deathmatch:
+                        case EScoringMode.Points:
                             GameTypeDefaultLaunchParams.SetDefaultDeathmatchValues();
                             break;
                         case EScoringMode.LastManStanding:
                             GameTypeDefaultLaunchParams.SetDefaultLastManStandingValues();
                             break;
-                        case EScoringMode.KillTheKing:
+                        case EScoringMode.Kingliness:
                             GameTypeDefaultLaunchParams.SetDefaultKillTheKingValues();
                             break;
                         default:
@@ -874,17 +873,17 @@ namespace Inversion2D.UI
                     }
                     break;
                 }
-                case EGameType.Team:
+                case EGameType.TeamDeathmatch:
                 {
                     switch ( currLaunchParams.GameOptions.ScoringMode )
                     {
-                        case EScoringMode.Deathmatch:
+                        case EScoringMode.Points:
                             GameTypeDefaultLaunchParams.SetDefaultTeamDeathmatchValues();
                             break;
                         case EScoringMode.LastManStanding:
                             GameTypeDefaultLaunchParams.SetDefaultTeamLastManStandingValues();
                             break;
-                        case EScoringMode.KillTheKing:
+                        case EScoringMode.Kingliness:
                             GameTypeDefaultLaunchParams.SetDefaultTeamKillTheKingValues();
                             break;
                         default:

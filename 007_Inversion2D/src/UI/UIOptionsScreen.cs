@@ -150,14 +150,14 @@ namespace Inversion2D.UI
 				// Gamma steps by 0.1; RealtimeUpdateGraphics rounds the value to one decimal
 				// before storing it, so accumulated float error from repeated steps is not written
 				// into the settings.
-				GammaSelector = AddFloatButton(gammaFieldInfo, EngineGlobalSettings.GraphicsSettings, ButtonsGroup, 0.1f, 1);
+				GammaSelector = AddFloatButton(gammaFieldInfo, EngineGlobalSettings.GraphicsSettings, ButtonsGroup, 0.1f, 1, false);
 			}
 
 			if (arch.ScreenType == UIOptionsScreenArchetype.OptionsScreenType.Video)
 			{
 				FieldInfo backgroundSaturationFieldInfo = typeof(GameGraphicsSettings).GetField("BackgroundSaturation");
 				this.AddTextLabel("Background Color Saturation", null, LabelsGroup);
-				BackgroundSaturationSelector = AddFloatButton(backgroundSaturationFieldInfo, (GameGraphicsSettings)EngineGlobalSettings.GraphicsSettings, ButtonsGroup, 0.1f, 1);
+				BackgroundSaturationSelector = AddFloatButton(backgroundSaturationFieldInfo, (GameGraphicsSettings)EngineGlobalSettings.GraphicsSettings, ButtonsGroup, 0.1f, 1, false);
 			}
 
 			if (arch.ScreenType == UIOptionsScreenArchetype.OptionsScreenType.Video)
@@ -179,7 +179,7 @@ namespace Inversion2D.UI
 			{
 				this.AddTextLabel("Safe Zone", null, LabelsGroup); 
 				FieldInfo titleSafeZoneFieldInfo = typeof(GameGraphicsSettings).GetField("TitleSafeZonePercentage");
-				this.TitleSafeZoneSelector = AddIntButton(titleSafeZoneFieldInfo, (GameGraphicsSettings)EngineGlobalSettings.GraphicsSettings, ButtonsGroup);
+				this.TitleSafeZoneSelector = AddIntButton(titleSafeZoneFieldInfo, (GameGraphicsSettings)EngineGlobalSettings.GraphicsSettings, ButtonsGroup, false);
 			}
 
 			if (arch.ScreenType == UIOptionsScreenArchetype.OptionsScreenType.Video)
@@ -280,7 +280,7 @@ namespace Inversion2D.UI
 			}
 
 			/// Controls Tab
-			if (arch.ScreenType == UIOptionsScreenArchetype.OptionsScreenType.InputControls)
+			if (arch.ScreenType == UIOptionsScreenArchetype.OptionsScreenType.Input)
 			{
 				// An empty label is paired with each controls button so the label and button
 				// columns keep the same row count and stay aligned.
@@ -457,7 +457,7 @@ namespace Inversion2D.UI
 				// The Confirm button is always the last item added to ButtonsGroup, so the
 				// reminder is placed one and a half button heights below it.
 				UIRenderableItem lastItem = ButtonsGroup.GetItem(ButtonsGroup.NumItems - /*ConfirmButton=*/1);
-				Vector2 newReminderLocation = new Vector2(this.ScreenResolutionRestartReminder.GetPosition().X, lastItem.GetPosition().Y + (1.5f * lastItem.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Forced).Y));
+				Vector2 newReminderLocation = new Vector2(this.ScreenResolutionRestartReminder.GetPosition().X, lastItem.GetPosition().Y + (1.5f * lastItem.GetSizeOnScreen(UIRenderableItem.ESelectionForce.ForceSelected).Y));
 				ScreenResolutionRestartReminder.SetPosition(newReminderLocation);
 
 				Vector4 borderZone = GetBorderZone();
@@ -466,7 +466,7 @@ namespace Inversion2D.UI
 				// e.g. an available width of 0.8 against a message width of 1.0 gives 80% of the
 				// height.
 				float remainingWidthUnit = 1.0f - borderZone.X - borderZone.Z - 0.02f;
-				Vector2 screenResolutionMessageWidth = ScreenResolutionRestartReminder.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Relative);
+				Vector2 screenResolutionMessageWidth = ScreenResolutionRestartReminder.GetSizeOnScreen(UIRenderableItem.ESelectionForce.UseActualValue);
 				if (screenResolutionMessageWidth.X > remainingWidthUnit)
 				{
 					ScreenResolutionRestartReminder.UnselectedTextHeight *= (remainingWidthUnit / screenResolutionMessageWidth.X);
@@ -476,9 +476,9 @@ namespace Inversion2D.UI
 			if (LanguageButton != null)
 			{
 				ELanguageID currentLanguageID = (ELanguageID)LanguageButton.GetValue();
-				// ELanguageID.None is not a real choice; when the selector lands on it, the value
+				// ELanguageID.Default is not a real choice; when the selector lands on it, the value
 				// is stepped forward to the next language.
-				if (currentLanguageID == ELanguageID.None)
+				if (currentLanguageID == ELanguageID.Default)
 				{
 					++currentLanguageID;
 					LanguageButton.SetValue((int)currentLanguageID);
@@ -495,7 +495,7 @@ namespace Inversion2D.UI
 
 					// Asks the game thread to pick a default font suited to the newly chosen
 					// language.
-					GameWork.Threading.Messages.GenericMessage fontMessage = new GameWork.Threading.Messages.GenericMessage("ChooseDefaultFont", null, GameWork.Threading.EThreadID.Editor, GameWork.Threading.EThreadID.Game);
+					GameWork.Threading.Messages.GenericMessage fontMessage = new GameWork.Threading.Messages.GenericMessage("ChooseDefaultFont", null, GameWork.Threading.EThreadID.UI, GameWork.Threading.EThreadID.Simulation);
 					GameWork.Threading.ThreadMessageManager.GetManager().SendMessage(fontMessage);
 				}
 			}
@@ -564,7 +564,7 @@ namespace Inversion2D.UI
 				// switched them during preview.
 				GameWork.Localization.LocalizationDatabase.CurrentLanguage = EngineGlobalSettings.InputSettings.Language;
 
-				GameWork.Threading.Messages.GenericMessage fontMessage = new GameWork.Threading.Messages.GenericMessage("ChooseDefaultFont", null, GameWork.Threading.EThreadID.Editor, GameWork.Threading.EThreadID.Game);
+				GameWork.Threading.Messages.GenericMessage fontMessage = new GameWork.Threading.Messages.GenericMessage("ChooseDefaultFont", null, GameWork.Threading.EThreadID.UI, GameWork.Threading.EThreadID.Simulation);
 				GameWork.Threading.ThreadMessageManager.GetManager().SendMessage(fontMessage);
 			}
 		}
@@ -655,7 +655,7 @@ namespace Inversion2D.UI
 			optionsScreen.bChangesConfirmed = true;
 
 			// Saving is handed to the game thread as a message rather than done here.
-			GameWork.Threading.Messages.GenericMessage configMessage = new GameWork.Threading.Messages.GenericMessage("SaveSettings", null, GameWork.Threading.EThreadID.Editor, GameWork.Threading.EThreadID.Game);
+			GameWork.Threading.Messages.GenericMessage configMessage = new GameWork.Threading.Messages.GenericMessage("SaveSettings", null, GameWork.Threading.EThreadID.UI, GameWork.Threading.EThreadID.Simulation);
 			GameWork.Threading.ThreadMessageManager.GetManager().SendMessage(configMessage);
 
 			screen.Owner.PopScreen();

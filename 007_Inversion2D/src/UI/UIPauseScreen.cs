@@ -46,7 +46,7 @@ namespace Inversion2D.UI
 
         private static void UnpauseGame()
         {
-            PauseMessage unpause = new PauseMessage(EPauseAction.PA_Unpause, EThreadID.UIThread, EThreadID.Invalid);
+            PauseMessage unpause = new PauseMessage(EPauseAction.Unpause, EThreadID.UI, -1);
             ThreadMessageManager.GetManager().SendMessage(unpause);
         }
 
@@ -75,10 +75,10 @@ namespace Inversion2D.UI
         /// </summary>
         public static void UnpauseGameAndRemoveLoggedOutPlayers(UIScreen screen, PlayerIndex player)
         {
-            GenericMessage populateMessage = new GenericMessage("RemoveLoggedOutPlayers", null, EThreadID.UIThread, EThreadID.GameThread);
+            GenericMessage populateMessage = new GenericMessage("RemoveLoggedOutPlayers", null, EThreadID.UI, EThreadID.Simulation);
             ThreadMessageManager.GetManager().SendMessage(populateMessage);
 
-            UIPopScreenMessage popDisconnectScreen = new UIPopScreenMessage(EThreadID.UIThread, "ControllerDisconnectedPauseScreen", true, false);
+            UIPopScreenMessage popDisconnectScreen = new UIPopScreenMessage((int)EThreadID.UI, "ControllerDisconnectedPauseScreen", true, false);
             ThreadMessageManager.GetManager().SendMessage(popDisconnectScreen);
 
             UnpauseGame();

@@ -7,17 +7,14 @@ using System.Reflection;
 using GameWork;
 using GameWork.Callbacks;
 using GameWork.Graphics;
-using GameWork.GameplayFramework;
 using GameWork.Input;
-using GameWork.MiscMath;
-using GameWork.Rendering;
+using static GameWork.MiscMath;
 using GameWork.UI;
-using GameWork.World;
 
 using Inversion2D.GameLaunching;
 using Inversion2D.ThreadMessages;
 
-using LibraryScene;
+using static Inversion2D.UI.LibraryScene;
 
 using Microsoft.Xna.Framework;
 
@@ -42,7 +39,7 @@ namespace Inversion2D.UI
 		    UIItemGroupDesc LabelsGroupDesc = new UIItemGroupDesc()
 		    {
 			    Location = new Vector2(0.44f, 0.15f),
-			    ItemAlignment = EImageAlignment.Right,
+			    ItemAlignment = EImageAlignment.TopRight,
 			    Name = "Labels",
                 UnselectedColor = new Color(200, 200, 255),
 
@@ -56,7 +53,7 @@ namespace Inversion2D.UI
 		    UIItemGroupDesc ButtonsGroupDesc = new UIItemGroupDesc()
 		    {
 			    Location = new Vector2(0.53f, 0.15f),
-			    ItemAlignment = EImageAlignment.Left,
+			    ItemAlignment = EImageAlignment.TopLeft,
 			    Name = "Buttons",
                 SelectedColor = SelectedColor,
                 UnselectedColor = UnselectedColor,
@@ -148,13 +145,13 @@ namespace Inversion2D.UI
             base.PostGainedFocus();
 
             Vector2 confirm_location = ButtonsGroup.GetPosition();
-            Vector2 buttons_size = ButtonsGroup.GetSizeOnScreen(UIRenderableItem.ESelectionForce.Normal);
+            Vector2 buttons_size = ButtonsGroup.GetSizeOnScreen(UIRenderableItem.ESelectionForce.UseActualValue);
 
             // Places Confirm just below the bottom of the button column.
             Vector2 confirm_button_location = confirm_location + new Vector2(0, buttons_size.Y);
             ConfirmButton.SetPosition(confirm_button_location);
 
-            SelectItem(ButtonsGroup.GetItem(0));
+            SelectItem((IUISelectableItem)ButtonsGroup.GetItem(0));
 
             // Cannot do in PreGainedFocus, because UIItemGroup.ComputeProperties isn't reset until after this
             ComputeButtonLocations();

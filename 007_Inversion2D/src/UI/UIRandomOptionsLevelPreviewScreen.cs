@@ -4,8 +4,6 @@ using Inversion2D;
 using Inversion2D.MainLoop;
 using Inversion2D.Physics;
 using Inversion2D.GameLaunching;
-using DLAnalytics;
-using BugSplatDotNet;
 
 
 namespace Inversion2D.UI

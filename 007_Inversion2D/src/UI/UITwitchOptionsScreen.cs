@@ -4,8 +4,6 @@ using GameWork;
 using GameWork.Callbacks;
 using GameWork.Graphics;
 using GameWork.Input;
-using GameWork.Math;
-using GameWork.Rendering;
 using GameWork.Threading;
 using GameWork.Types;
 using GameWork.UI;
@@ -192,7 +190,7 @@ namespace Inversion2D.UI
 
             ETwitchConnectionStatus status = inversionUI.TwitchStatus;
 
-            bool bIsDisconnectedOrFailed = status == ETwitchConnectionStatus.Disconnected || status == ETwitchConnectionStatus.Failed;
+            bool bIsDisconnectedOrFailed = status == ETwitchConnectionStatus.NotConnected || status == ETwitchConnectionStatus.ConnectionFailed;
 
             
 
@@ -231,7 +229,7 @@ namespace Inversion2D.UI
                 StatusIndicator.UnselectedColor = Color.DarkGray;
             }
 
-            if (status == ETwitchConnectionStatus.Failed)
+            if (status == ETwitchConnectionStatus.ConnectionFailed)
             {
                 StatusIndicator2.Text = inversionUI.TwitchErrMsg;
             }
@@ -317,7 +315,7 @@ namespace Inversion2D.UI
 
             // Saving happens on the main thread. The message carries the copy, so later edits to
             // Settings do not change what gets saved.
-            ThreadMessageManager.GetManager().SendMessage(new GameWork.Threading.Messages.GenericMessage("SaveTwitchSettings", settingsDup, EThreadID.Simulation, EThreadID.Main));
+            ThreadMessageManager.GetManager().SendMessage(new GameWork.Threading.Messages.GenericMessage("SaveTwitchSettings", settingsDup, EThreadID.UI, EThreadID.Simulation));
         }
 
         private TwitchSettings StashSettings()

@@ -53,7 +53,7 @@ namespace Inversion2D.UI {
 			PreviousPopAction = UserInterface.ScreenPopAction;
 
 			// setup a page-turn action
-			CampaignMetagame Metagame = Owner.GetMetagame() as CampaignMetagame;
+			CampaignMetagame Metagame = ((InversionUserInterface)Owner).GetMetagame() as CampaignMetagame;
 			// Metagames other than the campaign, and a hidden library, leave the pop action
 			// untouched.
 			if ( Metagame != null ) {

@@ -10,12 +10,9 @@ using GameWork;
 using GameWork.Input;
 using GameWork.Callbacks;
 using Inversion2D.GameLaunching;
-using Inversion2D.FreeplayOptions;
 using GameWork.Threading;
 using GameWork.Threading.Messages;
 using Inversion2D.ThreadMessages;
-using Microsoft.Xna.Framework.GamerServices;
-using GameWork.Sandbox;
 using Inversion2D.MainLoop;
 using System.Collections;
 using GameWork.Types;
@@ -71,7 +68,7 @@ namespace Inversion2D.UI
             ThreadMessageManager tmm = ThreadMessageManager.GetManager();
 
 			// Allow analytics
-			GenericMessage analyticsMessage = new GenericMessage( "EnableAnalytics", null, EThreadID.RenderThread, EThreadID.SimulationThread );
+			GenericMessage analyticsMessage = new GenericMessage( "EnableAnalytics", null, EThreadID.UI, EThreadID.Simulation );
 			// Analytics is switched on before the launch message is sent, so the match start falls
 			// inside it.
 			tmm.SendMessage( analyticsMessage );
@@ -93,11 +90,11 @@ namespace Inversion2D.UI
             if( false == launchParams.bCampaign )
             {
                 int aiBotCount = InversionUserInterface.GetAIBotCount();
-                GenericMessage aiBotCountMessage = new GenericMessage( "AIBotCount", aiBotCount, EThreadID.RenderThread, EThreadID.SimulationThread );
+                GenericMessage aiBotCountMessage = new GenericMessage( "AIBotCount", aiBotCount, EThreadID.UI, EThreadID.Simulation );
                 tmm.SendMessage( aiBotCountMessage );
 
                 EBotDifficulty aiBotDifficulty = InversionUserInterface.GetAIBotDifficulty();
-                GenericMessage aiBotDifficultyMessage = new GenericMessage( "AIBotDifficulty", aiBotDifficulty, EThreadID.RenderThread, EThreadID.SimulationThread );
+                GenericMessage aiBotDifficultyMessage = new GenericMessage( "AIBotDifficulty", aiBotDifficulty, EThreadID.UI, EThreadID.Simulation );
                 tmm.SendMessage( aiBotDifficultyMessage );
             }
 
@@ -197,12 +194,12 @@ namespace Inversion2D.UI
 
 		public static void SetGameTypeToOldCampaign( UIScreen screen, PlayerIndex player )
 		{
-			SetGameType( EGameType.OldCampaign, EScoringMode.Default );
+			SetGameType( EGameType.OldCampaign, EScoringMode.Points );
 		}
 
 		public static void SetGameTypeToDeathmatch( UIScreen screen, PlayerIndex player )
 		{
-			SetGameType( EGameType.Deathmatch, EScoringMode.Default );
+			SetGameType( EGameType.Deathmatch, EScoringMode.Points );
 		}
 
 		public static void SetGameTypeToLastManStanding( UIScreen screen, PlayerIndex player )
@@ -212,12 +209,12 @@ namespace Inversion2D.UI
 
 		public static void SetGameTypeToKillTheKing( UIScreen screen, PlayerIndex player )
 		{
-			SetGameType( EGameType.Deathmatch, EScoringMode.KillTheKing );
+			SetGameType( EGameType.Deathmatch, EScoringMode.Kingliness );
 		}
 
 		public static void SetGameTypeToTeamDeathmatch( UIScreen screen, PlayerIndex player )
 		{
-			SetGameType( EGameType.TeamDeathmatch, EScoringMode.Default );
+			SetGameType( EGameType.TeamDeathmatch, EScoringMode.Points );
 		}
 
 		public static void SetGameTypeToTeamLastManStanding( UIScreen screen, PlayerIndex player )
@@ -227,17 +224,17 @@ namespace Inversion2D.UI
 
 		public static void SetGameTypeToTeamKillTheKing( UIScreen screen, PlayerIndex player )
 		{
-			SetGameType( EGameType.TeamDeathmatch, EScoringMode.KillTheKing );
+			SetGameType( EGameType.TeamDeathmatch, EScoringMode.Kingliness );
 		}
 
 		public static void SetGameTypeToCaptureTheFlag( UIScreen screen, PlayerIndex player )
 		{
-			SetGameType( EGameType.CaptureTheFlag, EScoringMode.Default );
+			SetGameType( EGameType.CaptureTheFlag, EScoringMode.Points );
 		}
 
 		public static void SetGameTypeToSoccer( UIScreen screen, PlayerIndex player )
 		{
-			SetGameType( EGameType.Soccer, EScoringMode.Default );
+			SetGameType( EGameType.Soccer, EScoringMode.Points );
 		}
 
 		/// <summary>
@@ -289,7 +286,7 @@ namespace Inversion2D.UI
 				{
 					if( EScoringMode.LastManStanding == scoringMode )
 						SetDefaultLastManStandingGameLaunchParameters();
-					else if( EScoringMode.KillTheKing == scoringMode )
+					else if( EScoringMode.Kingliness == scoringMode )
 						SetDefaultKillTheKingGameLaunchParameters();
 					else
 						SetDefaultDeathmatchGameLaunchParameters();
@@ -300,7 +297,7 @@ namespace Inversion2D.UI
 				{
 					if( EScoringMode.LastManStanding == scoringMode )
 						SetDefaultTeamLastManStandingGameLaunchParameters();
-					else if( EScoringMode.KillTheKing == scoringMode )
+					else if( EScoringMode.Kingliness == scoringMode )
 						SetDefaultTeamKillTheKingGameLaunchParameters();
 					else
 						SetDefaultTeamDeathmatchGameLaunchParameters();
@@ -378,7 +375,7 @@ namespace Inversion2D.UI
 		/// </summary>
 		public static void SendLaunchParamsToSimThread( GameLaunchParameters launchParams )
 		{
-			GenericMessage message = new GenericMessage( "GameLaunchParameters", new GameLaunchParameters( launchParams ), EThreadID.RenderThread, EThreadID.SimulationThread );
+			GenericMessage message = new GenericMessage( "GameLaunchParameters", new GameLaunchParameters( launchParams ), EThreadID.UI, EThreadID.Simulation );
 			ThreadMessageManager.GetManager().SendMessage( message );
 		}
 
@@ -438,14 +435,14 @@ namespace Inversion2D.UI
 
 			// Teams are stashed first, so the UI already holds the new assignment when the message
 			// goes out.
-			SendPlayerTeamsMessage( playerTeams, EThreadID.RenderThread, EThreadID.SimulationThread );
+			SendPlayerTeamsMessage( playerTeams, EThreadID.UI, EThreadID.Simulation );
 		}
 
 		public static void SendPlayerTeamsMessage( int[] playerTeams, EThreadID srcThread, EThreadID dstThread )
 		{
 			// The array is duplicated so later edits to the stashed array do not reach the
 			// receiving thread.
-			object duplicate = Duplicator.DuplicateArray( playerTeams );
+			object duplicate = Duplicator.DuplicateArray( playerTeams, true );
 			GenericMessage message = new GenericMessage( "PlayerTeams", duplicate, srcThread, dstThread );
 			ThreadMessageManager.GetManager().SendMessage( message );
 		}
@@ -466,25 +463,25 @@ namespace Inversion2D.UI
 
         public static void RequestPlayerClients()
         {
-            GenericMessage message = new GenericMessage( "RequestPlayerClients", null, EThreadID.RenderThread, EThreadID.SimulationThread );
+            GenericMessage message = new GenericMessage( "RequestPlayerClients", null, EThreadID.UI, EThreadID.Simulation );
             ThreadMessageManager.GetManager().SendMessage( message );
         }
 
 		public static void RequestGamers()
 		{
-			GenericMessage message = new GenericMessage( "RequestGamers", null, EThreadID.RenderThread, EThreadID.SimulationThread );
+			GenericMessage message = new GenericMessage( "RequestGamers", null, EThreadID.UI, EThreadID.Simulation );
 			ThreadMessageManager.GetManager().SendMessage( message );
 		}
 
 		public static void RequestPlayableCharacters()
 		{
-			GenericMessage message = new GenericMessage( "RequestPlayableCharacters", null, EThreadID.RenderThread, EThreadID.SimulationThread );
+			GenericMessage message = new GenericMessage( "RequestPlayableCharacters", null, EThreadID.UI, EThreadID.Simulation );
 			ThreadMessageManager.GetManager().SendMessage( message );
 		}
 
         public static void RequestAICharacters()
         {
-            GenericMessage message = new GenericMessage( "RequestAICharacters", null, EThreadID.RenderThread, EThreadID.SimulationThread );
+            GenericMessage message = new GenericMessage( "RequestAICharacters", null, EThreadID.UI, EThreadID.Simulation );
             ThreadMessageManager.GetManager().SendMessage( message );
         }
 

@@ -15,7 +15,7 @@ using GameWork.Streaming;
 using GameWork.Threading;
 using GameWork.Threading.Messages;
 
-namespace ZensaZa.UI
+namespace Inversion2D.UI
 {
     public class LibraryScene
     {
@@ -1352,7 +1352,7 @@ namespace ZensaZa.UI
 
             public void InformSimThreadOfRenderTarget()
             {
-                var msg = new GenericMessage( "PageRenderTarget", Pages[ CurrentPageIndex ].RenderTarget, EThreadID.Render, EThreadID.Sim, false );
+                var msg = new GenericMessage( "PageRenderTarget", Pages[ CurrentPageIndex ].RenderTarget, EThreadID.Render, EThreadID.Simulation, false );
                 ThreadMessageManager.GetManager().SendMessage( msg );
             }
 
@@ -1606,7 +1606,7 @@ namespace ZensaZa.UI
                         LockIcon = new PolygonListControlProxy( this.LibScene.Scene, this.BookName + " LockIcon" );
                         LockIcon.Material = new Material( "SpriteBatcher.fx", "TransparentTechnique" );
                         LockIcon.Material.SetTextureParameter( "SpriteTexture", LibraryScene.LockIconTextureName );
-                        LockIcon.RenderMode = PolygonList.ERenderMode.Polygons;
+                        LockIcon.RenderMode = PolygonList.ERenderMode.TriangleList;
                         LockIcon.Name = "LockIcon";
 
                         RenderPolygon poly = new RenderPolygon( 4 );
@@ -2021,7 +2021,7 @@ namespace ZensaZa.UI
             this.Scene = new Scene( "LibraryScene" );
             this.Scene.SortIndex = 201;
 
-            this.Camera = new CameraControlProxy( this.Scene.CurrentDevice, "LibrarySceneCamera", 0, 0, 0, false, RenderCamera.ERenderPass.Ortho, 1 );
+            this.Camera = new CameraControlProxy( this.Scene.CurrentDevice, "LibrarySceneCamera", 0, 0, 0, false, RenderCamera.ERenderPass.Regular, 1 );
             this.Camera.Data.bForceClear = true;
             this.Camera.Data.bOrthoProjection = false;
 
@@ -2980,13 +2980,13 @@ namespace ZensaZa.UI
 
             if ( !bContentRequested )
             {
-                GenericMessage requestContentMessage = new GenericMessage( "UIContentRequested", null, EThreadID.Render, EThreadID.Sim, false );
+                GenericMessage requestContentMessage = new GenericMessage( "UIContentRequested", null, EThreadID.Render, EThreadID.Simulation, false );
                 ThreadMessageManager.GetManager().SendMessage( requestContentMessage );
                 bContentRequested = true;
 
                 if ( EngineGlobalSettings.HasCommandLineArg( "-demomode" ) )
                 {
-                    GenericMessage demomodeMessage = new GenericMessage( "EnableDemoMode", null, EThreadID.Render, EThreadID.Sim, false );
+                    GenericMessage demomodeMessage = new GenericMessage( "EnableDemoMode", null, EThreadID.Render, EThreadID.Simulation, false );
                     ThreadMessageManager.GetManager().SendMessage( demomodeMessage );
                 }
             }
