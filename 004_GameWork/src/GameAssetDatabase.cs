@@ -85,8 +85,12 @@ namespace GameWork
 		~AssetReferenceBase()
 		{
 			// Releases the asset's count when the reference is collected; this runs on the
-			// finalizer thread.
-			Reference = null;
+			// finalizer thread. Not at process exit, where Mono also finalizes references still
+			// held, and the assets go with the process.
+			if( !Environment.HasShutdownStarted )
+			{
+				Reference = null;
+			}
 		}
 	}
 

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using GameWork.Input;
 using GameWork.Graphics;
-using GameWork.Log;
 using Keys = System.Windows.Forms.Keys;
 using Color = Microsoft.Xna.Framework.Color;
 using Graphics = Microsoft.Xna.Framework.Graphics;
@@ -93,7 +92,7 @@ namespace Inversion2DEditor
 			if(null != SelectionBoxProxy) SelectionBoxProxy.Destroy();
 
 			// Disable all tools
-			for (int toolIndex = 0; toolIndex < (int)Editor.EEditMode.TOTAL; ++toolIndex)
+			for (int toolIndex = 0; toolIndex < (int)Editor.EEditMode.Count; ++toolIndex)
 			{
 				EditorViewportTool tool = Tools[toolIndex];
 				if (null != tool)
@@ -286,7 +285,7 @@ namespace Inversion2DEditor
 
 		private void SetPivotVisibilityBaseOnEditMode(Editor.EEditMode editMode)
 		{
-			for (int toolIndex = 0; toolIndex < (int)Editor.EEditMode.TOTAL; ++toolIndex)
+			for (int toolIndex = 0; toolIndex < (int)Editor.EEditMode.Count; ++toolIndex)
 			{
 				EditorViewportTool tool = Tools[toolIndex];
 				// Only the tool at the current mode's index is enabled and becomes CurrentTool.
@@ -748,7 +747,7 @@ namespace Inversion2DEditor
             Vector2 mouseScreenPos = GetMousePos();
 			Vector2 mouseWorldPos = ConvertScreenPosToWorldPos(mouseScreenPos);
 			int iModifiers = (int)KeyboardInput.GetModifiers();
-			bool bModifiersAllowingInsertPoint = (0 != ((int)KeyboardInput.EModifier.Ctrl & iModifiers));
+			bool bModifiersAllowingInsertPoint = (0 != ((int)KeyboardInput.EModifier.Control & iModifiers));
 
 			if(MouseButtons.Left == e.Button)
 			{
@@ -833,7 +832,7 @@ namespace Inversion2DEditor
         {
 			bool bAppendSelection = 0 != ((int)modifiers & (int)KeyboardInput.EModifier.Alt);
 			bool bAddSelection = 0 != ((int)modifiers & (int)KeyboardInput.EModifier.Shift);
-			bool bToggleObjectSelection = 0 != ((int)modifiers & (int)KeyboardInput.EModifier.Ctrl);
+			bool bToggleObjectSelection = 0 != ((int)modifiers & (int)KeyboardInput.EModifier.Control);
 			bool bIsObjectSelected = Editor.IsSelected(obj);
 
 			ESelectionUpdate SelectionType = ESelectionUpdate.Add;
@@ -843,7 +842,7 @@ namespace Inversion2DEditor
 			}
 			else if(bAppendSelection)
 			{
-				SelectionType = bIsObjectSelected ? ESelectionUpdate.Remove : ESelectionUpdate.Append;
+				SelectionType = bIsObjectSelected ? ESelectionUpdate.Remove : ESelectionUpdate.Add;
 			}
 			else if(false == bIsObjectSelected)		// Default behavior is to replace the selection if object not already selected
 			{
@@ -872,7 +871,7 @@ namespace Inversion2DEditor
 		{
 			if(null == CurrentTool)
 			{
-				bool bAddPointModifier = 0 != ((int)modifiers & (int)KeyboardInput.EModifier.Ctrl);
+				bool bAddPointModifier = 0 != ((int)modifiers & (int)KeyboardInput.EModifier.Control);
 				if((int)Inversion2DEditor.Editor.EEditMode.Draw == (int)editMode && (bAddPointModifier || Editor.CollEd.IsUserActivelyCreatingBlock())) return false;
 				else return true;
 			}
@@ -907,7 +906,7 @@ namespace Inversion2DEditor
 
 			// Ctrl alone with a pivot-using tool moves the pivot to the snapped mouse position,
 			// and the rest of mouse-down is skipped.
-			if(IsPivotMovementAllowed() && (int)KeyboardInput.EModifier.Ctrl == (int)modifiers)
+			if(IsPivotMovementAllowed() && (int)KeyboardInput.EModifier.Control == (int)modifiers)
 			{
 				CurrentTool.SetLocation(CollEd.SnapToGrid(mouseWorldPos));
 				bMouseActionPerformed = true;

@@ -190,7 +190,7 @@ namespace Inversion2DEditor
 
         private DateTime GetImageLoadTime(string filepath)
         {
-            return ContentStreamer.GetLoadTime(EContentType.Texture2D, filepath);
+            return ContentStreamer.GetLoadTime(EContentType.Texture, filepath);
         }
 
         private string GetImageDirectoryRelativePath(string filepath)
@@ -208,21 +208,21 @@ namespace Inversion2DEditor
         {
             string relPath = GetImageDirectoryRelativePath(filepath);
 
-            ContentStreamer.UnloadContent(relPath, EContentType.Texture2D);
-            ContentStreamer.LoadContent(relPath, EContentType.Texture2D);
+            ContentStreamer.UnloadContent(relPath, EContentType.Texture);
+            ContentStreamer.LoadContent(relPath, EContentType.Texture);
         }
 
         private void AddImageThumbnail(string filepath)
         {
-            Scene scene = new Scene(filepath + " scene", RenderCamera.ERenderPass.AnyPass);
+            Scene scene = new Scene(filepath + " scene", RenderCamera.ERenderPass.All);
 
             string relPath = GetImageDirectoryRelativePath(filepath);
 
             DateTime loadStartTime = DateTime.Now;
-            ContentStreamer.LoadContent(relPath, EContentType.Texture2D);
+            ContentStreamer.LoadContent(relPath, EContentType.Texture);
 
             Sprite2DAnimating image = new Sprite2DAnimating();
-            image.Init(new Vector2(), new Vector2(4, 4), new Vector2(1, 0), Microsoft.Xna.Framework.Color.White, RenderCamera.ERenderPass.AnyPass, 16, null, relPath, 0, false, 1, 1);
+            image.Init(new Vector2(), new Vector2(4, 4), new Vector2(1, 0), Microsoft.Xna.Framework.Color.White, RenderCamera.ERenderPass.All, 16, null, relPath, 0, false, 1, 1);
 
             ThumbnailViewportControl thumb = new ThumbnailViewportControl(scene, null, null, image);
             thumb.Location = new System.Drawing.Point(0, 0);
@@ -245,14 +245,14 @@ namespace Inversion2DEditor
             // of a folder name.
             bool bRoot = filepath.Equals("..");
 
-            Scene scene = new Scene(filepath + " scene", RenderCamera.ERenderPass.AnyPass);
+            Scene scene = new Scene(filepath + " scene", RenderCamera.ERenderPass.All);
             string folderImage = bRoot ? null : FolderImage;
 
             Sprite2DAnimating image = null;
             if (null != folderImage)
             {
                 image = new Sprite2DAnimating();
-                image.Init(new Vector2(), new Vector2(4, 4), new Vector2(1, 0), Microsoft.Xna.Framework.Color.White, RenderCamera.ERenderPass.AnyPass, 16, null, folderImage, 0, false, 1, 1);
+                image.Init(new Vector2(), new Vector2(4, 4), new Vector2(1, 0), Microsoft.Xna.Framework.Color.White, RenderCamera.ERenderPass.All, 16, null, folderImage, 0, false, 1, 1);
             }
 
             ThumbnailViewportControl thumb = new ThumbnailViewportControl(scene, bRoot ? "../" : Path.GetFileName(filepath), null, image);
@@ -317,12 +317,12 @@ namespace Inversion2DEditor
             // so switching groups never stacks prefabs.
             ClearPrefabThumbnails();
 
-            Scene scene = new Scene("PlayerSpawnPointPrefabControlScene", RenderCamera.ERenderPass.AnyPass);
-            scene.SpriteBatcher.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.AnyPass;
+            Scene scene = new Scene("PlayerSpawnPointPrefabControlScene", RenderCamera.ERenderPass.All);
+            scene.SpriteBatcher.RenderFlags.SupportedRenderPasses = RenderCamera.ERenderPass.All;
 
             FighterSkeleton playerSpawnPointSkeleton = SpawnPoint.CreateDisplaySkeleton(scene, new Vector2(0, -0.5f), 0, 1.0f, new Microsoft.Xna.Framework.Color(0, 0, 0));
 
-            SpawnPoint spawn = new SpawnPoint(new Vector2(), 0, ESpawnPointTeam.InvalidTeam, ESpawnPointSupportedType.ClassicPlayer, null, System.Guid.Empty, false);
+            SpawnPoint spawn = new SpawnPoint(new Vector2(), 0, default(ESpawnPointTeam), ESpawnPointSupportedType.PlayerFighter, null, System.Guid.Empty, false);
 
             AddPrefabThumbnail("PlayerSpawnPointPrefabControl", "Player\nSpawnpoint", playerSpawnPointSkeleton, null, new System.Drawing.Size(150, 150), scene, spawn);
         }
@@ -332,7 +332,7 @@ namespace Inversion2DEditor
             ClearPrefabThumbnails();
 
             // Slasher prefab
-            Scene slasherPrefabMouseControlScene = new Scene("SlasherPrefabControlScene", RenderCamera.ERenderPass.AnyPass);
+            Scene slasherPrefabMouseControlScene = new Scene("SlasherPrefabControlScene", RenderCamera.ERenderPass.All);
 
             FighterSkeleton aiSpawnPointSlasherSkeleton = SpawnPoint.CreateDisplaySkeleton(slasherPrefabMouseControlScene, new Vector2(0, -0.5f), 0, 1.0f, new Microsoft.Xna.Framework.Color(0, 1, 0));
 
@@ -359,7 +359,7 @@ namespace Inversion2DEditor
             AddPrefabThumbnail("AIGrenadierSpawnPointPrefabControl", "Pumpketon\nSpawnpoint", aiSpawnPointSlasherSkeleton, null, new System.Drawing.Size(150, 150), grenadierPrefabMouseControlScene, aiSlasherSpawn);
 
             // Shield Shooter prefab
-            Scene shieldShooterPrefabMouseControlScene = new Scene("ShieldShooterPrefabControlScene", RenderCamera.ERenderPass.AnyPass);
+            Scene shieldShooterPrefabMouseControlScene = new Scene("ShieldShooterPrefabControlScene", RenderCamera.ERenderPass.All);
 
             aiSpawnPointSlasherSkeleton = SpawnPoint.CreateDisplaySkeleton(shieldShooterPrefabMouseControlScene, new Vector2(0, -0.5f), 0, 1.0f, new Microsoft.Xna.Framework.Color(0, 1, 0));
 
@@ -393,9 +393,9 @@ namespace Inversion2DEditor
 
         private void AddPickupPrefab(string name, string spriteName, InventoryItemTemplate itemTemplate)
         {
-            Scene scene = new Scene("PickupPrefabControlScene", RenderCamera.ERenderPass.AnyPass);
+            Scene scene = new Scene("PickupPrefabControlScene", RenderCamera.ERenderPass.All);
 
-            ContentStreamer.LoadContent(spriteName, EContentType.Texture2D);
+            ContentStreamer.LoadContent(spriteName, EContentType.Texture);
             Sprite2DAnimating keySprite;
             SimpleSpriteAnimationTemplate keySpriteTemplate;
             PreparePrefabThumbnailSprite(spriteName, new Vector2(1, 1), out keySpriteTemplate, out keySprite);
@@ -409,9 +409,9 @@ namespace Inversion2DEditor
 
         private void AddPickupSpawnerPrefab(string name, string spriteName, InventoryItemTemplate itemTemplate)
         {
-            Scene scene = new Scene("PickupPrefabControlScene", RenderCamera.ERenderPass.AnyPass);
+            Scene scene = new Scene("PickupPrefabControlScene", RenderCamera.ERenderPass.All);
 
-            ContentStreamer.LoadContent(spriteName, EContentType.Texture2D);
+            ContentStreamer.LoadContent(spriteName, EContentType.Texture);
             Sprite2DAnimating keySprite;
             SimpleSpriteAnimationTemplate keySpriteTemplate;
             PreparePrefabThumbnailSprite(spriteName, new Vector2(1.5f, 3), out keySpriteTemplate, out keySprite);
@@ -426,9 +426,9 @@ namespace Inversion2DEditor
 
         private void AddPickupSpawnPointPrefab(string name, string spriteName)
         {
-            Scene scene = new Scene("PickupPrefabControlScene", RenderCamera.ERenderPass.AnyPass);
+            Scene scene = new Scene("PickupPrefabControlScene", RenderCamera.ERenderPass.All);
 
-            ContentStreamer.LoadContent(spriteName, EContentType.Texture2D);
+            ContentStreamer.LoadContent(spriteName, EContentType.Texture);
             Sprite2DAnimating sprite;
             SimpleSpriteAnimationTemplate spriteTemplate;
             PreparePrefabThumbnailSprite(spriteName, new Vector2(2, 2), out spriteTemplate, out sprite);
@@ -517,9 +517,9 @@ namespace Inversion2DEditor
 
         private void AddFoliagePrefab(string modelName, string textureName, string caption, bool bPlayerInteractable = true)
         {
-            ContentStreamer.LoadContent(textureName, EContentType.Texture2D);
+            ContentStreamer.LoadContent(textureName, EContentType.Texture);
 
-            Scene scene = new Scene("PickupPrefabControlScene", RenderCamera.ERenderPass.AnyPass);
+            Scene scene = new Scene("PickupPrefabControlScene", RenderCamera.ERenderPass.All);
 
             Sprite2DAnimating keySprite;
             SimpleSpriteAnimationTemplate keySpriteTemplate;
@@ -549,9 +549,9 @@ namespace Inversion2DEditor
         
         private void AddMiscPrefab(object obj, string textureName, System.Drawing.Size spriteSize, string objectName)
         {
-            Scene scene = new Scene(objectName + "ControlScene", RenderCamera.ERenderPass.AnyPass);
+            Scene scene = new Scene(objectName + "ControlScene", RenderCamera.ERenderPass.All);
 
-            ContentStreamer.LoadContent(textureName, EContentType.Texture2D);
+            ContentStreamer.LoadContent(textureName, EContentType.Texture);
             Sprite2DAnimating sprite;
             SimpleSpriteAnimationTemplate spriteTemplate;
             PreparePrefabThumbnailSprite(textureName, new Vector2(1, 1), out spriteTemplate, out sprite);

@@ -1913,7 +1913,7 @@ namespace Inversion2DEditor {
         // Each pasted block gets a new collision block, so it never shares the one from the copied
         // source.
         if( null != blockNew.Block )
-          blockNew.Block.Destroy();
+          blockNew.Block.Destroy( null );
         blockNew.Block = new Arena.CollisionBlock( CurrentArena.GetScene() );
         blockNew.UpdateBlock( blockNew.bClosed );
         CurrentArena.AddBlock( blockNew.Block );
@@ -2100,7 +2100,7 @@ namespace Inversion2DEditor {
     /// range remains.
     /// </summary>
     protected int MergeAdjacentIntervals_Internal( DynamicArray<MeshLineSegment> intervals, bool bRecursed ) {
-      Sort<MeshLineSegment>.QuickSort( intervals, MeshLineSegmentComparer.Default );
+      Sort<MeshLineSegment>.QuickSort( intervals, new MeshLineSegmentComparer() );
       for( int i = 0; i < intervals.Count && intervals.Count > 1; i++ ) {
         int leftIdx = i;
         int rightIdx = ( i + 1 ) % intervals.Count;
@@ -2490,7 +2490,7 @@ namespace Inversion2DEditor {
             EditableCollisionBlock CurrentBlock = (EditableCollisionBlock)editObj;
             if( !CurrentBlock.bClosed )
               bAllSelectionsAreValid = false;
-            if( 0 != ( CurrentBlock.Flags & Arena.CollisionBlock.EBlockFlags.NonCollidable ) ) {
+            if( 0 != ( CurrentBlock.Flags & Arena.CollisionBlock.EBlockFlags.Collision ) ) {
               bHasNonCollidable = true;
             } else {
               bHasCollidable = true;
@@ -2824,16 +2824,16 @@ namespace Inversion2DEditor {
         }
         EditableCollisionBlock Block = (EditableCollisionBlock)editObj;
         Arena.CollisionBlock.EBlockFlags OriginalFlags = Block.Flags;
-        Block.Flags &= ~Arena.CollisionBlock.EBlockFlags.NonCollidable;
+        Block.Flags &= ~Arena.CollisionBlock.EBlockFlags.Collision;
         if( bCollide )
-          Block.Flags |= Arena.CollisionBlock.EBlockFlags.NonCollidable;
+          Block.Flags |= Arena.CollisionBlock.EBlockFlags.Collision;
         if( OriginalFlags != Block.Flags ) {
           if( bCollide ) {
             Block.Highlight( Arena.CollisionBlock.CollidableColor );
-            Block.RenderPasses |= RenderCamera.ERenderPass.Pass_Collision;
+            Block.RenderPasses |= RenderCamera.ERenderPass.Collision;
           } else {
             Block.Highlight( Arena.CollisionBlock.NonCollidableColor );
-            Block.RenderPasses &= ~RenderCamera.ERenderPass.Pass_Collision;
+            Block.RenderPasses &= ~RenderCamera.ERenderPass.Collision;
           }
         }
         Block.Update();

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
 using GameWork;
-using GameWork.Forms;
 using Inversion2D;
 
 namespace Inversion2DEditor

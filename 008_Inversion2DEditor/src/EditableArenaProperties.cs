@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using GameWork;
 using GameWork.Graphics;
 using Inversion2D;
-using Inversion2D.Simulation;
 
 namespace Inversion2DEditor
 {

@@ -10,17 +10,14 @@ using Microsoft.Xna.Framework;
 
 using GameWork;
 using GameWork.Collision;
-using GameWork.Core.Commands.Graphics;
 using GameWork.Geometry;
 using GameWork.Graphics;
 using GameWork.Types;
-using GameWork.Maths;
 using GameWork.Performance;
 
 using Inversion2D;
-using Inversion2D.Arena;
+using static Inversion2D.Arena;
 using Inversion2D.Physics;
-using GraphicsDevice = GameWork.Core.Commands.Graphics.GraphicsDevice;
 using Color = Microsoft.Xna.Framework.Color;
 
 namespace Inversion2DEditor
@@ -94,7 +91,7 @@ namespace Inversion2DEditor
         public bool bCanCollideWithDynamicBlocks = true;
 
         [Editable]
-        public EBlockCollisionResponse BlockCollisionResponse = EBlockCollisionResponse.NoResponse;
+        public EBlockCollisionResponse BlockCollisionResponse = EBlockCollisionResponse.Stop;
 
         [Editable(bCopyTransactable = true)]
         public DynamicArray<ScriptableAction> Actions;
@@ -194,7 +191,7 @@ namespace Inversion2DEditor
 
             ObjectColor = Color.White;
 
-            Block.Flags = Flags = CollisionBlock.EBlockFlags.Collideable;
+            Block.Flags = Flags = CollisionBlock.EBlockFlags.Collision;
             Refresh();
 
             EnsureInternalDrawingOrder();
@@ -297,9 +294,8 @@ namespace Inversion2DEditor
                 return true;
             }
 
-            LineEndPointCollisionFlags endPointFlags = LineEndPointCollisionFlags.SearchForLinesInSameDirectionAsFirstLine |
-                                                       LineEndPointCollisionFlags.SearchForLinesInOppositeDirectionAsFirstLine |
-                                                       (bConsiderEndPoint ? LineEndPointCollisionFlags.ConsiderEndPointCollisions : LineEndPointCollisionFlags.NoFlags);
+            // Intersects2D tests every line whatever its direction; its flags only make touching endpoints count.
+            LineEndPointCollisionFlags endPointFlags = (bConsiderEndPoint ? LineEndPointCollisionFlags.All : 0);
 
             // The last edge is skipped because it shares its end vertex with the new line and
             // would always report a touch there.
@@ -826,7 +822,7 @@ namespace Inversion2DEditor
             Block.RefreshColor();
 
             Color nonCollidableColor;
-            if( 0 != (Block.Flags & CollisionBlock.EBlockFlags.Collideable) )
+            if( 0 != (Block.Flags & CollisionBlock.EBlockFlags.Collision) )
                 nonCollidableColor = Editor.GetEditor().CollEd.UnselectedColor;
             else
                 nonCollidableColor = CollisionBlock.NonCollidableColor;

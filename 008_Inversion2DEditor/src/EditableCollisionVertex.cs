@@ -3,12 +3,9 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using GameWork;
 using GameWork.Graphics;
-using GameWork.Language;
-using GameWork.Control;
 using GameWork.Geometry;
 using GameWork.Collision;
 
-using Inversion2DCode;
 
 namespace Inversion2DEditor
 {
@@ -286,7 +283,7 @@ namespace Inversion2DEditor
                 LineSegment prevEdge = new LineSegment(aPolygonEdges[prevVertIndex], newLocation);
                 // The same two indices are skipped for each proposed edge, because both edges
                 // already touch this vertex and would always report a hit there.
-                if( EdgeWouldIntersect(prevEdge, prevVertIndex, nextVertIndex, LineEndPointCollisionFlags.END_POINTS_INTERSECT_PLUSX_ONLY) )
+                if( EdgeWouldIntersect(prevEdge, prevVertIndex, nextVertIndex, LineEndPointCollisionFlags.Line1_End) )
                     return true;
             }
             if(bNextEdge)
@@ -294,13 +291,13 @@ namespace Inversion2DEditor
                 LineSegment nextEdge = new LineSegment(newLocation, aPolygonEdges[(VertexIndex + 1) % aPolygonEdges.Count]);
                 // The flags differ from the previous edge because here the new location is the
                 // start point of the segment, not the end.
-                if( EdgeWouldIntersect(nextEdge, prevVertIndex, nextVertIndex, (LineEndPointCollisionFlags.START_POINTS_INTERSECT_PLUSX_ONLY | LineEndPointCollisionFlags.INTERSECT_MINUSX_ONLY)) )
+                if( EdgeWouldIntersect(nextEdge, prevVertIndex, nextVertIndex, (LineEndPointCollisionFlags.Line1_Start | LineEndPointCollisionFlags.Line2_Start)) )
                     return true;
             }
 
             //... and the pseudo-edge (from the current to the new location). This is to check if the new vertex passes through an edge.
             LineSegment pseudoEdge = new LineSegment(aPolygonEdges[VertexIndex], newLocation);
-            if(EdgeWouldIntersect(pseudoEdge, prevVertIndex, nextVertIndex, (LineEndPointCollisionFlags.END_POINTS_INTERSECT_PLUSX_ONLY | LineEndPointCollisionFlags.START_POINTS_INTERSECT_PLUSX_ONLY | LineEndPointCollisionFlags.INTERSECT_MINUSX_ONLY)))
+            if(EdgeWouldIntersect(pseudoEdge, prevVertIndex, nextVertIndex, (LineEndPointCollisionFlags.Line1_End | LineEndPointCollisionFlags.Line1_Start | LineEndPointCollisionFlags.Line2_Start)))
                 return true;
 
             return false;

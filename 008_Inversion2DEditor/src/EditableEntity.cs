@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using GameWork;
-using GameWork.Forms;
 using Inversion2D;
 
 namespace Inversion2DEditor

@@ -217,7 +217,7 @@ namespace Inversion2DEditor
                 Foliage.SetTextureName("SkullKingdom/sk_geo_strokes_sml_01");
                 textureName = Foliage.GetTextureName();
             }
-            ContentStreamer.LoadContent(textureName, EContentType.TEXTURE2D, 0);
+            ContentStreamer.LoadContent(textureName, EContentType.Texture, 0);
 
             // material
             Material material = SpriteMaterials.Find(textureName);

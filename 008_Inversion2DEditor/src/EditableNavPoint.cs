@@ -192,7 +192,7 @@ namespace Inversion2DEditor
             const float SpriteSize = 1.5f;
             // The sprite is 1.5 units square and is drawn in the transparent blend pass at
             // priority 253.
-            Sprite = ContainingArena.GetScene().SpawnAnimatingSprite(default(Microsoft.Xna.Framework.Vector2), new Microsoft.Xna.Framework.Vector2(SpriteSize), new Microsoft.Xna.Framework.Vector2(1, 0), GameWork.Graphics.RenderCamera.ERenderPass.PASS_TRANSPARENT_BLEND_PRIORITY, 253, null, SpriteTextureName, Microsoft.Xna.Framework.Color.White, 0, true, 1, 1);
+            Sprite = ContainingArena.GetScene().SpawnAnimatingSprite(default(Microsoft.Xna.Framework.Vector2), new Microsoft.Xna.Framework.Vector2(SpriteSize), new Microsoft.Xna.Framework.Vector2(1, 0), GameWork.Graphics.RenderCamera.ERenderPass.Regular, 253, null, SpriteTextureName, Microsoft.Xna.Framework.Color.White, 0, true, 1, 1);
             UpdateSprite();
         }
 

@@ -150,6 +150,13 @@ namespace Inversion2DEditor
         // #---------------------------------
         public abstract Matrix GetTransform();
 
+        /// <summary> Bounds used for picking and clipboard framing; by default the point at the object's translation. </summary>
+        public virtual BoundingBox GetBoundingBox()
+        {
+            Vector3 location = GetTransform().Translation;
+            return new BoundingBox(location, location);
+        }
+
         // #---------------------------------
         public abstract void SetColor(Color color);
 

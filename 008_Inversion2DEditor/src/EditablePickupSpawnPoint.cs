@@ -190,7 +190,7 @@ namespace Inversion2DEditor
                 default(Vector2), 
                 new Vector2(1.5f), 
                 new Vector2(1,0), 
-                GameWork.Graphics.RenderCamera.ERenderPass.Alpha,
+                GameWork.Graphics.RenderCamera.ERenderPass.Regular,
                 253, 
                 null, 
                 SpriteTextureName,

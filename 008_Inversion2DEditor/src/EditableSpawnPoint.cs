@@ -1,12 +1,9 @@
 using System;
 using Microsoft.Xna.Framework;
 using GameWork;
-using GameWork.Forms;
 using GameWork.Collision;
-using GameWork.Core.Collision;
 using GameWork.Graphics;
 using Inversion2D;
-using GameWork.Core.Collision.Geometry;
 
 namespace Inversion2DEditor
 {

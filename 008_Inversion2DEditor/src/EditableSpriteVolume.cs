@@ -85,7 +85,7 @@ namespace Inversion2DEditor
                 EditedObject.Location, 
                 new Vector2(EditedObject.Right.Length(), EditedObject.Transform.Up.Length()),
                 EditedObject.Right, 
-                RenderCamera.ERenderPass.Additive, 
+                RenderCamera.ERenderPass.Regular, 
                 254, 
                 null, 
                 TextureName, 

@@ -55,7 +55,7 @@ namespace Inversion2DEditor
             // Whether IO streaming runs multithreaded is decided by the editor loop's task mask.
             ContentStreamer.Init(GDS.GraphicsDevice,
                 new EditorContentLoaderCreator(Content.ServiceProvider, Content.RootDirectory),
-                EditorLoop.IsTaskMultithreaded( GameLoop.EAsyncTask.IO ));
+                EditorLoop.IsTaskMultithreaded( GameLoop.EAsyncTask.ContentStreamingTask ));
             LoadGlobalContent();
 
             // Fonts may already be initialised by something else sharing the static Fonts state.
@@ -435,7 +435,7 @@ namespace Inversion2DEditor
                     var conditionMenu = new ToolStripMenuItem(EditConditionsStr);
                     if (null != action.Conditions)
                     {
-                        foreach (var actionCondition in action.Conditions)
+                        foreach (ScriptableActionCondition actionCondition in action.Conditions)
                         {
                             var removeTypeName = "Remove " + actionCondition.GetType().Name;
                             var removeConditionMenuItem = new ToolStripMenuItem(removeTypeName, null, OnRemoveActionCondition);
@@ -680,22 +680,22 @@ namespace Inversion2DEditor
 
                 case EnableParticleCollisionStr:
                     {
-                        SetRenderPassesOnSelectedSprites(RenderCamera.ERenderPass.Particles, true);
+                        SetRenderPassesOnSelectedSprites(RenderCamera.ERenderPass.Collision, true);
                     } return;
 
                 case DisableParticleCollisionStr:
                     {
-                        SetRenderPassesOnSelectedSprites(RenderCamera.ERenderPass.Particles, false);
+                        SetRenderPassesOnSelectedSprites(RenderCamera.ERenderPass.Collision, false);
                     } return;
 
                 case FlipHorizontalStr:
                     {
-                        FlipSelectedObjects(EAxis.X);
+                        FlipSelectedObjects(EAxis.X_Axis);
                     } return;
 
                 case FlipVerticalStr:
                     {
-                        FlipSelectedObjects(EAxis.Y);
+                        FlipSelectedObjects(EAxis.Y_Axis);
                     } return;
 
                 case MakeSquishyString:
@@ -791,6 +791,9 @@ namespace Inversion2DEditor
             {
                 rootdirname = dirname.Substring( 0, Inversion2DFolderIndex + "Inversion2D".Length );
             }
+            // The cut must end on a whole folder name: in "008_Inversion2DEditor" it would leave "008_Inversion2D".
+            int folderEndIndex = dirname.IndexOfAny( new char[] { '/', '\\' }, rootdirname.Length );
+            rootdirname = ( -1 == folderEndIndex ) ? dirname : dirname.Substring( 0, folderEndIndex );
 
             // The whole tree is searched, and the first match wins if several builds exist.
             string[] executables = Directory.GetFiles(rootdirname, @"Paperbound.exe", SearchOption.AllDirectories);
@@ -803,6 +806,12 @@ namespace Inversion2DEditor
             GameProcess.StartInfo.FileName = executables[0];
             GameProcess.StartInfo.Arguments = "+map \"" + mapFilename + "\" -windowed -keyboardPlayerOne";
             GameProcess.StartInfo.WorkingDirectory = Path.GetDirectoryName(GameProcess.StartInfo.FileName);
+            // Under Mono the exe is not started by the OS: it runs as an argument of the mono program.
+            if( null != Type.GetType( "Mono.Runtime" ) )
+            {
+                GameProcess.StartInfo.Arguments = "\"" + GameProcess.StartInfo.FileName + "\" " + GameProcess.StartInfo.Arguments;
+                GameProcess.StartInfo.FileName = "mono";
+            }
 			// Output streams are not redirected here.
 			GameProcess.StartInfo.UseShellExecute = false;
 
@@ -1069,7 +1078,7 @@ namespace Inversion2DEditor
             if (!filename.Contains(AutoSaveSuffix) || 0 == arena.Name.Length)
                 arena.Name = System.IO.Path.GetFileNameWithoutExtension(filename);
 
-            arena.ArenaVersion = Arena.EArenaVersion.Current;
+            arena.ArenaVersion = Arena.CurrentArenaVersion;
 
             // Remove any block that can't export its collision mesh for some reason
             DynamicArray<Arena.CollisionBlock> BadBlocks = new DynamicArray<Arena.CollisionBlock>();
@@ -2205,7 +2214,7 @@ namespace Inversion2DEditor
             // object's local axes; post-multiplying flips about the world axis.
             Xna.Matrix flipMat = Xna.Matrix.Identity;
             
-            if (EAxis.X == flipAxis)
+            if (EAxis.X_Axis == flipAxis)
                 flipMat.M11 = -1f;
             else flipMat.M22 = -1f;
 
@@ -2950,7 +2959,7 @@ namespace Inversion2DEditor
             uint Mask = uint.MaxValue;
             // Render is removed from the async task mask, so the editor loop never runs rendering
             // as an async task.
-            Mask = GameLoop.RemoveTaskFromMask( Mask, GameLoop.EAsyncTask.Render );
+            Mask = GameLoop.RemoveTaskFromMask( Mask, GameLoop.EAsyncTask.RenderTask );
             EditorLoop = new EditorGameLoop( Mask );
 
             EditorLoop.Init( null, null, "Amaranth" );

@@ -4,12 +4,9 @@ using Inversion2D;
 
 // GameWork
 using GameWork;
-using GameWork.Forms;
 using GameWork.Graphics;
 using GameWork.Collision;
-using GameWork.Core.Collision;
 
-using Inversion2D.GameModes;
 
 using GameWork.GameLoop;
 

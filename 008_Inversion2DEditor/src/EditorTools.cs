@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Graphics;
 using GameWork;
 using GameWork.Input;
 using GameWork.Graphics;
-using Inversion2DCode;
 
 
 namespace Inversion2DEditor

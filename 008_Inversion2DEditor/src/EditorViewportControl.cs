@@ -120,7 +120,7 @@ namespace Inversion2DEditor
             Scene = scene;
             
             // The static counter gives each camera a unique name and index across all viewports.
-            Camera = new CameraControlProxy(scene.CurrentDevice, Name + NumCamerasCreated, NumCamerasCreated, 0, 0, false, RenderCamera.ERenderPass.EP_AllOpaquePasses, 1);
+            Camera = new CameraControlProxy(scene.CurrentDevice, Name + NumCamerasCreated, NumCamerasCreated, 0, 0, false, RenderCamera.ERenderPass.Regular, 1);
             ++NumCamerasCreated;
             Camera.bEnabled = true;
             scene.AddCamera(Camera);

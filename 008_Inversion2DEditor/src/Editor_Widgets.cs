@@ -74,9 +74,9 @@ public abstract class PivotWidget
     {
         Vector3 v;
         // Forward is XNA's -Z axis. Any axis other than X, Y or Z falls back to unit X.
-        if (EAxis.X == axis) v = Transform.Right;
-        else if (EAxis.Y == axis) v = Transform.Up;
-        else if (EAxis.Z == axis) v = Transform.Forward;
+        if (EAxis.X_Axis == axis) v = Transform.Right;
+        else if (EAxis.Y_Axis == axis) v = Transform.Up;
+        else if (EAxis.Z_Axis == axis) v = Transform.Forward;
         else { return new Vector3( 1,0,0 ); }
 
         // Normalizing strips the Size scale baked into the transform, leaving only the direction.
@@ -202,8 +202,8 @@ public class ArrowWidget : PivotWidget
         // In local units each arrow's hit box is centred 0.75 along its axis, with half extents
         // 0.5 along it and 0.25 across. X is hit for local x in (0.25, 1.25) and |y| < 0.25.
         Vector3 location = Vector3.Transform(new Vector3(worldLocation, 0), InvTransform);
-        if (Math.Abs(location.X - ArrowOffset) < ArrowSize.X && Math.Abs(location.Y) < ArrowSize.Y) return EAxis.X;
-        else if (Math.Abs(location.Y - ArrowOffset) < ArrowSize.X && Math.Abs(location.X) < ArrowSize.Y) return EAxis.Y;
+        if (Math.Abs(location.X - ArrowOffset) < ArrowSize.X && Math.Abs(location.Y) < ArrowSize.Y) return EAxis.X_Axis;
+        else if (Math.Abs(location.Y - ArrowOffset) < ArrowSize.X && Math.Abs(location.X) < ArrowSize.Y) return EAxis.Y_Axis;
 
         return EAxis.Invalid;
     }
@@ -276,14 +276,14 @@ public class ArrowWidget : PivotWidget
         uint materialIndex = scene.SpriteBatcher.RegisterMaterial( Mat );
 
         // Drag takes precedence over hover, and the unhighlighted scale is 1.
-        float scale = (DragAxis == EAxis.X) ? ActiveElementScale : (HoverAxis == EAxis.X ? HoverElementScale : 1.0f);
+        float scale = (DragAxis == EAxis.X_Axis) ? ActiveElementScale : (HoverAxis == EAxis.X_Axis ? HoverElementScale : 1.0f);
         // The arrow is placed at the centre of the same box that GetAxisAtLocation tests, so what
         // is drawn and what can be clicked line up.
         Vector2 arrowLocation = Vector2.Transform(new Vector2(ArrowOffset, 0), Transform);
         Vector2 arrowDirection = new Vector2(Transform.Right.X, Transform.Right.Y);
         scene.SpriteBatcher.DrawSprite(materialIndex, textureIndex, 255u, arrowLocation, ArrowSize * scale, arrowDirection, new Color(255, 0, 0, 255));
     
-        scale = (EAxis.Y == DragAxis) ? ActiveElementScale : (EAxis.Y == HoverAxis ? HoverElementScale : 1.0f);
+        scale = (EAxis.Y_Axis == DragAxis) ? ActiveElementScale : (EAxis.Y_Axis == HoverAxis ? HoverElementScale : 1.0f);
         Vector2 arrowLocation1 = Vector2.Transform(new Vector2(0, ArrowOffset), Transform);
         Vector2 arrowDirection1 = new Vector2(Transform.Up.X, Transform.Up.Y);
         scene.SpriteBatcher.DrawSprite(materialIndex, textureIndex, 255u, arrowLocation1, ArrowSize * scale, arrowDirection1, new Color(0, 255, 0, 255));

@@ -3,7 +3,6 @@ using GameWork;
 using GameWork.Input;
 using Microsoft.Xna.Framework;
 using Inversion2D;
-using Inversion2D.Collision;
 using GameWork.Graphics;
 
 namespace Inversion2DEditor

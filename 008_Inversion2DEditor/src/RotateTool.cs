@@ -2,8 +2,6 @@ using System;
 using System.Windows.Forms;
 using Microsoft.Xna.Framework;
 using GameWork;
-using GameWork.Language;
-using Inversion2DCode;
 
 namespace Inversion2DEditor
 {

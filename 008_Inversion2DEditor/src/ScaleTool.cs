@@ -2,8 +2,6 @@ using System;
 using System.Windows.Forms;
 using Microsoft.Xna.Framework;
 using GameWork;
-using GameWork.Language;
-using Inversion2DCode;
 
 namespace Inversion2DEditor
 {
@@ -43,7 +41,7 @@ namespace Inversion2DEditor
         //////////////////////////////////////////////////////////////////////////
         public void StartUniformScaling(EditorViewportControl viewport, Vector2 mouseScreenPos, Vector2 mouseWorldPos)
         {
-            ScaleWidget.SetDragAxis(EAxis.UNIFORM);
+            ScaleWidget.SetDragAxis(EAxis.Invalid);
 
             BeginOperation(viewport, mouseScreenPos, mouseWorldPos);
             viewport.GetEditor().BeginContinuousOperation();
@@ -56,7 +54,7 @@ namespace Inversion2DEditor
             viewport.GetEditor().FinishContinuousOperation();
             // Resetting to UNIFORM clears the drag axis, so the next hover or drag starts with no
             // axis chosen.
-            ScaleWidget.SetDragAxis(EAxis.UNIFORM);
+            ScaleWidget.SetDragAxis(EAxis.Invalid);
 
             base.FinishOperation(viewport);
         }
@@ -68,13 +66,13 @@ namespace Inversion2DEditor
             ScaleWidget.SetHoverAxis(hovering);
             // UNIFORM stands for "no axis under the cursor" here, so hovering over empty space
             // reports no hit.
-            return hovering != EAxis.UNIFORM;
+            return hovering != EAxis.Invalid;
         }
 
         //////////////////////////////////////////////////////////////////////////
         public override bool AcceptMouseDown(EditorViewportControl viewport, Vector2 mouseScreenPos, Vector2 mouseWorldPos, MouseButtons buttons)
         {
-            return  ScaleWidget.GetAxisAtLocation(mouseWorldPos) != EAxis.UNIFORM  ||
+            return  ScaleWidget.GetAxisAtLocation(mouseWorldPos) != EAxis.Invalid  ||
                     DefaultAcceptMouseDown(viewport, mouseScreenPos, mouseWorldPos, buttons);
         }
 
@@ -116,7 +114,7 @@ namespace Inversion2DEditor
             float scale = 1.0f;
             Vector3 vScaleVector = new Vector3(0);
 
-            if(dragAxis == EAxis.UNIFORM)
+            if(dragAxis == EAxis.Invalid)
             {
                 float startDistance     = (dragStartWorldPos - widgetLocation).Length();
                 float endDistance       = (mouseWorldPos - widgetLocation).Length();
@@ -129,7 +127,7 @@ namespace Inversion2DEditor
             else
             {
                 Vector2 axisVector;
-                if(dragAxis == EAxis.X)
+                if(dragAxis == EAxis.X_Axis)
                 {
                     axisVector = new Vector2(widgetTransform.Right.X, widgetTransform.Right.Y);
                 }
@@ -151,9 +149,9 @@ namespace Inversion2DEditor
 
                 // Any axis other than X or Y leaves vScaleVector all zero, which makes a zero
                 // scale matrix.
-                if(dragAxis == EAxis.X)
+                if(dragAxis == EAxis.X_Axis)
                     vScaleVector = new Vector3(scale, 1.0f, 1.0f);
-                else if(dragAxis == EAxis.Y)
+                else if(dragAxis == EAxis.Y_Axis)
                     vScaleVector = new Vector3(1.0f, scale, 1.0f);
             }
 

@@ -166,7 +166,7 @@ namespace Inversion2DEditor
         {
             // All hover states are cleared first so only the first handle that claims the cursor
             // stays lit.
-            Scaler.ScaleWidget.SetHoverAxis(EAxis.UNIFORM);
+            Scaler.ScaleWidget.SetHoverAxis(EAxis.Invalid);
             UniformScaleWidget.bHovering = false;
             Rotator.RotateWidget.bHovering = false;
 

@@ -3,7 +3,6 @@ using GameWork;
 using GameWork.Graphics;
 using Microsoft.Xna.Framework;
 using Inversion2D;
-using Inversion2D.Simulation;
 
 namespace Inversion2DEditor
 {

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using System.Collections;
 using System.Collections.Generic;
 using Inversion2D;
-using GameWork.Configuration;
 using GameWork.Types;
 using GameWork.Graphics;
 using XNAFont = Microsoft.Xna.Framework.Graphics.SpriteFont;

@@ -33,15 +33,23 @@ public class UniversalToolInputHandler
 	}
 	public enum EInteractionTarget
 	{
-		Widget, 
-		WidgetArrow,
+		PointOrEdge,		// the widget's centre
+		Block,				// a widget arrow
 		Edge,
-		AreaPastEdge,
-		GeometryInterior
+		ExtrusionHandle,	// the area just past an edge
+		RotationHandle		// the interior of a selected block
 	}
 	// Defines a specific reaction to a specific mouse action
 	public struct Action
 	{
+		// Keys of the action tables: the same bits as KeyboardInput.EModifier.
+		public enum EModifier
+		{
+			None = 0,
+			Shift = 1,
+			Ctrl = 2,
+			Alt = 4
+		}
 		public Vector2 Origin;
 		public Vector2 Direction;
 		public EActionType ActionType;
@@ -60,7 +68,7 @@ public class UniversalToolInputHandler
 
 	public static Action GetEmptyAction()
 	{
-		return new Action{ ActionType = EActionType.None, Constraint = EActionConstraint.None, Axis = EAxis.NONE, EditObject = null };
+		return new Action{ ActionType = EActionType.None, Constraint = EActionConstraint.None, Axis = EAxis.Invalid, EditObject = null };
 	}
 
 	public UniversalToolInputHandler( HashTableForStructs<Action>[] actions )
@@ -83,16 +91,16 @@ public class UniversalToolInputHandler
 
 		// check if mouse is on the arrow, we know what we will be dealing with then.
 		var axis = widget.GetAxisAtLocation( mouseWorldPos );
-		if( axis != EAxis.NONE )
+		if( axis != EAxis.Invalid )
 		{
 			// The table's action is taken as is; only the axis comes from the hit test.
-			var action = GetMouseAction( null, Actions[(int)EInteractionTarget.WidgetArrow], modifiers );
+			var action = GetMouseAction( null, Actions[(int)EInteractionTarget.Block], modifiers );
 			action.Axis = axis;
 			return action;
 		}
 		else  if( Vector2.Distance( widget.GetLocation(), mouseWorldPos ) < widget.GetSize() ) // check the widget itself.
 		{
-			return GetMouseAction( null, Actions[(int)EInteractionTarget.Widget], modifiers );
+			return GetMouseAction( null, Actions[(int)EInteractionTarget.PointOrEdge], modifiers );
 		}
 
 		// check if mouse is over an edge
@@ -110,7 +118,7 @@ public class UniversalToolInputHandler
 		edge = CollEd.GetEdgeAtLocation( mouseWorldPos, thickness, minimumDistance );
 		if( edge != null )
 		{
-			return GetMouseAction( edge, Actions[(int)EInteractionTarget.AreaPastEdge], modifiers );
+			return GetMouseAction( edge, Actions[(int)EInteractionTarget.ExtrusionHandle], modifiers );
 		}
 
 		// Check if mouse is over a selected geometry polygon
@@ -122,7 +130,7 @@ public class UniversalToolInputHandler
 			{
 				var block = (EditableCollisionBlock)sel;
 				if( null != block.Block.CollisionMesh && block.Block.CollisionMesh.ContainsPoint( new Vector3( mouseWorldPos, 0.0f ) ) )
-					return GetMouseAction( block, Actions[(int)EInteractionTarget.GeometryInterior], modifiers );
+					return GetMouseAction( block, Actions[(int)EInteractionTarget.RotationHandle], modifiers );
 			}
 		}
 
@@ -203,7 +211,7 @@ public class UniversalTool : EditorViewportTool
 		var action = InputHandler.GetPotentialMouseAction( viewport, (ArrowWidget)Widget, mouseScreenPos, mouseWorldPos );
 		bool bSpecialOperationOccurred = false;
 		KeyboardInput.EModifier modifiers = KeyboardInput.GetModifiers();
-		if( MouseButtons.Left == buttons && KeyboardInput.EModifier.Ctrl == modifiers )
+		if( MouseButtons.Left == buttons && KeyboardInput.EModifier.Control == modifiers )
 		{
 			// "pinch" the tool area on an edge with ctrl-click to create geometry
 			var edge = ed.CollEd.GetEdgeAtLocation(mouseWorldPos);
@@ -314,7 +322,7 @@ public class UniversalTool : EditorViewportTool
 		{
 			// With no arrow under the mouse, Direction stays zero and the drag picks the axis
 			// later.
-			if (EAxis.NONE != action.Axis) action.Direction = Widget.GetAxisVector2D(action.Axis);
+			if (EAxis.Invalid != action.Axis) action.Direction = Widget.GetAxisVector2D(action.Axis);
 		}
 		else if (null != action.EditObject && action.EditObject.GetType() == typeof(EditableCollisionEdge))
 		{
@@ -493,7 +501,7 @@ public class UniversalTool : EditorViewportTool
 		{
 			float currentMax = 0.0f;
 			// Loops over the EAxis values from 0 up to and including Y.
-			for( EAxis axis = 0; axis <= EAxis.Y; axis++ )
+			for( EAxis axis = 0; axis <= EAxis.Y_Axis; axis++ )
 			{
 				float dot = Math.Abs( Vector2.Dot( Widget.GetAxisVector2D( axis ), mouseWorldPos - dragStartWorldPos ) );
 				if( dot > currentMax )

@@ -122,7 +122,7 @@ public class WorldClipboard : Clipboard
 		// meaningful.
 		Vector2 boundsMin = new Vector2( float.MaxValue, float.MaxValue );
 		Vector2 boundsMax = new Vector2( float.MinValue, float.MinValue );
-		foreach( var obj in Contents )
+		foreach( EditableObject obj in Contents )
 		{
 			var bounds = obj.GetBoundingBox();
 			boundsMin.X = Math.Min( boundsMin.X, bounds.Min.X );
@@ -131,7 +131,7 @@ public class WorldClipboard : Clipboard
 			boundsMax.Y = Math.Max( boundsMax.Y, bounds.Max.Y );
 		}
 		Vector3 locShift = new Vector3( (boundsMin + boundsMax) * 0.5f, 0.0f );
-		foreach( var obj in Contents )
+		foreach( EditableObject obj in Contents )
 		{
 			obj.Translate( -locShift );
 			var blockObj = obj as EditableCollisionBlock;

@@ -65,11 +65,12 @@ namespace GameWork.Graphics
 
         /// <summary>
         /// Throws on the finalizer thread when Destroy was skipped, so a leaked surface fails
-        /// loudly instead of silently.
+        /// loudly instead of silently. Not at process exit, where Mono also finalizes the targets
+        /// the registry still holds.
         /// </summary>
         ~RenderTargetObject()
         {
-            if (Resource != null)
+            if (Resource != null && !Environment.HasShutdownStarted)
             {
                 throw new Exception("RenderTargetObject garbage collected without being destroyed first.\n\r " + Parameters);
             }

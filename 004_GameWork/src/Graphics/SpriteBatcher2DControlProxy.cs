@@ -88,7 +88,7 @@ namespace GameWork.Graphics
             SpriteBatcher2D.MaterialEntry entry = new SpriteBatcher2D.MaterialEntry();
             entry.Material = material;
             entry.Technique = (uint)techniqueIndex;
-            return (uint)Materials.Add(entry);
+            return (uint)Materials.Add(entry) - 1;   // Add returns the new count
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace GameWork.Graphics
                     return (uint)i + 1;
                 }
             }
-            return (uint)Textures.Add(texture) + 1;
+            return (uint)Textures.Add(texture);
         }
 
         public void DrawSprite(Material material, string texture, uint layer, RenderCamera.ERenderPass renderPasses,

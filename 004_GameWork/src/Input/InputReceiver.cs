@@ -37,7 +37,7 @@ namespace GameWork.Input
         }
         private InputStateMachine LoadedStateMachine;
 
-        private bool bEnabled;
+        private bool bEnabled = true;
         private Queue<InputReceiverEvent> EventQueue = new Queue<InputReceiverEvent>();
 
         public InputReceiver()

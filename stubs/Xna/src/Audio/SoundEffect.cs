@@ -1,5 +1,6 @@
 // Part of the XNA Framework stand-in (stubs/Xna, see README.md): sounds play nothing, but keep their
-// duration (from the WAV header or the .xnb) and the play state the code reads back.
+// duration (from the WAV header or the .xnb) and the play state the code reads back; a sound that is
+// not looped stops when its duration has passed.
 using System;
 using System.IO;
 
@@ -79,6 +80,7 @@ namespace Microsoft.Xna.Framework.Audio
     {
         private readonly SoundEffect effect;
         private SoundState state = SoundState.Stopped;
+        private readonly System.Diagnostics.Stopwatch played = new System.Diagnostics.Stopwatch();
 
         internal SoundEffectInstance(SoundEffect effect)
         {
@@ -89,16 +91,25 @@ namespace Microsoft.Xna.Framework.Audio
         public bool IsDisposed { get; private set; }
         public bool IsLooped { get; set; }
         public float Volume { get; set; }
-        public float Pitch { get; set; }
-        public float Pan { get; set; }
 
+        /// <summary>A sound that is not looped stops by itself once its duration has passed since Play.</summary>
         public SoundState State
         {
-            get { return state; }
+            get
+            {
+                if (state == SoundState.Playing && !IsLooped && played.Elapsed >= effect.Duration)
+                    state = SoundState.Stopped;
+                return state;
+            }
         }
 
-        public void Play() { state = SoundState.Playing; }
-        public void Pause() { if (state == SoundState.Playing) state = SoundState.Paused; }
+        public void Play()
+        {
+            if (State == SoundState.Playing)
+                return;
+            played.Restart();
+            state = SoundState.Playing;
+        }
         public void Resume() { if (state == SoundState.Paused) state = SoundState.Playing; }
         public void Stop() { state = SoundState.Stopped; }
 

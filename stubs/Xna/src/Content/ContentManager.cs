@@ -17,9 +17,6 @@ namespace Microsoft.Xna.Framework.Content
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false)]
     public sealed class ContentSerializerAttribute : Attribute
     {
-        public string ElementName { get; set; }
-        public bool Optional { get; set; }
-        public bool SharedResource { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = false)]

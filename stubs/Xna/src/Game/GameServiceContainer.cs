@@ -14,12 +14,6 @@ namespace Microsoft.Xna.Framework
                 services.Add(type, provider);
         }
 
-        public void RemoveService(Type type)
-        {
-            lock (services)
-                services.Remove(type);
-        }
-
         public object GetService(Type type)
         {
             object provider;

@@ -20,19 +20,9 @@ namespace Microsoft.Xna.Framework.Graphics
             CurrentTechnique = Techniques[0];
         }
 
-        protected Effect(Effect cloneSource)
-            : this(cloneSource.GraphicsDevice, cloneSource.effectCode)
-        {
-        }
-
         public EffectParameterCollection Parameters { get; private set; }
         public EffectTechniqueCollection Techniques { get; private set; }
         public EffectTechnique CurrentTechnique { get; set; }
-
-        public virtual Effect Clone()
-        {
-            return new Effect(this);
-        }
     }
 
     public sealed class EffectParameter
@@ -66,12 +56,6 @@ namespace Microsoft.Xna.Framework.Graphics
         public void SetValue(Matrix[] value) { Set(value == null ? null : (Matrix[])value.Clone(), 4); }
         public void SetValue(Texture value) { Set(value, columnCount); }
 
-        public float GetValueSingle() { return value is float ? (float)value : 0f; }
-        public Vector2 GetValueVector2() { return value is Vector2 ? (Vector2)value : new Vector2(); }
-        public Vector3 GetValueVector3() { return value is Vector3 ? (Vector3)value : new Vector3(); }
-        public Vector4 GetValueVector4() { return value is Vector4 ? (Vector4)value : new Vector4(); }
-        public Matrix GetValueMatrix() { return value is Matrix ? (Matrix)value : new Matrix(); }
-        public Matrix[] GetValueMatrixArray(int count) { return value as Matrix[]; }
         public Texture2D GetValueTexture2D() { return value as Texture2D; }
     }
 
@@ -196,9 +180,6 @@ namespace Microsoft.Xna.Framework.Graphics
         internal DirectionalLight() { }
 
         public bool Enabled { get; set; }
-        public Vector3 Direction { get; set; }
-        public Vector3 DiffuseColor { get; set; }
-        public Vector3 SpecularColor { get; set; }
     }
 
     public class BasicEffect : Effect
@@ -263,13 +244,6 @@ namespace Microsoft.Xna.Framework.Graphics
         public void SetBoneTransforms(Matrix[] boneTransforms)
         {
             Array.Copy(boneTransforms, bones, boneTransforms.Length);
-        }
-
-        public Matrix[] GetBoneTransforms(int count)
-        {
-            Matrix[] result = new Matrix[count];
-            Array.Copy(bones, result, count);
-            return result;
         }
     }
 }

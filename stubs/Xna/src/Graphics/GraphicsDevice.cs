@@ -143,11 +143,6 @@ namespace Microsoft.Xna.Framework.Graphics
             }
         }
 
-        public RenderTargetBinding[] GetRenderTargets()
-        {
-            return (RenderTargetBinding[])renderTargets.Clone();
-        }
-
         public void SetVertexBuffer(VertexBuffer vertexBuffer)
         {
             VertexBuffers = vertexBuffer == null ? new VertexBufferBinding[0] : new[] { new VertexBufferBinding(vertexBuffer) };
@@ -167,7 +162,6 @@ namespace Microsoft.Xna.Framework.Graphics
     public struct Viewport
     {
         private int x, y, width, height;
-        private float minDepth, maxDepth;
 
         public Viewport(int x, int y, int width, int height)
         {
@@ -175,16 +169,11 @@ namespace Microsoft.Xna.Framework.Graphics
             this.y = y;
             this.width = width;
             this.height = height;
-            minDepth = 0f;
-            maxDepth = 1f;
         }
 
         public int X { get { return x; } set { x = value; } }
         public int Y { get { return y; } set { y = value; } }
         public int Width { get { return width; } set { width = value; } }
         public int Height { get { return height; } set { height = value; } }
-        public float MinDepth { get { return minDepth; } set { minDepth = value; } }
-        public float MaxDepth { get { return maxDepth; } set { maxDepth = value; } }
-        public float AspectRatio { get { return height == 0 ? 0f : (float)width / height; } }
     }
 }

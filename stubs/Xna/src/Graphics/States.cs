@@ -5,13 +5,11 @@ namespace Microsoft.Xna.Framework.Graphics
     {
         public static readonly BlendState Opaque = new BlendState { Name = "BlendState.Opaque" };
         public static readonly BlendState AlphaBlend = new BlendState { Name = "BlendState.AlphaBlend" };
-        public static readonly BlendState Additive = new BlendState { Name = "BlendState.Additive" };
     }
 
     public class RasterizerState : GraphicsResource
     {
         public static readonly RasterizerState CullNone = new RasterizerState { Name = "RasterizerState.CullNone", CullMode = CullMode.None };
-        public static readonly RasterizerState CullClockwise = new RasterizerState { Name = "RasterizerState.CullClockwise", CullMode = CullMode.CullClockwiseFace };
         public static readonly RasterizerState CullCounterClockwise = new RasterizerState { Name = "RasterizerState.CullCounterClockwise", CullMode = CullMode.CullCounterClockwiseFace };
 
         public RasterizerState()
@@ -26,7 +24,6 @@ namespace Microsoft.Xna.Framework.Graphics
     {
         public TextureAddressMode AddressU { get; set; }
         public TextureAddressMode AddressV { get; set; }
-        public TextureAddressMode AddressW { get; set; }
     }
 
     public sealed class SamplerStateCollection

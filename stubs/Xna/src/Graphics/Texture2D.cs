@@ -36,7 +36,6 @@ namespace Microsoft.Xna.Framework.Graphics
 
         public int Width { get { return width; } }
         public int Height { get { return height; } }
-        public Rectangle Bounds { get { return new Rectangle(0, 0, width, height); } }
 
         /// <summary>Bytes of the top level for a format (block-compressed formats count 4x4 blocks).</summary>
         internal static int DataSize(int width, int height, SurfaceFormat format)

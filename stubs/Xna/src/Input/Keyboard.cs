@@ -86,10 +86,5 @@ namespace Microsoft.Xna.Framework.Input
             ulong word = (i >> 6) == 0 ? k0 : (i >> 6) == 1 ? k1 : (i >> 6) == 2 ? k2 : k3;
             return (word & (1UL << (i & 63))) != 0;
         }
-
-        public bool IsKeyUp(Keys key)
-        {
-            return !IsKeyDown(key);
-        }
     }
 }
