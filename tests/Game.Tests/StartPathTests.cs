@@ -11,7 +11,7 @@ namespace Game.Tests
     {
         // Runs Paperbound.exe (copied here with its Data/) as the README starts it and waits for
         // the front-end main screen to be pushed. Then, with keys sent by xdotool, Down+Return opens
-        // the screen of the Versus button and Exit ends the process with code 0. Needs a display
+        // the screen of the Versus button, Campaign opens the character selection and Exit ends the process with code 0. Needs a display
         // (xvfb-run) and xdotool.
         [Fact]
         public void GameStartsToFrontEndMainScreen()
@@ -75,12 +75,18 @@ namespace Game.Tests
                         else if (!keyUntil("Escape", "DoScreenPop - GameTypeSelectionScreen", 3)) failed = "Escape did not go back";
                         else
                         {
-                            // Up from Versus reaches Campaign, then wraps to Exit.
+                            // Up from Versus reaches Campaign, whose character selection opens
+                            // (shipped "Loading" item and character visuals); then Up wraps to Exit.
                             Thread.Sleep(1000);
                             keyUntil("Up", "", 1);
-                            keyUntil("Up", "", 1);
-                            keyUntil("Return", "", 1);
-                            if (!game.WaitForExit(30000)) failed = "Exit did not end the process";
+                            if (!keyUntil("Return", "PushScreenImmediately - CharacterSelectScreen", 1) || !keyUntil("Escape", "DoScreenPop - CharacterSelectScreen", 3)) failed = "Campaign did not open the character selection";
+                            else
+                            {
+                                Thread.Sleep(1000);
+                                keyUntil("Up", "", 1);
+                                keyUntil("Return", "", 1);
+                                if (!game.WaitForExit(30000)) failed = "Exit did not end the process";
+                            }
                         }
                     }
                 }
