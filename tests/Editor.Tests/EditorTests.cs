@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -385,7 +386,11 @@ namespace Editor.Tests
             string folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "Editor.Tests"), "008_Inversion2DEditor");
             string autosave = Path.Combine(folder, "Autosave", "Arena 1_autosave.inv");
             File.Delete(autosave);
-            Process editor = Process.Start(new ProcessStartInfo("mono", "Inversion2DEditor.exe") { WorkingDirectory = folder, UseShellExecute = false });
+            // The game inherits the editor's output, where it logs the arena it launches into.
+            Process editor = Process.Start(new ProcessStartInfo("mono", "Inversion2DEditor.exe") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true });
+            StringBuilder output = new StringBuilder();
+            editor.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+            editor.BeginOutputReadLine();
             try
             {
                 string window = WaitForWindow("Inversion2D Editor");
@@ -421,6 +426,11 @@ namespace Editor.Tests
                 Assert.NotNull(gameCommand);
                 Assert.Contains("Paperbound.exe", gameCommand);
                 Assert.Contains("+map " + autosave + " -windowed -keyboardPlayerOne", gameCommand);
+                string launched = "LaunchIntoGame() - end: " + autosave;
+                Func<bool> hasLaunched = () => { lock (output) return output.ToString().Contains(launched); };
+                for (int i = 0; i < 900 && !hasLaunched(); ++i)
+                    Thread.Sleep(100);
+                Assert.True(hasLaunched(), "the game did not launch into " + autosave);
                 try { Process.GetProcessById(gamePid).Kill(); } catch (Exception) { }
             }
             finally

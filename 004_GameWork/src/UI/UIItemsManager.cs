@@ -7,8 +7,8 @@ namespace GameWork.UI
 {
 	/// <summary>
 	/// Named UI item descriptions that screens and groups list by name. They are loaded from
-	/// Data/UI/ItemsList.menu, a GameWork-XML array of UIRenderableItemDesc whose elements name
-	/// their concrete desc type with class="...".
+	/// Data/UI/ItemsList.menu, a sequence of GameWork-XML arrays, one for each concrete desc type
+	/// (UITextButtonDesc[], UISpriteButtonDesc[], ...).
 	/// </summary>
 	public class UIItemsManager
 	{
@@ -40,16 +40,17 @@ namespace GameWork.UI
 
 			Stream file = FileHelpers.OpenDataFile( itemsPath, false );
 			XmlSerializer s = new XmlSerializer( file, true );
-			descs = (UIRenderableItemDesc[])s.Serialize( descs, true );
+			while( ( descs = (UIRenderableItemDesc[])s.Serialize( null, true ) ) != null )
+			{
+				foreach( UIRenderableItemDesc desc in descs )
+				{
+					// A later entry with the same name replaces the earlier one.
+					ItemDescs[desc.Name] = desc;
+				}
+			}
 			s.PostLoad();
 			s.Close();
 			file.Dispose();
-
-			foreach( UIRenderableItemDesc desc in descs )
-			{
-				// A later entry with the same name replaces the earlier one.
-				ItemDescs[desc.Name] = desc;
-			}
 		}
 
 		/// <summary>
