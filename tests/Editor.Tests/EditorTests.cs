@@ -353,8 +353,16 @@ namespace Editor.Tests
     /// Play-test through the editor program itself: its path to the game starts from the folder
     /// of the running exe, so it runs as its own process, driven with xdotool.
     /// </summary>
+    [Collection("Editor")]
     public class PlayTest
     {
+        readonly EditorFixture Fixture;
+
+        public PlayTest(EditorFixture fixture)
+        {
+            Fixture = fixture;
+        }
+
         static string XDoTool(string args)
         {
             ProcessStartInfo info = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
@@ -366,16 +374,17 @@ namespace Editor.Tests
             }
         }
 
-        static string WaitForWindow(string name)
+        // Windows of the started editor only: the in-process editor of the fixture has the same titles.
+        static string WaitForWindow(Process owner, string name, int tries)
         {
-            for (int i = 0; i < 300; ++i)
+            for (int i = 0; i < tries; ++i)
             {
-                string found = XDoTool("search --onlyvisible --name \"^" + name + "$\"");
+                string found = XDoTool("search --onlyvisible --pid " + owner.Id + " --name \"^" + name + "$\"");
                 if (found.Length > 0)
                     return found.Split('\n')[0];
                 Thread.Sleep(100);
             }
-            throw new Exception("no window " + name);
+            return null;
         }
 
         [Fact]
@@ -386,6 +395,9 @@ namespace Editor.Tests
             string folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "Editor.Tests"), "008_Inversion2DEditor");
             string autosave = Path.Combine(folder, "Autosave", "Arena 1_autosave.inv");
             File.Delete(autosave);
+            // The in-process editor's windows stand where the clicks go: hide them meanwhile.
+            Form[] shown = null;
+            Fixture.Run(() => { shown = Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToArray(); foreach (Form f in shown) f.Hide(); });
             // The game inherits the editor's output, where it logs the arena it launches into.
             Process editor = Process.Start(new ProcessStartInfo("mono", "Inversion2DEditor.exe") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true });
             StringBuilder output = new StringBuilder();
@@ -393,14 +405,21 @@ namespace Editor.Tests
             editor.BeginOutputReadLine();
             try
             {
-                string window = WaitForWindow("Inversion2D Editor");
+                string window = WaitForWindow(editor, "Inversion2D Editor", 300);
+                Assert.NotNull(window);
                 Thread.Sleep(2000);
                 // Right click in the viewport, pick the third entry "Launch this level in game",
-                // then answer Yes.
-                XDoTool("mousemove --window " + window + " 512 400 click 3");
-                Thread.Sleep(1000);
-                XDoTool("mousemove --window " + window + " 572 456 click 1");
-                string question = WaitForWindow("Launch Game\\?");
+                // then answer Yes. A busy machine may miss the menu: Escape and try again.
+                string question = null;
+                for (int attempt = 0; attempt < 10 && null == question; ++attempt)
+                {
+                    XDoTool("key --window " + window + " Escape");
+                    XDoTool("mousemove --window " + window + " 512 400 click 3");
+                    Thread.Sleep(1000);
+                    XDoTool("mousemove --window " + window + " 572 456 click 1");
+                    question = WaitForWindow(editor, "Launch Game\\?", 50);
+                }
+                Assert.NotNull(question);
                 XDoTool("key --window " + question + " Return");
 
                 string gameCommand = null;
@@ -436,6 +455,7 @@ namespace Editor.Tests
             finally
             {
                 editor.Kill();
+                Fixture.Run(() => { foreach (Form f in shown) f.Show(); });
             }
         }
     }
