@@ -374,12 +374,11 @@ namespace Editor.Tests
             }
         }
 
-        // Windows of the started editor only: the in-process editor of the fixture has the same titles.
-        static string WaitForWindow(Process owner, string name, int tries)
+        static string WaitForWindow(string name, int tries)
         {
             for (int i = 0; i < tries; ++i)
             {
-                string found = XDoTool("search --onlyvisible --pid " + owner.Id + " --name \"^" + name + "$\"");
+                string found = XDoTool("search --onlyvisible --name \"^" + name + "$\"");
                 if (found.Length > 0)
                     return found.Split('\n')[0];
                 Thread.Sleep(100);
@@ -395,7 +394,8 @@ namespace Editor.Tests
             string folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "Editor.Tests"), "008_Inversion2DEditor");
             string autosave = Path.Combine(folder, "Autosave", "Arena 1_autosave.inv");
             File.Delete(autosave);
-            // The in-process editor's windows stand where the clicks go: hide them meanwhile.
+            // The in-process editor's windows have the same titles and stand where the clicks go:
+            // hide them meanwhile.
             Form[] shown = null;
             Fixture.Run(() => { shown = Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToArray(); foreach (Form f in shown) f.Hide(); });
             // The game inherits the editor's output, where it logs the arena it launches into.
@@ -405,7 +405,7 @@ namespace Editor.Tests
             editor.BeginOutputReadLine();
             try
             {
-                string window = WaitForWindow(editor, "Inversion2D Editor", 300);
+                string window = WaitForWindow("Inversion2D Editor", 300);
                 Assert.NotNull(window);
                 Thread.Sleep(2000);
                 // Right click in the viewport, pick the third entry "Launch this level in game",
@@ -417,7 +417,7 @@ namespace Editor.Tests
                     XDoTool("mousemove --window " + window + " 512 400 click 3");
                     Thread.Sleep(1000);
                     XDoTool("mousemove --window " + window + " 572 456 click 1");
-                    question = WaitForWindow(editor, "Launch Game\\?", 50);
+                    question = WaitForWindow("Launch Game\\?", 50);
                 }
                 Assert.NotNull(question);
                 XDoTool("key --window " + question + " Return");

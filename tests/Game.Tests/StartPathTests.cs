@@ -48,7 +48,7 @@ namespace Game.Tests
                 string failed = null;
                 if (stillRunning)
                 {
-                    string window = RunXdotool("search --pid " + game.Id + " --name ^Paperbound$").Trim().Split('\n')[0];
+                    string window = RunXdotool("search --name ^Paperbound$").Trim().Split('\n')[0];
                     Func<string, string, int, bool> keyUntil = delegate(string key, string line, int tries)
                     {
                         int from;
