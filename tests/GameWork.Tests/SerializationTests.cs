@@ -42,14 +42,13 @@ namespace GameWork.Tests
             AssertSameSettings(settings, loaded);
         }
 
-        [Fact]
-        public void BinaryRoundTrip()
+        static void DiskRoundTrip(string extension, System.Func<FileStream, bool, DiskSerializer> create)
         {
-            string path = Path.Combine(Path.GetTempPath(), "GameWorkTests_Graphics.bin");
+            string path = Path.Combine(Path.GetTempPath(), "GameWorkTests_Graphics" + extension);
             GraphicsConfig settings = MakeSettings();
             using (FileStream file = File.Create(path))
             {
-                DiskBinarySerializer writer = new DiskBinarySerializer(file, true);
+                DiskSerializer writer = create(file, true);
                 writer.RecordAssetReferences(settings);
                 writer.WriteAssetReferences();
                 writer.Serialize(settings, true);
@@ -59,7 +58,7 @@ namespace GameWork.Tests
             GraphicsConfig loaded;
             using (FileStream file = File.OpenRead(path))
             {
-                DiskBinarySerializer reader = new DiskBinarySerializer(file, false);
+                DiskSerializer reader = create(file, false);
                 loaded = (GraphicsConfig)reader.Serialize(new GraphicsConfig(), true);
                 reader.Close();
             }
@@ -68,28 +67,15 @@ namespace GameWork.Tests
         }
 
         [Fact]
+        public void BinaryRoundTrip()
+        {
+            DiskRoundTrip(".bin", (file, bWrite) => new DiskBinarySerializer(file, bWrite));
+        }
+
+        [Fact]
         public void TextRoundTrip()
         {
-            string path = Path.Combine(Path.GetTempPath(), "GameWorkTests_Graphics.txt");
-            GraphicsConfig settings = MakeSettings();
-            using (FileStream file = File.Create(path))
-            {
-                DiskTextSerializer writer = new DiskTextSerializer(file, true);
-                writer.RecordAssetReferences(settings);
-                writer.WriteAssetReferences();
-                writer.Serialize(settings, true);
-                writer.Close();
-            }
-
-            GraphicsConfig loaded;
-            using (FileStream file = File.OpenRead(path))
-            {
-                DiskTextSerializer reader = new DiskTextSerializer(file, false);
-                loaded = (GraphicsConfig)reader.Serialize(new GraphicsConfig(), true);
-                reader.Close();
-            }
-
-            AssertSameSettings(settings, loaded);
+            DiskRoundTrip(".txt", (file, bWrite) => new DiskTextSerializer(file, bWrite));
         }
     }
 }
