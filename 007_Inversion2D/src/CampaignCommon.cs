@@ -1,7 +1,6 @@
 using System;
 
 using Inversion2D.MainLoop;
-using static Inversion2D.Mutators;
 using GameWork;
 using GameWork.UI;
 using Microsoft.Xna.Framework;

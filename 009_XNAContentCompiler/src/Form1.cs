@@ -58,7 +58,6 @@ namespace XNAContentCompiler
             options.bMonoGame = monoGameBox.Checked;
             options.Platform = (string)platformBox.SelectedValue;
             ContentBuilder builder = new ContentBuilder( options );
-            builder.Clear();
             foreach ( string file in dialog.FileNames )
                 builder.Add( file );
 

@@ -333,7 +333,7 @@ namespace GameWork.Types
         /// <typeparam name="T"></typeparam>
         /// <param name="source">source array</param>
         /// <param name="numElements">num from the source array to copy</param>
-        public static void Copy<T>(this DynamicArray<T> dest, T[] source, int numElements)
+        public static void Copy<T>(DynamicArray<T> dest, T[] source, int numElements)
         {
             // Capacity only grows here, never shrinks. Count is then set to numElements, which
             // drops any extra elements dest held before.
@@ -356,7 +356,7 @@ namespace GameWork.Types
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="source">source array</param>
-        public static void Copy<T>(this DynamicArray<T> dest, T[] source)
+        public static void Copy<T>(DynamicArray<T> dest, T[] source)
         {
             ArrayHelpers.Copy<T>(dest, source, source.Length);
         }

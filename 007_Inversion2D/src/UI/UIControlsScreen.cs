@@ -486,14 +486,14 @@ namespace Inversion2D.UI
 			UIItemGroupDesc desc = new UIItemGroupDesc();
 			desc.Name = "KeyboardControlsGroup";
 			desc.Location = new Vector2( 0.5f, textYLoc );//vertical
-			desc.ItemAlignment = EImageAlignment.TopCenter | EImageAlignment.TopCenter;
+			desc.ItemAlignment = EImageAlignment.TopCenter;
 			KeyboardControlsGroup = new UIItemGroup( desc, this );
 
 			//left group for actions
 			UIItemGroupDesc actionGroupDesc = new UIItemGroupDesc();
 			actionGroupDesc.Name = "KeyboardActionsGroup";
 			actionGroupDesc.Location = new Vector2( 0.48f, textYLoc );//horizontal
-			actionGroupDesc.ItemAlignment = EImageAlignment.TopCenter | EImageAlignment.TopCenter;
+			actionGroupDesc.ItemAlignment = EImageAlignment.TopCenter;
 			actionGroupDesc.UnselectedTextHeight = textHeight;
 			actionGroupDesc.SelectedTextHeight = textSizeMoveSelect;
 			UIItemGroup actionGroup = new UIItemGroup( actionGroupDesc, this );
@@ -518,7 +518,7 @@ namespace Inversion2D.UI
 			UIItemGroupDesc bindingGroupDesc = new UIItemGroupDesc();
 			bindingGroupDesc.Name = "KeyboardBindingsGroup";
 			bindingGroupDesc.Location = new Vector2( 0.52f, textYLoc );//horizontal
-			bindingGroupDesc.ItemAlignment = EImageAlignment.TopLeft | EImageAlignment.TopCenter;
+			bindingGroupDesc.ItemAlignment = EImageAlignment.TopLeft;
 			bindingGroupDesc.UnselectedTextHeight = textHeight;
 			bindingGroupDesc.SelectedTextHeight = textSizeMoveSelect;
 			InversionInputConfig iInputConfig = (InversionInputConfig)EngineGlobalSettings.InputSettings;

@@ -209,7 +209,7 @@ namespace Inversion2D.UI {
 			}
 
 			// tutorial mode and buff match mode force the scoring mode to score
-			if ( LaunchParams.GameType == EGameType.OldCampaign || LaunchParams.GameType == EGameType.OldCampaign ) {
+			if ( LaunchParams.GameType == EGameType.OldCampaign ) {
 				// This is forced after the sync on every frame, so these modes always show the
 				// ScoreLimit label.
 				LaunchParams.GameOptions.ScoringMode = EScoringMode.Points;

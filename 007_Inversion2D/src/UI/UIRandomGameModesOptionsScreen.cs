@@ -8,7 +8,6 @@ using GameWork;
 using GameWork.Callbacks;
 using GameWork.Graphics;
 using GameWork.Input;
-using static GameWork.MiscMath;
 using GameWork.UI;
 
 using Inversion2D.GameLaunching;
