@@ -494,7 +494,7 @@ namespace Inversion2D
 		protected virtual void EndMatch(WinnerDescription winnerDescription, DynamicArray<Fighter> winners, GameWorld world, UserInterface UI, double currentTime)
 		{
 			// Sends its message to the Simulation thread, unlike DisplayRoundCompleteScreen, which
-			// targets the Render thread.
+			// targets the UI.
 			bMatchEnded = true;
 
 			Color winningTeamColor = GetWinningTeamColor(winners, world);
@@ -590,7 +590,7 @@ namespace Inversion2D
 				bAttacksAllowed = false;
 			}
 			
-			ThreadMessageManager.GetManager().SendMessage(new GenericMessage("RoundStarted", null, EThreadID.Simulation, EThreadID.Render, false));
+			ThreadMessageManager.GetManager().SendMessage(new GenericMessage("RoundStarted", null, EThreadID.Simulation, EThreadID.UI, false));
 
 		}
 		
@@ -714,7 +714,7 @@ namespace Inversion2D
 			WinnerDescription winnerDescription = GetWinnerDescription(world);
 			DynamicArray<Fighter> winners = GetWinners(world);
 			Color winningColor = GetWinningTeamColor(winners, world);
-			RoundCompletedMessage message = new RoundCompletedMessage(GameMode, winnerDescription, GetWinningPlayerIndices(winners), winningColor, null, EThreadID.Simulation, EThreadID.Render);
+			RoundCompletedMessage message = new RoundCompletedMessage(GameMode, winnerDescription, GetWinningPlayerIndices(winners), winningColor, null, EThreadID.Simulation, EThreadID.UI);
 			ThreadMessageManager.GetManager().SendMessage(message);
 		}
 
