@@ -76,12 +76,12 @@ namespace Inversion2D
         private CheatManager()
         {
             // hook up debug commands to script
-            CallbackManager.GetManager().RegisterUICallback("ToggleInfiniteAmmo", ToggleInfiniteAmmo);
-            CallbackManager.GetManager().RegisterUICallback("ShowCollisionBlockIndices", ShowCollisionBlockIndices);
-            CallbackManager.GetManager().RegisterUICallback("FlipCamera", ToggleFlipCamera);
-            CallbackManager.GetManager().RegisterUICallback("ToggleMajorTimings", ToggleMajorTimingsVisualization);
-            CallbackManager.GetManager().RegisterUICallback("ToggleFrameTimings", ToggleFrameTimingVisualization);
-            CallbackManager.GetManager().RegisterUICallback("ToggleCampaignSkip", ToggleCampaignSkip);
+            CallbackManager.GetManager().RegisterUICallback("UI", ToggleInfiniteAmmo);
+            CallbackManager.GetManager().RegisterUICallback("UI", ShowCollisionBlockIndices);
+            CallbackManager.GetManager().RegisterUICallback("UI", ToggleFlipCamera);
+            CallbackManager.GetManager().RegisterUICallback("UI", ToggleMajorTimingsVisualization);
+            CallbackManager.GetManager().RegisterUICallback("UI", ToggleFrameTimingVisualization);
+            CallbackManager.GetManager().RegisterUICallback("UI", ToggleCampaignSkip);
 
             // Instant melee collision starts on; the property setter is private, so only
             // SetInstantMeleeCollision can change it afterwards.
