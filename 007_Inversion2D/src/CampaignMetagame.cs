@@ -1486,7 +1486,11 @@ namespace Inversion2D
 
             bool bUnlockedCharacter = campaign.UnlockCharacterFromBook(ui, campaign.Data.Challenges.Last().Arena.BookName);
 
-            if (!bUnlockedCharacter)
+            if (bUnlockedCharacter)
+            {
+                ui.ShowUnlockedCharacter();
+            }
+            else
             {
                 bool bUnlockedAnotherCharacter = campaign.UnlockCharacterFromBook(ui, "");
 
