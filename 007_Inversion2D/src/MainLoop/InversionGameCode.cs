@@ -941,8 +941,8 @@ namespace Inversion2D.MainLoop
             // update sim with delta time on non-sim frame
             if (TheReplaySystem != null && TheReplaySystem.IsPlayingBack())
             {
-                // Outside active play, playback and replays advance by a fixed 1/60 s per call
-                // without simulating.
+                // Without simulating, playback and replays only apply their match launch here;
+                // their time advances with the active game below.
                 TheReplaySystem.Update(this, 1.0f / 60.0f, false, false);
             }
             else
