@@ -17,15 +17,7 @@ namespace Game.Tests
         [Fact]
         public void CampaignAtEasyAndMasterReachesFirstChallengeArena()
         {
-            string home = Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
-            ProcessStartInfo info = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe -windowed");
-            info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
-            info.EnvironmentVariables["HOME"] = home;
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            ProcessStartInfo info = StartPathTests.GameStartInfo();
 
             StringBuilder output = new StringBuilder();
             string failed = null;

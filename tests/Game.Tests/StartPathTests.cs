@@ -16,15 +16,7 @@ namespace Game.Tests
         [Fact]
         public void GameStartsToFrontEndMainScreen()
         {
-            string home = Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
-            ProcessStartInfo info = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe -windowed");
-            info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
-            info.EnvironmentVariables["HOME"] = home;
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            ProcessStartInfo info = GameStartInfo();
 
             StringBuilder output = new StringBuilder();
             using (ManualResetEvent frontEnd = new ManualResetEvent(false))
@@ -102,6 +94,21 @@ namespace Game.Tests
                 Assert.True(failed == null, failed + ":\n" + tail);
                 Assert.True(0 == game.ExitCode, "Exit code " + game.ExitCode + ":\n" + tail);
             }
+        }
+
+        // Paperbound.exe under this Mono, -windowed, with a HOME of its own.
+        internal static ProcessStartInfo GameStartInfo()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            ProcessStartInfo info = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe -windowed");
+            info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            info.EnvironmentVariables["HOME"] = home;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return info;
         }
 
         internal static string RunXdotool(string arguments)
