@@ -7,6 +7,8 @@ using Xunit;
 
 namespace Game.Tests
 {
+    // Tests that drive a game window with xdotool share one collection, so they run one at a time.
+    [Collection("Paperbound window")]
     public class CampaignTests
     {
         // Runs Paperbound.exe as StartPathTests does and, with keys sent by xdotool, begins the

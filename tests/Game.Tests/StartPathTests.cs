@@ -7,6 +7,8 @@ using Xunit;
 
 namespace Game.Tests
 {
+    // Tests that drive a game window with xdotool share one collection, so they run one at a time.
+    [Collection("Paperbound window")]
     public class StartPathTests
     {
         // Runs Paperbound.exe (copied here with its Data/) as the README starts it and waits for
