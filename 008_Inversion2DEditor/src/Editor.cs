@@ -159,11 +159,12 @@ namespace Inversion2DEditor
         }
 
         /// <summary>
-        /// Called after a new current arena is set. It resets the collision editor's dirty flag and
-        /// builds fresh property and layer wrappers bound to the new arena.
+        /// Called after a new current arena is set. It resets the dirty flags of this editor and the
+        /// collision editor and builds fresh property and layer wrappers bound to the new arena.
         /// </summary>
         public void OnNewLevel()
         {
+            this.bDirty = false;
             if(null!=this.CollEd)
             {
                 this.CollEd.bDirty = false;

@@ -85,6 +85,8 @@ namespace Inversion2DEditor
 
         public void NewLevel(object sender, EventArgs e)
         {
+            if (!AskSaveChanges())
+                return;
             Editor.CreateNewLevel();
             CurrentFilename = null;
             Text = "Inversion2D Editor";
@@ -92,6 +94,8 @@ namespace Inversion2DEditor
 
         public void OpenLevel(object sender, EventArgs e)
         {
+            if (!AskSaveChanges())
+                return;
             OpenFileDialog dialog = new OpenFileDialog();
             dialog.Filter = "Arenas (*.inv;*.txt)|*.inv;*.txt|All files (*.*)|*.*";
             dialog.InitialDirectory = Path.Combine(FileHelpers.GetGameDataPath(), "Arena");
@@ -123,9 +127,28 @@ namespace Inversion2DEditor
             if (DialogResult.OK != dialog.ShowDialog(this))
                 return;
 
+            if (!Editor.SaveLevel(dialog.FileName))
+            {
+                MessageBox.Show("Could not save " + dialog.FileName);
+                return;
+            }
             CurrentFilename = dialog.FileName;
             Text = "Inversion2D Editor - " + CurrentFilename;
-            SaveLevel(sender, e);
+        }
+
+        /// <summary>
+        /// Before the arena is replaced or the editor closes: when it has unsaved changes, asks
+        /// whether to save it first. False when the user cancels or the save did not happen.
+        /// </summary>
+        bool AskSaveChanges()
+        {
+            if (!Editor.IsDirty())
+                return true;
+
+            DialogResult answer = MessageBox.Show(this, "Save changes to the arena?", "Save Changes?", MessageBoxButtons.YesNoCancel);
+            if (DialogResult.Yes == answer)
+                SaveLevel(this, EventArgs.Empty);
+            return DialogResult.No == answer || !Editor.IsDirty();
         }
 
         //----------------------------------
@@ -217,6 +240,11 @@ namespace Inversion2DEditor
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
+            if (!AskSaveChanges())
+            {
+                e.Cancel = true;
+                return;
+            }
             Editor.CloseSecondaryForms();
             base.OnFormClosing(e);
         }

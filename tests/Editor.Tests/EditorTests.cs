@@ -76,9 +76,20 @@ namespace Editor.Tests
                 throw new Exception("UI step failed: " + error.Message, error);
         }
 
+        /// <summary> Opens a new arena for the next test; the edits of the test before are dropped unasked. </summary>
+        public void NewLevel()
+        {
+            Run(() =>
+            {
+                Editor.bDirty = false;
+                Editor.CollEd.bDirty = false;
+                Editor.ViewportForm.NewLevel(null, EventArgs.Empty);
+            });
+        }
+
         public void Dispose()
         {
-            Editor.ViewportForm.BeginInvoke((MethodInvoker)delegate { Editor.ViewportForm.Close(); });
+            Editor.ViewportForm.BeginInvoke((MethodInvoker)delegate { Editor.bDirty = false; Editor.CollEd.bDirty = false; Editor.ViewportForm.Close(); });
             UiThread.Join(30000);
         }
     }
@@ -96,7 +107,7 @@ namespace Editor.Tests
         public EditorJobs(EditorFixture fixture)
         {
             F = fixture;
-            F.Run(() => Ed.ViewportForm.NewLevel(null, EventArgs.Empty));
+            F.NewLevel();
         }
 
         /// <summary> Draws a closed rectangle in draw mode, as clicks and Space do. </summary>
@@ -294,13 +305,13 @@ namespace Editor.Tests
         }
 
         /// <summary> The forms note a field as edited when the user presses a mouse button on it. </summary>
-        static void UserEdits(Control control)
+        internal static void UserEdits(Control control)
         {
             typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(control, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0) });
         }
 
-        static System.Collections.Generic.IEnumerable<Control> AllControls(Control parent)
+        internal static System.Collections.Generic.IEnumerable<Control> AllControls(Control parent)
         {
             foreach (Control child in parent.Controls)
             {
