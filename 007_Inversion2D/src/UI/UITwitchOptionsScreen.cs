@@ -274,9 +274,9 @@ namespace Inversion2D.UI
 
                 if (settings.IsValid())
                 {
+                    // Saves first, so the connect uses the settings just typed.
+                    ConfirmTwitchSettings(screen, player);
                     optionsScreen.ConnectChatBot();
-                    // Saves only after a connect is started with valid settings.
-                    optionsScreen.SaveSettingsToDisk();
                 }
                 else
                 {
