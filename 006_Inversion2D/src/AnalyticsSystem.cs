@@ -149,11 +149,13 @@ namespace Inversion2D
 
 		public static void StartAnalyticsThread()
 		{
-			if( Get().bDisabled )
+			if( Get().bDisabled || Get().bThreadRunning )
 				return;
 
-			// The thread is only started while analytics is enabled. It runs until
-			// StopAnalyticsThread sets bShouldTerminate.
+			// The thread is only started while analytics is enabled and no worker runs. It runs
+			// until StopAnalyticsThread sets bShouldTerminate. The flag is set before the thread
+			// starts, so a Wait right after this call covers it.
+			Get().bThreadRunning = true;
 			AnalyticsThread = new Thread(Get().RunGameAnalytics);
 			AnalyticsThread.Start();
 		}
@@ -456,10 +458,6 @@ namespace Inversion2D
 
 		private void RunGameAnalytics(object data) // Executed in a separate thread by clients
 		{
-			// The flag is set before Init, so a crash handler that checks it does not start a
-			// second thread.
-			bThreadRunning = true;
-
 			float version = 0.11f;
 			if(false == BradaNo.GameAnalytics.Init("PaperboundMP:" + version, false, null))
 			{

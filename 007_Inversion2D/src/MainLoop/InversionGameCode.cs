@@ -3152,6 +3152,9 @@ namespace Inversion2D.MainLoop
 
             if (msg.MessageName.Equals("EnableAnalytics"))
             {
+                AnalyticsSystem.EnableAnalytics();
+                AnalyticsSystem.EnableRecording();
+                AnalyticsSystem.StartAnalyticsThread();
                 return true;
             }
 

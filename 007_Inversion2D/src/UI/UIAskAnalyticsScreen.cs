@@ -21,7 +21,13 @@ namespace Inversion2D.UI {
 			// Get the analytics controls buttons
 			UIEnumSelectorButton allowAnalyticsBtn = (UIEnumSelectorButton)screen.GetItem( "AllowAnalytics" );
 			UIEnumSelectorButton recordGameplayBtn = (UIEnumSelectorButton)screen.GetItem( "RecordPlaythroughs" );
-			BradaNo.GameAnalytics.PersistentDataFields data = BradaNo.GameAnalytics.GetUserPersistentData();
+			// The stored choice is read from disk as GameAnalytics.Init reads it (defaults first),
+			// since Init runs only once the analytics thread starts.
+			BradaNo.GameAnalytics.PersistentDataFields data = new BradaNo.GameAnalytics.PersistentDataFields();
+			data.Init();
+			BradaNo.GameAnalytics.SetUserPersistentData( data );
+			BradaNo.GameAnalytics.SerializePersistentDataFile( false );
+			data = BradaNo.GameAnalytics.GetUserPersistentData();
 
 			// The selector uses index 1 for yes and 0 for no.
 			allowAnalyticsBtn.SetValue( data.bAllowMetricsTracking ? 1 : 0 );
