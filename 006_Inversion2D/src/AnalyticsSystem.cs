@@ -153,8 +153,8 @@ namespace Inversion2D
 				return;
 
 			// The thread is only started while analytics is enabled and no worker runs. It runs
-			// until StopAnalyticsThread sets bShouldTerminate. The flag is set before the thread
-			// starts, so a Wait right after this call covers it.
+			// until StopAnalyticsThread sets bShouldTerminate. The running flag is set before the
+			// thread starts, so a Wait right after this call covers it.
 			Get().bThreadRunning = true;
 			AnalyticsThread = new Thread(Get().RunGameAnalytics);
 			AnalyticsThread.Start();
@@ -168,9 +168,10 @@ namespace Inversion2D
 		public static void OnCrash()
 		{
 			// After a crash, analytics and recording are forced on so the crash data can still be
-			// written.
+			// written, also when the exit has already stopped the worker.
 			AnalyticsSystem.EnableAnalytics();
 			AnalyticsSystem.EnableRecording();
+			Get().bShouldTerminate = false;
 
 			if( false == Get().bThreadRunning )
 				AnalyticsSystem.StartAnalyticsThread();
