@@ -18,13 +18,7 @@ namespace Game.Tests
         {
             string home = Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(home);
-            ProcessStartInfo info = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe -windowed");
-            info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
-            info.EnvironmentVariables["HOME"] = home;
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            ProcessStartInfo info = GameStartInfo(home, "-windowed");
 
             StringBuilder output = new StringBuilder();
             using (ManualResetEvent frontEnd = new ManualResetEvent(false))
@@ -104,7 +98,20 @@ namespace Game.Tests
             }
         }
 
-        private static string RunXdotool(string arguments)
+        // Paperbound.exe beside the tests, run by this Mono with a HOME of its own, its output redirected.
+        internal static ProcessStartInfo GameStartInfo(string home, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe " + arguments);
+            info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            info.EnvironmentVariables["HOME"] = home;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return info;
+        }
+
+        internal static string RunXdotool(string arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo("xdotool", arguments);
             info.UseShellExecute = false;
