@@ -1128,7 +1128,8 @@ namespace Inversion2D
             ArenaFilename = filename;
             TheWorld.SetArena(arena);
             CheatManager cheatManager = CheatManager.GetManager();
-            cheatManager.SetWorld(TheWorld);
+            if (null != arena)
+                cheatManager.SetWorld(TheWorld);
 
             for( int i = 0; i < Players.Count; ++i )
             {
@@ -1766,16 +1767,15 @@ namespace Inversion2D
             }
 
             TheWorld.Destroy();
-            TheWorld = null;
             CheatManager cheatManager = CheatManager.GetManager();
-            cheatManager.SetWorld(null);
+            if (cheatManager.GetWorld() == TheWorld)
+                cheatManager.SetWorld(null);
+            TheWorld = null;
 
             MainCamera = null;
 
             GameScene.ScheduleDestruction(true);
             GameScene = null;
-
-            CheatManager.GetManager().SetWorld(null);
 
             // The arena's streaming context is kept loaded after exit, keyed by the arena filename
             // captured earlier.
