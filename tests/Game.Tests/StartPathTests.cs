@@ -104,7 +104,7 @@ namespace Game.Tests
             }
         }
 
-        private static string RunXdotool(string arguments)
+        internal static string RunXdotool(string arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo("xdotool", arguments);
             info.UseShellExecute = false;
