@@ -7,8 +7,6 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // Tests that drive a game window with xdotool share one collection, so they run one at a time.
-    [Collection("Paperbound window")]
     public class CampaignTests
     {
         // Runs Paperbound.exe as StartPathTests does and, with keys sent by xdotool, begins the
@@ -19,7 +17,9 @@ namespace Game.Tests
         [Fact]
         public void CampaignAtEasyAndMasterReachesFirstChallengeArena()
         {
-            ProcessStartInfo info = StartPathTests.GameStartInfo();
+            string home = Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            ProcessStartInfo info = StartPathTests.GameStartInfo(home, "-windowed");
 
             StringBuilder output = new StringBuilder();
             string failed = null;

@@ -7,8 +7,6 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // Tests that drive a game window with xdotool share one collection, so they run one at a time.
-    [Collection("Paperbound window")]
     public class StartPathTests
     {
         // Runs Paperbound.exe (copied here with its Data/) as the README starts it and waits for
@@ -18,7 +16,9 @@ namespace Game.Tests
         [Fact]
         public void GameStartsToFrontEndMainScreen()
         {
-            ProcessStartInfo info = GameStartInfo();
+            string home = Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            ProcessStartInfo info = GameStartInfo(home, "-windowed");
 
             StringBuilder output = new StringBuilder();
             using (ManualResetEvent frontEnd = new ManualResetEvent(false))
@@ -98,12 +98,10 @@ namespace Game.Tests
             }
         }
 
-        // Paperbound.exe under this Mono, -windowed, with a HOME of its own.
-        internal static ProcessStartInfo GameStartInfo()
+        // Paperbound.exe beside the tests, run by this Mono with a HOME of its own, its output redirected.
+        internal static ProcessStartInfo GameStartInfo(string home, string arguments)
         {
-            string home = Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
-            ProcessStartInfo info = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe -windowed");
+            ProcessStartInfo info = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe " + arguments);
             info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
