@@ -69,10 +69,30 @@ namespace Inversion2D
 		}
 
 		/// <summary>
-		/// The rules hold no match conditions: a match ends through the round-complete flow.
+		/// Rounds a player (with its team) must win to win the match.
+		/// </summary>
+		public const int RoundWinsToWinMatch = 2;
+
+		/// <summary>
+		/// A match is a series of rounds, each ended by the round conditions (score limit, lives,
+		/// time as king, exit). It is complete once a player has won RoundWinsToWinMatch rounds;
+		/// this is seen only while a round is active, so the last round's end screens show first
+		/// and the match ends as the next round begins.
 		/// </summary>
 		public bool AreMatchCompletionConditionsMet(GameWorld world, double currentTime)
 		{
+			if (!world.TheGameType.IsRoundActive())
+			{
+				return false;
+			}
+			for (int i = 0; i < world.Players.Count; ++i)
+			{
+				Player player = world.Players[i];
+				if (null != player && player.Stats.FighterStats.CurrentMatch.WinCount >= RoundWinsToWinMatch)
+				{
+					return true;
+				}
+			}
 			return false;
 		}
 

@@ -2414,6 +2414,16 @@ namespace Inversion2D.MainLoop
                     // it's empty because character def is null
                     ++numNonPlayer;
                 }
+                else if (null == Simulation)
+                {
+                    // In the lobby no simulation exists yet: as above, a chosen character is a
+                    // human's while its user is signed in.
+                    LocalUser user = LocalUser.GetUser((PlayerIndex)playerIndex);
+                    if (null == user || !user.IsActive())
+                    {
+                        ++numNonPlayer;
+                    }
+                }
                 else
                 {
                     Player player = Simulation.Players != null && Simulation.Players.Count > playerIndex ? Simulation.Players[playerIndex] : null;
