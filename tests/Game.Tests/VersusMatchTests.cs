@@ -1,0 +1,191 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using Xunit;
+
+namespace Game.Tests
+{
+    // Versus matches played from the front end as StartPathTests drives it: Paperbound.exe started
+    // here with its shipped Data/, keys sent with xdotool, the log read for the screens pushed.
+    // Needs a display (xvfb-run) and xdotool.
+    public class VersusMatchTests
+    {
+        // Classic Versus with the host screen's score limit at 1 and three bots: the bots fight at
+        // the shipped arena's tear, a round ends when the leader leaves through it, the round
+        // complete screen shows, Next Round starts the next one, and after the second round won by
+        // one fighter the match complete screen shows; Continue brings back the front end.
+        [Fact]
+        public void ClassicVersusPlaysRoundsToMatchCompleteAndBackToTheFrontEnd()
+        {
+            using (GameRun game = new GameRun())
+            {
+                string failed = game.LaunchVersus(0, "Down Left Left Left Left Left Left Left Left Left Down Right Right Up Up");
+                const string matchComplete = "PushScreenImmediately - DeathmatchMatchCompleteScreen";
+                // With four fighters a second round win comes by the fourth round at the latest.
+                for (int round = 1; failed == null && round <= 4; round++)
+                {
+                    for (int i = 0; i < 1800 && game.Count("PushScreenImmediately - DeathmatchRoundCompleteScreen") < round && game.Count(matchComplete) == 0; i++) Thread.Sleep(100);
+                    if (game.Count(matchComplete) > 0) break;
+                    if (game.Count("PushScreenImmediately - DeathmatchRoundCompleteScreen") < round) failed = "round " + round + " did not end";
+                    else
+                    {
+                        Thread.Sleep(1500);
+                        // Next Round; after a fighter's second round win the match ends as the next round begins.
+                        if (!game.KeyUntil("Return", "DoScreenPop - DeathmatchRoundCompleteScreen", 5)) failed = "Next Round did not start round " + (round + 1);
+                        else for (int i = 0; i < 50 && game.Count(matchComplete) == 0; i++) Thread.Sleep(100);
+                    }
+                }
+                if (failed == null && game.Count(matchComplete) == 0) failed = "the match did not end";
+                else if (failed == null)
+                {
+                    Thread.Sleep(1500);
+                    if (!game.KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 5)) failed = "Continue did not bring back the front end";
+                }
+                game.Check(failed);
+            }
+        }
+
+        // Team Versus started with -keyboardPlayerOne: the keyboard player joins in the first slot
+        // and locks in a Blue or Red character (the team predicate finds one), the host screen
+        // fills the other three slots with bots of both teams, and the match launches into the arena.
+        [Fact]
+        public void TeamVersusWithTheKeyboardPlayerOneAndBotsLaunches()
+        {
+            using (GameRun game = new GameRun("-keyboardPlayerOne"))
+            {
+                game.Check(game.LaunchVersus(3, ""));
+            }
+        }
+
+        class GameRun : IDisposable
+        {
+            readonly Process Game = new Process();
+            readonly System.Text.StringBuilder Output = new System.Text.StringBuilder();
+            string Window;
+
+            public GameRun(string arguments = "")
+            {
+                string home = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "paperbound-versus-" + Guid.NewGuid().ToString("N"));
+                System.IO.Directory.CreateDirectory(home);
+                Game.StartInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe -windowed " + arguments)
+                {
+                    WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                };
+                Game.StartInfo.EnvironmentVariables["HOME"] = home;
+                Game.StartInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+                DataReceivedEventHandler onLine = delegate(object sender, DataReceivedEventArgs e)
+                {
+                    if (e.Data != null) lock (Output) Output.AppendLine(e.Data);
+                };
+                Game.OutputDataReceived += onLine;
+                Game.ErrorDataReceived += onLine;
+                Game.Start();
+                Game.BeginOutputReadLine();
+                Game.BeginErrorReadLine();
+            }
+
+            public int Count(string line)
+            {
+                string log;
+                lock (Output) log = Output.ToString();
+                int found = 0;
+                if (line.Length == 0) return 0;
+                for (int at = log.IndexOf(line); at >= 0; at = log.IndexOf(line, at + 1)) found++;
+                return found;
+            }
+
+            /// <summary> Waits until the log holds the line more than "seen" times. </summary>
+            public bool WaitFor(string line, double seconds, int seen = 0)
+            {
+                DateTime end = DateTime.Now.AddSeconds(seconds);
+                while (Count(line) <= seen && DateTime.Now < end && !Game.HasExited) Thread.Sleep(100);
+                return Count(line) > seen;
+            }
+
+            /// <summary> Presses the key until the line shows up once more (with no line, once). </summary>
+            public bool KeyUntil(string key, string line, int tries)
+            {
+                int seen = Count(line);
+                for (int i = 0; i < tries; i++)
+                {
+                    Xdotool("key --window " + Window + " " + key);
+                    if (line.Length == 0) { Thread.Sleep(300); return true; }
+                    if (WaitFor(line, 2, seen)) return true;
+                }
+                return false;
+            }
+
+            /// <summary> Front end, Versus, then the game type that many Downs below Classic Versus. </summary>
+            public string OpenGameType(int downs)
+            {
+                if (!WaitFor("PushScreen - FrontEndMainScreen", 120)) return "FrontEndMainScreen was not pushed";
+                Thread.Sleep(2000);
+                Window = Xdotool("search --name ^Paperbound$").Trim().Split('\n')[0];
+                // The first keyboard Activate shows the gamepad recommendation; Return goes back.
+                if (!KeyUntil("Return", "PushScreen - GamepadRecommendationScreen", 10)) return "no gamepad recommendation";
+                if (!KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 3)) return "no return to the main screen";
+                Thread.Sleep(1000);
+                KeyUntil("Down", "", 1);
+                if (!KeyUntil("Return", "PushScreenImmediately - GameTypeSelectionScreen", 3)) return "Versus did not open";
+                Thread.Sleep(1000);
+                for (int i = 0; i < downs; i++) KeyUntil("Down", "", 1);
+                if (!KeyUntil("Return", "PushScreenImmediately - CharacterSelectScreen", 3)) return "the game type did not open the character selection";
+                Thread.Sleep(2000);
+                return null;
+            }
+
+            /// <summary> Joins and locks in, sets the host screen with hostKeys, launches on the arena. </summary>
+            public string LaunchVersus(int downs, string hostKeys)
+            {
+                string failed = OpenGameType(downs);
+                if (failed != null) return failed;
+                KeyUntil("Return", "CharacterSelectorSim0", 3);
+                Thread.Sleep(1000);
+                if (!KeyUntil("Return", "PushScreenImmediately - Host", 5)) return "no host screen";
+                Thread.Sleep(1000);
+                foreach (string key in hostKeys.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)) KeyUntil(key, "", 1);
+                if (!KeyUntil("Return", "PushScreenImmediately - LevelPreviewScreen", 3)) return "Begin Selecting Arena did not open the book";
+                Thread.Sleep(2000);
+                KeyUntil("Return", "", 1);
+                Thread.Sleep(2000);
+                if (!KeyUntil("Return", "LaunchIntoGame() - end", 5)) return "the arena did not launch";
+                Thread.Sleep(3000);
+                if (!KeyUntil("Return", "DoScreenPop - ControlsLoadingScreen", 10)) return "the loading screen did not close";
+                return null;
+            }
+
+            public void Check(string failed)
+            {
+                string log;
+                lock (Output) log = Output.ToString();
+                string tail = log.Length > 4000 ? log.Substring(log.Length - 4000) : log;
+                Assert.DoesNotContain("FATAL UNHANDLED EXCEPTION", log);
+                Assert.True(failed == null, failed + ":\n" + tail);
+                Assert.False(Game.HasExited, "the game ended:\n" + tail);
+            }
+
+            public void Dispose()
+            {
+                if (!Game.HasExited) Game.Kill();
+                Game.WaitForExit();
+                Game.Dispose();
+            }
+
+            static string Xdotool(string arguments)
+            {
+                var xdotool = new Process { StartInfo = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
+                using (xdotool)
+                {
+                    xdotool.Start();
+                    xdotool.BeginErrorReadLine();
+                    string found = xdotool.StandardOutput.ReadToEnd();
+                    xdotool.WaitForExit();
+                    return found;
+                }
+            }
+        }
+    }
+}
