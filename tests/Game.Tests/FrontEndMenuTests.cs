@@ -68,7 +68,7 @@ namespace Game.Tests
                 game.Open("Down", "GameTypeSelectionScreen");
                 game.LaunchMatch("LevelPreviewScreen");
                 game.KeyUntil("Escape", "PushScreenImmediately - PauseScreen", 5);
-                game.Open("Down Down Down", "CheatsScreen");
+                game.Open("Down Down", "CheatsScreen");
                 game.Keys("Return");
                 game.KeyUntil("Escape", "DoScreenPop - CheatsScreen", 3);
             }
