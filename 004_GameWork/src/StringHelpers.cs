@@ -173,7 +173,7 @@ namespace GameWork
 		public static void AppendInt(StringBuilder target, int val)
 		{
 			// Find largest divisor
-			int divisor = 10;
+			long divisor = 10;
 			if (val < 0)
 				target.Append('-');
 
@@ -186,7 +186,7 @@ namespace GameWork
 
 			while (divisor > 1)
 			{
-				int n = val % divisor;
+				long n = val % divisor;
 				divisor /= 10;
 				n /= divisor;
 				target.Append((char)('0' + n));

@@ -1,0 +1,19 @@
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace GameWork.Tests
+{
+    public class StringHelpersTests
+    {
+        [Fact]
+        public void AppendIntWritesIntMaxValue()
+        {
+            // Game Logic Options shows GameParameters.MaxSimultaneousEnemies, which is int.MaxValue.
+            StringBuilder text = new StringBuilder();
+            Task append = Task.Run(() => StringHelpers.AppendInt(text, int.MaxValue));
+            Assert.True(append.Wait(10000), "AppendInt did not return");
+            Assert.Equal("2147483647", text.ToString());
+        }
+    }
+}
