@@ -7,6 +7,8 @@ using Xunit;
 
 namespace Game.Tests
 {
+    // The tests that drive a Paperbound window by its title run one after another.
+    [Collection("Paperbound window")]
     public class StartPathTests
     {
         // Runs Paperbound.exe (copied here with its Data/) as the README starts it and waits for
@@ -16,16 +18,7 @@ namespace Game.Tests
         [Fact]
         public void GameStartsToFrontEndMainScreen()
         {
-            string home = Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
-            ProcessStartInfo info = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe -windowed");
-            info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
-            info.EnvironmentVariables["HOME"] = home;
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-
+            ProcessStartInfo info = GameStartInfo();
             StringBuilder output = new StringBuilder();
             using (ManualResetEvent frontEnd = new ManualResetEvent(false))
             using (Process game = new Process())
@@ -104,7 +97,22 @@ namespace Game.Tests
             }
         }
 
-        private static string RunXdotool(string arguments)
+        // Paperbound.exe -windowed under this Mono, from the tests' folder, with a HOME of its own.
+        internal static ProcessStartInfo GameStartInfo()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            ProcessStartInfo info = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe -windowed");
+            info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            info.EnvironmentVariables["HOME"] = home;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return info;
+        }
+
+        internal static string RunXdotool(string arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo("xdotool", arguments);
             info.UseShellExecute = false;
