@@ -3162,6 +3162,9 @@ namespace Inversion2D.MainLoop
 
             if (msg.MessageName.Equals("EnableAnalytics"))
             {
+                AnalyticsSystem.EnableAnalytics();
+                AnalyticsSystem.EnableRecording();
+                AnalyticsSystem.StartAnalyticsThread();
                 return true;
             }
 
