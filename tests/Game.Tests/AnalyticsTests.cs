@@ -9,13 +9,8 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // The game windows of these runs are found by name on the shared display, so they run alone.
-    [CollectionDefinition("Analytics game runs", DisableParallelization = true)]
-    public class AnalyticsGameRuns { }
-
     // Paperbound.exe runs as the README starts it, with a HOME of its own and http_proxy pointing at
     // the upload receiver (stubs/AnalyticsUpload), started here on a free port. Needs a display and xdotool.
-    [Collection("Analytics game runs")]
     public class AnalyticsTests : IDisposable
     {
         const string MachineID = "5b0c2f0e-6c1d-4e55-9a57-3f5d2b1e8a41";

@@ -6,14 +6,9 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // The game windows of these runs are found by name on the shared display, so they run alone.
-    [CollectionDefinition("Replay game runs", DisableParallelization = true)]
-    public class ReplayGameRuns { }
-
     // Paperbound.exe runs as the README starts it, with a HOME of its own, driven by keys sent with
     // xdotool. Replays/Playground01.rpl is a 13 s Versus match on Playground01 that the game saved
     // when it was quit from the pause menu. Needs a display and xdotool.
-    [Collection("Replay game runs")]
     public class ReplayTests
     {
         static readonly string Recording = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Replays", "Playground01.rpl");

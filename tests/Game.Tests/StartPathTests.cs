@@ -16,9 +16,7 @@ namespace Game.Tests
         [Fact]
         public void GameStartsToFrontEndMainScreen()
         {
-            string home = Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
-            ProcessStartInfo info = GameStartInfo(home, "-windowed");
+            ProcessStartInfo info = GameStartInfo(Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N")), "-windowed");
 
             StringBuilder output = new StringBuilder();
             using (ManualResetEvent frontEnd = new ManualResetEvent(false))
@@ -101,6 +99,7 @@ namespace Game.Tests
         // Paperbound.exe beside the tests, run by this Mono with a HOME of its own, its output redirected.
         internal static ProcessStartInfo GameStartInfo(string home, string arguments)
         {
+            Directory.CreateDirectory(home);
             ProcessStartInfo info = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe " + arguments);
             info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
             info.UseShellExecute = false;
