@@ -63,7 +63,7 @@ namespace Game.Tests
                 if (key != null)
                 {
                     string title = null;
-                    Application.OpenForms[0].Invoke((MethodInvoker)delegate { title = Application.OpenForms[0].Text; });
+                    OnGameThread(delegate { title = Application.OpenForms[0].Text; });
                     string window = StartPathTests.RunXdotool("search --name ^" + title + "$").Trim().Split('\n')[0];
                     StartPathTests.RunXdotool("key --window " + window + " " + key);
                 }
@@ -84,11 +84,20 @@ namespace Game.Tests
             return false;
         }
 
+        // Runs the action on the game's thread between two frames; a game that stops answering
+        // fails the test instead of holding it.
+        static void OnGameThread(MethodInvoker action)
+        {
+            IAsyncResult done = Application.OpenForms[0].BeginInvoke(action);
+            if (!done.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60))) throw new TimeoutException("the game's thread did not answer:\n" + Tail());
+            Application.OpenForms[0].EndInvoke(done);
+        }
+
         // On the game's thread, between frames: each live fighter not on the challenge's friendly
         // team dies, killed by a fighter of that team.
         static void KillOpponents()
         {
-            Application.OpenForms[0].Invoke((MethodInvoker)delegate
+            OnGameThread(delegate
             {
                 object code = typeof(InversionGame).GetField("InversionGameCode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(InversionGame.TheGame);
                 GameWorld world = ((InversionGameCode)code).Simulation.TheWorld;
