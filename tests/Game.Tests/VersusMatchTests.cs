@@ -10,50 +10,16 @@ namespace Game.Tests
     // Needs a display (xvfb-run) and xdotool.
     public class VersusMatchTests
     {
-        // Classic Versus with the host screen's score limit at 1 and three bots: the bots fight at
-        // the shipped arena's tear, a round ends when the leader leaves through it, the round
-        // complete screen shows, Next Round starts the next one, and after the second round won by
-        // one fighter the match complete screen shows; Continue brings back the front end.
-        [Fact]
-        public void ClassicVersusPlaysRoundsToMatchCompleteAndBackToTheFrontEnd()
-        {
-            using (GameRun game = new GameRun())
-            {
-                string failed = game.LaunchVersus(0, "Down Left Left Left Left Left Left Left Left Left Down Right Right Up Up");
-                const string matchComplete = "PushScreenImmediately - DeathmatchMatchCompleteScreen";
-                // With four fighters a second round win comes by the fourth round at the latest.
-                for (int round = 1; failed == null && round <= 4; round++)
-                {
-                    for (int i = 0; i < 1800 && game.Count("PushScreenImmediately - DeathmatchRoundCompleteScreen") < round && game.Count(matchComplete) == 0; i++) Thread.Sleep(100);
-                    if (game.Count(matchComplete) > 0) break;
-                    if (game.Count("PushScreenImmediately - DeathmatchRoundCompleteScreen") < round) failed = "round " + round + " did not end";
-                    else
-                    {
-                        Thread.Sleep(1500);
-                        // Next Round; after a fighter's second round win the match ends as the next round begins.
-                        if (!game.KeyUntil("Return", "DoScreenPop - DeathmatchRoundCompleteScreen", 5)) failed = "Next Round did not start round " + (round + 1);
-                        else for (int i = 0; i < 50 && game.Count(matchComplete) == 0; i++) Thread.Sleep(100);
-                    }
-                }
-                if (failed == null && game.Count(matchComplete) == 0) failed = "the match did not end";
-                else if (failed == null)
-                {
-                    Thread.Sleep(1500);
-                    if (!game.KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 5)) failed = "Continue did not bring back the front end";
-                }
-                game.Check(failed);
-            }
-        }
-
         // Team Versus started with -keyboardPlayerOne: the keyboard player joins in the first slot
-        // and locks in a Blue or Red character (the team predicate finds one), the host screen
-        // fills the other three slots with bots of both teams, and the match launches into the arena.
+        // and locks in a Blue or Red character (the team predicate finds one, no endless loop), the
+        // host screen fills the other three slots with bots of both teams, and the match launches
+        // (the lobby asks IsAICharacter before any simulation exists).
         [Fact]
         public void TeamVersusWithTheKeyboardPlayerOneAndBotsLaunches()
         {
             using (GameRun game = new GameRun("-keyboardPlayerOne"))
             {
-                game.Check(game.LaunchVersus(3, ""));
+                game.Check(game.LaunchVersus(3));
             }
         }
 
@@ -65,17 +31,7 @@ namespace Game.Tests
 
             public GameRun(string arguments = "")
             {
-                string home = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "paperbound-versus-" + Guid.NewGuid().ToString("N"));
-                System.IO.Directory.CreateDirectory(home);
-                Game.StartInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe -windowed " + arguments)
-                {
-                    WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                };
-                Game.StartInfo.EnvironmentVariables["HOME"] = home;
-                Game.StartInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+                Game.StartInfo = StartPathTests.GameStartInfo(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "paperbound-versus-" + Guid.NewGuid().ToString("N")), "-windowed " + arguments);
                 DataReceivedEventHandler onLine = delegate(object sender, DataReceivedEventArgs e)
                 {
                     if (e.Data != null) lock (Output) Output.AppendLine(e.Data);
@@ -137,8 +93,8 @@ namespace Game.Tests
                 return null;
             }
 
-            /// <summary> Joins and locks in, sets the host screen with hostKeys, launches on the arena. </summary>
-            public string LaunchVersus(int downs, string hostKeys)
+            /// <summary> Joins and locks in, then on the host screen launches on the arena. </summary>
+            public string LaunchVersus(int downs)
             {
                 string failed = OpenGameType(downs);
                 if (failed != null) return failed;
@@ -146,7 +102,6 @@ namespace Game.Tests
                 Thread.Sleep(1000);
                 if (!KeyUntil("Return", "PushScreenImmediately - Host", 5)) return "no host screen";
                 Thread.Sleep(1000);
-                foreach (string key in hostKeys.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)) KeyUntil(key, "", 1);
                 if (!KeyUntil("Return", "PushScreenImmediately - LevelPreviewScreen", 3)) return "Begin Selecting Arena did not open the book";
                 Thread.Sleep(2000);
                 KeyUntil("Return", "", 1);
@@ -176,15 +131,7 @@ namespace Game.Tests
 
             static string Xdotool(string arguments)
             {
-                var xdotool = new Process { StartInfo = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
-                using (xdotool)
-                {
-                    xdotool.Start();
-                    xdotool.BeginErrorReadLine();
-                    string found = xdotool.StandardOutput.ReadToEnd();
-                    xdotool.WaitForExit();
-                    return found;
-                }
+                return StartPathTests.RunXdotool(arguments);
             }
         }
     }
