@@ -53,8 +53,12 @@ namespace Game.Tests
                             Thread.Sleep(100);
                             lock (output)
                             {
-                                int at = line.Length > 0 ? output.ToString().IndexOf(line, from, StringComparison.Ordinal) : -1;
-                                if (at >= 0) { from = at + line.Length; return true; }
+                                // A line may name alternatives, split by '|'.
+                                foreach (string one in line.Split('|'))
+                                {
+                                    int at = one.Length > 0 ? output.ToString().IndexOf(one, from, StringComparison.Ordinal) : -1;
+                                    if (at >= 0) { from = at + one.Length; return true; }
+                                }
                             }
                             if (line.Length == 0) return true;
                         }
@@ -70,7 +74,8 @@ namespace Game.Tests
                     for (int i = 0; i < downs; i++) keyUntil("Down", "", 1);
                     if (!keyUntil("Return", "PushScreenImmediately - CampaignLevelPreviewScreen", 3)) return "no level preview";
                     if (!keyUntil("Return", "LaunchIntoGame() - begin: Playground", 20)) return "no launch into the challenge's arena";
-                    if (!keyUntil("Return", "DoScreenPop - ControlsLoadingScreen", 10)) return "the loading screen stayed";
+                    // A capture-the-flag challenge has a loading screen of its own.
+                    if (!keyUntil("Return", "DoScreenPop - ControlsLoadingScreen|DoScreenPop - CTFLoadingScreen", 10)) return "the loading screen stayed";
                     Thread.Sleep(2000);
                     if (!keyUntil("Escape", "PushScreenImmediately - CampaignPauseScreen", 5)) return "the round could not be paused";
                     return null;
