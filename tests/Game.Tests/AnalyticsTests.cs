@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using AnalyticsUpload;
 using Xunit;
@@ -17,9 +15,7 @@ namespace Game.Tests
 
         readonly string Home = Path.Combine(Path.GetTempPath(), "paperbound-analytics-" + Guid.NewGuid().ToString("N"));
         readonly UploadReceiver Receiver;
-        readonly StringBuilder Output = new StringBuilder();
-        Process Game;
-        string Window;
+        GameRun Game;
 
         public AnalyticsTests()
         {
@@ -29,9 +25,8 @@ namespace Game.Tests
 
         public void Dispose()
         {
-            if (Game != null && !Game.HasExited) Game.Kill();
-            if (Game != null) Game.WaitForExit();
-            Directory.Delete(Home, true);
+            if (Game != null) Game.Dispose();
+            else Directory.Delete(Home, true);
         }
 
         // Opted in on the analytics screen of the options, a Versus match launched and quit from the
@@ -41,15 +36,15 @@ namespace Game.Tests
         public void OptedInVersusMatchIsRecordedAndUploaded()
         {
             StartToFrontEnd("-windowed");
-            Press("Down", 3);
+            Game.Keys("Down", 3);
             Key("Return", "PushScreenImmediately - OptionsScreen");
-            Press("Up", 1);
+            Game.Keys("Up");
             Key("Return", "PushScreenImmediately - AskAnalyticsScreen");
-            Press("Return", 1);
-            Press("Down", 2);
+            Game.Keys("Return");
+            Game.Keys("Down", 2);
             Key("Return", "DoScreenPop - AskAnalyticsScreen");
             Key("Escape", "DoScreenPop - OptionsScreen");
-            Press("Up", 2);
+            Game.Keys("Up", 2);
             string[] record = PlayVersusMatch();
 
             string persistent = File.ReadAllText(Path.Combine(Home, "Paperbound", "persistentdata.txt"));
@@ -73,7 +68,7 @@ namespace Game.Tests
         {
             WritePersistentData(false);
             StartToFrontEnd("-windowed");
-            Press("Down", 1);
+            Game.Keys("Down");
             string[] record = PlayVersusMatch();
 
             Assert.StartsWith("PaperboundMP:0.11, " + MachineID + ", ", record[0]);
@@ -87,10 +82,10 @@ namespace Game.Tests
         {
             WritePersistentData(true);
             Start("-windowed +map=NoSuchArena");
-            Assert.True(Game.WaitForExit(120000), "The game did not end:\n" + Tail());
+            Assert.True(Game.Running.WaitForExit(120000), "The game did not end:\n" + Game.Tail());
 
             string[] crashRecords = Directory.GetFiles(Path.Combine(Home, "Paperbound", "GameRecords"), "CrashRecord *.txt");
-            Assert.True(crashRecords.Length == 1, "No crash record:\n" + Tail());
+            Assert.True(crashRecords.Length == 1, "No crash record:\n" + Game.Tail());
             Assert.Contains("0.0, Exception, 0, 0.0, System.IO.FileNotFoundException", File.ReadAllText(crashRecords[0]));
             Upload upload = Assert.Single(Receiver.Received);
             Assert.True(upload.Accepted);
@@ -105,14 +100,14 @@ namespace Game.Tests
             Key("Return", "PushScreenImmediately - GameTypeSelectionScreen");
             Key("Return", "PushScreenImmediately - CharacterSelectScreen");
             Thread.Sleep(2000);
-            Press("Return", 2);
-            Assert.True(WaitFor("PushScreenImmediately - HostGameScreen", 30), "No host screen:\n" + Tail());
+            Game.Keys("Return", 2);
+            Assert.True(Game.WaitFor("PushScreenImmediately - HostGameScreen", 30), "No host screen:\n" + Game.Tail());
             Key("Return", "PushScreenImmediately - LevelPreviewScreen");
             Key("Return", "LaunchIntoGame() - end");
             Key("Return", "DoScreenPop - ControlsLoadingScreen");
             Thread.Sleep(2000);
             Key("Escape", "PushScreenImmediately - PauseScreen");
-            Press("Up", 1);
+            Game.Keys("Up");
             Key("Return", "PushScreenImmediately - FrontEndMainScreen");
 
             string folder = Path.Combine(Home, "Paperbound", "GameRecords");
@@ -125,7 +120,7 @@ namespace Game.Tests
                     return lines;
                 Thread.Sleep(100);
             }
-            throw new Exception("No GameRecord with the match:\n" + Tail());
+            throw new Exception("No GameRecord with the match:\n" + Game.Tail());
         }
 
         void WritePersistentData(bool allowMetrics)
@@ -139,76 +134,24 @@ namespace Game.Tests
 
         void Start(string arguments)
         {
-            ProcessStartInfo info = StartPathTests.GameStartInfo(Home, arguments);
-            info.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + Receiver.Port;
-            Game = new Process();
-            Game.StartInfo = info;
-            DataReceivedEventHandler onLine = delegate(object sender, DataReceivedEventArgs e)
-            {
-                if (e.Data != null) lock (Output) Output.AppendLine(e.Data);
-            };
-            Game.OutputDataReceived += onLine;
-            Game.ErrorDataReceived += onLine;
+            Game = new GameRun(arguments, Home);
+            Game.Running.StartInfo.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + Receiver.Port;
             Game.Start();
-            Game.BeginOutputReadLine();
-            Game.BeginErrorReadLine();
         }
 
-        // As StartPathTests: the first Return shows the gamepad recommendation, whose Return goes
-        // back to a new main screen.
         void StartToFrontEnd(string arguments)
         {
             Start(arguments);
-            Assert.True(WaitFor("PushScreen - FrontEndMainScreen", 90), "FrontEndMainScreen was not pushed:\n" + Tail());
-            Window = StartPathTests.RunXdotool("search --name ^Paperbound$").Trim().Split('\n')[0];
-            Key("Return", "PushScreen - GamepadRecommendationScreen", 10);
-            Key("Return", "PushScreenImmediately - FrontEndMainScreen", 3);
+            Game.Check(Game.ToMainScreen());
             Thread.Sleep(1000);
         }
 
         // Presses the key until the line is printed, up to tries times.
         void Key(string key, string line, int tries = 3)
         {
-            int from;
-            lock (Output) from = Output.Length;
-            for (int i = 0; i < tries; i++)
-            {
-                StartPathTests.RunXdotool("key --window " + Window + " " + key);
-                if (WaitFor(line, 3, from))
-                {
-                    // A new screen takes input only after its opening.
-                    Thread.Sleep(1000);
-                    return;
-                }
-            }
-            Assert.True(false, "'" + line + "' did not follow " + key + ":\n" + Tail());
-        }
-
-        void Press(string key, int times)
-        {
-            for (int i = 0; i < times; i++)
-            {
-                StartPathTests.RunXdotool("key --window " + Window + " " + key);
-                Thread.Sleep(600);
-            }
-        }
-
-        bool WaitFor(string line, int seconds, int from = 0)
-        {
-            for (int w = 0; w < seconds * 10; w++)
-            {
-                lock (Output) if (Output.ToString(from, Output.Length - from).Contains(line)) return true;
-                Thread.Sleep(100);
-            }
-            return false;
-        }
-
-        // The end of the game's output, without the lines of missing placeholder textures.
-        string Tail()
-        {
-            string log;
-            lock (Output) log = string.Join("\n", Output.ToString().Split('\n').Where(l => !l.StartsWith("Material could not find texture")));
-            return log.Length > 4000 ? log.Substring(log.Length - 4000) : log;
+            Assert.True(Game.KeyUntil(key, line, tries), "'" + line + "' did not follow " + key + ":\n" + Game.Tail());
+            // A new screen takes input only after its opening.
+            Thread.Sleep(1000);
         }
     }
 }

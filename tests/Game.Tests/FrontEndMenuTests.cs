@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -75,12 +73,9 @@ namespace Game.Tests
         }
 
         // One running game with its own HOME. Every step checks that the process still runs.
-        private sealed class Game : IDisposable
+        private sealed class Game : GameRun
         {
-            public readonly string Home = Path.Combine(Path.GetTempPath(), "paperbound-menus-" + Guid.NewGuid().ToString("N"));
-            private readonly Process Running = new Process();
-            private readonly StringBuilder Output = new StringBuilder();
-            private string Window;
+            Game() : base("-windowed") { }
 
             public static Game ToMainMenu()
             {
@@ -88,12 +83,8 @@ namespace Game.Tests
                 try
                 {
                     game.Start();
-                    Assert.True(game.WaitFor(() => game.Saw(0, "PushScreen - FrontEndMainScreen"), 90), "No front end:\n" + game.Tail());
-                    game.Window = StartPathTests.RunXdotool("search --name ^Paperbound$").Trim().Split('\n')[0];
-                    // The first keyboard Activate shows the gamepad recommendation; Return leaves it.
-                    game.KeyUntil("Return", "PushScreen - GamepadRecommendationScreen", 10);
-                    game.KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 3);
-                    Thread.Sleep(1000);
+                    game.Check(game.ToMainScreen());
+                    Thread.Sleep(2000);
                     return game;
                 }
                 catch
@@ -103,54 +94,10 @@ namespace Game.Tests
                 }
             }
 
-            private void Start()
-            {
-                Directory.CreateDirectory(Home);
-                // Under mono, as the README starts it, from the test output folder with its Data/.
-                Running.StartInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe -windowed")
-                {
-                    WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                };
-                Running.StartInfo.EnvironmentVariables["HOME"] = Home;
-                Running.StartInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
-                DataReceivedEventHandler onLine = delegate(object sender, DataReceivedEventArgs e)
-                {
-                    if (e.Data != null) lock (Output) Output.AppendLine(e.Data);
-                };
-                Running.OutputDataReceived += onLine;
-                Running.ErrorDataReceived += onLine;
-                Running.Start();
-                Running.BeginOutputReadLine();
-                Running.BeginErrorReadLine();
-            }
-
-            public bool Saw(int from, string line)
-            {
-                lock (Output) return Output.ToString(from, Output.Length - from).Contains(line);
-            }
-
-            public bool WaitFor(Func<bool> condition, int seconds = 20)
-            {
-                for (int i = 0; i < seconds * 10 && !Running.HasExited; i++)
-                {
-                    if (condition()) return true;
-                    Thread.Sleep(100);
-                }
-                return condition();
-            }
-
             // Sends the keys one by one, then checks that the game still runs.
             public void Keys(string keys)
             {
-                foreach (string key in keys.Split(' '))
-                {
-                    StartPathTests.RunXdotool("key --window " + Window + " " + key);
-                    Thread.Sleep(700);
-                }
-                Thread.Sleep(1000);
+                Keys(keys, 1);
                 Assert.False(Running.HasExited, "The game ended after " + keys + ":\n" + Tail());
             }
 
@@ -158,19 +105,9 @@ namespace Game.Tests
             // the screen settle.
             public void KeyUntil(string key, string line, int tries)
             {
-                int from;
-                lock (Output) from = Output.Length;
-                for (int i = 0; i < tries && !Running.HasExited; i++)
-                {
-                    StartPathTests.RunXdotool("key --window " + Window + " " + key);
-                    if (WaitFor(() => Saw(from, line), 3))
-                    {
-                        // A pushed screen takes input once its page has turned.
-                        Thread.Sleep(2000);
-                        return;
-                    }
-                }
-                Assert.True(false, key + " did not give \"" + line + "\" (exited: " + Running.HasExited + "):\n" + Tail());
+                Assert.True(KeyUntil(key, line, tries, 3), key + " did not give \"" + line + "\" (exited: " + Running.HasExited + "):\n" + Tail());
+                // A pushed screen takes input once its page has turned.
+                Thread.Sleep(2000);
             }
 
             // Moves the selection, then presses Return until the screen is pushed.
@@ -189,18 +126,6 @@ namespace Game.Tests
                 KeyUntil("Return", "PushScreenImmediately - " + previewScreen, 5);
                 KeyUntil("Return", "LaunchIntoGame() - begin", 20);
                 KeyUntil("Return", "DoScreenPop - ControlsLoadingScreen", 10);
-            }
-
-            public string Tail()
-            {
-                lock (Output) return Output.Length > 4000 ? Output.ToString(Output.Length - 4000, 4000) : Output.ToString();
-            }
-
-            public void Dispose()
-            {
-                if (!Running.HasExited) Running.Kill();
-                Running.WaitForExit();
-                Running.Dispose();
             }
         }
     }

@@ -16,9 +16,9 @@ namespace Game.Tests
         [Fact]
         public void MatchQuitFromThePauseMenuIsSavedAsAReplay()
         {
-            using (GameRun game = new GameRun(null, ""))
+            using (ReplayRun game = new ReplayRun(null, ""))
             {
-                game.ToMainScreen();
+                game.Check(game.ToMainScreen());
                 // Versus, the first game type, join and lock in, Begin Selecting Arena, open the
                 // book, launch, then any key leaves the loading screen.
                 game.Press("Down", null, 1);
@@ -49,9 +49,9 @@ namespace Game.Tests
         [Fact]
         public void RecordingOnThePlaybacksScreenPlaysToItsEndAndReturnsToTheFrontEnd()
         {
-            using (GameRun game = new GameRun(Recording, ""))
+            using (ReplayRun game = new ReplayRun(Recording, ""))
             {
-                game.ToMainScreen();
+                game.Check(game.ToMainScreen());
                 game.Press("Down", null, 1);
                 game.Press("Down", null, 1);
                 game.Press("Return", "PushScreen - PlaybacksScreen", 2);
@@ -64,14 +64,14 @@ namespace Game.Tests
                 game.WaitFor("Exiting 'Playground01'", 10);
                 // 13 s of recorded match and the one-second exit.
                 Assert.True(playing.Elapsed.TotalSeconds > 12, "The replay ended after " + playing.Elapsed + ":\n" + game.Tail());
-                Assert.False(game.HasExited, "The game ended:\n" + game.Tail());
+                Assert.False(game.Running.HasExited, "The game ended:\n" + game.Tail());
             }
         }
 
         [Fact]
         public void DemoModePlaysARecordingWhenIdleAndEnterEndsIt()
         {
-            using (GameRun game = new GameRun(Recording, "-demomode"))
+            using (ReplayRun game = new ReplayRun(Recording, "-demomode"))
             {
                 game.WaitFor("PushScreen - FrontEndMainScreen", 90);
                 // 15 s without input.
@@ -82,127 +82,41 @@ namespace Game.Tests
                 game.Press("Return", "PushScreenImmediately - FrontEndMainScreen", 3);
                 game.WaitFor("Exiting 'Playground01'", 10);
                 Assert.True(playing.Elapsed.TotalSeconds < 10, "Enter did not end the replay:\n" + game.Tail());
-                Assert.False(game.HasExited, "The game ended:\n" + game.Tail());
+                Assert.False(game.Running.HasExited, "The game ended:\n" + game.Tail());
             }
         }
 
         /// <summary>
-        /// A run of Paperbound.exe from the test folder, with a new HOME whose GameRecords holds the
-        /// given recording. WaitFor and Press look at the output printed after what they found last.
+        /// A run of Paperbound.exe (GameRun) whose new HOME's GameRecords holds the given recording.
         /// </summary>
-        sealed class GameRun : IDisposable
+        sealed class ReplayRun : GameRun
         {
-            public readonly string Home = Path.Combine(Path.GetTempPath(), "paperbound-replay-" + Guid.NewGuid().ToString("N"));
-            readonly System.Text.StringBuilder Output = new System.Text.StringBuilder();
-            readonly Process Game = new Process();
-            int Seen;
-            string Window;
-
-            public GameRun(string recording, string arguments)
+            public ReplayRun(string recording, string arguments) : base("-windowed " + arguments)
             {
                 Directory.CreateDirectory(Records);
                 if (recording != null)
                     File.Copy(recording, Path.Combine(Records, Path.GetFileName(recording)));
-                Game.StartInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "Paperbound.exe -windowed " + arguments)
-                {
-                    WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                };
-                Game.StartInfo.EnvironmentVariables["HOME"] = Home;
-                Game.StartInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
-                Game.OutputDataReceived += OnLine;
-                Game.ErrorDataReceived += OnLine;
-                Game.Start();
-                Game.BeginOutputReadLine();
-                Game.BeginErrorReadLine();
+                Start();
             }
 
             public string Records { get { return Path.Combine(Home, "Paperbound", "GameRecords"); } }
-            public string Log { get { lock (Output) return Output.ToString(); } }
-            public bool HasExited { get { return Game.HasExited; } }
-
-            void OnLine(object sender, DataReceivedEventArgs e)
-            {
-                if (e.Data != null)
-                    lock (Output) Output.AppendLine(e.Data);
-            }
-
-            public string Tail()
-            {
-                string log = Log;
-                return log.Length > 4000 ? log.Substring(log.Length - 4000) : log;
-            }
 
             /// <summary>Waits for a line holding text; fails the test when none comes.</summary>
             public void WaitFor(string text, int seconds)
             {
-                Assert.True(Found(text, seconds * 10), "No '" + text + "' within " + seconds + " s:\n" + Tail());
-            }
-
-            bool Found(string text, int tenths)
-            {
-                for (int i = 0; i < tenths; i++, Thread.Sleep(100))
-                {
-                    lock (Output)
-                    {
-                        int at = Output.ToString(Seen, Output.Length - Seen).IndexOf(text, StringComparison.Ordinal);
-                        if (at >= 0)
-                        {
-                            Seen += at + text.Length;
-                            return true;
-                        }
-                    }
-                }
-                return false;
+                Assert.True(base.WaitFor(text, seconds), "No '" + text + "' within " + seconds + " s:\n" + Tail());
             }
 
             /// <summary>
-            /// Presses key until a line holding text is printed, at most tries times, 2.5 s apart;
-            /// with no text it presses once and waits a second.
+            /// Presses key until a line holding text is printed, at most tries times; fails the test
+            /// when none comes. With no text it presses once and waits.
             /// </summary>
             public void Press(string key, string text, int tries)
             {
-                if (Window == null)
-                    Window = Xdotool("search --name ^Paperbound$").Trim().Split('\n')[0];
-                for (int i = 0; i < tries; i++)
-                {
-                    Xdotool("key --window " + Window + " " + key);
-                    if (text == null)
-                        Thread.Sleep(1000);
-                    if (text == null || Found(text, 25))
-                        return;
-                }
-                WaitFor(text, 0);
-            }
-
-            /// <summary>From a fresh profile: the gamepad recommendation page (the first key presses are ignored), then the main screen again.</summary>
-            public void ToMainScreen()
-            {
-                WaitFor("PushScreen - FrontEndMainScreen", 90);
-                Press("Return", "PushScreen - GamepadRecommendationScreen", 10);
-                Press("Return", "PushScreenImmediately - FrontEndMainScreen", 3);
-                Thread.Sleep(1000);
-            }
-
-            static string Xdotool(string arguments)
-            {
-                ProcessStartInfo info = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
-                using (Process xdotool = Process.Start(info))
-                {
-                    string result = xdotool.StandardOutput.ReadToEnd();
-                    xdotool.WaitForExit();
-                    return result;
-                }
-            }
-
-            public void Dispose()
-            {
-                if (!Game.HasExited)
-                    Game.Kill();
-                Game.WaitForExit();
-                try { Directory.Delete(Home, true); } catch (IOException) { }
+                if (text == null)
+                    Keys(key);
+                else
+                    Assert.True(KeyUntil(key, text, tries), "No '" + text + "' after " + key + ":\n" + Tail());
             }
         }
     }

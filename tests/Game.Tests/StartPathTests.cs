@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -16,83 +17,38 @@ namespace Game.Tests
         [Fact]
         public void GameStartsToFrontEndMainScreen()
         {
-            ProcessStartInfo info = GameStartInfo(Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N")), "-windowed");
-
-            StringBuilder output = new StringBuilder();
-            using (ManualResetEvent frontEnd = new ManualResetEvent(false))
-            using (Process game = new Process())
+            using (GameRun game = new GameRun("-windowed").Start())
             {
-                game.StartInfo = info;
-                DataReceivedEventHandler onLine = delegate(object sender, DataReceivedEventArgs e)
-                {
-                    if (e.Data == null) return;
-                    lock (output) output.AppendLine(e.Data);
-                    if (e.Data.Contains("PushScreen - FrontEndMainScreen")) frontEnd.Set();
-                };
-                game.OutputDataReceived += onLine;
-                game.ErrorDataReceived += onLine;
-                game.Start();
-                game.BeginOutputReadLine();
-                game.BeginErrorReadLine();
-
-                bool reached = frontEnd.WaitOne(TimeSpan.FromSeconds(90));
-                bool stillRunning = reached && !game.WaitForExit(2000);
+                bool reached = game.WaitFor("PushScreen - FrontEndMainScreen", 90);
+                bool stillRunning = reached && !game.Running.WaitForExit(2000);
                 string failed = null;
-                if (stillRunning)
+                if (stillRunning && (failed = game.ToMainScreen()) == null)
                 {
-                    string window = RunXdotool("search --name ^Paperbound$").Trim().Split('\n')[0];
-                    Func<string, string, int, bool> keyUntil = delegate(string key, string line, int tries)
-                    {
-                        int from;
-                        lock (output) from = output.Length;
-                        for (int i = 0; i < tries; i++)
-                        {
-                            RunXdotool("key --window " + window + " " + key);
-                            for (int w = 0; w < 15; w++)
-                            {
-                                Thread.Sleep(100);
-                                lock (output) if (line.Length > 0 && output.ToString(from, output.Length - from).Contains(line)) return true;
-                            }
-                        }
-                        return line.Length == 0;
-                    };
-                    // The first keyboard Activate shows the gamepad recommendation (presses in
-                    // the first seconds are ignored); its Return goes back to a new main screen.
-                    if (!keyUntil("Return", "PushScreen - GamepadRecommendationScreen", 10)) failed = "no gamepad recommendation";
-                    else if (!keyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 3)) failed = "no return to the main screen";
+                    game.Keys("Down");
+                    if (!game.KeyUntil("Return", "PushScreenImmediately - GameTypeSelectionScreen", 1)) failed = "Down+Return did not open the Versus screen";
+                    else if (!game.KeyUntil("Escape", "DoScreenPop - GameTypeSelectionScreen", 3)) failed = "Escape did not go back";
                     else
                     {
+                        // Up from Versus reaches Campaign, whose character selection opens
+                        // (shipped "Loading" item and character visuals); then Up wraps to Exit.
                         Thread.Sleep(1000);
-                        if (!keyUntil("Down", "", 1) || !keyUntil("Return", "PushScreenImmediately - GameTypeSelectionScreen", 1)) failed = "Down+Return did not open the Versus screen";
-                        else if (!keyUntil("Escape", "DoScreenPop - GameTypeSelectionScreen", 3)) failed = "Escape did not go back";
+                        game.Keys("Up");
+                        if (!game.KeyUntil("Return", "PushScreenImmediately - CharacterSelectScreen", 1) || !game.KeyUntil("Escape", "DoScreenPop - CharacterSelectScreen", 3)) failed = "Campaign did not open the character selection";
                         else
                         {
-                            // Up from Versus reaches Campaign, whose character selection opens
-                            // (shipped "Loading" item and character visuals); then Up wraps to Exit.
                             Thread.Sleep(1000);
-                            keyUntil("Up", "", 1);
-                            if (!keyUntil("Return", "PushScreenImmediately - CharacterSelectScreen", 1) || !keyUntil("Escape", "DoScreenPop - CharacterSelectScreen", 3)) failed = "Campaign did not open the character selection";
-                            else
-                            {
-                                Thread.Sleep(1000);
-                                keyUntil("Up", "", 1);
-                                keyUntil("Return", "", 1);
-                                if (!game.WaitForExit(30000)) failed = "Exit did not end the process";
-                            }
+                            game.Keys("Up");
+                            game.Keys("Return");
+                            if (!game.Running.WaitForExit(30000)) failed = "Exit did not end the process";
                         }
                     }
                 }
-                if (!game.HasExited) game.Kill();
-                game.WaitForExit();
 
-                string log;
-                lock (output) log = output.ToString();
-                string tail = log.Length > 4000 ? log.Substring(log.Length - 4000) : log;
-                Assert.True(reached, "FrontEndMainScreen was not pushed:\n" + tail);
-                Assert.True(stillRunning, "The game ended after reaching the front end:\n" + tail);
-                Assert.Contains("PushScreen - SplashScreen", log);
-                Assert.True(failed == null, failed + ":\n" + tail);
-                Assert.True(0 == game.ExitCode, "Exit code " + game.ExitCode + ":\n" + tail);
+                Assert.True(reached, "FrontEndMainScreen was not pushed:\n" + game.Tail());
+                Assert.True(stillRunning, "The game ended after reaching the front end:\n" + game.Tail());
+                Assert.Contains("PushScreen - SplashScreen", game.Log);
+                game.Check(failed);
+                Assert.True(0 == game.Running.ExitCode, "Exit code " + game.Running.ExitCode + ":\n" + game.Tail());
             }
         }
 
@@ -121,6 +77,147 @@ namespace Game.Tests
                 xdotool.WaitForExit();
                 return result;
             }
+        }
+    }
+
+    // A run of Paperbound.exe (GameStartInfo, a new HOME unless given) with its output collected,
+    // driven by keys that xdotool sends to its window. KeyUntil looks at what is printed after its
+    // first press, WaitFor at what is printed after the line it found last. Dispose ends the game
+    // and removes the HOME.
+    internal class GameRun : IDisposable
+    {
+        public readonly string Home;
+        public readonly Process Running = new Process();
+        readonly StringBuilder Output = new StringBuilder();
+        int Seen;
+        string Window;
+
+        public GameRun(string arguments, string home = null)
+        {
+            Home = home ?? Path.Combine(Path.GetTempPath(), "paperbound-test-" + Guid.NewGuid().ToString("N"));
+            Running.StartInfo = StartPathTests.GameStartInfo(Home, arguments);
+            DataReceivedEventHandler onLine = delegate(object sender, DataReceivedEventArgs e)
+            {
+                if (e.Data != null) lock (Output) Output.AppendLine(e.Data);
+            };
+            Running.OutputDataReceived += onLine;
+            Running.ErrorDataReceived += onLine;
+        }
+
+        public GameRun Start()
+        {
+            Running.Start();
+            Running.BeginOutputReadLine();
+            Running.BeginErrorReadLine();
+            return this;
+        }
+
+        public string Log { get { lock (Output) return Output.ToString(); } }
+
+        // The end of the output, without the lines of missing placeholder textures.
+        public string Tail()
+        {
+            string log = string.Join("\n", Log.Split('\n').Where(l => !l.StartsWith("Material could not find texture")));
+            return log.Length > 4000 ? log.Substring(log.Length - 4000) : log;
+        }
+
+        // Fails the test with what failed (null: nothing) and the end of the output.
+        public void Check(string failed)
+        {
+            Assert.True(failed == null, failed + ":\n" + Tail());
+        }
+
+        // From the start to the front end as a player gets there: the first keyboard Activate shows
+        // the gamepad recommendation (presses in the first seconds are ignored), whose Return goes
+        // back to a new main screen. Returns what failed, or null.
+        public string ToMainScreen()
+        {
+            if (!WaitFor(() => Find(0, "PushScreen - FrontEndMainScreen") >= 0, 120)) return "no front end";
+            if (!KeyUntil("Return", "PushScreen - GamepadRecommendationScreen", 10)) return "no gamepad recommendation";
+            if (!KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 3)) return "no return to the main screen";
+            Thread.Sleep(1000);
+            return null;
+        }
+
+        // Where the line, or the first of its alternatives split by '|', ends in the output after
+        // from; -1 if it is not there.
+        int Find(int from, string line)
+        {
+            string log = Log;
+            foreach (string one in line.Split('|'))
+            {
+                int at = log.IndexOf(one, from, StringComparison.Ordinal);
+                if (at >= 0) return at + one.Length;
+            }
+            return -1;
+        }
+
+        // Waits up to seconds for the condition while the game runs.
+        public bool WaitFor(Func<bool> condition, double seconds = 20)
+        {
+            for (int i = 0; i < seconds * 10 && !Running.HasExited; i++)
+            {
+                if (condition()) return true;
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        public bool WaitFor(string line, double seconds)
+        {
+            return WaitFor(delegate
+            {
+                int end = Find(Seen, line);
+                if (end >= 0) Seen = end;
+                return end >= 0;
+            }, seconds);
+        }
+
+        // Presses the key until the line is printed, up to tries presses seconds apart.
+        public bool KeyUntil(string key, string line, int tries, double seconds = 3)
+        {
+            int from;
+            lock (Output) from = Output.Length;
+            for (int i = 0; i < tries && !Running.HasExited; i++)
+            {
+                Send("key", key);
+                if (WaitFor(() => Find(from, line) >= 0, seconds)) return true;
+            }
+            return false;
+        }
+
+        // Presses the keys (split by spaces) 0.7 s apart, times times, then lets the screen settle.
+        public void Keys(string keys, int times = 1)
+        {
+            for (int i = 0; i < times; i++)
+            {
+                foreach (string key in keys.Split(' '))
+                {
+                    Send("key", key);
+                    Thread.Sleep(700);
+                }
+            }
+            Thread.Sleep(1000);
+        }
+
+        // Runs the xdotool command (key, keydown, keyup) with the key on the game's window.
+        public void Send(string command, string key)
+        {
+            if (Window == null) Window = StartPathTests.RunXdotool("search --name ^Paperbound$").Trim().Split('\n')[0];
+            StartPathTests.RunXdotool(command + " --window " + Window + " " + key);
+        }
+
+        public void Stop()
+        {
+            if (!Running.HasExited) Running.Kill();
+            Running.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            Running.Dispose();
+            try { Directory.Delete(Home, true); } catch (IOException) { }
         }
     }
 }
