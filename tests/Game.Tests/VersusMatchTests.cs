@@ -23,7 +23,7 @@ namespace Game.Tests
             }
         }
 
-        class GameRun : IDisposable
+        internal class GameRun : IDisposable
         {
             readonly Process Game = new Process();
             readonly System.Text.StringBuilder Output = new System.Text.StringBuilder();
@@ -93,8 +93,8 @@ namespace Game.Tests
                 return null;
             }
 
-            /// <summary> Joins and locks in, then on the host screen launches on the arena. </summary>
-            public string LaunchVersus(int downs)
+            /// <summary> Joins and locks in, sets the host screen with hostKeys ("pause" waits), launches on the arena. </summary>
+            public string LaunchVersus(int downs, string hostKeys = "")
             {
                 string failed = OpenGameType(downs);
                 if (failed != null) return failed;
@@ -102,6 +102,11 @@ namespace Game.Tests
                 Thread.Sleep(1000);
                 if (!KeyUntil("Return", "PushScreenImmediately - Host", 5)) return "no host screen";
                 Thread.Sleep(1000);
+                foreach (string key in hostKeys.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    if (key == "pause") Thread.Sleep(1500);
+                    else KeyUntil(key, "", 1);
+                }
                 if (!KeyUntil("Return", "PushScreenImmediately - LevelPreviewScreen", 3)) return "Begin Selecting Arena did not open the book";
                 Thread.Sleep(2000);
                 KeyUntil("Return", "", 1);
