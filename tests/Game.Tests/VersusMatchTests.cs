@@ -38,8 +38,8 @@ namespace Game.Tests
             return null;
         }
 
-        /// <summary> Joins and locks in, then on the host screen launches on the arena. </summary>
-        static string LaunchVersus(GameRun game, int downs)
+        /// <summary> Joins and locks in, sets the host screen with hostKeys ("pause" waits), launches on the arena. </summary>
+        internal static string LaunchVersus(GameRun game, int downs, string hostKeys = "")
         {
             string failed = OpenGameType(game, downs);
             if (failed != null) return failed;
@@ -47,6 +47,11 @@ namespace Game.Tests
             Thread.Sleep(1000);
             if (!game.KeyUntil("Return", "PushScreenImmediately - Host", 5)) return "no host screen";
             Thread.Sleep(1000);
+            foreach (string key in hostKeys.Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (key == "pause") Thread.Sleep(1500);
+                else game.Keys(key);
+            }
             if (!game.KeyUntil("Return", "PushScreenImmediately - LevelPreviewScreen", 3)) return "Begin Selecting Arena did not open the book";
             Thread.Sleep(2000);
             game.Keys("Return");
