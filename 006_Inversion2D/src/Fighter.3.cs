@@ -615,7 +615,7 @@ namespace Inversion2D
             {
                 MeleeWeapon weapon = Inventory.EquippedMeleeWeapon;
                 DoMeleeCollision(world, deltaTime, weapon, CollisionQueryFlags.Fighters
-                    | CollisionQueryFlags.PhysObjects);
+                    | CollisionQueryFlags.PhysObjects | LayersToCollideAgainst);
                 weapon.PreviousCollisionTransform = weapon.CollisionMesh.TransformMatrix;
             } // end of if (IsMeleeing())
         } // end of DoMeleeWeaponDamage
