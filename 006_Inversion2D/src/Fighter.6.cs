@@ -23,7 +23,7 @@ namespace Inversion2D
 			
 			CollisionQueryFlags pickupFlags = CollisionQueryFlags.Pickups;
 			CollisionQueryFlags blockFlags = CollisionQueryFlags.AllBlockers | LayersToCollideAgainst;
-			CollisionQueryFlags physObjectFlags = CollisionQueryFlags.PhysObjects;
+			CollisionQueryFlags physObjectFlags = CollisionQueryFlags.PhysObjects | CollisionQueryFlags.Flags;
 			MeshCollisionQuery query = new MeshCollisionQuery(CollisionMesh, new Vector3(translation, 0), 1.0f, pickupFlags, ignoreEntity);
 			CollisionResult collisionResult = world.CollisionWorld.GetCollision(query);
 			if (collisionResult.PickupResult.TouchedPickup != null)
