@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -96,31 +97,27 @@ namespace Game.Tests
             public GameRun(string arguments)
             {
                 Game.StartInfo = StartPathTests.GameStartInfo(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "paperbound-team-" + Guid.NewGuid().ToString("N")), "-windowed " + arguments);
-                DataReceivedEventHandler onLine = delegate(object sender, DataReceivedEventArgs e)
-                {
-                    if (e.Data != null) lock (Output) Output.AppendLine(e.Data);
-                };
-                Game.OutputDataReceived += onLine;
-                Game.ErrorDataReceived += onLine;
+                Game.OutputDataReceived += OnLine;
+                Game.ErrorDataReceived += OnLine;
                 Game.Start();
                 Game.BeginOutputReadLine();
                 Game.BeginErrorReadLine();
             }
 
+            void OnLine(object sender, DataReceivedEventArgs e)
+            {
+                if (e.Data != null) lock (Output) Output.AppendLine(e.Data);
+            }
+
             public int Count(string line)
             {
-                string log;
-                lock (Output) log = Output.ToString();
-                int found = 0;
-                for (int at = log.IndexOf(line); at >= 0; at = log.IndexOf(line, at + 1)) found++;
-                return found;
+                lock (Output) return Regex.Matches(Output.ToString(), Regex.Escape(line)).Count;
             }
 
             /// <summary> Waits until the log holds the line more than "seen" times. </summary>
             public bool WaitFor(string line, double seconds, int seen = 0)
             {
-                DateTime end = DateTime.Now.AddSeconds(seconds);
-                while (Count(line) <= seen && DateTime.Now < end && !Game.HasExited) Thread.Sleep(100);
+                SpinWait.SpinUntil(() => Count(line) > seen || Game.HasExited, TimeSpan.FromSeconds(seconds));
                 return Count(line) > seen;
             }
 
@@ -128,12 +125,13 @@ namespace Game.Tests
             public bool KeyUntil(string key, string line, int tries)
             {
                 int seen = Count(line);
-                for (int i = 0; i < tries; i++)
+                bool shown = false;
+                for (int i = 0; i < tries && !shown; i++)
                 {
                     Xdotool("key " + key);
-                    if (WaitFor(line, 2, seen)) return true;
+                    shown = WaitFor(line, 2, seen);
                 }
-                return false;
+                return shown;
             }
 
             /// <summary> Presses each key once. </summary>
@@ -204,10 +202,8 @@ namespace Game.Tests
             {
                 string log;
                 lock (Output) log = Output.ToString();
-                string tail = log.Length > 4000 ? log.Substring(log.Length - 4000) : log;
-                Assert.DoesNotContain("FATAL UNHANDLED EXCEPTION", log);
-                Assert.True(failed == null, failed + ":\n" + tail);
-                Assert.False(Game.HasExited, "the game ended:\n" + tail);
+                if (failed == null && (Game.HasExited || log.Contains("FATAL UNHANDLED EXCEPTION"))) failed = "the game ended";
+                Assert.True(failed == null, failed + ":\n" + log.Substring(Math.Max(0, log.Length - 4000)));
             }
 
             public void Dispose()
