@@ -114,6 +114,12 @@ namespace Game.Tests
 
         public string Log { get { lock (Output) return Output.ToString(); } }
 
+        // How many times the line is in the output.
+        public int Count(string line)
+        {
+            return Log.Split(new[] { line }, StringSplitOptions.None).Length - 1;
+        }
+
         // The end of the output, without the lines of missing placeholder textures.
         public string Tail()
         {

@@ -3,17 +3,17 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // Versus matches played from the front end to their end, as VersusMatchTests drives the game
+    // Versus matches played from the front end to their end as StartPathTests drives the game
     // (Paperbound.exe with its shipped Data/, keys by xdotool, the log read for the screens pushed).
     // Three bots join the idle keyboard player on the Playground arena; the host screen's Game Logic
     // Options make rounds short. Needs a display (xvfb-run) and xdotool.
     public class VersusMatchEndTests
     {
-        // Host screen: three bots (second row, from one), back to Begin Selecting Arena; Up twice,
-        // past Back, to Game Logic Options: the score limit (first row) down to 1, Starting
-        // Scissors Count (third row) up to Infinite, then Escape and Down twice to Begin Selecting Arena.
-        const string ToLogicOptions = "Down Down Right Right Up Up Up Up Return pause Left Left Left Left Left Left Left Left Left Down Down Right Right";
-        const string BackToArena = " Escape pause Down Down";
+        // Host screen: three bots (second row, from one), back to Begin Selecting Arena.
+        const string ThreeBots = "Down Down Right Right Up Up";
+        // Game Logic Options: the score limit (first row) down to 1, Starting Scissors Count (third
+        // row) up to Infinite.
+        const string ScoreLimitOne = "Left Left Left Left Left Left Left Left Left Down Down Right Right";
         // Must Exit Through Tear To Win (eighth row) to No, so a round ends on its own rule.
         const string NoTear = " Down Down Down Down Down Left";
 
@@ -23,7 +23,7 @@ namespace Game.Tests
         [Fact]
         public void ClassicVersusPlaysRoundsToMatchCompleteAndBackToTheFrontEnd()
         {
-            PlayToMatchComplete(0, ToLogicOptions + NoTear + BackToArena);
+            PlayToMatchComplete(0, ScoreLimitOne + NoTear);
         }
 
         // Last Man Standing: the score limit is the fighters' lives (the tear row is hidden); with
@@ -31,7 +31,7 @@ namespace Game.Tests
         [Fact]
         public void LastManStandingWithOneLifePlaysToMatchComplete()
         {
-            PlayToMatchComplete(1, ToLogicOptions + BackToArena);
+            PlayToMatchComplete(1, ScoreLimitOne);
         }
 
         // Long Live The King: a round ends when a king has held the crown for the score limit's
@@ -39,39 +39,92 @@ namespace Game.Tests
         [Fact]
         public void LongLiveTheKingPlaysToMatchComplete()
         {
-            PlayToMatchComplete(2, ToLogicOptions + NoTear + BackToArena);
+            PlayToMatchComplete(2, ScoreLimitOne + NoTear);
         }
 
-        static void PlayToMatchComplete(int gameType, string hostKeys)
+        static void PlayToMatchComplete(int gameType, string logicOptions)
         {
             using (GameRun game = new GameRun("-windowed").Start())
             {
-                string failed = VersusMatchTests.LaunchVersus(game, gameType, hostKeys);
-                System.Func<string, int> count = line => game.Log.Split(new[] { line }, System.StringSplitOptions.None).Length - 1;
-                const string roundComplete = "PushScreenImmediately - DeathmatchRoundCompleteScreen";
-                const string matchComplete = "PushScreenImmediately - DeathmatchMatchCompleteScreen";
+                string failed = OpenGameType(game, gameType);
+                if (failed == null) failed = Launch(game, ThreeBots, logicOptions, "ControlsLoadingScreen");
                 // With four fighters a second round win comes by the fifth round at the latest.
-                for (int round = 1; failed == null && round <= 5 && count(matchComplete) == 0; round++)
-                {
-                    for (int i = 0; i < 900 && count(roundComplete) < round && count(matchComplete) == 0; i++) Thread.Sleep(100);
-                    if (count(matchComplete) > 0) break;
-                    if (count(roundComplete) < round) failed = "round " + round + " did not end";
-                    else
-                    {
-                        Thread.Sleep(1500);
-                        // Next Round; after a fighter's second round win the match ends as the next round begins.
-                        if (!game.KeyUntil("Return", "DoScreenPop - DeathmatchRoundCompleteScreen", 5)) failed = "Next Round did not start round " + (round + 1);
-                        else game.WaitFor(matchComplete, 5);
-                    }
-                }
-                if (failed == null && count(matchComplete) == 0) failed = "the match did not end";
-                else if (failed == null)
-                {
-                    Thread.Sleep(1500);
-                    if (!game.KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 5)) failed = "Continue did not bring back the front end";
-                }
+                if (failed == null) failed = RoundsToMatchComplete(game, "Deathmatch", 5);
                 game.Check(failed);
             }
+        }
+
+        /// <summary> Front end, Versus, then the game type that many Downs below Classic Versus. </summary>
+        internal static string OpenGameType(GameRun game, int downs)
+        {
+            string failed = game.ToMainScreen();
+            if (failed != null) return failed;
+            game.Keys("Down");
+            if (!game.KeyUntil("Return", "PushScreenImmediately - GameTypeSelectionScreen", 3)) return "Versus did not open";
+            Thread.Sleep(1000);
+            if (downs > 0) game.Keys("Down", downs);
+            if (!game.KeyUntil("Return", "PushScreenImmediately - CharacterSelectScreen", 3)) return "the game type did not open the character selection";
+            Thread.Sleep(2000);
+            return null;
+        }
+
+        /// <summary>
+        /// On the character selection: join and lock in; on the host screen the hostKeys, then Game
+        /// Logic Options set by its keys, then the launch on the arena and its loading screen closed.
+        /// </summary>
+        internal static string Launch(GameRun game, string hostKeys, string logicOptions, string loadingScreen)
+        {
+            if (!game.KeyUntil("Return", "PushScreenImmediately - Host", 8)) return "no host screen";
+            Thread.Sleep(2000);
+            if (hostKeys != "") game.Keys(hostKeys);
+            // Up twice from Begin Selecting Arena, past Back, to Game Logic Options.
+            game.Keys("Up Up");
+            if (!game.KeyUntil("Return", "PushScreenImmediately - GameLogicOptionsScreen", 3)) return "Game Logic Options did not open";
+            Thread.Sleep(1000);
+            game.Keys(logicOptions);
+            if (!game.KeyUntil("Escape", "DoScreenPop - GameLogicOptionsScreen", 3)) return "Game Logic Options did not close";
+            Thread.Sleep(1000);
+            game.Keys("Down Down");
+            if (!game.KeyUntil("Return", "PushScreenImmediately - LevelPreviewScreen", 3)) return "Begin Selecting Arena did not open the arena selection";
+            // Versus opens the book first; Soccer launches at once.
+            Thread.Sleep(2000);
+            if (!game.KeyUntil("Return", "PushScreenImmediately - " + loadingScreen, 5)) return "no launch";
+            if (!game.WaitFor("LaunchIntoGame() - end", 60)) return "the arena did not load";
+            Thread.Sleep(3000);
+            if (!game.KeyUntil("Return", "DoScreenPop - " + loadingScreen, 10)) return "the loading screen did not close";
+            return null;
+        }
+
+        /// <summary>
+        /// Waits for each round's complete screen (of the Deathmatch or TeamDeathmatch screens) and
+        /// presses Next Round, until the match complete screen shows; its Continue must bring back
+        /// the front end.
+        /// </summary>
+        internal static string RoundsToMatchComplete(GameRun game, string screens, int rounds)
+        {
+            string roundComplete = "PushScreenImmediately - " + screens + "RoundCompleteScreen";
+            string matchComplete = "PushScreenImmediately - " + screens + "MatchCompleteScreen";
+            string failed = null;
+            for (int round = 1; failed == null && round <= rounds && game.Count(matchComplete) == 0; round++)
+            {
+                game.WaitFor(() => game.Count(roundComplete) >= round || game.Count(matchComplete) > 0, 90);
+                if (game.Count(matchComplete) > 0) break;
+                if (game.Count(roundComplete) < round) failed = "round " + round + " did not end";
+                else
+                {
+                    Thread.Sleep(1500);
+                    // Next Round; after a second round win the match ends as the next round begins.
+                    if (!game.KeyUntil("Return", "DoScreenPop - " + screens + "RoundCompleteScreen", 5)) failed = "Next Round did not start round " + (round + 1);
+                    else game.WaitFor(() => game.Count(matchComplete) > 0, 5);
+                }
+            }
+            if (failed == null && game.Count(matchComplete) == 0) failed = "the match did not end";
+            else if (failed == null)
+            {
+                Thread.Sleep(1500);
+                if (!game.KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 5)) failed = "Continue did not bring back the front end";
+            }
+            return failed;
         }
     }
 }
