@@ -1,0 +1,285 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using GameWork;
+using GameWork.Threading;
+using Inversion2D;
+using Inversion2D.MainLoop;
+using Game.Tests;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Campaign.Tests
+{
+    // The game runs in this process (as Program.Main runs it, on a thread of its own; its log is
+    // read from the console) and is driven with xdotool keys as tests/Game.Tests/CampaignTests
+    // drives it. A round is won by the game's own rules: between frames every live opponent of the
+    // human fighter dies through Fighter.ForceDie with the human as killer (the kill path of a
+    // hit), so the game type counts the kills and decides the winner. Both tests share the game
+    // and each leaves it at the front end.
+    public class CampaignWinTests
+    {
+        class LogWriter : TextWriter
+        {
+            public readonly StringBuilder Text = new StringBuilder();
+            public override Encoding Encoding { get { return Encoding.UTF8; } }
+            public override void Write(char value) { lock (Text) Text.Append(value); }
+            public override void Write(string value) { lock (Text) Text.Append(value); }
+        }
+
+        static readonly LogWriter Log = new LogWriter();
+        static Thread GameThread;
+        static int From;
+        static string Found;
+        static string State;
+
+        static void StartGame()
+        {
+            if (GameThread != null) return;
+            Console.SetOut(Log);
+            Console.SetError(Log);
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            GameAssemblies.Register();
+            EngineGlobalSettings.Init(new string[] { "-windowed" });
+            GameThread = new Thread(() =>
+            {
+                using (InversionGame game = new InversionGame(new string[] { "-windowed" }))
+                {
+                    ThreadHelpers.SetThreadID((int)EThreadID.Simulation);
+                    game.Run();
+                }
+            });
+            GameThread.SetApartmentState(ApartmentState.STA);
+            GameThread.IsBackground = true;
+            GameThread.Start();
+        }
+
+        // Presses the key until the line (or one of the lines split by |) appears after the last
+        // line found (up to tries presses, 3 s apart); no key waits; an empty line presses once.
+        static bool KeyUntil(string key, string line, int tries)
+        {
+            for (int i = 0; i < tries; i++)
+            {
+                if (key != null)
+                {
+                    // The form's handle is its X window.
+                    IntPtr window = IntPtr.Zero;
+                    OnGameThread(delegate { window = Application.OpenForms[0].Handle; });
+                    using (Process xdotool = Process.Start(new ProcessStartInfo("xdotool", "key --window " + window + " " + key) { UseShellExecute = false }))
+                        xdotool.WaitForExit();
+                }
+                for (int w = 0; w < 30; w++)
+                {
+                    Thread.Sleep(100);
+                    if (line.Length == 0) return true;
+                    lock (Log.Text)
+                    {
+                        foreach (string one in line.Split('|'))
+                        {
+                            int at = Log.Text.ToString().IndexOf(one, From, StringComparison.Ordinal);
+                            if (at >= 0) { From = at + one.Length; Found = one; return true; }
+                        }
+                    }
+                }
+            }
+            return false;
+        }
+
+        // Runs the action on the game's thread between two frames; a game that stops answering
+        // fails the test instead of holding it.
+        static void OnGameThread(MethodInvoker action)
+        {
+            IAsyncResult done = Application.OpenForms[0].BeginInvoke(action);
+            if (!done.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60))) throw new TimeoutException("the game's thread did not answer:\n" + Tail());
+            Application.OpenForms[0].EndInvoke(done);
+        }
+
+        // On the game's thread, between frames: each live fighter not on the human's team dies,
+        // killed by the human.
+        static void KillOpponents()
+        {
+            OnGameThread(delegate
+            {
+                object code = typeof(InversionGame).GetField("InversionGameCode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(InversionGame.TheGame);
+                GameWorld world = ((InversionGameCode)code).Simulation.TheWorld;
+                DynamicArray<Fighter> fighters = world.CollisionWorld.Fighters;
+                Fighter killer = null;
+                for (int i = 0; i < fighters.Count; i++)
+                    if (!fighters[i].Controller.IsAI() && fighters[i].IsAlive()) killer = fighters[i];
+                // An open tear (the kill or king limit reached where the winner must exit) takes the
+                // human's team in.
+                for (int e = 0; killer != null && e < world.TheArena.ExitPoints.Count; e++)
+                    if (world.TheArena.ExitPoints[e].IsFunctionalityEnabled())
+                        for (int i = 0; i < fighters.Count; i++)
+                            if (fighters[i].GetTeam() == killer.GetTeam() && fighters[i].IsAlive()) fighters[i].Location = world.TheArena.ExitPoints[e].Location;
+                State = world.TheGameType.GetType().Name + " " + world.TheGameType.LaunchParams.GameOptions.ScoringMode + " " + fighters.Count + " fighters, human " + (killer == null ? "dead" : "alive on team " + killer.GetTeam());
+                for (int i = fighters.Count - 1; killer != null && i >= 0; i--)
+                    if (fighters[i].GetTeam() != killer.GetTeam() && fighters[i].IsAlive()) Kill(world, fighters[i], killer);
+            });
+        }
+
+        static void Kill(GameWorld world, Fighter fighter, Fighter killer)
+        {
+            DamageEvent dmg = new DamageEvent();
+            dmg.DamageDesc.Name = "Sword";
+            fighter.ForceDie(world, ref dmg, killer.NetID);
+        }
+
+        // The credits (a fight on the scrolling credit lines, updated by the UI between frames)
+        // end with the first kill after the last line has scrolled off: the human's fighter kills
+        // the computer's until the front end shows.
+        static bool EndCredits()
+        {
+            for (int i = 0; i < 20; i++)
+            {
+                OnGameThread(delegate
+                {
+                    GameWork.UI.UIScreen credits = GameWork.UI.UIManager.GetManager().UserInterfaces[0].ActiveScreen;
+                    FieldInfo sim = credits.GetType().GetField("GameSim", BindingFlags.Instance | BindingFlags.NonPublic);
+                    Inversion2DGameSimulation game = sim == null ? null : (Inversion2DGameSimulation)sim.GetValue(credits);
+                    DynamicArray<Fighter> fighters = game == null ? null : game.TheWorld.CollisionWorld.Fighters;
+                    if (fighters != null && fighters.Count > 1 && fighters[0].IsAlive() && fighters[1].IsAlive()) Kill(game.TheWorld, fighters[1], fighters[0]);
+                });
+                if (KeyUntil(null, "PushScreenImmediately - FrontEndMainScreen", 1)) return true;
+            }
+            return false;
+        }
+
+        // The log's last lines (without the missing-texture lines); the whole log goes to
+        // campaign-tests.log in the temp folder.
+        static string Tail()
+        {
+            string log;
+            lock (Log.Text) log = Log.Text.ToString();
+            File.WriteAllText(Path.Combine(Path.GetTempPath(), "campaign-tests.log"), log);
+            log = string.Join("\n", Array.FindAll(log.Split('\n'), l => !l.StartsWith("Material could not find")));
+            return log.Length > 6000 ? log.Substring(log.Length - 6000) : log;
+        }
+
+        // Launches the challenge shown on the level preview (Return shows the details, then
+        // launches; any key leaves the loading screen); returns its arena's file name or null.
+        static string LaunchChallenge()
+        {
+            if (!KeyUntil("Return", "LaunchIntoGame() - begin: ", 20)) return null;
+            int end;
+            lock (Log.Text) end = Log.Text.ToString().IndexOf(" ::", From, StringComparison.Ordinal);
+            string arena;
+            lock (Log.Text) arena = Log.Text.ToString(From, end - From);
+            return KeyUntil("Return", "DoScreenPop - ControlsLoadingScreen|DoScreenPop - CTFLoadingScreen", 10) ? arena : null;
+        }
+
+        // Plays the round until the line (a round-complete screen) appears.
+        static bool WinRound(string line)
+        {
+            for (int i = 0; i < 40; i++)
+            {
+                KillOpponents();
+                // A key keeps the human fighter from counting as idle (idle humans do not respawn).
+                if (KeyUntil("Left", line, 1)) return true;
+            }
+            return false;
+        }
+
+        // From the front end (the game started if need be) to the character selection.
+        static string ToCharacterSelection()
+        {
+            if (GameThread == null)
+            {
+                StartGame();
+                if (!KeyUntil(null, "PushScreen - FrontEndMainScreen", 60)) return "no front end";
+            }
+            // On a fresh profile the first Return shows the gamepad recommendation and its Return
+            // goes back to a new main screen.
+            const string characterSelection = "PushScreenImmediately - CharacterSelectScreen";
+            Thread.Sleep(1500);
+            bool selecting = KeyUntil("Return", characterSelection + "|PushScreenImmediately - GamepadRecommendationScreen", 10);
+            if (selecting && Found != characterSelection)
+            {
+                selecting = KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 3);
+                Thread.Sleep(1500);
+                selecting = selecting && KeyUntil("Return", characterSelection, 3);
+            }
+            return selecting ? null : "no character selection";
+        }
+
+        // From the character selection at easy to the first challenge launched; returns its arena.
+        static string BeginCampaign(out string failed)
+        {
+            Thread.Sleep(2000);
+            failed = null;
+            string arena = null;
+            if (!KeyUntil("Return", "PushScreenImmediately - CampaignDifficultySelectionScreen", 5)) failed = "no difficulty selection";
+            else if (!KeyUntil("Return", "PushScreenImmediately - CampaignLevelPreviewScreen", 3)) failed = "no level preview";
+            else if ((arena = LaunchChallenge()) == null) failed = "no launch";
+            return arena;
+        }
+
+        // A launched challenge left for the front end: pause, Quit Match, Escape, confirm.
+        static bool LeaveCampaign()
+        {
+            // Up from Resume selects Quit Match, once the pause screen takes keys.
+            bool left = KeyUntil("Escape", "PushScreenImmediately - CampaignPauseScreen", 5);
+            Thread.Sleep(1500);
+            left = left && KeyUntil("Up", "", 1) && KeyUntil("Return", "PushScreenImmediately - CampaignLevelPreviewScreen", 3);
+            Thread.Sleep(2000);
+            return left && KeyUntil("Escape", "PushScreenImmediately - ExitCampaignConfirmScreen", 5) &&
+                KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 3);
+        }
+
+        // Campaign at easy: its first challenge is launched and won by the game's rules (the
+        // opponents die by the human's hand until the round ends); the campaign's round-complete
+        // screen offers the next challenge, whose level preview follows and launches another arena.
+        [Fact]
+        public void WinningAChallengeMovesOnToTheNext()
+        {
+            string failed = ToCharacterSelection();
+            string arena = null;
+            // A capture-the-flag challenge is not won by kills: its campaign is left for the
+            // front end and begun again.
+            for (int attempt = 0; attempt < 4 && failed == null && (arena == null || Found.Contains("CTF")); attempt++)
+            {
+                if (arena != null)
+                {
+                    Thread.Sleep(1500);
+                    if (!LeaveCampaign() || !KeyUntil("Return", "PushScreenImmediately - CharacterSelectScreen", 3)) failed = "the capture-the-flag campaign could not be left";
+                }
+                if (failed == null) arena = BeginCampaign(out failed);
+            }
+            string next = null;
+            if (failed != null) { }
+            else if (!WinRound("RoundCompleteScreen")) failed = "the round in " + arena + " did not end: " + State;
+            else if (!KeyUntil("Return", "PushScreenImmediately - CampaignLevelPreviewScreen", 5)) failed = "no level preview after the round";
+            else if ((next = LaunchChallenge()) == null) failed = "the next challenge did not launch";
+            else if (next == arena) failed = "the round was lost: " + arena + " again";
+            else if (!LeaveCampaign()) failed = "the campaign could not be left";
+            Assert.True(failed == null, failed + ":\n" + Tail());
+        }
+
+        // The front end's cheat (Right, Right, Left, Left, Tab) starts the campaign at its last
+        // challenge; won, it shows the campaign-complete screen, whose Return shows the unlocked
+        // character, whose Return goes to the credits, which end at the front end.
+        [Fact]
+        public void CompletedCampaignLeavesToTheFrontEnd()
+        {
+            string failed = ToCharacterSelection();
+            string arena = null;
+            if (failed == null && !KeyUntil("Escape", "DoScreenPop - CharacterSelectScreen", 3)) failed = "the character selection stayed";
+            Thread.Sleep(1500);
+            foreach (string key in new[] { "Right", "Right", "Left", "Left", "Tab" }) KeyUntil(failed == null ? key : null, "", 1);
+            if (failed == null && !KeyUntil("Return", "PushScreenImmediately - CharacterSelectScreen", 3)) failed = "no character selection";
+            if (failed == null) arena = BeginCampaign(out failed);
+            if (failed != null) { }
+            else if (!WinRound("RoundCompleteScreen")) failed = "the round in " + arena + " did not end: " + State;
+            else if (!KeyUntil("Return", "PushScreenImmediately - CampaignCompleteVictoryScreen", 5)) failed = "no campaign-complete screen";
+            else if (!KeyUntil("Return", "PushScreenImmediately - UnlockedCharacterScreen|PushScreenImmediately - CreditsScreen", 5)) failed = "no unlocked character";
+            else if (Found.Contains("Unlocked") && !KeyUntil("Return", "PushScreenImmediately - CreditsScreen", 5)) failed = "no credits";
+            else if (!EndCredits()) failed = "the credits did not end at the front end";
+            Assert.True(failed == null, failed + ":\n" + Tail());
+        }
+    }
+}
