@@ -112,11 +112,9 @@ namespace Campaign.Tests
                 for (int i = 0; i < fighters.Count; i++)
                     if (!fighters[i].Controller.IsAI() && fighters[i].IsAlive()) killer = fighters[i];
                 // An open tear (the kill or king limit reached where the winner must exit) takes the
-                // human's team in.
+                // human in (only the human: a computer fighter moved while running loses its surface).
                 for (int e = 0; killer != null && e < world.TheArena.ExitPoints.Count; e++)
-                    if (world.TheArena.ExitPoints[e].IsFunctionalityEnabled())
-                        for (int i = 0; i < fighters.Count; i++)
-                            if (fighters[i].GetTeam() == killer.GetTeam() && fighters[i].IsAlive()) fighters[i].Location = world.TheArena.ExitPoints[e].Location;
+                    if (world.TheArena.ExitPoints[e].IsFunctionalityEnabled()) killer.Location = world.TheArena.ExitPoints[e].Location;
                 State = world.TheGameType.GetType().Name + " " + world.TheGameType.LaunchParams.GameOptions.ScoringMode + " " + fighters.Count + " fighters, human " + (killer == null ? "dead" : "alive on team " + killer.GetTeam());
                 for (int i = fighters.Count - 1; killer != null && i >= 0; i--)
                     if (fighters[i].GetTeam() != killer.GetTeam() && fighters[i].IsAlive()) Kill(world, fighters[i], killer);
