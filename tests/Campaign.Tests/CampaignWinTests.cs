@@ -24,7 +24,7 @@ namespace Campaign.Tests
     // and each leaves it at the front end.
     public class CampaignWinTests
     {
-        class LogWriter : TextWriter
+        internal class LogWriter : TextWriter
         {
             public readonly StringBuilder Text = new StringBuilder();
             public override Encoding Encoding { get { return Encoding.UTF8; } }
@@ -32,13 +32,13 @@ namespace Campaign.Tests
             public override void Write(string value) { lock (Text) Text.Append(value); }
         }
 
-        static readonly LogWriter Log = new LogWriter();
-        static Thread GameThread;
-        static int From;
-        static string Found;
-        static string State;
+        internal static readonly LogWriter Log = new LogWriter();
+        internal static Thread GameThread;
+        internal static int From;
+        internal static string Found;
+        internal static string State;
 
-        static void StartGame()
+        internal static void StartGame()
         {
             if (GameThread != null) return;
             Console.SetOut(Log);
@@ -61,7 +61,7 @@ namespace Campaign.Tests
 
         // Presses the key until the line (or one of the lines split by |) appears after the last
         // line found (up to tries presses, tenths of a second apart); no key waits; an empty line presses once.
-        static bool KeyUntil(string key, string line, int tries, int tenths = 30)
+        internal static bool KeyUntil(string key, string line, int tries, int tenths = 30)
         {
             for (int i = 0; i < tries; i++)
             {
@@ -92,7 +92,7 @@ namespace Campaign.Tests
 
         // Runs the action on the game's thread between two frames; a game that stops answering
         // fails the test instead of holding it.
-        static void OnGameThread(MethodInvoker action)
+        internal static void OnGameThread(MethodInvoker action)
         {
             IAsyncResult done = Application.OpenForms[0].BeginInvoke(action);
             if (!done.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60))) throw new TimeoutException("the game's thread did not answer:\n" + Tail());
@@ -101,7 +101,7 @@ namespace Campaign.Tests
 
         // On the game's thread, between frames: each live fighter not on the human's team dies,
         // killed by the human.
-        static void KillOpponents()
+        internal static void KillOpponents()
         {
             OnGameThread(delegate
             {
@@ -121,7 +121,7 @@ namespace Campaign.Tests
             });
         }
 
-        static void Kill(GameWorld world, Fighter fighter, Fighter killer)
+        internal static void Kill(GameWorld world, Fighter fighter, Fighter killer)
         {
             DamageEvent dmg = new DamageEvent();
             dmg.DamageDesc.Name = "Sword";
@@ -131,7 +131,7 @@ namespace Campaign.Tests
         // The credits (a fight on the scrolling credit lines, updated by the UI between frames)
         // end with the first kill after the last line has scrolled off: the human's fighter kills
         // the computer's until the front end shows.
-        static bool EndCredits()
+        internal static bool EndCredits()
         {
             for (int i = 0; i < 20; i++)
             {
@@ -150,7 +150,7 @@ namespace Campaign.Tests
 
         // The log's last lines (without the missing-texture lines); the whole log goes to
         // campaign-tests.log in the temp folder.
-        static string Tail()
+        internal static string Tail()
         {
             string log;
             lock (Log.Text) log = Log.Text.ToString();
@@ -161,7 +161,7 @@ namespace Campaign.Tests
 
         // Launches the challenge shown on the level preview (Return shows the details, then
         // launches; any key leaves the loading screen); returns its arena's file name or null.
-        static string LaunchChallenge()
+        internal static string LaunchChallenge()
         {
             if (!KeyUntil("Return", "LaunchIntoGame() - begin: ", 20)) return null;
             int end;
@@ -172,7 +172,7 @@ namespace Campaign.Tests
         }
 
         // Plays the round until the line (a round-complete screen) appears.
-        static bool WinRound(string line)
+        internal static bool WinRound(string line)
         {
             // Opponents die every 0.3 s, before the bots' swords can win the round.
             for (int i = 0; i < 400; i++)
@@ -185,7 +185,7 @@ namespace Campaign.Tests
         }
 
         // From the front end (the game started if need be) to the character selection.
-        static string ToCharacterSelection()
+        internal static string ToCharacterSelection()
         {
             if (GameThread == null)
             {
@@ -207,7 +207,7 @@ namespace Campaign.Tests
         }
 
         // From the character selection at easy to the first challenge launched; returns its arena.
-        static string BeginCampaign(out string failed)
+        internal static string BeginCampaign(out string failed)
         {
             Thread.Sleep(2000);
             failed = null;
@@ -219,7 +219,7 @@ namespace Campaign.Tests
         }
 
         // A launched challenge left for the front end: pause, Quit Match, Escape, confirm.
-        static bool LeaveCampaign()
+        internal static bool LeaveCampaign()
         {
             // Up from Resume selects Quit Match, once the pause screen takes keys.
             bool left = KeyUntil("Escape", "PushScreenImmediately - CampaignPauseScreen", 5);
