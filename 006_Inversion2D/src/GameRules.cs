@@ -77,11 +77,12 @@ namespace Inversion2D
 		/// A match is a series of rounds, each ended by the round conditions (score limit, lives,
 		/// time as king, exit). It is complete once a player has won RoundWinsToWinMatch rounds;
 		/// this is seen only while a round is active, so the last round's end screens show first
-		/// and the match ends as the next round begins.
+		/// and the match ends as the next round begins. A campaign challenge ends with its round
+		/// (its round-complete screen moves on, retries or exits), so its match never completes.
 		/// </summary>
 		public bool AreMatchCompletionConditionsMet(GameWorld world, double currentTime)
 		{
-			if (!world.TheGameType.IsRoundActive())
+			if (!world.TheGameType.IsRoundActive() || world.TheGameType.LaunchParams.bCampaign)
 			{
 				return false;
 			}
