@@ -472,7 +472,7 @@ namespace Inversion2D
 				this.SummaryPhaseTime += deltaTime;
 			}
 
-			if( ESummaryPhase.CenteringWinnnerScorePortraits == this.SummaryPhase )
+			if( ESummaryPhase.DisplayingMenu == this.SummaryPhase )
 			{
 				// Skip the centering too, since we don't have any winners by the time the round ends.
 				base.UpdateRoundSummary( scene, world, deltaTime, bVisible );
