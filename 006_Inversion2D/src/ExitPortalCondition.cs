@@ -62,7 +62,7 @@ namespace Inversion2D
 			{
 				Fighter fighter = Exiters[0];
 				Exiters.Remove(0);
-				world.RemoveFighter(fighter);
+				fighter.Vanish(world);
 			}
 		}
 
