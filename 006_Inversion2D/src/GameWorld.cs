@@ -225,20 +225,7 @@ namespace Inversion2D
 
             if (null != TheArena)
             {
-                // HACK: In duel games, the player can be revived at the sidelines,
-                // while he's an empty shell. When that happens, he'll be an "active" fighter.
-                // But also, if we allow AI to spawn as neverland fighters in this mode,
-                // they will also need to be added as AI fighters. However, if that happens,
-                // we want them to be removed from the DeadAIFighters list.
-                if (ArrayHelpers.RemoveUniqueReference(TheArena.AIFighters, fighter))
-                {
-                    // Assumes TheGameType is set whenever an arena exists and the fighter was an
-                    // AI fighter.
-                    if (GameLaunching.EGameType.NoneShallPass == TheGameType.GameMode)
-                    {
-                        ArrayHelpers.AddUniqueReference(TheArena.DeadAIFighters, fighter);
-                    }
-                }
+                ArrayHelpers.RemoveUniqueReference(TheArena.AIFighters, fighter);
             }
         }
         public void ProcessTouchEvents(ScriptableObject obj)
