@@ -103,7 +103,7 @@ namespace Inversion2D
 
             // Sweeps the fighter's own mesh along this frame's motion, ignoring itself, so fast
             // slashes cannot tunnel through a player.
-            Physics.MeshCollisionQuery query = new Physics.MeshCollisionQuery(Fighter.CollisionMesh, moveVector, deltaTime, Physics.CollisionQueryFlags.Fighters | Physics.CollisionQueryFlags.PhysObjects | Physics.CollisionQueryFlags.PlayerFighters, Fighter);
+            Physics.MeshCollisionQuery query = new Physics.MeshCollisionQuery(Fighter.CollisionMesh, moveVector, deltaTime, Physics.CollisionQueryFlags.Fighters | Physics.CollisionQueryFlags.PhysObjects | Physics.CollisionQueryFlags.PlayerFighters | Fighter.LayersToCollideAgainst, Fighter);
             Physics.CollisionResult result = world.CollisionWorld.GetCollision(query, true);
 
             // Only player fighters trigger damage; the per-object loop then damages any valid hit

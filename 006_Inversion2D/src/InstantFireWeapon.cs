@@ -25,7 +25,7 @@ namespace Inversion2D
             Vector3 traceOffset = owningFighterTransform.Right * weap.TraceSize.X;
 
             LineSegment trace = new LineSegment( traceStart, traceStart + traceOffset );
-            CollisionResult result = world.CollisionWorld.TraceLine( trace, CollisionQueryFlags.Fighters | CollisionQueryFlags.Arena | CollisionQueryFlags.PlayerFighters, CollisionGroup, owner );
+            CollisionResult result = world.CollisionWorld.TraceLine( trace, CollisionQueryFlags.Fighters | CollisionQueryFlags.Arena | CollisionQueryFlags.PlayerFighters | owner.LayersToCollideAgainst, CollisionGroup, owner );
 
             uint attackID = world.GetNextAttackID();
 
