@@ -94,9 +94,20 @@ namespace Campaign.Tests
         // fails the test instead of holding it.
         internal static void OnGameThread(MethodInvoker action)
         {
-            IAsyncResult done = Application.OpenForms[0].BeginInvoke(action);
+            IAsyncResult done = Application.OpenForms[0].BeginInvoke((MethodInvoker)delegate { AfterFrame(); action(); });
             if (!done.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60))) throw new TimeoutException("the game's thread did not answer:\n" + Tail());
             Application.OpenForms[0].EndInvoke(done);
+        }
+
+        // Once the game runs multithreaded, a frame's simulation and UI tasks go on in the thread
+        // pool after the frame's end, until the next frame waits for them: the game's thread
+        // waits for them too (and sets their signal again for the frame's own wait).
+        static void AfterFrame()
+        {
+            GameWork.GameLoop.GameLoop loop = InversionGameCode.TheGameLoop;
+            AutoResetEvent[] done = (AutoResetEvent[])typeof(GameWork.GameLoop.GameLoop).GetField("AsyncTaskWaitEvents", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(loop);
+            foreach (GameWork.GameLoop.GameLoop.EAsyncTask task in new[] { GameWork.GameLoop.GameLoop.EAsyncTask.UpdateGameStateTask, GameWork.GameLoop.GameLoop.EAsyncTask.UIThreadMainTask })
+                if (loop.IsTaskMultithreaded(task) && done[(int)task].WaitOne()) done[(int)task].Set();
         }
 
         // On the game's thread, between frames: each live fighter not on the human's team dies,
@@ -179,7 +190,7 @@ namespace Campaign.Tests
             {
                 KillOpponents();
                 // A key keeps the human fighter from counting as idle (idle humans do not respawn).
-                if (KeyUntil(i % 10 == 0 ? "Left" : null, line, 1, 3)) return true;
+                if (KeyUntil(i % 10 == 0 ? "a" : null, line, 1, 3)) return true;
             }
             return false;
         }
@@ -233,7 +244,7 @@ namespace Campaign.Tests
         // Campaign at easy: its first challenge is launched and won by the game's rules (the
         // opponents die by the human's hand until the round ends); the campaign's round-complete
         // screen offers the next challenge, whose level preview follows and launches another arena.
-        [Fact(Skip = "in about 1 run of 3 the game's thread stops answering during the challenge (cause not yet found; README)")]
+        [Fact]
         public void WinningAChallengeMovesOnToTheNext()
         {
             string failed = ToCharacterSelection();
