@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using GameWork;
+using GameWork.GameLoop;
 using GameWork.Threading;
 using Inversion2D;
 using Inversion2D.MainLoop;
@@ -91,10 +92,19 @@ namespace Campaign.Tests
         }
 
         // Runs the action on the game's thread between two frames; a game that stops answering
-        // fails the test instead of holding it.
+        // fails the test instead of holding it. The simulation and the UI run on the thread pool
+        // from one frame into the next (GameLoop.MainLoop waits for them as it begins), so the
+        // action waits for them first and leaves their signals set for that wait.
         internal static void OnGameThread(MethodInvoker action)
         {
-            IAsyncResult done = Application.OpenForms[0].BeginInvoke(action);
+            IAsyncResult done = Application.OpenForms[0].BeginInvoke((MethodInvoker)delegate
+            {
+                GameLoop loop = InversionGame.TheGame == null ? null : (GameLoop)typeof(InversionGame).GetField("GameLoopBase", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(InversionGame.TheGame);
+                if (loop != null && loop.IsTaskMultithreaded(GameLoop.EAsyncTask.UpdateGameStateTask))
+                    foreach (AutoResetEvent task in (AutoResetEvent[])typeof(GameLoop).GetField("SimulationConcurrentAsyncTaskWaitEvents", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(loop))
+                        if (task.WaitOne(TimeSpan.FromSeconds(60))) task.Set();
+                action();
+            });
             if (!done.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60))) throw new TimeoutException("the game's thread did not answer:\n" + Tail());
             Application.OpenForms[0].EndInvoke(done);
         }
