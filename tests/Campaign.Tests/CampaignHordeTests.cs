@@ -11,19 +11,25 @@ namespace Campaign.Tests
     {
         // The front end's cheat (Right, Right, Left, Left, Tab) starts the campaign at its last
         // challenge, which at hard is a horde challenge (gatekeeper or stalwart) in about one draw
-        // of two: a campaign whose last challenge is not is left at its level preview and begun
+        // of three: a campaign whose last challenge is not is left at its level preview and begun
         // again. The horde challenge is won by its rules (every escaper of every wave dies by the
         // human's hand) to the campaign's round-complete screen, whose Continue completes the
         // campaign; the game is left at the front end through the unlocked character and credits.
-        [Fact(Skip = "in a CI run the game's thread stopped answering during the challenge (cause not yet found; README)")]
+        [Fact]
         public void HordeChallengeIsWonToRoundComplete()
         {
             string failed = ToCharacterSelection();
             if (failed == null && !KeyUntil("Escape", "DoScreenPop - CharacterSelectScreen", 3)) failed = "the character selection stayed";
             Thread.Sleep(1500);
-            foreach (string key in new[] { "Right", "Right", "Left", "Left", "Tab" }) KeyUntil(failed == null ? key : null, "", 1);
+            // Keys the front end drops (as it can while it takes focus) are sent again.
+            bool skip = false;
+            for (int tries = 0; tries < 3 && failed == null && !skip; tries++)
+            {
+                foreach (string key in new[] { "Right", "Right", "Left", "Left", "Tab" }) KeyUntil(key, "", 1);
+                OnGameThread(delegate { skip = CheatManager.GetManager().ShouldSkipToLastCampaignChallenge(); });
+            }
             ECampaignChallenge challenge = ECampaignChallenge.ClassicVersus;
-            for (int attempt = 0; attempt < 10 && failed == null; attempt++)
+            for (int attempt = 0; attempt < 20 && failed == null; attempt++)
             {
                 Thread.Sleep(1500);
                 if (!KeyUntil("Return", "PushScreenImmediately - CharacterSelectScreen", 3)) { failed = "no character selection"; break; }

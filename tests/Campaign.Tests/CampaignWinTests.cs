@@ -139,11 +139,12 @@ namespace Campaign.Tests
         }
 
         // The credits (a fight on the scrolling credit lines, updated by the UI between frames)
-        // end with the first kill after the last line has scrolled off: the human's fighter kills
-        // the computer's until the front end shows.
+        // end with the first kill after the last line has scrolled off (from then on no fighter
+        // respawns): then the human's fighter kills the computer's. Until then the human counts
+        // as playing (the keys don't reach the credits' fight, and an idle human isn't respawned).
         internal static bool EndCredits()
         {
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < 200; i++)
             {
                 OnGameThread(delegate
                 {
@@ -151,9 +152,14 @@ namespace Campaign.Tests
                     FieldInfo sim = credits.GetType().GetField("GameSim", BindingFlags.Instance | BindingFlags.NonPublic);
                     Inversion2DGameSimulation game = sim == null ? null : (Inversion2DGameSimulation)sim.GetValue(credits);
                     DynamicArray<Fighter> fighters = game == null ? null : game.TheWorld.CollisionWorld.Fighters;
-                    if (fighters != null && fighters.Count > 1 && fighters[0].IsAlive() && fighters[1].IsAlive()) Kill(game.TheWorld, fighters[1], fighters[0]);
+                    // After a horde challenge the human's fighter may come after the computer's.
+                    int human = fighters != null && fighters.Count > 1 && fighters[0].Controller.IsAI() ? 1 : 0;
+                    if (fighters != null && fighters.Count > 0 && fighters[human].Controller is PlayerFighterController)
+                        ((PlayerFighterController)fighters[human].Controller).LastInputTime = game.TheWorld.CurrentTime;
+                    bool ending = game != null && (bool)credits.GetType().GetField("bEndQueued", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(credits);
+                    if (ending && fighters.Count > 1 && fighters[0].IsAlive() && fighters[1].IsAlive()) Kill(game.TheWorld, fighters[1 - human], fighters[human]);
                 });
-                if (KeyUntil(null, "PushScreenImmediately - FrontEndMainScreen", 1)) return true;
+                if (KeyUntil(null, "PushScreenImmediately - FrontEndMainScreen", 1, 3)) return true;
             }
             return false;
         }
