@@ -61,7 +61,7 @@ namespace Campaign.Tests
         // back, sends the challenge to the game. Launched and won, the challenge's round-complete
         // screen shows; its Continue shows the level preview of the next challenge (after a
         // finished book, under the unlocked character); the campaign is then left.
-        [Fact(Skip = "in 2 of 12 runs the game's thread stopped answering mid-round (cause not yet found; README)")]
+        [Fact]
         public void CapturingQuillsWinsACaptureTheFlagChallenge()
         {
             string failed = null;

@@ -91,10 +91,20 @@ namespace Campaign.Tests
         }
 
         // Runs the action on the game's thread between two frames; a game that stops answering
-        // fails the test instead of holding it.
+        // fails the test instead of holding it. Once multithreaded, the simulation of the last
+        // frame runs on after its MainLoop returns, so the action first waits for it (and then
+        // signals its event again for the next MainLoop's wait).
         internal static void OnGameThread(MethodInvoker action)
         {
-            IAsyncResult done = Application.OpenForms[0].BeginInvoke(action);
+            IAsyncResult done = Application.OpenForms[0].BeginInvoke((MethodInvoker)delegate
+            {
+                GameWork.GameLoop.GameLoop loop = (GameWork.GameLoop.GameLoop)typeof(InversionGame).GetField("GameLoopBase", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(InversionGame.TheGame);
+                bool threaded = loop.IsTaskMultithreaded(GameWork.GameLoop.GameLoop.EAsyncTask.UpdateGameStateTask);
+                AutoResetEvent simulation = ((AutoResetEvent[])typeof(GameWork.GameLoop.GameLoop).GetField("AsyncTaskWaitEvents", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(loop))[(int)GameWork.GameLoop.GameLoop.EAsyncTask.UpdateGameStateTask];
+                if (threaded) simulation.WaitOne();
+                try { action(); }
+                finally { if (threaded) simulation.Set(); }
+            });
             if (!done.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60))) throw new TimeoutException("the game's thread did not answer:\n" + Tail());
             Application.OpenForms[0].EndInvoke(done);
         }
