@@ -37,7 +37,7 @@ namespace Campaign.Tests
         // Campaign at easy: its first challenge is lost, and the campaign's round-complete screen's
         // Retry (selected first) starts the round again, twice; the retried round pauses on Escape
         // and, won, offers Continue, which goes to the next challenge's level preview.
-        [Fact(Skip = "in a CI run the game's thread stopped answering during the challenge (cause not yet found; README)")]
+        [Fact]
         public void RetryStartsALostChallengeAgain()
         {
             string failed = ToCharacterSelection();

@@ -279,7 +279,7 @@ namespace Campaign.Tests
         // The front end's cheat (Right, Right, Left, Left, Tab) starts the campaign at its last
         // challenge; won, it shows the campaign-complete screen, whose Return shows the unlocked
         // character, whose Return goes to the credits, which end at the front end.
-        [Fact(Skip = "in about 1 run of 3 the game's thread stops answering during the challenge (cause not yet found; README)")]
+        [Fact]
         public void CompletedCampaignLeavesToTheFrontEnd()
         {
             string failed = ToCharacterSelection();
