@@ -142,7 +142,7 @@ namespace Campaign.Tests
         // The credits (a fight on the scrolling credit lines, updated by the UI between frames)
         // end with the first kill after the last line has scrolled off (from then on no fighter
         // respawns): then the human's fighter kills the computer's. Until then the human counts
-        // as playing (the keys don't reach the credits' fight, and an idle human isn't respawned).
+        // as playing, as if it pressed keys (an idle human isn't respawned).
         internal static bool EndCredits()
         {
             for (int i = 0; i < 200; i++)
