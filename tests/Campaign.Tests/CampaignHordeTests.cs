@@ -18,16 +18,8 @@ namespace Campaign.Tests
         [Fact]
         public void HordeChallengeIsWonToRoundComplete()
         {
-            string failed = ToCharacterSelection();
+            string failed = ToCharacterSelection(true);
             if (failed == null && !KeyUntil("Escape", "DoScreenPop - CharacterSelectScreen", 3)) failed = "the character selection stayed";
-            Thread.Sleep(1500);
-            // Keys the front end drops (as it can while it takes focus) are sent again.
-            bool skip = false;
-            for (int tries = 0; tries < 3 && failed == null && !skip; tries++)
-            {
-                foreach (string key in new[] { "Right", "Right", "Left", "Left", "Tab" }) KeyUntil(key, "", 1);
-                OnGameThread(delegate { skip = CheatManager.GetManager().ShouldSkipToLastCampaignChallenge(); });
-            }
             ECampaignChallenge challenge = ECampaignChallenge.ClassicVersus;
             for (int attempt = 0; attempt < 20 && failed == null; attempt++)
             {

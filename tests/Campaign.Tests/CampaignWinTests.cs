@@ -202,7 +202,9 @@ namespace Campaign.Tests
         }
 
         // From the front end (the game started if need be) to the character selection.
-        internal static string ToCharacterSelection()
+        // With lastChallenge the front end's cheat (Right, Right, Left, Left, Tab, a toggle that
+        // outlives a test) starts the campaign at its last challenge; without, it is off.
+        internal static string ToCharacterSelection(bool lastChallenge = false)
         {
             if (GameThread == null)
             {
@@ -219,6 +221,20 @@ namespace Campaign.Tests
                 selecting = KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 3);
                 Thread.Sleep(1500);
                 selecting = selecting && KeyUntil("Return", characterSelection, 3);
+            }
+            // Keys the front end drops (as it can while it takes focus) are sent again.
+            bool cheat = false;
+            OnGameThread(delegate { cheat = CheatManager.GetManager().ShouldSkipToLastCampaignChallenge(); });
+            if (selecting && cheat != lastChallenge)
+            {
+                selecting = KeyUntil("Escape", "DoScreenPop - CharacterSelectScreen", 3);
+                Thread.Sleep(1500);
+                for (int tries = 0; tries < 3 && cheat != lastChallenge; tries++)
+                {
+                    foreach (string key in new[] { "Right", "Right", "Left", "Left", "Tab" }) KeyUntil(key, "", 1);
+                    OnGameThread(delegate { cheat = CheatManager.GetManager().ShouldSkipToLastCampaignChallenge(); });
+                }
+                selecting = selecting && cheat == lastChallenge && KeyUntil("Return", characterSelection, 3);
             }
             return selecting ? null : "no character selection";
         }
@@ -282,12 +298,8 @@ namespace Campaign.Tests
         [Fact]
         public void CompletedCampaignLeavesToTheFrontEnd()
         {
-            string failed = ToCharacterSelection();
+            string failed = ToCharacterSelection(true);
             string arena = null;
-            if (failed == null && !KeyUntil("Escape", "DoScreenPop - CharacterSelectScreen", 3)) failed = "the character selection stayed";
-            Thread.Sleep(1500);
-            foreach (string key in new[] { "Right", "Right", "Left", "Left", "Tab" }) KeyUntil(failed == null ? key : null, "", 1);
-            if (failed == null && !KeyUntil("Return", "PushScreenImmediately - CharacterSelectScreen", 3)) failed = "no character selection";
             if (failed == null) arena = BeginCampaign(out failed);
             if (failed != null) { }
             else if (!WinRound("RoundCompleteScreen")) failed = "the round in " + arena + " did not end: " + State;
