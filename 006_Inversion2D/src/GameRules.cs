@@ -71,7 +71,7 @@ namespace Inversion2D
 		/// <summary>
 		/// Rounds a player (with its team) must win to win the match.
 		/// </summary>
-		public const int RoundWinsToWinMatch = 2;
+		private const int RoundWinsToWinMatch = 2;
 
 		/// <summary>
 		/// A match is a series of rounds, each ended by the round conditions (score limit, lives,

@@ -195,9 +195,10 @@ namespace Inversion2DEditor
 
         private string GetImageDirectoryRelativePath(string filepath)
         {
-            // The index lands just past the Tex folder and its separator (this platform's), so the
-            // result is relative to the Tex folder. Example: "/Game/Data/Tex/UI/Button.png" gives
-            // "UI/Button.png". LastIndexOf picks the last separator followed by "Tex".
+            // The index lands just past "\Tex\" (this platform's separator), so the result is relative to the Tex folder.
+            // Example: "C:\Data\Tex\UI\Button.png" gives "UI\Button.png". LastIndexOf picks the
+            // last "\Tex" in the path, and a path with no "\Tex" gives -1 + 5 = 4, cutting the
+            // first four characters instead.
             int pathStart = filepath.LastIndexOf(Path.DirectorySeparatorChar + "Tex") + 1 + 4;
             string relPath = filepath.Substring(pathStart, filepath.Length - pathStart);
             return relPath;
