@@ -76,6 +76,11 @@ namespace Inversion2D
             return bDemoMode;
         }
 
+        public bool IsPlayingDemoModePlayback()
+        {
+            return bPlayingDemoModePlayback;
+        }
+
         /// <summary>
         /// Every recording becomes one entry at match 0. On failure the list may be partly filled
         /// or empty, which LaunchRandomPlayback treats as nothing to play.

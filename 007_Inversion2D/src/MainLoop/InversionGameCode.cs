@@ -2015,7 +2015,10 @@ namespace Inversion2D.MainLoop
 
             ResetUserInputState(false);
 
-            bool bReplayHUD = PlaybackSystem.ThePlaybackSystem.IsActive() && PlaybackSystem.ThePlaybackSystem.ShouldExitOnInput();
+            // The HUD takes no input in a playback that input ends: a demo playback of a replay (.rpl)
+            // as well, or its pause would take the key that ends it.
+            bool bReplayHUD = (PlaybackSystem.ThePlaybackSystem.IsActive() && PlaybackSystem.ThePlaybackSystem.ShouldExitOnInput()) ||
+                (TheReplaySystem.IsPlayingBack() && DemoPlaybackManager.ThePlaybackManager.IsPlayingDemoModePlayback());
             foreach (UserHUDController hud in this.HUDControllers)
             {
                 if (hud != null)
