@@ -69,7 +69,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void DemoModePlaysARecordingWhenIdleAndEnterEndsIt()
+        public void DemoModePlaysARecordingWhenIdleAndEscapeEndsIt()
         {
             using (ReplayRun game = new ReplayRun(Recording, "-demomode"))
             {
@@ -79,9 +79,11 @@ namespace Game.Tests
                 game.WaitFor("DoScreenPop - FrontEndMainScreen", 60);
                 Stopwatch playing = Stopwatch.StartNew();
                 Thread.Sleep(1000);
-                game.Press("Return", "PushScreenImmediately - FrontEndMainScreen", 3);
+                game.Press("Escape", "PushScreenImmediately - FrontEndMainScreen", 3);
                 game.WaitFor("Exiting 'Playground01'", 10);
-                Assert.True(playing.Elapsed.TotalSeconds < 10, "Enter did not end the replay:\n" + game.Tail());
+                Assert.True(playing.Elapsed.TotalSeconds < 10, "Escape did not end the replay:\n" + game.Tail());
+                // The HUD's pause does not take the Escape too (a pause screen left over the front end).
+                Assert.DoesNotContain("PushScreen - PauseScreen", game.Log);
                 Assert.False(game.Running.HasExited, "The game ended:\n" + game.Tail());
             }
         }
