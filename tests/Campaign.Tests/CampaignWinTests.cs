@@ -304,11 +304,10 @@ namespace Campaign.Tests
             if (failed != null) { }
             else if (!WinRound("RoundCompleteScreen")) failed = "the round in " + arena + " did not end: " + State;
             // Continue goes back to the level preview, whose Enter opens the book; open after the
-            // screen's first 2 s, it shows the campaign-complete screen. Enter on the open book
-            // before that shows the finished campaign's fighters and stops the game, so the test
-            // waits 3 s first.
+            // screen's first 2 s, it shows the campaign-complete screen. Enter, pressed every 0.3 s,
+            // also reaches the open book before that, where it does nothing.
             else if (!KeyUntil("Return", "DoScreenPop - Campaign", 5)) failed = "Continue did not leave the round-complete screen";
-            else if (!KeyUntil(null, "PushScreenImmediately - CampaignCompleteVictoryScreen", 1) && !KeyUntil("Return", "PushScreenImmediately - CampaignCompleteVictoryScreen", 5)) failed = "no campaign-complete screen";
+            else if (!KeyUntil("Return", "PushScreenImmediately - CampaignCompleteVictoryScreen", 20, 3)) failed = "no campaign-complete screen";
             else if (!KeyUntil("Return", "PushScreenImmediately - UnlockedCharacterScreen|PushScreenImmediately - CreditsScreen", 5)) failed = "no unlocked character";
             else if (Found.Contains("Unlocked") && !KeyUntil("Return", "PushScreenImmediately - CreditsScreen", 5)) failed = "no credits";
             else if (!EndCredits()) failed = "the credits did not end at the front end";

@@ -261,6 +261,11 @@ namespace Inversion2D.UI
 				}
 				if (e.Name.Equals("Activate"))
 				{
+					CampaignMetagame metagame = owner.GetMetagame() as CampaignMetagame;
+					if ((metagame != null) && metagame.IsComplete())
+					{
+						return true;
+					}
 					if (this.CurrentScreenPhase == UICampaignLevelPreviewScreen.EScreenProgressionPhase.ReadyForLaunch)
 					{
 						this.PreLaunchGame();
