@@ -34,8 +34,8 @@ namespace Campaign.Tests
             return false;
         }
 
-        // Campaign at easy: its first challenge is lost, and the campaign's round-complete screen's
-        // Retry (selected first) starts the round again, twice; the retried round pauses on Escape
+        // Campaign at easy: its first challenge is lost, and the campaign's round-complete screen
+        // stays on Escape; its Retry (selected first) starts the round again, twice; the retried round pauses on Escape
         // and, won, offers Continue, which goes to the next challenge's level preview.
         [Fact]
         public void RetryStartsALostChallengeAgain()
@@ -52,6 +52,7 @@ namespace Campaign.Tests
             for (int loss = 0; loss < 2 && failed == null; loss++)
             {
                 if (!LoseRound()) failed = "the round in " + arena + " was not lost";
+                else if (KeyUntil("Escape", "DoScreenPop - Campaign", 2)) failed = "Escape left the round-complete screen";
                 else if (!KeyUntil("Return", "DoScreenPop - Campaign", 5)) failed = "Retry did not leave the round-complete screen";
                 else if (!KeyUntil("Escape", "PushScreenImmediately - CampaignPauseScreen", 5)) failed = "the retried round did not pause";
                 else if (!KeyUntil("Return", "DoScreenPop - CampaignPauseScreen", 3)) failed = "Resume did not leave the pause screen";

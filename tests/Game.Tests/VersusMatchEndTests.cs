@@ -113,8 +113,9 @@ namespace Game.Tests
                 else
                 {
                     Thread.Sleep(1500);
-                    // Next Round; after a second round win the match ends as the next round begins.
-                    if (!game.KeyUntil("Return", "DoScreenPop - " + screens + "RoundCompleteScreen", 5)) failed = "Next Round did not start round " + (round + 1);
+                    // Escape does not leave it; Next Round, after a second round win, ends the match as the next round begins.
+                    if (game.KeyUntil("Escape", "DoScreenPop - " + screens + "RoundCompleteScreen", 1)) failed = "Escape left the round complete screen";
+                    else if (!game.KeyUntil("Return", "DoScreenPop - " + screens + "RoundCompleteScreen", 5)) failed = "Next Round did not start round " + (round + 1);
                     else game.WaitFor(() => game.Count(matchComplete) > 0, 5);
                 }
             }
@@ -122,7 +123,8 @@ namespace Game.Tests
             else if (failed == null)
             {
                 Thread.Sleep(1500);
-                if (!game.KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 5)) failed = "Continue did not bring back the front end";
+                if (game.KeyUntil("Escape", "DoScreenPop - " + screens + "MatchCompleteScreen", 1)) failed = "Escape left the match complete screen";
+                else if (!game.KeyUntil("Return", "PushScreenImmediately - FrontEndMainScreen", 5)) failed = "Continue did not bring back the front end";
             }
             return failed;
         }
