@@ -35,8 +35,9 @@ namespace Campaign.Tests
         }
 
         // Campaign at easy: its first challenge is lost, and the campaign's round-complete screen
-        // stays on Escape; its Retry (selected first) starts the round again, twice; the retried round pauses on Escape
-        // and, won, offers Continue, which goes to the next challenge's level preview.
+        // stays on Escape; its Retry (selected first) starts the round again, twice; the retried
+        // round pauses on Escape and, won, offers Continue, which goes to the next challenge's
+        // level preview.
         [Fact]
         public void RetryStartsALostChallengeAgain()
         {

@@ -98,7 +98,7 @@ namespace Game.Tests
         /// <summary>
         /// Waits for each round's complete screen (of the Deathmatch or TeamDeathmatch screens) and
         /// presses Next Round, until the match complete screen shows; its Continue must bring back
-        /// the front end.
+        /// the front end. Escape, pressed first on each, must not leave it (it left no screen).
         /// </summary>
         internal static string RoundsToMatchComplete(GameRun game, string screens, int rounds)
         {
@@ -113,7 +113,7 @@ namespace Game.Tests
                 else
                 {
                     Thread.Sleep(1500);
-                    // Escape does not leave it; Next Round, after a second round win, ends the match as the next round begins.
+                    // Next Round; after a second round win the match ends as the next round begins.
                     if (game.KeyUntil("Escape", "DoScreenPop - " + screens + "RoundCompleteScreen", 1)) failed = "Escape left the round complete screen";
                     else if (!game.KeyUntil("Return", "DoScreenPop - " + screens + "RoundCompleteScreen", 5)) failed = "Next Round did not start round " + (round + 1);
                     else game.WaitFor(() => game.Count(matchComplete) > 0, 5);
