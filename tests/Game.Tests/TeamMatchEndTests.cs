@@ -1,3 +1,4 @@
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -48,6 +49,29 @@ namespace Game.Tests
             }
         }
 
+        // Team Last Man Standing (the score limit is each fighter's lives) and Team Long Live The
+        // King (the king's time scores for the king's team), the buttons below Capture The Quill on
+        // Team games, with bots on both teams: with the score limit at 1 rounds end, a second round
+        // win shows the match complete screen (in Long Live The King the fighter that leaves through
+        // the tear wins the round alone: it can take five rounds), its Continue brings back the front end, and
+        // the round's replay names the mode launched.
+        [Theory]
+        [InlineData("Down Down", "LastManStanding")]
+        [InlineData("Down Down Down", "Kingliness")]
+        public void TeamModeWithBotsPlaysToMatchCompleteAndBackToTheFrontEnd(string button, string scoringMode)
+        {
+            using (GameRun game = new GameRun("-windowed -keyboardPlayerOne").Start())
+            {
+                string failed = VersusMatchEndTests.OpenGameType(game, 5, button);
+                if (failed == null) failed = VersusMatchEndTests.Launch(game, "", ScoreLimitOne, "ControlsLoadingScreen");
+                if (failed == null) failed = VersusMatchEndTests.RoundsToMatchComplete(game, "TeamDeathmatch", 5);
+                game.Check(failed);
+                string replay = File.ReadAllText(Directory.GetFiles(Path.Combine(game.Home, "Paperbound", "GameRecords"), "*.rpl")[0]);
+                Assert.Contains("<GameType>TeamDeathmatch</GameType>", replay);
+                Assert.Contains(scoringMode, replay);
+            }
+        }
+
         // Soccer (Team games, Tab) has no bots: the keyboard fighter walks the ball into a goal,
         // which with the score limit at 1 ends the round (Game Logic Options opens: it hung on the
         // int.MaxValue row); after Next Round the ball is back in play for the next round, and the
@@ -57,31 +81,9 @@ namespace Game.Tests
         {
             using (GameRun game = new GameRun("-windowed").Start())
             {
-                // Up twice wraps past Random Options to Team games; Tab adds Soccer (a second Tab
-                // adds nothing), Up from Team Versus wraps to it.
-                string failed = game.ToMainScreen();
-                if (failed == null)
-                {
-                    game.Keys("Down");
-                    if (!game.KeyUntil("Return", "PushScreenImmediately - GameTypeSelectionScreen", 3)) failed = "Versus did not open";
-                }
-                if (failed == null)
-                {
-                    Thread.Sleep(1000);
-                    game.Keys("Up Up");
-                    if (!game.KeyUntil("Return", "PushScreenImmediately - TeamGameTypeSelectionScreen", 3)) failed = "Team games did not open";
-                }
-                if (failed == null)
-                {
-                    Thread.Sleep(1000);
-                    game.Keys("Tab Tab Up");
-                    if (!game.KeyUntil("Return", "PushScreenImmediately - CharacterSelectScreen", 3)) failed = "Soccer did not open the character selection";
-                }
-                if (failed == null)
-                {
-                    Thread.Sleep(2000);
-                    failed = VersusMatchEndTests.Launch(game, "", ScoreLimitOne, "ControlsLoadingScreen");
-                }
+                // Tab adds Soccer (a second Tab adds nothing), Up from Team Versus wraps to it.
+                string failed = VersusMatchEndTests.OpenGameType(game, 5, "Tab Tab Up");
+                if (failed == null) failed = VersusMatchEndTests.Launch(game, "", ScoreLimitOne, "ControlsLoadingScreen");
                 const string roundComplete = "PushScreenImmediately - TeamDeathmatchRoundCompleteScreen";
                 const string matchComplete = "PushScreenImmediately - TeamDeathmatchMatchCompleteScreen";
                 // A goal in the fighter's own net wins the round for the empty team.

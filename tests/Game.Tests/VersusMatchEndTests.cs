@@ -54,8 +54,11 @@ namespace Game.Tests
             }
         }
 
-        /// <summary> Front end, Versus, then the game type that many Downs below Classic Versus. </summary>
-        internal static string OpenGameType(GameRun game, int downs)
+        /// <summary>
+        /// Front end, Versus, then the game type that many Downs below Classic Versus; with
+        /// teamKeys, that one is Team games and the keys select the game type there.
+        /// </summary>
+        internal static string OpenGameType(GameRun game, int downs, string teamKeys = null)
         {
             string failed = game.ToMainScreen();
             if (failed != null) return failed;
@@ -63,6 +66,12 @@ namespace Game.Tests
             if (!game.KeyUntil("Return", "PushScreenImmediately - GameTypeSelectionScreen", 3)) return "Versus did not open";
             Thread.Sleep(1000);
             if (downs > 0) game.Keys("Down", downs);
+            if (teamKeys != null)
+            {
+                if (!game.KeyUntil("Return", "PushScreenImmediately - TeamGameTypeSelectionScreen", 3)) return "Team games did not open";
+                Thread.Sleep(1000);
+                game.Keys(teamKeys);
+            }
             if (!game.KeyUntil("Return", "PushScreenImmediately - CharacterSelectScreen", 3)) return "the game type did not open the character selection";
             Thread.Sleep(2000);
             return null;
