@@ -149,6 +149,12 @@ namespace Inversion2D
 
 		public bool RequestSpawn(Fighter fighter, SpawnPoint sp, GameWorld world)
 		{
+			// A fighter is also put to the game type's spawn rules (team and AI spawn points); the
+			// collision-mesh path asks with no fighter, and only the conditions.
+			if (null != fighter && !world.TheGameType.RequestSpawn(fighter, sp, world))
+			{
+				return false;
+			}
 			for (int i = 0; i < RoundCompletionConditions.Count; ++i)
 			{
 				if (!RoundCompletionConditions[i].RequestSpawn(fighter, sp, world))

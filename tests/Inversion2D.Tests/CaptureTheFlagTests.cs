@@ -35,5 +35,18 @@ namespace Inversion2D.Tests
             Assert.Equal(1, gameType.Rules.GetTeamScore(blue));
             Assert.False(gameType.Rules.AreRoundCompletionConditionsMet(tw.World, 2.0));
         }
+
+        [Fact]
+        public void AFighterIsRefusedTheOtherTeamsSpawnPoint()
+        {
+            var tw = new TestWorld();
+            SpawnPoint bluePoint = tw.AddSpawnPoint(new Vector2(-20, 0), ESpawnPointTeam.BlueTeam, ESpawnPointSupportedType.PlayerFighter);
+            SpawnPoint redPoint = tw.AddSpawnPoint(new Vector2(20, 0), ESpawnPointTeam.RedTeam, ESpawnPointSupportedType.PlayerFighter);
+            tw.World.TheGameType = new CaptureTheFlagGameType(new GameLaunchParameters { GameType = EGameType.CaptureTheFlag });
+            Fighter blue = tw.AddPlayer((int)EFighterTeam.Blue, new Vector2(-20, 0));
+
+            Assert.True(tw.World.RequestSpawn(blue, bluePoint));
+            Assert.False(tw.World.RequestSpawn(blue, redPoint));
+        }
     }
 }
