@@ -107,7 +107,7 @@ namespace Game.Tests
         /// <summary>
         /// Waits for each round's complete screen (of the Deathmatch or TeamDeathmatch screens) and
         /// presses Next Round, until the match complete screen shows; its Continue must bring back
-        /// the front end. Escape, pressed first on each, must not leave it (it left no screen).
+        /// the front end. Escape, pressed first on each, must not leave it.
         /// </summary>
         internal static string RoundsToMatchComplete(GameRun game, string screens, int rounds)
         {
