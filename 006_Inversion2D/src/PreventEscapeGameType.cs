@@ -444,7 +444,10 @@ namespace Inversion2D
 			float scoringIconsTime = this.SummaryPhaseTime;
 			bool bCenteringFinished = false;
 			byte winnerPortraitOpacity = 255;
-			if( this.SummaryPhase >= ESummaryPhase.MovingWinnerScorePortraitsBackHome )
+			// The menu has been shown once the portraits move back home, even when the base
+			// summary below ends that move in this frame.
+			bool bMovingBackHome = this.SummaryPhase >= ESummaryPhase.MovingWinnerScorePortraitsBackHome;
+			if( bMovingBackHome )
 			{
 				// Override our time since we do a lot of other stuff after the centering.
 				base.UpdateRoundSummary( scene, world, deltaTime, bVisible );
@@ -617,7 +620,7 @@ namespace Inversion2D
 				bCenteringFinished = true;
 			}
 			
-			if( bCenteringFinished && this.SummaryPhase < ESummaryPhase.MovingWinnerScorePortraitsBackHome )
+			if( bCenteringFinished && !bMovingBackHome )
 			{
 				this.DisplayRoundCompleteScreen( world );
 				this.SummaryPhase = ESummaryPhase.DisplayingMenu;
