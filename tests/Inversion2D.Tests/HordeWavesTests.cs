@@ -1,5 +1,7 @@
 using GameWork;
+using GameWork.Threading;
 using Inversion2D.GameLaunching;
+using Inversion2D.ThreadMessages;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -46,6 +48,86 @@ namespace Inversion2D.Tests
             tw.Step(1.0f / 60.0f);
 
             Assert.Equal(2, gameType.GetRemainingWaveCount());
+        }
+
+        class UIReceiver : IThreadMessageReceiver
+        {
+            public ThreadMessageQueue Queue;
+            public int GetReceiverID() { return (int)EThreadID.UI; }
+            public string GetReceiverName() { return "UI"; }
+            public void SetReceivingQueue(ThreadMessageQueue q) { Queue = q; }
+        }
+
+        // Each gatekeeper round lost by an escape shows its round-complete screen once: after
+        // Retry the summary's portraits go home without showing it again.
+        [Fact]
+        public void ALostGatekeeperRoundShowsItsRoundCompleteScreenOnce()
+        {
+            var tw = new TestWorld();
+            tw.AddSpawnPoint(new Vector2(-10, 0), ESpawnPointTeam.All, ESpawnPointSupportedType.PlayerFighter);
+            tw.AddSpawnPoint(new Vector2(10, 0), ESpawnPointTeam.All, ESpawnPointSupportedType.EscaperGroup0);
+            var exitPoint = new ExitPoint(Matrix.CreateTranslation(20, 0, 0));
+            exitPoint.LoadDependencies();
+            exitPoint.Purpose = EExitPointPurpose.Escapers;
+            tw.Arena.AddExitPoint(exitPoint);
+            var launchParams = new GameLaunchParameters { GameType = EGameType.PreventEscape, bCampaign = true };
+            launchParams.GameOptions.WaveCount = 1;
+            launchParams.GameOptions.FirstWaveSize = 1;
+            launchParams.GameOptions.MaxSimultaneousEnemies = 1;
+            launchParams.GameOptions.MaxEnemyVictories = 0;
+            launchParams.GameOptions.FriendlyTeam = 0;
+            GameGlobalSettings.GameOptions = launchParams.GameOptions;
+            var gameType = new PreventEscapeGameType(launchParams, 0.5f, 1, true);
+            tw.World.TheGameType = gameType;
+            // The summary plays each player's footstep sound as an escapee's portrait appears.
+            tw.CharDef.Sounds = new AssetReference<GameWork.Audio.SoundLibrary>(new GameWork.Audio.SoundLibrary());
+            tw.AddPlayer(0, new Vector2(-10, 0));
+            var hordeCharDef = new CharacterDefinition();
+            hordeCharDef.ControllerSettings = new AssetReference<FighterControllerSettings>(new AIFighterControllerSettings());
+            hordeCharDef.Visuals = tw.CharDef.Visuals;
+            var horde = new DynamicArray<AICharacter>();
+            horde.Add(new AICharacter { CharDef = hordeCharDef });
+            gameType.SetCharacters(null, tw.World, horde);
+            gameType.BeginMatch(tw.World, null);
+            gameType.BeginRound(tw.World, null);
+
+            ThreadMessageManager manager = ThreadMessageManager.GetManager();
+            var ui = new UIReceiver();
+            manager.RegisterReceiver(ui);
+            manager.RegisterSender((int)EThreadID.Simulation);
+            int shown = 0;
+            System.Action<float> step = seconds =>
+            {
+                for (int frame = 0; frame < seconds * 60; ++frame)
+                {
+                    tw.Step(1.0f / 60.0f);
+                    manager.ProcessMessages(true);
+                    ThreadMessage.ProcessMessages(ui.Queue.Q, msg => { if (msg is RoundCompletedMessage) shown++; return true; });
+                }
+            };
+            try
+            {
+                // Retry sends "startround", which queues the next round; it begins 1.2 s later.
+                for (int loss = 1; loss <= 2; ++loss)
+                {
+                    Fighter escaper = gameType.HordeMembers[0].Fighter;
+                    for (int frame = 0; frame < 900 && !escaper.IsAlive(); ++frame)
+                        tw.Step(1.0f / 60.0f);
+                    Assert.True(escaper.IsAlive());
+                    gameType.Rules.FindCondition<PreventEscapeFinishedCondition>().OnTouchingExitPointInnerVolume(exitPoint, escaper, tw.World);
+                    step(8);
+                    Assert.Equal(loss, shown);
+                    gameType.QueueNextRound(tw.World);
+                    step(2);
+                    Assert.True(gameType.IsRoundActive());
+                    Assert.Equal(loss, shown);
+                }
+            }
+            finally
+            {
+                manager.UnregisterReceiver(ui);
+                manager.UnregisterSender((int)EThreadID.Simulation);
+            }
         }
     }
 }
