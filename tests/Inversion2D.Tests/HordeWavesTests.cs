@@ -1,7 +1,5 @@
 using GameWork;
-using GameWork.Threading;
 using Inversion2D.GameLaunching;
-using Inversion2D.ThreadMessages;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -9,6 +7,32 @@ namespace Inversion2D.Tests
 {
     public class HordeWavesTests
     {
+        // Adds the human's fighter and a horde of one computer fighter, and begins the match.
+        static Fighter BeginMatch(TestWorld tw, HordeWavesGameType gameType)
+        {
+            tw.World.TheGameType = gameType;
+            Fighter player = tw.AddPlayer(0, new Vector2(-10, 0));
+
+            var hordeCharDef = new CharacterDefinition();
+            hordeCharDef.ControllerSettings = new AssetReference<FighterControllerSettings>(new AIFighterControllerSettings());
+            hordeCharDef.Visuals = tw.CharDef.Visuals;
+            var horde = new DynamicArray<AICharacter>();
+            horde.Add(new AICharacter { CharDef = hordeCharDef });
+            gameType.SetCharacters(null, tw.World, horde);
+            gameType.BeginMatch(tw.World, null);
+            gameType.BeginRound(tw.World, null);
+            return player;
+        }
+
+        static Fighter StepUntilHordeSpawned(TestWorld tw, HordeWavesGameType gameType)
+        {
+            Fighter hordeFighter = gameType.HordeMembers[0].Fighter;
+            for (int frame = 0; frame < 900 && !hordeFighter.IsAlive(); ++frame)
+                tw.Step(1.0f / 60.0f);
+            Assert.True(hordeFighter.IsAlive());
+            return hordeFighter;
+        }
+
         [Fact]
         public void TheNextWaveBeginsOnceTheWavesHordeIsDead()
         {
@@ -23,23 +47,10 @@ namespace Inversion2D.Tests
             launchParams.GameOptions.FriendlyTeam = 0;
             GameGlobalSettings.GameOptions = launchParams.GameOptions;
             var gameType = new NoneShallPassGameType(launchParams, 0.5f);
-            tw.World.TheGameType = gameType;
-            Fighter player = tw.AddPlayer(0, new Vector2(-10, 0));
-
-            var hordeCharDef = new CharacterDefinition();
-            hordeCharDef.ControllerSettings = new AssetReference<FighterControllerSettings>(new AIFighterControllerSettings());
-            hordeCharDef.Visuals = tw.CharDef.Visuals;
-            var horde = new DynamicArray<AICharacter>();
-            horde.Add(new AICharacter { CharDef = hordeCharDef });
-            gameType.SetCharacters(null, tw.World, horde);
-            gameType.BeginMatch(tw.World, null);
-            gameType.BeginRound(tw.World, null);
+            Fighter player = BeginMatch(tw, gameType);
             Assert.Equal(3, gameType.GetRemainingWaveCount());
 
-            Fighter hordeFighter = gameType.HordeMembers[0].Fighter;
-            for (int frame = 0; frame < 900 && !hordeFighter.IsAlive(); ++frame)
-                tw.Step(1.0f / 60.0f);
-            Assert.True(hordeFighter.IsAlive());
+            Fighter hordeFighter = StepUntilHordeSpawned(tw, gameType);
             Assert.Equal(3, gameType.GetRemainingWaveCount());
 
             var dmg = new DamageEvent();
@@ -50,16 +61,9 @@ namespace Inversion2D.Tests
             Assert.Equal(2, gameType.GetRemainingWaveCount());
         }
 
-        class UIReceiver : IThreadMessageReceiver
-        {
-            public ThreadMessageQueue Queue;
-            public int GetReceiverID() { return (int)EThreadID.UI; }
-            public string GetReceiverName() { return "UI"; }
-            public void SetReceivingQueue(ThreadMessageQueue q) { Queue = q; }
-        }
-
-        // Each gatekeeper round lost by an escape shows its round-complete screen once: after
-        // Retry the summary's portraits go home without showing it again.
+        // Each gatekeeper round lost by an escape shows its round-complete screen once (the
+        // summary shows it as it enters DisplayingMenu): after Retry the summary's portraits go
+        // home without showing it again.
         [Fact]
         public void ALostGatekeeperRoundShowsItsRoundCompleteScreenOnce()
         {
@@ -78,55 +82,32 @@ namespace Inversion2D.Tests
             launchParams.GameOptions.FriendlyTeam = 0;
             GameGlobalSettings.GameOptions = launchParams.GameOptions;
             var gameType = new PreventEscapeGameType(launchParams, 0.5f, 1, true);
-            tw.World.TheGameType = gameType;
             // The summary plays each player's footstep sound as an escapee's portrait appears.
             tw.CharDef.Sounds = new AssetReference<GameWork.Audio.SoundLibrary>(new GameWork.Audio.SoundLibrary());
-            tw.AddPlayer(0, new Vector2(-10, 0));
-            var hordeCharDef = new CharacterDefinition();
-            hordeCharDef.ControllerSettings = new AssetReference<FighterControllerSettings>(new AIFighterControllerSettings());
-            hordeCharDef.Visuals = tw.CharDef.Visuals;
-            var horde = new DynamicArray<AICharacter>();
-            horde.Add(new AICharacter { CharDef = hordeCharDef });
-            gameType.SetCharacters(null, tw.World, horde);
-            gameType.BeginMatch(tw.World, null);
-            gameType.BeginRound(tw.World, null);
+            BeginMatch(tw, gameType);
 
-            ThreadMessageManager manager = ThreadMessageManager.GetManager();
-            var ui = new UIReceiver();
-            manager.RegisterReceiver(ui);
-            manager.RegisterSender((int)EThreadID.Simulation);
             int shown = 0;
             System.Action<float> step = seconds =>
             {
                 for (int frame = 0; frame < seconds * 60; ++frame)
                 {
+                    var phase = gameType.SummaryPhase;
                     tw.Step(1.0f / 60.0f);
-                    manager.ProcessMessages(true);
-                    ThreadMessage.ProcessMessages(ui.Queue.Q, msg => { if (msg is RoundCompletedMessage) shown++; return true; });
+                    if (phase != gameType.SummaryPhase && gameType.SummaryPhase == DeathmatchGameType.ESummaryPhase.DisplayingMenu)
+                        shown++;
                 }
             };
-            try
+            // Retry sends "startround", which queues the next round; it begins 1.2 s later.
+            for (int loss = 1; loss <= 2; ++loss)
             {
-                // Retry sends "startround", which queues the next round; it begins 1.2 s later.
-                for (int loss = 1; loss <= 2; ++loss)
-                {
-                    Fighter escaper = gameType.HordeMembers[0].Fighter;
-                    for (int frame = 0; frame < 900 && !escaper.IsAlive(); ++frame)
-                        tw.Step(1.0f / 60.0f);
-                    Assert.True(escaper.IsAlive());
-                    gameType.Rules.FindCondition<PreventEscapeFinishedCondition>().OnTouchingExitPointInnerVolume(exitPoint, escaper, tw.World);
-                    step(8);
-                    Assert.Equal(loss, shown);
-                    gameType.QueueNextRound(tw.World);
-                    step(2);
-                    Assert.True(gameType.IsRoundActive());
-                    Assert.Equal(loss, shown);
-                }
-            }
-            finally
-            {
-                manager.UnregisterReceiver(ui);
-                manager.UnregisterSender((int)EThreadID.Simulation);
+                Fighter escaper = StepUntilHordeSpawned(tw, gameType);
+                gameType.Rules.FindCondition<PreventEscapeFinishedCondition>().OnTouchingExitPointInnerVolume(exitPoint, escaper, tw.World);
+                step(8);
+                Assert.Equal(loss, shown);
+                gameType.QueueNextRound(tw.World);
+                step(2);
+                Assert.True(gameType.IsRoundActive());
+                Assert.Equal(loss, shown);
             }
         }
     }
