@@ -77,7 +77,6 @@ namespace Inversion2D.Tests
             var launchParams = new GameLaunchParameters { GameType = EGameType.PreventEscape, bCampaign = true };
             launchParams.GameOptions.WaveCount = 1;
             launchParams.GameOptions.FirstWaveSize = 1;
-            launchParams.GameOptions.MaxSimultaneousEnemies = 1;
             launchParams.GameOptions.MaxEnemyVictories = 0;
             launchParams.GameOptions.FriendlyTeam = 0;
             GameGlobalSettings.GameOptions = launchParams.GameOptions;
