@@ -185,6 +185,11 @@ namespace BradaNo {
 
         static void LogMetrics(ref GameMetricsHeader header, double time, string tag, int intVal, float floatVal, string payload)
         {
+            if (RecordLogBuilder == null || LogWriter == null)
+            {
+                return;
+            }
+
             RecordLogBuilder.Clear();
             
             StringHelpers.AppendDouble(RecordLogBuilder, time, 3);
