@@ -193,14 +193,16 @@ namespace BradaNo
 		/// </summary>
 		public void Server_ProcessNextMessage()
 		{
-			// Wait for messages
-			Server.MessageReceivedEvent.WaitOne();
-
 			NetIncomingMessage msg = null;
 			try
 			{
-				// Get next message
+				// Get next message, waiting for messages only if none are queued
 				msg = Server.ReadMessage();
+				if (null == msg)
+				{
+					Server.MessageReceivedEvent.WaitOne();
+					msg = Server.ReadMessage();
+				}
 
 				// If no message, return
 				if (null == msg)
