@@ -194,9 +194,9 @@ namespace EasyPak
                 // name and dropped from the result.
                 Uri diff = contentDir.MakeRelativeUri(outDir);                  // "Dir2/"
 
-                // The result uses '/' separators and may hold percent-escaped characters, since it
-                // is the URI text.
-                pakSettings.OutDir = diff.ToString();    // changed path separators
+                // The result uses '/' separators; escaped characters from the URI text are turned
+                // back into the plain folder name characters.
+                pakSettings.OutDir = Uri.UnescapeDataString(diff.ToString());    // changed path separators
                 if (pakSettings.OutDir.Length > 0 && pakSettings.OutDir[pakSettings.OutDir.Length - 1] == '/')
                     pakSettings.OutDir = pakSettings.OutDir.Substring(0, pakSettings.OutDir.Length - 1);     // strip last /
             }
