@@ -12,7 +12,7 @@ namespace GameWork.Animation
 	{
 		/// <summary>
 		/// For each bone in the target model, the index into the animation's bone palette that represents this model bone
-		/// The INVALID_BONE_INDEX(0) value in this palette indicates that this model's bone is not driven by this animation
+		/// The -1 value in this palette indicates that this model's bone is not driven by this animation
 		/// </summary>
 		int[] ModelBoneIndices;
 
@@ -77,9 +77,8 @@ namespace GameWork.Animation
 			// Clear it all
 			for (int i = 0; i < ModelBoneIndices.Length; ++i)
 			{
-				// Unmatched animation bones keep index 0, so they drive model bone 0 rather than
-				// being skipped.
-				ModelBoneIndices[i] = 0;
+				// Unmatched animation bones keep index -1, so they are skipped when applied.
+				ModelBoneIndices[i] = -1;
 			}
 
 			// Parse each bone in the animation, and find a matching model bone
@@ -114,7 +113,7 @@ namespace GameWork.Animation
 				// If we couldn't find a bone name match, log a failure
 				if (boneForwardIndex == ModelBones.Length)
 				{
-					// Logged only; the missing bone keeps index 0 and the remaining bones are
+					// Logged only; the missing bone keeps index -1 and the remaining bones are
 					// still mapped.
 					Logger.LogFailure("Could not find matching bone in model for bone '" + curBoneName + "' in animation " + animation.Filename);
 				}
@@ -173,7 +172,7 @@ namespace GameWork.Animation
 
 					// Copy bind pose each frame for this bone - a little gross but works
 					// We can be a bit faster if we reorder loop, but this is cleaner to read and frankly isn't run every frame... right?
-					BoneTransform bindPose = CachedSkinData.RelativeBindPoseQuaternions[modelBoneIndex];
+					BoneTransform bindPose = CachedSkinData.RelativeBindPoseQuaternions[Math.Max(modelBoneIndex, 0)];
 					for (int f = 0; f < animation.FrameCount; ++f)
 					{
 						int curFrameBoneIndex = f * numBones + i;
@@ -260,6 +259,10 @@ namespace GameWork.Animation
 			{
 				// input animation frame bone index -> model bone index
 				int modelBoneIndex = ModelBoneIndices[curBone];
+				if (modelBoneIndex < 0)
+				{
+					continue;
+				}
 
 				// Apply lerped animation
 				Quaternion modLerped = Quaternion.Slerp(animationTransforms[f0StartIndex + curBone].Rotation, animationTransforms[f1StartIndex + curBone].Rotation, frameLerp);
