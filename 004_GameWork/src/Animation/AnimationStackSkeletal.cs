@@ -24,7 +24,9 @@ namespace GameWork.Animation
         {
             var skinnedModel = (GameWork.Graphics.SkinnedModelControlProxy)target;
 
-            // BoneBuffer holds 60 bones, so a skeleton with more bones overflows it.
+            // BoneBuffer starts at 60 bones and grows to fit a skeleton with more bones.
+            if (BoneBuffer.Length < skinnedModel.SkinData.RelativeBindPoseQuaternions.Length)
+                BoneBuffer = new GameWork.Graphics.BoneTransform[skinnedModel.SkinData.RelativeBindPoseQuaternions.Length];
             Array.Copy( skinnedModel.SkinData.RelativeBindPoseQuaternions, BoneBuffer, skinnedModel.SkinData.RelativeBindPoseQuaternions.Length );
             UpdateLayers( skinnedModel, animations, deltaTime );
             Matrix[] transforms = skinnedModel.RelativeBoneTransforms;
