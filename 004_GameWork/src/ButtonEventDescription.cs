@@ -157,7 +157,7 @@ namespace Input
             switch( req.PressType )
             {
                 case EButtonPressType.Depressed:        ret = buttonState.bDepressed && analogValue >= req.AnalogThreshold && AreDurationRequirementsMet( buttonState.LastPressTime, currentTime, req.MinDuration, req.MaxDuration ); break;
-                case EButtonPressType.NotDepressed:     ret = !buttonState.bDepressed && AreDurationRequirementsMet( buttonState.LastPressTime, currentTime, req.MinDuration, req.MaxDuration ); break;
+                case EButtonPressType.NotDepressed:     ret = !buttonState.bDepressed && AreDurationRequirementsMet( buttonState.LastReleaseTime, currentTime, req.MinDuration, req.MaxDuration ); break;
                 case EButtonPressType.Pressed:          ret = buttonState.bPressedThisFrame && analogValue >= req.AnalogThreshold; break;
                 case EButtonPressType.Released:         ret = buttonState.bReleasedThisFrame; break;
                 case EButtonPressType.Tapped:           ret = buttonState.bTappedThisFrame; break;
