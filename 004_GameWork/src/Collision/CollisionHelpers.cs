@@ -599,9 +599,9 @@ namespace GameWork.Collision
 
 		public static Vector3[] MergeAdjacentColinearEdges( Vector3[] edgeVertices, int numVertices, bool bClosed )
 		{
-			// Sized from the array length, not numVertices, so it can hold every input vertex;
+			// Sized from numVertices, so it can hold every input vertex;
 			// only the first edgeIndex entries are copied out at the end.
-			Vector3[] validEdgeVertices = new Vector3[ edgeVertices.Length ];
+			Vector3[] validEdgeVertices = new Vector3[ numVertices ];
 
 			if( numVertices < 3 )
 			{
@@ -1044,7 +1044,7 @@ namespace GameWork.Collision
 
 						// For example d1 = -1 and d2 = 3 give t = 0.25, one quarter of the way
 						// from v0 to v1.
-						float t = -d1 / ( d2 - d1 );
+						float t = ( d2 == d1 ) ? 0.0f : -d1 / ( d2 - d1 );
 						// save v0 --> v1 line - dot results
 						nearestPoint = v0 + ( v1 - v0 ) * t;
 					}
