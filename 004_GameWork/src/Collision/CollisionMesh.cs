@@ -1184,9 +1184,10 @@ namespace GameWork.Collision
         {
             PointsBSPTree = new DynamicArray<PointBSPNode>();
             // Push all the verts into the points BSP tree
-            DynamicArray<Vector3> points = new DynamicArray<Vector3>(Points.Length);
-            // The point tree takes Points.Length entries, not NumPoints.
-            points.Add(Points);
+            DynamicArray<Vector3> points = new DynamicArray<Vector3>(NumPoints);
+            // The point tree takes NumPoints entries, not Points.Length.
+            for (int i = 0; i < NumPoints; i++)
+                points.Add(Points[i]);
 
             PushThroughPointsBSPTree(-1, points);
         }
@@ -1578,9 +1579,11 @@ namespace GameWork.Collision
             // This path tests every edge against every volume inside the bounds and does not use
             // the BSP trees.
             int volumeIndex = -1;
+            Matrix localSpaceTransform = Matrix.Multiply(Transform, other.InvTransform);
+            Vector3 relativeVelocity = Vector3.TransformNormal(velocity, other.InvTransform);
             ConvexCollisionResult result = 
-                CollisionHelpers.CollideEdgesWithVolumes(collisionBounds_selfSpace, Points, NumPoints, ref Transform, 
-                velocity, other.CollisionVolumes, out volumeIndex);
+                CollisionHelpers.CollideEdgesWithVolumes(collisionBounds_selfSpace, Points, NumPoints, ref localSpaceTransform, 
+                relativeVelocity, other.CollisionVolumes, out volumeIndex);
 
             // Resolve the volume index to a volume index in the coming in mesh (this is ridiculous, we should just
             // be using the exact same code path for this as we currently do with BSP culling stuff)
