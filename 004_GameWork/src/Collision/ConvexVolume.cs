@@ -107,9 +107,9 @@ namespace GameWork.Collision
             {
                 // Plane equation Ax + By + Cz + D = 0 may produce negative distance values
                 float dotPlane = Planes[i].plane.DotCoordinate(point);
-                // Only positive distances are taken. If no plane gives a positive value,
-                // float.MaxValue is returned.
-                if (dotPlane > 0.0f && dotPlane < minDepth)
+                // The smallest distance over all planes is taken, so a violated plane gives a
+                // negative value. With no planes, float.MaxValue is returned.
+                if (dotPlane < minDepth)
                 {
                     minDepth = dotPlane;
                 }
