@@ -153,7 +153,8 @@ namespace GameWork
 			// Trimming first makes Data's length equal Count, so spare slots are not copied; this
 			// reallocates the backing array.
 			this.Trim();
-			this.Data.CopyTo(array, index);
+			if ( this.data != null )
+				this.Data.CopyTo(array, index);
 		}
 		
 		
@@ -246,7 +247,7 @@ namespace GameWork
 		{
 			int endIndex = index + num;
 			int toAssign = index;
-			int toSelect = count-num;
+			int toSelect = count-Math.Min(num,count-endIndex);
 			// Fills the gap with items from the tail: count 10, index 2, num 3 moves items 7, 8
 			// and 9 into slots 2, 3 and 4.
 			for ( int i=Math.Min(num,count-endIndex); i>0; --i )
