@@ -142,10 +142,9 @@ namespace GameWork
             }
 
             // Normal File Access
-            FileMode fileMode = bWrite ? FileMode.OpenOrCreate : FileMode.Open;
+            FileMode fileMode = bWrite ? FileMode.Create : FileMode.Open;
             FileAccess fileAccess = bWrite ? FileAccess.Write : FileAccess.Read;
-            // OpenOrCreate does not truncate, so writing a shorter file leaves the old tail in
-            // place.
+            // Create truncates an existing file, so writing a shorter file leaves no old tail.
             return File.Open(filepath, fileMode, fileAccess);
         }
 
