@@ -884,8 +884,8 @@ namespace GameWork.GameLoop
                 return;
             }
 
-            // With fewer than two entries in RemoteClients, nothing is sent.
-            if (RemoteClients.Count < 2)
+            // With no entries in RemoteClients, nothing is sent.
+            if (RemoteClients.Count < 1)
             {
                 return;
             }
@@ -909,8 +909,8 @@ namespace GameWork.GameLoop
 
         private void DetermineOutgoingDataPriority(out int MaxDesiredOutgoingBytesPerInterval, out int MaxDesiredOutgoingBytesPerReceivingClient, out int numRemoteClients, out float MaxPriorityThisInterval)
         {
-            // With the defaults this is 10240 * 30 = 307200.
-            MaxDesiredOutgoingBytesPerInterval = (int)(MaxDesiredOutgoingBytesPerSecond * OutgoingPacketTimeInterval);
+            // With the defaults this is 10240 * 30 / 1000 = 307.
+            MaxDesiredOutgoingBytesPerInterval = (int)(MaxDesiredOutgoingBytesPerSecond * OutgoingPacketTimeInterval / 1000);
 
             float saturationRatio = (float)NumOutgoingBytesLastTransmission / (float)(MaxDesiredOutgoingBytesPerInterval);
             float mostSaturatedClientRatio = 0;
