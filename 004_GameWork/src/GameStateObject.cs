@@ -226,7 +226,8 @@ namespace GameWork
             result.FieldType = ConvertFieldType(rfi.FieldType);
 			if (EFieldType.Array == result.FieldType)
 			{
-				result.ArrayElementType = ConvertFieldType(rfi.FieldType.GetElementType());
+				System.Type elementType = rfi.FieldType.GetElementType();
+				result.ArrayElementType = (elementType != null) ? ConvertFieldType(elementType) : EFieldType.Object;
 			}
 			else
 			{
@@ -575,7 +576,7 @@ namespace GameWork
                 // net index with gaps.
                 if (!nfi.bDeprecated)
                 {
-                    System.Reflection.FieldInfo rfi = t.GetField(nfi.FieldName);
+                    System.Reflection.FieldInfo rfi = t.GetField(nfi.FieldName, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                     nfd.UpdatedFields[i] = GenerateFieldNetData(rfi, nfi);
                 }
             }
@@ -602,7 +603,7 @@ namespace GameWork
                 NetFieldInfo nfi = nets[i];
                 if (!nfi.bDeprecated)
                 {
-                    System.Reflection.FieldInfo rfi = t.GetField(nfi.FieldName);
+                    System.Reflection.FieldInfo rfi = t.GetField(nfi.FieldName, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                     object pointVal = rfi.GetValue(this);
                     // FlattenedFrame.UpdatedFields is indexed by net index, so it must have one
                     // slot per entry in nets, in the same order. This method only reads it.
@@ -630,7 +631,7 @@ namespace GameWork
                 if (fieldWasChanged[i])
                 {
                     NetFieldInfo nfi = nets[i];
-                    System.Reflection.FieldInfo rfi = t.GetField(nfi.FieldName);
+                    System.Reflection.FieldInfo rfi = t.GetField(nfi.FieldName, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                     nfd.UpdatedFields[f] = GenerateFieldNetData(rfi, nfi);
                     f++;
                 }
@@ -696,7 +697,7 @@ namespace GameWork
                 NetFieldInfo nfi = nets[i];
                 if (!nfi.bDeprecated)
                 {
-                    System.Reflection.FieldInfo rfi = t.GetField(nfi.FieldName);
+                    System.Reflection.FieldInfo rfi = t.GetField(nfi.FieldName, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                     object pointVal = rfi.GetValue(this);
                     object lastVal = fields[i].TransmittedData.Data;
 
@@ -719,7 +720,7 @@ namespace GameWork
                     if (fieldWasChanged[i])
                     {
                         NetFieldInfo nfi = nets[i];
-                        System.Reflection.FieldInfo rfi = t.GetField(nfi.FieldName);
+                        System.Reflection.FieldInfo rfi = t.GetField(nfi.FieldName, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                         nfd.UpdatedFields[f] = GenerateFieldNetData(rfi, nfi);
                         f++;
                     }
