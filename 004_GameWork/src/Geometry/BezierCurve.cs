@@ -105,6 +105,11 @@ namespace GameWork.Geometry
                     // inserting a new one.
                     float endFraction = ( prevIndex + 1 == lastSubdividedCorner ) ? ( this.StartFraction == 0.5f ? -1f : this.EndFraction / this.StartFraction ) : this.EndFraction;
                     this.SubdivideAdjacentEdges( prevIndex, this.StartFraction, endFraction );
+                    if ( endFraction > 0 )
+                    {
+                        for ( int j = i + 1; j < this.SharpCorners.Count; j++ )
+                            this.SharpCorners[ j ] = this.SharpCorners[ j ] + 1;
+                    }
                     lastSubdividedCorner = prevIndex;
                 }
 
