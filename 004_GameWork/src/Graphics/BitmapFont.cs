@@ -166,11 +166,17 @@ namespace GameWork.Graphics
                 {   //  For the first non-whitespace character, initialize the point selection to our minimums. This is perpendicular to the computations when
                     //  we don't initialize it, which selects the minimums/maximums of those values.
                     Min_AlongAdvanceDir = Vector2.Dot( curPosition, advanceDir );
-                    // The glyph's top edge is projected onto the line direction. Max/Min are used
-                    // as written, so the word's vertical extent comes only from its first glyph.
+                    Max_AlongLineDir = float.MinValue;
+                    Min_AlongLineDir = float.MaxValue;
+                    bWordStarted = true;
+                }
+
+                if ( !bIsWhiteSpace )
+                {
+                    // The glyph's top edge is projected onto the line direction. Every glyph of the
+                    // word contributes to its vertical extent.
                     Max_AlongLineDir = Math.Max( Max_AlongLineDir, Vector2.Dot( pos, lineAdvanceDir ) );		//	The projection onto the linedir is equivalent to the relative offsets
                     Min_AlongLineDir = Math.Min( Min_AlongLineDir, Vector2.Dot( pos + lineAdvanceDir * ( desc.Height * scale ), lineAdvanceDir ) );
-                    bWordStarted = true;
                 }
 
                 // The box ends at the whitespace glyph's pen position, before its advance, so
@@ -228,6 +234,7 @@ namespace GameWork.Graphics
             // Premultiplies RGB by alpha for premultiplied-alpha blending. For example, alpha 128
             // scales each channel by about 0.5.
             color *= A / 255f;
+            color.A = A;
 
             if ( length <= 0 )
                 length = text.Length - startIndex;
@@ -261,6 +268,7 @@ namespace GameWork.Graphics
             Vector2 curPosition = topLeft;
             byte A = color.A;
             color *= A / 255f;
+            color.A = A;
 
             if ( length <= 0 )
                 length = text.Length - startIndex;
