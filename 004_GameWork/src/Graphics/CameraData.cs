@@ -360,10 +360,11 @@ namespace GameWork.Graphics
             float newCamDistance = -layerDistance;    
 
             float camDistance = Math.Abs(viewMatrix.Translation.Z);
-            // Scale grows with the layer's distance from Z=0 relative to the camera distance. The
+            // Scale grows as the layer moves from Z=0 toward the camera and shrinks as it moves away,
+            // relative to the camera distance. The
             // camera distance is floored at 1 to avoid dividing by zero. For example, a camera at
-            // Z=10 and a layer 5 away give (5+10)/10 = 1.5.
-            float fScale = (Math.Abs(newCamDistance) + camDistance) / MathHelper.Max(camDistance, 1.0f);
+            // Z=10 and a layer 5 toward it give (5+10)/10 = 1.5.
+            float fScale = (camDistance - newCamDistance) / MathHelper.Max(camDistance, 1.0f);
 
             if (0.0f == fScale)  // shouldn't ever be exactly 0, but if it is then just set it to 1 to avoid NaNs
             {
