@@ -44,7 +44,7 @@ namespace GameWork.Graphics
                     // Looked up before taking the write lock: GetFont's read lock would wait on it forever.
                     BitmapFont fallbackFont = GetFont("Amaranth");
                     AccessController.BeginWrite(null);
-                    if (FontList.Count > 0)
+                    if (_DefaultFont == null && FontList.Count > 0)
                     {
                         _DefaultFont = FontList[0].Font;
                     }
