@@ -71,8 +71,8 @@ namespace GameWork.Graphics
             SingletonAccessController.FinishWrite(tempPtr);
         }
         /// <summary>
-        /// Creates the renderer on first call. Later calls only swap the device, and Settings keeps
-        /// the device it was built with.
+        /// Creates the renderer on first call. Later calls swap the device and rebuild Settings
+        /// around the new device.
         /// </summary>
         public static void SetDevice(GraphicsDevice device)
         {
@@ -84,6 +84,7 @@ namespace GameWork.Graphics
             }
 
             renderer.RenderingDevice = device;
+            renderer.Settings = new RenderSettings(device);
         }
 
         // 
