@@ -506,9 +506,9 @@ namespace GameWork.Graphics
                 DrawFullscreenEffect(effect, null, settings.Device);
 
                 // Wraps within the used rows, so later batches reuse the oldest rows. A
-                // ParticleCount smaller than StateTexWidth makes MaxRowsPerTexture zero, and this
-                // modulo then throws.
-                NextSpawnRow = (NextSpawnRow + BatchRows) % MaxRowsPerTexture;
+                // ParticleCount smaller than StateTexWidth makes MaxRowsPerTexture zero, and the
+                // row then stays at 0.
+                NextSpawnRow = MaxRowsPerTexture > 0 ? (NextSpawnRow + BatchRows) % MaxRowsPerTexture : 0;
             }
         }
         protected virtual void SetPerBatchSpawnParameters(Effect effect, ref SpawnBatch batch)
@@ -648,9 +648,9 @@ namespace GameWork.Graphics
             
             if (!bCPUSimulation)
             {
-                // This is the opposite choice to SetSimulationEffectParameters. After the flip in
+                // This is the same choice as SetSimulationEffectParameters. After the flip in
                 // Simulate, it selects the target the last simulation wrote.
-                drawingEffect.Parameters[StateTextureParamName].SetValue(bStatePingPong ? BindingsA[0].RenderTarget :BindingsB[0].RenderTarget);
+                drawingEffect.Parameters[StateTextureParamName].SetValue(bStatePingPong ? BindingsB[0].RenderTarget :BindingsA[0].RenderTarget);
             }
         }
         #endregion
