@@ -96,6 +96,11 @@ namespace GameWork.Graphics
 				break;
 			}
 
+			if( primCount <= 0 )
+			{
+				return;
+			}
+
 			// Verts.Data may be longer than Count; only primCount primitives are read from its
 			// start.
 			settings.Device.DrawUserPrimitives<PointListVertex>( drawType, Verts.Data, 0, primCount );
