@@ -37,7 +37,7 @@ namespace GameWork.Graphics
 
         public void AddPoint(Vector3 point, Color color, float size)
         {
-            this.Points.Add(new PointListVertex(point, color, DefaultPointSize));
+            this.Points.Add(new PointListVertex(point, color, size));
             // Clearing the vertex count makes it differ from the expected count, so the next
             // Propagate rebuilds every vertex.
             this.Verts.Count = 0;
@@ -119,6 +119,7 @@ namespace GameWork.Graphics
                 v.Color = DefaultColor;
                 Points[i] = v;
             }
+            RefreshVerts();
         }
 
         public void SetPointSize(float pointSize)
