@@ -15,9 +15,9 @@ namespace GameWork.Graphics
     public abstract class RenderControlProxy : ThreadedControlProxy
     {
         /// <summary>
-        /// Adding per-thread sets to the list takes the write lock. Appending entries within a
-        /// thread's own set only takes the read lock, because each thread writes only to its own
-        /// slot.
+        /// Adding per-thread sets to the list takes the write lock. Appending entries to a set
+        /// also takes the write lock, because the render thread empties the sets under the read
+        /// lock and a finalizer may append to another thread's slot.
         /// </summary>
         private static MultiReadSingleWriteController ArrayAccessController = new MultiReadSingleWriteController(false);
         protected class ProxyAddDeleteSet
@@ -130,11 +130,11 @@ namespace GameWork.Graphics
                 ArrayAccessController.FinishWrite(this);
             }
                             
-            ArrayAccessController.BeginRead();
+            ArrayAccessController.BeginWrite(this);
             // The Scene is captured in the entry at queue time, so a later SetScene does not
             // change where this addition goes.
             AddDeleteSets[OwningThreadID].ProxiesToAdd.Add(new ProxyAddDeleteSet.Entry(this, Scene));
-            ArrayAccessController.FinishRead();
+            ArrayAccessController.FinishWrite(this);
         }
         /// <summary>
         /// Proxies that were never destroyed explicitly still queue their removal when they are
@@ -151,13 +151,13 @@ namespace GameWork.Graphics
         public virtual void Destroy()
         {
             // In unit tests, all our operations are single-theaded, so it's very easy to do. Don't defer anything.
-            if(!EngineGlobalSettings.bUnitTesting)
+            if(!EngineGlobalSettings.bUnitTesting && Scene != null)
             {
-                ArrayAccessController.BeginRead();
+                ArrayAccessController.BeginWrite(this);
                 // This assumes CreateRenderThreadObject has already made the slot for
                 // OwningThreadID.
                 AddDeleteSets[OwningThreadID].ProxiesToDelete.Add(new ProxyAddDeleteSet.Entry(this, Scene));
-                ArrayAccessController.FinishRead();
+                ArrayAccessController.FinishWrite(this);
             }
             bDestroyed = true;
         }
