@@ -85,7 +85,7 @@ namespace GameWork.Graphics
             CameraIDBits = 0XFFFFFFFF;
             SupportedRenderPasses = RenderCamera.ERenderPass.Default;
             // Sort order is left as it was, so SortKey keeps its current low bits.
-            Layer = DefaultLayer + 1;
+            Layer = DefaultLayer;
         }
     }
 }
