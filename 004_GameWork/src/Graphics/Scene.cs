@@ -176,7 +176,7 @@ namespace GameWork.Graphics
 
         #region reset helpers
         /// <summary>
-        /// Filled on device loss with one entry per render camera and read back on restore by the
+        /// Filled on device loss with one entry per camera proxy and read back on restore by the
         /// same index.
         /// </summary>
         public DynamicArray<bool> CamerasEnabledBeforeReset = new DynamicArray<bool>(10);
@@ -567,6 +567,7 @@ namespace GameWork.Graphics
         /// </summary>
         protected void PropagateCameras()
         {
+            CameraProxiesMutex.WaitOne();
             for (int i = 0; i < CameraProxies.Count; ++i)
             {
                 CameraControlProxy proxy = CameraProxies[i];
@@ -588,6 +589,7 @@ namespace GameWork.Graphics
             // Deletion runs after creation, so a camera added and removed in one frame is created
             // and then destroyed.
             ProcessCameraDeletion();
+            CameraProxiesMutex.ReleaseMutex();
         }
 
         /// <summary>
@@ -1056,16 +1058,17 @@ namespace GameWork.Graphics
         /// <param name="args"></param>
         public void OnGraphicsDeviceLost(object sender, EventArgs args)
         {
-            // The enabled state is saved per render camera index, which assumes the proxies and
-            // render cameras line up one to one.
+            // The enabled state is saved per camera proxy index.
             CamerasEnabledBeforeReset.Count = 0;
+
+            for (int i = 0; i < CameraProxies.Count; ++i)
+            {
+                CamerasEnabledBeforeReset.Add(CameraProxies[i].bEnabled);
+                CameraProxies[i].bEnabled = false;
+            }
 
             for (int i = 0; i < RenderCameras.Count; ++i)
             {
-                // Proxies are indexed with the render camera count, so CameraProxies must hold at
-                // least that many.
-                CamerasEnabledBeforeReset.Add(CameraProxies[i].bEnabled);
-                CameraProxies[i].bEnabled = false;
                 RenderCameras[i].bEnabled = false;
             }
 
@@ -1084,7 +1087,7 @@ namespace GameWork.Graphics
         {
             // Only proxy flags are restored; the render cameras pick them up at the next
             // propagation.
-            for (int i = 0; i < RenderCameras.Count; ++i)
+            for (int i = 0; i < CameraProxies.Count && i < CamerasEnabledBeforeReset.Count; ++i)
             {
                 CameraProxies[i].bEnabled = CamerasEnabledBeforeReset[i];
             }
