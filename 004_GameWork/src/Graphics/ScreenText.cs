@@ -233,10 +233,9 @@ namespace GameWork.Graphics
 
                 if (!cam.Data.bOrthoProjection && cam.Data.bApplyLayerParallax)
                 {
-                    // ParallaxStrength is applied here and again inside the
-                    // ComputeLayerAdjustedTransform argument, so the layer distance ends up
-                    // multiplied by its square.
-                    float distanceFromCamera = settings.Scene.GetLayerDistances()[layer] * settings.Camera.Data.ParallaxStrength;
+                    // ParallaxStrength is applied once, inside the
+                    // ComputeLayerAdjustedTransform argument.
+                    float distanceFromCamera = settings.Scene.GetLayerDistances()[layer];
                     Matrix layerMatrix = RenderObject.ComputeLayerAdjustedTransform(settings.Scene, cam.Data.ViewMatrix, distanceFromCamera * cam.Data.ParallaxStrength);
 
                     v3 = Vector3.Transform(v3, layerMatrix);
