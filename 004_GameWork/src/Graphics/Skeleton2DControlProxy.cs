@@ -74,7 +74,9 @@ namespace GameWork.Graphics
             {
                 // The struct copy shares the Material reference, so the lines below replace it
                 // with the render side's own Material copy.
+                Material renderMaterial = skel.Bones[i].SpriteMaterial;
                 skel.Bones[i] = Bones[i];
+                skel.Bones[i].SpriteMaterial = renderMaterial;
                 if (null == Bones[i].SpriteMaterial)
                 {
                     skel.Bones[i].SpriteMaterial = null;
