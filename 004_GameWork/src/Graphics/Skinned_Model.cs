@@ -374,6 +374,7 @@ namespace GameWork.Graphics
             if ( effect is SkinnedEffect )
             {
                 SkinnedEffect se = (SkinnedEffect)effect;
+                se.World = Transform;
                 se.View = settings.GameViewMatrix;
                 se.Projection = settings.GameProjectionMatrix;
 
