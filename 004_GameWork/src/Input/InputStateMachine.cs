@@ -73,12 +73,19 @@ namespace GameWork.Input
             // The mutex serializes loads so two threads asking for the same uncached name do not
             // both call Hashtable.Add, which would throw on the duplicate key.
             ArchetypesMutex.WaitOne();
-            InputStateMachineArchetype archetype = (InputStateMachineArchetype)ArchetypesHash[archetypeName];
-            if (archetype == null)
+            InputStateMachineArchetype archetype;
+            try
             {
-                archetype = LoadArchetype(archetypeName);
+                archetype = (InputStateMachineArchetype)ArchetypesHash[archetypeName];
+                if (archetype == null)
+                {
+                    archetype = LoadArchetype(archetypeName);
+                }
             }
-            ArchetypesMutex.ReleaseMutex();
+            finally
+            {
+                ArchetypesMutex.ReleaseMutex();
+            }
             return archetype;
         }
         /** Actually loads from disk. */
