@@ -270,10 +270,11 @@ namespace GameWork.Input
 
             // get keystate from the container. The input wrapper will be set up to NOT process when focus is lost
             // but we check for this here anyways if
-            KeyboardState KeyState;
-            if (bAllowKeyboardAndMouseInput && bProcessKeyboardInput)
+            KeyboardState KeyState = new KeyboardState();
+            if (bAllowKeyboardAndMouseInput)
             {
-                KeyState = keyStateContainer.KeyState;
+                if (bProcessKeyboardInput)
+                    KeyState = keyStateContainer.KeyState;
                 // Keys.None is skipped; each key maps to the slot KeyboardButtonMin plus its Keys
                 // value.
                 for (Keys i = Keys.None + 1; i <= Keys.OemClear; i++ )
@@ -306,9 +307,10 @@ namespace GameWork.Input
             MouseState mouseState = new MouseState(); // set default mouse state to blank because the input can be dashed / tossed out from the window
             // When mouse input is skipped, mouseState stays at its default, so the position and
             // wheel below read as zero.
-            if (bAllowKeyboardAndMouseInput && bProcessMouseInput)
+            if (bAllowKeyboardAndMouseInput)
             {
-                mouseState = Mouse.GetState();
+                if (bProcessMouseInput)
+                    mouseState = Mouse.GetState();
                 UpdateBinaryInput(mouseState.LeftButton == ButtonState.Pressed, EInputButton.MouseLeft);
                 UpdateBinaryInput(mouseState.RightButton == ButtonState.Pressed, EInputButton.MouseRight);
                 UpdateBinaryInput(mouseState.MiddleButton == ButtonState.Pressed, EInputButton.MouseMiddle);
@@ -381,9 +383,10 @@ namespace GameWork.Input
                 int wheelDelta = mouseState.ScrollWheelValue - LastMouseScrollWheelValue;
                 UpdateAnalogInput(bProcessMouseInput ? Math.Max(wheelDelta, 0) : 0, EInputButton.MouseWheelUp);
                 UpdateAnalogInput(bProcessMouseInput ? Math.Max(-wheelDelta, 0) : 0, EInputButton.MouseWheelDown);
-                // The stored wheel value always advances, even when mouse input is skipped and the
-                // reported amounts are zero.
-                LastMouseScrollWheelValue = mouseState.ScrollWheelValue;
+                // The stored wheel value only advances when mouse input is processed, so skipped
+                // frames do not reset it.
+                if (bProcessMouseInput)
+                    LastMouseScrollWheelValue = mouseState.ScrollWheelValue;
             }
 
 			// -----------------------------------
