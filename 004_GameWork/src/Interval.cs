@@ -145,8 +145,8 @@ namespace GameWork
         public static Interval operator -(Interval a, Interval b)
         {
             Interval c;
-            c.Min = a.Min - b.Min;
-            c.Max = a.Max - b.Max;
+            c.Min = a.Min - b.Max;
+            c.Max = a.Max - b.Min;
             return c;
         }
         /// <summary>
