@@ -3,6 +3,7 @@ using System.Threading;
 using System.Net.Sockets;
 using System.IO;
 using System.Collections.Generic;
+using System.Text;
 
 namespace GameWork
 {
@@ -22,6 +23,7 @@ namespace GameWork
         private TcpClient Client;
         private StreamReader ReadStream;
         private StreamWriter WriteStream;
+        private List<byte> LineBytes = new List<byte> ();
 
         private float LastSendTime = 0.0f;
         private float ElapsedTime = 0.0f;
@@ -135,14 +137,26 @@ namespace GameWork
         private void ReadMessage ()
         {
 
-            // Reads one line per Update even if more are buffered; ReadLine can block until a full
-            // line arrives.
-            String line = ReadStream.ReadLine ();
-
-            if (line != null)
+            // Reads one line per Update, byte by byte from the socket, so the bytes of later lines
+            // stay in the socket and Available still counts them; a partial line is kept for the
+            // next Update.
+            NetworkStream stream = Client.GetStream ();
+            while (Client.Available > 0)
             {
+                int b = stream.ReadByte ();
+                if (b < 0)
+                    return;
+                if (b != '\n')
+                {
+                    LineBytes.Add ((byte)b);
+                    continue;
+                }
+
+                String line = Encoding.UTF8.GetString (LineBytes.ToArray ()).TrimEnd ('\r');
+                LineBytes.Clear ();
                 if (MsgProc != null)
                     MsgProc (line);
+                return;
             }
         }
 
