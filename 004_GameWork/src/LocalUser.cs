@@ -67,6 +67,7 @@ public sealed class LocalUser
         LocalUser oldUsr = Users[(int)userIndex];
         if (null != oldUsr)
         {
+            ThreadingController.FinishWrite(this);
             throw new Exception("Trying to create a LocalPlayer multiple times. Tsk tsk.");
         }
         // The receiver list is created under the write lock together with publishing the user, so
@@ -180,7 +181,11 @@ public sealed class LocalUser
             return user;
         }
 
-        return new LocalUser(gamer);
+        LocalUser newUser = new LocalUser(gamer);
+        ThreadingController.BeginWrite(newUser);
+        newUser.bActive = true;
+        ThreadingController.FinishWrite(newUser);
+        return newUser;
     }
 
     /**
