@@ -369,12 +369,12 @@ namespace GameWork
 
 		public static float ConstrainChange(float current, float target, float currentSpeed, float maxSpeed, float maxAcceleration, float deltaTime)
 		{
-			// Constrain the move to be at most maxSpeed in magnitude.
+			// Constrain the move to be at most maxSpeed * deltaTime in magnitude.
 			float moveDist = target - current;
-			// Keeps the sign of the requested move but caps its size at maxSpeed, so a target 5
-			// away with maxSpeed 2 gives a move of 2; a zero difference gives zero because
-			// Math.Sign(0) is 0.
-			moveDist = Math.Min(Math.Abs(moveDist), maxSpeed) * Math.Sign(moveDist);
+			// Keeps the sign of the requested move but caps its size at maxSpeed * deltaTime, so a
+			// target 5 away with maxSpeed 2 and deltaTime 1 gives a move of 2; a zero difference
+			// gives zero because Math.Sign(0) is 0.
+			moveDist = Math.Min(Math.Abs(moveDist), maxSpeed * deltaTime) * Math.Sign(moveDist);
 
 			// Constrain the acceleration given the current speed by checking how much
 			// the speed would have changed if you moved now.
