@@ -250,7 +250,10 @@ namespace GameWork.Performance
             y += yincr;
 
             //draw vsync alternator
-            curPoly = DrawVSyncGroups(timeEnd, curPoly, timeStart, maxX);
+            curPoly = DrawVSyncGroups(timeEnd, curPoly, timeEnd - (timeEnd - timeStart) / (maxX - minX), maxX);
+
+            for (int i = curPoly; i < Visual.Polygons.Count; ++i)
+                Visual.Polygons[i].ClearVertices();
 
         }
 
