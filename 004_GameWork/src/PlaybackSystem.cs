@@ -444,7 +444,7 @@ namespace GameWork
                 writeTarget.IndexWithinFile = matchCount++;
                 writeTarget.ProgramName = programName;
                 writeTarget.ProgramVersion = programVersion;
-                writeTarget.Arena = datapoint.GetString( "Level" );
+                writeTarget.Arena = datapoint.HasKey( "Level" ) ? datapoint.GetString( "Level" ) : null;
                 CurrentMatchIndex = Matches.Count - 1;
             }
 
@@ -462,9 +462,9 @@ namespace GameWork
 
         private void ParseFrameTimes( DynamicArray<string> tokens )
         {
-            // Tokens 0 to 2 are time, event name and frame count. Each later token is
-            // "frame:duration", and only the duration is kept.
-            int numFrames = int.Parse( tokens[3], CultureInfo.InvariantCulture );
+            // Tokens 0 to 3 are time, event name, int value and frame count (written as the float
+            // value, e.g. "120.0"). Each later token is "frame:duration", and only the duration is kept.
+            int numFrames = (int)float.Parse( tokens[3], CultureInfo.InvariantCulture );
 
             for( int i = 4; i < tokens.Count; i++ )
             {
