@@ -31,9 +31,12 @@ namespace GameWork.Search
         public static int BinarySearchExact(T[] searchArray, TypeComparer<T, SearchType> comp, SearchType ValToFind
             , int arrayLength)
         {
-            // An arrayLength of 0 makes highValue -1; the loop is skipped and index 0 is still
-            // read after it.
+            // An arrayLength of 0 makes highValue -1; there is nothing to read, so -1 is returned.
             int lowValue = 0, highValue = arrayLength - 1;
+            if (0 == arrayLength)
+            {
+                return -1;
+            }
             int midpoint;
             int compareResult;
             // The loop exits while lowValue <= highValue in the normal case, so the single
@@ -86,6 +89,10 @@ namespace GameWork.Search
             , int arrayLength)
         {
             int lowValue = 0, highValue = arrayLength - 1;
+            if (0 == arrayLength)
+            {
+                return -1;
+            }
             // we want node = | + _ | and if _ is odd then it adds 1
             int midpoint = (lowValue + highValue) / 2 + (lowValue + highValue) % 2; // we do this so that it will never be 0, the very last instance it will be 1 if there's only 2 elements
             int compareResult;
@@ -135,6 +142,10 @@ namespace GameWork.Search
             , int arrayLength)
         {
             int lowValue = 0, highValue = arrayLength - 1;
+            if (0 == arrayLength)
+            {
+                return arrayLength;
+            }
             // This rounds the midpoint down, the mirror of BinarySearchLessThan, so highValue =
             // midpoint always shrinks the range.
             int midpoint = (lowValue + highValue) / 2;
