@@ -197,7 +197,7 @@ namespace GameWork.Serialization
         private static GameAsset PullAssetFromDatabase(AssetReferenceBase assetRef)
         {
             string assetPath = assetRef.GetAssetPath();
-            if (assetPath == "$ip")
+            if (assetPath == "$ip" || string.IsNullOrEmpty(assetPath))
             {
                 return assetRef.Reference;
             }
