@@ -486,7 +486,7 @@ namespace GameWork.Serialization
                 return null;
             }
             
-            Type elementType = arrayType.GetElementType();
+            Type elementType = arrayType.GetElementType() ?? typeof(object);
             if      (null == arrayList)
             {
                 // A list is created only when none was passed in. An existing list is reused and
@@ -626,10 +626,6 @@ namespace GameWork.Serialization
             else if (bSerializeReferences)
             {
                 // serialize object references.
-                for (int i = 0; i < arrayList.Count; i++)
-                {
-                    arrayList[i] = Serialize(arrayList[i], bSerializeReferences);
-                }
                 for (int i = 0; i < arrayList.Count; i++)
                 {
                     object val      = arrayList[i];
