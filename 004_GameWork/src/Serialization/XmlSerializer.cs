@@ -237,6 +237,7 @@ namespace GameWork.Serialization
 			DynamicArray<MemberInfo> serializingMembers = new DynamicArray<MemberInfo>(fields.Length + properties.Length);
 			serializingMembers.Add(fields);
 			serializingMembers.Add(properties);
+			HashSet<MemberInfo> readArrayMembers = new HashSet<MemberInfo>();
 			// Members are nested tags, so the nested reads must not read their own opening tags
 			// again.
 			bDontReadWriteTags.Push(true);
@@ -301,8 +302,9 @@ namespace GameWork.Serialization
 							object itemObj = null;
 							if (itemType.IsArray)
 							{
-								// created here to know the type of elements in the array
-								itemObj = DataSerializer.GetMemberValue(mmm, obj);
+								// created here to know the type of elements in the array; elements already read
+								// for this member are kept, the member's prior value is not
+								itemObj = readArrayMembers.Add((MemberInfo)mmm) ? null : DataSerializer.GetMemberValue(mmm, obj);
 
 								if (itemObj == null)
 								{
@@ -720,7 +722,7 @@ namespace GameWork.Serialization
 				int index = 0;
 				string valName = enumVal.ToString();
 				// If no member name matches, for example a combination of flags, index reaches
-				// fields.Length and the indexing below throws.
+				// fields.Length and the value's own text is written instead.
 				for (index = 0; index < fields.Length; ++index)
 				{
 					if (valName == fields[index].Name)
@@ -728,7 +730,7 @@ namespace GameWork.Serialization
 						break;
 					}
 				}
-				string name = fields[index].Name;
+				string name = index < fields.Length ? fields[index].Name : valName;
 				Writer.WriteString(name);
 				if (!bDontReadWriteTags.Peek())
 				{
