@@ -81,7 +81,7 @@ namespace GameWork.Sort
 			{
 				while ( left < right )
 				{
-					if ( 1 == comp.Compare( sortArray[left], pivotVal ) )		// Left num > middle num
+					if ( -1 != comp.Compare( sortArray[left], pivotVal ) )		// Left num >= middle num
 						break;
 					else
 						left++;
@@ -89,7 +89,7 @@ namespace GameWork.Sort
 
 				while ( left < right )
 				{
-					if ( -1 != comp.Compare( sortArray[right], pivotVal ) && left < right )
+					if ( 1 == comp.Compare( sortArray[right], pivotVal ) && left < right )
 						right--;
 					else
 						break;
@@ -101,6 +101,7 @@ namespace GameWork.Sort
 					sortArray[left] = sortArray[right];
 					sortArray[right] = tempVar;
 					left++;
+					right--;
 				}
 			}
 
@@ -189,7 +190,7 @@ namespace GameWork.Sort
 			{
 				while ( left < right )
 				{
-					if ( 1 == comp.Compare( ref sortArray[left], ref pivotVal ) )		// Left num > middle num
+					if ( -1 != comp.Compare( ref sortArray[left], ref pivotVal ) )		// Left num >= middle num
 						break;
 					else
 						left++;
@@ -197,7 +198,7 @@ namespace GameWork.Sort
 
 				while ( left < right )
 				{
-					if ( -1 != comp.Compare( ref sortArray[right], ref pivotVal ) && left < right )
+					if ( 1 == comp.Compare( ref sortArray[right], ref pivotVal ) && left < right )
 						right--;
 					else
 						break;
@@ -209,6 +210,7 @@ namespace GameWork.Sort
 					sortArray[left] = sortArray[right];
 					sortArray[right] = tempVar;
 					left++;
+					right--;
 				}
 			}
 
