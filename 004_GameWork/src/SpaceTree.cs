@@ -83,7 +83,7 @@ namespace GameWork
         {
             Vector3 midPoint = 0.5f * (node.Bounds.Min + node.Bounds.Max);
             // Objects whose bounds contain the midpoint straddle every child, so they stay in this
-            // node; only midpoint-free objects descend.
+            // node; only objects that fit inside a single child descend.
             if ( bounds.Contains (midPoint) == ContainmentType.Disjoint)
             {
                 if (node.Children == null)
@@ -97,8 +97,11 @@ namespace GameWork
                     // Bit 0 is set for X, bit 1 for Y, bit 2 for Z when the object lies above the
                     // midpoint on that axis; e.g. above in X and Z gives 1 + 4 = 5.
                     int index = GetContainingChildIndex (node, ref midPoint, ref bounds);
-                    AddToTree (node.Children[index], obj, ref bounds);
-                    return;
+                    if (node.Children[index].Bounds.Contains (bounds) == ContainmentType.Contains)
+                    {
+                        AddToTree (node.Children[index], obj, ref bounds);
+                        return;
+                    }
                 }
             }
 
@@ -131,16 +134,21 @@ namespace GameWork
             Vector3 min = node.Bounds.Min;
             Vector3 max = node.Bounds.Max;
             Vector3 mid = 0.5f * (node.Bounds.Min + node.Bounds.Max);
+            Vector3 top = mid;
+            if (Dimensions < 3)
+                top.Z = max.Z;
+            if (Dimensions < 2)
+                top.Y = max.Y;
             node.Children = new Node[ChildCount];
 
-            node.Children[0] = new Node (new BoundingBox (min, mid));
-            // In fewer than 3 dimensions the unused axes still get halved, but queries on them
-            // follow the same halves consistently.
-            node.Children[1] = new Node (new BoundingBox (new Vector3(mid.X,min.Y,min.Z), new Vector3(max.X, mid.Y, mid.Z)));
+            node.Children[0] = new Node (new BoundingBox (min, top));
+            // In fewer than 3 dimensions the unused axes are not halved; children span their full
+            // extent.
+            node.Children[1] = new Node (new BoundingBox (new Vector3(mid.X,min.Y,min.Z), new Vector3(max.X, top.Y, top.Z)));
             if (Dimensions > 1)
             {
-                node.Children[2] = new Node (new BoundingBox (new Vector3 (min.X, mid.Y, min.Z), new Vector3 ( mid.X, max.Y, mid.Z )));
-                node.Children[3] = new Node (new BoundingBox (new Vector3 (mid.X, mid.Y, min.Z), new Vector3 (max.X, max.Y, mid.Z)));
+                node.Children[2] = new Node (new BoundingBox (new Vector3 (min.X, mid.Y, min.Z), new Vector3 ( mid.X, max.Y, top.Z )));
+                node.Children[3] = new Node (new BoundingBox (new Vector3 (mid.X, mid.Y, min.Z), new Vector3 (max.X, max.Y, top.Z)));
                 if ( Dimensions > 2 )
                 {
                     node.Children[4] = new Node (new BoundingBox (new Vector3 (min.X, min.Y, mid.Z), new Vector3 (mid.X, mid.Y, max.Z)));
