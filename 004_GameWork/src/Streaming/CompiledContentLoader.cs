@@ -162,7 +162,7 @@ namespace GameWork.Streaming
 				Uri textureUri = new Uri(textureFilename);
 
 				textureUri = baseUri.MakeRelativeUri(textureUri);
-				textureFilename = textureUri.ToString();
+				textureFilename = Uri.UnescapeDataString(textureUri.ToString());
 			}
 
 		    // Removes every "Data/" segment anywhere in the path, not only a leading one.
