@@ -202,7 +202,7 @@ public class DiskReadThread
 
 
             // Call the callback, after we've gotten out of a mutex
-            if(FileData != null)
+            if(fulfillment.bProcessed)
             {
                 if (request.OnFinished != null)
                 {
