@@ -120,7 +120,7 @@ namespace GameWork
 			}
 
 			if (bZeroInDecimalPlace && decimalPlaces > 0)
-				numDigits++;
+				numDigits = numDecimalPlaces + 1;
 
 			for (int i = numDigits; i > 0; i--)
 			{
