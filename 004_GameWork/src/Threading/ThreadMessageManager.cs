@@ -215,14 +215,15 @@ namespace GameWork.Threading
 					{
 						bRetry = false;
 
-						// A directed message put back into a full receiver's sender queue goes to
-						// the end of that queue, so ordering is not kept.
+						// A directed message for a full receiver stays at the head of its sender
+						// queue until a later pass, so ordering is kept.
 						while( sender.Q.HasItems )
 						{
-							ThreadMessage msg = sender.Q.Dequeue();
+							ThreadMessage msg = sender.Q.PeekItem();
 							if( -1 == msg.Destination )
 							{
 								// broadcast the message
+								sender.Q.Dequeue();
 								for( int j = 0; j < ReceiverQueues.Count; j++ )
 								{
 									ThreadMessageQueue receiver = ReceiverQueues[j];
@@ -245,6 +246,7 @@ namespace GameWork.Threading
 								{
 									if( !receiver.Q.IsFull )
 									{
+										sender.Q.Dequeue();
 										receiver.Q.Enqueue( msg );
 										// After a successful delivery the sender is drained again,
 										// picking up messages written during the pass.
@@ -252,9 +254,13 @@ namespace GameWork.Threading
 									}
 									else
 									{
-										// put the item back in the sender queue
-										sender.Q.Enqueue( msg );
+										// leave the item at the head of the sender queue until the receiver has room
+										break;
 									}
+								}
+								else
+								{
+									sender.Q.Dequeue();
 								}
 							}
 						}
