@@ -225,6 +225,8 @@ public class TypeHelpers
         }
 
         // Attempt with game code assembly
+        if (null != GameCodeAssembly)
+        {
         theType = GameCodeAssembly.GetType(name);
         if (null != theType)
         {
@@ -253,6 +255,7 @@ public class TypeHelpers
         if (null != theType)
         {
             return theType;
+        }
         }
 
         #endregion //(try the game assemblies)
@@ -368,6 +371,8 @@ public class TypeHelpers
         {
             return theType;
         }
+        if (null != ProcAssembly)
+        {
 
 
         // Via Assembly 
@@ -441,6 +446,7 @@ public class TypeHelpers
         {
             return theType;
         }
+        }
 
         #endregion
 
@@ -448,7 +454,7 @@ public class TypeHelpers
         #region Try with supplied game namespace.
 
         // try with supplied GameAssembly namespace
-        if (ProcNamespace != null)
+        if (ProcNamespace != null && null != ProcAssembly)
         {
             theType = ProcAssembly.GetType(name);
             if (null != theType)
