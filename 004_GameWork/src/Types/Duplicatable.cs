@@ -167,7 +167,7 @@ namespace GameWork.Types
 			}
 			else
 			{
-				bCopyElement = true;
+				bCopyElement = bDeepCopy;
 			}
 
 			Type t = source.GetType();
