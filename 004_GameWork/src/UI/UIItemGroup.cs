@@ -294,9 +294,9 @@ namespace GameWork.UI
                     break;
 
                 case EImageAlignment.TopCenter:
-                    // Subtracting -0.5 moves the start down by half the height, so Location ends
-                    // up at the top edge of the list.
-                    startingPoint = Location - new Vector2(0.0f, -0.5f) * totalSize;
+                    // Subtracting 0.5 moves the start up by half the height, mirroring
+                    // BottomCenter.
+                    startingPoint = Location - new Vector2(0.0f, 0.5f) * totalSize;
                     break;
 
                 case EImageAlignment.BottomCenter:
