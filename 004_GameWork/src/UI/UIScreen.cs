@@ -1158,7 +1158,7 @@ namespace GameWork.UI
                 {
                     // The boxed type must match the field type for SetValue to succeed, which
                     // matters when this is a uint field.
-                    option.Field.SetValue(option.SourceTargetObject, ((UIIntegerValueSelectButton)(option.Button)).CurrentValue);
+                    option.Field.SetValue(option.SourceTargetObject, Convert.ChangeType(((UIIntegerValueSelectButton)(option.Button)).CurrentValue, fieldType));
                 }
                 else if (fieldType.Equals(typeof(System.Single)))
                 {
