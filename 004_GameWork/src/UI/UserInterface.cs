@@ -949,10 +949,10 @@ namespace GameWork.UI
 			for (int i = VisibleScreens.Count - 1; i >= 0; i--)
 			{
 				UIScreen screenData = VisibleScreens[i];
-				// From the top down, each screen is shown unless a screen directly above it hides
-				// others; a screen that does not hide restores visibility to the one below.
+				// From the top down, each screen is shown unless any screen above it hides
+				// others.
 				screenData.Visible = !bHideLowerScreens;
-				bHideLowerScreens = screenData.HidesOtherScreens;
+				bHideLowerScreens = bHideLowerScreens || screenData.HidesOtherScreens;
 			}
 		}
 
