@@ -153,7 +153,7 @@ namespace GameWork.Xml
 
         private int FindWhitespace( string text, int start )
         {
-            int first = text.IndexOf( ' ', start );
+            int first = text.IndexOfAny( new char[] { ' ', '\t', '\n', '\r', '>' }, start );
             if( first < 0 )
             {
                 first = text.IndexOf( '\t', start );
