@@ -63,6 +63,7 @@ namespace GameWork.ContentProcessors
 
             // Heuristic to determine if this content file was generated with Blender
             string ContentFilename = Path.GetFileName(input.Identity.SourceFilename);
+            bUseBlenderBaseTransform = false;
             // The check tests the full source path for ".blend", but the other names are tested
             // against the bare file name including its extension. A file named exactly "test5" is
             // excluded.
@@ -228,8 +229,8 @@ namespace GameWork.ContentProcessors
             // Reset on every Process call, because the same processor instance may build several
             // assets.
             BaseTransform = Matrix.Identity;
-            // bUseBlenderBaseTransform is never reset to false, so once one asset matches the
-            // heuristic, later assets on this instance also get the rotation.
+            // bUseBlenderBaseTransform is recomputed on every Process call, so only assets that
+            // match the heuristic get the rotation.
             if (bUseBlenderBaseTransform)
             {
                 // YZ About Z rotation 90  matrix
@@ -590,7 +591,7 @@ namespace GameWork.ContentProcessors
                 // Bake the local transform into the actual geometry.
                 Matrix nodeTransform = child.Transform * BaseTransform;
 
-                // child.Transform includes BaseTransform, and the whole subtree is transformed
+                // BaseTransform is identity below the top level, and the whole subtree is transformed
                 // here. Children of this node are then transformed again by the recursion below.
                 MeshHelper.TransformScene(child, nodeTransform);
 
@@ -598,7 +599,10 @@ namespace GameWork.ContentProcessors
                 child.Transform = Matrix.Identity;
 
                 // Recurse (depth-first).
+                Matrix savedBaseTransform = BaseTransform;
+                BaseTransform = Matrix.Identity;
                 FlattenTransforms(child, skeleton);
+                BaseTransform = savedBaseTransform;
             }
         }
     }
