@@ -764,7 +764,7 @@ namespace Inversion2D {
 			// visibility is refreshed each cycle.
 			NavPoint	navPoint		= navPoints[NavPointVisibilityUpdateIndex % navPoints.Count];
 			CollisionResult	result		= TraceLine( world, new Vector2( navPoint.Transform.Translation.X, navPoint.Transform.Translation.Y ) );
-			NavPointVisible[NavPointVisibilityUpdateIndex]	= null == result.ArenaResult.Block;
+			NavPointVisible[NavPointVisibilityUpdateIndex % navPoints.Count]	= null == result.ArenaResult.Block;
 
 			NavPointVisibilityUpdateIndex++;
 			NavPointVisibilityUpdateIndex	%= navPoints.Count;
