@@ -92,18 +92,18 @@ namespace Inversion2D
         {
             for (int i = 0; i < Actions.Count; i++)
             {
-                if (Actions.Data[0].bCompleted)
+                if (Actions.Data[i].bCompleted)
                 {
                     // A completed action leaves once the remaining PostDelay fits in this frame.
                     // Otherwise the delay is reduced and nothing behind it runs this frame.
-                    if (Actions.Data[0].PostDelay <= deltaTime)
+                    if (Actions.Data[i].PostDelay <= deltaTime)
                     {
                         Actions.Remove(i);
                         i--;
                     }
                     else
                     {
-                        Actions.Data[0].PostDelay -= deltaTime;
+                        Actions.Data[i].PostDelay -= deltaTime;
                         break;
                     }
                 }
@@ -113,10 +113,10 @@ namespace Inversion2D
                     // While PreDelay is still positive the action only counts down. It runs in the
                     // first frame after the countdown reaches zero or below, not in the frame that
                     // crosses zero.
-                    if (Actions.Data[0].PreDelay > 0.0f)
+                    if (Actions.Data[i].PreDelay > 0.0f)
                     {
-                        Actions.Data[0].PreDelay -= deltaTime;
-                        Response = Actions.Data[0].bGate ? ActionResponse.Stop : ActionResponse.Continue;
+                        Actions.Data[i].PreDelay -= deltaTime;
+                        Response = Actions.Data[i].bGate ? ActionResponse.Stop : ActionResponse.Continue;
                     }
                     else
                     {
@@ -128,9 +128,9 @@ namespace Inversion2D
                     // back so the next entry is not skipped.
                     if (ActionResponse.RemoveAndContinue == Response || ActionResponse.RemoveAndStop == Response)
                     {
-                        if (Actions.Data[0].PostDelay != 0.0f)
+                        if (Actions.Data[i].PostDelay != 0.0f)
                         {
-                            Actions.Data[0].bCompleted = true;
+                            Actions.Data[i].bCompleted = true;
                             break;
                         }
                         else
