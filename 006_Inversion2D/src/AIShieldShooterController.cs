@@ -150,11 +150,14 @@ namespace Inversion2D {
 
 			// Initialize important data
 			InitialLocation = Fighter.Location;
+			FacingSign = -1.0f;
 
 			// Create the shield if needed
 			if ( Shield == null ) {
 				// A shield kept from an earlier spawn is reused rather than rebuilt.
 				CreateShield();
+			} else {
+				SetShieldTransform();
 			}
 
 			// Set the initial aim direction
