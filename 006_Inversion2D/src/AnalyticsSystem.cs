@@ -593,7 +593,7 @@ namespace Inversion2D
 						int arenaFrameCount = 0;
 						dataBuilder.Clear();
 
-						while( ( true == FrameTimesQueue.HasItems ) && ( ( FrameTimesQueue.PeekItem().UploadGroup <= UploadProcessedCount ) && ( currentArena.Equals( FrameTimesQueue.PeekItem().Arena ) ) ) )
+						while( ( true == FrameTimesQueue.HasItems ) && ( ( FrameTimesQueue.PeekItem().UploadGroup <= UploadProcessedCount ) && ( string.Equals( currentArena, FrameTimesQueue.PeekItem().Arena ) ) ) )
 						{
 							FrameTimeDataPoint dataPoint = FrameTimesQueue.Dequeue();
 
