@@ -640,7 +640,7 @@ namespace Inversion2D
             public override void OnObjectAttached(ref Attachment a)
             {
                 base.OnObjectAttached(ref a);
-                if (bGravityChangesWithInteractions && a.Attached is Fighter)
+                if ((bGravityChangesWithInteractions || bRotationRateChangesWithInteractions) && a.Attached is Fighter)
                 {
                     // Auto activate from passive.
                     bActiveMovement = true;
@@ -2337,7 +2337,7 @@ namespace Inversion2D
                     minDist = distSquared;
                 }
             }
-            if (bAvoidSecondary)
+            if (bAvoidSecondary && result == null)
             {
                 return GetNearestSpawnPoint(location, world, fighter, false);
             }
