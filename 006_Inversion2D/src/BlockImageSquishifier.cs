@@ -84,6 +84,14 @@ namespace Inversion2D
                         // on.
                         if (cache.Block != fighter.CurrentRunningSurface)
                         {
+                            // A block nobody stands on eases back to its rest pose, once per frame.
+                            if (0 == fighterIndex && false == IsAnyFighterOnBlock(fighters, cache.Block))
+                            {
+                                for (int vertIdx = 0; vertIdx < cache.CurrentVertices.Length; ++vertIdx)
+                                {
+                                    cache.CurrentVertices[vertIdx] = Microsoft.Xna.Framework.Vector3.Lerp(cache.CurrentVertices[vertIdx], cache.OriginalVertices[vertIdx], deltaTime * IndentationSpeed);
+                                }
+                            }
                             continue;
                         }
 
@@ -152,6 +160,17 @@ namespace Inversion2D
                     blockMat.SetFloatParameter("Squishiness", cache.Block.Squishiness);
                 }
             }
+        }
+        private static bool IsAnyFighterOnBlock(GameWork.DynamicArray<Fighter> fighters, Arena.CollisionBlock block)
+        {
+            for (int i = 0; i != fighters.Count; ++i)
+            {
+                if (fighters[i].CurrentRunningSurface == block)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
         private static float ComputeSquishRadius(Fighter fighter)
         {
