@@ -284,7 +284,8 @@ namespace Inversion2D
 			
 			CharacterSelection rval = new CharacterSelection();
 			
-			// With slotDir of 1 or -1 and no slot allowed, this loop never ends.
+			// With slotDir of 1 or -1, each slot is tried at most once before giving up.
+			int slotsTried = 0;
 			for (; ; )
 			{
 				rval = FindAvailableCharacterInSlot_Internal(predicate, slot, alternateIndex, altDir);
@@ -295,6 +296,11 @@ namespace Inversion2D
 
 				//If we're changing slots, the alternate index becomes irrelevant
 				alternateIndex = 0;
+
+				if (++slotsTried >= PlayableCharacters.Count)
+				{
+					break;
+				}
 
 				if (1 == slotDir)
 				{
