@@ -181,7 +181,7 @@ namespace Inversion2D {
 			DynamicArray<ArenaLayerDesc> layers = world.TheArena.Layers.Layers;
 
 			// Dot product against vector (1, 0) cancels out.
-			float relativeVelocity = velocity.X / layers[(int)lastSpawnedCloud.Layer].Distance;
+			float relativeVelocity = velocity.X / Math.Max(layers[(int)lastSpawnedCloud.Layer].Distance, 1f);
 			// Time is distance over apparent speed. For example, a gap of 5 units at speed 2 on a
 			// layer at distance 4 gives 5 / 0.5 = 10 seconds. A zero X velocity gives infinity.
 			float returnValue = Math.Abs(this.AvgDistanceBetweenClouds / relativeVelocity);
