@@ -553,6 +553,9 @@ namespace Inversion2D
 
         private void TryAddTextComment(string text, Color color, Vector2 location, float duration)
         {
+            if (!bTextEnabled)
+                return;
+
             TextCommentaryState textToAdd;
 
             textToAdd.Color         =  color;
