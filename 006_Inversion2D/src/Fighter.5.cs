@@ -689,7 +689,7 @@ namespace Inversion2D
             // crossovers
             Vector3 normal = new Vector3(diff.Y, -diff.X, 0);
             normal.Normalize();
-            Plane RunningPlane = new Plane(normal, Vector3.Dot(normal, corner1));
+            Plane RunningPlane = new Plane(normal, -Vector3.Dot(normal, corner1));
             return RunningPlane;
         }
 
