@@ -635,7 +635,7 @@ namespace Inversion2D
             if ( meleeAttackDir.Y > 0.75f)
             {
                 return new Vector2(0.0f, 1.0f);
-            } else if ((meleeAttackDir.Y < -0.75f) && (EGroundInteractionState.Airbourne != groundState))
+            } else if ((meleeAttackDir.Y < -0.75f) && (EGroundInteractionState.Airbourne == groundState))
             {
                 return new Vector2(0.0f, -1.0f);
             } else
