@@ -139,9 +139,9 @@ namespace Inversion2D
                 return false;
             }
 
-            if (other.StartingScissorsCount > StartingScissorsCount
-                || other.MaxScissorsCount > MaxScissorsCount
-                || other.StartingGrenadeCount > StartingGrenadeCount)
+            if (AmmoRank(other.StartingScissorsCount) > AmmoRank(StartingScissorsCount)
+                || AmmoRank(other.MaxScissorsCount) > AmmoRank(MaxScissorsCount)
+                || AmmoRank(other.StartingGrenadeCount) > AmmoRank(StartingGrenadeCount))
             {
                 return false;
             }
@@ -154,6 +154,11 @@ namespace Inversion2D
             }
 
             return true;
+        }
+
+        private static int AmmoRank(EWeaponAmmoCount count)
+        {
+            return count == EWeaponAmmoCount.Infinite ? int.MaxValue : (int)count;
         }
     };
 
