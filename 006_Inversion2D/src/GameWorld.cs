@@ -141,8 +141,12 @@ namespace Inversion2D
             }
             else
             {
-                // A new batcher is made on every non-null set, and the previous batcher is not
-                // destroyed in this branch.
+                // A new batcher is made on every non-null set, and the previous batcher is
+                // destroyed first.
+                if (null != _GeometryBatcher)
+                {
+                    _GeometryBatcher.Destroy();
+                }
                 _GeometryBatcher = new GameWork.Graphics.GeometryBatcher2DControlProxy(arena.GetScene());
             }
 
@@ -285,8 +289,7 @@ namespace Inversion2D
                     Arena.CollisionBlock block = obj.TouchingBlocks_ThisFrame[blockIdx];
                     if (null != block.Actions)
                     {
-                        // The stimulus is sent once per action entry, not once per block, so a
-                        // block with N actions gets N calls.
+                        // The stimulus is sent once per block, on the first action entry.
                         for (int aIdx = 0; aIdx < block.Actions.Length; ++aIdx)
                         {
                             ScriptableAction action = block.Actions[aIdx];
@@ -296,6 +299,7 @@ namespace Inversion2D
                                 stimEvent = EActionStimulusEvent.ContinueTouch;
                             }
                             block.ProcessStimulus(this, stimEvent, stimSource, obj);
+                            break;
                         }
                     }
                 }
@@ -304,14 +308,18 @@ namespace Inversion2D
             for (int blockIdx = 0; blockIdx < obj.TouchingBlocks_LastFrame.Count; ++blockIdx)
             {
                 Arena.CollisionBlock block = obj.TouchingBlocks_LastFrame[blockIdx];
-                // This pass sends ContinueTouch again for blocks still touched. Such blocks get
-                // continue events from both loops.
+                // For active objects, blocks still touched already got ContinueTouch above, so
+                // this pass skips them.
                 if (null != block.Actions)
                 {
                     EActionStimulusEvent stimEvent = EActionStimulusEvent.ContinueTouch;
                     if (-1 == GameWork.Types.ArrayHelpers.FindUniqueReference(obj.TouchingBlocks_ThisFrame, block))
                     {
                         stimEvent = EActionStimulusEvent.EndTouch;
+                    }
+                    else if (true == obj.IsActive())
+                    {
+                        continue;
                     }
                     block.ProcessStimulus(this, stimEvent, stimSource, obj);
                 }
