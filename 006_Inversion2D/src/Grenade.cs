@@ -78,8 +78,8 @@ namespace Inversion2D
         {
             Fighter fighter = other as Fighter;
             // Self hits, and with friendly fire off teammate hits, are handled as catches. If
-            // other is not a fighter but matches a null owner, fighter is null here.
-            if (fighter == self.Owner || (null != fighter && 0 == GameGlobalSettings.GameOptions.FriendlyFire && fighter.GetTeam() == self.Owner.GetTeam()))
+            // other is not a fighter, fighter is null here and no catch happens.
+            if ((null != fighter && fighter == self.Owner) || (null != fighter && 0 == GameGlobalSettings.GameOptions.FriendlyFire && fighter.GetTeam() == self.Owner.GetTeam()))
             {
                 // A grenade is caught only after it has left its thrower's collision and 0.1 s has
                 // passed since the last collision; this keeps the thrower from catching it on
