@@ -118,8 +118,8 @@ namespace Inversion2D
                 MeleeWeapons.Add( weap );
             }
             weap.SetOwner( owner );
-            // Always equips index 0, not the index just found or added.
-            SetEquippedMeleeWeaponIndex( owner, 0 );
+            // Equips the index just found or added.
+            SetEquippedMeleeWeaponIndex( owner, weapIndex );
         }
 
         public ShootingWeapon GetShootingWeapon(string name)
