@@ -455,6 +455,7 @@ namespace Inversion2D
                 int livesLeft = TeamLivesLeft[i];
                 if (livesLeft > maxLivesFound)
                 {
+                    nextMaxLivesFound = maxLivesFound;
                     maxLivesFound = livesLeft;
                 }
                 else if (livesLeft <= maxLivesFound && livesLeft > nextMaxLivesFound)
