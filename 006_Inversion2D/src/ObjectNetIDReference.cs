@@ -49,6 +49,11 @@ namespace Inversion2D
 
 		public override bool Equals(object obj)
 		{
+			if (obj is ObjectNetIDReference)
+			{
+				return NetID == ((ObjectNetIDReference)obj).NetID;
+			}
+
 			return Object == obj;
 		}
 
