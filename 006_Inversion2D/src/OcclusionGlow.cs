@@ -316,7 +316,7 @@ namespace Inversion2D
             // at 0.5 so the polygon stays at full glow instead of running on.
             AnimationProgress = GlowAnim(null, GlowPoly.GetScene());
 
-            GlowPoly.Transform = Matrix.CreateRotationX(GlowTimer) * Transform;
+            GlowPoly.Transform = Matrix.CreateScale(new Vector3(Size, 1.0f)) * Transform;
             // A glow colour with zero alpha hides the polygon. A hidden polygon also counts as
             // finished in CanDeactivate.
             GlowPoly.bVisible = (GlowColor.A > 0);
