@@ -525,7 +525,6 @@ namespace Inversion2D.Physics
 							planes1.Count = 0;
 							CollisionUtils.OverlapCheck_PenetrationBased( world.TheArena.Blocks, victim.CollisionMesh, CollisionQueryFlags.Arena | checkLayers, victim,
 							victim.CollisionMesh.CollisionGroup, planes1 );
-							i++;
 						}
 
 						// Try to back out if there's *any* overlaps... we found a less intrusive option to fix the overlaps.
