@@ -24,8 +24,10 @@ namespace Inversion2D.Physics
             GameWork.Performance.PerformanceWarningTimer perfTimer = new GameWork.Performance.PerformanceWarningTimer("Arena.IntersectLine", 0.001f);
             CollisionResult collisionResult = new CollisionResult(collisionWorld);
             collisionResult.SetDefaults();
-            // The direction is unnormalised, so ray times in [0, 1] fall on the segment.
-            Ray ray = new Ray( line.Start, line.End - line.Start );
+            // The direction is normalised, so ray times in [0, segmentLength] fall on the segment.
+            Vector3 segment = line.End - line.Start;
+            float segmentLength = segment.Length();
+            Ray ray = new Ray( line.Start, segmentLength > 0.0f ? segment / segmentLength : segment );
             int count = 0;
             for (int i = 0; i < testObjects.Count; ++i)
             {
@@ -35,7 +37,7 @@ namespace Inversion2D.Physics
                     Nullable<float> sphereIntersectTime = testObj.CollisionMesh.WorldSpaceBoundingSphere.Intersects(ray);
                     // The bounding sphere is a cheap rejection before the full mesh test; a start
                     // inside the sphere can give a time of 0.
-                    if (sphereIntersectTime != null && sphereIntersectTime >= 0 && sphereIntersectTime <= 1.0f)
+                    if (sphereIntersectTime != null && sphereIntersectTime >= 0 && sphereIntersectTime <= segmentLength)
                     {
                         count++;
                         var meshResult = testObj.IntersectLine(line);
