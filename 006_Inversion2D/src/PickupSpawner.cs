@@ -57,6 +57,10 @@ namespace Inversion2D
                 // Spawning here starts the countdown from the first computed interval.
                 SpawnPickup( world );
             }
+            else
+            {
+                ComputeNextSpawnDelay();
+            }
         }
 
         public void EntityUpdate(GameWorld world, float deltaTime)
@@ -67,8 +71,8 @@ namespace Inversion2D
                 return;
             }
             
-            // With no immediate spawn, the delay starts at zero, so the first update spawns
-            // anyway.
+            // With no immediate spawn, the first delay is computed at begin, so the first
+            // spawn waits for it.
             if( NextSpawnDelay <= 0.0f )
             {
                 SpawnPickup( world );
