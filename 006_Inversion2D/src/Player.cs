@@ -78,10 +78,10 @@ namespace Inversion2D
                 }
 
                 {
-                    if (value == null) 
+                    if (value == null || !value.IsLocal) 
                     {
-                        // Only a null gamer clears User. A new remote gamer leaves the previous
-                        // local User in place, and its receivers are added back below.
+                        // A null or remote gamer clears User, so no local input reaches this
+                        // player.
                         User = null;
                     }
                     else if (value.IsLocal)
@@ -89,7 +89,6 @@ namespace Inversion2D
                         LocalNetworkGamer local = (LocalNetworkGamer)value;
                         User = LocalUser.GetUser(local.SignedInGamer);
                     }
-                    // else it's a remote gamer, don't need to do anything
 
                     // Send remote events to the new owning gamer's input receivers
                     if (null != User)
