@@ -217,10 +217,10 @@ namespace Inversion2D
             }
             else if (e.Name.Equals("MoveLeft"))
             {
-                e.Name = "AimLeft_LowPrio";
-                HandleEvent(e);
                 Vector3 dir = e.Parameters.X * Camera.Data.ViewMatrix.Left;
                 e.Parameters = new Vector2(dir.X, dir.Y);
+                e.Name = "AimLeft_LowPrio";
+                HandleEvent(e);
                 e.Name = "MultiButtonMove";
             }
 
@@ -741,6 +741,10 @@ namespace Inversion2D
 
             // A new proxy is made for each fighter, in that fighter's scene. It stays hidden until
             // a spawn shows it.
+            if (null != PlayerIndicator)
+            {
+                PlayerIndicator.Destroy();
+            }
             PlayerIndicator = new ScreenTextControlProxy(Fighter.Scene);
             PlayerIndicator.bUIcoordinates = false;
             PlayerIndicator.Color = Fighter.CharacterDef.Asset.Visuals.Asset.Color;
