@@ -225,11 +225,12 @@ public class ScriptableObject : GameStateObject
         }
 
         /// <summary>
-        /// This does not clear GuidString, so a string cached earlier can differ from the new Guid.
+        /// This also clears GuidString, so GetGuidString builds it again from the new Guid.
         /// </summary>
         public void CreateGuid()
         {
             this.Guid = TypeHelpers.CreateGuid();
+            this.GuidString = null;
         }
 
         #endregion// GUID
@@ -898,7 +899,7 @@ public class ScriptableObject : GameStateObject
                 for(int i = Attachments.Count - 1; i >= 0; --i)
                 {
                     bool bFound = false;
-                    for(int j = 0; j < attachments.Count; ++j)
+                    for(int j = 0; attachments != null && j < attachments.Count; ++j)
                     {
                         if(attachments[j].Attached.GetGuid() == Attachments[i].Attached.GetGuid())
                         {
