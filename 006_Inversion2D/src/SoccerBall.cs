@@ -564,7 +564,7 @@ namespace Inversion2D
                     }
 
                     // make sure we're always adding speed in the desired direction
-                    speed.X = Math.Max(Math.Abs(speed.X), Vector3.Dot(fighter.Transform.Right, self.Velocity) * Math.Sign(speed.X)) * Math.Sign(speed.X);
+                    speed.X = Math.Max(Math.Abs(speed.X), Vector3.Dot(fighter.Transform.Right, self.Velocity) * fighter.FacingDir * Math.Sign(speed.X)) * Math.Sign(speed.X);
                     // Never slows the ball on an axis: if it already moves faster in the kick's
                     // sign, that speed is kept; a zero component stays zero.
                     speed.Y = Math.Max(Math.Abs(speed.Y), Vector3.Dot(fighter.Transform.Up, self.Velocity) * Math.Sign(speed.Y)) * Math.Sign(speed.Y);
