@@ -37,6 +37,7 @@ namespace Inversion2D
             Sprite = world.TheArena.GetSprite(SpriteGuid);
             // Saves the arena sprite's size as the base that SetTransform reapplies.
             Size = Sprite.Size;
+            ActivateSprite();
         }
 
         protected override void OnBeginDeactivation(GameWorld world)
