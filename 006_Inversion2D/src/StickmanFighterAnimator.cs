@@ -864,7 +864,12 @@ namespace Inversion2D
             float animSpeed = UseDefaultAnimationValue;
             if (animEntry != null)
             {
-                animTime = animEntry.StartingTime;
+                // A looping clip already playing in this slot keeps its time, so blending it every
+                // frame does not rewind it.
+                if (!animEntry.IsLooped || weight <= 0.0f || name != AnimStack.Layers[layerSlotIndex].Nodes.Data[animSlotIndex].AnimationName)
+                {
+                    animTime = animEntry.StartingTime;
+                }
                 animSpeed = animEntry.Speed;
             }
             BlendAnimation(layerSlotIndex, animSlotIndex, name, animTime, animSpeed, weight, targetWeight, weightBlendDuration);
