@@ -128,6 +128,8 @@ namespace Inversion2D
         {
             TotalLength = 0.0f;
             TotalAngleSpan = 0.0f;
+            RemovedLength = 0.0f;
+            RemovedAngleSpan = 0.0f;
             ControlPoints.Count = 0;
             Visual.Polygons[0].ClearVertices();
         }
@@ -403,6 +405,8 @@ namespace Inversion2D
             {
                 TotalLength = 0.0f;
                 TotalAngleSpan = 0.0f;
+                RemovedLength = 0.0f;
+                RemovedAngleSpan = 0.0f;
             }
 
             TrailControlPoint newPoint = new TrailControlPoint();
@@ -437,11 +441,11 @@ namespace Inversion2D
             float fractionalDistance = TextureTileFactor;
             if(Template.TexCoordMethod == TrailTemplate.ETexCoordMethod.LinearDistance)
             {
-                fractionalDistance *= TotalLength;
+                fractionalDistance *= TotalLength + RemovedLength;
             }
             else
             {
-                fractionalDistance *= TotalAngleSpan;
+                fractionalDistance *= TotalAngleSpan + RemovedAngleSpan;
             }
 
             RenderPolygon polygon = Visual.Polygons[0];
@@ -470,6 +474,8 @@ namespace Inversion2D
 
             bool angularU = TrailTemplate.ETexCoordMethod.AngularDistance == Template.TexCoordMethod;
 
+            float oldLength = TotalLength;
+            float oldAngleSpan = TotalAngleSpan;
             TotalLength = 0.0f;
             TotalAngleSpan = 0.0f;
             for(int kk = 1; kk < ControlPoints.Count; kk++)
@@ -482,6 +488,8 @@ namespace Inversion2D
                     TotalAngleSpan += (float) Math.Acos(angle);
                 }
             }
+            RemovedLength += oldLength - TotalLength;
+            RemovedAngleSpan += oldAngleSpan - TotalAngleSpan;
 
             VerifyCounts();
         }
@@ -545,6 +553,9 @@ namespace Inversion2D
 
         private float TotalLength;
         private float TotalAngleSpan;
+        // Length and angle dropped with removed points, kept so texture coordinates stay continuous.
+        private float RemovedLength;
+        private float RemovedAngleSpan;
         private ScriptableObject LocalSpaceObject;
 
         private struct TrailControlPoint
