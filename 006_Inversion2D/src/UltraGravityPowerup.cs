@@ -42,6 +42,7 @@ namespace Inversion2D
         private DynamicArray<ObjectCollisionInfo> CollidedPlanes = new DynamicArray<ObjectCollisionInfo>(30);
         public float OriginalStillZoom;
         public float OriginalMovingZoom;
+        private bool bZoomSaved = false;
 
         public override void Activate(GameWorld world)
         {
@@ -82,6 +83,7 @@ namespace Inversion2D
                     // from it.
                     OriginalStillZoom = cb_iz.Parameters.StillCameraZoom;
                     OriginalMovingZoom = cb_iz.Parameters.MovingCameraZoom;
+                    bZoomSaved = true;
                 }
             }
         }
@@ -140,11 +142,15 @@ namespace Inversion2D
         {
             base.Update(world, deltaTime);
 
-            if (!IsPreCameraRotationPlayback())
+            if (!IsPreCameraRotationPlayback() && bZoomSaved)
             {
-                // Runs even when inactive so the zoom can ease back. It assumes fighter 0 has a
-                // player controller with a camera style.
-                AdjustCameraZoom(world.CollisionWorld.Fighters[0].Controller as PlayerFighterController, deltaTime);
+                // Runs even when inactive so the zoom can ease back. It only adjusts the owner's
+                // camera, once Activate has saved its zoom.
+                PlayerFighterController ownerPfc = Owner.Controller as PlayerFighterController;
+                if (null != ownerPfc)
+                {
+                    AdjustCameraZoom(ownerPfc, deltaTime);
+                }
             }
 
             if (!bActive)
@@ -172,7 +178,7 @@ namespace Inversion2D
                     // The dot is clamped to [-1, 1] so rounding cannot push Acos out of range and
                     // give NaN.
                     double angle = Math.Acos(MiscMath.Clamp(Vector2.Dot(oldGrav, Owner.GravityDirection), -1.0f, 1.0f));
-                    Vector3 cross = Vector3.Cross(new Vector3(oldGrav, 0.0f), new Vector3(f.GravityDirection, 0.0f));
+                    Vector3 cross = Vector3.Cross(new Vector3(Owner.GravityDirection, 0.0f), new Vector3(oldGrav, 0.0f));
                     if (cross.Z > 0)
                     {
                         angle = -angle;
