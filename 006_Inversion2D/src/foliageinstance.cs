@@ -276,7 +276,7 @@ namespace Inversion2D
 
         public void EntityUpdate(GameWorld world, float deltaTime)
         {
-            if (bRustling)
+            if (bRustling && null != Visual)
             {
                 UpdateRustle(deltaTime);
             }
