@@ -160,14 +160,14 @@ namespace Inversion2D
 
 			// If the second token is not a positive number, the tokens are swapped, so "bet 50
 			// player1" is accepted as well as "bet player1 50".
-			if (!float.TryParse(tokens[amountIndex], out amount) || amount <= 0.0f)
+			if (!float.TryParse(tokens[amountIndex], out amount) || !(amount > 0.0f))
 			{
 				// flip betting choice and wager
 				int tmp = winnerIndex;
 				winnerIndex = amountIndex;
 				amountIndex = tmp;
 
-				if (!float.TryParse(tokens[amountIndex], out amount) || amount <= 0.0f)
+				if (!float.TryParse(tokens[amountIndex], out amount) || !(amount > 0.0f))
 				{
 					BroadcastBetError(username, LocalizationDatabase.GetLocalizedString("BetFormatError") + ": " + details);
 					return;
@@ -614,7 +614,7 @@ namespace Inversion2D
 				{
 					int winner = bet.Value.Winner;
 					float wager = bet.Value.Wager;
-					bool bWon = winner >= 0 && winner < teams.Length && teams[winner] == winnerTeam;
+					bool bWon = bTeamGame ? winner == winnerTeam : (winner >= 0 && winner < teams.Length && teams[winner] == winnerTeam);
 					if (bWon)
 					{
 						wagerWinners += wager;
@@ -634,7 +634,7 @@ namespace Inversion2D
 					int winner = bet.Value.Winner;
 					float wager = bet.Value.Wager;
 
-					bool bWon = winner >= 0 && winner < teams.Length && teams[winner] == winnerTeam;
+					bool bWon = bTeamGame ? winner == winnerTeam : (winner >= 0 && winner < teams.Length && teams[winner] == winnerTeam);
 					if (bWon)
 					{
 						// Winners split the losers' total in proportion to their wagers. For
