@@ -1465,16 +1465,18 @@ namespace Inversion2D
                         break;
                     }
                 }
+                if (null == fighter)
+                    fighter = GameStateObject.GetObject(liveFighterNetID) as Fighter;
                 // The recorded location matching the spawn point within a distance of about 0.0005
                 // means it enqueues a normal spawn at that point. Otherwise the fighter is
                 // force-spawned at the recorded position and angle.
-                if (spn != null && Vector2.DistanceSquared(spn.Location, location) < 2.3841858e-07f)
+                if (null != fighter && spn != null && Vector2.DistanceSquared(spn.Location, location) < 2.3841858e-07f)
                 {
-                    // This dereferences fighter, which is null if the mapped NetID belongs to no
-                    // player's fighter.
+                    // A fighter that could not be resolved skips both branches and is spawned
+                    // as a new fighter below.
                     fighter.Controller.EnqueueSpawn(spn, true);
                 }
-                else
+                else if (null != fighter)
                 {
                     fighter.Controller.ForceSpawn(location, (float)Math.Atan2(right.Y, right.X));
                 }
@@ -1547,6 +1549,8 @@ namespace Inversion2D
                         break;
                     }
                 }
+                if (null == fighter)
+                    fighter = GameStateObject.GetObject(liveFighterNetID) as Fighter;
                 Vector2 spawnPointLocation = datapoint.GetVector2("SpawnpointLocation");
                 if(spn != null)
                 {
@@ -1556,7 +1560,8 @@ namespace Inversion2D
                     {
                         spn.SetLocation(spawnPointLocation);
                     }
-                    fighter.Controller.EnqueueSpawn(spn, true);
+                    if (null != fighter)
+                        fighter.Controller.EnqueueSpawn(spn, true);
                 }
             }
             if (fighter == null)
