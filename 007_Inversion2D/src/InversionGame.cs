@@ -245,7 +245,7 @@ namespace Inversion2D
 			int cropHeight = 1024;
 
 			//find crop rectangle, round upwards
-			int xMax = width - cropWidth / 2;
+			int xMax = (width - cropWidth) / 2;
 			int yMax = height - cropHeight;
 			int downscale = 4;
 			int downscaleAccumulate = downscale * downscale;
