@@ -275,8 +275,8 @@ namespace Inversion2D
         protected override void ApplyFighterDestructionEvent(GameCode code, FighterDestructionEvent ev)
         {
             Fighter fighter = GetPlaybackObject<Fighter>(ev.FighterNetID);
-            // This assumes the recorded ID still maps to a fighter. The lookup result is used
-            // without a null check.
+            // A recorded ID that no longer maps to a fighter has nothing to unmap.
+            if (fighter == null) { return; }
             UnmapNetID(ev.FighterNetID, fighter.NetID);
         }
 
@@ -417,7 +417,7 @@ namespace Inversion2D
                     {
                         bNeedsRecreation = true;
                     }
-                    else if( GetPlaybackNetID(ownerNetID) != projectile.Owner.NetID )
+                    else if( projectile.Owner != null && GetPlaybackNetID(ownerNetID) != projectile.Owner.NetID )
                     {
                         bNeedsRecreation = true;
                     }
@@ -698,8 +698,11 @@ namespace Inversion2D
             owner.AimOverrideAngle = 0f;
 
             // proj stays null for any other projectile type, and for a Shoot result that is not a
-            // Projectile, and the mapping dereferences it.
-            MapNetID(ev.ProjectileNetID, proj.NetID);
+            // Projectile, and then nothing is mapped.
+            if (proj != null)
+            {
+                MapNetID(ev.ProjectileNetID, proj.NetID);
+            }
         }
 
         protected override void ApplyBlockSpawnEvent(GameCode code, BlockSpawnEvent ev)
@@ -873,6 +876,10 @@ namespace Inversion2D
                 exit.EnableFunctionality(World);
                 // Maps the recorded ID to the exit if needed and marks it as living, so
                 // SynchronizeActiveObjects does not switch it straight off again.
+                KeepObjectAlive(ev.NetID, exit.NetID);
+            }
+            else if (ReplaySpeed >= 0f)
+            {
                 KeepObjectAlive(ev.NetID, exit.NetID);
             }
             else if (ReplaySpeed < 0f)
