@@ -421,20 +421,20 @@ namespace Inversion2D.UI
 
             public void SetInputEnable(bool bEnable)
             {
-                // This acts on Players[0], whatever the seat, and it passes the inverse of
-                // bEnable. Calling it with false enables that fighter's controller.
-                if (PlaygroundSim.Players.Count == 0)
+                // This acts on this seat's player and passes bEnable to that fighter's
+                // controller.
+                if (PlayerIndex >= PlaygroundSim.Players.Count)
                 {
                     return;
                 }
 
-                Player pPlayer = PlaygroundSim.Players[0];
+                Player pPlayer = PlaygroundSim.Players[PlayerIndex];
                 if (null == pPlayer)
                 {
                     return;
                 }
 
-                pPlayer.Fighter.Controller.SetEnabled(!bEnable);
+                pPlayer.Fighter.Controller.SetEnabled(bEnable);
             }
 
             public void Animate(bool bVisible, float deltaTime, double currentTime)
