@@ -413,6 +413,7 @@ namespace Inversion2D.UI
                 if (ContinueLabel != null)
                 {
                     ContinueLabel.SetVisibility(false);
+                    InitialTextShrink = ContinueLabel.TextShrink;
                 }
                 return;
             }
