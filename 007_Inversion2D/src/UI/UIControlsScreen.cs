@@ -216,6 +216,7 @@ namespace Inversion2D.UI
 					iUI.CustomControls = null;
 
 					StoreCopyOfKeyboardBindings();
+					ApplyBindingsToUIButtons();
 
 					InversionInputConfig inputConfig = (InversionInputConfig)EngineGlobalSettings.InputSettings;
 					// The on-screen value and the stored setting are both reset so that a later
@@ -656,7 +657,6 @@ namespace Inversion2D.UI
 					{
 						KeyboardUserBindings.Bindings[i].KeyBinding = key;
 						bControlsChanged = true;
-						break;
 					}
 
 					if ( button != KeyboardUserBindings.Bindings[i].ButtonBinding )
