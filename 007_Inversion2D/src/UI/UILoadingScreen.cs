@@ -36,8 +36,8 @@ namespace Inversion2D.UI
 
         public override void PreGainedFocus()
         {
-            // This calls the base PostGainedFocus, not PreGainedFocus.
-            base.PostGainedFocus();
+            // This calls the base PreGainedFocus.
+            base.PreGainedFocus();
             LibraryScene.BookPage.bRenderingToScreenDimensions = true;
 
             GenericMessage message = new GenericMessage( "RequestLoadStatus", null, EThreadID.UI, EThreadID.Simulation ); 
