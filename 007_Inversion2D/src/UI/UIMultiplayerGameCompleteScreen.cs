@@ -58,7 +58,7 @@ namespace Inversion2D.UI
         {
             // The round start is sent as a message to the simulation thread rather than done here,
             // then every screen is popped so gameplay is no longer covered by UI.
-            GenericMessage mssg = new GameWork.Threading.Messages.GenericMessage("startround", "", EThreadID.Simulation, EThreadID.Simulation, false);
+            GenericMessage mssg = new GameWork.Threading.Messages.GenericMessage("startround", "", EThreadID.UI, EThreadID.Simulation, false);
             ThreadMessageManager.GetManager().SendMessage(mssg);
 
             screen.Owner.PopAllScreens();
