@@ -1316,7 +1316,7 @@ namespace Inversion2D.UI
                 var prevPageNode = this.Pages[ nextPageIndex ].GetAnimNode();
                 if ( prevPageNode.AnimationTime <= flipAnim.GetStartTime() )
                 {
-                    this.Pages[ nextPageIndex ].SeekAnimationTime( PageFlipAnimName, AnimationDictionary[PageFlipAnimName].GetEndTime(), AnimationDictionary );
+                    this.Pages[ nextPageIndex ].SeekAnimationTime( PageFlipAnimName, 1.0f, AnimationDictionary );
                 }
 
                 if ( IsOpenOrOpening() )
@@ -3257,7 +3257,10 @@ namespace Inversion2D.UI
                 {
                     return false;
                 }
+            }
 
+            if ( book.BookModel == null )
+            {
                 foreach ( var anim in book.AnimationDictionary )
                 {
                     if ( !anim.Value.InitAnim() )
