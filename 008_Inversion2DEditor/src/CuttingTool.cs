@@ -37,7 +37,7 @@ namespace Inversion2DEditor
         }
         public override void Disable(EditorViewportControl viewport)
         {
-            base.Enable(viewport);
+            base.Disable(viewport);
             if (null != LineVisual)
             {
                 LineVisual.Destroy();
