@@ -744,7 +744,7 @@ namespace Inversion2DEditor
                 // A point is dropped when it lies within the squared-length threshold of the point
                 // after it. Indices wrap, so on a closed block the last point is also compared
                 // with the first.
-                if ((verts[(i + 2) % numVerts] - verts[(i + 1) % numVerts]).LengthSquared() < 2.3841858e-07f)
+                if ((verts[(i + 1) % numVerts] - verts[i]).LengthSquared() < 2.3841858e-07f)
                 {
                     verts.Remove((i + 1) % numVerts);
                     --numVerts;
@@ -800,7 +800,8 @@ namespace Inversion2DEditor
             // Don't edit debug drawing visualization for textured level geometry
             if( null != Block.Material.MainMaterial )
             {
-                Block.DebugDrawer.SetColor(Color.White);
+                if( null != Block.DebugDrawer )
+                    Block.DebugDrawer.SetColor(Color.White);
                 if( null != Block.PolygonProxy )
                     Block.PolygonProxy.SetColor( color );
             }
