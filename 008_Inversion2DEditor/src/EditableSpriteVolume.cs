@@ -126,15 +126,16 @@ namespace Inversion2DEditor
         }
 
         /// <summary>
-        /// Only repositions the existing sprite; unlike Update it does not rebuild it, so Sprite
-        /// must not be null here.
+        /// Only repositions the existing sprite; unlike Update it does not rebuild it, so a missing
+        /// sprite stays missing.
         /// </summary>
         public override void Refresh()
         {
             EditedObject.SetScene(Arena.GetScene());
             EditedObject.SetTransform(GetTransform());
 
-            SetSpriteTransform();
+            if (null != Sprite)
+                SetSpriteTransform();
         }
         private void SetSpriteTransform()
         {
