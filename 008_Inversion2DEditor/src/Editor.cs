@@ -1118,6 +1118,10 @@ namespace Inversion2DEditor
             catch (Exception ex)
             {
                 System.Console.WriteLine("Could not rename file '{0}' to '{1}'.\n{2}\n", FilenameTemp, filename, ex.ToString() );
+                for (int i = 0; i < BadBlocks.Count; ++i)
+                {
+                    arena.Blocks.Add(BadBlocks[i]);
+                }
                 return false;
             }
 
