@@ -396,14 +396,21 @@ namespace Inversion2DEditor
 
         public override void MouseDownAction(EditorViewportControl viewport, Vector2 mouseScreenPos, Vector2 mouseWorldPos, MouseButtons buttons)
         {
-            SelectedObject = viewport.GetEditor().GetFirstObjectAtLocation(mouseWorldPos);
+            EditableObject obj = viewport.GetEditor().GetFirstObjectAtLocation(mouseWorldPos);
+            if (null != obj && TypeHelpers.TypeCanCastTo(obj.GetType(), ObjectType))
+            {
+                SelectedObject = obj;
+                NumHighlightTicksPassed = 0;
+            }
+            else if (null != obj && !obj.IsPersistent())
+                obj.Destroy();
         }
 
         public override void MouseUpAction(EditorViewportControl viewport, Vector2 mouseScreenPos, Vector2 mouseWorldPos, MouseButtons buttons)
         {
             viewport.Cursor = Editor.GetEditor().GetDefaultCursor();
 
-            if (null == SelectedObject)
+            if (null == SelectedObject || 0 != NumHighlightTicksPassed)
                 return;
 
             EditableObject objectUnderMouse = viewport.GetEditor().GetFirstObjectAtLocation(mouseWorldPos);
