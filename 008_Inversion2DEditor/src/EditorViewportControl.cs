@@ -179,13 +179,13 @@ namespace Inversion2DEditor
                         {
                             // message is not in queue yet at this point - assume pretend it has been and check
                             int m = msg.Msg;
-                            // The binding is matched against the button-up message for each
+                            // The binding is matched against the button-down message for each
                             // button; 0x1800000 covers both extra buttons, so either one matches
                             // an X-button message.
-                            if ((0x0202 == m && 0 != (binding.MouseButtons & MouseButtons.Left)) ||
-                                (0x0205 == m && 0 != (binding.MouseButtons & MouseButtons.Right)) ||
-                                (0x0208 == m && 0 != (binding.MouseButtons & MouseButtons.Middle)) ||
-                                (0x020C == m && 0 != ((int)binding.MouseButtons & 0x1800000)))
+                            if ((0x0201 == m && 0 != (binding.MouseButtons & MouseButtons.Left)) ||
+                                (0x0204 == m && 0 != (binding.MouseButtons & MouseButtons.Right)) ||
+                                (0x0207 == m && 0 != (binding.MouseButtons & MouseButtons.Middle)) ||
+                                (0x020B == m && 0 != ((int)binding.MouseButtons & 0x1800000)))
                             {
                                 bIsBindingCorrect = true;
                             }
