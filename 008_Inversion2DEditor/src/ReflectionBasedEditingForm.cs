@@ -227,7 +227,7 @@ namespace Inversion2DEditor {
                         numberEditBox.Minimum = System.Math.Min(value, 0);
                         numberEditBox.Maximum = System.Math.Max(numberEditBox.Maximum, value);
                     }
-                    numberEditBox.Value = value;
+                    numberEditBox.Value = System.Math.Min(System.Math.Max(value, numberEditBox.Minimum), numberEditBox.Maximum);
                 } else if (typeof(uint) == fieldType) {
                     uint value = (uint)initialValue;
                     if (!hasRange) {
@@ -324,7 +324,7 @@ namespace Inversion2DEditor {
             string[] values = GameWork.TypeHelpers.GetEnumValueNames(fieldType);
             comboBox.Items.AddRange(values);
             if (initialValue != null && comboBox.Items.Count > 0)
-                comboBox.SelectedIndex = (int)initialValue;
+                comboBox.SelectedIndex = System.Array.FindIndex(values, name => GameWork.TypeHelpers.GetEnumValue(fieldType, name) == (int)initialValue);
             return AddFieldEditControlToGroupBox(box, comboBox, label, offset);
         }
 
@@ -492,13 +492,14 @@ namespace Inversion2DEditor {
             char[] split = { '.' };
             string[] fieldPathList = fieldPath.Split(split);
             // Slot 0 holds the root object with no field. Each later slot holds the field for one
-            // path segment, so a path of N segments gives N + 1 slots.
+            // path segment, except that a plain array index segment shares its array's slot.
             FieldHierarchyInfo[] hierarchyInfo = new FieldHierarchyInfo[fieldPathList.Length + 1];
             System.Type currentType = objType;
             object currentValue = rootObject;
             hierarchyInfo[0].Value = currentValue;
             hierarchyInfo[0].Field = null;
             hierarchyInfo[0].Index = 0;
+            int skipped = 0;
             for (int i=1; i<=fieldPathList.Length; ++i) {
                 // The field is looked up on the declared type first and then on the runtime type
                 // of the current value. This finds fields that exist only on a subclass.
@@ -511,9 +512,9 @@ namespace Inversion2DEditor {
                 object nextValue = null;
                 if (null != currentValue)
                     nextValue = field.GetValue(currentValue);
-                hierarchyInfo[i].Field = field;
-                hierarchyInfo[i].Index = 0;
-                hierarchyInfo[i].Value = nextValue;
+                hierarchyInfo[i - skipped].Field = field;
+                hierarchyInfo[i - skipped].Index = 0;
+                hierarchyInfo[i - skipped].Value = nextValue;
 
                 if (field.FieldType.IsSubclassOf(typeof(GameWork.DynamicArrayBase)) && fieldPathList.Length > i) {
                     GameWork.DynamicArrayBase arrayValue = (GameWork.DynamicArrayBase)nextValue;
@@ -523,17 +524,27 @@ namespace Inversion2DEditor {
                     bool converted = int.TryParse(fieldPathList[i], out fieldIndex);
                     System.Reflection.FieldInfo nextField = field.FieldType.GetField("data", FieldGatherBindingFlags);
                     ++i;
-                    hierarchyInfo[i].Value = nextField.GetValue(arrayValue);
-                    hierarchyInfo[i].Field = nextField;
-                    hierarchyInfo[i].Index = fieldIndex;
+                    hierarchyInfo[i - skipped].Value = nextField.GetValue(arrayValue);
+                    hierarchyInfo[i - skipped].Field = nextField;
+                    hierarchyInfo[i - skipped].Index = fieldIndex;
                     nextType = nextField.FieldType.GetElementType();
                     nextValue = arrayValue.GetValue(fieldIndex);
+                } else if (field.FieldType.IsArray && fieldPathList.Length > i) {
+                    // A plain array keeps its own slot and records the element index there.
+                    int fieldIndex;
+                    int.TryParse(fieldPathList[i], out fieldIndex);
+                    ++i;
+                    ++skipped;
+                    hierarchyInfo[i - skipped].Index = fieldIndex;
+                    nextType = field.FieldType.GetElementType();
+                    nextValue = null != nextValue ? ((System.Array)nextValue).GetValue(fieldIndex) : null;
                 }
 
                 currentType = nextType;
                 currentValue = nextValue;
             }
 
+            System.Array.Resize(ref hierarchyInfo, hierarchyInfo.Length - skipped);
             return hierarchyInfo;
         }
 
@@ -576,6 +587,7 @@ namespace Inversion2DEditor {
                 newEditData.FieldPath = fieldPath;
                 newEditData.Field = fieldHierarchyInfo.Field;
                 newEditData.Index = fieldHierarchyInfo.Index;
+                System.Type leafType = newEditData.Field.FieldType.IsArray ? newEditData.Field.FieldType.GetElementType() : newEditData.Field.FieldType;
 
                 // Tagged controls are object pickers. A picker whose value converts to null is
                 // dropped instead of clearing the field.
@@ -584,18 +596,18 @@ namespace Inversion2DEditor {
                     if (null == newEditData.Value) {
                         continue;
                     }
-                } else if (typeof(int) == newEditData.Field.FieldType) {
+                } else if (typeof(int) == leafType) {
                     newEditData.Value = (int)((System.Windows.Forms.NumericUpDown)(object)control).Value;
-                } else if (typeof(uint) == newEditData.Field.FieldType) {
+                } else if (typeof(uint) == leafType) {
                     newEditData.Value = (uint)((System.Windows.Forms.NumericUpDown)(object)control).Value;
-                } else if (typeof(float) == newEditData.Field.FieldType) {
+                } else if (typeof(float) == leafType) {
                     newEditData.Value = (float)(float)((System.Windows.Forms.NumericUpDown)(object)control).Value;
-                } else if (typeof(bool) == newEditData.Field.FieldType) {
+                } else if (typeof(bool) == leafType) {
                     newEditData.Value = ((System.Windows.Forms.CheckBox)(object)control).Checked;
-                } else if (typeof(string) == newEditData.Field.FieldType) {
+                } else if (typeof(string) == leafType) {
                     newEditData.Value = ((System.Windows.Forms.TextBox)(object)control).Text;
-                } else if (newEditData.Field.FieldType.IsSubclassOf(typeof(System.Enum))) {
-                    newEditData.Value = ExtractEnumValueFromListControl((System.Windows.Forms.ListControl)(object)control, newEditData.Field.FieldType);
+                } else if (leafType.IsSubclassOf(typeof(System.Enum))) {
+                    newEditData.Value = ExtractEnumValueFromListControl((System.Windows.Forms.ListControl)(object)control, leafType);
                 } else {
                     continue;
                 }
