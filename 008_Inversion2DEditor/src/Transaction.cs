@@ -198,11 +198,14 @@ namespace Inversion2DEditor
 		{
 			DynamicArray<MemberInfo> result = new DynamicArray<MemberInfo>();
 
-			FieldInfo[] fields = objType.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
-			for (int i = 0; i < fields.Length; i++)
+			for (Type declaringType = objType; null != declaringType; declaringType = declaringType.BaseType)
 			{
-				if (null != Attribute.GetCustomAttribute(fields[i], typeof(TransactableAttribute)))
-					result.Add(fields[i]);
+				FieldInfo[] fields = declaringType.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+				for (int i = 0; i < fields.Length; i++)
+				{
+					if (null != Attribute.GetCustomAttribute(fields[i], typeof(TransactableAttribute)))
+						result.Add(fields[i]);
+				}
 			}
 			PropertyInfo[] properties = objType.GetProperties(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
 			for (int i = 0; i < properties.Length; i++)
