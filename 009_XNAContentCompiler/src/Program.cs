@@ -139,7 +139,7 @@ namespace XNAContentCompiler
             sw.Close();
             os.Close();
 
-            string fileDirectory = Path.GetDirectoryName(args[0]);
+            string fileDirectory = Path.GetDirectoryName(args.FirstOrDefault(a => !a.StartsWith("-")) ?? args[0]);
 
             string sourceFolder, targetFolder;
             if (contentBuilder.Options.bMonoGame)
