@@ -66,9 +66,9 @@ namespace GameWork.Graphics
             if (CollapsedBoneTransforms == null || CollapsedBoneTransforms.Length != boneCount)
                 CollapsedBoneTransforms = new Matrix [boneCount];
 
-            // Fixed at MaxBones and never reallocated, so the skeleton must not exceed 60 bones.
-            if (SkinTransforms == null)
-                SkinTransforms = new Matrix [SkinnedModel.MaxBones];
+            // At least MaxBones, and grown to fit a skeleton with more bones.
+            if (SkinTransforms == null || SkinTransforms.Length < boneCount)
+                SkinTransforms = new Matrix [Math.Max (SkinnedModel.MaxBones, boneCount)];
 
             // Existing materials survive only when the mesh count is unchanged; otherwise all
             // slots become null.
@@ -158,7 +158,7 @@ namespace GameWork.Graphics
         public void UpdateSkinTransforms ()
         {
             Matrix [] inverseBindPose = SkinData.AbsoluteInverseBindPose;
-            // Runs over the inverse bind pose length, which must not exceed SkinTransforms' 60
+            // Runs over the inverse bind pose length, which must not exceed SkinTransforms'
             // slots.
             for (int i = 0; i < inverseBindPose.Length; i++)
             {
