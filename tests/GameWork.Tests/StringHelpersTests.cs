@@ -15,5 +15,15 @@ namespace GameWork.Tests
             Assert.True(append.Wait(10000), "AppendInt did not return");
             Assert.Equal("2147483647", text.ToString());
         }
+
+        [Fact]
+        public void AppendDoubleKeepsTheLeadingZeroOfSmallValues()
+        {
+            StringBuilder text = new StringBuilder();
+            StringHelpers.AppendDouble(text, 0.05, 3);
+            text.Append(' ');
+            StringHelpers.AppendDouble(text, 0.0625, 4);
+            Assert.Equal("0.05 0.0625", text.ToString());
+        }
     }
 }
