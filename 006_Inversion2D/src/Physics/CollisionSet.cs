@@ -194,6 +194,10 @@ namespace Inversion2D.Physics
 			// The direction is left as End - Start, not normalized, so a parameter of 0..1 spans
 			// the segment from Start to End.
 			Ray ray = new Ray( line.Start, line.End - line.Start );
+			// The bounding sphere test needs a unit direction; its times are distances, so 0..segmentLength
+			// spans the segment.
+			float segmentLength = ray.Direction.Length();
+			Ray sphereRay = new Ray( line.Start, segmentLength > 0.0f ? ray.Direction / segmentLength : ray.Direction );
 
 			//Check arena
 			if( ( flags & CollisionQueryFlags.Arena ) != 0 )
@@ -227,10 +231,10 @@ namespace Inversion2D.Physics
 					Fighter f = Fighters[ i ];
 					if( CollisionUtils.ShouldTestCollision( f, null, flags, null, ignoreCollisionGroup ) )
 					{
-						float? hit = f.CollisionMesh.WorldSpaceBoundingSphere.Intersects( ray );
+						float? hit = f.CollisionMesh.WorldSpaceBoundingSphere.Intersects( sphereRay );
 						// The bounding sphere is a cheap reject before tracing the full fighter
 						// mesh.
-						if( hit != null && hit >= 0.0f && hit <= 1.0f )
+						if( hit != null && hit >= 0.0f && hit <= segmentLength )
 						{
 							MeshCollisionResult fightresult = new MeshCollisionResult();
 							if( f.CollisionMesh.TraceLine( ref ray, ref fightresult, tMax ) )
