@@ -28,5 +28,31 @@ namespace Inversion2D.Tests
             glove.OnTouch(fighter, tw.World);
             Assert.NotNull(fighter.Inventory.GetPowerup<GoaliePowerup>());
         }
+
+        [Fact]
+        public void UniversalGravityTurnsTheOtherFightersToTheOwnersGravity()
+        {
+            var tw = new TestWorld();
+            tw.AddSpawnPoint(new Vector2(-5, 0), ESpawnPointTeam.All, ESpawnPointSupportedType.PlayerFighter);
+            tw.AddSpawnPoint(new Vector2(5, 0), ESpawnPointTeam.All, ESpawnPointSupportedType.PlayerFighter);
+            var gameType = new DeathmatchGameType(new GameLaunchParameters());
+            tw.World.TheGameType = gameType;
+            Fighter owner = tw.AddPlayer(0, new Vector2(-5, 0));
+            Fighter other = tw.AddPlayer(1, new Vector2(5, 0));
+            gameType.BeginMatch(tw.World, null);
+            gameType.BeginRound(tw.World, null);
+            tw.StepUntilSpawned();
+            // The player controllers' cameras, as the game sets them up.
+            ((PlayerFighterController)owner.Controller).InitCamera(null, new Camera.CameraStyle());
+            ((PlayerFighterController)other.Controller).InitCamera(null, new Camera.CameraStyle());
+            Assert.Equal(new Vector2(0, -1), other.GravityDirection);
+
+            // The owner falls to the left wall; the other fighter's gravity is a quarter turn from it.
+            owner.GravityDirection = new Vector2(-1, 0);
+            var powerup = new UniversalGravityPowerup { bAutoActivate = true, Duration = 10.0f };
+            powerup.AddTo(owner, tw.World);
+            powerup.Update(tw.World, 1.0f / 60.0f);
+            Assert.InRange(Vector2.Distance(new Vector2(-1, 0), other.GravityDirection), 0.0f, 0.01f);
+        }
     }
 }
