@@ -11,6 +11,7 @@ using GameWork.Input;
 using GameWork.Threading;
 using GameWork.UI;
 using Inversion2D;
+using Inversion2D.GameLaunching;
 using Inversion2D.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -251,6 +252,34 @@ namespace Twitch.Tests
                 Frames(3000, () => viewer.Has("viewer4 balance: 1000"));
                 Assert.True(viewer.Has("PRIVMSG #paperchan :viewer4 balance: 1000"), viewer.All());
                 Assert.False(viewer.Has(":viewer4: "), viewer.All());
+            }
+        }
+
+        // A team bet names a team ("red" is team 1): with player 1 on red, red wins when player 1
+        // wins, so the stake on red is paid from the one lost on blue.
+        [Fact]
+        public void TeamBetOnTheWinnersTeamIsPaid()
+        {
+            Game();
+            object teamsBefore = UIDataStash.GetData("PlayerTeams", typeof(int[]));
+            UIUtilityFunctions.SetPlayerTeams(new[] { 1, 0, 1, 0 });
+            try
+            {
+                BettingManager betting = new BettingManager();
+                int round = betting.BeginBetting(new GameLaunchParameters { GameType = EGameType.TeamDeathmatch }, 0f, 100f);
+                betting.Update(0.1f);
+                betting.ReceiveBet(":viewer5!viewer5@x PRIVMSG #paperchan :bet red 100");
+                betting.ReceiveBet(":viewer6!viewer6@x PRIVMSG #paperchan :bet blue 100");
+                DynamicArray<int> winners = new DynamicArray<int>(1);
+                winners.Add(0);
+                betting.ResolveBets(round, new GameResults { WinnerDescription = "Red", Winners = winners }, 0f);
+                Dictionary<string, float> accounts = (Dictionary<string, float>)typeof(BettingManager).GetField("Accounts", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(betting);
+                Assert.Equal(1100f, accounts["viewer5"]);
+                Assert.Equal(900f, accounts["viewer6"]);
+            }
+            finally
+            {
+                UIDataStash.SetData("PlayerTeams", teamsBefore);
             }
         }
     }
