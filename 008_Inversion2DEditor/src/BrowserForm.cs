@@ -499,9 +499,9 @@ namespace Inversion2DEditor
 
                 Uri relUri = baseUri.MakeRelativeUri(fileUri);
 
-                // The result uses forward slashes and URI escaping, for example a space becomes
-                // "%20", and it keeps the ".png" extension.
-                string relPath = relUri.ToString();
+                // The result uses forward slashes and keeps the ".png" extension; URI escaping
+                // such as "%20" for a space is turned back into the plain characters.
+                string relPath = Uri.UnescapeDataString(relUri.ToString());
 
                 AddFoliagePrefab("grass", relPath, Path.GetFileNameWithoutExtension(png), bPlayerInteractable);
             }
