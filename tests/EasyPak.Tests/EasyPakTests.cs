@@ -60,6 +60,13 @@ public class EasyPakTests : IDisposable
     }
 
     [Fact]
+    public void AbsoluteOutDirWithSpaceGetsThePak()
+    {
+        Assert.Equal(0, Main("ContentDir=" + Path.Combine(root, "content"), "OutDir=" + Path.Combine(root, "out dir"), "PakName=Space.pak", "IncludeFilePattern=."));
+        Assert.True(File.Exists(Path.Combine(root, "out dir", "Space.pak")));
+    }
+
+    [Fact]
     public void IncludeFoldersMatchNestedFolders()
     {
         var writer = new PakWriter();
