@@ -117,6 +117,29 @@ namespace Editor.Tests
         }
 
         [Fact]
+        public void Failed_save_keeps_the_open_block()
+        {
+            // A folder stands where the arena file goes, so the save cannot move its file there.
+            string file = Path.Combine(Path.GetTempPath(), "EditorFolderArena.inv");
+            Directory.CreateDirectory(file);
+            try
+            {
+                F.Run(() =>
+                {
+                    Ed.CollEd.AddPointToCurrentCreationBlock(new Vector2(0, 0));
+                    Ed.CollEd.AddPointToCurrentCreationBlock(new Vector2(2, 0));
+                    Assert.False(Ed.SaveArena(Ed.CurrentArena, file));
+                    Assert.Equal(1, Ed.CurrentArena.Blocks.Count);
+                });
+            }
+            finally
+            {
+                Directory.Delete(file);
+                File.Delete(file + ".tmp");
+            }
+        }
+
+        [Fact]
         public void New_open_and_exit_ask_about_unsaved_changes_and_cancel_keeps_the_arena()
         {
             F.Run(() => Ed.ViewportForm.DropObject(new NavPoint(Matrix.Identity), Vector2.Zero));
