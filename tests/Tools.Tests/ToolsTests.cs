@@ -96,6 +96,16 @@ namespace Tools.Tests
         }
 
         [Fact]
+        public void Compiler_OptionBeforeFullPath_BuildsBesideDataInCompiledContent()
+        {
+            string game = MakeGameFolder();
+
+            Assert.Equal( 0, RunCompiler( "-platform=DesktopGL \"" + Path.Combine( game, "Data/Tex/blank.png" ) + "\"", game ) );
+
+            Assert.True( File.Exists( Path.Combine( game, "CompiledContent/Tex/blank.xnb" ) ) );
+        }
+
+        [Fact]
         public void Compiler_MissingInput_WritesErrorReportAndFails()
         {
             string game = MakeGameFolder();
