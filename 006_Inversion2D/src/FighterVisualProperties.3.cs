@@ -1,8 +1,0 @@
-using GameWork;
-using GameWork.Graphics;
-using GameWork.Serialization;
-using Microsoft.Xna.Framework;
-
-namespace Inversion2D
-{
-}
