@@ -1,4 +1,8 @@
 using System;
+using GameWork;
+using GameWork.Geometry;
+using GameWork.Graphics;
+using GameWork.Serialization;
 using Microsoft.Xna.Framework;
 
 namespace Inversion2D

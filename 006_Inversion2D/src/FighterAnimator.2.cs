@@ -1,9 +1,0 @@
-using GameWork;
-using GameWork.Geometry;
-using GameWork.Graphics;
-using GameWork.Serialization;
-using Microsoft.Xna.Framework;
-
-namespace Inversion2D
-{
-}
