@@ -7,9 +7,13 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 
 using GameWork;
+using GameWork.Collision;
+using GameWork.Geometry;
 using GameWork.Graphics;
 using GameWork.Audio;
 using GameWork.Input;
+using GameWork.Serialization;
+using static GameWork.Physics;
 
 using Inversion2D.Camera;
 using Inversion2D.Physics;
