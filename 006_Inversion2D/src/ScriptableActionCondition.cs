@@ -1,3 +1,4 @@
+using GameWork;
 using GameWork.Serialization;
 
 namespace Inversion2D {

@@ -1,6 +1,0 @@
-using GameWork;
-using GameWork.Serialization;
-
-namespace Inversion2D
-{
-}
