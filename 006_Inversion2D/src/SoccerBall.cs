@@ -2,10 +2,12 @@ using System;
 using System.Linq;
 using GameWork;
 using GameWork.Audio;
+using GameWork.Collision;
 using GameWork.Streaming;
 using GameWork.Graphics;
 using GameWork.Serialization;
 using GameWork.Types;
+using static GameWork.Physics;
 
 using Microsoft.Xna.Framework;
 
