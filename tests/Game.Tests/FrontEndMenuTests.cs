@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // Front-end menus driven as a player would (issue 15): Paperbound.exe is started as in
+    // Front-end menus driven as a player would: Paperbound.exe is started as in
     // StartPathTests, keys are sent to its window with xdotool and the log tells what happened.
     // Needs a display (xvfb-run) and xdotool.
     public class FrontEndMenuTests
