@@ -33,10 +33,10 @@ public class DiskReadThread
         // ShutDown take. The barrier makes the constructed object visible before the reference is.
         RequestMutex.WaitOne();
 
-        var disiskThreadCreationTemp = new DiskReadThread();
+        var newThread = new DiskReadThread();
         Thread.MemoryBarrier();
 
-        TheThread = disiskThreadCreationTemp;
+        TheThread = newThread;
 
         RequestMutex.ReleaseMutex();
 
