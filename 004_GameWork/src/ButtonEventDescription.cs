@@ -98,7 +98,7 @@ namespace Input
                     instigator = (int)Requirement.RealButton;
                     bRequirementMet = true;
                 }
-                else if( bAllowKeyboardInput && Requirement.RealKey != (Microsoft.Xna.Framework.Input.Keys) 0 )
+                else if( bAllowKeyboardInput && Requirement.RealKey != Keys.None )
                 {
                     // Check keyboard
                     BinaryInputState keyboardState = inputState.GetBinaryInput( (int)InputStaticData.FirstKeyboardInput + (int)Requirement.RealKey, Requirement.AnalogThreshold );

@@ -247,12 +247,12 @@ namespace Inversion2D.UI
 
 					if ( key != Keys.Escape )
 					{
-						AssignInput( CurrentBindingButton, key, 0 );
+						AssignInput( CurrentBindingButton, key, EInputButton.NullButton );
 					}
 				}
 				else if ( PlayerInputState.IsMouseInput( pressedButton ) )
 				{
-					AssignInput( CurrentBindingButton, (Keys)0, (EInputButton)pressedButton );
+					AssignInput( CurrentBindingButton, Keys.None, (EInputButton)pressedButton );
 				}
 
 				CurrentBindingButton = null;
