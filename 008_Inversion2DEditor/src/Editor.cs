@@ -332,7 +332,7 @@ namespace Inversion2DEditor
                 string resName = SelectedGeneralObjects.Count.ToString() + " items";
                 if( 1 == SelectedGeneralObjects.Count )
                 {
-                    resName = ( (Sprite2DAnimating)( (EditableSprite2DAnimating)SelectedGeneralObjects[ 0 ] ).Sprite ).TextureName;
+                    resName = ( (EditableSprite2DAnimating)SelectedGeneralObjects[ 0 ] ).Sprite.TextureName;
                 }
 
                 // Adds at most one "forward" and one "back" entry. It stops looking once both
@@ -980,7 +980,7 @@ namespace Inversion2DEditor
                 {
                     ExitPoint point = CurrentArena.ExitPoints[i];
 
-                    Guid guid = ((Inversion2D.ScriptableObject)point).GetGuid();
+                    Guid guid = point.GetGuid();
                     // Exit points are destroyed but never unregistered, unlike the other
                     // scriptable arrays.
                     EditableExitPoint EditPoint = (EditableExitPoint)undoSystem.GetObject(guid);
@@ -1086,7 +1086,7 @@ namespace Inversion2DEditor
             // Walks backwards so Remove(i) does not shift indices still to be visited.
             for (int i = arena.Blocks.Count - 1; i >= 0; --i)
             {
-                bool bCanExportMesh = null != ((ScriptableObject)arena.Blocks[i]).CollisionMesh;
+                bool bCanExportMesh = null != arena.Blocks[i].CollisionMesh;
                 if (!bCanExportMesh)
                 {
                     BadBlocks.Add(arena.Blocks[i]);

@@ -715,7 +715,7 @@ namespace Inversion2DEditor {
             // Edits are collected once against the first object and then written to every selected
             // object.
             GameWork.DynamicArray<FieldEditData> fieldEditValues = GetFieldEditData(EditedControls, EditObjects[0]);
-            if (null == (object)fieldEditValues)
+            if (null == fieldEditValues)
                 return;
             foreach (EditableObject editObj in EditObjects) {
                 PropagateValuesToObject(fieldEditValues, editObj);
@@ -814,23 +814,23 @@ namespace Inversion2DEditor {
 
         protected static object GetSpawnPointGuid(EditableObject obj) {
             EditableSpawnPoint spawnPoint = (EditableSpawnPoint)obj;
-            if (null == (object)spawnPoint.SpawnPoint)
+            if (null == spawnPoint.SpawnPoint)
                 return System.Guid.Empty;
-            return ((Inversion2D.ScriptableObject)spawnPoint.SpawnPoint).GetGuid();
+            return spawnPoint.SpawnPoint.GetGuid();
         }
 
         protected static object GetPickupGuid(EditableObject obj) {
             EditablePickup editPickup = (EditablePickup)obj;
-            if (null == (object)editPickup.Pickup)
+            if (null == editPickup.Pickup)
                 return System.Guid.Empty;
             return editPickup.Pickup.PickupGuid;
         }
 
         protected static object GetSpriteVolumeGuid(EditableObject obj) {
             EditableSpriteVolume volume = (EditableSpriteVolume)obj;
-            if (null == (object)volume.EditedObject)
+            if (null == volume.EditedObject)
                 return System.Guid.Empty;
-            return ((Inversion2D.ScriptableObject)volume.EditedObject).GetGuid();
+            return volume.EditedObject.GetGuid();
         }
 
         public GameWork.DynamicArray<EditableObject> GetEditObjects() {
