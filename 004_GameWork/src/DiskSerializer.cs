@@ -342,7 +342,7 @@ namespace Serialization
             }
 
             IDiskSerializable diskSerializableVersion = null;
-            if( (Type) null != objType.GetInterface( "IDiskSerializable" ) )
+            if( null != objType.GetInterface( "IDiskSerializable" ) )
             {
                 diskSerializableVersion = (IDiskSerializable) obj;
                 if( bWritable )

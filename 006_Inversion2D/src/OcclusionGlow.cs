@@ -172,7 +172,7 @@ namespace Inversion2D
                 , GameWork.Graphics.RenderCamera.ERenderPass.Regular
                 , layer
                 , GlowMaterial
-                , (string)null
+                , null
                 , color
                 , duration, false);
             GlowSprite.AnimationComputationFunc = GlowAnimDelegate;

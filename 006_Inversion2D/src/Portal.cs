@@ -171,7 +171,7 @@ namespace Inversion2D
 		
 		public override void Destroy()
 		{
-			Destroy( (GameWorld)null );
+			Destroy( null );
 		}
 		
 		public override void Destroy( GameWorld world )
@@ -376,11 +376,11 @@ namespace Inversion2D
 				// The volumes are destroyed without a world and rebuilt, so that they pick up the
 				// values just loaded.
 				InnerVolume.bAllowWorldlessDestroy = true;
-				InnerVolume.Destroy( (GameWorld)null );
+				InnerVolume.Destroy( null );
 				InnerVolume = null;
 				
 				OuterVolume.bAllowWorldlessDestroy = true;
-				OuterVolume.Destroy( (GameWorld)null );
+				OuterVolume.Destroy( null );
 				OuterVolume = null;
 				
 				CreateVolumes();

@@ -166,7 +166,7 @@ namespace Inversion2DEditor
             // recreated guid, keeping its identity across undo.
             Pickup = new Pickup(ref TransformMatrix, ref SpriteTemplate, ref guid, Item);
             // No game world is passed, since the editor places pickups in the arena only.
-            ContainingArena.AddPickup(Pickup, (GameWorld)null);
+            ContainingArena.AddPickup(Pickup, null);
         }
 
         public override void OnDelete()

@@ -175,7 +175,7 @@ namespace GameWork.Graphics
             {
                 BasicEffect be = (BasicEffect)effect;
                 be.TextureEnabled = false;                //hack for BasicEffect to get it to do what you want
-                be.Texture = (Texture2D)null;
+                be.Texture = null;
             }
             
         }

@@ -89,7 +89,7 @@ namespace GameWork.Serialization
             }
 
             bool bDiskSerializer = TypeHelpers.TypeCanCastTo(serializer.GetType(), typeof(DiskSerializer));
-            object loaded = serializer.Serialize((object)null, true);
+            object loaded = serializer.Serialize(null, true);
 
             GameAssetArray<T> assetArray = null;
             SerializableAssetInfo[] loadedAssets = null;

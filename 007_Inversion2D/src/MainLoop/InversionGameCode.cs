@@ -1327,7 +1327,7 @@ namespace Inversion2D.MainLoop
             // Clearing the bit stops a departed player from blocking the evaluation in
             // CheckDisconnectedActivePlayerCount.
             RelevantPlayersMask &= ~(1u << playerIndex);
-            CharacterDB.SetChosenCharacter(playerIndex, (CharacterDefinition)null);
+            CharacterDB.SetChosenCharacter(playerIndex, null);
         }
 
         /// <summary>
@@ -2229,7 +2229,7 @@ namespace Inversion2D.MainLoop
 
             if (AnalyticsSystem.IsRecordingEnabled())
             {
-                AnalyticsSystem.RecordMetrics("Game:Match:Exit", 0, 0.0f, (string)null);
+                AnalyticsSystem.RecordMetrics("Game:Match:Exit", 0, 0.0f, null);
                 AnalyticsSystem.OnGameplayEnd();
             }
 
