@@ -83,7 +83,8 @@ namespace EasyPak
 			Log = log;
 			// Without a caller logger a logger with a null stream is used so the LogMessage calls
 			// below need no null checks.
-			bool sendMessagesToLogger = null != Log;  if (!sendMessagesToLogger) Log = new  Logger((Stream)null);
+			if (null == Log)
+				Log = new Logger(null);
 
 			// Remember the original working directory
 			string currentDir = Directory.GetCurrentDirectory();
