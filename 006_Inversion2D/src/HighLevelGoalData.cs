@@ -16,7 +16,7 @@ namespace Inversion2D
         public bool IsEqualTo(ref HighLevelGoalData other)
         {
             // Cast each object to object to use reference comparison
-            return other.Goal == Goal && (object)other.Object.Object == (object)Object.Object;
+            return other.Goal == Goal && other.Object.Object == Object.Object;
         }
     }
 }

@@ -184,7 +184,7 @@ namespace Inversion2D
             for( int p=0; p<Powerups.Count; ++p )
             {
                 // Reference comparison, so only this exact instance is removed.
-                if( (object)powerup == (object)Powerups[ p ] )
+                if( powerup == Powerups[ p ] )
                 {
                     RemovePowerup( p, world );
                     return true;

@@ -216,7 +216,7 @@ namespace GameWork.Graphics
 
             //font swap?
             if (bUsingDefaultFont
-                && NewDefaultFont != null && (object)Font == (object)OldDefaultFont) 
+                && NewDefaultFont != null && Font == OldDefaultFont) 
             {
 
                 //swap out the default font with a new one

@@ -174,7 +174,7 @@ namespace GameWork.Serialization
         private static void RecursivelyLoadAssetReferences(ref SerializableAssetInfo assetInfo, HashTableForStructs<SerializableAssetInfo> assetsToSkip)
         {
             AssetReferenceSerializer referenceGatherer = new AssetReferenceSerializer(typeof(DiskSerializableAttribute), 0);
-            referenceGatherer.Serialize((object)assetInfo.Asset, true, assetInfo.Asset.GetType());
+            referenceGatherer.Serialize(assetInfo.Asset, true, assetInfo.Asset.GetType());
 
             foreach (SerializableAssetInfo referencedAsset in referenceGatherer.SerializedAssets)
             {
@@ -190,7 +190,7 @@ namespace GameWork.Serialization
             {
                 AssetReferenceSerializer referenceResolver = new AssetReferenceSerializer(typeof(DiskSerializableAttribute), 0);
                 referenceResolver.CustomAssetSerialize = new AssetReferenceSerializer.CustomAssetSerializationFunc(PullAssetFromDatabase);
-                referenceResolver.Serialize((object)assetInfo.Asset, true, assetInfo.Asset.GetType());
+                referenceResolver.Serialize(assetInfo.Asset, true, assetInfo.Asset.GetType());
             }
         }
 

@@ -206,7 +206,7 @@ namespace Inversion2D.UI
                 var secret_button = (UITextButton)GetItem(SoccerButtonName);
                 // Selecting the hidden button also gives it the group's normal color and hides the
                 // hint, the same as adding it does.
-                if (secret_button != null && (object)GetSelectedItem() == (object)secret_button)
+                if (secret_button != null && GetSelectedItem() == secret_button)
                 {
                     secret_button.UnselectedColor = secret_button.Group.UnselectedColor;
                     HideSecretButtonHint();

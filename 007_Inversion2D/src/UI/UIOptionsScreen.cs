@@ -289,7 +289,7 @@ namespace Inversion2D.UI
 				AddNamedItemToGroup("EmptyString", LabelsGroup);
 				AddNamedItemToGroup("KeyboardControlsButton", ButtonsGroup);
 
-				AddButtonsFromReflection((object)EngineGlobalSettings.InputSettings);
+				AddButtonsFromReflection(EngineGlobalSettings.InputSettings);
 				// Used by UpdateLayout to preview language changes; it is null on pages without a
 				// Language button, which disables that preview.
 				LanguageButton = (UIEnumSelectorButton)GetItem("Language");
@@ -298,7 +298,7 @@ namespace Inversion2D.UI
 			/// Misc
 			if (arch.ScreenType == UIOptionsScreenArchetype.OptionsScreenType.Miscellaneous)
 			{
-				OptionItem option = AddReflectionBasedButton((object)EngineGlobalSettings.InputSettings, EngineGlobalSettings.InputSettings.GetType().GetField("Language"), LabelsGroup, ButtonsGroup);
+				OptionItem option = AddReflectionBasedButton(EngineGlobalSettings.InputSettings, EngineGlobalSettings.InputSettings.GetType().GetField("Language"), LabelsGroup, ButtonsGroup);
 				LanguageButton = (UIEnumSelectorButton)option.Button;
 
 				// Replays
