@@ -1057,12 +1057,12 @@ namespace Inversion2D
                 return;
             }
 
-            Sprites.Add((Sprite2DAnimating)sprite);
+            Sprites.Add(sprite);
             if (Scene != null)
             {
-                Scene.AddAnimatingSprite((Sprite2DAnimating)sprite);
+                Scene.AddAnimatingSprite(sprite);
             }
-            GameSprite gSprite = (GameSprite)sprite;
+            GameSprite gSprite = sprite;
             if ((gSprite.AnimFlags & GameSprite.AnimationFlags.Clouds) != 0)
             {
                 AddCloudSprite(gSprite);

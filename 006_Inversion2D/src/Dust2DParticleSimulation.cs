@@ -131,7 +131,7 @@ public class Dust2DParticleSimulation : GpuParticleSimulation
         // Respawns use RespawnVelocityRange. Batches later override it with
         // BatchSpawnVelocityRange.
         GameWork.Graphics.GraphicsHelpers.SetEffectParameter(effect, "SpawnVelocityRange", RespawnVelocityRange);
-        GameWork.Graphics.GraphicsHelpers.SetEffectParameter(effect, "CollisionTexture", (Texture)settings.Camera.CollisionRenderTarget.Resource);
+        GameWork.Graphics.GraphicsHelpers.SetEffectParameter(effect, "CollisionTexture", settings.Camera.CollisionRenderTarget.Resource);
     }
 
     protected override void SetPerBatchSpawnParameters(Effect effect, ref GpuParticleSimulation.SpawnBatch batch)
@@ -203,8 +203,8 @@ public class Dust2DParticleSimulation : GpuParticleSimulation
         // SetDrawingEffectParameters). Swapping the choice here or there would mix the frames.
         var stateTexture1 = this.bStatePingPong ? this.ParticleStateB[1] : this.ParticleStateA[1];
 
-        GameWork.Graphics.GraphicsHelpers.SetEffectParameter(simEffect, "ParticleStateTexture1", (Texture)stateTexture1);
-        GameWork.Graphics.GraphicsHelpers.SetEffectParameter(simEffect, "CollisionTexture", (Texture)settings.Camera.CollisionRenderTarget.Resource);
+        GameWork.Graphics.GraphicsHelpers.SetEffectParameter(simEffect, "ParticleStateTexture1", stateTexture1);
+        GameWork.Graphics.GraphicsHelpers.SetEffectParameter(simEffect, "CollisionTexture", settings.Camera.CollisionRenderTarget.Resource);
         GameWork.Graphics.GraphicsHelpers.SetEffectParameter(simEffect, "ViewRotationReversal", translationInverse);
 
         simEffect.Parameters["DeltaTime"].SetValue(deltaSeconds);
@@ -213,7 +213,7 @@ public class Dust2DParticleSimulation : GpuParticleSimulation
         GameWork.Graphics.GraphicsHelpers.SetEffectParameter(simEffect, "Bounciness", 0.025f);
 
         var noiseTexture = GraphicsResourceManager<Texture2D>.Get(NoiseTextureName);
-        GameWork.Graphics.GraphicsHelpers.SetEffectParameter(simEffect, "NoiseTexture", (Texture)noiseTexture);
+        GameWork.Graphics.GraphicsHelpers.SetEffectParameter(simEffect, "NoiseTexture", noiseTexture);
         // The noise scrolls slowly. After 100 s of game time the UV offset is 1.0.
         var curlOffset = gameTimeSec * 0.01f;
         GameWork.Graphics.GraphicsHelpers.SetEffectParameter(simEffect, "NoiseUVffset", new Vector2(curlOffset, curlOffset));

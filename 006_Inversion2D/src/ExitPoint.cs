@@ -130,7 +130,7 @@ namespace Inversion2D
 				Sounds.Asset.PlayRandomSound("StartOpenPortal", 1f);
 			}
 			FadeInGlow();
-			World.TheGameType.BroadcastAIEvent(World, AIBrain.EEvent.ExitPointOpened, (ScriptableObject)this);
+			World.TheGameType.BroadcastAIEvent(World, AIBrain.EEvent.ExitPointOpened, this);
 		}
 
 		protected override void OnDisabled(bool bSuccess)
@@ -143,7 +143,7 @@ namespace Inversion2D
 				Sounds.Asset.PlayRandomSound(soundGroupKey, 1f);
 			}
 			bPlayedFinishOpeningSound = false;
-			World.TheGameType.BroadcastAIEvent(World, AIBrain.EEvent.ExitPointClosed, (ScriptableObject)this);
+			World.TheGameType.BroadcastAIEvent(World, AIBrain.EEvent.ExitPointClosed, this);
 		}
 
 		public void AddListener(IExitPointListener listener)

@@ -141,13 +141,13 @@ namespace Inversion2D
 			if (UsesFlipbookAnimations() == true)
 			{
 				SetupFighterFlipbookSprite(fighter);
-				((RenderControlProxy)fighter.Skeleton).bVisible = false;
+				fighter.Skeleton.bVisible = false;
 			}
 			else if (!string.IsNullOrEmpty(ModelName))
 			{
 				SetupFighterModel(fighter);
 
-				((RenderControlProxy)fighter.Skeleton).bVisible = false;
+				fighter.Skeleton.bVisible = false;
 
 				AttachSpritesToModel(fighter);
 			}

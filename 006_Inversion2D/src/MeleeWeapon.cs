@@ -286,7 +286,7 @@ namespace Inversion2D
             TrailComponent trailComponent = GetComponent<TrailComponent>();
             if (trailComponent != null && trailComponent.Visual != null)
             {
-                ((RenderControlProxy)trailComponent.Visual).RenderFlags.Layer = Owner.World.TheArena.Properties.FighterLayer - 1;
+                trailComponent.Visual.RenderFlags.Layer = Owner.World.TheArena.Properties.FighterLayer - 1;
             }
         }
 

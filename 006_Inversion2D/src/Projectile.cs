@@ -1592,7 +1592,7 @@ namespace Inversion2D
         {
             double dir = MiscMath.NonDeterministicRandomNumberGenerator.NextDouble() * Math.PI * 2.0;
             Vector2 rotation = new Vector2((float)Math.Sin(dir), (float)Math.Cos(dir));
-            world.Scene.SpawnAnimatingSprite(center, sparkleSize, rotation, RenderCamera.ERenderPass.Regular, 18, null as Material, "FX/Sparkle01", Color.White, 0.5f, false, 1, 1);
+            world.Scene.SpawnAnimatingSprite(center, sparkleSize, rotation, RenderCamera.ERenderPass.Regular, 18, null, "FX/Sparkle01", Color.White, 0.5f, false, 1, 1);
         }
 
         #endregion

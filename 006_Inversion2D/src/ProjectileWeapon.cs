@@ -50,7 +50,7 @@ namespace Inversion2D
             TrailComponent trailComp = world.GetAvailableTrail();
             // Trails come from a pool, so the template and layer are set again on every shot.
             trailComp.SetTemplate(owner.Scene, world.DefaultTrailTemplate);
-            ((RenderControlProxy)trailComp.Visual).RenderFlags.Layer = world.TheArena.Properties.FighterLayer;
+            trailComp.Visual.RenderFlags.Layer = world.TheArena.Properties.FighterLayer;
             
             projectile.AddComponent(world, trailComp);
 

@@ -14,7 +14,7 @@ namespace Inversion2D
 		// projectile's OnHitEntity delegate.
 		static public bool IsShuriken(Projectile projectile)
 		{
-			return (ProjectileTemplate.OnHitFunc)Shuriken.HitEntityDelegate == projectile.Template.OnHitEntity;
+			return Shuriken.HitEntityDelegate == projectile.Template.OnHitEntity;
 		}
 
 		public static EProjectileCollisionResponse OnHitWall(Projectile self, GameWorld world, object other, ref Plane collisionPlane)

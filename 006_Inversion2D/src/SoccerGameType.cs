@@ -184,7 +184,7 @@ namespace Inversion2D
 
             TrailComponent trail = world.GetAvailableTrail();
             trail.SetTemplate( world.Scene, trailTemplate );
-            ( (RenderControlProxy)trail.Visual ).RenderFlags.Layer = TheBall.DrawLayer - 1;
+            trail.Visual.RenderFlags.Layer = TheBall.DrawLayer - 1;
             TheBall.AddComponent( world, trail );
 
             BallInactiveTime = 0.0f;

@@ -1348,7 +1348,7 @@ namespace Inversion2D
             ire.Parameters = datapoint.GetVector2("Input");
 
             PlayerFighterController controller = (PlayerFighterController)fighter.Controller;
-            ((InputReceiver)controller).HandleEvent(ire);
+            controller.HandleEvent(ire);
             controller.PersistentMovementInput = ire.Parameters;
         }
 
@@ -1698,7 +1698,7 @@ namespace Inversion2D
         {
             InputReceiverEvent ire = new InputReceiverEvent();
             ire.Name = "Slash";
-            ((InputReceiver)fighter.Controller).HandleEvent(ire);
+            fighter.Controller.HandleEvent(ire);
         }
 
         bool HandleBlockEvent(PlaybackSystem playbackSystem, ref PlaybackSystem.PlaybackDatapoint datapoint)

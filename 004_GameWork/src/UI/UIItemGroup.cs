@@ -179,7 +179,7 @@ namespace GameWork.UI
 
                 // Assumes every UITextButton's proxy is a ScreenTextControlProxy; any other proxy
                 // type makes this cast throw.
-                ScreenTextControlProxy proxy = (ScreenTextControlProxy)textButton.Proxy;
+                ScreenTextControlProxy proxy = textButton.Proxy;
                 proxy.Justification = ItemAlignment;
                 // X of -1 leaves the width to the proxy; the height starts at the group's
                 // unselected size, not the button's.

@@ -408,7 +408,7 @@ namespace Inversion2D.UI
                 DefaultButtonPosition = ContinueButton.GetPosition();
                 ContinueButton.bAutoLocation = false;
 
-                owner.AddItem((UIRenderableItem)(ContinueButton));
+                owner.AddItem(ContinueButton);
 
                 if (ContinueLabel != null)
                 {
@@ -499,7 +499,7 @@ namespace Inversion2D.UI
                     DefaultButtonPosition = ContinueButton.GetPosition();
                     ContinueButton.bAutoLocation = false;
 
-                    owner.AddItem((UIRenderableItem)(ContinueButton));
+                    owner.AddItem(ContinueButton);
                 }
             }
 
