@@ -660,7 +660,7 @@ namespace Inversion2DEditor {
           }
 
           // release selected elements that are not persistent
-          if( !vert.IsPersistent() && ArrayHelpers.FindUniqueReference( SelectedObjects, (EditableObject)vert ) >= 0 )
+          if( !vert.IsPersistent() && ArrayHelpers.FindUniqueReference( SelectedObjects, vert ) >= 0 )
             vert.Destroy();
         }
         Transaction.FinishEdit( blocks.Data, blocks.Count );

@@ -60,7 +60,7 @@ namespace Inversion2DEditor
 			RefreshTransform();
 			ContainingArena = arena;
             // The sprite must be a Sprite2DAnimating here, or the cast throws.
-            SetEditingGuid(((Sprite2DAnimating)sprite).SpriteGuid);
+            SetEditingGuid(sprite.SpriteGuid);
 		}
 
         public void SetContainingArena(Arena arena)
@@ -74,7 +74,7 @@ namespace Inversion2DEditor
 
         public override void SetColor(Color color)
         {
-            ((Sprite2DAnimating)Sprite).Color = color;
+            Sprite.Color = color;
         }
 		public override void Highlight(Color color)
 		{

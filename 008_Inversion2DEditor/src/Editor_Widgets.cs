@@ -685,7 +685,7 @@ public class FreeTransformWidget : PivotWidget
                 {
                     // This cast relies on the four corner, edge and rotator members being declared
                     // consecutively in index order.
-                    return (EClickableElement)(EClickableElement.Corner0 + i);
+                    return EClickableElement.Corner0 + i;
                 }
                 else
                 {
@@ -693,7 +693,7 @@ public class FreeTransformWidget : PivotWidget
                     Vector2 axisDirection = cornerLocation - GetCornerLocation((i + 2) % 4);
                     if( cornerDirection.X * axisDirection.X > 0 || cornerDirection.Y * axisDirection.Y > 0 )
                     {
-                        return (EClickableElement)(EClickableElement.CornerRotator0 + i);
+                        return EClickableElement.CornerRotator0 + i;
                     }
                 }
             }
@@ -723,7 +723,7 @@ public class FreeTransformWidget : PivotWidget
                 if (orthoDist < 0.1f)
                 {
                     // Success cases.
-                    return (EClickableElement)(EClickableElement.Edge0 + i);
+                    return EClickableElement.Edge0 + i;
                 }
             }
         }

@@ -33,11 +33,11 @@ namespace Inversion2DEditor
                 }
                 else if (typeof(EditableCollisionVertex) == type)
                 {
-                    ArrayHelpers.AddUniqueReference(selectedBlocks, (EditableObject)(((EditableCollisionVertex)obj).GetOwningBlock()));
+                    ArrayHelpers.AddUniqueReference(selectedBlocks, ((EditableCollisionVertex)obj).GetOwningBlock());
                 }
                 else if (typeof(EditableCollisionEdge) == type)
                 {
-                    ArrayHelpers.AddUniqueReference(selectedBlocks, (EditableObject)(((EditableCollisionEdge)obj).GetOwningBlock()));
+                    ArrayHelpers.AddUniqueReference(selectedBlocks, ((EditableCollisionEdge)obj).GetOwningBlock());
                 }
             }
             return selectedBlocks;
@@ -77,7 +77,7 @@ namespace Inversion2DEditor
             DynamicArray<EditableObject> dynamicResult = new DynamicArray<EditableObject>(selectedEdges.Count);
             for (int i = 0; i < selectedEdges.Count; ++i)
             {
-                dynamicResult.Add((EditableObject)selectedEdges[i]);
+                dynamicResult.Add(selectedEdges[i]);
             }
             return dynamicResult;
         }
@@ -187,7 +187,7 @@ namespace Inversion2DEditor
             DynamicArray<EditableObject> dynamicResult = new DynamicArray<EditableObject>(selectedPoints.Count);
             for (int i = 0; i < selectedPoints.Count; ++i)
             {
-                dynamicResult.Add((EditableObject)selectedPoints[i]);
+                dynamicResult.Add(selectedPoints[i]);
             }
             return dynamicResult;
         }
