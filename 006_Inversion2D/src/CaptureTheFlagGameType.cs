@@ -250,7 +250,7 @@ namespace Inversion2D
 
 		private FlagInfo CreateFlag( GameWorld world, EFighterTeam team )
 		{
-			CapturableFlag newFlag = new CapturableFlag( team, world, (short)0 );
+			CapturableFlag newFlag = new CapturableFlag( team, world, 0 );
 
 			FlagInfo info = new FlagInfo();
 			info.Flag = newFlag;

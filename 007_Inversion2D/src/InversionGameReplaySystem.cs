@@ -46,7 +46,7 @@ namespace Inversion2D
             //We used to spawn the pickups from prebirth, but we weren't always spawning the same pickup,
             //or the pickup was getting activated at the wrong time, causing desynch issues.
             //By just showing them all deactivated at the start of the match we avoid all those issues.
-            if ((int)ReplayVersion < 6)
+            if (ReplayVersion < 6)
             {
                 // Replays older than version 6 spawned pickups from prebirth. Any pickup whose
                 // activation time is still ahead of the playback time is deactivated here on every
@@ -110,7 +110,7 @@ namespace Inversion2D
 
                 // Culling pickups by liveness only applies to version 6 and later. Older replays
                 // are handled by RemovePrebirthPickups in Update.
-                if ((int)ReplayVersion >= 6)
+                if (ReplayVersion >= 6)
                 {
                     Pickup pickup = obj as Pickup;
                     if (!bAlive && pickup != null && pickup.IsFullyActive())
@@ -715,7 +715,7 @@ namespace Inversion2D
             }
 
             //Version two of replays is the version where we start storing the initial transform
-            if ( (int)ReplayVersion >= 2 )
+            if ( ReplayVersion >= 2 )
             {
                 block.SetTransform(ev.Transform);
             }

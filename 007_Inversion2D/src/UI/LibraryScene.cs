@@ -1147,7 +1147,7 @@ namespace Inversion2D.UI
 
                     if ( Glow != null )
                     {
-                        this.Glow.GlowColor.A = (byte)0;
+                        this.Glow.GlowColor.A = 0;
                         this.Glow.UpdateGlow( 0.0f );
                     }
                 }
@@ -1568,7 +1568,7 @@ namespace Inversion2D.UI
 
                     if ( BookModel.bVisible == false )
                     {
-                        this.Glow.GlowColor.A = (byte)0;
+                        this.Glow.GlowColor.A = 0;
                     }
 
                     // Animate glow scaling

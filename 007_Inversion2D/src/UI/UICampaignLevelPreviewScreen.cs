@@ -491,7 +491,7 @@ namespace Inversion2D.UI
 							{
 								fadeAlpha = MiscMath.Clamp<float>((float) (drawFightersTime / versusFadeTime), (float) 0f, (float) 1f);
 							}
-							byte versusAlpha = (byte) MiscMath.Clamp<int>((int) ((int) (fadeAlpha * 255f)), 0, 0xff);
+							byte versusAlpha = (byte) MiscMath.Clamp<int>((int) (fadeAlpha * 255f), 0, 0xff);
 							this.VersusLabels[0].UnselectedColor.A = versusAlpha;
 							this.VersusLabels[0].Animate(gameTime);
 							this.NumImpactSoundsRequested++;
@@ -665,8 +665,8 @@ namespace Inversion2D.UI
 			this.MatchTypeLabel.Text = this.GetMatchTypeName();
 			// The match type label fades in over 0.2 s (255 alpha every 0.2 s).
 			float fadeProgress = phaseTime * 5f;
-			byte labelAlpha = (byte) MiscMath.Clamp<int>((int) ((int) (fadeProgress * 255f)), 0, 0xff);
-			this.MatchTypeLabel.UnselectedColor.A = (byte) labelAlpha;
+			byte labelAlpha = (byte) MiscMath.Clamp<int>((int) (fadeProgress * 255f), 0, 0xff);
+			this.MatchTypeLabel.UnselectedColor.A = labelAlpha;
 			this.MatchTypeLabel.Animate(gameTime);
 			delayScaler -= 0f;
 			if (delayScaler >= 0f)
@@ -677,9 +677,9 @@ namespace Inversion2D.UI
 					this.MatchTypeDescriptionLabel = this.AddTextLabel("MatchTypeDescription", null, null);
 				}
 				fadeProgress = delayScaler * 5f;
-				labelAlpha = (byte) MiscMath.Clamp<int>((int) ((int) (fadeProgress * 255f)), 0, 0xff);
+				labelAlpha = (byte) MiscMath.Clamp<int>((int) (fadeProgress * 255f), 0, 0xff);
 				this.MatchTypeDescriptionLabel.UnselectedColor = new Color(150, 150, 150, 200);
-				this.MatchTypeDescriptionLabel.UnselectedColor.A = (byte) labelAlpha;
+				this.MatchTypeDescriptionLabel.UnselectedColor.A = labelAlpha;
 				this.MatchTypeDescriptionLabel.UnselectedTextHeight = this.MatchTypeLabel.UnselectedTextHeight * 0.6f;
 				this.MatchTypeDescriptionLabel.SetVisibility(this.bIsCampaign);
 				this.MatchTypeDescriptionLabel.bAutoLocation = false;
@@ -742,7 +742,7 @@ namespace Inversion2D.UI
 			this.NumImpactSoundsRequested++;
 			float startY = location.Y;
 			float baseIconHeight = this.MutatorIconHeight;
-			byte alphaByte = (byte) MiscMath.Clamp<int>((int) ((int) (alpha * 255f)), 0, 0xff);
+			byte alphaByte = (byte) MiscMath.Clamp<int>((int) (alpha * 255f), 0, 0xff);
 			location.Y += 0.5f * baseIconHeight;
 			Vector2 vector = new Vector2(6f, 7f);
 			Vector2 vector2 = new Vector2(1f) / vector;
@@ -773,7 +773,7 @@ namespace Inversion2D.UI
 			// The description fades in later than its icon. It remains invisible until the icon
 			// alpha passes 0.1.
 			alpha = MiscMath.Clamp<float>((float) ((alpha - 0.1f) / 0.9f), (float) 0f, (float) 1f);
-			alphaByte = (byte) MiscMath.Clamp<int>((int) ((int) (alpha * 255f)), 0, 0xff);
+			alphaByte = (byte) MiscMath.Clamp<int>((int) (alpha * 255f), 0, 0xff);
 			uITextLabel.UnselectedColor.A = alphaByte;
 			uITextLabel.bAutoLocation = false;
 			uITextLabel.Proxy.Justification = EImageAlignment.TopLeft;

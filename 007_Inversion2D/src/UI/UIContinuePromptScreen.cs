@@ -299,7 +299,7 @@ namespace Inversion2D.UI
             if (ContinueButton != null)
             {
                 // Without a controller the icon's alpha stays at 0 whatever value is asked for.
-                ContinueButton.SetUnselectedColor(new Color(255, 255, 255, (byte)(bUseControllerImage ? (int)alpha : (int)0)));
+                ContinueButton.SetUnselectedColor(new Color(255, 255, 255, (byte)(bUseControllerImage ? alpha : 0)));
                 ContinueButton.Animate(DummyTime); //pass elapsed = 0
             }
         }
