@@ -1,4 +1,4 @@
-// Stand-in for the GameAnalytics.com upload service that 001_BradaNo/src/GameAnalytics_GADotCom.cs posts to
+// Stand-in for the GameAnalytics.com upload service that BradaNo/src/GameAnalytics_GADotCom.cs posts to
 // (api.gameanalytics.com, a constant in the code). Point the game's HTTP proxy at it
 // (http_proxy=http://127.0.0.1:<port>, or WebRequest.DefaultWebProxy) and it receives each POST, checks the
 // Authorization header (hex MD5 of body + secret key), answers {"status":"ok"} when it matches and keeps

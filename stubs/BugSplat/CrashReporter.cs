@@ -1,4 +1,4 @@
-// Stand-in for the BugSplat crash reporter (not served): only the members 007_Inversion2D calls.
+// Stand-in for the BugSplat crash reporter (not served): only the members Paperbound calls.
 // Instead of uploading, a report is written to <Personal>/<app name>/GameRecords/.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for Twitch's chat server, irc.twitch.tv:6667 (constants in 004_GameWork/src/TwitchChatClient.cs).
+// Stand-in for Twitch's chat server, irc.twitch.tv:6667 (constants in GameWork/src/TwitchChatClient.cs).
 // A small IRC line server on 127.0.0.1: it takes PASS/NICK logins, answers JOIN #channel with the join line
 // that TwitchChatClient waits for and relays each PRIVMSG #channel line to the other clients in that channel
 // with the sender's prefix, so viewers can chat from any line client (nc). A login whose oauth is empty gets

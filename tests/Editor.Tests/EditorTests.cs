@@ -402,7 +402,7 @@ namespace Editor.Tests
         {
             // The editor's own output folder: the play-test looks for the game under the folder
             // whose name holds "Inversion2D".
-            string folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "Editor.Tests"), "008_Inversion2DEditor");
+            string folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "Editor.Tests"), "Inversion2DEditor");
             string autosave = Path.Combine(folder, "Autosave", "Arena 1_autosave.inv");
             File.Delete(autosave);
             // The in-process editor's windows have the same titles and stand where the clicks go:

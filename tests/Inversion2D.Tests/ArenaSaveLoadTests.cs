@@ -7,7 +7,7 @@ namespace Inversion2D.Tests
 {
     public class ArenaSaveLoadTests
     {
-        // Writes the arena the way the editor's SaveArena does (008 Editor.cs).
+        // Writes the arena the way the editor's SaveArena does (Inversion2DEditor's Editor.cs).
         static void Save(Arena arena, string filename)
         {
             using (FileStream file = new FileStream(filename, FileMode.Create, FileAccess.Write))

@@ -792,7 +792,7 @@ namespace Inversion2DEditor
             {
                 rootdirname = dirname.Substring( 0, Inversion2DFolderIndex + "Inversion2D".Length );
             }
-            // The cut must end on a whole folder name: in "008_Inversion2DEditor" it would leave "008_Inversion2D".
+            // The cut must end on a whole folder name: in "Inversion2DEditor" it would leave "Inversion2D".
             int folderEndIndex = dirname.IndexOfAny( new char[] { '/', '\\' }, rootdirname.Length );
             rootdirname = ( -1 == folderEndIndex ) ? dirname : dirname.Substring( 0, folderEndIndex );
 
