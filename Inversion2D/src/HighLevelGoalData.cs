@@ -15,7 +15,7 @@ namespace Inversion2D
         /// <returns>True if the high-level goals are equal, false otherwise.</returns>
         public bool IsEqualTo(ref HighLevelGoalData other)
         {
-            // Cast each object to object to use reference comparison
+            // The objects are compared by reference
             return other.Goal == Goal && other.Object.Object == Object.Object;
         }
     }

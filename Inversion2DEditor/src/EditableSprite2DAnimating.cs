@@ -59,7 +59,6 @@ namespace Inversion2DEditor
 			Sprite = sprite;
 			RefreshTransform();
 			ContainingArena = arena;
-            // The sprite must be a Sprite2DAnimating here, or the cast throws.
             SetEditingGuid(sprite.SpriteGuid);
 		}
 

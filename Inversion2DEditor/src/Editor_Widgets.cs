@@ -683,7 +683,7 @@ public class FreeTransformWidget : PivotWidget
                 // If we are within the clickable corner radius, we have to choose the corner object
                 if (cornerDistance < cornerRadius)
                 {
-                    // This cast relies on the four corner, edge and rotator members being declared
+                    // This relies on the four corner, edge and rotator members being declared
                     // consecutively in index order.
                     return EClickableElement.Corner0 + i;
                 }

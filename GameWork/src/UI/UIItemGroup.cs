@@ -177,8 +177,6 @@ namespace GameWork.UI
                     textButton.SetFont(DefaultFont);
                 }
 
-                // Assumes every UITextButton's proxy is a ScreenTextControlProxy; any other proxy
-                // type makes this cast throw.
                 ScreenTextControlProxy proxy = textButton.Proxy;
                 proxy.Justification = ItemAlignment;
                 // X of -1 leaves the width to the proxy; the height starts at the group's
