@@ -21,7 +21,6 @@ namespace GameWork
         ProcessChatMessage MsgProc;
 
         private TcpClient Client;
-        private StreamReader ReadStream;
         private StreamWriter WriteStream;
         private List<byte> LineBytes = new List<byte> ();
 
@@ -52,7 +51,6 @@ namespace GameWork
             if (!Client.Connected)
                 return;
 
-            ReadStream = new StreamReader (Client.GetStream ());
             WriteStream = new StreamWriter (Client.GetStream ());
 
             // Login must go out before JOIN; JOIN itself is queued and so waits for the send
