@@ -47,7 +47,7 @@ namespace Campaign.Tests
             else if (!KeyUntil("Return", "DoScreenPop - CampaignTeamDeathmatchRoundCompleteScreen", 3)) failed = "Continue did not leave the round-complete screen";
             else if (!KeyUntil(null, "PushScreenImmediately - CampaignCompleteVictoryScreen", 1) && !KeyUntil("Return", "PushScreenImmediately - CampaignCompleteVictoryScreen", 5)) failed = challenge + " was not won";
             else if (!KeyUntil("Return", "PushScreenImmediately - UnlockedCharacterScreen|PushScreenImmediately - CreditsScreen", 5) ||
-                (Found.Contains("Unlocked") && !KeyUntil("Return", "PushScreenImmediately - CreditsScreen", 5)) || !EndCredits()) failed = "the completed campaign did not leave to the front end";
+                (Found.Contains("Unlocked") && !KeyUntil("Return", "PushScreenImmediately - CreditsScreen", 5)) || !EndCredits()) failed = "the completed campaign did not leave to the front end: " + State;
             Assert.True(failed == null, challenge + ": " + failed + ":\n" + Tail());
         }
     }

@@ -141,26 +141,35 @@ namespace Campaign.Tests
 
         // The credits (a fight on the scrolling credit lines, updated by the UI between frames)
         // end with the first kill after the last line has scrolled off (from then on no fighter
-        // respawns): then the human's fighter kills the computer's. Until then the human counts
-        // as playing, as if it pressed keys (an idle human isn't respawned).
+        // respawns by itself): then the human's fighter kills the computer's. Until then the human
+        // counts as playing, as if it pressed keys (an idle human isn't respawned), and a dead
+        // human presses Space (Spawn, as a player does), since it may die just before the end.
         internal static bool EndCredits()
         {
             for (int i = 0; i < 200; i++)
             {
+                bool dead = false;
                 OnGameThread(delegate
                 {
                     GameWork.UI.UIScreen credits = GameWork.UI.UIManager.GetManager().UserInterfaces[0].ActiveScreen;
                     FieldInfo sim = credits.GetType().GetField("GameSim", BindingFlags.Instance | BindingFlags.NonPublic);
                     Inversion2DGameSimulation game = sim == null ? null : (Inversion2DGameSimulation)sim.GetValue(credits);
-                    DynamicArray<Fighter> fighters = game == null ? null : game.TheWorld.CollisionWorld.Fighters;
-                    // After a horde challenge the human's fighter may come after the computer's.
-                    int human = fighters != null && fighters.Count > 1 && fighters[0].Controller.IsAI() ? 1 : 0;
-                    if (fighters != null && fighters.Count > 0 && fighters[human].Controller is PlayerFighterController)
-                        ((PlayerFighterController)fighters[human].Controller).LastInputTime = game.TheWorld.CurrentTime;
+                    // A dead fighter leaves the world's fighters; its player keeps it.
+                    Fighter human = null, computer = null;
+                    for (int p = 0; game != null && p < game.TheWorld.Players.Count; p++)
+                    {
+                        Player player = game.TheWorld.Players[p];
+                        if (player == null) continue;
+                        if (player.IsAI()) computer = player.Fighter; else human = player.Fighter;
+                    }
+                    if (human != null && human.Controller is PlayerFighterController)
+                        ((PlayerFighterController)human.Controller).LastInputTime = game.TheWorld.CurrentTime;
+                    dead = human != null && !human.IsAlive();
                     bool ending = game != null && (bool)credits.GetType().GetField("bEndQueued", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(credits);
-                    if (ending && fighters.Count > 1 && fighters[0].IsAlive() && fighters[1].IsAlive()) Kill(game.TheWorld, fighters[1 - human], fighters[human]);
+                    State = "end " + (ending ? "armed" : "not armed") + ", human " + (human == null ? "none" : dead ? "dead" : "alive") + ", computer " + (computer == null ? "none" : computer.IsAlive() ? "alive" : "dead");
+                    if (ending && !dead && computer != null && computer.IsAlive()) Kill(game.TheWorld, computer, human);
                 });
-                if (KeyUntil(null, "PushScreenImmediately - FrontEndMainScreen", 1, 3)) return true;
+                if (KeyUntil(dead ? "space" : null, "PushScreenImmediately - FrontEndMainScreen", 1, 3)) return true;
             }
             return false;
         }
@@ -310,7 +319,7 @@ namespace Campaign.Tests
             else if (!KeyUntil("Return", "PushScreenImmediately - CampaignCompleteVictoryScreen", 20, 3)) failed = "no campaign-complete screen";
             else if (!KeyUntil("Return", "PushScreenImmediately - UnlockedCharacterScreen|PushScreenImmediately - CreditsScreen", 5)) failed = "no unlocked character";
             else if (Found.Contains("Unlocked") && !KeyUntil("Return", "PushScreenImmediately - CreditsScreen", 5)) failed = "no credits";
-            else if (!EndCredits()) failed = "the credits did not end at the front end";
+            else if (!EndCredits()) failed = "the credits did not end at the front end: " + State;
             Assert.True(failed == null, failed + ":\n" + Tail());
         }
     }
