@@ -12,8 +12,8 @@ namespace Inversion2D
             // Only non-AI fighters lose their other shooting weapons and get shurikens.
             if (!fighter.Controller.bLevelAI)
             {
-                // The damage change is written to the shared projectile template, so it reaches
-                // every user of that template, not just this fighter.
+                // InitShurikens builds a new projectile template for this fighter, so the damage
+                // change reaches this fighter's shurikens alone.
                 fighter.Inventory.ShootingWeapons.Count = 0;
                 fighter.InitShurikens();
                 ((ProjectileWeaponTemplate)fighter.Inventory.ShootingWeapons[0].Template).Projectile.DefaultDamage = 100f;
