@@ -30,13 +30,8 @@ namespace Inversion2D
 
         protected void DefaultTouch(ScriptableObject self, ScriptableObject other, GameWorld world)
         {
-            // Sends BeginTouch once per action wiring, so an object with no actions processes
-            // nothing.
-            for ( int i = 0; i < self.Actions.Length; ++i )
-            {
-                ScriptableAction action = self.Actions[i];
-                self.ProcessStimulus(world, EActionStimulusEvent.BeginTouch, ScriptableObject.ClassifySource(other), other);
-            }
+            // One BeginTouch for the whole object; ProcessStimulus hands it to each of its actions.
+            self.ProcessStimulus(world, EActionStimulusEvent.BeginTouch, ScriptableObject.ClassifySource(other), other);
         }
     }
 }

@@ -53,5 +53,22 @@ namespace Inversion2D.Tests
             Assert.Equal(1, first.ContinueCount);
             Assert.Equal(1, second.ContinueCount);
         }
+
+        [Fact]
+        public void ATouchWithoutAHandlerRunsEachActionOnce()
+        {
+            var tw = new TestWorld();
+            Fighter fighter = tw.AddPlayer(0, new Vector2(0, 0));
+            var block = new Arena.CollisionBlock(tw.Scene);
+            var first = new CountingAction();
+            var second = new CountingAction();
+            first.Stimuli.EventFilter = second.Stimuli.EventFilter = EActionStimulusEvent.BeginTouch;
+            first.Stimuli.SourceFilter = second.Stimuli.SourceFilter = EActionStimulusSource.Fighter;
+            block.Actions = new ScriptableAction[] { first, second };
+
+            new TouchComponent().OnTouch(block, fighter, tw.World);
+            Assert.Equal(1, first.BeginCount);
+            Assert.Equal(1, second.BeginCount);
+        }
     }
 }
