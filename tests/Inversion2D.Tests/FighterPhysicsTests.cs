@@ -46,5 +46,21 @@ namespace Inversion2D.Tests
             Assert.NotEqual(Fighter.EGroundInteractionState.Airbourne, fighter.GroundState);
             Assert.InRange(fighter.Location.Y, 5.5f, 6.1f);
         }
+
+        [Fact]
+        public void AnOverlapWithOneResultPerObjectReportsTheArenaBlock()
+        {
+            var tw = new TestWorld();
+            AddBox(tw, -20, -2, 20, 0);
+            // A small box sunk into the floor, queried as the mesh.
+            var probe = new Arena.CollisionBlock(tw.Scene);
+            Vector3[] verts = { new Vector3(-1, -1, 0), new Vector3(1, -1, 0), new Vector3(1, 1, 0), new Vector3(-1, 1, 0) };
+            probe.SetSourceData_Direct(verts, null, verts, true, Matrix.Identity);
+            var query = new Physics.MeshCollisionQuery(probe.CollisionMesh, Vector3.Zero, 1.0f, Physics.CollisionQueryFlags.Arena | Physics.CollisionQueryFlags.AllLayers, null);
+            var overlaps = new DynamicArray<Physics.ObjectCollisionInfo>();
+
+            Assert.True(tw.World.CollisionWorld.OverlapCheck(query, true, overlaps));
+            Assert.Same(tw.Arena.Blocks[0], overlaps[0].Object);
+        }
     }
 }

@@ -164,7 +164,13 @@ namespace Inversion2D.Physics
 
 			if( ( query.Flags & CollisionQueryFlags.Arena ) != 0 )
 			{
-				TheArena.BlockOverlapCheck( query.Mesh, query.Flags, ( ( int )query.Flags & ( int )CollisionQueryFlags.StaticGeometry ) != 0, ( ( int )query.Flags & ( int )CollisionQueryFlags.DynamicGeometry ) != 0, ( bOneResultPerObject ) ? null : outPlanes );
+				ObjectCollisionInfo blockInfo = TheArena.BlockOverlapCheck( query.Mesh, query.Flags, ( ( int )query.Flags & ( int )CollisionQueryFlags.StaticGeometry ) != 0, ( ( int )query.Flags & ( int )CollisionQueryFlags.DynamicGeometry ) != 0, ( bOneResultPerObject ) ? null : outPlanes );
+				// With one result per object the block check fills its own buffer and returns the
+				// first block it overlaps, which is appended here.
+				if( bOneResultPerObject && null != blockInfo.Object )
+				{
+					outPlanes.Add( blockInfo );
+				}
 			}
 
 			if( ( query.Flags & CollisionQueryFlags.Fighters ) != 0 )
