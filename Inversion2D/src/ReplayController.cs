@@ -45,11 +45,10 @@ namespace Inversion2D
 
 		public override bool HandleEvent(InputReceiverEvent e)
 		{
-			// Outside playback every event is reported as handled, so other receivers get none of
-			// them.
+			// Outside playback no event is used, so each is reported as unhandled.
 			if(!ReplaySys.IsPlayingBack())
 			{
-				return true;
+				return false;
 			}
 				
 			switch (e.Name)
