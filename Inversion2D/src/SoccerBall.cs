@@ -548,7 +548,7 @@ namespace Inversion2D
                         float newXSpeed = forwardMagMultiplier;
 
                         float newYSpeed;
-                        // Not rising: a small fixed lift (1 in zero-G, 5 with gravity); rising:
+                        // Not falling: a small fixed lift (1 in zero-G, 5 with gravity); falling:
                         // keep the ball's current local up speed.
                         if (fighterUpMag >= -0.1f)
                         {
