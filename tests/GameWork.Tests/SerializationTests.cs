@@ -4,8 +4,36 @@ using Xunit;
 
 namespace GameWork.Tests
 {
+    public class SerializedHolder
+    {
+        public int[] Counts = new int[0];
+        public SerializedHolder[] Children = new SerializedHolder[0];
+    }
+
     public class SerializationTests
     {
+        static SerializedHolder XmlRoundTrip(SerializedHolder holder)
+        {
+            MemoryStream stream = new MemoryStream();
+            XmlSerializer writer = new XmlSerializer(stream, false);
+            writer.Serialize(holder, true);
+            writer.Close();
+
+            XmlSerializer reader = new XmlSerializer(new MemoryStream(stream.ToArray()), true);
+            SerializedHolder loaded = (SerializedHolder)reader.Serialize(new SerializedHolder(), true);
+            reader.Close();
+            return loaded;
+        }
+
+        [Fact]
+        public void XmlEmptyArrayMembersRoundTrip()
+        {
+            SerializedHolder loaded = XmlRoundTrip(new SerializedHolder());
+
+            Assert.Empty(loaded.Counts);
+            Assert.Empty(loaded.Children);
+        }
+
         static GraphicsConfig MakeSettings()
         {
             GraphicsConfig settings = new GraphicsConfig();

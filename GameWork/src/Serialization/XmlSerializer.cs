@@ -398,9 +398,10 @@ namespace GameWork.Serialization
 
 			string valStr = this.Parser.ReadUntilTag().Trim();
 
-			// Text right after the opening tag means one inline value. When bMember is true, this
-			// branch is also taken with empty text.
-			bool bPrimitiveMembersOnLine = bMember || valStr.Length > 0;
+			// Text right after the opening tag means one inline value. When bMember is true, the
+			// member's tag holds one element even with empty text, unless its closing tag follows at
+			// once: then the array is empty, though an empty string is still one element.
+			bool bPrimitiveMembersOnLine = valStr.Length > 0 || (bMember && (typeof(string) == elementType || !this.Parser.AtClosingTag()));
 
 			if (bPrimitiveMembersOnLine)
 			{

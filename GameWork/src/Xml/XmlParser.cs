@@ -130,6 +130,14 @@ namespace GameWork.Xml
         }
 
         /// <summary>
+        /// True when the '&lt;' that ReadUntilTag consumed opens a closing tag.
+        /// </summary>
+        public bool AtClosingTag()
+        {
+            return Reader.Peek() == '/';
+        }
+
+        /// <summary>
         /// The terminator is consumed and left out of the result. If the stream ends first,
         /// everything that was read is returned with no marker.
         /// </summary>
