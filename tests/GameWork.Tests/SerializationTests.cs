@@ -1,11 +1,13 @@
 using System.IO;
 using GameWork.Serialization;
+using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace GameWork.Tests
 {
     public class SerializedHolder
     {
+        public Vector2 Position;
         public int[] Counts = new int[0];
         public SerializedHolder[] Children = new SerializedHolder[0];
     }
@@ -32,6 +34,15 @@ namespace GameWork.Tests
 
             Assert.Empty(loaded.Counts);
             Assert.Empty(loaded.Children);
+        }
+
+        [Fact]
+        public void XmlVectorMemberRoundTrip()
+        {
+            SerializedHolder holder = new SerializedHolder();
+            holder.Position = new Vector2(1.5f, -2f);
+
+            Assert.Equal(holder.Position, XmlRoundTrip(holder).Position);
         }
 
         static GraphicsConfig MakeSettings()

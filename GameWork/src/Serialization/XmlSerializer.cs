@@ -907,23 +907,23 @@ namespace GameWork.Serialization
 		}
 		public override Vector2 Serialize(Vector2 val)
 		{
-			return (Vector2)SerializeItem(val, typeof(Vector2));
+			return (Vector2)Serialize((object)val, false);
 		}
 		public override Vector3 Serialize(Vector3 val)
 		{
-			return (Vector3)SerializeItem(val, typeof(Vector3));
+			return (Vector3)Serialize((object)val, false);
 		}
 		public override Vector4 Serialize(Vector4 val)
 		{
-			return (Vector4)SerializeItem(val, typeof(Vector4));
+			return (Vector4)Serialize((object)val, false);
 		}
 		public override Quaternion Serialize(Quaternion val)
 		{
-			return (Quaternion)SerializeItem(val, typeof(Quaternion));
+			return (Quaternion)Serialize((object)val, false);
 		}
 		public override Matrix Serialize(Matrix val)
 		{
-			return (Matrix)SerializeItem(val, typeof(Matrix));
+			return (Matrix)Serialize((object)val, false);
 		}
 		public override string Serialize(string val)
 		{
