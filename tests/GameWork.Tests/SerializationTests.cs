@@ -12,6 +12,12 @@ namespace GameWork.Tests
         public SerializedHolder[] Children = new SerializedHolder[0];
     }
 
+    public struct LetterHolder
+    {
+        [DiskSerializable] public char Letter;
+        [DiskSerializable] public int Number;
+    }
+
     public class SerializationTests
     {
         static SerializedHolder XmlRoundTrip(SerializedHolder holder)
@@ -115,6 +121,34 @@ namespace GameWork.Tests
         public void TextRoundTrip()
         {
             DiskRoundTrip(".txt", (file, bWrite) => new DiskTextSerializer(file, bWrite));
+        }
+
+        [Fact]
+        public void TextCharFieldRoundTrip()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "GameWorkTests_Letter.txt");
+            LetterHolder holder = new LetterHolder();
+            holder.Letter = 'q';
+            holder.Number = 7;
+            using (FileStream file = File.Create(path))
+            {
+                DiskTextSerializer writer = new DiskTextSerializer(file, true);
+                writer.RecordAssetReferences(holder);
+                writer.WriteAssetReferences();
+                writer.Serialize(holder, true);
+                writer.Close();
+            }
+
+            LetterHolder loaded;
+            using (FileStream file = File.OpenRead(path))
+            {
+                DiskTextSerializer reader = new DiskTextSerializer(file, false);
+                loaded = (LetterHolder)reader.Serialize(new LetterHolder(), true);
+                reader.Close();
+            }
+
+            Assert.Equal('q', loaded.Letter);
+            Assert.Equal(7, loaded.Number);
         }
     }
 }

@@ -289,9 +289,9 @@ namespace GameWork.Serialization
 				Writer.Write(val + " ");
 				return val;
 			}
-			// Chars are read as one raw character without skipping whitespace, unlike the other
-			// value types.
-			return (char)Reader.Read();
+			// Read as a token like the other value types, which skips the indentation before it
+			// and the separating space after it.
+			return ReaderNextToken()[0];
 		}
 
 		public override short Serialize(short val)
