@@ -705,7 +705,18 @@ namespace GameWork.Streaming
                         prevContentRequested = contentRequested;
                         contentRequested = loadRequest.Name;
 
-                        if (ProcessRequest(ref loadRequest))
+                        bool bRequestDone;
+                        try
+                        {
+                            bRequestDone = ProcessRequest(ref loadRequest);
+                        }
+                        catch
+                        {
+                            // A request that throws is dropped, so it is not tried again.
+                            PrestreamQueue.Remove(0);
+                            throw;
+                        }
+                        if (bRequestDone)
                         {
                             PrestreamQueue.Remove(0);
                         }
@@ -762,6 +773,7 @@ namespace GameWork.Streaming
                         // The request is peeked, processed, and only then dequeued, so the queue
                         // slot is not handed back to the writer while the request is still in use.
                         // The barrier keeps the writes made while processing ahead of the dequeue.
+                        // A request that throws is dequeued too, so it is not tried again.
                         ContentRequest request = LoadQueue.PeekItem();
                         numPrestreamed++;
                         iContentProcessed++;
@@ -769,9 +781,16 @@ namespace GameWork.Streaming
                         prevContentRequested = contentRequested;
                         contentRequested = request.Name;
 
-                        bool bSuccessfulPrestreamStart = ProcessRequest(ref request);
-                        Thread.MemoryBarrier();
-                        LoadQueue.Dequeue();
+                        bool bSuccessfulPrestreamStart;
+                        try
+                        {
+                            bSuccessfulPrestreamStart = ProcessRequest(ref request);
+                        }
+                        finally
+                        {
+                            Thread.MemoryBarrier();
+                            LoadQueue.Dequeue();
+                        }
 
                         // Queue for processing when we've received the pre-stream
                         if (!bSuccessfulPrestreamStart)
