@@ -49,6 +49,12 @@ namespace GameWork.Tests
         }
 
         [Fact]
+        public void WaitingForATextureThatFailsToLoadReturnsNull()
+        {
+            Assert.Null(WaitForTexture("missing"));
+        }
+
+        [Fact]
         public void AModelThatThrowsDoesNotStallTheLoadsAfterIt()
         {
             Assert.NotNull(WaitForTexture("good"));

@@ -507,12 +507,16 @@ namespace GameWork.Streaming
                 // loading until it's done.
                 if (bWaitForLoad)
                 {
-                    // Pumps streaming and re-reads until the item arrives. An item that was never
-                    // requested returns null at once, since this overload does not request a load.
+                    // Pumps streaming and re-reads until the item arrives or its load fails. An
+                    // item that was never requested returns null at once, since this overload does
+                    // not request a load.
                     while (retVal == null && EContentStreamingStatus.Loading == match.Status)
                     {
                         StepStreaming();
                         retVal = GetContent<T>(name, type, false);
+                        LoadMutex.WaitOne();
+                        match = ContentItems[(int)type].Find(ID);
+                        LoadMutex.ReleaseMutex();
                     }
                 }
 
@@ -945,6 +949,7 @@ namespace GameWork.Streaming
             }
             catch (Exception e)
             {
+                MarkLoadFailed(ref request);
                 // Wrapped with the path and type, then handled by the catch in
                 // FulfillCurrentStreamingRequests.
                 Exception newException = new Exception("Could not load content '" + path + "' of type " + request.Type, e);
@@ -957,17 +962,30 @@ namespace GameWork.Streaming
                 return false;
             }
 
-            // No fulfillment is queued for a failed load, so the public entry keeps its Loading
-            // status and GetContent returns null for it.
+            // No fulfillment is queued for a failed load, so GetContent returns null for it.
             if (loadedContentItem == null)
             {
                 string message = "Could not load content item " + path;
                 Logger.Log(message);
+                MarkLoadFailed(ref request);
                 return true;
             }
 
             ProcessLoadedContent(currentLoader, request, path, loadedContentItem, loadStartTime);
             return true;
+        }
+
+        /// <summary>
+        /// Takes a failed load's public entry out of Loading, so a GetContent waiting for it
+        /// returns null.
+        /// </summary>
+        private static void MarkLoadFailed(ref ContentRequest request)
+        {
+            LoadMutex.WaitOne();
+            StreamedContentItem failed = ContentItems[(int)request.Type].Find(request.ID);
+            failed.Status = EContentStreamingStatus.Unloaded;
+            ContentItems[(int)request.Type].Set(request.ID, ref failed);
+            LoadMutex.ReleaseMutex();
         }
 
         private static void ProcessLoadedContent(IContentLoader loader, ContentRequest request, string path, object contentItem, DateTime loadBeginTime)
