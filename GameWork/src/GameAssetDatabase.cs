@@ -253,8 +253,10 @@ namespace GameWork
 			// Removing an unregistered path is a no-op, but ClearReferences still runs on the
 			// asset.
 			Assets.Remove( asset.AssetPath );
-			asset.ClearReferences();
 			ReleaseMutex();
+			// Cleared outside the mutex: releasing a child's last reference unregisters the
+			// child, which takes the mutex again.
+			asset.ClearReferences();
 		}
 
 
