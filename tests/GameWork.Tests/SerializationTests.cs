@@ -150,5 +150,14 @@ namespace GameWork.Tests
             Assert.Equal('q', loaded.Letter);
             Assert.Equal(7, loaded.Number);
         }
+
+        [Fact]
+        public void NetworkPacketReaderReadsAnArrayOfTheCountInThePacket()
+        {
+            // The packet reads as zeros, so it holds an array of count 0.
+            int[] read = (int[])new GameWork.NetWork.NetworkPacketReader().Serialize(new int[] { 1, 2, 3 }, false);
+
+            Assert.Empty(read);
+        }
     }
 }

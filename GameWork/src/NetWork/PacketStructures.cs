@@ -14,11 +14,11 @@ namespace GameWork.NetWork
         public NetworkPacketReader() : base() { reader = new PacketReader(); }
         public override bool IsWriteable()
         {
-            return true;
+            return false;
         }
         public override bool IsReadable()
         {
-            return false;
+            return true;
         }
 
 
