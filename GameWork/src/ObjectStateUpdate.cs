@@ -39,6 +39,7 @@ namespace GameWork
                 KeyFrames = new DynamicArray<ObjectStateUpdate>();
                 RecordedFrames = new DynamicArray<ObjectStateUpdate>();
                 FlattenedFrame = new ObjectStateUpdate();
+                FlattenedFrame.UpdatedFields = new FieldNetData[obj.GetNetFields().Count];
                 AccumulatedTransmittedState = new ObjectFieldUpdate[obj.GetNetFields().Count];
             }
 
