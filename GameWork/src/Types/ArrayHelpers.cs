@@ -309,13 +309,16 @@ namespace GameWork.Types
         /// <param name="comp"></param>
         public static void AddUniqueItemInOrder<T>(this DynamicArray<T> orderedArray, T val, TypeComparer<T,T> comp)
         {
-            // This differs from InsertInOrder only in using a strict greater-than, so an equal
-            // value lands after its equals; duplicates are not rejected. Inserting 5 into [9,5,2]
-            // gives [9,5,5,2], with the new 5 after the old one.
+            // Unlike InsertInOrder, a value equal to one already in the array is not added:
+            // adding 5 to [9,5,2] leaves it as it is.
             int i = 0;
             for (; i < orderedArray.Count; i++)
             {
                 int comparison = comp.Compare(val, orderedArray[i]);
+                if (comparison == 0)
+                {
+                    return;
+                }
                 if (comparison > 0)
                 {
                     orderedArray.Insert(val, i);
