@@ -1265,10 +1265,17 @@ namespace Inversion2D
                 // 100, so a nullified projectile at zero returns to 1.
                 DamageMultiplier = MiscMath.Clamp(DamageMultiplier * 2.0f, 1.0f, 100.0f);
                 float speed = Velocity.Length();
-                // The projectile is aimed back at the previous owner at unchanged speed; oldOwner
-                // is dereferenced here without a null check.
-                Vector3 aimPos = oldOwner.CollisionMesh.WorldSpaceBoundingSphere.Center;
-                SetVelocity(Vector3.Normalize(aimPos - CollisionMesh.WorldSpaceBoundingSphere.Center) * speed);
+                // The projectile is aimed back at the previous owner at unchanged speed; one that
+                // had no owner simply reverses.
+                if (null == oldOwner)
+                {
+                    SetVelocity(-Velocity);
+                }
+                else
+                {
+                    Vector3 aimPos = oldOwner.CollisionMesh.WorldSpaceBoundingSphere.Center;
+                    SetVelocity(Vector3.Normalize(aimPos - CollisionMesh.WorldSpaceBoundingSphere.Center) * speed);
+                }
             }
             BounceCount++;
 
