@@ -207,9 +207,8 @@ namespace Inversion2D {
 		}
 
 		public void Translate(Vector3 translation) {
-			// Adds the translation matrix element by element. This shifts the translation row, but
-			// it also adds 1 to the diagonal terms and the M44 term.
-			this.SetTransform(this.TransformMatrix + Matrix.CreateTranslation(translation));
+			// Moves the pickup by the translation, keeping its rotation and scale.
+			this.SetTransform(this.TransformMatrix * Matrix.CreateTranslation(translation));
 		}
 
 		protected override void OnSetTransform() {

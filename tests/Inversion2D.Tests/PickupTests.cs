@@ -30,6 +30,20 @@ namespace Inversion2D.Tests
         }
 
         [Fact]
+        public void TranslatingAPickupOnlyMovesIt()
+        {
+            var tw = new TestWorld();
+            var gameType = new DeathmatchGameType(new GameLaunchParameters());
+            tw.World.TheGameType = gameType;
+            gameType.BeginMatch(tw.World, null);
+            Pickup pickup = gameType.PickupSpawnSys.SpawnPickupWithoutEffects(tw.World, PickupSpawnDirector.EPickupType.InkBomb, Matrix.CreateTranslation(2, 0, 0));
+
+            pickup.Translate(new Vector3(1, 3, 0));
+
+            Assert.Equal(Matrix.CreateTranslation(3, 3, 0), pickup.TransformMatrix);
+        }
+
+        [Fact]
         public void UniversalGravityTurnsTheOtherFightersToTheOwnersGravity()
         {
             var tw = new TestWorld();
