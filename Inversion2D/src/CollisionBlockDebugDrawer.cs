@@ -86,25 +86,21 @@ namespace Inversion2D {
 			this.Collisuals.Transform = transform;
 			this.Collisuals.SetColor(Color.White);
 
-			// One sorted index array per collision polygon, in the same order as the polygons are
-			// added to Collisuals.
+			// One index array per collision polygon, in the same order as the polygons are added
+			// to Collisuals.
 			this.CollisualVertexIndices = new int[collisionPolys.Count][];
 
 			int idx = 0;
 			foreach (DynamicArray<MeshLineSegment> poly in collisionPolys) {
-				// Create a sorted array of vertex indices.
+				// Create an array of vertex indices in segment order.
 				DynamicArray<int> vecIndices = new DynamicArray<int>(poly.Count);
 				foreach (MeshLineSegment line in poly) {
 					// A polygon's line segments share endpoints, so each vertex index is added
-					// only once. For example, segments (0,1), (1,2) and (2,0) give the indices 0,
-					// 1, 2.
+					// only once. For example, segments (0,2), (2,1) and (1,0) give the indices 0,
+					// 2, 1, the polygon's winding.
 					ArrayHelpers.AddUniqueInteger(vecIndices, line.StartIndex);
 					ArrayHelpers.AddUniqueInteger(vecIndices, line.EndIndex);
 				}
-				// Points are added in ascending index order rather than in segment order. The
-				// outline is only correct when ascending index order follows the polygon's
-				// winding.
-				GameWork.Sort.Sort<int>.QuickSort(vecIndices.Data, new IntComparer(), vecIndices.Count);
 
 				this.CollisualVertexIndices[idx] = new int[vecIndices.Count];
 				Array.Copy(vecIndices.Data, this.CollisualVertexIndices[idx], vecIndices.Count);
