@@ -87,28 +87,30 @@ namespace GameWork.Tests
             AssertSameSettings(settings, loaded);
         }
 
-        static void DiskRoundTrip(string extension, System.Func<FileStream, bool, DiskSerializer> create)
+        static T DiskRoundTrip<T>(string path, T saved, System.Func<FileStream, bool, DiskSerializer> create) where T : new()
         {
-            string path = Path.Combine(Path.GetTempPath(), "GameWorkTests_Graphics" + extension);
-            GraphicsConfig settings = MakeSettings();
             using (FileStream file = File.Create(path))
             {
                 DiskSerializer writer = create(file, true);
-                writer.RecordAssetReferences(settings);
+                writer.RecordAssetReferences(saved);
                 writer.WriteAssetReferences();
-                writer.Serialize(settings, true);
+                writer.Serialize(saved, true);
                 writer.Close();
             }
 
-            GraphicsConfig loaded;
             using (FileStream file = File.OpenRead(path))
             {
                 DiskSerializer reader = create(file, false);
-                loaded = (GraphicsConfig)reader.Serialize(new GraphicsConfig(), true);
+                T loaded = (T)reader.Serialize(new T(), true);
                 reader.Close();
+                return loaded;
             }
+        }
 
-            AssertSameSettings(settings, loaded);
+        static void DiskRoundTrip(string extension, System.Func<FileStream, bool, DiskSerializer> create)
+        {
+            GraphicsConfig settings = MakeSettings();
+            AssertSameSettings(settings, DiskRoundTrip(Path.Combine(Path.GetTempPath(), "GameWorkTests_Graphics" + extension), settings, create));
         }
 
         [Fact]
@@ -126,26 +128,11 @@ namespace GameWork.Tests
         [Fact]
         public void TextCharFieldRoundTrip()
         {
-            string path = Path.Combine(Path.GetTempPath(), "GameWorkTests_Letter.txt");
             LetterHolder holder = new LetterHolder();
             holder.Letter = 'q';
             holder.Number = 7;
-            using (FileStream file = File.Create(path))
-            {
-                DiskTextSerializer writer = new DiskTextSerializer(file, true);
-                writer.RecordAssetReferences(holder);
-                writer.WriteAssetReferences();
-                writer.Serialize(holder, true);
-                writer.Close();
-            }
 
-            LetterHolder loaded;
-            using (FileStream file = File.OpenRead(path))
-            {
-                DiskTextSerializer reader = new DiskTextSerializer(file, false);
-                loaded = (LetterHolder)reader.Serialize(new LetterHolder(), true);
-                reader.Close();
-            }
+            LetterHolder loaded = DiskRoundTrip(Path.Combine(Path.GetTempPath(), "GameWorkTests_Letter.txt"), holder, (file, bWrite) => new DiskTextSerializer(file, bWrite));
 
             Assert.Equal('q', loaded.Letter);
             Assert.Equal(7, loaded.Number);
