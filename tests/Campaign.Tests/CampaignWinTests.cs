@@ -200,8 +200,9 @@ namespace Campaign.Tests
         // Plays the round until the line (a round-complete screen) appears.
         internal static bool WinRound(string line)
         {
-            // Opponents die every 0.3 s, before the bots' swords can win the round.
-            for (int i = 0; i < 400; i++)
+            // Opponents die every 0.3 s, before the bots' swords can win the round. A team Long
+            // Live The King round (15 points, one per 4 s as king, lost with the crown) can take 3 min.
+            for (int i = 0; i < 800; i++)
             {
                 KillOpponents();
                 // A key keeps the human fighter from counting as idle (idle humans do not respawn).

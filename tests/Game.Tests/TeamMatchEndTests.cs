@@ -9,7 +9,7 @@ namespace Game.Tests
     // (its first row) to 1. Needs a display (xvfb-run) and xdotool.
     public class TeamMatchEndTests
     {
-        const string ScoreLimitOne = "Left Left Left Left Left Left Left Left Left Left";
+        const string ScoreLimitOne = "Left Left Left Left Left Left Left Left Left Left Left Left Left Left Left";
 
         // Capture The Quill with three bots: the bots take the enemy flag and bring it to their
         // own, and with the score limit at 1 one capture ends the round; Next Round starts the

@@ -72,5 +72,14 @@ namespace Inversion2D.Tests
             Assert.True(gameType.Rules.AreRoundCompletionConditionsMet(tw.World, tw.Time));
             Assert.Same(killer, Assert.Single(gameType.Rules.GetWinners(tw.World)));
         }
+
+        [Fact]
+        public void TheTeamVersusPresetKeepsItsScoreLimit()
+        {
+            var launchParams = new GameLaunchParameters();
+            launchParams.SetDefaultTeamDeathmatchValues();
+
+            Assert.Equal(15, launchParams.GameOptions.ScoreLimit);
+        }
     }
 }

@@ -168,12 +168,12 @@ namespace Inversion2D.GameLaunching
         {
             SessionType = ESessionType.Local;
             GameType = EGameType.TeamDeathmatch;
+            GameOptions = new GameLogicOptions(true);
             GameOptions.ScoreLimit = 15;
             GameOptions.ScoringMode = EScoringMode.Points;
             GameOptions.FriendlyFire = EYesNo.Yes;
             MaxPlayers = Multiplayer.ENumPlayers.Four;
             LevelName = null;
-            GameOptions = new GameLogicOptions(true);
         }
 
         public void SetDefaultTeamLastManStandingValues()
