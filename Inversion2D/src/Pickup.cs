@@ -111,7 +111,7 @@ namespace Inversion2D {
 
 			this.ActivationTime = world.CurrentTime;
 
-			if (this.Template.OnActivated != null) {
+			if (this.Template != null && this.Template.OnActivated != null) {
 				this.Template.OnActivated(this, world);
 			}
 
@@ -130,7 +130,7 @@ namespace Inversion2D {
 		protected override void OnBeginDeactivation(GameWorld world) {
 			this.RemoveSprite();
 
-			if (this.Template.OnDeactivated != null) {
+			if (this.Template != null && this.Template.OnDeactivated != null) {
 				this.Template.OnDeactivated(this, world);
 			}
 

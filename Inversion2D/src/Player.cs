@@ -281,9 +281,8 @@ namespace Inversion2D
         {
             EnabledTimeThisRound = 0;
 
-            // Runs before the null-fighter check. If IsAI() is true, Fighter and so Controller
-            // must already exist.
-            if ( IsAI() )
+            // Runs before the null-fighter check, so a player with no fighter yet is skipped here.
+            if ( IsAI() && null != Controller )
             {
                 Controller.Brain.BeginRound( world );
             }

@@ -74,6 +74,17 @@ namespace Inversion2D.Tests
         }
 
         [Fact]
+        public void ARoundBeginsForABotPlayerWithNoFighterYet()
+        {
+            var tw = new TestWorld();
+            var bot = new Player(null, null, 0, tw.CharDef) { AIChar = new AICharacter() };
+            bot.AIChar.Enable();
+
+            bot.BeginRound(tw.World);
+            Assert.Null(bot.Fighter);
+        }
+
+        [Fact]
         public void TheTeamVersusPresetKeepsItsScoreLimit()
         {
             var launchParams = new GameLaunchParameters();

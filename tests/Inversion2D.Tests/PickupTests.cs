@@ -30,6 +30,20 @@ namespace Inversion2D.Tests
         }
 
         [Fact]
+        public void APickupPlacedWithoutATemplateActivatesAndDeactivates()
+        {
+            var tw = new TestWorld();
+            var sprite = new GameWork.Graphics.SimpleSpriteAnimationTemplate();
+            var guid = System.Guid.NewGuid();
+            var pickup = new Pickup(new Vector2(2, 0), 0.0f, ref sprite, ref guid, null);
+
+            tw.Arena.AddPickup(pickup, tw.World);
+            Assert.True(pickup.IsFullyActive());
+            pickup.Deactivate(tw.World);
+            Assert.True(pickup.IsPendingDeactivation());
+        }
+
+        [Fact]
         public void TranslatingAPickupOnlyMovesIt()
         {
             var tw = new TestWorld();
