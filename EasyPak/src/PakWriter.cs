@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace EasyPak
@@ -123,23 +124,23 @@ namespace EasyPak
 
 			if (!string.IsNullOrEmpty(Settings.ExcludeExtensions))
 			{
-			        // Outer spaces and semicolons are trimmed so "a;b;" does not produce an empty
-			        // entry that EndsWith would match on every file.
-			        excludeExtensionsList = Settings.ExcludeExtensions.Trim(' ', ';').Split(';');
+			        // Entries are trimmed and empty ones dropped, so "a; b;;" does not produce an
+			        // empty entry that EndsWith would match on every file.
+			        excludeExtensionsList = Settings.ExcludeExtensions.Split(';').Select(e => e.Trim()).Where(e => e.Length > 0).ToArray();
 			        for (int i= 0; i < excludeExtensionsList.Length; ++i)
 			            excludeExtensionsList[i] = excludeExtensionsList[i];
 			    	Log.LogMessage("EasyPak: Excluding Extensions: {0}", Settings.ExcludeExtensions);
 			}
 			if (!string.IsNullOrEmpty(Settings.ExcludeFolders))
 			{
-			        excludeFolderList = Settings.ExcludeFolders.Trim(' ', ';').Split(';');
+			        excludeFolderList = Settings.ExcludeFolders.Split(';').Select(e => e.Trim()).Where(e => e.Length > 0).ToArray();
 			        for (int i= 0; i < excludeFolderList.Length; ++i)
 			            excludeFolderList[i] = Path.GetFullPath(excludeFolderList[i]).Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 			    	Log.LogMessage("EasyPak: Excluding folders: {0}", Settings.ExcludeFolders);
 			}
 			if (!string.IsNullOrEmpty(Settings.IncludeFolders))
 			{
-			        includeFolderList = Settings.IncludeFolders.Trim(' ', ';').Split(';');
+			        includeFolderList = Settings.IncludeFolders.Split(';').Select(e => e.Trim()).Where(e => e.Length > 0).ToArray();
 			        for (int i= 0; i < includeFolderList.Length; ++i)
 			            includeFolderList[i] = includeFolderList[i].Replace('\\', '/');
 			    	Log.LogMessage("EasyPak: Including folders: {0}", Settings.IncludeFolders);

@@ -76,6 +76,19 @@ public class EasyPakTests : IDisposable
     }
 
     [Fact]
+    public void ListsWithSpacesOrDoubledSemicolonsGiveTrimmedEntries()
+    {
+        var writer = new PakWriter();
+        writer.Settings = new PakWriterSettings { ContentDir = "content", OutDir = "out", PakName = "Ex.pak", IncludeFilePattern = ".", ExcludeExtensions = "top.xnb; .png;;", ExcludeFolders = "content/Skip;; content/Sounds" };
+        Assert.True(writer.Execute());
+        Assert.Equal(new[] { @"Tex\Sub\b.xnb", @"Tex\a.xnb" }, Names("out/Ex.pak"));
+        writer = new PakWriter();
+        writer.Settings = new PakWriterSettings { ContentDir = "content", OutDir = "out", PakName = "Inc.pak", IncludeFilePattern = ".", IncludeFolders = "Tex/Sub; Sounds" };
+        Assert.True(writer.Execute());
+        Assert.Equal(new[] { @"Sounds\c.xnb", @"Tex\Sub\b.xnb" }, Names("out/Inc.pak"));
+    }
+
+    [Fact]
     public void ConfigFileWritesOnePakPerLine()
     {
         File.WriteAllText("paks.cfg", "A.pak,^Tex/.*xnb$\nB.pak,^Sounds/\n");
