@@ -2581,7 +2581,7 @@ namespace Inversion2DEditor {
 
     public void SetBlockPivotsToComputedCenters() {
       BeginEditTransaction();
-      foreach( EditableCollisionBlock Block in SelectedObjects ) {
+      foreach( EditableCollisionBlock Block in GetBlocksFromAllSelectedObjects() ) {
         Block.ReCenter();
       }
       FinishEditTransaction();
@@ -2591,7 +2591,7 @@ namespace Inversion2DEditor {
       EditableVector3 Vec = new EditableVector3();
       Vec.Value = new Vector3();
       int Count = 0;
-      foreach( EditableCollisionBlock Object in SelectedObjects ) {
+      foreach( EditableCollisionBlock Object in GetBlocksFromAllSelectedObjects() ) {
         if( 0 == Count )
           Vec.Value = Object.GetTransform().Translation;
         else
@@ -2616,7 +2616,7 @@ namespace Inversion2DEditor {
         return;
       }
       BeginEditTransaction();
-      foreach( EditableCollisionBlock Block in SelectedObjects ) {
+      foreach( EditableCollisionBlock Block in GetBlocksFromAllSelectedObjects() ) {
         Block.SetPivot( Vec.Value );
         Block.UpdateBlock( Block.bClosed );
       }

@@ -238,6 +238,21 @@ namespace Editor.Tests
                 Drag(start, pivot + (start - pivot) * 2);
                 AssertNear(new Vector2(4, 8), Size(block));
             });
+
+            // Auto-Compute Pivots from the context menu with the block's vertices selected moves
+            // the block's pivot to its centre; Set Pivot offers and keeps it.
+            F.Run(() =>
+            {
+                Ed.CollEd.SetSelectionTargetType(CollisionEditor.ESelectionTarget.Points);
+                try
+                {
+                    Ed.OnRightClickOption(CollisionEditor.ComputePivotString);
+                    Ed.OnRightClickOption(CollisionEditor.SetCenterString);
+                    Application.OpenForms.OfType<ReflectionBasedEditingForm>().Last().OKButton.PerformClick();
+                }
+                finally { Ed.CollEd.SetSelectionTargetType(CollisionEditor.ESelectionTarget.Blocks); }
+                AssertNear(Center(block), new Vector2(block.GetTransform().Translation.X, block.GetTransform().Translation.Y));
+            });
         }
 
         [Fact]
