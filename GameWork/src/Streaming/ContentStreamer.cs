@@ -188,8 +188,7 @@ namespace GameWork.Streaming
         /// <returns></returns>
         public static bool IsLoading()
         {
-            // Requests already moved to the prestream queue are not counted.
-            return (LoadQueue.HasItems || RenderThreadNotifyQueue.HasItems || SimulationThreadNotifyQueue.HasItems);
+            return (LoadQueue.HasItems || PrestreamQueue.Count > 0 || RenderThreadNotifyQueue.HasItems || SimulationThreadNotifyQueue.HasItems);
         }
 
         /// <summary>
@@ -197,7 +196,7 @@ namespace GameWork.Streaming
         /// </summary>
         public static void WaitUntilIdle()
         {
-            while (LoadQueue.HasItems)
+            while (LoadQueue.HasItems || PrestreamQueue.Count > 0)
             {
                 StepStreaming();
             }
@@ -608,7 +607,9 @@ namespace GameWork.Streaming
                 // only in the editor.
                 throw new Exception("Unloading individual content item in the game. This is not supported! - " + type + " " + name);
             }
-            uint ID = (uint)GetAbsolutePath(type, name).GetHashCode();
+            // Contexts are never entered in ContentItems, and the least recently used one is named
+            // by an empty name, which has no path.
+            uint ID = type == EContentType.Context ? 0u : (uint)GetAbsolutePath(type, name).GetHashCode();
             LoadMutex.WaitOne();
             StreamedContentItem match = ContentItems[(int)type].Find(ID);
             // Removed at once, so GetContent returns null and a later LoadContent requests the
@@ -1134,7 +1135,8 @@ namespace GameWork.Streaming
             // Lower-casing the full path lets different spellings of the same file share one ID.
             // The cache is keyed by the name as given, so each spelling is computed once.
             value = Path.GetFullPath(GetFilepath(type, name)).ToLower(CultureInfo.InvariantCulture);
-            AbsolutePathMaps[(int)type].Add(name, value);
+            // Another thread may have resolved the same name between the read and the write.
+            AbsolutePathMaps[(int)type][name] = value;
             AbsolutePathMapsAccessController.FinishWrite(name);
 
             return value;
@@ -1443,7 +1445,12 @@ namespace GameWork.Streaming
                         }
                         TypeHelpers.ReleasePS4ReflectionMutex();
                     }
-                    ProcessLoadedContent(loader, request, absolutePath, created, loadTime);
+                    // An entry that failed every attempt is not registered, so a later load of it
+                    // goes to the disk.
+                    if (created != null)
+                        ProcessLoadedContent(loader, request, absolutePath, created, loadTime);
+                    else
+                        Logger.Log("Could not load content item " + absolutePath);
 
                     timer.Stop();
 
