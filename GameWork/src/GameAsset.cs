@@ -41,14 +41,20 @@ namespace GameWork
 				return;
 
 			RefCountController.BeginWrite(this);
-			RefCount++;
-
-			// Register on the first reference, unless the asset has no path of its own
-			if (RefCount == 1 && !"$ip".Equals(AssetPath))
+			try
 			{
-				AssetDatabase.RegisterAssetIfUnregistered(this);
+				RefCount++;
+
+				// Register on the first reference, unless the asset has no path of its own
+				if (RefCount == 1 && !"$ip".Equals(AssetPath))
+				{
+					AssetDatabase.RegisterAssetIfUnregistered(this);
+				}
 			}
-			RefCountController.FinishWrite(this);
+			finally
+			{
+				RefCountController.FinishWrite(this);
+			}
 		}
 
 		public void DecRefCount()
@@ -58,14 +64,20 @@ namespace GameWork
 				return;
 
 			RefCountController.BeginWrite(this);
-			RefCount--;
-
-			// Unregister once the last reference is gone
-			if (RefCount == 0 && !"$ip".Equals(AssetPath))
+			try
 			{
-				AssetDatabase.UnregisterAsset(this);
+				RefCount--;
+
+				// Unregister once the last reference is gone
+				if (RefCount == 0 && !"$ip".Equals(AssetPath))
+				{
+					AssetDatabase.UnregisterAsset(this);
+				}
 			}
-			RefCountController.FinishWrite(this);
+			finally
+			{
+				RefCountController.FinishWrite(this);
+			}
 		}
 	}
 }

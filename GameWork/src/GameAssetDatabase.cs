@@ -185,12 +185,14 @@ namespace GameWork
 		public static GameAsset GetAsset( string path )
 		{
 			AcquireMutex();
-			GameAsset result = GetAsset_Internal( path );
-			// An exception between acquire and release leaves the mutex held and the counter at
-			// one.
-			ReleaseMutex();
-
-			return result;
+			try
+			{
+				return GetAsset_Internal( path );
+			}
+			finally
+			{
+				ReleaseMutex();
+			}
 		}
 
 		private static GameAsset GetAsset_Internal( string path )
@@ -212,8 +214,14 @@ namespace GameWork
 		public static void RegisterAsset( GameAsset asset )
 		{
 			AcquireMutex();
-			RegisterAsset_Internal( asset );
-			ReleaseMutex();
+			try
+			{
+				RegisterAsset_Internal( asset );
+			}
+			finally
+			{
+				ReleaseMutex();
+			}
 		}
 
 		private static void RegisterAsset_Internal( GameAsset asset )
@@ -237,23 +245,33 @@ namespace GameWork
 		public static void RegisterAssetIfUnregistered( GameAsset asset )
 		{
 			AcquireMutex();
-
-			GameAsset existingAsset = GetAsset_Internal( asset.AssetPath );
-			if( existingAsset == null )
+			try
 			{
-				RegisterAsset_Internal( asset );
+				GameAsset existingAsset = GetAsset_Internal( asset.AssetPath );
+				if( existingAsset == null )
+				{
+					RegisterAsset_Internal( asset );
+				}
 			}
-
-			ReleaseMutex();
+			finally
+			{
+				ReleaseMutex();
+			}
 		}
 
 		public static void UnregisterAsset( GameAsset asset )
 		{
 			AcquireMutex();
-			// Removing an unregistered path is a no-op, but ClearReferences still runs on the
-			// asset.
-			Assets.Remove( asset.AssetPath );
-			ReleaseMutex();
+			try
+			{
+				// Removing an unregistered path is a no-op, but ClearReferences still runs on the
+				// asset.
+				Assets.Remove( asset.AssetPath );
+			}
+			finally
+			{
+				ReleaseMutex();
+			}
 			// Cleared outside the mutex: releasing a child's last reference unregisters the
 			// child, which takes the mutex again.
 			asset.ClearReferences();
@@ -273,6 +291,9 @@ namespace GameWork
 			Reentrancy++;
 			if( Reentrancy != 1 )
 			{
+				// Undo this nested acquire, so the outer holder still releases the mutex.
+				Reentrancy--;
+				AssetsMutex.ReleaseMutex();
 				throw new Exception( "reentrant AssetDatabase mutex - acquire" );
 			}
 		}

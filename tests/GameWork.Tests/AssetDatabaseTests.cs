@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace GameWork.Tests
@@ -23,6 +25,19 @@ namespace GameWork.Tests
 
             Assert.Null(AssetDatabase.GetAsset("AssetDatabaseTests/Array"));
             Assert.Null(AssetDatabase.GetAsset("AssetDatabaseTests/Child"));
+        }
+
+        [Fact]
+        public void AFailedCallLeavesTheDatabaseAndTheAssetUsable()
+        {
+            TestAsset unnamed = new TestAsset();
+            unnamed.AssetPath = null;
+
+            Assert.Throws<ArgumentNullException>(() => AssetDatabase.GetAsset(null));
+            Assert.Null(AssetDatabase.GetAsset("AssetDatabaseTests/Missing"));
+            Assert.Throws<ArgumentNullException>(() => new AssetReference<TestAsset>(unnamed));
+            Task reference = Task.Run(() => new AssetReference<TestAsset>(unnamed));
+            Assert.True(reference.Wait(10000), "a second reference to the asset did not return");
         }
     }
 }
