@@ -21,7 +21,7 @@ namespace GameWork
 
         /// <summary>
         /// Binary search for the first interval that the new one does not lie entirely after; an
-        /// overlap found in the middle stops the search.
+        /// overlap found in the middle goes on searching to its left.
         /// </summary>
         public void AddInterval(Interval newInt)
         {
@@ -44,9 +44,8 @@ namespace GameWork
                 }
                 else
                 {
-                    // Setting min and max to middle ends the loop with middle as the overlapping
-                    // slot.
-                    min = max = middle;
+                    // An earlier interval may overlap too, so the search goes on to the left.
+                    max = middle;
                 }
             }
             middle = min;
@@ -61,9 +60,14 @@ namespace GameWork
                 Interval overlappingInterval = Intervals[middle];
                 if (newInt.Overlaps(overlappingInterval))
                 {
-                    // Merges only with this one interval; if newInt is wide enough to also reach
-                    // the next ones, they are not merged here.
+                    // Merges with this first overlapping interval and then with every next one the
+                    // union reaches.
                     Intervals[middle] = Interval.UnionOfOverlappingIntervals(newInt, overlappingInterval);
+                    while (middle + 1 < Intervals.Count && Intervals[middle].Overlaps(Intervals[middle + 1]))
+                    {
+                        Intervals[middle] = Interval.UnionOfOverlappingIntervals(Intervals[middle], Intervals[middle + 1]);
+                        Intervals.Remove(middle + 1);
+                    }
                 }
                 else
                 {

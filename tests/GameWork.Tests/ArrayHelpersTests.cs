@@ -18,5 +18,21 @@ namespace GameWork.Tests
             Assert.Equal(3, values.Count);
             Assert.Equal(2, values[2]);
         }
+
+        [Fact]
+        public void IntervalSetMergesEveryIntervalANewOneOverlaps()
+        {
+            IntervalSet set = new IntervalSet();
+            set.AddInterval(new Interval(0, 1));
+            set.AddInterval(new Interval(2, 3));
+            set.AddInterval(new Interval(4, 5));
+            set.AddInterval(new Interval(6, 7));
+
+            set.AddInterval(new Interval(0.5f, 4.5f));
+
+            Assert.Equal(2, set.Intervals.Count);
+            Assert.Equal(new Interval(0, 5), set.Intervals[0]);
+            Assert.Equal(new Interval(6, 7), set.Intervals[1]);
+        }
     }
 }
