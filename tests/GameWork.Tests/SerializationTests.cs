@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading.Tasks;
 using GameWork.Serialization;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -49,6 +50,19 @@ namespace GameWork.Tests
             holder.Position = new Vector2(1.5f, -2f);
 
             Assert.Equal(holder.Position, XmlRoundTrip(holder).Position);
+        }
+
+        [Fact]
+        public void XmlArrayMemberWithANullEntryRoundTrip()
+        {
+            SerializedHolder holder = new SerializedHolder();
+            holder.Children = new SerializedHolder[] { null, new SerializedHolder() };
+            holder.Children[1].Position = new Vector2(3f, 4f);
+
+            SerializedHolder[] loaded = XmlRoundTrip(holder).Children;
+
+            Assert.Equal(2, loaded.Length);
+            Assert.Equal(holder.Children[1].Position, loaded[1].Position);
         }
 
         static GraphicsConfig MakeSettings()
@@ -136,6 +150,26 @@ namespace GameWork.Tests
 
             Assert.Equal('q', loaded.Letter);
             Assert.Equal(7, loaded.Number);
+        }
+
+        [Fact]
+        public void TextFileCutAfterItsLastNumberLoads()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "GameWorkTests_Cut.txt");
+            LetterHolder holder = new LetterHolder();
+            holder.Letter = 'q';
+            holder.Number = 7;
+            DiskRoundTrip(path, holder, (file, bWrite) => new DiskTextSerializer(file, bWrite));
+            File.WriteAllText(path, File.ReadAllText(path).TrimEnd());
+
+            Task<object> load = Task.Run(() =>
+            {
+                using (FileStream file = File.OpenRead(path))
+                    return new DiskTextSerializer(file, false).Serialize(new LetterHolder(), true);
+            });
+
+            Assert.True(load.Wait(10000), "loading did not end");
+            Assert.Equal(7, ((LetterHolder)load.Result).Number);
         }
 
         [Fact]

@@ -241,17 +241,16 @@ namespace GameWork.Serialization
 		protected string ReaderNextToken()
 		{
 			string foundString = "";
-			// At end of stream Read returns -1, which casts to a non-whitespace char, so an
-			// unterminated last token keeps looping.
-			char next = (char)Reader.Read();
-			while (Char.IsWhiteSpace(next)) // ignore any leading white space
+			// At end of stream Read returns -1, which ends the token.
+			int next = Reader.Read();
+			while (next != -1 && Char.IsWhiteSpace((char)next)) // ignore any leading white space
 			{
-				next = (char)Reader.Read();
+				next = Reader.Read();
 			}
-			while (Char.IsWhiteSpace(next) == false) // keep going until you find another white space
+			while (next != -1 && Char.IsWhiteSpace((char)next) == false) // keep going until you find another white space
 			{
-				foundString = foundString + next;
-				next = (char)Reader.Read();
+				foundString = foundString + (char)next;
+				next = Reader.Read();
 			}
 
 			return foundString;

@@ -561,7 +561,8 @@ namespace GameWork.Serialization
 				}
 				else
 				{
-					Serialize(element, bSerializeReferences);
+					// A null entry is written as a new element, as Read fills it on load.
+					Serialize(element ?? Activator.CreateInstance(elementType), bSerializeReferences);
 				}
 				// The last element is skipped, because WriteField writes the final closing tag.
 				if (i < obj.Length - 1 && arrayMemberName != null)
