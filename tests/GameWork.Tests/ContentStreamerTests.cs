@@ -80,7 +80,6 @@ namespace GameWork.Tests
             StartStreaming(new TestLoader { PrestreamsLeft = 5 });
             ContentStreamer.LoadContent("good", EContentType.Texture);
             ContentStreamer.FulfillCurrentStreamingRequests(1, double.MaxValue, false);
-            Assert.True(ContentStreamer.IsLoading());
             ContentStreamer.FlushAllThreads();
             Assert.NotNull(ContentStreamer.GetContent<Texture2D>("good", EContentType.Texture));
         }

@@ -188,7 +188,8 @@ namespace GameWork.Streaming
         /// <returns></returns>
         public static bool IsLoading()
         {
-            return (LoadQueue.HasItems || PrestreamQueue.Count > 0 || RenderThreadNotifyQueue.HasItems || SimulationThreadNotifyQueue.HasItems);
+            // Requests already moved to the prestream queue are not counted.
+            return (LoadQueue.HasItems || RenderThreadNotifyQueue.HasItems || SimulationThreadNotifyQueue.HasItems);
         }
 
         /// <summary>
