@@ -66,8 +66,8 @@ namespace GameWork.UI
             ItemAlignment = desc.ItemAlignment;
 
             UserInterface ownerUI = Owner.Owner;
-            // desc.Location is in 0..1 viewport units and the viewport in screen fractions; e.g.
-            // (0.5, 0.5) in a viewport at (0.5, 0) of size (0.5, 1) gives (0.75, 0.5).
+            // desc.Location is in 0..1 viewport units; e.g. (0.5, 0.5) on an 800x600 viewport at
+            // origin (0,0) gives (400, 300).
             Location = ownerUI.GetViewportOrigin() + desc.Location * ownerUI.GetViewportSize();
 
             if (desc.Items != null)

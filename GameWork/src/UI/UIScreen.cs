@@ -817,7 +817,7 @@ namespace GameWork.UI
             {
                 case EImageAlignment.TopLeft:
                     // Each alignment picks a fraction of the viewport size and adds it to the
-                    // origin. For example, Center on the whole screen, (0,0) to (1,1), gives (0.5,0.5).
+                    // origin. For example, Center on a 1280x720 viewport at (0,0) gives (640,360).
                     // Alignments not listed here stay at the origin.
                     defaultLoc += new Vector2(0.0f, 0.0f) * viewportSize;
                     break;
